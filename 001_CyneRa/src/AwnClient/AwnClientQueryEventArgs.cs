@@ -1,0 +1,13 @@
+using System;
+
+namespace CyneRa.AwnClient
+{
+    /// <summary>
+    /// Event data carrying a count returned by a query.
+    /// </summary>
+    public sealed class AwnClientQueryEventArgs : EventArgs
+    {
+        private readonly int count;
+        public int Count { get { return this.count; } }
+    }
+}

@@ -1,0 +1,372 @@
+namespace CyneRa.AwnClient
+{
+    using CyneRa.AwnClient.Interface;
+    using CyneRa.AwnCollection;
+    using CyneRa.AwnCore;
+    using CyneRa.AwnCore.Exceptions;
+    using CyneRa.AwnCore.Interfaces;
+    using CyneRa.Identifiers;
+    using System;
+    using System.ComponentModel;
+    using System.Diagnostics.CodeAnalysis;
+    using System.Diagnostics.Contracts;
+    using System.Globalization;
+    using System.Runtime.CompilerServices;
+    using System.Threading;
+
+    public sealed partial class AwnOrderClient : Component, ISupportInitialize
+    {
+        /// <summary>
+        /// Turning monitoring on starts the echo checks at once only while the client is already
+        /// active; turning it off always stops them, whatever the active state.
+        /// </summary>
+        [Category("Behavior"), Description("Send an echo packet every 5 minutes to check connection to network manager "), DefaultValue(true)]
+        public bool MonitorConnection
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return m_Status; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set
+            {
+                if (value == m_Status)
+                {
+                    return;
+                }
+                m_Status = value;
+                if (m_Status)
+                {
+                    if (Active)
+                    {
+                        FindAttribute();
+                    }
+                }
+                else
+                {
+                    StartAttribute();
+                }
+            }
+        }
+
+        [Browsable(false), ReadOnly(true)]
+        public AwnSameRefCollection OrderList
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] get 
+            {
+                lock (((AwnBaseCollection)_Merchant).SyncRoot)
+                {
+                    return _Merchant;
+                }
+            }
+        }
+
+        [Category("Behavior"), Description("create an initial query after activation"), DefaultValue(false)]
+        public bool QueryOnStart
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return collection; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set { collection = value; }
+        }
+
+        [Browsable(false), ReadOnly(true)]
+        public int SelectedOrderIndex
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                lock (((AwnBaseCollection)_Merchant).SyncRoot)
+                {
+                    // The selection is stored as a position plus order reference rather than a
+                    // list index, so it survives re-sorting and switching between the two lists.
+                    // The index is searched again on every read, and -1 comes back when the pair
+                    // is no longer in the current list.
+                    if (_Customer > -1 && error.Length > 0)
+                    {
+                        for (int i = 0; i < _Merchant.Count; i++)
+                        {
+                            if (_Merchant[i].Pos == _Customer && _Merchant[i].Reference.Order == error)
+                            {
+                                return i;
+                            }
+                        }
+                    }
+                    return -1;
+                }
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)] set
+            {
+                lock (((AwnBaseCollection)_Merchant).SyncRoot)
+                {
+                    // An out-of-range value, including -1, clears the selection. An in-range value
+                    // is taken only when ResetAttribute accepts it; otherwise the previous
+                    // selection stays.
+                    if (value > -1 && value < _Merchant.Count)
+                    {
+                        if (ResetAttribute(value))
+                        {
+                            IAwnSend awnReference = _Merchant[value];
+                            error = awnReference.Reference.Order;
+                            interpreter = awnReference.Reference.LicensePlate;
+                            _Customer = awnReference.Pos;
+                        }
+                    }
+                    else
+                    {
+                        _Customer = -1;
+                        error = string.Empty;
+                        interpreter = string.Empty;
+                    }
+                }
+                // This runs outside the lock and runs even when the selection was rejected or
+                // cleared.
+                NewAttribute();
+            }
+        }
+
+        [Category("Behavior"), Description("Show all orders if true"), DefaultValue(false)]
+        public bool ShowAllOrders
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return this._Filter; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set
+            {
+                if (this._Filter == value)
+                {
+                    return;
+                }
+                this._Filter = value;
+                // The swap happens under the old list's lock, so readers that already hold it
+                // finish against the list they started with.
+                lock (((AwnBaseCollection)this._Merchant).SyncRoot)
+                {
+                    this._Merchant = (this._Filter ? this.m_Param : this._Producer);
+                }
+                if (this.m_Dispatcher != null)
+                {
+                    this.m_Dispatcher.ShowAllOrders = value;
+                    // The dispatcher's index has to be recomputed after the swap, because the
+                    // selected order may sit at a different index, or be missing, in the other
+                    // list.
+                    this.m_Dispatcher.Index = this.SelectedOrderIndex;
+                    IGridAdapter gridAdapter = this.m_Dispatcher as IGridAdapter;
+                    if (gridAdapter != null)
+                    {
+                        gridAdapter.Refresh();
+                    }
+                }
+            }
+        }
+
+        [Category("Behavior"), Description("The key used to sort the order list"), DefaultValue(default(AwnCollectionSortKey))]
+        public AwnCollectionSortKey SortKey
+        {
+            // The getter reads the visible list, but the setter writes both lists, so the sort
+            // order stays the same when ShowAllOrders toggles.
+            [MethodImpl(MethodImplOptions.NoInlining)] get { lock (((AwnBaseCollection)_Merchant).SyncRoot) { return _Merchant.SortKey; } }
+            [MethodImpl(MethodImplOptions.NoInlining)] set
+            {
+                lock (((AwnBaseCollection)_Producer).SyncRoot) { _Producer.SortKey = value; }
+                lock (((AwnBaseCollection)m_Param).SyncRoot) { m_Param.SortKey = value; }
+            }
+        }
+
+        [Description("Context used to synchronize events"), ReadOnly(true), Browsable(false)]
+        public SynchronizationContext SynchronizationContext
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return m_Connection; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set { m_Connection = value; }
+        }
+
+        #region ISupportInitialize Members
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void BeginInit()
+        {
+            // While initialization is under way, property setters run without side effects that
+            // depend on other properties, and deferred work happens in EndInit.
+            dictionaryLoaded = true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void EndInit()
+        {
+            dictionaryLoaded = false;
+            // Deferred activation is skipped at design time, so the designer never opens a network
+            // connection.
+            if (!DesignMode)
+            {
+                if (message)
+                {
+                    PublishAttribute();
+                }
+            }
+        }
+
+        #endregion
+
+        [Category("asanetwork")]
+        [Description("query timeout in ms"), DefaultValue(5000)]
+        public int Timeout
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return m_Mock; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set { m_Mock = value; }
+        }
+
+        [Category("Behavior")]
+        [Description("Enable use of multiple orders"), DefaultValue(false)]
+        public bool UseMultipleOrders
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return creator; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set { creator = value; }
+        }
+
+        [Browsable(false), ReadOnly(true)]
+        public AwnVehicle Vehicle
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                int pos; string order; string lp;
+
+                pos = SelectedOrderIndex;
+                // A negative index means nothing is selected, and an inactive connection yields
+                // null as well, so no vehicle is reported for a stale selection.
+                if (pos <= -1 || !_Comparator.Active)
+                {
+                    return null;
+                }
+
+                lock (((AwnBaseCollection)_Merchant).SyncRoot)
+                {
+                    IAwnSend src = _Merchant[pos];
+                    lp = src.Reference.LicensePlate;
+                    order = src.Reference.Order;
+                }
+
+                // Vehicle data is looked up by licence plate first, and the order reference is
+                // tried only when no entry carries the same plate. An entry that matches by plate
+                // but holds no AwnVehicle still ends the search and yields null.
+                lock (((AwnBaseCollection)m_Service).SyncRoot)
+                {
+                    foreach (IAwnSend send in m_Service)
+                    {
+                        if (send.Reference.LicensePlate != lp)
+                        {
+                            continue;
+                        }
+                        return send.Data as AwnVehicle;
+                    }
+                }
+                lock (((AwnBaseCollection)m_Service).SyncRoot)
+                {
+                    foreach (IAwnSend send in m_Service)
+                    {
+                        if (send.Reference.Order != order)
+                        {
+                            continue;
+                        }
+                        return send.Data as AwnVehicle;
+                    }
+                }
+                return null;
+            }
+        }
+
+        #region Methods
+        #region Public Methods
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AbortOrder(AwnResult awnResult, string AdditionalData, string orderReference)
+        {
+            // Abort and finish share one path that differs only in the target state; an abort
+            // never carries an amount.
+            this.SortAttribute(AwnOrderState.Abort, awnResult, AdditionalData, orderReference, null);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AbortQuery()
+        {
+            // Aborting only sets a request flag, and only while a query is running; the running
+            // query has to notice the flag itself.
+            if (m_Predicate == true)
+            {
+                m_Template = true;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ClearList()
+        {
+            // Order matters: RevertSetter runs before LoginAttribute.
+            RevertSetter(); LoginAttribute();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FinishOrder(AwnResult awnResult, string AdditionalData, string orderReference, string amount = null)
+        {
+            this.SortAttribute(AwnOrderState.Finish, awnResult, AdditionalData, orderReference, amount);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool HasVehicle(int index)
+        {
+            IAwnSend src;
+            string order;
+            string lplate;
+
+            // Invalid indexes throw here instead of returning false, so false always means that a
+            // valid order has no vehicle data.
+            if (DestroySetter(index))
+            {
+                throw new AwnInvalidIndexException
+                    (index.ToString(CultureInfo.InvariantCulture));
+            }
+
+            lock (((AwnBaseCollection)_Merchant).SyncRoot)
+            {
+                src = _Merchant[index];
+            }
+            // The order fields are read after the lock is released; the entry reference itself was
+            // taken under the lock.
+            order = src.Reference.Order;
+            lplate = src.Reference.LicensePlate;
+
+            lock (((AwnBaseCollection)m_Service).SyncRoot)
+            {
+                foreach (IAwnSend send in m_Service)
+                {
+                    if (send.Reference.LicensePlate != lplate)
+                    {
+                        continue;
+                    }
+                    return true;
+                }
+                // Same priority as Vehicle: a plate match wins, and the order reference is the
+                // fallback.
+                foreach (IAwnSend send in m_Service)
+                {
+                    if (send.Reference.Order != order)
+                    {
+                        continue;
+                    }
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InsertSend(IAwnSend awnData)
+        {
+            // Sending throws unless the client is active.
+            if (QuerySetter())
+            {
+                throw new AwnNotActiveException(Initializer.PublishListener(3178));
+            }
+
+            // The operation is overwritten on the caller's object before it is sent, so the
+            // caller's instance is changed.
+            awnData.Operation = AwnOperation.Entity;
+            _Comparator.Send(awnData);
+            // The local bookkeeping runs only after Send returns; if Send throws, it is skipped.
+            CompareAttribute(awnData);
+        }
+        #endregion // Public Methods
+        #endregion // Methods
+    }
+}

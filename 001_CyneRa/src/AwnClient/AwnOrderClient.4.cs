@@ -1,0 +1,425 @@
+using System;
+using System.ComponentModel;
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using CyneRa.AwnCore;
+using CyneRa.AwnCore.Exceptions;
+using CyneRa.AwnCore.Interfaces;
+using CyneRa.Identifiers;
+using CyneRa.Writers;
+
+
+namespace CyneRa.AwnClient
+{
+    public sealed partial class AwnOrderClient : System.ComponentModel.Component, System.ComponentModel.ISupportInitialize
+    {
+        #region Methods
+        /// <summary>
+        /// Confirm order termination.
+        /// </summary>
+        /// <param name="result">result</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InterruptOrder(AwnResult result)
+        {
+            SortAttribute(AwnOrderState.Interrupted, AwnResult.Interrupted, string.Empty, string.Empty, null);
+        }
+        /// <summary>
+        /// Inquire order.
+        /// </summary>
+        /// <param name="order">order</param>
+        /// <param name="position">position</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void QueryOrder(string order, int position)
+        {
+            if (QuerySetter())
+            {
+                throw new AwnNotActiveException(CyneRa.Identifiers.Initializer.PublishListener(3178));
+            }
+
+            if (DeleteOnQuery)
+            {
+                // The pending lists are reset only when no order is started. An AwnDeleteException
+                // is swallowed, so the query still goes out with the lists left as they are.
+                try
+                {
+                    RevertSetter();
+                }
+                catch (AwnDeleteException)
+                {
+                }
+            }
+
+            if (!_Comparator.Active)
+            {
+                return;
+            }
+
+            _Comparator.DoSimpleQuery(AwnReferenceId.Order, order, new AwnDateTime(AwnDateTimeType.Server), position);
+            ConnectAttribute();
+        }
+        /// <summary>
+        /// Inquire vehicle.
+        /// </summary>
+        /// <param name="vehicle">vehicle</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void QueryVehicle(string vehicle)
+        {
+            if (QuerySetter())
+            {
+                throw new AwnNotActiveException(CyneRa.Identifiers.Initializer.PublishListener(3178));
+            }
+
+            if (!_Comparator.Active)
+            {
+                return;
+            }
+
+            // Unlike QueryOrder, the service list is cleared only once the server is known to be
+            // active.
+            if (DeleteOnQuery)
+            {
+                LoginAttribute();
+            }
+
+            _Comparator.DoSimpleQuery(AwnReferenceId.Vehicle, vehicle, new AwnDateTime(AwnDateTimeType.Server), 0);
+            ConnectAttribute();
+        }
+        /// <summary>
+        /// Search an order in the order list.
+        /// </summary>
+        /// <param name="index">start index</param>
+        /// <param name="order">order</param>
+        /// <param name="position">position</param>
+        /// <param name="query">query the order when it is not found</param>
+        /// <returns>index of the order or -1</returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int SearchOrder(int index, string order, ref int position, bool query)
+        {
+            // A position of -5 means any position matches, and the matching entry's position is
+            // written back through the ref parameter.
+            bool anyPosition = (position == -5);
+            int found = -1;
+
+            lock (_Merchant.SyncRoot)
+            {
+                for (int i = index; i < _Merchant.Count; i++)
+                {
+                    IAwnReference reference = _Merchant[i].Reference;
+                    int pos = _Merchant[i].Pos;
+                    if (reference.Order == order && (anyPosition || pos == position))
+                    {
+                        found = i;
+                        if (anyPosition)
+                        {
+                            position = pos;
+                        }
+                        break;
+                    }
+                }
+            }
+
+            // The server query runs only when nothing matched, so a call with query set never both
+            // returns an index and queries.
+            if (found == -1 && query)
+            {
+                // When the search was for any position, the -5 marker is passed on to the server
+                // query unchanged.
+                QueryOrder(order, position);
+            }
+
+            return found;
+        }
+        /// <summary>
+        /// Snap order beginning.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartOrder()
+        {
+            if (QuerySetter())
+            {
+                throw new AwnNotActiveException(CyneRa.Identifiers.Initializer.PublishListener(3178));
+            }
+
+            int index = SelectedOrderIndex;
+            if (DestroySetter(index))
+            {
+                throw new AwnInvalidIndexException(index.ToString(CultureInfo.InvariantCulture));
+            }
+
+            IAwnSend send;
+            AwnOrder order;
+            lock (_Merchant.SyncRoot)
+            {
+                send = _Merchant[index];
+                order = (send.Data as AwnOrder);
+            }
+
+            if (order == null)
+            {
+                return;
+            }
+
+            // Only New, Interrupted or Unfinished orders may be started; a Processed or finished
+            // order is rejected with its state name.
+            if (order.OrderState != AwnOrderState.New
+                && order.OrderState != AwnOrderState.Interrupted
+                && order.OrderState != AwnOrderState.Unfinished)
+            {
+                throw new AwnWrongStateException(order.OrderState.ToString());
+            }
+
+            // The real end is voided because a restarted order may carry the end of an earlier
+            // run. The DLoc recorded here is what EnableSetter compares against to restore this
+            // order.
+            order.OrderRealStart = new AwnDateTime();
+            order.OrderRealEnd = new AwnDateTime(AwnDateTimeType.Void);
+            order.OrderRealDLoc = m_Params.DLoc;
+            order.OrderState = AwnOrderState.Processed;
+            CloneAttribute(send, order, string.Empty);
+            send.Operation = AwnOperation.Query;
+            _Comparator.Send(send);
+            // Set only after the send, so RevertSetter refuses to reset the pending lists while
+            // this order runs.
+            _Task = true;
+            InsertAttribute();
+        }
+        /// <summary>
+        /// Communicate order.
+        /// </summary>
+        /// <param name="reference">reference</param>
+        /// <param name="result">result</param>
+        /// <param name="service">service</param>
+        /// <param name="output">output</param>
+        /// <param name="text">text</param>
+        /// <param name="image">image</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StoreResult(IAwnReference reference, int result, string service, string output, string text, string image = null)
+        {
+            // An empty service is resolved to the first configured rule of either of the two
+            // expression types. If none matches, it stays empty and is rejected below.
+            if (service.Length == 0)
+            {
+                foreach (Rule rule in m_Params.GetSetter())
+                {
+                    if (rule.CreateAttribute() == InternalExpressionType.GoodNull
+                        || rule.CreateAttribute() == InternalExpressionType.AddressLocale)
+                    {
+                        service = rule.Service.DId;
+                        break;
+                    }
+                }
+            }
+
+            if (service.Length == 0)
+            {
+                throw new AwnIllegalServiceException(CyneRa.Identifiers.Initializer.PublishListener(3238));
+            }
+
+            InitAttribute(reference, result, service, output, text, image);
+        }
+        /// <summary>
+        /// Abort order by termination.
+        /// </summary>
+        /// <param name="result">result</param>
+        /// <param name="output">output</param>
+        /// <param name="text">text</param>
+        /// <param name="image">image</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UnfinishOrder(AwnResult result, string output, string text, string image = null)
+        {
+            SortAttribute(AwnOrderState.Unfinished, result, output, text, image);
+        }
+        /// <summary>
+        /// Update order.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateOrder()
+        {
+            if (QuerySetter())
+            {
+                throw new AwnNotActiveException(CyneRa.Identifiers.Initializer.PublishListener(3178));
+            }
+
+            int index = SelectedOrderIndex;
+            if (DestroySetter(index))
+            {
+                throw new AwnInvalidIndexException(index.ToString(CultureInfo.InvariantCulture));
+            }
+
+            IAwnSend send;
+            AwnOrder order;
+            lock (_Merchant.SyncRoot)
+            {
+                send = _Merchant[index];
+                order = (send.Data as AwnOrder);
+            }
+
+            // The entry is sent back with Query as its operation, as in StartOrder, but the order
+            // state is not checked or changed here.
+            InstantiateAttribute(send, order, string.Empty);
+            send.Operation = AwnOperation.Query;
+            _Comparator.Send(send);
+        }
+        /// <summary>
+        /// Release resources.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override void Dispose(bool disposing)
+        {
+            // _Composer makes a repeated Dispose a no-op. base.Dispose runs in the finally block,
+            // so it is reached even when clearing throws.
+            if (!_Composer)
+            {
+                try
+                {
+                    if (disposing)
+                    {
+                        if (Active)
+                        {
+                            // The component is deactivated before its lists are cleared.
+                            Active = false;
+                        }
+
+                        _Producer.Clear();
+                        m_Param.Clear();
+                        m_Service.Clear();
+                        property.Dispose();
+                        m_Params.SortSetter();
+                    }
+
+                    _Composer = true;
+                }
+                finally
+                {
+                    base.Dispose(disposing);
+                }
+            }
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void EnableSetter()
+        {
+            // Captured before the loop because restoring an order sets _Task, which would
+            // otherwise make the next Processed order look already started.
+            bool wasStarted = _Task;
+
+            lock (_Producer.SyncRoot)
+            {
+                try
+                {
+                    foreach (IAwnSend send in _Producer)
+                    {
+                        AwnOrder order = (send.Data as AwnOrder);
+                        if (order == null)
+                        {
+                            continue;
+                        }
+
+                        // Only orders left in Processed state by this same DLoc are restored;
+                        // orders of other locations are skipped.
+                        if (order.OrderState != AwnOrderState.Processed)
+                        {
+                            continue;
+                        }
+
+                        if (order.OrderRealDLoc != m_Params.DLoc)
+                        {
+                            continue;
+                        }
+
+                        error = send.Reference.Order;
+                        interpreter = send.Reference.LicensePlate;
+                        _Customer = send.Pos;
+                        NewAttribute();
+                        // m_Client stays true only while one restored order is being handled.
+                        m_Client = true;
+                        if (wasStarted)
+                        {
+                            // When an order was already started, the restored one is not resumed
+                            // but aborted with OrderRestore.
+                            InterruptAttribute(send, order, string.Empty);
+                            AbortOrder(AwnResult.OrderRestore, CyneRa.Identifiers.Initializer.PublishListener(3322), string.Empty);
+                        }
+                        else
+                        {
+                            // With no order started, the first match resumes as the current order
+                            // and sets _Task, so any later match is aborted by the branch above.
+                            _Task = true;
+                            TestAttribute(send, order, string.Empty);
+                        }
+                        m_Client = false;
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool QuerySetter()
+        {
+            return _Comparator == null || _Comparator.Active == false;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool DestroySetter(int index)
+        {
+            bool invalid;
+            lock (_Merchant.SyncRoot)
+            {
+                // The range is checked under the lock, but the count may change before the caller
+                // takes the lock again to read the entry.
+                invalid = index < 0 || index >= _Merchant.Count;
+            }
+            return invalid;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void RevertSetter()
+        {
+            // Resetting while an order is started would drop its pending entries, so it throws
+            // instead. QueryOrder catches this exception.
+            if (_Task)
+            {
+                throw new AwnDeleteException();
+            }
+
+            lock (_Producer.SyncRoot)
+            {
+                _Producer.Clear();
+                m_Param.Clear();
+            }
+
+            NewAttribute();
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void LoginAttribute()
+        {
+            lock (m_Service.SyncRoot)
+            {
+                m_Service.Clear();
+            }
+
+            NewAttribute();
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void VerifyAttribute()
+        {
+            _Task = false;
+            if (m_Dispatcher != null)
+            {
+                m_Dispatcher.OwnDisplayLocation = null;
+            }
+
+            // Handlers are removed before deactivating, so no connect, data or disconnect event
+            // reaches this client during shutdown.
+            _Comparator.ConnectEvent -= new EventHandler(PushAttribute);
+            _Comparator.DataWaitingEvent -= new EventHandler(ViewAttribute);
+            _Comparator.DisconnectEvent -= new EventHandler(ConcatAttribute);
+            _Comparator.MessageWaitingEvent -= new EventHandler(RemoveAttribute);
+            _Comparator.Active = false;
+            InsertAttribute();
+            // Blocks the calling thread for 250 ms after deactivating and refreshing.
+            Thread.Sleep(250);
+        }
+        #endregion
+    }
+}

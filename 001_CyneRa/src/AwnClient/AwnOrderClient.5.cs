@@ -1,0 +1,537 @@
+using System;
+using System.ComponentModel;
+using System.Threading;
+using System.Diagnostics;
+using System.Globalization;
+using System.Collections;
+using System.Collections.Generic;
+using System.Security.Permissions;
+using System.Runtime.CompilerServices;
+
+using System.IO;
+
+using CyneRa.Identifiers;
+
+using CyneRa.AwnCore;
+using CyneRa.AwnCore.Interfaces;
+using CyneRa.AwnCollection;
+using CyneRa.AwnClient.Interface;
+using CyneRa.Writers;
+using AwnClient.Net.Specifications;
+
+namespace CyneRa.AwnClient
+{
+	public sealed partial class AwnOrderClient : Component, System.ComponentModel.ISupportInitialize
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void SetupAttribute(IAwnSend msg, AwnOrder order, string result)
+		{
+			if (this._Model != null)
+			{
+				_Model(this, new AwnClientUpdateEventArgs(msg, order, result));
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void WriteAttribute(IAwnSend msg, AwnOrder order, string result)
+		{
+			if (this._Identifier != null)
+			{
+				_Identifier(this, new AwnClientUpdateEventArgs(msg, order, result));
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void InstantiateAttribute(IAwnSend msg, AwnOrder order, string result)
+		{
+			if (this.helper != null)
+			{
+				helper(this, new AwnClientUpdateEventArgs(msg, order, result));
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void VisitAttribute()
+		{
+			if (issuer != null)
+			{
+				issuer(this, EventArgs.Empty);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void NewAttribute()
+		{
+			// Copying the delegate to a local keeps a handler removed on another thread from
+			// causing a null call between the check and the call.
+			EventHandler handler = context;
+			if (handler != null)
+			{
+				handler(this, EventArgs.Empty);
+			}
+
+			if (this.m_Dispatcher != null)
+			{
+				// The dispatcher index is synchronized before the grid is redrawn, so the refresh
+				// shows the current selection.
+				m_Dispatcher.Index = SelectedOrderIndex;
+				IGridAdapter display = this.m_Dispatcher as IGridAdapter;
+				if (display != null)
+				{
+					display.Refresh();
+				}
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void ResolveAttribute()
+		{
+			if (parameter != null)
+			{
+				parameter(this, EventArgs.Empty);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void ExcludeAttribute(IAwnMessage msg)
+		{
+			uint options = 0;
+			string title = string.Empty;
+			
+			// An attached handler replaces the message box completely.
+			if (this.exception != null)
+			{
+				exception(this, new AwnClientMessageEventArgs(msg));
+				return;
+			}
+
+			AwnMessageSeverity severity = msg.Severity;
+			if (severity == AwnMessageSeverity.Error)
+			{
+				title = Initializer.PublishListener(2436);
+				options = 16;
+			}
+			else if (severity == AwnMessageSeverity.Fatal)
+			{
+				title = Initializer.PublishListener(2450);
+				options = 16;
+			}
+			else if (severity == AwnMessageSeverity.Warning)
+			{
+				title = Initializer.PublishListener(2476);
+				options = 48;
+			}
+			else
+			{
+				title = Initializer.PublishListener(2494);
+				options = 64;
+			}
+
+			// The box is shown only on NT platforms; elsewhere the message is dropped silently.
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+			{
+				options |= 4096;
+				// The number is formatted with the invariant culture so the text does not depend
+				// on the user's locale.
+				string text = msg.Number.ToString(CultureInfo.InvariantCulture);
+				string sender = string.Concat(
+					title,
+					Initializer.PublishListener(2512),
+					text,
+					Initializer.PublishListener(2534),
+					msg.Text);
+				RegisterAttribute(0, sender, title, options);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void GetAttribute(int timeout)
+		{
+			// With a synchronization context the query event is posted and runs later on that
+			// context; without one it runs on the calling thread before this returns.
+			SendOrPostCallback delegateMethod = null;
+			if (this.SynchronizationContext != null)
+			{
+				delegateMethod = new SendOrPostCallback(IncludeAttribute);
+				this.SynchronizationContext.Post(delegateMethod, timeout);
+				return;
+			}
+			this.IncludeAttribute(timeout);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void IncludeAttribute(object timeout)
+		{
+			if (m_Resolver != null)
+			{
+				m_Resolver(this, new AwnClientQueryEventArgs((int)timeout));
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void ReadAttribute(int pos)
+		{
+			if (@base != null)
+			{
+				@base(this, new AwnClientQueryEventArgs(pos));
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void PushAttribute(object sender, EventArgs e)
+		{
+			try
+			{
+				// The startup queries run only when QueryOnStart is set; the start event is raised
+				// either way.
+				if (QueryOnStart)
+				{
+					this.QueryOrder(Initializer.PublishListener(3044), -5);
+					this.QueryVehicle(Initializer.PublishListener(3044));
+				}
+				VisitAttribute();
+			}
+			catch (Exception exception)
+			{
+				Trace.WriteLine(Initializer.PublishListener(3712) + exception);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void ViewAttribute(object sender, EventArgs e)
+		{
+			try
+			{
+				IAwnSend param = this._Comparator.Receive(false);
+
+				// Stops the timer first; it is restarted with Timeout only while m_Predicate is
+				// set, so a pending exchange gets a fresh full period.
+				this.property.Change(-1, -1);
+				if (m_Predicate)
+				{
+					property.Change(Timeout, -1);
+				}
+				CompareAttribute(param);
+			}
+			catch (Exception exception)
+			{
+				Trace.WriteLine(Initializer.PublishListener(3814) + exception);
+			}
+
+			// This is outside the try, so the service is told the client is ready even when
+			// handling the message threw.
+			if (m_Template && m_Predicate)
+			{
+				_Comparator.SayReady(AwnRepeat.Task, new AwnDateTime(), false);
+				PopAttribute();
+				return;
+			}
+			_Comparator.SayReady(AwnRepeat.Text, new AwnDateTime(), false);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void ConcatAttribute(object sender, EventArgs e)
+		{
+			try
+			{
+				ResolveAttribute();
+			}
+			catch (Exception exception)
+			{
+				Trace.WriteLine(Initializer.PublishListener(3924) + exception);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void RemoveAttribute(object sender, EventArgs e)
+		{
+			try
+			{
+				AwnService service = sender as AwnService;
+				if (service != null)
+				{
+					IAwnMessage _Warehouse = service.Message;
+					if (_Warehouse != null)
+					{
+						ExcludeAttribute(_Warehouse);
+					}
+				}
+			}
+			catch (Exception exception)
+			{
+				Trace.WriteLine(Initializer.PublishListener(4032) + exception);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private bool FillAttribute(IAwnSend p)
+		{
+			bool flag = false;
+			AwnOrder data = null;
+			string orderId = null;
+
+			// Sends whose data is not an order never match, so the result is false.
+			data = p.Data as AwnOrder;
+			if (data == null)
+			{
+				return flag;
+			}
+			orderId = data.OrderDId;
+
+			// Linear scan that stops at the first rule whose header id equals the order id; with
+			// no rules the result is false.
+			IEnumerator iterator = this.m_Params.GetSetter().GetEnumerator();
+			try
+			{
+				while (iterator.MoveNext())
+				{
+					if (((Rule)iterator.Current).Service.Header.DId == orderId)
+					{
+						flag = true;
+						break;
+					}
+				}
+			}
+			finally
+			{
+				// The enumerator is disposed even when the loop throws.
+				IDisposable disposable = iterator as IDisposable;
+				if (disposable != null)
+				{
+					disposable.Dispose();
+				}
+			}
+
+			return flag;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private IAwnSend CallAttribute(IAwnReference reference, int callback, string result, string orderId)
+		{
+			// Builds a Write send that carries a file created for the order id, together with the
+			// caller's position, result and reference.
+			IAwnFile _file = AwnFactory.CreateAwnFile(orderId);
+			IAwnSend dispatcher = AwnFactory.CreateAwnSend(null);
+			dispatcher.Pos = callback;
+			dispatcher.Result = result;
+			dispatcher.Operation = AwnOperation.Write;
+			dispatcher.Data = _file;
+			dispatcher.Reference = reference;
+			return dispatcher;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void RateAttribute(IAwnSend p)
+		{
+			bool isSelected = false;
+			bool flag = false;
+			object syncRoot = null;
+			bool flag1 = false;
+			int index;
+
+			// Computed before the lock, because the scan walks m_Params and not _Producer.
+			isSelected = FillAttribute(p);
+
+			syncRoot = _Producer.SyncRoot;
+			flag1 = false;
+			try
+			{
+				// The order-list lock is released before this one is taken, so the two locks are
+				// never held together and the order of taking them cannot deadlock.
+				Monitor.Enter(syncRoot, ref flag1);
+				index = _Producer.Find(p);
+				// A send already listed that no longer matches a known order is dropped; flag
+				// records the removal so the display is still refreshed below.
+				if (index > -1 && !isSelected)
+				{
+					flag = true;
+					_Producer.RemoveAt(index);
+				}
+				if (isSelected)
+				{
+					if (p.Operation == AwnOperation.Delete)
+					{
+						// A delete counts as the client's own only when both the position and the
+						// order reference match this client.
+						bool ownOrder = p.Pos == _Customer && p.Reference.Order == this.error;
+						ReflectAttribute(p, ownOrder);
+					}
+					_Producer.Process(p);
+				}
+			}
+			finally
+			{
+				if (flag1)
+				{
+					Monitor.Exit(syncRoot);
+				}
+			}
+
+			syncRoot = m_Param.SyncRoot;
+			flag1 = false;
+			try
+			{
+				Monitor.Enter(syncRoot, ref flag1);
+				this.m_Param.Process(p);
+			}
+			finally
+			{
+				if (flag1)
+				{
+					Monitor.Exit(syncRoot);
+				}
+			}
+
+			if (m_Predicate)
+			{
+				// Delete and Result end the current exchange, while Write and Update report
+				// progress through the query event with the running count.
+				switch (p.Operation)
+				{
+					case AwnOperation.Delete:
+						PopAttribute();
+						break;
+					case AwnOperation.Result:
+						if (isSelected)
+						{
+							_Callback++;
+						}
+						PopAttribute();
+						break;
+					case AwnOperation.Write:
+					case AwnOperation.Update:
+						if (isSelected)
+						{
+							_Callback++;
+						}
+						ReadAttribute(_Callback);
+						break;
+				}
+			}
+
+			// Refresh only when the order list actually changed, either by processing a matching
+			// send or by dropping a stale one.
+			if (isSelected || flag)
+			{
+				NewAttribute();
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void CompareAttribute(IAwnSend p)
+		{
+			AwnReferenceId rule;
+
+				rule = p.Reference.Id;
+				if (rule == AwnReferenceId.TimeInvoke)
+				{
+					CollectAttribute(p);
+					return;
+				}
+
+				if (rule == AwnReferenceId.LoadInvoke)
+				{
+					RateAttribute(p);
+				}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void CollectAttribute(IAwnSend param)
+		{
+			object postCallback = null;
+			bool disposing = false;
+
+			postCallback = m_Service.SyncRoot;
+
+			disposing = false;
+			try
+			{
+				Monitor.Enter(postCallback, ref disposing);
+				this.m_Service.Process(param);
+			}
+			finally
+			{
+				if (disposing)
+				{
+						Monitor.Exit(postCallback);
+				}
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void StopAttribute(object state)
+		{
+			// Nothing happens unless an exchange is pending. In non-template mode the count is
+			// reset to -1 before the exchange ends.
+			if (m_Predicate)
+			{
+				if (!m_Template)
+				{
+					_Callback = -1;
+				}
+				PopAttribute();
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void AwakeAttribute(Stream stream)
+		{
+			// Six fallback widths, used when the dispatcher is not a grid.
+			int[] _Result = (new int[] { 5, 0x4b, 0x19, 0x32, 150, 200 });
+			int[] _Stack;
+			int _Vehicle;
+			int table;
+
+			// Disposing the writer also closes the caller's stream. The layout is a header line,
+			// then the count, then one width per line.
+			using (StreamWriter writer = new StreamWriter(stream))
+			{
+				writer.WriteLine( _Task ? Initializer.PublishListener(596) : Initializer.PublishListener(4148));
+				_Stack = null;
+				IGridAdapter grid = m_Dispatcher as IGridAdapter;
+				if (grid == null)
+				{
+					_Stack = _Result;
+				}
+				else
+				{
+					_Stack = grid.ColumnWidths;
+				}
+				// When the grid reports null widths, only the header line is written.
+				if (_Stack != null)
+				{
+					writer.WriteLine(_Stack.Length.ToString(CultureInfo.InvariantCulture));
+					for (_Vehicle = 0; _Vehicle < _Stack.Length; _Vehicle++)
+					{
+						table = _Stack[_Vehicle];
+						writer.WriteLine(table.ToString(CultureInfo.InvariantCulture));
+					}
+				}
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] 
+		private void CalculateAttribute(Stream stream)
+		{
+			object _Time = null;
+			bool _Collection = false;
+
+			// The list is saved while its lock is held, so a concurrent Process call cannot change
+			// it halfway through the save.
+			_Time = m_Param.SyncRoot;
+			_Collection = false;
+			try
+			{
+				Monitor.Enter(_Time, ref _Collection);
+				this.m_Param.SaveToStream(stream);
+			}
+			finally
+			{
+				if (_Collection)
+				{
+					Monitor.Exit(_Time);
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,411 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Threading;
+using AwnClient.Net.Specifications;
+
+using CyneRa.AwnClient.Interface;
+
+using CyneRa.AwnCollection;
+
+using CyneRa.AwnCore;
+using CyneRa.AwnCore.Exceptions;
+using CyneRa.AwnCore.Interfaces;
+using CyneRa.Identifiers;
+
+namespace CyneRa.AwnClient
+	{
+	public sealed partial class AwnOrderClient
+		{
+		private void StartAttribute()
+			{
+			if (m_Singleton != null)
+				{
+				m_Singleton.Change(-1, -1);
+				m_Singleton.Dispose();
+				m_Singleton = null;
+				}
+			}
+
+		private void SortAttribute(AwnOrderState state, AwnResult result, String resultText, String argument, String extra)
+			{
+			IAwnSend send;
+			AwnOrder order;
+			IAwnReference reference;
+			Int32 index;
+			Object syncRoot;
+			Boolean lockTaken;
+			if (QuerySetter())
+				throw new AwnNotActiveException(Initializer.PublishListener(3178));
+			// A negative index means no order is selected; with multiple orders that is an error,
+			// otherwise any pending single order is closed out without touching the list.
+			index = SelectedOrderIndex;
+			if (index <= -1)
+				{
+				if (UseMultipleOrders)
+					throw new AwnInvalidIndexException(index.ToString(CultureInfo.InvariantCulture));
+				if (_Customer > -1 && error.Length > 0)
+					{
+					if (interpreter.Length > 0 && argument.Length > 0)
+						{
+						reference = AwnFactory.CreateAwnReference((IAwnReference) null);
+						reference.SetIdAndReference(AwnReferenceId.SessionID, interpreter);
+						reference.Order = error;
+						InitAttribute(reference, 0, String.Empty, resultText, argument, extra);
+						}
+					SelectedOrderIndex = -1;
+					InsertAttribute();
+					}
+				NewAttribute();
+				return;
+				}
+			// Only the lookup is made under the collection lock; the state change and send below
+			// run unlocked, so the entry may change after it is read.
+			syncRoot = _Merchant.SyncRoot;
+			lockTaken = false;
+			try
+				{
+				// Monitor.Enter with lockTaken ensures the finally block releases the lock only if
+				// it was actually acquired.
+				Monitor.Enter(syncRoot, ref lockTaken);
+				send = _Merchant[index];
+				order = send.Data as AwnOrder;
+				}
+			finally
+				{
+				if (lockTaken) Monitor.Exit(syncRoot);
+				}
+			// An entry whose data is not an AwnOrder is skipped and only NewAttribute runs.
+			if (order == null)
+				{
+				NewAttribute();
+				return;
+				}
+			// Only an order in the Choice state may be finished; any other state throws before
+			// anything is modified.
+			if (order.OrderState != AwnOrderState.Choice)
+				throw new AwnWrongStateException(order.OrderState.ToString());
+			order.OrderRealEnd = new AwnDateTime();
+			order.OrderRealDLoc = m_Params.DLoc;
+			order.OrderState = state;
+			order.ResultCode = result;
+			// A null or empty result text keeps the existing send result.
+			if (!String.IsNullOrEmpty(resultText))
+				send.Result = resultText;
+			// Select is the default operation; only the Print state replaces it with Renew before
+			// the handler runs.
+			send.Operation = AwnOperation.Select;
+			switch (state)
+				{
+				case AwnOrderState.Error:
+					WriteAttribute(send, order, argument);
+					break;
+				case AwnOrderState.Finished:
+					CustomizeAttribute(send, order, argument);
+					break;
+				case AwnOrderState.Interrupted:
+					SelectAttribute(send, order, argument);
+					break;
+				case AwnOrderState.Print:
+					send.Operation = AwnOperation.Renew;
+					SetupAttribute(send, order, argument);
+					break;
+				}
+			// The update is sent before the selection is cleared, so the handlers above see the
+			// order still selected.
+			_Comparator.Send(send);
+			_Task = false;
+			SelectedOrderIndex = -1;
+			if (!m_Client)
+				InsertAttribute();
+			// The reference is built only when an argument is given; an empty argument sends the
+			// update without it.
+			if (!String.IsNullOrEmpty(argument))
+				{
+				reference = AwnFactory.CreateAwnReference(send.Reference);
+				InitAttribute(reference, send.Pos, order.OrderDId, resultText, argument, extra);
+				}
+			NewAttribute();
+			}
+
+		/// <summary>
+		/// Timer callback for the keep-alive; it sends an empty Select at position 0 and does
+		/// nothing once QuerySetter reports inactive.
+		/// </summary>
+		private void CancelAttribute(Object state)
+			{
+			IAwnSend send;
+			if (QuerySetter())
+				return;
+			send = AwnFactory.CreateAwnSend((IAwnSend) null);
+			send.Reference.Id = AwnReferenceId.DataId;
+			send.Operation = AwnOperation.Select;
+			send.Pos = 0;
+			_Comparator.Send(send);
+			}
+
+		private void PublishAttribute()
+			{
+			m_Params.CancelSetter(true, SynchronizationContext);
+			if (m_Dispatcher != null) { m_Dispatcher.OwnDisplayLocation = m_Params.DLoc; }
+			_Comparator = m_Params.LoginSetter(m_Params.PublishSetter(m_Params.NewSetter()), AwnRepeat.Once);
+			// Broadcasts are used only when no address is configured.
+			_Comparator.Address = rules; _Comparator.UseBroadcasts = string.IsNullOrEmpty(_Comparator.Address);
+			_Comparator.ConnectEvent += new EventHandler(PushAttribute);
+			_Comparator.DataWaitingEvent += new EventHandler(ViewAttribute); _Comparator.DisconnectEvent += new EventHandler(ConcatAttribute);
+			if (exception != null)
+				_Comparator.MessageWaitingEvent += new EventHandler(RemoveAttribute);
+			_Comparator.Active = true;
+			// Saved lists are restored after the connection is activated, then InsertAttribute
+			// runs.
+			DisableAttribute();
+			InsertAttribute();
+			}
+
+		private void FindAttribute()
+			{
+			if (m_Singleton == null)
+				{
+				// The timer is created stopped and then armed, so the callback cannot fire before
+				// m_Singleton is assigned.
+				m_Singleton = new Timer(new TimerCallback(CancelAttribute), null, -1, -1);
+				m_Singleton.Change(m_Serializer, m_Serializer);
+				}
+			}
+
+		private void PopAttribute()
+			{
+				property.Change(Timeout.Infinite, Timeout.Infinite);
+				m_Predicate=false;
+				m_Template = false;
+
+				GetAttribute(_Callback);
+			}
+
+		private void ComputeAttribute()
+			{
+			m_Status = true;
+			SynchronizationContext = SynchronizationContext.Current;
+			m_Params = new RoleProccesorSpec();
+			_Producer = new AwnSameRefCollection();
+			m_Param = new AwnSameRefCollection();
+			m_Service = new AwnSameRefCollection();
+			_Merchant = _Producer;
+			// Created stopped (due time -1); it runs only when changed elsewhere.
+			property = new Timer(new TimerCallback(StopAttribute), null, -1, -1);
+			_Customer = -1;
+			}
+
+		/// <summary>
+		/// Reads a flag line, then a count, then that many column widths; a count outside 1..9 or
+		/// an empty count line leaves the widths unchanged.
+		/// </summary>
+		private void ValidateAttribute(Stream s)
+			{
+			String line;
+			Int32 length;
+			Int32[] widths;
+			IGridAdapter gridSetter;
+			Int32 i;
+			String t;
+			try {
+					using (StreamReader reader = new StreamReader(s))
+					{
+						line = reader.ReadLine();
+						if (line != null)
+						{
+							_Task = line.StartsWith(Initializer.PublishListener(596));
+						}
+						t = reader.ReadLine();
+						if (string.IsNullOrEmpty(t))
+							return;
+						// A non-numeric count throws FormatException, which is not caught here.
+						length = int.Parse(t, CultureInfo.InvariantCulture);
+						if (length <= 0 || length >= 10)
+							return;
+						widths = new int[length];
+						i = 0;
+						while (i < length)
+						{
+							t = reader.ReadLine();
+							// Missing trailing lines leave their widths at 0.
+							if (t != null)
+								widths[i] = int.Parse(t, CultureInfo.InvariantCulture);
+							i++;
+						}
+						if (m_Dispatcher == null)
+							return;
+						gridSetter = m_Dispatcher as IGridAdapter;
+						if (gridSetter == null)
+							return;
+						gridSetter.ColumnWidths = widths;
+					}
+				}
+				catch (IOException) {}
+				catch (ArgumentNullException) {}
+			}
+
+		/// <summary>
+		/// Rebuilds both lists from the stream; m_Param gets every entry, _Producer only those
+		/// FillAttribute accepts.
+		/// </summary>
+		private void RunAttribute(Stream s)
+			{
+			AwnSameRefCollection list;
+			Object t;
+			Boolean u;
+			list=new AwnSameRefCollection();
+			t=m_Param.SyncRoot;
+			u=false;
+			try
+				{
+				// Lock order is m_Param then _Producer; other code taking both must use the same
+				// order to avoid deadlock.
+				Monitor.Enter(t, ref u);
+				m_Param.Clear();
+				_Producer.Clear();
+				list.LoadFromStream(s);
+				lock (_Producer.SyncRoot)
+					{
+					foreach (IAwnSend send in list)
+						{
+						if (FillAttribute(send))
+							_Producer.Add(send);
+						m_Param.Add(send);
+						}
+					}
+				// Turning off file deletion before Clear keeps the files now referenced by the
+				// other lists.
+				list.DeleteFileOnRemove=false;
+				list.Clear();
+				EnableSetter();
+				}
+			finally
+				{
+				if (u) Monitor.Exit(t);
+				}
+			}
+
+		/// <summary>
+		/// Loads column widths, the service list and the order lists in that order, from
+		/// ListSaveDir if set, otherwise from per-user isolated storage keyed by DLoc.
+		/// </summary>
+		private void DisableAttribute()
+			{
+			String path;
+			IsolatedStorageFile storage;
+			if (!String.IsNullOrEmpty(ListSaveDir))
+				{
+				path = Path.Combine(ListSaveDir, Initializer.PublishListener(3550));
+				try
+					{
+					// FileShare.None makes the read fail with IOException, not caught here, if
+					// another process holds the file open.
+					using (FileStream s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 8192))
+						{ValidateAttribute(s);}
+					}
+				catch (FileNotFoundException) {}	// file missing is perfectly acceptable
+				path = Path.Combine(ListSaveDir, Initializer.PublishListener(3604));
+				try
+					{
+					using (FileStream s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 8192))
+						{InvokeAttribute(s);}
+					}
+				catch (FileNotFoundException) {}
+				path = Path.Combine(ListSaveDir, Initializer.PublishListener(3660));
+				try
+					{
+					using (FileStream s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 8192))
+						{RunAttribute(s);}
+					}
+				catch (FileNotFoundException) {}
+				}
+			else
+				{
+				storage = IsolatedStorageFile.GetUserStoreForDomain();
+				path = m_Params.DLoc + Initializer.PublishListener(3382);
+				try
+					{
+					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
+						{ValidateAttribute(s);}
+					}
+				catch (FileNotFoundException) {}
+				catch (DirectoryNotFoundException) {}
+				catch (IsolatedStorageException) {}
+				path = m_Params.DLoc + Initializer.PublishListener(3438);
+				try
+					{
+					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
+						{InvokeAttribute(s);}
+					}
+				catch (FileNotFoundException) {}
+				catch (DirectoryNotFoundException) {}
+				catch (IsolatedStorageException) {}
+				path = m_Params.DLoc + Initializer.PublishListener(3496);
+				try
+					{
+					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
+						{RunAttribute(s);}
+					}
+				catch (FileNotFoundException) {}
+				catch (DirectoryNotFoundException) {}
+				catch (IsolatedStorageException) {}
+				}
+			NewAttribute();
+			}
+
+		private void InvokeAttribute(Stream s)
+			{
+			Object t;
+			Boolean u;
+			t=m_Service.SyncRoot;
+			u=false;
+			try
+				{
+				Monitor.Enter(t, ref u);
+				m_Service.LoadFromStream(s);
+				}
+			finally
+				{
+				if (u) Monitor.Exit(t);
+				}
+			}
+
+		private void InterruptAttribute(IAwnSend id, AwnOrder setup, String arg)
+			{
+			if (worker != null)
+				worker(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			}
+
+		private void TestAttribute(IAwnSend id, AwnOrder setup, String arg)
+			{
+			if (_Reader != null)
+				_Reader(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			}
+
+		private void ReflectAttribute(IAwnSend id, Boolean ok)
+			{
+			if (_Advisor != null)
+				_Advisor(this, new AwnClientDeleteEventArgs(id, ok));
+			}
+
+		private void CustomizeAttribute(IAwnSend id, AwnOrder setup, String arg)
+			{
+			if (customizeHandler != null)
+				customizeHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			}
+
+		private void SelectAttribute(IAwnSend id, AwnOrder setup, String arg)
+			{
+			if (_Utils != null)
+				_Utils(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			}
+
+		private void CloneAttribute(IAwnSend id, AwnOrder setup, String arg)
+			{
+			if (annotation != null)
+				annotation(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			}
+		}
+	}

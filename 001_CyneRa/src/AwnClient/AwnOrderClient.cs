@@ -1,0 +1,405 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.ComponentModel.Design;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading;
+using AwnClient.Net.Specifications;
+using AwnClient.Net.Items;
+using CyneRa.AwnClient.Interface;
+using CyneRa.AwnCollection;
+using CyneRa.AwnCore;
+
+namespace CyneRa.AwnClient
+{
+    sealed public partial class AwnOrderClient : Component, ISupportInitialize
+    {
+
+        [DllImport( "user32.dll",
+            EntryPoint= @"MessageBoxW",
+            CharSet = CharSet.Auto,
+            SetLastError = true)]
+        static extern int RegisterAttribute(
+            int p0,
+            String p1,
+            String p2,
+            uint p3);
+
+        private const int m_Serializer = 300000;
+
+        private bool m_Template;
+        /// <summary>
+        /// This flag is volatile so that a write from one thread is seen by reads on other threads
+        /// without a lock. No other field here gets that guarantee.
+        /// </summary>
+        private volatile bool message;
+        private IOrderDisplayAdapter m_Dispatcher;
+        private string rules;
+        private AwnSameRefCollection m_Param;
+        private RoleProccesorSpec m_Params;
+        private string interpreter;
+        private AwnSameRefCollection _Merchant;
+        private string error;
+        private int _Customer;
+        private bool _Task;
+        private bool _Composer;
+        private Timer m_Singleton;
+        private bool m_Client;
+        private bool dictionaryLoaded;
+        private Decorator m_Instance;
+        private bool m_Status;
+        private AwnService _Comparator;
+        private AwnSameRefCollection _Producer;
+        private int _Callback;
+        private bool m_Predicate;
+        private Timer property;
+        private bool _Filter;
+        private AwnSameRefCollection m_Service;
+        private EventHandler issuer;
+        private AwnClientUpdateEventHandler worker;
+        private EventHandler context;
+        private AwnClientDeleteEventHandler _Advisor;
+        private EventHandler parameter;
+        private AwnClientUpdateEventHandler customizeHandler;
+        private AwnClientUpdateEventHandler _Utils;
+        private AwnClientMessageEventHandler exception;
+        private AwnClientQueryEventHandler m_Resolver;
+        private AwnClientQueryEventHandler @base;
+        private AwnClientUpdateEventHandler _Reader;
+        private AwnClientUpdateEventHandler annotation;
+        private AwnClientUpdateEventHandler _Model;
+        private AwnClientUpdateEventHandler _Identifier;
+        private AwnClientUpdateEventHandler helper;
+        private bool page;
+        private string m_Factory;
+        private string m_Manager;
+        private bool collection;
+        /// <summary>
+        /// The synchronization context is kept so that later work can be posted back to it.
+        /// </summary>
+        private SynchronizationContext m_Connection;
+        private int m_Mock;
+        private bool creator;
+
+        public event EventHandler DisconnectEvent 
+        {
+            // NoInlining keeps each accessor a separate method, so the read-combine-exchange
+            // sequence stays together in one call.
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            add
+            {
+                // This accessor subscribes without a lock. Callers on any thread may add handlers
+                // while others add or remove, and every such change is retried until it lands on
+                // the latest list.
+                EventHandler previousHandler, currentHandler, newHandler;
+                // This is only a first guess at the current list. The loop below compares it
+                // against the field again before writing, so reading it without a lock cannot lose
+                // a change.
+                previousHandler = parameter;
+                do
+                {
+                    currentHandler = previousHandler;
+                    // Delegate.Combine returns a new invocation list and leaves currentHandler
+                    // untouched. Code that read the old list can keep invoking it while this one
+                    // is being built. A null value yields currentHandler unchanged, so subscribing
+                    // null just rewrites the same list.
+                    newHandler = (EventHandler) Delegate.Combine( currentHandler, value );
+                    // The exchange only succeeds if the field still holds the list that was read
+                    // at the start of this pass. If another thread added or removed a handler in
+                    // between, CompareExchange returns that newer list and the loop tries again on
+                    // top of it. Without the loop, one of two racing subscriptions could be
+                    // silently lost.
+                    previousHandler = Interlocked.CompareExchange( ref parameter, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+            
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            remove
+            {
+                // The remove accessor follows the same lock-free pattern as add. If the last
+                // handler is removed, parameter becomes null, so code that raises this event has
+                // to allow for a null field.
+                EventHandler previousHandler, currentHandler, newHandler;
+                previousHandler = parameter;
+                do
+                {
+                    currentHandler = previousHandler;
+                    // Delegate.Remove drops only the last occurrence of value. A handler that was
+                    // added twice stays subscribed once. Removing a handler that was never added
+                    // gives back the same list, so the exchange succeeds on the first pass.
+                    newHandler = (EventHandler) Delegate.Remove( currentHandler, value );
+                    // This uses the same retry rule as the add accessor. The removal is applied to
+                    // whatever list is current when the exchange succeeds, never to a list another
+                    // thread has already replaced.
+                    previousHandler = Interlocked.CompareExchange( ref parameter, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+        }
+
+        public event EventHandler ConnectEvent
+        {
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            add
+            {
+                EventHandler previousHandler, currentHandler, newHandler;
+                // This is the backing list for ConnectEvent. It is updated with the same
+                // compare-and-retry loop as DisconnectEvent.
+                previousHandler = issuer;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (EventHandler) Delegate.Combine( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref issuer, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            remove
+            {
+                EventHandler previousHandler, currentHandler, newHandler;
+                previousHandler = issuer;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (EventHandler) Delegate.Remove( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref issuer, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+        }
+
+        public event AwnClientUpdateEventHandler CrashedEvent
+        {
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            add
+            {
+                AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
+                // CrashedEvent uses the update handler type. Its subscribers share that signature
+                // with FinishingEvent and InterruptingEvent but sit in their own list.
+                previousHandler = worker;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientUpdateEventHandler) Delegate.Combine( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref worker, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+            
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            remove
+            {
+                AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
+                previousHandler = worker;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientUpdateEventHandler) Delegate.Remove( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref worker, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+        }
+
+        public event AwnClientQueryEventHandler QueryEndedEvent
+        {
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            add
+            {
+                AwnClientQueryEventHandler previousHandler, currentHandler, newHandler;
+                // QueryEndedEvent keeps its handlers in m_Resolver. @base has the same delegate
+                // type but is never touched by these accessors.
+                previousHandler = m_Resolver;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientQueryEventHandler) Delegate.Combine( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref m_Resolver, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+            
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            remove
+            {
+                AwnClientQueryEventHandler previousHandler, currentHandler, newHandler;
+                previousHandler = m_Resolver;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientQueryEventHandler) Delegate.Remove( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref m_Resolver, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+        }
+
+        public event EventHandler DataChangedEvent
+        {
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            add
+            {
+                EventHandler previousHandler, currentHandler, newHandler;
+                // DataChangedEvent handlers are stored in context. Each add or remove swaps in a
+                // whole new list rather than changing it in place.
+                previousHandler = context;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (EventHandler) Delegate.Combine( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref context, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            remove
+            {
+                EventHandler previousHandler, currentHandler, newHandler;
+                previousHandler = context;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (EventHandler) Delegate.Remove( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref context, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+        }
+
+        public event AwnClientDeleteEventHandler DeletingEvent
+        {
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            add
+            {
+                AwnClientDeleteEventHandler previousHandler, currentHandler, newHandler;
+                // DeletingEvent stores its handlers in _Advisor, and only these accessors write to
+                // that field.
+                previousHandler = _Advisor;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientDeleteEventHandler) Delegate.Combine(
+                        currentHandler,
+                        value );
+                    previousHandler = Interlocked.CompareExchange(
+                        ref _Advisor,
+                        newHandler,
+                        currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            remove
+            {
+                AwnClientDeleteEventHandler previousHandler, currentHandler, newHandler;
+                previousHandler = _Advisor;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientDeleteEventHandler)Delegate.Remove( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref _Advisor, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+        }
+
+        public event AwnClientUpdateEventHandler FinishingEvent
+        {
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            add
+            {
+                AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
+                // FinishingEvent keeps its handlers in customizeHandler, even though the name
+                // suggests a different role. The swap loop is the same as for the other events.
+                previousHandler = customizeHandler;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientUpdateEventHandler) Delegate.Combine(
+                        currentHandler,
+                        value );
+                    previousHandler = Interlocked.CompareExchange(
+                        ref customizeHandler,
+                        newHandler,
+                        currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+            
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            remove
+            {
+                AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
+                previousHandler = customizeHandler;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientUpdateEventHandler) Delegate.Remove( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange(
+                        ref customizeHandler,
+                        newHandler,
+                        currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+        }
+
+        public event AwnClientUpdateEventHandler InterruptingEvent
+        {
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            add
+            {
+                AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
+                // InterruptingEvent stores its handlers in _Utils.
+                previousHandler = _Utils;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientUpdateEventHandler)Delegate.Combine( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref _Utils, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+            
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            remove
+            {
+                AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
+                previousHandler = _Utils;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientUpdateEventHandler) Delegate.Remove( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange(
+                        ref _Utils,
+                        newHandler,
+                        currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+        }
+
+        public event AwnClientMessageEventHandler MessageEvent
+        {
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            add
+            {
+                AwnClientMessageEventHandler previousHandler, currentHandler, newHandler;
+                // MessageEvent stores its handlers in the field named exception. That field holds
+                // a delegate list, not an error object.
+                previousHandler = exception;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientMessageEventHandler) Delegate.Combine( currentHandler, value );
+                    // The exchange compares by reference. Two lists holding the same handlers are
+                    // still different objects, so any concurrent change forces one more pass.
+                    previousHandler = Interlocked.CompareExchange( ref exception, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+
+            [MethodImpl( MethodImplOptions.NoInlining )]
+            remove
+            {
+                AwnClientMessageEventHandler previousHandler, currentHandler, newHandler;
+                previousHandler = exception;
+                do
+                {
+                    currentHandler = previousHandler;
+                    newHandler = (AwnClientMessageEventHandler)Delegate.Remove( currentHandler, value );
+                    previousHandler = Interlocked.CompareExchange( ref exception, newHandler, currentHandler );
+                } while( previousHandler != currentHandler );
+            }
+        }
+    }
+}

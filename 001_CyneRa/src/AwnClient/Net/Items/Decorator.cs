@@ -1,0 +1,28 @@
+namespace AwnClient.Net.Items
+{
+    /// <summary>
+    /// Holds the license details reported to callers once validation has passed.
+    /// </summary>
+    internal class Decorator
+    {
+        private readonly string customerName;
+        private readonly int daysRemaining;
+        private readonly bool isSingleLicense;
+        private readonly bool isExpired;
+        private readonly int version;
+        internal string CustomerName { get { return this.customerName; } }
+        /// <summary>
+        /// Never negative, because past expirations are clamped to zero.
+        /// </summary>
+        internal int DaysRemaining { get { return this.daysRemaining; } }
+        /// <summary>
+        /// True only for a Standard license type.
+        /// </summary>
+        internal bool IsSingleLicense { get { return this.isSingleLicense; } }
+        /// <summary>
+        /// Can only be true for a Trial license.
+        /// </summary>
+        internal bool IsExpired { get { return this.isExpired; } }
+        internal int Version { get { return this.version; } }
+    }
+}

@@ -1,0 +1,360 @@
+namespace CyneRa.AwnClient
+{
+
+    using System;
+    using System.Drawing;
+    using System.Threading;
+    using System.Windows.Forms;
+    using System.Runtime.CompilerServices;
+    using AwnClientUI.Net.Managers;
+using CyneRa.AwnClient.DataGrid;
+using CyneRa.AwnClient.Interface;
+using CyneRa.AwnCollection;
+using CyneRa.AwnCore;
+using CyneRa.AwnCore.Interfaces;
+using CyneRa.Services;
+    using System.ComponentModel;
+
+    /// <summary>
+    /// Windows Forms control that fills a read-only DataGrid with work orders, one AwnSendContainer
+    /// per row, and re-sorts when a column header is clicked.
+    /// </summary>
+    [ToolboxBitmap(typeof(AwnOrderDisplayAdapter))]
+    public class AwnOrderDisplayAdapter : AwnDisplayAdapterBase, IOrderDisplayAdapter
+    {
+        private GridImageCellDrawOption m_Param;
+        private DataGridStateColumn m_List;
+        private string m_Facade;
+        private string m_Queue;
+        private string _Property;
+        private string val;
+        private string m_Attribute;
+        private AwnSameRefCollection importer;
+        private bool stub;
+     
+        private bool _Worker;
+
+        [Category("Appearance"), Description("localised string for description header")]
+        public string ColumnHeaderDescription
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return m_Facade;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                m_Facade = value;
+            }
+        }
+
+        [Description("localised string for order header"), Category("Appearance")]
+        public string ColumnHeaderOrder
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return m_Queue;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                m_Queue = value;
+            }
+        }
+
+        [Category("Appearance"), Description("localised string for license plate header")]
+        public string ColumnHeaderPlate
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return _Property;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                _Property = value;
+            }
+        }
+        
+        [Description("localised string for pos header"), Category("Appearance")]
+        public string ColumnHeaderPos
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return val;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                val = value;
+            }
+        }
+
+        [Category("Appearance"), Description("localised string for state header")]
+        public string ColumnHeaderState
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return m_Attribute;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                m_Attribute = value;
+            }
+        }
+        
+        [Category("Appearance")]
+        [Description("image drawing options")]
+        [DefaultValue(GridImageCellDrawOption.FitProportionally)]
+        public GridImageCellDrawOption ImageDrawOption
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return m_Param;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                m_Param = value;
+                if (m_List != null)
+                {
+                    m_List.DrawOption = value;
+                }
+            }
+        }
+
+        [Browsable(false)]
+        public AwnSameRefCollection AllList
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return importer;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                importer = value;
+            }
+        }
+        
+        [Browsable(false)]
+        public bool ShowAllOrders
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return stub;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                stub = value;
+            }
+        }
+
+        [Browsable(false)]
+        public bool ShowVehicle
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return _Worker;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                _Worker = value;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetVehicleList(AwnSameRefCollection m)
+        {
+        }
+
+        /// <summary>
+        /// Adds rows to model and never clears it first, so any earlier rows must be removed before
+        /// this runs or they appear twice.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void BuildArray()
+        {
+            // The whole build holds the lock on AllList.SyncRoot, so AllList cannot change while
+            // it is being walked. AllList must be set before this runs.
+            bool lockTaken = false;
+            object obj = AllList.SyncRoot;
+            lockTaken = false;
+            try
+            {
+                Monitor.Enter(obj, ref lockTaken);
+                // The full list is used only when it has at least as many entries as m_Prototype.
+                // Otherwise only m_Prototype is listed, and no row is marked.
+                if (ShowAllOrders && (AllList.Count >= m_Prototype.Count))
+                {
+                    foreach (IAwnSend send in AllList)
+                    {
+                        // The third container flag is true only for orders that m_Prototype also
+                        // holds, which marks them as belonging to the current list.
+                        if (m_Prototype.Find(send) >= 0)
+                        {
+                            model.Add(new AwnSendContainer(send, _Customer, true, false));
+                        }
+                        else
+                        {
+                            model.Add(new AwnSendContainer(send, _Customer, false, false));
+                        }
+                    }
+                }
+                else
+                {
+                    foreach (IAwnSend send2 in m_Prototype)
+                    {
+                        model.Add(new AwnSendContainer(send2, _Customer, false, false));
+                    }
+                }
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    Monitor.Exit(obj);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sets up the grid in one pass: the mouse handler, one table style and five read-only
+        /// columns. Calling it again adds the MouseUp handler a second time, so one click would be
+        /// handled twice.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void InitDataGrid()
+        {
+            // MouseUp does both row selection and sorting, so the style's own sorting is turned
+            // off below.
+            _Attr.MouseUp += new MouseEventHandler(InterruptFilter);
+            _Attr.ReadOnly = true;
+            _Attr.GridLineStyle = interceptor;
+            DataGridTableStyle style = new DataGridTableStyle
+            {
+                MappingName = ProccesorListManager.DefineFilter(1168),
+                AllowSorting = false,
+                ReadOnly = true,
+                RowHeadersVisible = false,
+                GridLineStyle = interceptor
+            };
+            DataGridTextColumn column = new DataGridTextColumn
+            {
+                MappingName = ProccesorListManager.DefineFilter(1700),
+                HeaderText = ColumnHeaderPos,
+                Width = 0x19,
+                ReadOnly = true
+            };
+            DataGridTextColumn column2 = new DataGridTextColumn
+            {
+                MappingName = ProccesorListManager.DefineFilter(1686),
+                HeaderText = ColumnHeaderOrder,
+                Width = 0x4b,
+                ReadOnly = true
+            };
+            DataGridTextColumn column3 = new DataGridTextColumn
+            {
+                MappingName = ProccesorListManager.DefineFilter(1724),
+                HeaderText = ColumnHeaderDescription,
+                Width = 0xe1,
+                ReadOnly = true
+            };
+            // The state column is kept in a field so that ImageDrawOption can update its
+            // DrawOption later.
+            m_List = new DataGridStateColumn(this)
+            {
+                MappingName = ProccesorListManager.DefineFilter(1710),
+                HeaderText = ColumnHeaderState,
+                Width = 50,
+                DrawOption = m_Param,
+                ReadOnly = true
+            };
+            DataGridTextColumn column4 = new DataGridTextColumn
+            {
+                MappingName = ProccesorListManager.DefineFilter(1190),
+                HeaderText = ColumnHeaderPlate,
+                Width = 75,
+                ReadOnly = true
+            };
+            // Resizing any of these columns makes the grid lay itself out again. The description
+            // column is not hooked in.
+            column.WidthChanged += new EventHandler(VerifyFilter);
+            column2.WidthChanged += new EventHandler(VerifyFilter);
+            column4.WidthChanged += new EventHandler(VerifyFilter);
+            m_List.WidthChanged += new EventHandler(VerifyFilter);
+            // This add order sets the on-screen column indices (0 order, 1 pos, 2 state, 3 plate,
+            // 4 description). InterruptFilter maps header clicks by these indices, so both places
+            // must change together.
+            style.GridColumnStyles.Add(column2);
+            style.GridColumnStyles.Add(column);
+            style.GridColumnStyles.Add(m_List);
+            style.GridColumnStyles.Add(column4);
+            style.GridColumnStyles.Add(column3);
+            _Attr.TableStyles.Clear();
+            _Attr.TableStyles.Add(style);
+            Refresh();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void InterruptFilter(object m, MouseEventArgs n)
+        {
+            Point location = new Point(n.X, n.Y);
+            System.Windows.Forms.DataGrid.HitTestInfo info = _Attr.HitTest(location);
+            // A click on a cell selects the whole row, because the grid is read-only and has no
+            // row headers.
+            if (info.Type == System.Windows.Forms.DataGrid.HitTestType.Cell)
+            {
+                _Attr.CurrentCell = new DataGridCell(info.Row, info.Column);
+                _Attr.Select(info.Row);
+            }
+            else if (info.Type == System.Windows.Forms.DataGrid.HitTestType.ColumnHeader)
+            {
+                // Starts from the current key, so a header index outside 0 to 4 leaves the sort
+                // unchanged.
+                AwnCollectionSortKey key = m_Prototype.SortKey;
+                // The cases follow the sort keys' own order, not the order the columns were added.
+                // With that add order, a click on the order header sorts by lane position and a
+                // click on the pos header sorts by order number.
+                switch (info.Column)
+                {
+                    case 0:
+                        key = AwnCollectionSortKey.LanePositionIndex;
+                        break;
+                    case 1:
+                        key = AwnCollectionSortKey.OrderNumber;
+                        break;
+                    case 2:
+                        key = AwnCollectionSortKey.ProductFacadeDescription;
+                        break;
+                    case 3:
+                        key = AwnCollectionSortKey.OrderStateValue;
+                        break;
+                    case 4:
+                        key = AwnCollectionSortKey.LicencePlate;
+                        break;
+                }
+                m_Prototype.SortKey = key;
+                Refresh();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void VerifyFilter(object m, EventArgs n)
+        {
+            ResizeDataGrid();
+        }
+    }
+}

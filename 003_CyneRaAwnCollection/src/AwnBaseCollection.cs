@@ -1,0 +1,344 @@
+using CyneRa.AwnCore;
+using CyneRa.AwnCore.Interfaces;
+using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+
+using Facade = CyneRa.Shared.Facade;
+
+namespace CyneRa.AwnCollection
+{
+    public abstract class AwnBaseCollection : ObservableCollection<IAwnSend>, IDisposable
+    {
+        #region Fields
+
+        private bool _Authentication = false;
+        private bool _Reader;
+        private bool _Request = false;
+        /// <summary>
+        /// Tick zero is the starting point, so any real header time counts as newer.
+        /// </summary>
+        private DateTime m_Consumer = new DateTime(0);
+        private IAwnSend strategy = null;
+
+        #endregion Fields
+
+        #region Properties
+
+        public bool DeleteFileOnRemove
+        {
+            get { return _Authentication; }
+            set
+            {
+                _Authentication = value;
+                OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(0)));
+            }
+        }
+
+        /// <summary>
+        /// Signals a change in the collection
+        /// </summary>
+        public bool IsChanged
+        {
+            get { return _Request; }
+            private set { _Request = value; }
+        }
+
+        public DateTime MostCurrent
+        {
+            get { return m_Consumer; }
+            private set { m_Consumer = value; }
+        }
+
+        public IAwnSend MostCurrentSend
+        {
+            get { return strategy; }
+            private set { strategy = value; }
+        }
+
+        public object SyncRoot
+        {
+            get { return ((System.Collections.ICollection)this).SyncRoot; }
+        }
+
+        #endregion Properties
+
+        #region Methods
+
+        public abstract int Find(IAwnSend m);
+
+        public void Dispose()
+        {
+            LogoutAuthentication(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Get the AwnFile.FileName if the Array[m] object DATA is of type IAwnFile
+        /// </summary>
+        /// <param name="m">Array Index of the data to retrieve</param>
+        public string GetFileName(int m)
+        {
+            IAwnFile data = this[m].Data as IAwnFile;
+            if (data != null)
+                return data.FileName;
+            else
+                return String.Empty;
+        }
+
+        public virtual void LoadFromStream(Stream m)
+        {
+            // Clear runs first, so attached files are deleted here when DeleteFileOnRemove is set.
+            // The stream must support Position and Length. Each Add sets IsChanged, so a freshly
+            // loaded collection reports unsaved changes.
+            Clear();
+            while (m.Position < m.Length)
+            {
+                IAwnSend send = AwnFactory.CreateAwnSend(null);
+                send.LoadFromStream(m, true);
+                Add(send);
+            }
+        }
+
+        /// <summary>
+        /// Process the Input Args into this collection
+        /// </summary>
+        /// <param name="m">The CyneRa.AwnCore.Interfaces.IAwnSend to process</param>
+        public virtual void Process(IAwnSend m)
+        {
+            // Data only adds items that are missing, Deleted only removes items that are present,
+            // and every other operation replaces an existing item or adds a new one.
+            int i = Find(m);
+            switch (m.Operation)
+            {
+                case AwnOperation.Data:
+                    if (i < 0)
+                    {
+                        Add(m);
+                    }
+                    break;
+                case AwnOperation.Deleted:
+                    if (i >= 0)
+                    {
+                        RemoveAt(i);
+                    }
+                    break;
+                default:
+                    if (i >= 0)
+                    {
+                        this[i] = m;
+                    }
+                    else
+                    {
+                        Add(m);
+                    }
+                    break;
+            }
+        }
+
+        public virtual void SaveToStream(Stream m)
+        {
+            foreach (IAwnSend item in this)
+            {
+                item.SaveToStream(m, true);
+            }
+            // This is reset only after every item has been written. If a write throws, IsChanged
+            // stays true.
+            IsChanged = false;
+            OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(40)));
+        }
+
+        /// <summary>
+        /// Binary search of the sorted collection
+        /// </summary>
+        /// <param name="m">The item to search for</param>
+        /// <param name="n">The comparer the collection is sorted by</param>
+        /// <returns>The index of the item, or the negated insertion point minus one</returns>
+        protected int BinarySearch(IAwnSend m, AwnComparer n)
+        {
+            int i = 0;
+            int j = Count - 1;
+            while (i <= j)
+            {
+                // Computing the midpoint as i + (j - i) / 2 keeps the sum from overflowing.
+                int iMid = i + ((j - i) / 2);
+                int Rc = n.Compare(this[iMid], m);
+                if (Rc < 0)
+                {
+                    i = iMid + 1;
+                }
+                else if (Rc > 0)
+                {
+                    j = iMid - 1;
+                }
+                else
+                {
+                    return iMid;
+                }
+            }
+            return -(i + 1);
+        }
+
+        protected virtual void ClearComplete()
+        {
+            MostCurrent = new DateTime(0);
+            MostCurrentSend = null;
+            // A clear counts as an unsaved change, even when the collection was already empty.
+            IsChanged = true;
+        }
+
+        protected override void ClearItems()
+        {
+            // Files are deleted while the items are still in the list, because base.ClearItems
+            // empties it.
+            if (_Authentication)
+            {
+                foreach (IAwnSend iAwnSend in this)
+                {
+                    DefineAuthentication(iAwnSend);
+                }
+            }
+            base.ClearItems();
+            ClearComplete();
+        }
+
+        protected override void InsertItem(int m, IAwnSend n)
+        {
+            // The cast assumes every non-null item also implements IAwnObject. Null items are
+            // still inserted, but they are never tracked as the newest. Because the test is
+            // strictly greater, an item with an equal time keeps the earlier item as
+            // MostCurrentSend.
+            if ((object)n != null && (n as IAwnObject).Header.Time > MostCurrent)
+            {
+                MostCurrent = (n as IAwnObject).Header.Time;
+                MostCurrentSend = n;
+                OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(62)));
+                OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(88)));
+            }
+            IsChanged = true;
+            base.InsertItem(m, n);
+        }
+
+        protected void InternalSort(AwnComparer m)
+        {
+            // This is a selection sort: it makes O(n^2) comparisons and at most Count - 1 moves,
+            // and each Move raises its own collection-changed notification.
+            for (int Index = 0; Index < Count - 1; Index++)
+            {
+                int j = Index;
+                for (int iNext = Index + 1; iNext < Count; iNext++)
+                {
+                    if (m.Compare(this[iNext], this[j]) < 0)
+                    {
+                        j = iNext;
+                    }
+                }
+                if (j != Index)
+                {
+                    Move(j, Index);
+                }
+            }
+        }
+
+        protected override void RemoveItem(int m)
+        {
+            // The item is read before removal because the index is no longer valid afterwards.
+            IAwnSend iAwnSend2 = this[m];
+            base.RemoveItem(m);
+            // Only removing the newest item triggers a full rescan. If the list is now empty,
+            // MostCurrent stays at tick zero and MostCurrentSend stays null.
+            if (iAwnSend2.Equals(MostCurrentSend))
+            {
+                MostCurrent = new DateTime(0);
+                MostCurrentSend = null;
+                foreach (IAwnSend iAwnSend in this)
+                {
+                    if ((iAwnSend as IAwnObject).Header.Time > MostCurrent)
+                    {
+                        MostCurrent = (iAwnSend as IAwnObject).Header.Time;
+                        MostCurrentSend = iAwnSend;
+                        OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(62)));
+                        OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(88)));
+                    }
+                }
+            }
+            IsChanged = true;
+        }
+
+        protected override void SetItem(int m, IAwnSend n)
+        {
+            base.SetItem(m, n);
+            // MostCurrent only moves forward here. If the replaced item was the newest, the
+            // collection is not rescanned, so MostCurrentSend can keep pointing at an item that is
+            // no longer in the list.
+            if ((object)n != null && (n as IAwnObject).Header.Time > MostCurrent)
+            {
+                MostCurrent = (n as IAwnObject).Header.Time;
+                MostCurrentSend = n;
+                OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(62)));
+                OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(88)));
+            }
+            IsChanged = true;
+        }
+
+        internal void PushAuthentication()
+        {
+            IsChanged = true;
+            OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(40)));
+        }
+
+        internal void DefineAuthentication(IAwnSend m)
+        {
+            // File deletion is done only when DeleteFileOnRemove is enabled.
+            if (!_Authentication)
+            {
+                return;
+            }
+            IAwnFile data = m.Data as IAwnFile;
+            if (data != null)
+            {
+                try
+                {
+                    string fileName = data.FileName;
+                    if (File.Exists(fileName))
+                    {
+                        File.Delete(fileName);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Trace.WriteLine(ex.Message);
+                }
+            }
+        }
+
+        private void LogoutAuthentication(bool m)
+        {
+            // _Reader makes sure the clear runs at most once, so disposing again does nothing.
+            if (!_Reader && m)
+            {
+                Clear();
+            }
+            _Reader = true;
+        }
+
+        static AwnBaseCollection()
+        {
+            string s = Facade.LoginAuthentication(Convert.ToBase64String(typeof(AwnBaseCollection).Assembly.GetName().GetPublicKeyToken()), "NB");
+            if (s != "6IqtHTTDF2pRgQj7S4dJmYKlOIa4ZCHy1K8F73X/2uU=")
+            {
+                do
+                {
+                    Facade.ce4DmfsmSrOT856tDgfrkMb();
+                }
+                while (true);
+            }
+        }
+
+        internal static bool CollectVisitor() { return true; }
+        internal static bool PopVisitor() { return false; }
+        #endregion Methods
+    }
+}

@@ -1,0 +1,394 @@
+namespace CyneRa.AwnCollection
+{
+	using System;
+	using System.Reflection;
+	using System.Diagnostics;
+	using System.Runtime.CompilerServices;
+	using System.IO;
+	using System.Linq;
+	using System.ComponentModel;
+
+    using CyneRa.AwnCore;
+    using CyneRa.AwnCore.Interfaces;
+
+	/// <summary>
+	/// Class <see cref="AwnOrderItemsCollection"/>.
+	/// <para>This class holds the items of a particular order, together with an optional vehicle item.</para>
+	/// </summary>
+	public partial class AwnOrderItemsCollection : AwnBaseCollection, IComparable
+	{
+		private readonly AwnComparer	m_Container;					// Stores the comparer instance used to sort items.
+		private IAwnSend				m_Product;						// Stores the vehicle item of this collection.
+
+	/// <summary>
+		/// Gets a value indicating whether any vehicle is defined.
+		/// </summary>
+		/// <value><c>true</c> if has vehicle; otherwise, <c>false</c>.</value>
+		public bool HasVehicle
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get { return m_Product != null; }
+		}
+
+	/// <summary>
+		/// Gets the order number with which these items are related.
+		/// </summary>
+		/// <value>The order.</value>
+		public string Order
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get;
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			private set;
+		}
+
+	/// <summary>
+		/// Gets the vehicle item of the current order.
+		/// </summary>
+		/// <value>The vehicle.</value>
+		public IAwnSend Vehicle
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get { return HasVehicle ? m_Product : null; }
+		}
+
+	//***************************************************
+		//	!!! METHODS
+		//***************************************************
+
+	/// <summary>
+		/// Compares to instance where first instance should always be smaller than second.
+		/// <para>Less than zero -> This instance is smaller than the specified.</para>
+		/// <para>Equals zero -> This instance is equals to the specified.</para>
+		/// <para>Greater than zero -> This instance is greater than the specified.</para>
+		/// </summary>
+		/// <param name="m">The instance to which to compare with. Must be the same type as this instance.</param>
+		/// <returns>System.Int32.</returns>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public int CompareTo(object m)
+		{
+			// Passing null or an object of another type throws rather than returning an ordering.
+			var n		= m as AwnOrderItemsCollection; if (ReferenceEquals(n, null)) throw new ArgumentException(Shared.Facade.EnableAuthentication(126));
+			// Ordinal comparison keeps ordering and equality independent of culture.
+			return		string.Compare(Order, n.Order, StringComparison.Ordinal);
+		}
+
+	/// <summary>
+		/// Hides <see cref="AwnBaseCollection.Add(IAwnSend)"/>.
+		/// <para>If the item data is a <b>VEHICLE</b> it becomes the vehicle of this collection instead of being inserted.</para>
+		/// </summary>
+		/// <param name="m">The instance to which to which registers as a 'child'.</param>
+		/// <returns>System.Int32.</returns>
+	/// <exception cref="ArgumentException">If the item does not belong to this order.</exception>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public new int Add(IAwnSend m)
+		{
+			// Validation runs first for every item, vehicles included, so the first accepted item
+			// fixes the order number and any later item from another order is rejected before it
+			// is stored.
+			InterruptAuthentication(m);
+
+			// A vehicle item is never inserted into the sorted list; it replaces any vehicle held
+			// before, and 0 is returned as a placeholder, not as a list position.
+			if (m.Data is AwnVehicle)
+			{
+				m_Product	= m;
+				OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
+				return 0;
+			}
+
+			// A negative result is the bitwise complement of the insertion point, so the list
+			// stays sorted without a separate sort step.
+			var n			= Find(m);
+
+			if (n < 0)
+			{
+				// For example, a result of -3 gives ~(-3) = 2, so the item is inserted at index 2.
+				n = ~n;
+				base.Insert(n, m);
+			}
+			else
+			{
+				// An item comparing equal to one already held replaces it, so the list never holds
+				// two items the comparer treats as the same.
+				base[n] = m;
+			}
+
+			return n;
+		}
+
+	/// <summary>
+		/// Overrides <see cref="AwnBaseCollection.Equals(object)"/>.
+		/// </summary>
+		/// <param name="m">From.</param>
+		/// <returns>To.</returns>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public override bool Equals(object m)
+		{
+			if (!(m is AwnOrderItemsCollection))
+			{
+				return false;
+			}
+
+			return CompareTo(m) == 0;
+		}
+
+	/// <summary>
+		/// Overrides <see cref="AwnBaseCollection.Find(IAwnSend)"/>.
+		/// </summary>
+		/// <param name="m">The M.</param>
+		/// <returns>System.Int32.</returns>
+	/// <exception cref="ArgumentNullException">If the item given is null.</exception>
+	/// <exception cref="ArgumentException">If the item data is neither an order nor a vehicle.</exception>
+	/// <exception cref="ArgumentException">If the item reference is not of an allowed kind.</exception>
+	/// <exception cref="ArgumentException">If order number assigned to this instance has not been defined.</exception>
+	/// <exception cref="ArgumentException">If different order number has been specified.</exception>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public override int Find(IAwnSend m)
+		{
+			InterruptAuthentication(m);
+			// Binary search is only valid because every insertion goes through Add, which keeps
+			// the list ordered by the same comparer.
+			return BinarySearch(m, m_Container);
+		}
+
+	/// <summary>
+		/// Overrides <see cref="AwnBaseCollection.GetHashCode()"/>.
+		/// </summary>
+		/// <returns>Hash code.</returns>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public override int GetHashCode()
+		{
+			// Hashes on the order number alone so that it agrees with Equals, which compares only
+			// the order number.
+			return Order == null ? 0 : Order.GetHashCode();
+		}
+
+	/// <summary>
+		/// Overrides <see cref="AwnBaseCollection.LoadFromStream(Stream)"/>.
+		/// </summary>
+		/// <param name="m">Input stream.</param>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public override void LoadFromStream(Stream m)
+		{
+			// Clearing first also drops the vehicle, so a reload never mixes stale items with the
+			// stream contents.
+			Clear();
+
+			// Items are read until the stream is exhausted; an empty stream leaves the collection
+			// empty.
+			while (m.Position < m.Length)
+			{
+				var n 		= AwnFactory.CreateAwnSend(default(IAwnSend));
+				((IAwnObject) n).LoadFromStream(m, true);
+				// Add routes a vehicle read from the stream back into the vehicle slot, which
+				// matches SaveToStream writing it ahead of the other items.
+				Add(n);
+			}
+		}
+
+	/// <summary>
+		/// Determines if one instance equals another.
+		/// </summary>
+		/// <param name="m">The First.</param>
+		/// <param name="n">The Second.</param>
+		/// <returns><c>true</c> if equal; <c>false</c> otherwise.</returns>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public static bool operator ==(AwnOrderItemsCollection m, AwnOrderItemsCollection n)
+		{
+			// Two null references are equal; one null and one non-null are not.
+			if (!ReferenceEquals(m, null) && !ReferenceEquals(n, null))
+			{
+				return m.Equals(n);
+			}
+
+			return ReferenceEquals(m, n);
+		}
+
+	/// <summary>
+		/// Determines if one instance is greater than another.
+		/// </summary>
+		/// <param name="m">The First.</param>
+		/// <param name="n">The Second.</param>
+		/// <returns><c>true</c> if greater; <c>false</c> otherwise.</returns>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public static bool operator >(AwnOrderItemsCollection m, AwnOrderItemsCollection n)
+		{
+			// The left operand must not be null, since CompareTo is called on it directly.
+			return m.CompareTo(n) > 0;
+		}
+
+	/// <summary>
+		/// Determines if one instance does not equal another.
+		/// </summary>
+		/// <param name="m">The First.</param>
+		/// <param name="n">The Second.</param>
+		/// <returns><c>true</c> if does not equal; <c>false</c> otherwise.</returns>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public static bool operator !=(AwnOrderItemsCollection m, AwnOrderItemsCollection n)
+		{
+			if (!ReferenceEquals(m, null) && !ReferenceEquals(n, null))
+			{
+				return !m.Equals(n);
+			}
+
+			return !ReferenceEquals(m, n);
+		}
+
+	/// <summary>
+		/// Determines if one instance is smaller than another.
+		/// </summary>
+		/// <param name="m">The First.</param>
+		/// <param name="n">The Second.</param>
+		/// <returns><c>true</c> if smaller; <c>false</c> otherwise.</returns>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public static bool operator <(AwnOrderItemsCollection m, AwnOrderItemsCollection n)
+		{
+			return m.CompareTo(n) < 0;
+		}
+
+	/// <summary>
+		/// Overrides <see cref="AwnBaseCollection.Process(IAwnSend)"/>.
+		/// </summary>
+		/// <param name="m">The M.</param>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public override void Process(IAwnSend m)
+		{
+			InterruptAuthentication(m);
+
+			// Anything other than a vehicle is handled by the base collection's processing.
+			if (!(m.Data is AwnVehicle))
+			{
+				base.Process(m);
+				return;
+			}
+
+			var n			= m.Operation;
+
+			switch (n)
+			{
+				case AwnOperation.VEHICLE	:
+				case AwnOperation.LIST:
+					m_Product	= m;
+					OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
+					PushAuthentication();
+					return;
+
+				// This operation sets the vehicle only when none is held, so it never overwrites
+				// an existing one.
+				case AwnOperation.GETREFLIST:
+					if (!HasVehicle)
+					{
+						m_Product = m;
+						OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
+						PushAuthentication();
+					}
+
+					return;
+
+				case AwnOperation.DELETE:
+					RemoveVehicle();
+					return;
+
+				// Other operations on a vehicle item are ignored.
+				default:
+					return;
+			}
+		}
+
+	/// <summary>
+		/// Removes the vehicle.
+		/// </summary>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public void RemoveVehicle()
+		{
+			m_Product		= null;
+			OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
+			PushAuthentication();
+		}
+
+	/// <summary>
+		/// Overrides <see cref="AwnBaseCollection.SaveToStream(Stream)"/>.
+		/// </summary>
+		/// <param name="m">Output stream.</param>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public override void SaveToStream(Stream m)
+		{
+			// The vehicle, when present, is written before the list items so it is read back
+			// first.
+			if (HasVehicle)
+			{
+				((IAwnObject) m_Product).SaveToStream(m, true);
+			}
+
+			base.SaveToStream(m);
+		}
+
+		//***************************************************
+		//	!!! INTERNAL METHODS
+		//***************************************************
+
+	/// <summary>
+		/// Overrides <see cref="AwnPrimaryBaseCollection.ClearComplete()"/>.
+		/// </summary>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		protected override void ClearComplete()
+		{
+			// The vehicle is removed before the base clear, so listeners see it gone by the time
+			// clearing completes.
+			RemoveVehicle();
+			base.ClearComplete();
+		}
+
+		//***************************************************
+		//	!!! PRIVATE METHODS
+		//***************************************************
+
+	/// <summary>
+		/// Validates that the item belongs to this order and adopts its order number when none is set yet.
+		/// </summary>
+		/// <param name="m">The M.</param>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		private void InterruptAuthentication(IAwnSend m)
+		{
+			if (m == null)
+				throw new ArgumentNullException(Shared.Facade.EnableAuthentication(270), Shared.Facade.EnableAuthentication(282));
+
+			if (!(m.Data is AwnVehicle) && !(m.Data is AwnOrder))
+				throw new ArgumentException(Shared.Facade.EnableAuthentication(662), Shared.Facade.EnableAuthentication(270));
+
+			// Only order and order-item references are accepted.
+			if (m.Reference.Id != AwnReferenceId.ORDER && m.Reference.Id != AwnReferenceId.ORDERITEM)
+				throw new ArgumentException(Shared.Facade.EnableAuthentication(392), Shared.Facade.EnableAuthentication(270));
+
+			// Once the order number is set, it never changes; every later item must carry exactly
+			// the same value.
+			if (!string.IsNullOrEmpty(Order))
+			{
+				if (Order != m.Reference.Order)
+					throw new ArgumentException(Shared.Facade.EnableAuthentication(576), Shared.Facade.EnableAuthentication(270));
+
+				return;
+			}
+
+			// The order number is adopted from the first valid item, and an empty one is rejected
+			// right after assignment.
+			Order			= m.Reference.Order;
+
+			if (Order.Length == 0)
+				throw new ArgumentException(Shared.Facade.EnableAuthentication(488), Shared.Facade.EnableAuthentication(270));
+
+			OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(562)));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static AwnOrderItemsCollection()
+		{
+			var n = Shared.Facade.LoginAuthentication(
+			    Convert.ToBase64String(typeof(AwnOrderItemsCollection).Assembly.GetName().GetPublicKeyToken()), "BD");
+			if (n == "q3NvRuMPuDyHgwndRle8aufJDzSH2bexApF1keTMuJc=") return;
+			while (true)
+				Shared.Facade.ce4DmfsmSrOT856tDgfrkMb();
+		}
+	}
+}

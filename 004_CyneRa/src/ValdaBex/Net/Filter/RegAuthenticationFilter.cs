@@ -1,0 +1,1320 @@
+namespace ValdaBex.Net.Filter {
+    using System;
+    using System.Collections;
+    using System.Text;
+    using System.Threading;
+    using System.Timers;
+    using CyneRa.AwnCore;
+    using CyneRa.AwnCore.Interfaces;
+    using CyneRa.ValdaBex;
+
+    /// <summary>
+    /// Keeps one station as master among stations that share the same 5-character group prefix.
+    /// Station names are compared ordinally, and the lower name wins. m_Attr sends the master
+    /// heartbeat every 15 s. m_Attribute is the slave watchdog at 50 s. m_Request drives the 1 s
+    /// negotiation ticks. _Dic sends a link probe every 150 s.
+    /// </summary>
+    internal sealed class RegAuthenticationFilter {
+        internal const string m_Observer = "DNCFG";
+        private const char _Account = 'A';
+        private const int m_Indexer = 15000;
+        private const int initializer = 2;
+        private const int _Decorator = 3;
+        private const int @params = 0;
+        private const int _Configuration = 1;
+        private const int _Mapping = 9;
+        private const char m_Method = 'L';
+        private const char container = 'O';
+        private const int connection = 2;
+        private const int @global = 1000;
+        private const int _Interceptor = 50000;
+        private readonly ValdaBexDebugLevel m_Authentication;
+        private readonly AwnOrderManagement m_Customer;
+        private readonly ArrayList token;
+        private AwnService m_Dispatcher;
+        private ValdaBexMode info;
+        private System.Timers.Timer m_Attr;
+        private bool _Identifier;
+        private string _Visitor;
+        private string _Setter;
+        private System.Timers.Timer _Dic;
+        private string m_Object;
+        private string candidate;
+        private bool m_Proxy;
+        private ValdaBexMode adapter;
+        private bool m_Record;
+        private int m_Config;
+        private System.Timers.Timer m_Request;
+        private bool _Test;
+        private System.Timers.Timer m_Attribute;
+        private AwnMasterEventHandler m_Collection;
+        private EventHandler m_Proccesor;
+        private EventHandler serializer;
+        private AwnStationCountChangedEventHandler _Consumer;
+        private AwnDIQuality policy;
+        private AwnDOQuality m_Listener;
+        private int m_Parser;
+        private AwnRepeat m_Template;
+
+        /// <summary>
+        /// Each accessor swaps the delegate with a compare-and-exchange loop instead of a lock. If
+        /// another thread changes the field between the read and the exchange, the loop retries
+        /// with the newer value, so no subscription is lost.
+        /// </summary>
+        internal event AwnMasterEventHandler CallAccount {
+            add {
+                AwnMasterEventHandler verify, newArray, discard;
+                verify = m_Collection;
+                do {
+                    discard = verify;
+                    newArray = (AwnMasterEventHandler)Delegate.Combine(
+                        discard,
+                        value);
+                    verify = Interlocked.CompareExchange(
+                        ref m_Collection,
+                        newArray,
+                        discard);
+                } while (verify != discard);
+            }
+
+            remove {
+                AwnMasterEventHandler observer, current, toDispose;
+                observer = m_Collection;
+                do {
+                    toDispose = observer;
+                    current = (AwnMasterEventHandler)Delegate.Remove(
+                        toDispose,
+                        value);
+                    observer = Interlocked.CompareExchange(
+                        ref m_Collection,
+                        current,
+                        toDispose);
+                } while (observer != toDispose);
+            }
+        }
+
+        internal event EventHandler LogoutAccount {
+            add {
+                EventHandler _this, passed, replace;
+                _this = m_Proccesor;
+                do {
+                    passed = _this;
+                    replace = (EventHandler)Delegate.Combine(
+                        passed,
+                        value);
+                    _this = Interlocked.CompareExchange<EventHandler>(
+                        ref m_Proccesor,
+                        replace,
+                        passed);
+                } while (_this != passed);
+            }
+            remove {
+                EventHandler attribute, given, theCopy;
+                attribute = m_Proccesor;
+                do {
+                    given = attribute;
+                    theCopy = (EventHandler)Delegate.Remove(
+                        given,
+                        value);
+                    attribute = Interlocked.CompareExchange<EventHandler>(
+                        ref m_Proccesor,
+                        theCopy,
+                        given);
+                } while (attribute != given);
+            }
+        }
+
+        internal event EventHandler SearchAccount {
+            add {
+                EventHandler prev, next, initial;
+                prev = serializer;
+                do {
+                    initial = prev;
+                    next = (EventHandler)Delegate.Combine(
+                        initial,
+                        value);
+                    prev = Interlocked.CompareExchange<EventHandler>(
+                        ref serializer,
+                        next,
+                        initial);
+                } while (prev != initial);
+            }
+
+            remove {
+                EventHandler m_type, second, temp;
+                m_type = serializer;
+                do {
+                    temp = m_type;
+                    second = (EventHandler)Delegate.Remove(
+                        temp,
+                        value);
+                    m_type = Interlocked.CompareExchange<EventHandler>(
+                        ref serializer,
+                        second,
+                        temp);
+                } while (m_type != temp);
+            }
+        }
+
+        internal event AwnStationCountChangedEventHandler GetAccount {
+            add {
+                AwnStationCountChangedEventHandler _observer, first, third;
+                _observer = _Consumer;
+                do {
+                    first = _observer;
+                    third = (AwnStationCountChangedEventHandler)
+                        Delegate.Combine(first, value);
+                    _observer = Interlocked.CompareExchange(
+                        ref _Consumer,
+                        third,
+                        first);
+                } while (_observer != first);
+            }
+
+            remove {
+                AwnStationCountChangedEventHandler confirm, fourth, subsequent;
+                confirm = _Consumer;
+                do {
+                    subsequent = confirm;
+                    fourth = (AwnStationCountChangedEventHandler)
+                        Delegate.Remove(subsequent, value);
+                    confirm = Interlocked.CompareExchange(
+                        ref _Consumer,
+                        fourth,
+                        subsequent);
+                } while (confirm != subsequent);
+            }
+        }
+
+        internal string TestObserver() {
+            return m_Dispatcher.Address;
+        }
+
+        /// <summary>
+        /// If the service is already active, the log line is all that happens here; the new address
+        /// is applied without a restart. An empty or null address switches the service to
+        /// broadcasts.
+        /// </summary>
+        internal void CheckObserver(string interceptor) {
+            if (m_Dispatcher.Active) {
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        394),
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+            }
+            m_Dispatcher.Address = interceptor;
+            m_Dispatcher.UseBroadcasts = string.IsNullOrEmpty(
+                m_Dispatcher.Address);
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    518) + m_Dispatcher.Address,
+                ValdaBexDebugLevel.ErrorsAndMessages);
+        }
+
+        internal string RestartObserver() {
+            return _Visitor;
+        }
+
+        /// <summary>
+        /// Values longer than 20 characters are cut to 20, and null is stored unchanged.
+        /// LogoutObserver and LoginObserver call Substring(0, 5) on this value, so it must hold at
+        /// least 5 characters before they run.
+        /// </summary>
+        internal void StopObserver(string assetion) {
+            if (assetion == null || assetion.Length <= 20) {
+                _Visitor = assetion;
+            } else {
+                _Visitor = assetion.Substring(0, 20);
+            }
+        }
+
+        internal AwnDIQuality ViewObserver() {
+            return policy;
+        }
+
+        internal void SortObserver(AwnDIQuality primaryStorage) {
+            policy = primaryStorage;
+        }
+
+        internal string DisableObserver() {
+            return _Setter;
+        }
+
+        /// <summary>
+        /// This is the station name. It is cut to 20 characters, and ordinal comparisons of it
+        /// decide which station becomes master.
+        /// </summary>
+        internal void ReflectObserver(string inactive) {
+            if (inactive == null || inactive.Length <= 20) {
+                _Setter = inactive;
+            } else {
+                _Setter = inactive.Substring(0, 20);
+            }
+        }
+
+        internal AwnDOQuality WriteObserver() {
+            return m_Listener;
+        }
+
+        internal void RegisterObserver(AwnDOQuality unknownCnt) {
+            m_Listener = unknownCnt;
+        }
+
+        internal string PublishAccount() {
+            return m_Object;
+        }
+
+        /// <summary>
+        /// Values longer than 40 characters are cut to 40.
+        /// </summary>
+        internal void AssetAccount(string determine) {
+            if (determine == null || determine.Length <= 40) {
+                m_Object = determine;
+            } else {
+                m_Object = determine.Substring(0, 40);
+            }
+        }
+
+        /// <summary>
+        /// In Auto mode this returns the role reached by negotiation (info), not Auto itself.
+        /// </summary>
+        internal ValdaBexMode FlushAccount() {
+            if (adapter == ValdaBexMode.Auto) {
+                return info;
+            }
+            return adapter;
+        }
+
+        /// <summary>
+        /// Priority and quality values are recomputed only when the configured mode actually
+        /// changes.
+        /// </summary>
+        internal void PopAccount(ValdaBexMode autoSync) {
+            if (adapter != autoSync) {
+                adapter = autoSync;
+                PublishObserver();
+            }
+        }
+
+        internal int CancelAccount() {
+            return m_Parser;
+        }
+
+        internal void InsertAccount(int manager) {
+            m_Parser = manager;
+        }
+
+        internal AwnRepeat InstantiateAccount() {
+            return m_Template;
+        }
+
+        private void RateAccount(AwnRepeat entry) {
+            m_Template = entry;
+        }
+
+        internal int SetupAccount() {
+            return token.Count;
+        }
+
+        internal string[] CalculateAccount() {
+            return (string[])token.ToArray(typeof(string));
+        }
+
+        internal bool ResolveAccount() {
+            return m_Dispatcher.UseBroadcasts;
+        }
+
+        /// <summary>
+        /// The priority is 0 for a master, or for an undecided value of 0. It is 1 for a slave or
+        /// for an Auto station still negotiating. It is 9 otherwise, which covers Monitor.
+        /// </summary>
+        internal void PublishObserver() {
+            if (PostObserver()) {
+                SortObserver((AwnDIQuality)51);
+                RegisterObserver((AwnDOQuality)50);
+                InsertAccount(0);
+                RateAccount((AwnRepeat)49);
+            } else if (InsertObserver() || PushObserver()) {
+                SortObserver((AwnDIQuality)49);
+                RegisterObserver((AwnDOQuality)49);
+                InsertAccount(1);
+                RateAccount((AwnRepeat)48);
+            } else {
+                SortObserver((AwnDIQuality)49);
+                RegisterObserver((AwnDOQuality)49);
+                InsertAccount(9);
+                RateAccount((AwnRepeat)49);
+            }
+        }
+
+        internal bool AssetObserver() {
+            return adapter == ValdaBexMode.Auto
+                && info == ValdaBexMode.Master;
+        }
+
+        internal bool SetObserver() {
+            return adapter == ValdaBexMode.Auto
+                && info == ValdaBexMode.Slave;
+        }
+
+        internal bool FlushObserver() {
+            return adapter == ValdaBexMode.Master;
+        }
+
+        internal bool PopObserver() {
+            return adapter == ValdaBexMode.Slave;
+        }
+
+        /// <summary>
+        /// A configured mode equal to the enum's zero value is treated like a master here.
+        /// </summary>
+        internal bool PostObserver() {
+            return adapter == 0
+                || (adapter == ValdaBexMode.Auto && info
+                    == ValdaBexMode.Master);
+        }
+
+        internal bool CancelObserver() {
+            return adapter == ValdaBexMode.Monitor;
+        }
+
+        internal bool InsertObserver() {
+            return adapter == ValdaBexMode.Slave
+                || (adapter == ValdaBexMode.Auto && info == ValdaBexMode.Slave);
+        }
+
+        internal bool PushObserver() {
+            return adapter == ValdaBexMode.Auto
+                && info == ValdaBexMode.Auto;
+        }
+
+        /// <summary>
+        /// The registration identity is pushed before negotiation state is reset. The service is
+        /// activated only after the callbacks' synchronization context is set, so the first events
+        /// already see it.
+        /// </summary>
+        internal void InstantiateObserver() {
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    582) + m_Dispatcher.Address,
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            LogoutObserver();
+            ConcatObserver();
+            m_Dispatcher.SynchronizationContext
+                = m_Customer.SynchronizationContext;
+            m_Dispatcher.Active = true;
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    680) + m_Dispatcher.About,
+                ValdaBexDebugLevel.OnlyErrors);
+        }
+
+        /// <summary>
+        /// Timers are stopped before the service is deactivated, so no tick fires against an
+        /// inactive service. ConcatObserver then returns to the undecided Auto state, ready for a
+        /// later start.
+        /// </summary>
+        internal void RateObserver() {
+            AwnService _instance;
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    704) + m_Dispatcher.Address,
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            m_Attribute.Stop();
+            m_Attr.Stop();
+            m_Request.Stop();
+            _Dic.Stop();
+            token.Clear();
+            _instance = m_Dispatcher;
+            lock (_instance) {
+                m_Dispatcher.Active = false;
+            }
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    806) + m_Dispatcher.Address,
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            ConcatObserver();
+        }
+
+        /// <summary>
+        /// This does nothing while the service is inactive or after a disconnect (_Identifier set).
+        /// </summary>
+        internal void QueryObserver() {
+            string incomingName;
+            IAwnSend m_receiver;
+            IAwnData m_data;
+            if (!m_Dispatcher.Active || _Identifier) {
+                return;
+            }
+            incomingName = CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                906) + _Setter;
+            m_receiver = AwnFactory.CreateAwnSend(null);
+            m_data = new AwnData(incomingName);
+            m_receiver.Data = m_data;
+            m_receiver.Pos = 0;
+            m_receiver.Reference.Id = (AwnReferenceId)82;
+            m_receiver.Operation = (AwnOperation)85;
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    912) + incomingName,
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            MapObserver(m_receiver, false);
+        }
+
+        /// <summary>
+        /// Only a master, or a station treated as one, answers this request.
+        /// </summary>
+        private void SetupObserver(AwnSend reason) {
+            if (!PostObserver()) {
+                return;
+            }
+            reason.Operation = (AwnOperation)68;
+            MapObserver(reason, true);
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    938),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+        }
+
+        /// <summary>
+        /// Connect handler. After a reconnect (_Identifier set) it restarts the timer that matches
+        /// the current role. While still negotiating, it logs in, except in Monitor mode, and
+        /// starts the 1 s ticks. Otherwise a non-master sends a request.
+        /// </summary>
+        private void ForgotObserver(object controller, EventArgs args) {
+            try {
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        970) + m_Dispatcher.Address,
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+                if (_Identifier) {
+                    if (SetObserver()) {
+                        m_Attribute.Start();
+                    }
+                    if (AssetObserver()) {
+                        VerifyObserver();
+                        m_Attr.Start();
+                    }
+                    _Identifier = false;
+                } else if (m_Record) {
+                    if (!CancelObserver()) {
+                        m_Dispatcher.Login();
+                    }
+                    m_Request.Start();
+                } else if (!PostObserver()) {
+                    AddObserver();
+                }
+                m_Customer.ReadIndexer(args);
+                // The probe timer runs only while the master heartbeat does not, so a station runs
+                // one of the two and never both.
+                _Dic.Enabled = !m_Attr.Enabled;
+            } catch (Exception failure) {
+                CalcObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1050) + failure);
+            }
+        }
+
+        /// <summary>
+        /// Reference ids 48 and 57 are not dispatched. Id 57 is the reply to the probe from
+        /// SearchObserver, and it clears _Test. SayReady is called even when receiving or
+        /// dispatching throws.
+        /// </summary>
+        private void CalculateObserver(object controller, EventArgs args) {
+            try {
+                AwnSend received = m_Dispatcher.Receive(false);
+                if (received.Reference.Id != (AwnReferenceId)48
+                    && received.Reference.Id != (AwnReferenceId)57) {
+                    lock (this) {
+                        DefineObserver(received);
+                    }
+                } else if (received.Reference.Id == (AwnReferenceId)57) {
+                    ExcludeObserver(
+                        CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                            1152),
+                        ValdaBexDebugLevel.ErrorsAndMessages);
+                    _Test = false;
+                }
+            } catch (Exception failure) {
+                CalcObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1182) + failure);
+            }
+            m_Dispatcher.SayReady(
+                (AwnRepeat)49,
+                new AwnDateTime(
+                    AwnDateTimeType.DateNow),
+                false);
+        }
+
+        /// <summary>
+        /// Disconnect handler. _Identifier is set first so that timer callbacks that are already
+        /// queued return early. Close releases the three timers, so they cannot be restarted on
+        /// this instance.
+        /// </summary>
+        private void CreateObserver(
+            object controller,
+            EventArgs connection) {
+            try {
+                _Identifier = true;
+                m_Dispatcher.Active = false;
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        1292),
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+                m_Customer.ManageIndexer(this);
+                _Dic.Close();
+                m_Attribute.Close();
+                m_Attr.Close();
+                _Test = false;
+            } catch (Exception failure) {
+                CalcObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1350) + failure);
+            }
+        }
+
+        private void ResolveObserver(
+            object controller,
+            EventArgs connection) {
+            try {
+                IAwnMessage _new;
+                _new = m_Dispatcher.Message;
+                // Only the two listed severities are raised as errors; every message is forwarded
+                // afterwards.
+                if (_new.Severity == (AwnMessageSeverity)69
+                    || _new.Severity == (AwnMessageSeverity)70) {
+                    m_Customer.ConnectIndexer(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, _new.Text, _new));
+                }
+                m_Customer.AddIndexer(_new);
+            } catch (Exception connected) {
+                CalcObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1458) + connected);
+            }
+        }
+
+        /// <summary>
+        /// Sending is skipped while inactive. Send failures are only logged, so callers always
+        /// continue.
+        /// </summary>
+        private void MapObserver(
+            IAwnSend member,
+            bool connectionType) {
+            try {
+                if (m_Dispatcher.Active) {
+                    m_Dispatcher.Send(member, connectionType);
+                }
+            } catch (Exception uniq) {
+                ExcludeObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1574) + uniq, ValdaBexDebugLevel.ErrorsAndMessages);
+            }
+        }
+
+        /// <summary>
+        /// If negotiation has ended, the station becomes a slave. If another station with a lower
+        /// name answers, this station gives up its claim. After 3 ticks without a claim, it also
+        /// settles as slave.
+        /// </summary>
+        private void PrepareObserver(AwnSend reason) {
+            if (!m_Record) {
+                PrintObserver();
+                return;
+            }
+            if (!CloneObserver(reason)) {
+                m_Proxy = false;
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        1610),
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+            }
+            if (!m_Proxy && m_Config >= 3) {
+                PrintObserver();
+            }
+        }
+
+        /// <summary>
+        /// Becomes master. Negotiation is ended first, so UpdateObserver cannot demote this station
+        /// afterwards. The heartbeat starts only in Auto mode, and the identity is re-registered
+        /// with priority 0.
+        /// </summary>
+        private void RunObserver() {
+            lock (this) {
+                DestroyObserver();
+                info = ValdaBexMode.Master;
+                PublishObserver();
+                m_Attribute.Stop();
+                m_Attr.Stop();
+                if (AssetObserver()) {
+                    m_Attr.Start();
+                }
+                LogoutObserver();
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        1684),
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+                if (AssetObserver()) {
+                    StartObserver();
+                    VerifyObserver();
+                }
+                ListObserver();
+                _Dic.Enabled = !m_Attr.Enabled;
+            }
+        }
+
+        /// <summary>
+        /// Becomes slave. The master test is taken before the role changes, so only a former master
+        /// re-registers its identity.
+        /// </summary>
+        private void PrintObserver() {
+            bool accessor;
+            accessor = PostObserver();
+            lock (this) {
+                info = ValdaBexMode.Slave;
+                PublishObserver();
+                DestroyObserver();
+                m_Attribute.Stop();
+                m_Attr.Stop();
+                if (SetObserver()) {
+                    m_Attribute.Start();
+                    ExcludeObserver(
+                        CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                            1704),
+                        ValdaBexDebugLevel.ErrorsAndMessages);
+                }
+                if (accessor) {
+                    LogoutObserver();
+                }
+                _Dic.Enabled = !m_Attr.Enabled;
+            }
+            // Announces this station to the master outside the lock.
+            InterruptObserver();
+            token.Add(_Setter);
+            token.Add(_Setter);
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    1756),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            MoveObserver();
+        }
+
+        /// <summary>
+        /// Each timer callback is posted to the owner's synchronization context when one exists.
+        /// Otherwise it runs on the timer's thread pool thread, serialized by lock(this).
+        /// </summary>
+        private void CallObserver(
+            object controller,
+            ElapsedEventArgs connection) {
+            SendOrPostCallback _enum;
+            if (m_Customer.SynchronizationContext == null) {
+                SelectObserver(controller);
+                return;
+            }
+            _enum =
+                new SendOrPostCallback(SelectObserver);
+            m_Customer.SynchronizationContext.Post(_enum, controller);
+        }
+
+        private void SelectObserver(object sense) {
+            lock (this) {
+                if (!_Identifier) {
+                    VerifyObserver();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns true only for an Auto slave whose own name heads the station list, meaning it is
+        /// next in line for master.
+        /// </summary>
+        private bool PatchObserver() {
+            if (!SetObserver()) {
+                return false;
+            }
+            if (token.Count <= 0) {
+                return false;
+            }
+            return token[0].Equals(_Setter);
+        }
+
+        /// <summary>
+        /// Returns true when this station's name sorts ordinally before the sender's, so this
+        /// station has precedence.
+        /// </summary>
+        private bool CloneObserver(AwnSend reason) {
+            return string.CompareOrdinal(_Setter, reason.Header.DLoc) < 0;
+        }
+
+        /// <summary>
+        /// Monitor stations never register. The service is logged out only when it is connected
+        /// (state 4 or above) and active, and then logged back in with the new identity. Otherwise
+        /// the values only take effect on the next login. Throws if _Visitor is shorter than 5
+        /// characters.
+        /// </summary>
+        private void LogoutObserver() {
+            AwnService observer;
+            string identifier;
+            AwnServiceState state;
+            if (m_Dispatcher == null || CancelObserver()) {
+                return;
+            }
+            observer = m_Dispatcher;
+            lock (observer) {
+                identifier = _Visitor.Substring(0, 5)
+                    + CyneRa.Shared.CandidateAccount.ConnectInitializer(1774);
+                state = m_Dispatcher.ServiceState;
+                if ((int)state >= 4 && m_Dispatcher.Active) {
+                    m_Dispatcher.Logout();
+                }
+                m_Dispatcher.DId = identifier;
+                m_Dispatcher.DLoc = _Setter;
+                m_Dispatcher.Info = CyneRa.Shared.CandidateAccount.ConnectInitializer(1788) + _Setter;
+                m_Dispatcher.Priority = CancelAccount();
+                m_Dispatcher.DIQuality = ViewObserver();
+                m_Dispatcher.DOQuality = WriteObserver();
+                m_Dispatcher.License = m_Object;
+                m_Dispatcher.Repeat = (AwnRepeat)48;
+                m_Dispatcher.Debug = m_Authentication
+                    == ValdaBexDebugLevel.All;
+                if ((int)state >= 4 && m_Dispatcher.Active) {
+                    m_Dispatcher.Login();
+                }
+            }
+        }
+
+        private void CalcObserver(string message) {
+            ExcludeObserver(message, ValdaBexDebugLevel.ErrorsAndMessages);
+        }
+
+        private void ExcludeObserver(string message, ValdaBexDebugLevel level) {
+            m_Customer.InterruptIndexer(CyneRa.Shared.CandidateAccount.ConnectInitializer(1852) + message, level);
+        }
+
+        private void IncludeObserver(object controller, ElapsedEventArgs period) {
+            SendOrPostCallback _enum;
+            if (m_Customer.SynchronizationContext == null) {
+                SearchObserver(controller);
+                return;
+            }
+            _enum =
+                new SendOrPostCallback(SearchObserver);
+            m_Customer.SynchronizationContext.Post(_enum, controller);
+        }
+
+        /// <summary>
+        /// _Test still being set means the previous probe got no reply before this one; that is
+        /// only logged.
+        /// </summary>
+        private void SearchObserver(object state) {
+            IAwnSend m_receiver;
+            if (_Test) {
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        1890),
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+            }
+            if (_Identifier) {
+                return;
+            }
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    1928),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            m_receiver = AwnFactory.CreateAwnSend(null);
+            m_receiver.Reference.SetIdAndReference(
+                (AwnReferenceId)57,
+                string.Empty);
+            m_receiver.Pos = 0;
+            m_receiver.Operation = (AwnOperation)73;
+            m_Dispatcher.Send(m_receiver);
+            _Test = true;
+        }
+
+        /// <summary>
+        /// Ends negotiation only once; later calls return at once.
+        /// </summary>
+        private void DestroyObserver() {
+            if (!m_Record) {
+                return;
+            }
+            m_Record = false;
+            m_Request.Stop();
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    1966),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+        }
+
+        /// <summary>
+        /// Produces 'L' followed by the separator and a name for each station, in list order.
+        /// ManageObserver relies on this layout when parsing.
+        /// </summary>
+        private string AwakeObserver() {
+            StringBuilder builder = new StringBuilder();
+            builder.Append(m_Method);
+            foreach (string station in token) {
+                builder.Append(CyneRa.Shared.CandidateAccount.ConnectInitializer(1990));
+                builder.Append(station);
+            }
+            return builder.ToString();
+        }
+
+        private void CompareObserver(ValdaBexError error, string text) {
+            m_Customer.ConnectIndexer(new ValdaBexErrorEventArgs(error, text, null));
+        }
+
+        /// <summary>
+        /// Called for a master request that is not from this station's group, or that this station
+        /// sent itself.
+        /// </summary>
+        private void GetObserver() {
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    1996),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            if (!m_Record) {
+                return;
+            }
+            if (m_Proxy) {
+                VerifyObserver();
+            }
+            // Fewer than 2 negotiation ticks have passed, so it is too early to decide.
+            if (m_Config < 2) {
+                return;
+            }
+            if (!m_Proxy && !FlushObserver()) {
+                return;
+            }
+            ResetObserver();
+        }
+
+        private void InitObserver() {
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    2088),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            token.Clear();
+            token.Add(_Setter);
+            RunObserver();
+        }
+
+        /// <summary>
+        /// The service does not log in on activation and stays enabled on logout; login is driven
+        /// by ForgotObserver.
+        /// </summary>
+        private void EnableObserver() {
+            m_Dispatcher = new AwnService { LoginOnActive = false, DisableOnLogout = false };
+            m_Dispatcher.ConnectEvent += new EventHandler(ForgotObserver);
+            m_Dispatcher.DataWaitingEvent += new EventHandler(CalculateObserver);
+            m_Dispatcher.DisconnectEvent += new EventHandler(CreateObserver);
+            m_Dispatcher.MessageWaitingEvent += new EventHandler(ResolveObserver);
+        }
+
+        private void ChangeObserver() {
+            m_Attr = new System.Timers.Timer { Interval = 15000 };
+            m_Attr.Elapsed += new ElapsedEventHandler(CallObserver);
+            m_Request = new System.Timers.Timer { Interval = 1000 };
+            m_Request.Elapsed += new ElapsedEventHandler(CollectObserver);
+            m_Attribute = new System.Timers.Timer { Interval = 50000 };
+            m_Attribute.Elapsed += new ElapsedEventHandler(ComputeObserver);
+            _Dic = new System.Timers.Timer { Interval = 150000 };
+            _Dic.Elapsed += new ElapsedEventHandler(IncludeObserver);
+        }
+
+        /// <summary>
+        /// Undecided state: no disconnect, negotiation running with a claim to master, tick count
+        /// 0, and no master known yet.
+        /// </summary>
+        private void ConcatObserver() {
+            info = ValdaBexMode.Auto;
+            _Identifier = false;
+            m_Proxy = true;
+            m_Record = true;
+            m_Config = 0;
+            candidate = string.Empty;
+        }
+
+        /// <summary>
+        /// Returns the index of the first matching name, or -1 when the name is absent.
+        /// </summary>
+        private int OrderObserver(string name) {
+            foreach (string station in token) {
+                if (station.Equals(name)) {
+                    return token.IndexOf(station);
+                }
+            }
+            return -1;
+        }
+
+        private void VerifyObserver() {
+            IAwnSend m_receiver;
+            m_receiver = AwnFactory.CreateAwnSend(null);
+            m_receiver.Reference.SetIdAndReference(
+                (AwnReferenceId)53,
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    1774));
+            m_receiver.Pos = 0;
+            m_receiver.Operation = (AwnOperation)68;
+            MapObserver(m_receiver, false);
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    2112),
+                ValdaBexDebugLevel.All);
+        }
+
+        /// <summary>
+        /// Runs when the master is missed. A fixed slave reports that no master is running. An Auto
+        /// slave drops the list head, taken as the lost master, and takes over if it now heads the
+        /// list; with an empty list it takes over at once. All other stations confirm or take
+        /// master.
+        /// </summary>
+        private void ResetObserver() {
+            DestroyObserver();
+            if (PopObserver()) {
+                CompareObserver(
+                    ValdaBexError.NoMasterIsRunning,
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(2158));
+                PrintObserver();
+            } else if (SetObserver()) {
+                if (token.Count > 0) {
+                    token.RemoveAt(0);
+                    ExcludeObserver(
+                        CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                            2260) + AwakeObserver(),
+                        ValdaBexDebugLevel.ErrorsAndMessages);
+                    if (PatchObserver()) {
+                        RunObserver();
+                    }
+                } else {
+                    ExcludeObserver(
+                        CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                            2344),
+                        ValdaBexDebugLevel.ErrorsAndMessages);
+                    RunObserver();
+                }
+            } else {
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        2412),
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+                // A station that is only an Auto master just raises the event again. The others
+                // rebuild the list with themselves alone and take master.
+                if (PostObserver() && !FlushObserver()) {
+                    ListObserver();
+                } else {
+                    InitObserver();
+                }
+            }
+        }
+
+        private void ListObserver() {
+            m_Proccesor?.Invoke(this, EventArgs.Empty);
+        }
+
+        private void CustomizeObserver(AwnMasterEventArgs args) {
+            m_Collection?.Invoke(this, args);
+        }
+
+        private void MoveObserver() {
+            serializer?.Invoke(this, EventArgs.Empty);
+        }
+
+        private void CountObserver(AwnStationCountEventArgs args) {
+            _Consumer?.Invoke(this, args);
+        }
+
+        private void DefineObserver(AwnSend reason) {
+            AwnOperation operation = reason.Operation;
+            if (operation == (AwnOperation)68) {
+                ReadObserver(reason);
+            } else if (operation == (AwnOperation)81) {
+                SetupObserver(reason);
+            } else if (operation == (AwnOperation)85) {
+                ManageObserver(reason);
+            }
+        }
+
+        /// <summary>
+        /// Messages from other groups or from this station go to the negotiation path. A fixed
+        /// master that hears another master reports a conflict and keeps its role.
+        /// </summary>
+        private void ReadObserver(AwnSend reason) {
+            if (!LoginObserver(reason, false) || DeleteObserver(reason)) {
+                GetObserver();
+                return;
+            }
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    2456) + reason.Header.DLoc
+                + CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    2548),
+                ValdaBexDebugLevel.All);
+            if (FlushObserver()) {
+                CompareObserver(
+                    ValdaBexError.MasterAlreadyRunning,
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        2556) + reason.Header.DLoc
+                    + CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        2548));
+                return;
+            }
+            if (AssetObserver()) {
+                InvokeObserver(reason);
+            } else if (PushObserver()) {
+                PrepareObserver(reason);
+            } else if (PopObserver() && info == ValdaBexMode.Auto) {
+                PrintObserver();
+            }
+            // Any valid master message restarts the slave watchdog.
+            m_Attribute.Stop();
+            if (SetObserver()) {
+                m_Attribute.Start();
+            }
+        }
+
+        /// <summary>
+        /// Data is a one-character tag followed by a payload. Payloads of 2 characters or fewer are
+        /// ignored. The tags are 'A' to add a station, 'L' for a full list, and 'O' for a station
+        /// leaving.
+        /// </summary>
+        private void ManageObserver(AwnSend idler) {
+            string writer_Write;
+            string inform;
+            char characters;
+            lock (token.SyncRoot) {
+                writer_Write = idler.Data.Data;
+                if (writer_Write.Length <= 2) {
+                    return;
+                }
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        2686) + writer_Write,
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+                characters = writer_Write[0];
+                inform = writer_Write.Substring(1, writer_Write.Length - 1);
+                switch (characters) {
+                case _Account:
+                    if (PostObserver()) {
+                        if (OrderObserver(inform) < 0) {
+                            token.Add(inform);
+                        }
+                        StartObserver();
+                    }
+                    break;
+                case m_Method:
+                    // Drops the separator that AwakeObserver puts after 'L'.
+                    ConnectObserver(inform.Remove(0, 1));
+                    // A slave missing from the master's list announces itself again.
+                    if (OrderObserver(_Setter) < 0 && InsertObserver()) {
+                        InterruptObserver();
+                    }
+                    break;
+                case container:
+                    VisitObserver(inform);
+                    break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Split treats each character of the separator as a delimiter. An Auto master steps down
+        /// when the list's first station sorts before its own name. A non-master takes over the
+        /// list, so the list order sets the succession.
+        /// </summary>
+        private void ConnectObserver(string list) {
+            string[] stations;
+            stations = list.Split(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(1990).ToCharArray());
+            if (AssetObserver()) {
+                if (stations.Length == 0) {
+                    return;
+                }
+                if (string.CompareOrdinal(stations[0], _Setter) < 0) {
+                    PrintObserver();
+                    ExcludeObserver(
+                        string.Concat(
+                            CyneRa.Shared.CandidateAccount.ConnectInitializer(2728),
+                            stations[0],
+                            CyneRa.Shared.CandidateAccount.ConnectInitializer(2788)),
+                        ValdaBexDebugLevel.ErrorsAndMessages);
+                } else {
+                    ExcludeObserver(
+                        string.Concat(
+                            CyneRa.Shared.CandidateAccount.ConnectInitializer(2728),
+                            stations[0],
+                            CyneRa.Shared.CandidateAccount.ConnectInitializer(2802)),
+                        ValdaBexDebugLevel.ErrorsAndMessages);
+                }
+                return;
+            }
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    2816),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            token.Clear();
+            token.AddRange(stations);
+            // Split always returns at least one element, so token[0] exists. The master event
+            // fires only when the head of the list changes.
+            if (!token[0].Equals(candidate)) {
+                candidate = token[0].ToString();
+                CustomizeObserver(new AwnMasterEventArgs(candidate));
+            }
+            CountObserver(new AwnStationCountEventArgs(token.Count));
+        }
+
+        /// <summary>
+        /// Removing a station may move this slave to the head of the list, and it then takes
+        /// master. A master republishes the list instead.
+        /// </summary>
+        private void VisitObserver(string name) {
+            int index = OrderObserver(name);
+            if (index > -1) {
+                token.RemoveAt(index);
+            }
+            if (PatchObserver()) {
+                RunObserver();
+            } else if (PostObserver()) {
+                StartObserver();
+            }
+        }
+
+        /// <summary>
+        /// When mom is false, only the first 5 characters of the group id must match.
+        /// </summary>
+        private bool LoginObserver(AwnSend reason, bool mom) {
+            if (mom) {
+                return reason.Header.DId.Equals(_Visitor);
+            }
+            return reason.Header.DId.StartsWith(
+                _Visitor.Substring(0, 5));
+        }
+
+        private bool DeleteObserver(AwnSend reason) {
+            return reason.Header.DLoc.Equals(_Setter);
+        }
+
+        private void AddObserver() {
+            IAwnSend m_receiver;
+            m_receiver = AwnFactory.CreateAwnSend(null);
+            m_receiver.Reference.SetIdAndReference(
+                (AwnReferenceId)53,
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    1774));
+            m_receiver.Pos = 0;
+            m_receiver.Operation = (AwnOperation)81;
+            MapObserver(m_receiver, false);
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    2892),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+        }
+
+        private void InterruptObserver() {
+            IAwnSend observer;
+            observer = AwnFactory.CreateAwnSend(null);
+            observer.Reference.Id = (AwnReferenceId)82;
+            observer.Data.Data = CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    2932) + _Setter;
+            observer.Pos = 0;
+            observer.Operation = (AwnOperation)85;
+            MapObserver(observer, false);
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    2938) + observer.Data.Data,
+                ValdaBexDebugLevel.ErrorsAndMessages);
+        }
+
+        private void StartObserver() {
+            string serializer;
+            IAwnSend m_receiver;
+            IAwnData m_data;
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    2986),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            serializer = AwakeObserver();
+            ExcludeObserver(serializer, ValdaBexDebugLevel.ErrorsAndMessages);
+            m_receiver = AwnFactory.CreateAwnSend(null);
+            m_data = AwnFactory.CreateAwnData(serializer);
+            m_receiver.Data = m_data;
+            m_receiver.Pos = 0;
+            m_receiver.Reference.Id = (AwnReferenceId)82;
+            m_receiver.Operation = (AwnOperation)85;
+            MapObserver(m_receiver, false);
+            CountObserver(new AwnStationCountEventArgs(token.Count));
+        }
+
+        private void CollectObserver(
+            object controller,
+            ElapsedEventArgs period) {
+            SendOrPostCallback _enum;
+            if (m_Customer.SynchronizationContext == null) {
+                UpdateObserver(controller);
+                return;
+            }
+            _enum =
+                new SendOrPostCallback(UpdateObserver);
+            m_Customer.SynchronizationContext.Post(_enum, controller);
+        }
+
+        /// <summary>
+        /// Counts negotiation ticks. While this station still claims master, it asks every tick. At
+        /// 4 ticks negotiation ends, and a station that is still undecided becomes slave.
+        /// </summary>
+        private void UpdateObserver(object information) {
+            ExcludeObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(3040), ValdaBexDebugLevel.ErrorsAndMessages);
+            lock (this) {
+                m_Config++;
+                if (m_Record && m_Proxy) {
+                    AddObserver();
+                }
+                if (m_Config >= 4) {
+                    DestroyObserver();
+                    if (PushObserver()) {
+                        PrintObserver();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// An Auto master with precedence republishes the list. Otherwise it yields to the sender.
+        /// </summary>
+        private void InvokeObserver(AwnSend connection) {
+            if (CloneObserver(connection)) {
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        3232),
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+                StartObserver();
+            } else {
+                ExcludeObserver(
+                    CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        3084) + connection.Header.DLoc
+                    + CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                        3192),
+                    ValdaBexDebugLevel.ErrorsAndMessages);
+                PrintObserver();
+            }
+        }
+
+        private void ComputeObserver(
+            object controller,
+            ElapsedEventArgs period) {
+            SendOrPostCallback _enum;
+            if (m_Customer.SynchronizationContext == null) {
+                NewObserver(controller);
+                return;
+            }
+            _enum =
+                new SendOrPostCallback(NewObserver);
+            m_Customer.SynchronizationContext.Post(_enum, controller);
+        }
+
+        /// <summary>
+        /// Watchdog expiry means the master was missed. This is skipped after a disconnect.
+        /// </summary>
+        private void NewObserver(object suffix) {
+            ExcludeObserver(
+                CyneRa.Shared.CandidateAccount.ConnectInitializer(
+                    3360),
+                ValdaBexDebugLevel.ErrorsAndMessages);
+            lock (this) {
+                if (!_Identifier) {
+                    ResetObserver();
+                }
+            }
+        }
+    }
+}

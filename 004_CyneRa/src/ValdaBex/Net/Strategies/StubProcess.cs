@@ -1,0 +1,21 @@
+using System.Runtime.CompilerServices;
+
+namespace ValdaBex.Net.Strategies;
+
+internal class StubProcess
+{
+    /// <summary>
+    /// NoInlining keeps this empty method as a separate call that is not folded into its callers.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static void Prepare()
+    {
+    }
+
+    private static bool _ContextProcess;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public StubProcess()
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace TPipe.Communication.Protocol
+{
+    public enum MessageType
+    {
+        Unknown,
+        Request,
+        Response
+    }
+}
