@@ -326,15 +326,6 @@ namespace CyneRa.AwnCollection
 
         static AwnBaseCollection()
         {
-            string s = Facade.LoginAuthentication(Convert.ToBase64String(typeof(AwnBaseCollection).Assembly.GetName().GetPublicKeyToken()), "NB");
-            if (s != "6IqtHTTDF2pRgQj7S4dJmYKlOIa4ZCHy1K8F73X/2uU=")
-            {
-                do
-                {
-                    Facade.ce4DmfsmSrOT856tDgfrkMb();
-                }
-                while (true);
-            }
         }
 
         internal static bool CollectVisitor() { return true; }

@@ -275,6 +275,33 @@ namespace CyneRa.AwnCollection
         private readonly string m_OwnLocation;
         private readonly bool m_OwnOrder;
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public AwnSendContainer(CyneRa.AwnCore.Interfaces.IAwnSend send, System.String ownLocation)
+            : this(send, ownLocation, false, false)
+        {
+        }
+
+        /// <summary>
+        /// Wraps a send for display: matchingOrder marks an order of the current list, hasVehicle
+        /// one with a vehicle.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public AwnSendContainer(CyneRa.AwnCore.Interfaces.IAwnSend send, System.String ownLocation, System.Boolean matchingOrder, System.Boolean hasVehicle)
+        {
+            this.m_Send = send;
+            this.m_Order = send.Data as CyneRa.AwnCore.Interfaces.IAwnOrder;
+            this.m_OwnLocation = ownLocation;
+            this.m_MatchingOrder = matchingOrder;
+            this.m_HasVehicle = hasVehicle;
+            this.m_OwnOrder = !string.IsNullOrEmpty(ownLocation) && (send.Data as AwnOrder)?.OrderRealDLoc == ownLocation;
+            this.m_Send.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.OnItemPropertyChanged);
+            this.m_Send.Reference.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.OnItemPropertyChanged);
+            if ((System.Object)this.m_Order != null)
+            {
+                this.m_Order.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.OnItemPropertyChanged);
+            }
+        }
+
         /// <summary>
         /// Gets the date time of related send object.
         /// </summary>

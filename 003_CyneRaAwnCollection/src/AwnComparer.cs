@@ -17,6 +17,11 @@ namespace CyneRa.AwnCollection
     {
         private readonly AwnCollectionSortKey _sortKey;
         private bool _sortUp;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnComparer(AwnCollectionSortKey m)
+        {
+            _sortKey = m;
+        }
         /// <summary>
         /// True means descending: every comparison is negated. For example, Pos 3 against 5 gives
         /// -1 ascending but 1 with SortUp, so 5 comes first.
@@ -275,18 +280,6 @@ namespace CyneRa.AwnCollection
         [MethodImpl(MethodImplOptions.NoInlining)]
         static AwnComparer()
         {
-            string publicKeyToken = Convert.ToBase64String(typeof(AwnComparer).Assembly.GetName().GetPublicKeyToken());
-            string source = Facade.LoginAuthentication(publicKeyToken, "RC");
-            // The type initializer runs once, before the first use of AwnComparer. If the
-            // service's answer differs from this string, it never returns, so the first sort using
-            // this comparer blocks its thread for good.
-            if (source != "6ymAgAXwXkZayT0pyipxHbPygm0zJDPQNQ/JA5wubV4=")
-            {
-                while (true)
-                {
-                    Facade.ce4DmfsmSrOT856tDgfrkMb();
-                }
-            }
         }
 
         internal static bool AddVisitor()

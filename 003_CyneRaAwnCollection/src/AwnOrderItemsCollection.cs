@@ -52,6 +52,25 @@ namespace CyneRa.AwnCollection
 			get { return HasVehicle ? m_Product : null; }
 		}
 
+	/// <summary>
+		/// Initializes a new instance; items are kept sorted by order number and position.
+		/// </summary>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public AwnOrderItemsCollection()
+		{
+			m_Container		= new AwnComparer(AwnCollectionSortKey.ByOrder);
+		}
+
+	/// <summary>
+		/// Initializes a new instance for the given order number.
+		/// </summary>
+		/// <param name="m">The order number.</param>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		public AwnOrderItemsCollection(string m) : this()
+		{
+			Order			= m;
+		}
+
 	//***************************************************
 		//	!!! METHODS
 		//***************************************************
@@ -384,11 +403,6 @@ namespace CyneRa.AwnCollection
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		static AwnOrderItemsCollection()
 		{
-			var n = Shared.Facade.LoginAuthentication(
-			    Convert.ToBase64String(typeof(AwnOrderItemsCollection).Assembly.GetName().GetPublicKeyToken()), "BD");
-			if (n == "q3NvRuMPuDyHgwndRle8aufJDzSH2bexApF1keTMuJc=") return;
-			while (true)
-				Shared.Facade.ce4DmfsmSrOT856tDgfrkMb();
 		}
 	}
 }

@@ -9,8 +9,6 @@ using System.Linq;
 using System.Timers;
 using System.Reflection;
 using System.Text;
-using TPipe.Communication.Definition;
-using TPipe.Communication.Definition.Messages;
 using TPipe.Communication.Protocol;
 using TPipe.Utils;
 
@@ -107,7 +105,7 @@ namespace TPipe.Server
         private const int _BYTE_COUNT_MSG_LENGTH = 4;
         private const int _FIRST_BYTE_START_MSG = 253;
         private const int _SECOND_BYTE_START_MSG = 252;
-        private const string _CRIPT_PASSWORD_ = "<pipe-crypt-password>";
+        private const string _CRIPT_PASSWORD_ = "CHANGE_ME_PIPE_PASSWORD";
         #endregion
 
         #region Private Instance fields

@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO.Pipes;
+using System.Threading;
+using TPipe.Communication;
+using TPipe.Communication.Protocol;
+using TPipe.Server;
+using Xunit;
+
+public class PipeTests
+{
+    // Byte mode: message mode is Windows-only. A 64-byte buffer makes both ends read each frame in several chunks.
+    [Fact]
+    public void ServerAndClientExchange_ClientDisconnectRestartsServer_StopStops()
+    {
+        // Events then run on the thread pool, not on xunit's context that this waiting test holds.
+        SynchronizationContext.SetSynchronizationContext(null);
+        var server = new NamedPipeServer("tpipe-x-" + Guid.NewGuid().ToString("N"), 64, PipeDirection.InOut, PipeTransmissionMode.Byte);
+        var started = new BlockingCollection<bool>();
+        var stopped = new BlockingCollection<bool>();
+        var got = new BlockingCollection<RemoteMessageReceivedEventArgs>();
+        server.PipeServerStarted += up => started.Add(up);
+        server.PipeServerStopped += () => stopped.Add(true);
+        server.MessageReceived += (s, e) => { got.Add(e); server.Write(ResponseEnvelope.serializeResponse(new Response(RequestEnvelope.deSerializeRequest(e.Content).Id, ResponseStatus.Ok, "echo"))); };
+        server.Start();
+        foreach (bool b64 in new[] { false, true })
+        {
+            Assert.True(started.TryTake(out bool up, 10000) && up);
+            server.UseBase64 = b64;
+            var client = new NamedPipeClient(server.PipeName, 64) { UseBase64 = b64 };
+            client.MessageReceived += (s, e) => got.Add(e);
+            client.Start();
+            Assert.True(SpinWait.SpinUntil(() => server.Status == NamedPipeServer.PipeServerStatus.Connected && client.Status == NamedPipeClient.CommunicationState.Connected, 10000));
+            string request = RequestEnvelope.serializeRequest(new Request("id" + b64, "ping"));
+            client.Write(request);
+            Assert.True(got.TryTake(out var req, 10000));
+            Assert.Equal(MessageType.Request, req.Type);
+            Assert.Equal(request, req.Content);
+            Assert.True(got.TryTake(out var rsp, 10000));
+            Assert.Equal(MessageType.Response, rsp.Type);
+            Assert.Equal("id" + b64, ResponseEnvelope.deSerializeResponse(rsp.Content).Id);
+            client.Stop();
+            Assert.True(stopped.TryTake(out _, 10000));
+        }
+        Assert.True(started.TryTake(out bool again, 10000) && again);
+        server.Stop();
+        Assert.True(stopped.TryTake(out _, 10000));
+        Assert.True(SpinWait.SpinUntil(() => server.State == NamedPipeServer.PipeState.PIPE_SERVER_STOPPED, 10000));
+        Assert.Equal(NamedPipeServer.PipeServerStatus.Stopped, server.Status);
+    }
+}
