@@ -8,6 +8,9 @@ namespace CyneRa.AwnCore
 {
     public abstract class AwnDataBase : AwnNotifier, IAwnData
     {
+        /// <summary>The text of plain data (AwnData.Text); other data kinds carry none.</summary>
+        public virtual string Data { get => string.Empty; set { } }
+
         protected abstract void Write(BinaryWriter w);
 
         protected abstract void Read(BinaryReader r);
@@ -120,6 +123,8 @@ namespace CyneRa.AwnCore
 
         public string Text { get => text; set => Set(ref text, value ?? string.Empty); }
 
+        public override string Data { get => Text; set => Text = value; }
+
         protected override void Write(BinaryWriter w) => w.Write(Text);
 
         protected override void Read(BinaryReader r) => Text = r.ReadString();
@@ -127,11 +132,13 @@ namespace CyneRa.AwnCore
 
     public static class AwnFactory
     {
-        /// <summary>A new empty send, or a copy of the given one (header, reference and data copied).</summary>
+        /// <summary>A new send with empty plain data, or a copy of the given one (header, reference and data copied).</summary>
         public static IAwnSend CreateAwnSend(IAwnSend m)
         {
             AwnSend send = new AwnSend();
-            if (m != null)
+            if (m == null)
+                send.Data = new AwnData();
+            else
             {
                 send.Header.CopyFrom(m.Header);
                 send.Reference = CreateAwnReference(m.Reference);

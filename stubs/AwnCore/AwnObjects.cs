@@ -96,6 +96,19 @@ namespace CyneRa.AwnCore
             return (Reference.Order + Reference.Reference).GetHashCode() ^ Pos;
         }
 
+        /// <summary>0 for an equal send; otherwise ordered by the fields Equals compares.</summary>
+        public int CompareTo(object obj)
+        {
+            if (!(obj is IAwnSend m))
+                return 1;
+            int c = Reference.Id.CompareTo(m.Reference.Id);
+            if (c == 0) c = string.CompareOrdinal(Reference.Reference, m.Reference.Reference);
+            if (c == 0) c = string.CompareOrdinal(Reference.Order, m.Reference.Order);
+            if (c == 0) c = Pos.CompareTo(m.Pos);
+            if (c == 0) c = string.CompareOrdinal(Header.DId, m.Header.DId);
+            return c;
+        }
+
         public void SaveToStream(Stream stream, bool withHeader)
         {
             using (BinaryWriter w = Writer(stream))

@@ -14,24 +14,29 @@ namespace CyneRa.AwnCore
         Vehicle,
         Node = Vehicle,
         ORDERITEM = Vehicle,
+        // AwnOrderClient queries Order and Vehicle and handles the answers as LoadInvoke (order
+        // lists) and TimeInvoke (vehicle list).
+        LoadInvoke = Order,
+        TimeInvoke = Vehicle,
         OrderList,
         OrderComplete,
         Alphaneric,
         AsaResultTime,
         AsaResultRefTicket,
         AsaResultMachine,
-        MaterialStreamToLagerRequest,
-        LagerToMaterialStreamRequest,
-        MaterialStreamToLagerData,
-        LagerToMaterialStreamData,
-        TimeInvoke,
-        LoadInvoke,
         SessionID,
         SendOrder,
         SendLicensePlate,
         DataId,
         Ref0,
-        Ref9
+        Ref9,
+        // InterpreterOrderDeSerializer takes orders and vehicles (and queries them on connect, -5
+        // and 0) under the Request names and asks for its configuration under the Data names,
+        // where its twin WriterIndexerTask uses Order/Vehicle and OrderList/OrderComplete.
+        MaterialStreamToLagerRequest = Order,
+        LagerToMaterialStreamRequest = Vehicle,
+        MaterialStreamToLagerData = OrderList,
+        LagerToMaterialStreamData = OrderComplete
     }
 
     public enum AwnOperation
@@ -48,12 +53,8 @@ namespace CyneRa.AwnCore
         Add,
         LIST,
         Query,
-        Cancel,
-        View,
-        Create,
         Write,
         Select,
-        Rule,
         Purged,
         Finish,
         AsaResult,
@@ -62,46 +63,80 @@ namespace CyneRa.AwnCore
         Result,
         Renew,
         Flush,
-        Exit,
-        Entity
+        Entity,
+        // InterpreterOrderDeSerializer and its twin WriterIndexerTask (the same order-state handler
+        // under other names) use these names at the same places: Cancel where the twin has Delete
+        // (delete an order, a vehicle, empty query answer), View where it has Update (stored and
+        // answered sends), Create where it has Query (the query operation), Rule where it has Add
+        // (a repeat insert throws AwnAlreadyInsertedException), Exit where it has Flush (last
+        // send of a query answer).
+        Cancel = Delete,
+        View = Update,
+        Create = Query,
+        Rule = Add,
+        Exit = Flush
     }
 
     public enum AwnOrderState
     {
         // DataGridStateColumn relies on New, NotCompleted and Active coming first.
+        //
+        // Service and client meet on these values. InterpreterOrderDeSerializer.RateProcess takes
+        // Undefined, Confirmed, Announced, Break, Complete, and ChangeProcess raises the state it
+        // took; AwnOrderManagement.HandleOrderState turns New, Unfinished, Activated, Finished,
+        // Interrupted, Aborted, Updated into the OrderItem*Event of that state. Both switches list
+        // their cases in ascending value order (as does AwnOrderClient's own SortAttribute switch:
+        // Error, Finished, Interrupted, Print), and position by position they are one state:
+        // Undefined = New (a new order raises OrderItemUpdatedEvent), Confirmed = Unfinished,
+        // Announced = Activated, Break = Finished, Complete = Interrupted. The restart path
+        // (order state Delete) raises Delete, which HandleOrderState must see as Aborted; the twin
+        // WriterIndexerTask restarts on Aborted where the program restarts on Delete.
+        // The client: StartOrder sets Processed, which RateProcess must take as the started state
+        // Announced (FlushProcess keeps an order with an Announced position from deletion, the
+        // twin's HasStartedOrder looks for Started); FinishOrder sends Finish = Break; AbortOrder
+        // sends Abort = Delete (restart with BeforeAbortOrderEvent, OrderItemAbortedEvent);
+        // InterruptOrder sends Interrupted = Complete; UnfinishOrder sends Unfinished = Confirmed.
+        // The twin WriterIndexerTask names the same places NewOrder, Cancelled, Started, Finished,
+        // NewVehicle; DecoratorInitializerListener skips Completed where its twin Merchant skips Done.
         New,
+        // AwnOrderClient selects only Created orders and starts only New ones: one state.
+        Created = New,
+        Undefined = New,
+        NewOrder = New,
         NotCompleted,
+        Unfinished = NotCompleted,
+        // UnfinishOrder passes Unfinished, which AwnOrderClient handles (UnfinishingEvent) as Error.
+        Error = Unfinished,
+        Confirmed = Unfinished,
+        Cancelled = Unfinished,
         Active,
-        Free,
-        Undefined,
-        NewOrder,
-        NewVehicle,
-        Created,
-        Accepted,
-        Confirmed,
-        Announced,
-        ReadyForPickup,
-        AwaitingPickup,
-        Choice,
-        Processed,
-        Started,
-        Activated,
-        Updated,
-        Paused,
-        Break,
-        Interrupted,
-        Unfinished,
+        Activated = Active,
+        Processed = Active,
+        // AwnOrderClient starts an order as Processed and finishes, aborts or resumes it only in
+        // Choice; with multiple orders a running (AwaitingPickup) order can be selected again.
+        Choice = Processed,
+        AwaitingPickup = Processed,
+        Announced = Processed,
+        Started = Processed,
         Finish,
-        Finished,
-        Complete,
-        Completed,
-        Done,
-        Print,
+        // FinishOrder passes Finish, which AwnOrderClient handles (FinishingEvent) as Finished.
+        Finished = Finish,
+        Break = Finish,
+        Interrupted,
+        Complete = Interrupted,
+        NewVehicle = Interrupted,
         Abort,
-        Aborted,
-        Cancelled,
-        Delete,
-        Error
+        // AbortOrder passes Abort, which AwnOrderClient handles (TerminatingEvent) as Print.
+        Print = Abort,
+        Aborted = Abort,
+        Delete = Abort,
+        Updated,
+        Free,
+        Accepted,
+        ReadyForPickup,
+        Paused,
+        Completed,
+        Done = Completed
     }
 
     public enum AwnResult

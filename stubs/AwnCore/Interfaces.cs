@@ -24,9 +24,11 @@ namespace CyneRa.AwnCore.Interfaces
 
     public interface IAwnData : INotifyPropertyChanged
     {
+        /// <summary>The data as text (the network map carries its station lists in it).</summary>
+        string Data { get; set; }
     }
 
-    public interface IAwnSend : IAwnObject
+    public interface IAwnSend : IAwnObject, IComparable
     {
         IAwnReference Reference { get; set; }
         IAwnData Data { get; set; }

@@ -10,6 +10,7 @@ namespace CyneRa.AwnClient
     {
         private readonly bool selected;
         private readonly IAwnSend send;
+        public AwnClientDeleteEventArgs(IAwnSend send, bool selected) { this.send = send; this.selected = selected; }
         public bool Selected { get { return this.selected; } }
         public IAwnSend Send { get { return this.send; } }
     }

@@ -9,6 +9,7 @@ namespace CyneRa.AwnClient
     public sealed class AwnClientMessageEventArgs : EventArgs
     {
         private readonly IAwnMessage message;
+        public AwnClientMessageEventArgs(IAwnMessage message) { this.message = message; }
         public IAwnMessage Message { get { return this.message; } }
     }
 }

@@ -11,6 +11,7 @@ namespace CyneRa.AwnClient
         private readonly string fileName;
         private readonly IAwnOrder order;
         private readonly IAwnSend send;
+        public AwnClientUpdateEventArgs(IAwnSend send, IAwnOrder order, string fileName) { this.send = send; this.order = order; this.fileName = fileName; }
         public string FileName { get { return this.fileName; } }
         public IAwnOrder Order { get { return this.order; } }
         public IAwnSend Send { get { return this.send; } }

@@ -11,6 +11,7 @@ namespace CyneRa.AwnClient
     [Serializable]
     public class AwnDeleteException : AwnException
     {
+        public AwnDeleteException() { }
         public AwnDeleteException(string message) : base(message) { }
         public AwnDeleteException(string message, Exception innerException) : base(message, innerException) { }
         /// <summary>

@@ -637,7 +637,7 @@ namespace CyneRa.AwnClient
                 RaiseQueryEnded(_resultCount);
         }
 
-		private void InitializeClient()
+		public AwnHistoryClient()
         {
             SynchronizationContext = SynchronizationContext.Current;
             Address = string.Empty;

@@ -11,6 +11,11 @@ namespace CyneRa.AwnClient
     [Serializable]
     public class AwnInvalidIndexException : AwnException
     {
+        public AwnInvalidIndexException(string message)
+            : base(message)
+        {
+        }
+
         /// <summary>
         /// Keeps the original cause attached.
         /// </summary>

@@ -246,7 +246,7 @@ namespace CyneRa.AwnClient
                 {
                     s2 = Initializer.PublishListener(2314);
                 }
-                else if (!m_Instance.CalculateSetter())
+                else if (m_Instance.CalculateSetter())
                 {
                     s2 = Initializer.PublishListener(2280)
                          + m_Instance.CallSetter();

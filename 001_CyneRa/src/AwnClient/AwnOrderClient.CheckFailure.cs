@@ -176,14 +176,14 @@ namespace CyneRa.AwnClient
 
 		private void PopAttribute()
 			{
-				property.Change(Timeout.Infinite, Timeout.Infinite);
+				property.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 				m_Predicate=false;
 				m_Template = false;
 
 				GetAttribute(_Callback);
 			}
 
-		private void ComputeAttribute()
+		public AwnOrderClient()
 			{
 			m_Status = true;
 			SynchronizationContext = SynchronizationContext.Current;

@@ -21,6 +21,15 @@ namespace CyneRa.AwnClient
         /// Constructor
         /// </summary>
         /// <param name="message">The message.</param>
+        public AwnWrongStateException(string message)
+      : this(message, null)
+        {
+        }
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="message">The message.</param>
         /// <param name="inner">The inner.</param>
         public AwnWrongStateException(string message, Exception inner)
       : base(message, inner)

@@ -16,7 +16,7 @@ namespace CyneRa.Resolver
         /// Checks the license embedded in the entry assembly. Any failure throws a LicenseException
         /// tied to the given type and instance.
         /// </summary>
-        internal static Decorator ValidateLicense(Type type, object instance)
+        internal static Decorator InsertSetter(Type type, object instance)
         {
             // The license must name this same major version of the library.
             int version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Major;

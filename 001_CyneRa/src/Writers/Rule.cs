@@ -23,6 +23,15 @@ namespace CyneRa.Writers
         #region Constructors
 
         /// <summary>
+        /// Initializes a new instance with its service and expression type.
+        /// </summary>
+        public Rule(AwnService service, CyneRa.Identifiers.InternalExpressionType expressionType)
+        {
+            this.service = service;
+            this.expressionType = expressionType;
+        }
+
+        /// <summary>
         /// Finalizes the instance.
         /// </summary>
         ~Rule()

@@ -50,6 +50,8 @@ namespace CyneRa.AwnClient.ViewModel
             }
         }
 
+        public string OwnDLoc { get => OwnDisplayLocation; set => OwnDisplayLocation = value; }
+
         public string OwnDisplayLocation
         {
             get

@@ -10,15 +10,19 @@ namespace AwnClient.Net.Items
         private readonly bool isSingleLicense;
         private readonly bool isExpired;
         private readonly int version;
-        internal string CustomerName { get { return this.customerName; } }
+        internal Decorator(string customerName, bool isSingleLicense, bool isExpired, int daysRemaining, int version)
+        {
+            this.customerName = customerName; this.isSingleLicense = isSingleLicense; this.isExpired = isExpired; this.daysRemaining = daysRemaining; this.version = version;
+        }
+        internal string CallSetter() { return this.customerName; }
         /// <summary>
         /// Never negative, because past expirations are clamped to zero.
         /// </summary>
-        internal int DaysRemaining { get { return this.daysRemaining; } }
+        internal int CompareSetter() { return this.daysRemaining; }
         /// <summary>
         /// True only for a Standard license type.
         /// </summary>
-        internal bool IsSingleLicense { get { return this.isSingleLicense; } }
+        internal bool CalculateSetter() { return this.isSingleLicense; }
         /// <summary>
         /// Can only be true for a Trial license.
         /// </summary>
