@@ -20,6 +20,14 @@ namespace CyneRa.AwnClient
 		private readonly ArrayList callback;
 
 		//-------------------------------------------------------------------------
+		public AwnHistoryDisplayAdapter()
+		{
+			callback = new ArrayList();
+			SetupFilter();
+			InitDataGrid();
+		}
+
+		//-------------------------------------------------------------------------
 		[System.ComponentModel.Category("Appearance"),
 		 System.ComponentModel.Description("localised string for date/time header")]
 		public string ColumnHeaderDateTime { set; get; }
@@ -38,6 +46,10 @@ namespace CyneRa.AwnClient
 		[System.ComponentModel.Category("Appearance"),
 		 System.ComponentModel.Description("localised string for vehicle header")]
 		public string ColumnHeaderVehicle { set; get; }
+
+		//-------------------------------------------------------------------------
+		[System.ComponentModel.Browsable(false)]
+		public string OwnDLoc { get => OwnDisplayLocation; set => OwnDisplayLocation = value; }
 
 		//-------------------------------------------------------------------------
 		public override void BuildArray()
@@ -73,22 +85,24 @@ namespace CyneRa.AwnClient
         	
         	_Attr.GridLineStyle = interceptor;
 
-			serviceColumn.MappingName = "codegoeshere";
+			// A table style refuses two columns of one mapping name, so each column is mapped to
+			// the container property it shows.
+			serviceColumn.MappingName = nameof(AwnSendContainer.Service);
 			serviceColumn.HeaderText = ColumnHeaderService;
 			serviceColumn.Width = 100;
 			serviceColumn.ReadOnly = true;
 
-			vehicleColumn.MappingName = "codegoeshere";
+			vehicleColumn.MappingName = nameof(AwnSendContainer.LicensePlate);
 			vehicleColumn.HeaderText = ColumnHeaderVehicle;
 			vehicleColumn.Width = 75;
 			vehicleColumn.ReadOnly = true;
 
-			dateTimeColumn.MappingName = "codegoeshere";
+			dateTimeColumn.MappingName = nameof(AwnSendContainer.DateTime);
 			dateTimeColumn.HeaderText = ColumnHeaderDateTime;
 			dateTimeColumn.Width = 100;
 			dateTimeColumn.ReadOnly = true;
 
-			resultColumn.MappingName = "codegoeshere";
+			resultColumn.MappingName = nameof(AwnSendContainer.Result);
 			resultColumn.HeaderText = ColumnHeaderResult;
 			resultColumn.Width = 200;
 			resultColumn.ReadOnly = true;
@@ -147,16 +161,16 @@ namespace CyneRa.AwnClient
 				switch (hitTestInformation.Column)
 				{
 					case 0:
-						sortKey = AwnCollectionSortKey.VehicleAsc;
+						sortKey = AwnCollectionSortKey.ByLicensePlate;
 						break;
 					case 1:
-						sortKey = AwnCollectionSortKey.ServiceAsc;
+						sortKey = AwnCollectionSortKey.ByDId;
 						break;
 					case 2:
-						sortKey = AwnCollectionSortKey.DateAsc;
+						sortKey = AwnCollectionSortKey.ByDate;
 						break;
 					case 3:
-						sortKey = AwnCollectionSortKey.ResultAsc;
+						sortKey = AwnCollectionSortKey.ByResultText;
 						break;
 				}
 

@@ -34,6 +34,13 @@ using CyneRa.Services;
      
         private bool _Worker;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnOrderDisplayAdapter()
+        {
+            m_Param = GridImageCellDrawOption.FitProportionally;
+            InitDataGrid();
+        }
+
         [Category("Appearance"), Description("localised string for description header")]
         public string ColumnHeaderDescription
         {
@@ -325,25 +332,24 @@ using CyneRa.Services;
                 // Starts from the current key, so a header index outside 0 to 4 leaves the sort
                 // unchanged.
                 AwnCollectionSortKey key = m_Prototype.SortKey;
-                // The cases follow the sort keys' own order, not the order the columns were added.
-                // With that add order, a click on the order header sorts by lane position and a
-                // click on the pos header sorts by order number.
+                // The cases follow the order the columns were added, so each header sorts by its
+                // own column.
                 switch (info.Column)
                 {
                     case 0:
-                        key = AwnCollectionSortKey.LanePositionIndex;
+                        key = AwnCollectionSortKey.ByOrder;
                         break;
                     case 1:
-                        key = AwnCollectionSortKey.OrderNumber;
+                        key = AwnCollectionSortKey.ByPosition;
                         break;
                     case 2:
-                        key = AwnCollectionSortKey.ProductFacadeDescription;
+                        key = AwnCollectionSortKey.ByState;
                         break;
                     case 3:
-                        key = AwnCollectionSortKey.OrderStateValue;
+                        key = AwnCollectionSortKey.ByLicensePlate;
                         break;
                     case 4:
-                        key = AwnCollectionSortKey.LicencePlate;
+                        key = AwnCollectionSortKey.ByOrderDescription;
                         break;
                 }
                 m_Prototype.SortKey = key;

@@ -19,6 +19,11 @@ namespace CyneRa.AwnClient.DataGrid
         private Bitmap[] _Parameter;
         private GridImageCellDrawOption helper;
 
+        public DataGridStateColumn(AwnDisplayAdapterBase composer)
+        {
+            this.composer = composer;
+        }
+
         public GridImageCellDrawOption DrawOption
         {
             get
@@ -82,7 +87,7 @@ namespace CyneRa.AwnClient.DataGrid
                             {
                                 // An active order shows as locked when its real location differs
                                 // from this client's own location.
-                                bool g = v.OrderRealDLoc == u.OwnDLoc;
+                                bool g = v.OrderRealDLoc == u.OwnLocation;
                                 if (g)
                                 {
                                     x = ImageConstants.ImageActive;

@@ -1,0 +1,62 @@
+using System.Collections;
+using System.Linq;
+using System.Threading;
+using CyneRa.AwnClient;
+using CyneRa.AwnCollection;
+using CyneRa.AwnCore;
+using Xunit;
+
+public class HistoryDisplayAdapterTests
+{
+    private static AwnSend Result(string reference, string plate, string text)
+    {
+        Thread.Sleep(20); // the network stamps the time, which keys the result list
+        return new AwnSend
+        {
+            Reference = new AwnReference { Id = AwnReferenceId.AsaResultTime, Reference = reference, LicensePlate = plate },
+            Operation = AwnOperation.AsaStop,
+            Result = text,
+        };
+    }
+
+    [Fact]
+    public void ShowsResults_AndSortsByHeaderClick()
+    {
+        using (Net net = new Net())
+        using (AwnService other = new AwnService { DId = "Q" + net.Id, SynchronizationContext = net })
+        {
+            other.Active = true;
+            net.Peer.Send(Result("X1", "LP2", "b"));
+            other.Send(Result("X2", "LP3", "a"));
+            net.Peer.Send(Result("X3", "LP1", "c"));
+            AwnHistoryClient client = new AwnHistoryClient { SynchronizationContext = net, ConfigFile = net.Config, ListSaveDir = net.Dir, Timeout = 300, UsedReference = AwnReferenceId.AsaResultTime };
+            AwnHistoryDisplayAdapter adapter = new AwnHistoryDisplayAdapter();
+            net.Show(adapter);
+            client.DisplayAdapter = adapter;
+            client.BeginInit();
+            client.Active = true;
+            client.EndInit();
+            bool ended = false;
+            client.QueryEndedEvent += (s, e) => ended = true;
+            client.QueryResult(string.Empty, string.Empty, new AwnDateTime());
+            net.RunUntil(() => ended);
+
+            System.Windows.Forms.DataGrid grid = Net.Grid(adapter);
+            string[] Rows() => ((ArrayList)grid.DataSource).Cast<AwnSendContainer>().Select(r => r.Item.Reference.Reference).ToArray();
+            Assert.Equal(client.ResultList.Select(s => s.Reference.Reference), Rows());
+            Assert.Equal(3, Rows().Length);
+
+            // Header order: vehicle, service, date, result.
+            Net.ClickHeader(grid, 0);
+            Assert.Equal(AwnCollectionSortKey.ByLicensePlate, client.ResultList.SortKey);
+            Assert.Equal(new[] { "X3", "X1", "X2" }, Rows());
+            Net.ClickHeader(grid, 1);
+            Assert.Equal(AwnCollectionSortKey.ByDId, client.ResultList.SortKey);
+            Assert.Equal("X2", Rows()[2]);
+            Net.ClickHeader(grid, 3);
+            Assert.Equal(AwnCollectionSortKey.ByResultText, client.ResultList.SortKey);
+            Assert.Equal(new[] { "X2", "X1", "X3" }, Rows());
+            client.Dispose();
+        }
+    }
+}
