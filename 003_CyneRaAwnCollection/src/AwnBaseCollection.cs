@@ -246,6 +246,7 @@ namespace CyneRa.AwnCollection
         {
             // The item is read before removal because the index is no longer valid afterwards.
             IAwnSend iAwnSend2 = this[m];
+            DefineAuthentication(iAwnSend2);
             base.RemoveItem(m);
             // Only removing the newest item triggers a full rescan. If the list is now empty,
             // MostCurrent stays at tick zero and MostCurrentSend stays null.

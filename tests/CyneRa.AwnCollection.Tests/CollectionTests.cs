@@ -98,6 +98,12 @@ public class CollectionTests
         loaded.Clear();
         Assert.False(File.Exists(file));
         Assert.Null(loaded.MostCurrentSend);
+
+        // Removing one send deletes its file as well.
+        File.WriteAllText(file, "x");
+        loaded.Add(Send(AwnReferenceId.AsaResultTime, "A", data: AwnFactory.CreateAwnFile(file)));
+        loaded.RemoveAt(0);
+        Assert.False(File.Exists(file));
     }
 
     [Fact]
