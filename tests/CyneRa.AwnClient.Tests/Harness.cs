@@ -11,6 +11,11 @@ using CyneRa.AwnCollection;
 using CyneRa.AwnCore;
 using CyneRa.AwnCore.Interfaces;
 
+// One network-manager stand-in serves the whole process, and a connected client takes every send
+// that any test makes (an order list finds entries by order number alone): the classes run one
+// after the other.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CyneRa.AwnClient.Tests
 {
     /// <summary>Runs posted events on the test thread, so each test sees them in order.</summary>
@@ -116,6 +121,30 @@ namespace CyneRa.AwnClient.Tests
         }
 
         public static void Start(AwnOrderClient c)
+        {
+            c.BeginInit();
+            c.Active = true;
+            c.EndInit();
+        }
+
+        /// <summary>A history client with its own configuration: the order rule (GoodNull, not
+        /// queried) and the result services S and R, queried in that order.</summary>
+        public AwnHistoryClient History(bool isolatedStorage = false)
+        {
+            string config = Path.Combine(Dir, "History.cfg");
+            File.WriteAllLines(config, new[] { "DLoc=L" + Id, "Rule=" + OrderDId + ";GoodNull;" + OrderDId,
+                "Rule=S" + Id + ";AddressLocale;" + OrderDId, "Rule=R" + Id + ";AddressLocale;" + OrderDId });
+            AwnHistoryClient c = new AwnHistoryClient
+            {
+                SynchronizationContext = Context,
+                ConfigFile = config,
+                ListSaveDir = isolatedStorage ? string.Empty : Dir + Path.DirectorySeparatorChar,
+            };
+            owned.Add(c);
+            return c;
+        }
+
+        public static void Start(AwnHistoryClient c)
         {
             c.BeginInit();
             c.Active = true;

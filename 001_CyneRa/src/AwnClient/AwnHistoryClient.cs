@@ -641,6 +641,8 @@ namespace CyneRa.AwnClient
         {
             SynchronizationContext = SynchronizationContext.Current;
             Address = string.Empty;
+            _timeout = 5000;
+            _usedReference = AwnReferenceId.AsaResultTime;
             _processor = new RoleProccesorSpec();
             _processor.InstantiateSetter(string.Empty);
             _resultList = new AwnSameRefCollection { UseDateAsKey = true };
