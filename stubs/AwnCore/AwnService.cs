@@ -18,9 +18,9 @@ namespace CyneRa.AwnCore
     /// disconnects (DisconnectEvent). Send/DelayedSend store the send, stamped with this service's
     /// DId/DLoc/time, in the network manager, which hands it to the other connected services;
     /// DoSimpleQuery is answered from what is stored. Each incoming item raises DataWaitingEvent
-    /// and is taken with Receive; the next item is announced after SayReady. Events are posted to
-    /// SynchronizationContext when one is set, otherwise raised one after the other on a worker
-    /// thread, as a network connection does.
+    /// and is taken with Receive; the next item is announced after SayReady (or Receive(true)).
+    /// Events are posted to SynchronizationContext when one is set, otherwise raised one after the
+    /// other on a worker thread, as a network connection does.
     /// </summary>
     public partial class AwnService : Component
     {
@@ -157,11 +157,16 @@ namespace CyneRa.AwnCore
                 Deliver(m);
         }
 
-        /// <summary>Takes the next incoming item, or null when none is waiting.</summary>
-        public AwnSend Receive(bool wait)
+        /// <summary>Takes the next incoming item, or null when none is waiting; with sayReady the
+        /// item is acknowledged at once, as SayReady does.</summary>
+        public AwnSend Receive(bool sayReady)
         {
+            AwnSend m;
             lock (sync)
-                return incoming.Count > 0 ? incoming.Dequeue() : null;
+                m = incoming.Count > 0 ? incoming.Dequeue() : null;
+            if (sayReady)
+                SayReady(AwnRepeat.NeverAccepted, null, false);
+            return m;
         }
 
         /// <summary>Acknowledges the item announced last; the next waiting item is announced.</summary>

@@ -148,7 +148,9 @@ namespace CyneRa.AwnCore
         Nok,
         Interrupted,
         OrderRestore,
-        AlreadyInOrderList
+        // InterpreterOrderDeSerializer.CountProcess sets AlreadyInOrderList on a restarted order
+        // where its twin WriterIndexerTask.RestartOrder sets NoError.
+        AlreadyInOrderList = NoError
     }
 
     public enum AwnDateTimeType
@@ -157,13 +159,17 @@ namespace CyneRa.AwnCore
         Now,
         DateNow,
         Server,
-        Remote
+        // InterpreterOrderDeSerializer stamps its connect queries and restarts with Now where its
+        // twin WriterIndexerTask uses Remote.
+        Remote = Now
     }
 
     public enum AwnHeaderId
     {
         Posting,
-        SPS50Id
+        // InterpreterOrderDeSerializer.ViewManager marks query answers SPS50Id where its twin
+        // WriterIndexerTask.PostSends marks them Posting.
+        SPS50Id = Posting
     }
 
     public enum AwnMessageSeverity
@@ -171,8 +177,11 @@ namespace CyneRa.AwnCore
         Warning,
         Error,
         Fault,
-        Critical,
-        Fatal
+        // InterpreterOrderDeSerializer raises Error and Fatal messages as errors where its twin
+        // WriterIndexerTask raises Error and Critical; AwnOrderManagement captions Fault with the
+        // same hidden-string entry (12148) that AwnResultManagement uses for Fatal.
+        Critical = Fault,
+        Fatal = Fault
     }
 
     public enum AwnRepeat

@@ -14,20 +14,9 @@ namespace CyneRa.Adapter;
 [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Interface | AttributeTargets.Parameter | AttributeTargets.Delegate, AllowMultiple = true, Inherited = false)]
 internal sealed class MethodProcess : Attribute
 {
-    /// <summary>
-    /// Runs once, before the first use of this type. On a digest mismatch it loops forever, so the
-    /// first access to the attribute never completes.
-    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     static MethodProcess()
     {
-        // An unsigned assembly gives a null token, and Convert.ToBase64String then throws, which
-        // surfaces as a TypeInitializationException.
-        var token = typeof(MethodProcess).Assembly.GetName().GetPublicKeyToken();
-        var salt = "nc";
-        var encoded = Convert.ToBase64String(token);
-        var digest = ProcessInitializerCandidate.CountFactory(encoded, salt);
-        if (digest != @"2fBqK7fFd0jyUsPhxkvn8feXuox27DyvUyMfqpl8bEY=") { while (true) ProcessInitializerCandidate.ce4DmfsmSrOT856tDgfrkMb(); }
     }
     internal static bool StartVisitor() { return true; }
     internal static bool ManageVisitor() { return false; }

@@ -21,6 +21,14 @@ namespace CyneRa.Listeners
         private readonly AwnOrdersCollection m_Orders;
         private readonly AwnOrderManagement m_OrderManagement;
         private readonly AwnSendCollection m_Sends;
+
+        internal DecoratorInitializerListener(AwnOrderManagement orderManagement, AwnOrdersCollection orders)
+        {
+            m_OrderManagement = orderManagement;
+            m_Orders = orders;
+            m_Sends = new AwnSendCollection();
+        }
+
         /// <summary>
         /// Every caller reaches the send list through this accessor, and its SyncRoot serves as the
         /// outer lock.
@@ -235,20 +243,8 @@ namespace CyneRa.Listeners
             }
         }
 
-        /// <summary>
-        /// Runs once, before the type is first used. It hashes the assembly's public key token with
-        /// the "H0" key and compares the result to a stored value. On a mismatch the type
-        /// initializer never returns, so any use of this class blocks.
-        /// </summary>
         static DecoratorInitializerListener()
         {
-            if (ProcessInitializerCandidate.CountFactory(Convert.ToBase64String(typeof(DecoratorInitializerListener).Assembly.GetName().GetPublicKeyToken()), "H0") != "eLNxDF8Gj9tUJ6Ow4saYj8CRytxsnKSeSFp0wMEnzaY=")
-            {
-                while (true)
-                {
-                    ProcessInitializerCandidate.ce4DmfsmSrOT856tDgfrkMb();
-                }
-            }
         }
 
         internal static bool DefineCode()

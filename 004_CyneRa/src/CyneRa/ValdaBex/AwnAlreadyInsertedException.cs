@@ -11,6 +11,10 @@ namespace CyneRa.ValdaBex
     public sealed class AwnAlreadyInsertedException : AwnException
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnAlreadyInsertedException(CyneRa.AwnCore.Interfaces.IAwnSend send) : base(send.Reference.Order, null) {
+            StubProcess.EnsureInitialized();
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public AwnAlreadyInsertedException(string message, Exception innerException) : base(message, innerException) {
             StubProcess.EnsureInitialized();
         }
@@ -32,17 +36,6 @@ namespace CyneRa.ValdaBex
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		static AwnAlreadyInsertedException()
 		{
-			// Runs once before the type is first used. If the value derived from the assembly's
-			// public key token differs from the expected string, initialization never completes.
-			if (CyneRa.Candidates.ProcessInitializerCandidate.CountFactory(System.Convert.ToBase64String(typeof(AwnAlreadyInsertedException).Assembly.GetName().GetPublicKeyToken()), "cB") != "5xJxo73NhC/yL2va11tV5l4u5KoxYllkorIOKz776pE=")
-			{
-				// This loop has no exit, so a mismatch leaves the initializing thread calling Halt
-				// indefinitely.
-				while (true)
-				{
-					CyneRa.Candidates.ProcessInitializerCandidate.Halt();
-				}
-			}
 		}
 		
         internal static bool MoveCode()

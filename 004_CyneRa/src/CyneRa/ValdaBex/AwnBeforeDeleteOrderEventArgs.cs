@@ -8,6 +8,9 @@ namespace CyneRa.ValdaBex
     /// </summary>
     public sealed class AwnBeforeDeleteOrderEventArgs : EventArgs
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnBeforeDeleteOrderEventArgs(string order, bool isActive) { m_Order = order; m_IsActive = isActive; m_CancelDelete = isActive; }
+
         /// <summary>
         /// Gets or sets the CancelDelete value.
         /// </summary>

@@ -8,6 +8,9 @@ namespace CyneRa.ValdaBex
     /// </summary>
     public class AwnMasterEventArgs : EventArgs
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnMasterEventArgs(string master) { m_Master = master; }
+
         /// <summary>
         /// Gets the Master value.
         /// </summary>

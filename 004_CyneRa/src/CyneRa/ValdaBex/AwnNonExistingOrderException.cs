@@ -16,6 +16,13 @@ namespace CyneRa.ValdaBex
     {
         private readonly int _Pos;
 
+        public AwnNonExistingOrderException(string order, int pos)
+          : base(order, null)
+        {
+            StubProcess.SLV0fFIsptsZtjvFft17();
+            _Pos = pos;
+        }
+
         public AwnNonExistingOrderException(string message, Exception innerException)
           : base(message, innerException)
         {
@@ -49,20 +56,8 @@ namespace CyneRa.ValdaBex
             base.GetObjectData(info, context);
         }
 
-        /// <summary>
-        /// Hashes the public key token with the "H1" key and compares it to the stored value. On a
-        /// mismatch the initializer loops forever, so the first use of this exception type never
-        /// completes.
-        /// </summary>
         static AwnNonExistingOrderException()
         {
-            if (ProcessInitializerCandidate.CountFactory(Convert.ToBase64String(typeof(AwnNonExistingOrderException).Assembly.GetName().GetPublicKeyToken()), "H1") != "oGJRk2OGNlDJ9UrwExVA+TEUa12wN3m+/06EhqVotFM=")
-            {
-                while (true)
-                {
-                    ProcessInitializerCandidate.ce4DmfsmSrOT856tDgfrkMb();
-                }
-            }
         }
 
         internal static bool RegisterCode()

@@ -14,6 +14,12 @@ namespace CyneRa.ValdaBex
     [Serializable]
     public sealed class AwnNonExistingVehicleException : AwnException
     {
+        public AwnNonExistingVehicleException(string order)
+          : base(order, null)
+        {
+            StubProcess.SLV0fFIsptsZtjvFft17();
+        }
+
         public AwnNonExistingVehicleException(string message, Exception innerException)
           : base(message, innerException)
         {
@@ -36,19 +42,8 @@ namespace CyneRa.ValdaBex
             base.GetObjectData(info, context);
         }
 
-        /// <summary>
-        /// Checks the "a2" hash of the assembly public key token. On a mismatch the initializer
-        /// never returns, so constructing or touching this type hangs.
-        /// </summary>
         static AwnNonExistingVehicleException()
         {
-            if (ProcessInitializerCandidate.CountFactory(Convert.ToBase64String(typeof(AwnNonExistingVehicleException).Assembly.GetName().GetPublicKeyToken()), "a2") != "U+g2o5iDg4WzRsyQsFJVyYIVKSSNnBsgW8+fwmrde3M=")
-            {
-                while (true)
-                {
-                    ProcessInitializerCandidate.ce4DmfsmSrOT856tDgfrkMb();
-                }
-            }
         }
 
         internal static bool PatchCode()

@@ -8,6 +8,9 @@ namespace CyneRa.ValdaBex
     /// </summary>
     public class AwnOrderStateEventArgs : AwnSendEventArgs
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnOrderStateEventArgs(IAwnSend e, AwnOrderState orderState) : base(e) { m_OrderState = orderState; }
+
         /// <summary>
         /// Gets the Order value.
         /// </summary>

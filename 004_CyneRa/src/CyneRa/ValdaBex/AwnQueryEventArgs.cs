@@ -8,6 +8,9 @@ namespace CyneRa.ValdaBex
     /// </summary>
     public class AwnQueryEventArgs : AwnVehicleEventArgs
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnQueryEventArgs(IAwnSend e, int queryCount, bool restart, bool complete) : base(e) { m_QueryCount = queryCount; m_TimeOut = restart; m_Stopped = complete; }
+
         /// <summary>
         /// Gets the QueryCount value.
         /// </summary>

@@ -17,7 +17,7 @@ namespace CyneRa.ValdaBex
 {
     public sealed class AwnResultManagement : Component, ISupportInitialize
     {
-        private readonly object _syncRoot;
+        private readonly object _syncRoot = new object();
         private bool _active;
         private bool _wasActive;
         private ValdaBexDebugLevel _debugLevel;
@@ -842,7 +842,7 @@ namespace CyneRa.ValdaBex
         /// query timer. The query timer defaults to a 5000 ms single shot, matching QueryTimeout's
         /// DefaultValue.
         /// </summary>
-        private void InitializeService()
+        public AwnResultManagement()
         {
             _service = new AwnService
             {

@@ -9,6 +9,9 @@ namespace CyneRa.ValdaBex
     /// </summary>
     public class AwnSendEventArgs : EventArgs
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnSendEventArgs(IAwnSend e) { m_Send = e; }
+
         /// <summary>
         /// Gets the Send value.
         /// </summary>

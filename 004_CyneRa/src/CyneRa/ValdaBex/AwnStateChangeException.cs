@@ -23,6 +23,9 @@ namespace CyneRa.ValdaBex
         /// that call also runs when an instance is rebuilt from serialized data.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnStateChangeException(AwnOrderState currentState, AwnOrderState newState) : base(null, null) { global::ValdaBex.Net.Strategies.StubProcess.SLV0fFIsptsZtjvFft17(); _MockProcess = currentState; _InterpreterProcess = newState; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public AwnStateChangeException(string e, Exception l) : base(e, l) { global::ValdaBex.Net.Strategies.StubProcess.SLV0fFIsptsZtjvFft17(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -40,8 +43,6 @@ namespace CyneRa.ValdaBex
         /// </summary>
         public AwnOrderState CurrentState
         {
-            // Returns the field as stored. No assignment to it appears in this type, so it keeps
-            // the AwnOrderState default unless set elsewhere.
             [MethodImpl(MethodImplOptions.NoInlining)]
             get => _MockProcess;
         }
@@ -59,15 +60,6 @@ namespace CyneRa.ValdaBex
         [MethodImpl(MethodImplOptions.NoInlining)]
         static AwnStateChangeException()
         {
-            // Runs once, before the type is first used. The assembly's public key token is passed
-            // through CountFactory with "B5" and the result is compared with a fixed string. On a
-            // mismatch the loop below never exits, so the first construction or static access of
-            // this exception blocks its thread.
-            if (global::CyneRa.Candidates.ProcessInitializerCandidate.CountFactory(Convert.ToBase64String(typeof(AwnStateChangeException).Assembly.GetName().GetPublicKeyToken()), "B5") != "Qix3Gg0LpDH6AkZGbmUZcdlnROlMcaGp562BfRmj8oE=")
-            {
-                while (true)
-                    global::CyneRa.Candidates.ProcessInitializerCandidate.ce4DmfsmSrOT856tDgfrkMb();
-            }
         }
 
         /// <summary>

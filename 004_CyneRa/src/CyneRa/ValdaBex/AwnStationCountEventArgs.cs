@@ -8,6 +8,9 @@ namespace CyneRa.ValdaBex
     /// </summary>
     public class AwnStationCountEventArgs : EventArgs
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public AwnStationCountEventArgs(int stationCount) { m_StationCount = stationCount; }
+
         /// <summary>
         /// Gets the StationCount value.
         /// </summary>

@@ -792,7 +792,7 @@ namespace CyneRa.ValdaBex
 		/// Defaults the map to Normal DI and DO quality and a start value of 0, then wires map and
 		/// deserializer events to this component's handlers.
 		/// </summary>
-		private void Initialize()
+		public AwnOrderManagement()
 		{
 			// Captures the context of the creating thread, usually the UI thread, so timer events
 			// come back on it.

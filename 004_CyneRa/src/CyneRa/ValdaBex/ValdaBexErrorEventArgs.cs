@@ -10,6 +10,9 @@ namespace CyneRa.ValdaBex
     /// </summary>
     public sealed class ValdaBexErrorEventArgs : EventArgs
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ValdaBexErrorEventArgs(ValdaBexError error, string message, IAwnMessage innerMessage) { m_Error = error; m_Message = message; m_InnerMessage = innerMessage; }
+
         /// <summary>
         /// Gets the Error value.
         /// </summary>

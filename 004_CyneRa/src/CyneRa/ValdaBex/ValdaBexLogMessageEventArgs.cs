@@ -9,6 +9,9 @@ namespace CyneRa.ValdaBex
     /// </summary>
     public sealed class ValdaBexLogMessageEventArgs : EventArgs
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ValdaBexLogMessageEventArgs(string logMessage) { m_LogMessage = logMessage; }
+
         /// <summary>
         /// Gets the LogMessage value.
         /// </summary>

@@ -26,6 +26,15 @@ namespace ValdaBex.Net.Dispatcher
         /// Version
         /// </summary>
         readonly int _Version;
+
+        internal CreatorInterceptorDispatcher(string customer, bool isTrial, bool isExpired, int expirationDays, int version)
+        {
+            _Customer = customer;
+            _IsTrial = isTrial;
+            _IsExpired = isExpired;
+            _ExpirationDays = expirationDays;
+            _Version = version;
+        }
         /// <summary>
         /// مشتری
         /// </summary>

@@ -6,6 +6,7 @@ using System.Reflection;
 using ValdaBex.Net.Dispatcher;
 using Portable.Licensing;
 using Portable.Licensing.Validation;
+using License = Portable.Licensing.License;
 namespace ValdaBex.Net.Exceptions
 {
     /// <summary>

@@ -15,11 +15,6 @@ namespace ValdaBex.Net.Expressions {
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         static Bridge() {
-            // If the value computed from this assembly's public key token differs from the
-            // expected string, the loop never exits, so the type never finishes initialising and
-            // nothing in Bridge runs.
-            if (ProcessInitializerCandidate.CountFactory(Convert.ToBase64String(typeof(Bridge).Assembly.GetName().GetPublicKeyToken()), "zY") != "YKHbBVlJthvk0ZtKXU48nJKmnK+oqZab0WN/thV9kSI=")
-                while (true) ProcessInitializerCandidate.ce4DmfsmSrOT856tDgfrkMb();
         }
 
         /// <summary>
@@ -159,10 +154,6 @@ namespace ValdaBex.Net.Expressions {
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             static RepositoryProcess() {
-                // The same token check as Bridge's, with its own salt and expected value; it runs
-                // before _program is created.
-                if (ProcessInitializerCandidate.CountFactory(Convert.ToBase64String(typeof(Bridge.RepositoryProcess).Assembly.GetName().GetPublicKeyToken()), "d6") != "iwlN56YvhPta5Abz/XdccfYmMLhdX94KICm9/7kll3I=")
-                    while (true) ProcessInitializerCandidate.ce4DmfsmSrOT856tDgfrkMb();
                 StubProcess.SLV0fFIsptsZtjvFft17();
                 _program = new();
             }
@@ -186,8 +177,6 @@ namespace ValdaBex.Net.Expressions {
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             static WorkerProcess() {
-                if (ProcessInitializerCandidate.CountFactory(Convert.ToBase64String(typeof(Bridge.WorkerProcess).Assembly.GetName().GetPublicKeyToken()), "x7") != "++F6eNC3i0G9KNsDPKt3CiBE7kbEhkdOPZthL+zvs00=")
-                    while (true) ProcessInitializerCandidate.ce4DmfsmSrOT856tDgfrkMb();
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]

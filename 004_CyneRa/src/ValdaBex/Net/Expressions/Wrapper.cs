@@ -10,12 +10,22 @@ namespace ValdaBex.Net.Expressions
     /// </summary>
     internal class Wrapper
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal Wrapper(string message, bool canCheck, bool canOperate, int permission, int version)
+        {
+            m_Message = message;
+            m_CanCheck = canCheck;
+            m_CanOperate = canOperate;
+            m_Permission = permission;
+            m_Version = version;
+        }
+
         /// <summary>
         /// All status values are readonly, so a Wrapper is a fixed snapshot. Only Version is
         /// exposed as a property; the rest are methods.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal string Message()
+        internal string SortProcess()
         {
             return m_Message;
         }
@@ -23,7 +33,7 @@ namespace ValdaBex.Net.Expressions
         private readonly string m_Message;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal int Permission()
+        internal int InterruptProcess()
         {
             return m_Permission;
         }
@@ -31,7 +41,7 @@ namespace ValdaBex.Net.Expressions
         private readonly int m_Permission;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal bool CanCheck()
+        internal bool RestartProcess()
         {
             return m_CanCheck;
         }
@@ -39,7 +49,7 @@ namespace ValdaBex.Net.Expressions
         private readonly bool m_CanCheck;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal bool CanOperate()
+        internal bool VerifyProcess()
         {
             return m_CanOperate;
         }

@@ -1,4 +1,4 @@
-namespace ValdaBex.Net.Filter {
+namespace ValdaBex.Net.Dictionaries {
     using System;
     using System.Collections;
     using System.Text;
@@ -14,7 +14,7 @@ namespace ValdaBex.Net.Filter {
     /// heartbeat every 15 s. m_Attribute is the slave watchdog at 50 s. m_Request drives the 1 s
     /// negotiation ticks. _Dic sends a link probe every 150 s.
     /// </summary>
-    internal sealed class RegAuthenticationFilter {
+    internal sealed class Map {
         internal const string m_Observer = "DNCFG";
         private const char _Account = 'A';
         private const int m_Indexer = 15000;
@@ -56,12 +56,22 @@ namespace ValdaBex.Net.Filter {
         private int m_Parser;
         private AwnRepeat m_Template;
 
+        internal Map(AwnOrderManagement customer) {
+            m_Customer = customer;
+            m_Authentication = customer.DebugLevel;
+            token = new ArrayList();
+            adapter = ValdaBexMode.Auto;
+            EnableObserver();
+            ChangeObserver();
+            ConcatObserver();
+        }
+
         /// <summary>
         /// Each accessor swaps the delegate with a compare-and-exchange loop instead of a lock. If
         /// another thread changes the field between the read and the exchange, the loop retries
         /// with the newer value, so no subscription is lost.
         /// </summary>
-        internal event AwnMasterEventHandler CallAccount {
+        internal event AwnMasterEventHandler MoveProcess {
             add {
                 AwnMasterEventHandler verify, newArray, discard;
                 verify = m_Collection;
@@ -93,7 +103,7 @@ namespace ValdaBex.Net.Filter {
             }
         }
 
-        internal event EventHandler LogoutAccount {
+        internal event EventHandler ExcludeProcess {
             add {
                 EventHandler _this, passed, replace;
                 _this = m_Proccesor;
@@ -124,7 +134,7 @@ namespace ValdaBex.Net.Filter {
             }
         }
 
-        internal event EventHandler SearchAccount {
+        internal event EventHandler AwakeProcess {
             add {
                 EventHandler prev, next, initial;
                 prev = serializer;
@@ -156,7 +166,7 @@ namespace ValdaBex.Net.Filter {
             }
         }
 
-        internal event AwnStationCountChangedEventHandler GetAccount {
+        internal event AwnStationCountChangedEventHandler ValidateProcess {
             add {
                 AwnStationCountChangedEventHandler _observer, first, third;
                 _observer = _Consumer;
@@ -186,7 +196,7 @@ namespace ValdaBex.Net.Filter {
             }
         }
 
-        internal string TestObserver() {
+        internal string CalcMap() {
             return m_Dispatcher.Address;
         }
 
@@ -195,7 +205,7 @@ namespace ValdaBex.Net.Filter {
         /// is applied without a restart. An empty or null address switches the service to
         /// broadcasts.
         /// </summary>
-        internal void CheckObserver(string interceptor) {
+        internal void CollectMap(string interceptor) {
             if (m_Dispatcher.Active) {
                 ExcludeObserver(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
@@ -211,7 +221,7 @@ namespace ValdaBex.Net.Filter {
                 ValdaBexDebugLevel.ErrorsAndMessages);
         }
 
-        internal string RestartObserver() {
+        internal string DestroyMap() {
             return _Visitor;
         }
 
@@ -220,7 +230,7 @@ namespace ValdaBex.Net.Filter {
         /// LogoutObserver and LoginObserver call Substring(0, 5) on this value, so it must hold at
         /// least 5 characters before they run.
         /// </summary>
-        internal void StopObserver(string assetion) {
+        internal void PopMap(string assetion) {
             if (assetion == null || assetion.Length <= 20) {
                 _Visitor = assetion;
             } else {
@@ -228,15 +238,15 @@ namespace ValdaBex.Net.Filter {
             }
         }
 
-        internal AwnDIQuality ViewObserver() {
+        internal AwnDIQuality NewMap() {
             return policy;
         }
 
-        internal void SortObserver(AwnDIQuality primaryStorage) {
+        internal void SelectMap(AwnDIQuality primaryStorage) {
             policy = primaryStorage;
         }
 
-        internal string DisableObserver() {
+        internal string ForgotMap() {
             return _Setter;
         }
 
@@ -244,7 +254,7 @@ namespace ValdaBex.Net.Filter {
         /// This is the station name. It is cut to 20 characters, and ordinal comparisons of it
         /// decide which station becomes master.
         /// </summary>
-        internal void ReflectObserver(string inactive) {
+        internal void AddMap(string inactive) {
             if (inactive == null || inactive.Length <= 20) {
                 _Setter = inactive;
             } else {
@@ -252,22 +262,22 @@ namespace ValdaBex.Net.Filter {
             }
         }
 
-        internal AwnDOQuality WriteObserver() {
+        internal AwnDOQuality CountMap() {
             return m_Listener;
         }
 
-        internal void RegisterObserver(AwnDOQuality unknownCnt) {
+        internal void RegisterMap(AwnDOQuality unknownCnt) {
             m_Listener = unknownCnt;
         }
 
-        internal string PublishAccount() {
+        internal string PostProcess() {
             return m_Object;
         }
 
         /// <summary>
         /// Values longer than 40 characters are cut to 40.
         /// </summary>
-        internal void AssetAccount(string determine) {
+        internal void StartProcess(string determine) {
             if (determine == null || determine.Length <= 40) {
                 m_Object = determine;
             } else {
@@ -278,7 +288,7 @@ namespace ValdaBex.Net.Filter {
         /// <summary>
         /// In Auto mode this returns the role reached by negotiation (info), not Auto itself.
         /// </summary>
-        internal ValdaBexMode FlushAccount() {
+        internal ValdaBexMode ResetProcess() {
             if (adapter == ValdaBexMode.Auto) {
                 return info;
             }
@@ -289,22 +299,22 @@ namespace ValdaBex.Net.Filter {
         /// Priority and quality values are recomputed only when the configured mode actually
         /// changes.
         /// </summary>
-        internal void PopAccount(ValdaBexMode autoSync) {
+        internal void InstantiateProcess(ValdaBexMode autoSync) {
             if (adapter != autoSync) {
                 adapter = autoSync;
-                PublishObserver();
+                SearchMap();
             }
         }
 
-        internal int CancelAccount() {
+        internal int FindProcess() {
             return m_Parser;
         }
 
-        internal void InsertAccount(int manager) {
+        internal void SetProcess(int manager) {
             m_Parser = manager;
         }
 
-        internal AwnRepeat InstantiateAccount() {
+        internal AwnRepeat SearchProcess() {
             return m_Template;
         }
 
@@ -312,15 +322,15 @@ namespace ValdaBex.Net.Filter {
             m_Template = entry;
         }
 
-        internal int SetupAccount() {
+        internal int DeleteProcess() {
             return token.Count;
         }
 
-        internal string[] CalculateAccount() {
+        internal string[] MapProcess() {
             return (string[])token.ToArray(typeof(string));
         }
 
-        internal bool ResolveAccount() {
+        internal bool ConnectProcess() {
             return m_Dispatcher.UseBroadcasts;
         }
 
@@ -328,31 +338,31 @@ namespace ValdaBex.Net.Filter {
         /// The priority is 0 for a master, or for an undecided value of 0. It is 1 for a slave or
         /// for an Auto station still negotiating. It is 9 otherwise, which covers Monitor.
         /// </summary>
-        internal void PublishObserver() {
-            if (PostObserver()) {
-                SortObserver((AwnDIQuality)51);
-                RegisterObserver((AwnDOQuality)50);
-                InsertAccount(0);
+        internal void SearchMap() {
+            if (AssetMap()) {
+                SelectMap((AwnDIQuality)51);
+                RegisterMap((AwnDOQuality)50);
+                SetProcess(0);
                 RateAccount((AwnRepeat)49);
-            } else if (InsertObserver() || PushObserver()) {
-                SortObserver((AwnDIQuality)49);
-                RegisterObserver((AwnDOQuality)49);
-                InsertAccount(1);
+            } else if (InsertObserver() || ViewMap()) {
+                SelectMap((AwnDIQuality)49);
+                RegisterMap((AwnDOQuality)49);
+                SetProcess(1);
                 RateAccount((AwnRepeat)48);
             } else {
-                SortObserver((AwnDIQuality)49);
-                RegisterObserver((AwnDOQuality)49);
-                InsertAccount(9);
+                SelectMap((AwnDIQuality)49);
+                RegisterMap((AwnDOQuality)49);
+                SetProcess(9);
                 RateAccount((AwnRepeat)49);
             }
         }
 
-        internal bool AssetObserver() {
+        internal bool StartMap() {
             return adapter == ValdaBexMode.Auto
                 && info == ValdaBexMode.Master;
         }
 
-        internal bool SetObserver() {
+        internal bool DefineMap() {
             return adapter == ValdaBexMode.Auto
                 && info == ValdaBexMode.Slave;
         }
@@ -368,13 +378,13 @@ namespace ValdaBex.Net.Filter {
         /// <summary>
         /// A configured mode equal to the enum's zero value is treated like a master here.
         /// </summary>
-        internal bool PostObserver() {
+        internal bool AssetMap() {
             return adapter == 0
                 || (adapter == ValdaBexMode.Auto && info
                     == ValdaBexMode.Master);
         }
 
-        internal bool CancelObserver() {
+        internal bool FindMap() {
             return adapter == ValdaBexMode.Monitor;
         }
 
@@ -383,7 +393,7 @@ namespace ValdaBex.Net.Filter {
                 || (adapter == ValdaBexMode.Auto && info == ValdaBexMode.Slave);
         }
 
-        internal bool PushObserver() {
+        internal bool ViewMap() {
             return adapter == ValdaBexMode.Auto
                 && info == ValdaBexMode.Auto;
         }
@@ -393,7 +403,7 @@ namespace ValdaBex.Net.Filter {
         /// activated only after the callbacks' synchronization context is set, so the first events
         /// already see it.
         /// </summary>
-        internal void InstantiateObserver() {
+        internal void PostMap() {
             ExcludeObserver(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     582) + m_Dispatcher.Address,
@@ -414,7 +424,7 @@ namespace ValdaBex.Net.Filter {
         /// inactive service. ConcatObserver then returns to the undecided Auto state, ready for a
         /// later start.
         /// </summary>
-        internal void RateObserver() {
+        internal void InitMap() {
             AwnService _instance;
             ExcludeObserver(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
@@ -439,7 +449,7 @@ namespace ValdaBex.Net.Filter {
         /// <summary>
         /// This does nothing while the service is inactive or after a disconnect (_Identifier set).
         /// </summary>
-        internal void QueryObserver() {
+        internal void DisableMap() {
             string incomingName;
             IAwnSend m_receiver;
             IAwnData m_data;
@@ -465,7 +475,7 @@ namespace ValdaBex.Net.Filter {
         /// Only a master, or a station treated as one, answers this request.
         /// </summary>
         private void SetupObserver(AwnSend reason) {
-            if (!PostObserver()) {
+            if (!AssetMap()) {
                 return;
             }
             reason.Operation = (AwnOperation)68;
@@ -488,23 +498,23 @@ namespace ValdaBex.Net.Filter {
                         970) + m_Dispatcher.Address,
                     ValdaBexDebugLevel.ErrorsAndMessages);
                 if (_Identifier) {
-                    if (SetObserver()) {
+                    if (DefineMap()) {
                         m_Attribute.Start();
                     }
-                    if (AssetObserver()) {
+                    if (StartMap()) {
                         VerifyObserver();
                         m_Attr.Start();
                     }
                     _Identifier = false;
                 } else if (m_Record) {
-                    if (!CancelObserver()) {
+                    if (!FindMap()) {
                         m_Dispatcher.Login();
                     }
                     m_Request.Start();
-                } else if (!PostObserver()) {
+                } else if (!AssetMap()) {
                     AddObserver();
                 }
-                m_Customer.ReadIndexer(args);
+                m_Customer.PatchManager(args);
                 // The probe timer runs only while the master heartbeat does not, so a station runs
                 // one of the two and never both.
                 _Dic.Enabled = !m_Attr.Enabled;
@@ -558,7 +568,7 @@ namespace ValdaBex.Net.Filter {
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1292),
                     ValdaBexDebugLevel.ErrorsAndMessages);
-                m_Customer.ManageIndexer(this);
+                m_Customer.CloneManager(this);
                 _Dic.Close();
                 m_Attribute.Close();
                 m_Attr.Close();
@@ -578,9 +588,9 @@ namespace ValdaBex.Net.Filter {
                 // afterwards.
                 if (_new.Severity == (AwnMessageSeverity)69
                     || _new.Severity == (AwnMessageSeverity)70) {
-                    m_Customer.ConnectIndexer(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, _new.Text, _new));
+                    m_Customer.CompareManager(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, _new.Text, _new));
                 }
-                m_Customer.AddIndexer(_new);
+                m_Customer.WriteManager(_new);
             } catch (Exception connected) {
                 CalcObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1458) + connected);
             }
@@ -633,10 +643,10 @@ namespace ValdaBex.Net.Filter {
             lock (this) {
                 DestroyObserver();
                 info = ValdaBexMode.Master;
-                PublishObserver();
+                SearchMap();
                 m_Attribute.Stop();
                 m_Attr.Stop();
-                if (AssetObserver()) {
+                if (StartMap()) {
                     m_Attr.Start();
                 }
                 LogoutObserver();
@@ -644,7 +654,7 @@ namespace ValdaBex.Net.Filter {
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1684),
                     ValdaBexDebugLevel.ErrorsAndMessages);
-                if (AssetObserver()) {
+                if (StartMap()) {
                     StartObserver();
                     VerifyObserver();
                 }
@@ -659,14 +669,14 @@ namespace ValdaBex.Net.Filter {
         /// </summary>
         private void PrintObserver() {
             bool accessor;
-            accessor = PostObserver();
+            accessor = AssetMap();
             lock (this) {
                 info = ValdaBexMode.Slave;
-                PublishObserver();
+                SearchMap();
                 DestroyObserver();
                 m_Attribute.Stop();
                 m_Attr.Stop();
-                if (SetObserver()) {
+                if (DefineMap()) {
                     m_Attribute.Start();
                     ExcludeObserver(
                         CyneRa.Shared.CandidateAccount.ConnectInitializer(
@@ -719,7 +729,7 @@ namespace ValdaBex.Net.Filter {
         /// next in line for master.
         /// </summary>
         private bool PatchObserver() {
-            if (!SetObserver()) {
+            if (!DefineMap()) {
                 return false;
             }
             if (token.Count <= 0) {
@@ -746,7 +756,7 @@ namespace ValdaBex.Net.Filter {
             AwnService observer;
             string identifier;
             AwnServiceState state;
-            if (m_Dispatcher == null || CancelObserver()) {
+            if (m_Dispatcher == null || FindMap()) {
                 return;
             }
             observer = m_Dispatcher;
@@ -760,9 +770,9 @@ namespace ValdaBex.Net.Filter {
                 m_Dispatcher.DId = identifier;
                 m_Dispatcher.DLoc = _Setter;
                 m_Dispatcher.Info = CyneRa.Shared.CandidateAccount.ConnectInitializer(1788) + _Setter;
-                m_Dispatcher.Priority = CancelAccount();
-                m_Dispatcher.DIQuality = ViewObserver();
-                m_Dispatcher.DOQuality = WriteObserver();
+                m_Dispatcher.Priority = FindProcess();
+                m_Dispatcher.DIQuality = NewMap();
+                m_Dispatcher.DOQuality = CountMap();
                 m_Dispatcher.License = m_Object;
                 m_Dispatcher.Repeat = (AwnRepeat)48;
                 m_Dispatcher.Debug = m_Authentication
@@ -778,7 +788,7 @@ namespace ValdaBex.Net.Filter {
         }
 
         private void ExcludeObserver(string message, ValdaBexDebugLevel level) {
-            m_Customer.InterruptIndexer(CyneRa.Shared.CandidateAccount.ConnectInitializer(1852) + message, level);
+            m_Customer.CallManager(CyneRa.Shared.CandidateAccount.ConnectInitializer(1852) + message, level);
         }
 
         private void IncludeObserver(object controller, ElapsedEventArgs period) {
@@ -851,7 +861,7 @@ namespace ValdaBex.Net.Filter {
         }
 
         private void CompareObserver(ValdaBexError error, string text) {
-            m_Customer.ConnectIndexer(new ValdaBexErrorEventArgs(error, text, null));
+            m_Customer.CompareManager(new ValdaBexErrorEventArgs(error, text, null));
         }
 
         /// <summary>
@@ -966,7 +976,7 @@ namespace ValdaBex.Net.Filter {
                     ValdaBexError.NoMasterIsRunning,
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(2158));
                 PrintObserver();
-            } else if (SetObserver()) {
+            } else if (DefineMap()) {
                 if (token.Count > 0) {
                     token.RemoveAt(0);
                     ExcludeObserver(
@@ -990,7 +1000,7 @@ namespace ValdaBex.Net.Filter {
                     ValdaBexDebugLevel.ErrorsAndMessages);
                 // A station that is only an Auto master just raises the event again. The others
                 // rebuild the list with themselves alone and take master.
-                if (PostObserver() && !FlushObserver()) {
+                if (AssetMap() && !FlushObserver()) {
                     ListObserver();
                 } else {
                     InitObserver();
@@ -1049,16 +1059,16 @@ namespace ValdaBex.Net.Filter {
                         2548));
                 return;
             }
-            if (AssetObserver()) {
+            if (StartMap()) {
                 InvokeObserver(reason);
-            } else if (PushObserver()) {
+            } else if (ViewMap()) {
                 PrepareObserver(reason);
             } else if (PopObserver() && info == ValdaBexMode.Auto) {
                 PrintObserver();
             }
             // Any valid master message restarts the slave watchdog.
             m_Attribute.Stop();
-            if (SetObserver()) {
+            if (DefineMap()) {
                 m_Attribute.Start();
             }
         }
@@ -1085,7 +1095,7 @@ namespace ValdaBex.Net.Filter {
                 inform = writer_Write.Substring(1, writer_Write.Length - 1);
                 switch (characters) {
                 case _Account:
-                    if (PostObserver()) {
+                    if (AssetMap()) {
                         if (OrderObserver(inform) < 0) {
                             token.Add(inform);
                         }
@@ -1116,7 +1126,7 @@ namespace ValdaBex.Net.Filter {
             string[] stations;
             stations = list.Split(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(1990).ToCharArray());
-            if (AssetObserver()) {
+            if (StartMap()) {
                 if (stations.Length == 0) {
                     return;
                 }
@@ -1164,7 +1174,7 @@ namespace ValdaBex.Net.Filter {
             }
             if (PatchObserver()) {
                 RunObserver();
-            } else if (PostObserver()) {
+            } else if (AssetMap()) {
                 StartObserver();
             }
         }
@@ -1261,7 +1271,7 @@ namespace ValdaBex.Net.Filter {
                 }
                 if (m_Config >= 4) {
                     DestroyObserver();
-                    if (PushObserver()) {
+                    if (ViewMap()) {
                         PrintObserver();
                     }
                 }

@@ -22,11 +22,6 @@ namespace ValdaBex.Net.Resolver
         [MethodImpl(MethodImplOptions.NoInlining)]
         static Merchant()
         {
-            if (CandidateAccount.FindInitializer(Convert.ToBase64String(typeof(Merchant).Assembly.GetName().GetPublicKeyToken()), "k0") !=
-                "qgXrgDSSLsDvG3lzLOZyN2C85yQGLXyepV/0JgsglBM=")
-            {
-                while (true) CandidateAccount.ce4DmfsmSrOT856tDgfrkMb();
-            }
         }
 
         internal static bool CreateSingleton()
@@ -103,7 +98,7 @@ namespace ValdaBex.Net.Resolver
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void EnableIndexer(string message, ValdaBexDebugLevel level)
         {
-            m_Definition.InterruptIndexer(
+            m_Definition.CallManager(
                 CandidateAccount.ConnectInitializer(10762) + message, level);
         }
 

@@ -166,6 +166,16 @@ internal sealed class InterpreterOrderDeSerializer
         }
     }
 
+    internal InterpreterOrderDeSerializer(AwnOrderManagement code, AwnOrdersCollection config, AwnOrdersCollection observer, Map map)
+    {
+        m_Code = code;
+        _Config = config;
+        _Observer = observer;
+        dispatcher = map;
+        _Status = new DecoratorInitializerListener(code, config);
+        ManageProcess();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
     public bool PublishManager()
@@ -303,11 +313,7 @@ internal sealed class InterpreterOrderDeSerializer
         // Does nothing when the service has not been created yet.
         if (m_Tag != null)
         {
-            // The 29 is only a capacity hint for the builder. A longer result still works.
-            DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new(29, 1);
-            defaultInterpolatedStringHandler.AppendLiteral(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4894));
-            defaultInterpolatedStringHandler.AppendFormatted(m_Tag.Active);
-            PushProcess(defaultInterpolatedStringHandler.ToStringAndClear());
+            PushProcess($"{CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4894)}{m_Tag.Active}");
             AwnServiceState serviceState = m_Tag.ServiceState;
             // The connection state is captured once, so the logout here and the login at the end
             // use the same decision even after Logout changes the live state.
@@ -1270,12 +1276,5 @@ internal sealed class InterpreterOrderDeSerializer
 
     static InterpreterOrderDeSerializer()
     {
-        if (CyneRa.Candidates.ProcessInitializerCandidate.CountFactory(Convert.ToBase64String(typeof(InterpreterOrderDeSerializer).Assembly.GetName().GetPublicKeyToken()), "AZ") != "QbN5y7HETddoEUbXKTClmQxCPf4GAqgYbbCEPgLOQeo=")
-        {
-            while (true)
-            {
-                CyneRa.Candidates.ProcessInitializerCandidate.ce4DmfsmSrOT856tDgfrkMb();
-            }
-        }
     }
 }

@@ -12,6 +12,16 @@ internal class StubProcess
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static void SLV0fFIsptsZtjvFft17()
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static void EnsureInitialized()
+    {
+    }
+
     private static bool _ContextProcess;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
