@@ -60,7 +60,6 @@ namespace CyneRa.AwnCore
         AsaResult,
         AsaError,
         AsaStop,
-        Result,
         Renew,
         Flush,
         Entity,
@@ -74,7 +73,10 @@ namespace CyneRa.AwnCore
         View = Update,
         Create = Query,
         Rule = Add,
-        Exit = Flush
+        Exit = Flush,
+        // AwnOrderClient counts a Result item and ends its query on it, as the order service
+        // marks the last send of its answer Exit (its twin: Flush): the two ends of one exchange.
+        Result = Flush
     }
 
     public enum AwnOrderState
