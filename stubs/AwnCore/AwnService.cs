@@ -149,10 +149,16 @@ namespace CyneRa.AwnCore
 
         /// <summary>Answers with the stored sends of that reference kind whose reference value is
         /// value (empty: all), whose position is position (-5: any) and that were stamped at or
-        /// before the date (a Void date: any).</summary>
+        /// before the date (a Void date: any). A query without a reference kind is refused with an
+        /// Error message.</summary>
         public void DoSimpleQuery(AwnReferenceId referenceId, string value, AwnDateTime date, int position)
         {
             CheckActive();
+            if (referenceId == AwnReferenceId.None)
+            {
+                PostMessage(new AwnMessage(2, AwnMessageSeverity.Error, "A query needs a reference kind"));
+                return;
+            }
             foreach (AwnSend m in AwnNetworkManager.Query(referenceId, value ?? string.Empty, date, position))
                 Deliver(m);
         }

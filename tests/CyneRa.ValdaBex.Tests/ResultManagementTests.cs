@@ -175,8 +175,7 @@ namespace CyneRa.ValdaBex.Tests
         [Fact]
         public void Active_RaisesEachResult_AndADisconnectEndsTheQuery()
         {
-            // The stand-in can send no message of severity Error; a DId already logged in gives a
-            // Warning, which is passed on through MessageWaitingEvent only.
+            // A DId already logged in gives a Warning, which is passed on through MessageWaitingEvent only.
             AwnService store = Store("ACTIVE41");
             AwnResultManagement m = Create("ACTIVE41");
             IAwnMessage message = null;
@@ -200,6 +199,15 @@ namespace CyneRa.ValdaBex.Tests
             AwnFileEventArgs result = Take(results);
             Assert.Equal(2, result.Send.Pos);
             Assert.Equal("result2", result.File.FileName);
+
+            // A query the network manager refuses gives an Error: ErrorEvent, then MessageWaitingEvent.
+            messaged.Reset();
+            m.StartQuery(null, null, AwnReferenceId.None, Unique(), new AwnDateTime(), -5);
+            Assert.True(messaged.Wait(Wait));
+            Assert.Equal(AwnMessageSeverity.Error, message.Severity);
+            Assert.Equal(ValdaBexError.NetmanMessage, error?.Error);
+            m.StopQuery();
+            Assert.True(Take(finished).Stopped);
 
             // Sent at once on the running connection; switching off ends it.
             m.StartQuery(null, null, Ticket, Unique(), new AwnDateTime(), -5);
