@@ -224,13 +224,6 @@ namespace CyneRa.AwnClient.Tests
             }
         }
 
-        private static void Mirrors(AwnHistoryClient c, HistoryListViewModel vm)
-        {
-            Assert.Equal(c.ResultList.Count, vm.Count);
-            for (int i = 0; i < vm.Count; i++)
-                Assert.Same(c.ResultList[i], vm[i].Item);
-        }
-
         [Fact]
         public void HistoryListViewModel_MirrorsTheResultList()
         {
@@ -245,15 +238,15 @@ namespace CyneRa.AwnClient.Tests
 
                 // S's answer adds the results, R's answer replaces them.
                 Query(net, c, ended);
-                Mirrors(c, vm);
+                ViewModelTests.Mirrors(c.ResultList, vm);
                 Assert.Equal("L" + net.Id, vm[0].OwnLocation);
                 Assert.Equal(new[] { NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Replace }, actions.ToArray());
 
                 c.SortKey = c.SortKey;
                 Assert.Equal("Z", vm[0].Order);
-                Mirrors(c, vm);
+                ViewModelTests.Mirrors(c.ResultList, vm);
                 c.DeleteResult(1, false);
-                Mirrors(c, vm);
+                ViewModelTests.Mirrors(c.ResultList, vm);
                 c.ClearList();
                 Assert.Empty(vm);
                 Assert.Equal(5, actions.Count);

@@ -11,11 +11,11 @@ namespace CyneRa.AwnClient.Tests
 {
     public class ViewModelTests
     {
-        private static void Mirrors(AwnOrderClient c, OrderListViewModel vm)
+        internal static void Mirrors(IList<IAwnSend> list, IList<AwnSendContainer> vm)
         {
-            Assert.Equal(c.OrderList.Count, vm.Count);
+            Assert.Equal(list.Count, vm.Count);
             for (int i = 0; i < vm.Count; i++)
-                Assert.Same(c.OrderList[i], vm[i].Item);
+                Assert.Same(list[i], vm[i].Item);
         }
 
         [Fact]
@@ -38,7 +38,7 @@ namespace CyneRa.AwnClient.Tests
                 net.Context.RunUntil(() => vm.Count == 2);
                 net.Context.Drain();
 
-                Mirrors(c, vm);
+                Mirrors(c.OrderList, vm);
                 Assert.Equal(new[] { true, false }, vm.Select(x => x.HasVehicle));
                 Assert.All(vm, x => Assert.True(x.MatchingOrder));
                 c.SelectedOrderIndex = 1;
@@ -53,16 +53,16 @@ namespace CyneRa.AwnClient.Tests
 
                 c.SortKey = AwnCollectionSortKey.ByOrder;
                 c.SortKey = AwnCollectionSortKey.ByOrder;
-                Mirrors(c, vm);
+                Mirrors(c.OrderList, vm);
                 Assert.Equal("B", vm[0].Order);
 
                 // A handed to another station leaves the station's list.
                 peer.Service.Send(net.Order("A", AwnOrderState.Created, "FOREIGN"));
                 net.Context.RunUntil(() => vm.Count == 1);
-                Mirrors(c, vm);
+                Mirrors(c.OrderList, vm);
 
                 c.ShowAllOrders = true;
-                Mirrors(c, vm);
+                Mirrors(c.OrderList, vm);
                 Assert.Equal(new[] { "F", "B", "A" }, vm.Select(x => x.Order));
                 Assert.Equal(new[] { false, true, false }, vm.Select(x => x.MatchingOrder));
                 Assert.Equal("B", vm.Single(x => x.Selected).Order);
