@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace CyneRa.AwnCore
 {
-    public class AwnDateTime : IComparable
+    public class AwnDateTime
     {
         public AwnDateTime() : this(AwnDateTimeType.Now) { }
 
@@ -24,21 +24,6 @@ namespace CyneRa.AwnCore
         public AwnDateTimeType Type { get; set; }
 
         public DateTime Time { get; set; }
-
-        public int CompareTo(object obj)
-        {
-            return Time.CompareTo(obj is AwnDateTime d ? d.Time : (DateTime)obj);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is AwnDateTime d && d.Time == Time;
-        }
-
-        public override int GetHashCode()
-        {
-            return Time.GetHashCode();
-        }
 
         public override string ToString()
         {
