@@ -16,7 +16,7 @@ namespace OrderService
         {
             using (AwnOrderManagement orders = new AwnOrderManagement { DId = "ORDERS", DLoc = "SERVICE", SaveDirectory = Path.Combine(Path.GetTempPath(), "OrderService") })
             using (AwnResultManagement results = new AwnResultManagement { DId = "RESULTS" })
-            using (AwnService storage = new AwnService { DId = "STORAGE", DLoc = "STORAGE" })
+            using (AwnService storage = new AwnService { DId = "RESULTS", DLoc = "STORAGE" })
             {
                 // Activation reads the product licence; none is shipped, so both refuse.
                 TryActivate("AwnOrderManagement", () => orders.Active = true);
@@ -25,7 +25,8 @@ namespace OrderService
                 // management opens its own connection for a query.
                 results.Active = false;
 
-                // A second service of the stand-in stores two results of one ticket and its end.
+                // A second service of the stand-in stores two results of one ticket and its end under
+                // RESULTS: the network manager answers a query with what is stored under its DId.
                 storage.Active = true;
                 Store(storage, 1, AwnOperation.AsaResult);
                 Store(storage, 2, AwnOperation.AsaResult);

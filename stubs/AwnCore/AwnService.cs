@@ -2,6 +2,16 @@
 // to the network manager. The network manager is a server that cannot be had here, so all
 // AwnService objects of one process share one plain in-process network-manager stand-in
 // (AwnNetworkManager below). Address is only stored: nothing opens a socket.
+// What its callers show about the network manager, and so the rules it keeps:
+// - a simple query is answered only with sends stored under the asking service's DId (a service
+//   asks for the data of the DId it is logged in under);
+// - a send to a destination (a service's query answer) is delivered, not stored;
+// - an AsaResult with empty data (AwnHistoryClient.DeleteResult on the server) removes the
+//   stored send;
+// - an Order or Vehicle query is answered as the order service answers one (View for each send,
+//   Exit for the last, its Cancel answer when nothing matches); result queries keep the stored
+//   operations;
+// - Active = true logs in before ConnectEvent is raised.
 // Further members that the order services call may stand in AwnService.Management.cs.
 using System;
 using System.Collections.Generic;
@@ -72,9 +82,9 @@ namespace CyneRa.AwnCore
                 {
                     active = true;
                     AwnNetworkManager.Connect(this);
-                    Raise(() => ConnectEvent);
                     if (LoginOnActive)
                         Login();
+                    Raise(() => ConnectEvent);
                     List<IAwnSend> pending;
                     lock (sync)
                     {
@@ -123,7 +133,8 @@ namespace CyneRa.AwnCore
         }
 
         /// <summary>With toDestination the send goes only to the connected services whose DLoc is the
-        /// send's header DLoc, which the sender keeps; otherwise to every other connected service.</summary>
+        /// send's header DLoc, which the sender keeps, and is not stored; otherwise to every other
+        /// connected service.</summary>
         public void Send(IAwnSend send, bool toDestination)
         {
             CheckActive();
@@ -147,9 +158,11 @@ namespace CyneRa.AwnCore
                 delayed.Add(AwnFactory.CreateAwnSend(send));
         }
 
-        /// <summary>Answers with the stored sends of that reference kind whose reference value is
-        /// value (empty: all), whose position is position (-5: any) and that were stamped at or
-        /// before the date (a Void date: any). A query without a reference kind is refused with an
+        /// <summary>Answers with the sends stored under this service's DId of that reference kind
+        /// whose reference value is value (empty: all), whose position is position (-5: any) and
+        /// that were stamped at or before the date (a Void date: any). An Order or Vehicle answer is
+        /// marked as the order service marks its own: View, Exit for the last, or a Cancel send for
+        /// the query when nothing matches. A query without a reference kind is refused with an
         /// Error message.</summary>
         public void DoSimpleQuery(AwnReferenceId referenceId, string value, AwnDateTime date, int position)
         {
@@ -159,7 +172,14 @@ namespace CyneRa.AwnCore
                 PostMessage(new AwnMessage(2, AwnMessageSeverity.Error, "A query needs a reference kind"));
                 return;
             }
-            foreach (AwnSend m in AwnNetworkManager.Query(referenceId, value ?? string.Empty, date, position))
+            List<AwnSend> answer = AwnNetworkManager.Query(DId, referenceId, value ?? string.Empty, date, position);
+            bool orders = referenceId == AwnReferenceId.Order || referenceId == AwnReferenceId.Vehicle;
+            if (orders && answer.Count == 0)
+                answer.Add(new AwnSend { Reference = new AwnReference { Id = referenceId, Reference = value ?? string.Empty }, Pos = position, Operation = AwnOperation.Cancel });
+            else if (orders)
+                for (int i = 0; i < answer.Count; i++)
+                    answer[i].Operation = i == answer.Count - 1 ? AwnOperation.Exit : AwnOperation.View;
+            foreach (AwnSend m in answer)
                 Deliver(m);
         }
 
@@ -314,9 +334,11 @@ namespace CyneRa.AwnCore
             lock (sync)
             {
                 int i = stored.IndexOf(m);
-                if (i >= 0)
+                if (m.Operation == AwnOperation.AsaResult && m.Data is AwnData d && d.Text.Length == 0)
+                    stored.Remove(m);
+                else if (!toDestination && i >= 0)
                     stored[i] = m;
-                else
+                else if (!toDestination)
                     stored.Add(m);
                 receivers = connected.FindAll(s => s != sender && (!toDestination || s.DLoc == m.Header.DLoc));
             }
@@ -324,13 +346,15 @@ namespace CyneRa.AwnCore
                 s.Deliver(m);
         }
 
-        internal static List<AwnSend> Query(AwnReferenceId referenceId, string value, AwnDateTime date, int position)
+        /// <summary>Copies of the matching sends stored under the DId.</summary>
+        internal static List<AwnSend> Query(string dId, AwnReferenceId referenceId, string value, AwnDateTime date, int position)
         {
             lock (sync)
-                return stored.FindAll(m => m.Reference.Id == referenceId
+                return stored.FindAll(m => m.Header.DId == dId && m.Reference.Id == referenceId
                     && (value.Length == 0 || m.Reference.Reference == value)
                     && (position == -5 || m.Pos == position)
-                    && (date == null || date.Type == AwnDateTimeType.Void || m.Header.Time.Time <= date.Time));
+                    && (date == null || date.Type == AwnDateTimeType.Void || m.Header.Time.Time <= date.Time))
+                    .ConvertAll(m => (AwnSend)AwnFactory.CreateAwnSend(m));
         }
     }
 }

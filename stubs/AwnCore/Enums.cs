@@ -66,12 +66,13 @@ namespace CyneRa.AwnCore
         // InterpreterOrderDeSerializer and its twin WriterIndexerTask (the same order-state handler
         // under other names) use these names at the same places: Cancel where the twin has Delete
         // (delete an order, a vehicle, empty query answer), View where it has Update (stored and
-        // answered sends), Create where it has Query (the query operation), Rule where it has Add
-        // (a repeat insert throws AwnAlreadyInsertedException), Exit where it has Flush (last
-        // send of a query answer).
+        // answered sends), Rule where it has Add (a repeat insert throws
+        // AwnAlreadyInsertedException), Exit where it has Flush (last send of a query answer).
+        // Create, the service's query operation, has a value of its own: AwnOrderClient sends
+        // StartOrder and UpdateOrder with Query, which must reach the state rules (RateProcess).
+        Create,
         Cancel = Delete,
         View = Update,
-        Create = Query,
         Rule = Add,
         Exit = Flush,
         // AwnOrderClient counts a Result item and ends its query on it, as the order service
@@ -101,7 +102,8 @@ namespace CyneRa.AwnCore
         // The twin WriterIndexerTask names the same places NewOrder, Cancelled, Started, Finished,
         // NewVehicle; DecoratorInitializerListener skips Completed where its twin Merchant skips Done.
         New,
-        // AwnOrderClient selects only Created orders and starts only New ones: one state.
+        // AwnOrderClient selects Created, ReadyForPickup or Accepted orders and starts New,
+        // Interrupted or Unfinished ones: position by position one state.
         Created = New,
         Undefined = New,
         NewOrder = New,
@@ -111,6 +113,8 @@ namespace CyneRa.AwnCore
         Error = Unfinished,
         Confirmed = Unfinished,
         Cancelled = Unfinished,
+        // See Created: selected as Accepted, started as Unfinished.
+        Accepted = Unfinished,
         Active,
         Activated = Active,
         Processed = Active,
@@ -127,6 +131,8 @@ namespace CyneRa.AwnCore
         Interrupted,
         Complete = Interrupted,
         NewVehicle = Interrupted,
+        // See Created: selected as ReadyForPickup, started as Interrupted.
+        ReadyForPickup = Interrupted,
         Abort,
         // AbortOrder passes Abort, which AwnOrderClient handles (TerminatingEvent) as Print.
         Print = Abort,
@@ -134,8 +140,6 @@ namespace CyneRa.AwnCore
         Delete = Abort,
         Updated,
         Free,
-        Accepted,
-        ReadyForPickup,
         Paused,
         Completed,
         Done = Completed

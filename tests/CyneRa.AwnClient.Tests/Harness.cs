@@ -4,12 +4,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Reflection;
 using System.Threading;
 using CyneRa.AwnClient;
 using CyneRa.AwnClient.Interface;
 using CyneRa.AwnCollection;
 using CyneRa.AwnCore;
 using CyneRa.AwnCore.Interfaces;
+using CyneRa.ValdaBex;
+using ValdaBex.Net.Expressions;
 
 // One network-manager stand-in serves the whole process, and a connected client takes every send
 // that any test makes (an order list finds entries by order number alone): the classes run one
@@ -118,6 +121,19 @@ namespace CyneRa.AwnClient.Tests
             };
             owned.Add(c);
             return c;
+        }
+
+        /// <summary>The order service under OrderDId, started behind its licence check.</summary>
+        public AwnOrderManagement OrderService()
+        {
+            AwnOrderManagement m = new AwnOrderManagement { SynchronizationContext = null, DId = OrderDId, DLoc = "M" + Id, Mode = ValdaBexMode.Master, SaveDirectory = Dir };
+            owned.Add(m);
+            typeof(AwnOrderManagement).GetField("licenseWrapper", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(m, new Wrapper("customer", true, false, 0, 1));
+            m.BeginInit();
+            m.Active = true;
+            m.EndInit();
+            return m;
         }
 
         public static void Start(AwnOrderClient c)

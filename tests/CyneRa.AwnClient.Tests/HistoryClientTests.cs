@@ -39,12 +39,12 @@ namespace CyneRa.AwnClient.Tests
             };
         }
 
-        /// <summary>The result service R (a station logged in under R's DId) stores its results
+        /// <summary>A result station (R or S, logged in under that service's DId) stores its results
         /// (AsaStop, one after the other in time) and then the AsaResult "Z" that ends an answer.
-        /// The network manager answers every service's query from these.</summary>
-        private static Peer Results(Net net, params string[] orders)
+        /// The network manager answers that service's query from these.</summary>
+        private static Peer Results(Net net, string station, params string[] orders)
         {
-            Peer r = net.Peer("R" + net.Id);
+            Peer r = net.Peer(station + net.Id);
             foreach (string no in orders)
             {
                 r.Service.Send(Result(net, no, AwnOperation.AsaStop));
@@ -99,7 +99,8 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                Results(net, "2", "1");
+                Results(net, "S", "2", "1");
+                Results(net, "R", "3");
                 var ended = new List<int>();
                 var running = new List<int>();
                 var messages = new List<IAwnMessage>();
@@ -111,18 +112,18 @@ namespace CyneRa.AwnClient.Tests
                 c.ConnectEvent += (s, e) => connects++;
                 Net.Start(c);
 
-                // S, then R (the order rule is not a result service): two results each, then "Z".
+                // S, then R (the order rule is not a result service): each its own results, then "Z".
                 Query(net, c, ended);
-                Assert.Equal(new[] { 1, 2, 3, 4 }, running);
-                Assert.Equal(new[] { 4 }, ended);
+                Assert.Equal(new[] { 1, 2, 3 }, running);
+                Assert.Equal(new[] { 3 }, ended);
                 Assert.Equal(2, connects);
-                Assert.Equal(new[] { "2", "1", "Z" }, Orders(c));
-                // R logs in under the DId of the station that sent the results: the network manager warns.
-                Assert.Equal(AwnMessageSeverity.Warning, Assert.Single(messages).Severity);
+                Assert.Equal(new[] { "2", "1", "Z", "3", "Z" }, Orders(c));
+                // S and R log in under the DIds of the stations that sent the results: the network manager warns.
+                Assert.Equal(2, messages.Count(m => m.Severity == AwnMessageSeverity.Warning));
 
                 // A device id asks only that device's service.
                 Query(net, c, ended, "R" + net.Id);
-                Assert.Equal(2, ended[1]);
+                Assert.Equal(1, ended[1]);
                 Assert.Equal(3, connects);
 
                 // Nothing answers: the query ends by timeout with -1; DeleteOnQuery emptied the list.
@@ -139,13 +140,13 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                Results(net, "1", "2", "3");
+                Results(net, "R", "1", "2", "3");
                 var ended = new List<int>();
                 var running = new List<int>();
                 AwnHistoryClient c = Started(net, ended);
                 c.QueryRunningEvent += (s, e) => running.Add(e.Count);
 
-                c.QueryResult(null, "X" + net.Id, new AwnDateTime());
+                c.QueryResult("R" + net.Id, "X" + net.Id, new AwnDateTime());
                 net.Context.RunUntil(() => running.Count == 1);
                 c.AbortQuery();
                 net.Context.RunUntil(() => ended.Count == 1);
@@ -160,7 +161,7 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                Peer r = Results(net, "1", "2");
+                Peer r = Results(net, "R", "1", "2");
                 var ended = new List<int>();
                 AwnHistoryClient c = Started(net, ended);
                 Query(net, c, ended, "R" + net.Id);
@@ -175,9 +176,10 @@ namespace CyneRa.AwnClient.Tests
                 Assert.Equal(AwnOperation.AsaResult, sent.Operation);
                 Assert.Equal("2", sent.Reference.Order);
                 Assert.Equal(string.Empty, Assert.IsType<AwnData>(sent.Data).Data);
-                // The network manager now holds the emptied "2", which ends R's answer uncounted.
+                // The network manager has removed "2": the next query does not bring it back.
                 Query(net, c, ended, "R" + net.Id);
                 Assert.Equal(1, ended[1]);
+                Assert.Equal(new[] { "1", "Z" }, Orders(c));
             }
         }
 
@@ -186,18 +188,22 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                Peer q = net.Peer("Q" + net.Id);
-                q.Service.Send(Result(net, "1", AwnOperation.AsaStop));
+                Peer r = net.Peer("R" + net.Id);
+                r.Service.Send(Result(net, "1", AwnOperation.AsaStop));
                 Thread.Sleep(2);
-                q.Service.Send(Result(net, "E", AwnOperation.AsaError));
+                r.Service.Send(Result(net, "E", AwnOperation.AsaError));
+                Peer q = net.Peer("Q" + net.Id);
                 var ended = new List<int>();
                 AwnHistoryClient c = Started(net, ended);
-                Query(net, c, ended, "R" + net.Id);
-                Assert.Equal(2, ended[0]);
+                c.QueryResult("R" + net.Id, "X" + net.Id, new AwnDateTime());
+                // A result that station Q sends while R's service is connected is listed too.
+                q.Service.Send(Result(net, "Q", AwnOperation.AsaStop));
+                net.Context.RunUntil(() => ended.Count == 1);
+                Assert.Equal(3, ended[0]);
 
-                c.DeleteResult(0, true);
+                c.DeleteResult(2, true);
                 net.Context.Drain();
-                Assert.Equal(new[] { "E" }, Orders(c));
+                Assert.Equal(new[] { "1", "E" }, Orders(c));
                 Assert.DoesNotContain(q.Received, m => m.Reference.Reference == "X" + net.Id);
             }
         }
@@ -207,7 +213,7 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                Results(net, "1");
+                Results(net, "R", "1");
                 var ended = new List<int>();
                 AwnHistoryClient first = Started(net, ended, true, new HistoryGrid { ColumnWidths = new[] { 7, 8, 9 } });
                 Query(net, first, ended, "R" + net.Id);
@@ -229,15 +235,16 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                Results(net, "1", "2");
+                Results(net, "R", "1", "2");
                 var ended = new List<int>();
                 HistoryListViewModel vm = new HistoryListViewModel();
                 var actions = new HashSet<NotifyCollectionChangedAction>();
                 vm.CollectionChanged += (s, e) => actions.Add(e.Action);
                 AwnHistoryClient c = Started(net, ended, adapter: vm);
 
-                // S's answer adds the results, R's answer replaces them.
-                Query(net, c, ended);
+                // The first answer adds the results, the second replaces them.
+                Query(net, c, ended, "R" + net.Id);
+                Query(net, c, ended, "R" + net.Id);
                 ViewModelTests.Mirrors(c.ResultList, vm);
                 Assert.Equal("L" + net.Id, vm[0].OwnLocation);
                 Assert.Equal(new[] { NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Replace }, actions.ToArray());

@@ -9,6 +9,7 @@ using CyneRa.AwnCollection;
 using CyneRa.AwnCore;
 using CyneRa.AwnCore.Exceptions;
 using CyneRa.AwnCore.Interfaces;
+using CyneRa.ValdaBex;
 using Xunit;
 
 namespace CyneRa.AwnClient.Tests
@@ -46,8 +47,8 @@ namespace CyneRa.AwnClient.Tests
                 Assert.True(c.Active);
                 Assert.Equal("L" + net.Id, c.DataLocation);
                 // The start query asks for the hidden "all" value (entry 3044), which no stored send
-                // carries, so it ends by timeout.
-                Assert.Equal(-1, ended[0]);
+                // carries: the network manager answers with Cancel, which ends it with no order.
+                Assert.Equal(0, ended[0]);
             }
         }
 
@@ -56,10 +57,11 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                Peer peer = net.Peer();
+                // The order service stores under the DId that the client queries under.
+                Peer peer = net.Peer(net.OrderDId);
                 peer.Service.Send(net.Order("A", AwnOrderState.Created, net.OrderDId));
                 peer.Service.Send(net.Order("B", AwnOrderState.Created, "FOREIGN"));
-                peer.Service.Send(net.Order("C", AwnOrderState.Created, net.OrderDId, AwnOperation.Result));
+                peer.Service.Send(net.Order("C", AwnOrderState.Created, net.OrderDId));
                 peer.Service.Send(Net.Vehicle("LPA" + net.Id));
                 AwnOrderClient c = net.Client();
                 var running = new List<int>();
@@ -71,7 +73,8 @@ namespace CyneRa.AwnClient.Tests
 
                 c.QueryOrder(string.Empty, net.Pos);
                 net.Context.RunUntil(() => ended.Count == 1);
-                // A counts, foreign B only reports, C (Result) counts and ends the query.
+                // The answer is View, View, Exit (= Result): A counts, foreign B only reports, C
+                // counts and ends the query.
                 Assert.Equal(new[] { 1, 1 }, running);
                 Assert.Equal(2, ended[0]);
                 Assert.Equal(new[] { "A", "C" }, c.OrderList.Select(m => m.Reference.Order));
@@ -93,10 +96,12 @@ namespace CyneRa.AwnClient.Tests
                 c.SelectedOrderIndex = Find(c, "A");
                 Assert.Equal("LPA" + net.Id, c.Vehicle.LicensePlate);
 
+                // No order matches: the Cancel answer ends the query at once with 0, not by timeout.
                 c.DeleteOnQuery = true;
                 c.QueryOrder("NONE", -5);
                 c.QueryVehicle("NONE");
                 net.Context.RunUntil(() => ended.Count == 3);
+                Assert.Equal(0, ended[2]);
                 Assert.Empty(c.OrderList);
                 Assert.Null(c.Vehicle);
             }
@@ -107,7 +112,7 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                Peer peer = net.Peer();
+                Peer peer = net.Peer(net.OrderDId);
                 foreach (string no in new[] { "A", "B", "C" })
                     peer.Service.Send(net.Order(no, AwnOrderState.Created, net.OrderDId));
                 AwnOrderClient c = net.Client();
@@ -210,6 +215,45 @@ namespace CyneRa.AwnClient.Tests
                 Assert.Equal(new[] { how }, events);
                 Assert.Equal(expected, ((AwnOrder)LastSent(net, peer, "A").Data).OrderState);
                 Assert.Equal(-1, c.SelectedOrderIndex);
+
+                // An interrupted or unfinished order is selected and started again; an aborted one is not.
+                c.SelectedOrderIndex = Find(c, "A");
+                if (how == "abort")
+                {
+                    Assert.Equal(-1, c.SelectedOrderIndex);
+                    return;
+                }
+                c.StartOrder();
+                Assert.Equal(AwnOrderState.Processed, ((AwnOrder)LastSent(net, peer, "A").Data).OrderState);
+            }
+        }
+
+        [Fact]
+        public void AnOrderOfTheOrderService_IsStartedAndFinishedThroughIt()
+        {
+            using (Net net = new Net())
+            {
+                AwnOrderManagement m = net.OrderService();
+                AwnOrderStateEventArgs started = null, finished = null;
+                m.OrderItemActivatedEvent += (s, e) => started = e;
+                m.OrderItemFinishedEvent += (s, e) => finished = e;
+                AwnOrderClient c = net.Client(), other = net.Client();
+                Net.Start(c);
+                Net.Start(other);
+                net.Context.Drain();
+                m.Process(net.Order("A", AwnOrderState.New, net.OrderDId, AwnOperation.Select));
+                net.Context.RunUntil(() => c.OrderList.Count == 1 && other.OrderList.Count == 1);
+
+                c.SelectedOrderIndex = 0;
+                c.StartOrder();
+                net.Context.RunUntil(() => started != null);
+                net.Context.Drain();
+                Assert.Equal(AwnOrderState.Processed, ((AwnOrder)m.Orders[0][0].Data).OrderState);
+                Assert.Equal(AwnOrderState.Processed, ((AwnOrder)c.OrderList[0].Data).OrderState);
+
+                c.FinishOrder(AwnResult.NoError, "done", string.Empty);
+                net.Context.RunUntil(() => finished != null && ((AwnOrder)other.OrderList[0].Data).OrderState == AwnOrderState.Finished);
+                Assert.Equal(AwnOrderState.Finished, ((AwnOrder)m.Orders[0][0].Data).OrderState);
             }
         }
 
@@ -264,7 +308,7 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                Peer early = net.Peer("E" + net.Id);
+                Peer early = net.Peer(net.OrderDId);
                 early.Service.Send(net.Order("Z" + net.Id, AwnOrderState.Created, net.OrderDId));
                 AwnOrderClient c = Running(net, out Peer peer, net.Order("I", AwnOrderState.Created, net.OrderDId));
 

@@ -29,8 +29,10 @@ internal sealed class Net : SynchronizationContext, IDisposable
         Dir = Path.Combine(Path.GetTempPath(), "awnui-" + Id) + Path.DirectorySeparatorChar;
         Directory.CreateDirectory(Dir);
         Config = Path.Combine(Dir, "AwnClient.cfg");
-        File.WriteAllLines(Config, new[] { "DLoc=" + DLoc, "Rule=" + OrderDId + ";GoodNull;" + OrderDId, "Rule=R" + Id + ";AddressLocale;" + OrderDId });
-        Peer = new AwnService { DId = "P" + Id, SynchronizationContext = this };
+        File.WriteAllLines(Config, new[] { "DLoc=" + DLoc, "Rule=" + OrderDId + ";GoodNull;" + OrderDId, "Rule=R" + Id + ";AddressLocale;" + OrderDId,
+            "Rule=S" + Id + ";AddressLocale;" + OrderDId });
+        // The order station: it stores under the DId that the order client queries under.
+        Peer = new AwnService { DId = OrderDId, SynchronizationContext = this };
         Peer.DataWaitingEvent += (s, e) => { Peer.Receive(false); Peer.SayReady(AwnRepeat.Text, new AwnDateTime(), false); };
         Peer.Active = true;
     }

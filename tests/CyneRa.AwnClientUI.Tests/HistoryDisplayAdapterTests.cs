@@ -8,13 +8,13 @@ using Xunit;
 
 public class HistoryDisplayAdapterTests
 {
-    private static AwnSend Result(string reference, string plate, string text)
+    private static AwnSend Result(string reference, string plate, string text, AwnOperation operation = AwnOperation.AsaStop)
     {
         Thread.Sleep(20); // the network stamps the time, which keys the result list
         return new AwnSend
         {
             Reference = new AwnReference { Id = AwnReferenceId.AsaResultTime, Reference = reference, LicensePlate = plate },
-            Operation = AwnOperation.AsaStop,
+            Operation = operation,
             Result = text,
         };
     }
@@ -23,12 +23,13 @@ public class HistoryDisplayAdapterTests
     public void ShowsResults_AndSortsByHeaderClick()
     {
         using (Net net = new Net())
-        using (AwnService other = new AwnService { DId = "Q" + net.Id, SynchronizationContext = net })
+        using (AwnService r = new AwnService { DId = "R" + net.Id, SynchronizationContext = net, Active = true })
+        using (AwnService s = new AwnService { DId = "S" + net.Id, SynchronizationContext = net, Active = true })
         {
-            other.Active = true;
-            net.Peer.Send(Result("X1", "LP2", "b"));
-            other.Send(Result("X2", "LP3", "a"));
-            net.Peer.Send(Result("X3", "LP1", "c"));
+            // The result stations R and S store under their services' DIds; an AsaResult ends each answer.
+            r.Send(Result("X1", "LP2", "b"));
+            s.Send(Result("X2", "LP3", "a", AwnOperation.AsaResult));
+            r.Send(Result("X3", "LP1", "c", AwnOperation.AsaResult));
             AwnHistoryClient client = new AwnHistoryClient { SynchronizationContext = net, ConfigFile = net.Config, ListSaveDir = net.Dir, Timeout = 300, UsedReference = AwnReferenceId.AsaResultTime };
             AwnHistoryDisplayAdapter adapter = new AwnHistoryDisplayAdapter();
             net.Show(adapter);
@@ -37,7 +38,7 @@ public class HistoryDisplayAdapterTests
             client.Active = true;
             client.EndInit();
             bool ended = false;
-            client.QueryEndedEvent += (s, e) => ended = true;
+            client.QueryEndedEvent += (sender, e) => ended = true;
             client.QueryResult(string.Empty, string.Empty, new AwnDateTime());
             net.RunUntil(() => ended);
 

@@ -220,10 +220,11 @@ namespace CyneRa.ValdaBex.Tests
         public void DeleteOrder_AsksBeforeDeletingAndSendsThroughTheService()
         {
             AwnService client = Client("CLNT301", "CLIENTD");
+            // The configuration is stored under the order service's DId, which it queries under.
             IAwnSend config = AwnFactory.CreateAwnSend(null);
             config.Reference.Id = AwnReferenceId.OrderList;
             config.Data = new AwnFile("config.xml");
-            client.Send(config);
+            Client("DELET01", "CONFIGD").Send(config);
             AwnOrderManagement m = Create("DELET01", "STATIOND", ValdaBexMode.Master);
             Assert.Throws<InvalidOperationException>(() => m.Process(OrderSend("A", 1, AwnOrderState.New, AwnOperation.Select)));
             Assert.Throws<InvalidOperationException>(() => m.DeleteOrder("A"));

@@ -84,7 +84,8 @@ namespace CyneRa.ValdaBex.Tests
         public void StartQuery_CollectsTheStoredResultsUntilFinish()
         {
             string ticket = Unique();
-            AwnService store = Store("STORE11");
+            // The network manager answers a query with what is stored under the DId it asks under.
+            AwnService store = Store("QUERY11");
             Send(store, ticket, 1, AwnOperation.AsaResult);
             Send(store, ticket, 2, AwnOperation.AsaResult);
             Send(store, Unique(), 3, AwnOperation.AsaResult);
