@@ -11,7 +11,8 @@
 // - an Order or Vehicle query is answered as the order service answers one (View for each send,
 //   Exit for the last, its Cancel answer when nothing matches); result queries keep the stored
 //   operations;
-// - Active = true logs in before ConnectEvent is raised.
+// - Active = true logs in before ConnectEvent is raised; a DisconnectEvent is dropped when the
+//   service is active again by the time it runs.
 // Further members that the order services call may stand in AwnService.Management.cs.
 using System;
 using System.Collections.Generic;
@@ -104,7 +105,9 @@ namespace CyneRa.AwnCore
                         incoming.Clear();
                         announced = false;
                     }
-                    Raise(() => DisconnectEvent);
+                    // A disconnect whose service is switched on again before the event runs is not
+                    // raised: the connection it reported is already replaced.
+                    Raise(() => active ? null : DisconnectEvent);
                 }
             }
         }

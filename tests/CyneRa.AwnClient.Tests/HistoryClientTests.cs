@@ -121,16 +121,18 @@ namespace CyneRa.AwnClient.Tests
                 // S and R log in under the DIds of the stations that sent the results: the network manager warns.
                 Assert.Equal(2, messages.Count(m => m.Severity == AwnMessageSeverity.Warning));
 
-                // A device id asks only that device's service.
+                // A device id asks only that device's service; a device of no rule ends the query at once.
                 Query(net, c, ended, "R" + net.Id);
                 Assert.Equal(1, ended[1]);
                 Assert.Equal(3, connects);
+                Query(net, c, ended, "UNKNOWN");
+                Assert.Equal(0, ended[2]);
 
                 // Nothing answers: the query ends by timeout with -1; DeleteOnQuery emptied the list.
                 c.Timeout = 300;
                 c.DeleteOnQuery = true;
                 Query(net, c, ended, value: "NONE" + net.Id);
-                Assert.Equal(-1, ended[2]);
+                Assert.Equal(-1, ended[3]);
                 Assert.Empty(c.ResultList);
             }
         }

@@ -17,8 +17,8 @@ namespace CyneRa.ValdaBex.Tests
 {
     /// <summary>
     /// A query started while inactive switches the service on for it and off after it; the
-    /// stand-in raises that disconnect later on its event thread, so a test waits for it before
-    /// the next query (a stale disconnect would end the new one). Starts through the licence check
+    /// stand-in raises that disconnect later on its event thread, so a test that counts
+    /// disconnects waits for it before the next query. Starts through the licence check
     /// go behind it: the test sets the internal licence info and starts with BeginInit / Active =
     /// true / EndInit. The stand-in reads DoSimpleQuery's last argument as the position, so the
     /// queries pass -5 (any).
@@ -107,6 +107,30 @@ namespace CyneRa.ValdaBex.Tests
             Assert.False(finished.TimeOut || finished.Stopped);
             Assert.Equal(3, m.QueryResults.Count);
             Assert.False(m.QueryIsRunning);
+        }
+
+        [Fact]
+        public void StartQuery_FromQueryFinishedEvent_RunsTheNewQuery()
+        {
+            string first = Unique(), second = Unique();
+            AwnService store = Store("AGAIN12");
+            Send(store, first, 1, AwnOperation.Finish);
+            Send(store, second, 2, AwnOperation.AsaResult);
+            Send(store, second, 3, AwnOperation.Finish);
+            AwnResultManagement m = Create("AGAIN12");
+            BlockingCollection<AwnQueryEventArgs> finished = new BlockingCollection<AwnQueryEventArgs>();
+            m.QueryFinishedEvent += (s, e) =>
+            {
+                finished.Add(e);
+                if (finished.Count == 1)
+                    m.StartQuery("AGAIN12", "LICENCE", Ticket, second, new AwnDateTime(), -5);
+            };
+
+            m.StartQuery("AGAIN12", "LICENCE", Ticket, first, new AwnDateTime(), -5);
+            Assert.Equal(1, Take(finished).QueryCount);
+            AwnQueryEventArgs again = Take(finished);
+            Assert.Equal(2, again.QueryCount);
+            Assert.Equal(AwnOperation.Finish, again.Send.Operation);
         }
 
         [Fact]

@@ -978,9 +978,10 @@ namespace CyneRa.AwnClient
 		private void StartQuery()
         {
             // -1 makes the first NextService call start at index 0, and skips the detach step
-            // because no service was attached yet.
+            // because no service was attached yet. A query that finds no service ends at once.
             _serviceIndex = -1;
-            NextService();
+            if (!NextService())
+                RaiseQueryEnded(_resultCount);
         }
 
 		private bool NextService()

@@ -970,27 +970,26 @@ namespace CyneRa.ValdaBex
         }
 
         /// <summary>
-        /// _queryRunning is cleared and the timer stopped before handlers run, so a handler may
-        /// call StartQuery again. The finally block still shuts down a service that was only
-        /// started for this query, even if a handler throws.
+        /// _queryRunning is cleared, the timer stopped and a service that was only started for this
+        /// query shut down before handlers run, so a handler may call StartQuery again.
         /// </summary>
         private void FinishQuery(IAwnSend response, bool restart, bool complete)
         {
             LogMessage(ProcessInitializerCandidate.ResolveFactory(12984));
             _queryRunning = false;
             _queryTimer.Stop();
+            // The service is deactivated only if the component was inactive when the query was
+            // sent. A permanently active connection stays up.
+            if (!_wasActive)
+            {
+                _service.Active = false;
+            }
             try
             {
                 OnQueryFinished(response, QueryResults.Count, restart, complete);
             }
             finally
             {
-                // The service is deactivated only if the component was inactive when the query was
-                // sent. A permanently active connection stays up.
-                if (!_wasActive)
-                {
-                    _service.Active = false;
-                }
                 LogMessage(ProcessInitializerCandidate.ResolveFactory(13016));
             }
         }
