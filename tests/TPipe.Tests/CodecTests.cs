@@ -54,6 +54,13 @@ public class CodecTests
     }
 
     [Fact]
+    public void EnvelopesGiveNullForEmptyInput()
+    {
+        Assert.Null(RequestEnvelope.deSerializeRequest(""));
+        Assert.Null(ResponseEnvelope.deSerializeResponse(""));
+    }
+
+    [Fact]
     public void TBusDropsTextBeforeFirstBraceAndSplitsTwoMessagesInOneChunk()
     {
         var bus = new TBus();

@@ -14,7 +14,7 @@ namespace TPipe.Communication
         {
             // Throws if the text is not valid JSON, and returns null when "req" is absent or the
             // input is empty.
-            return JsonConvert.DeserializeObject<RequestEnvelope>(aJson).Request;
+            return JsonConvert.DeserializeObject<RequestEnvelope>(aJson)?.Request;
         }
 
         public static string serializeRequest(Request aRequest)

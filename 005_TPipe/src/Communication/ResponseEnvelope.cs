@@ -14,7 +14,7 @@ namespace TPipe.Communication
         {
             // Throws on malformed JSON, and returns null when "rsp" is missing or the input is
             // empty.
-            return JsonConvert.DeserializeObject<ResponseEnvelope>(aJson).Response;
+            return JsonConvert.DeserializeObject<ResponseEnvelope>(aJson)?.Response;
         }
 
         public static string serializeResponse(Response aResponse)
