@@ -48,4 +48,32 @@ public class PipeTests
         Assert.True(SpinWait.SpinUntil(() => server.State == NamedPipeServer.PipeState.PIPE_SERVER_STOPPED, 10000));
         Assert.Equal(NamedPipeServer.PipeServerStatus.Stopped, server.Status);
     }
+
+    [Fact]
+    public void ClientLeavingWithReplyUnread_ServerServesNextClient()
+    {
+        SynchronizationContext.SetSynchronizationContext(null);
+        var server = new NamedPipeServer("tpipe-x-" + Guid.NewGuid().ToString("N"), 64, PipeDirection.InOut, PipeTransmissionMode.Byte);
+        var started = new BlockingCollection<bool>();
+        server.PipeServerStarted += up => started.Add(up);
+        server.Start();
+        Assert.True(started.TryTake(out _, 10000));
+        using (var first = new NamedPipeClientStream(".", server.PipeName, PipeDirection.InOut))
+        {
+            first.Connect(10000);
+            Assert.True(SpinWait.SpinUntil(() => server.Status == NamedPipeServer.PipeServerStatus.Connected, 10000));
+            server.Write("reply"); // left unread: closing resets the server's read
+        }
+        Assert.True(started.TryTake(out bool up, 10000) && up);
+        var client = new NamedPipeClient(server.PipeName, 64);
+        var got = new BlockingCollection<string>();
+        client.MessageReceived += (s, e) => got.Add(e.Content);
+        client.Start();
+        Assert.True(SpinWait.SpinUntil(() => server.Status == NamedPipeServer.PipeServerStatus.Connected && client.Status == NamedPipeClient.CommunicationState.Connected, 10000));
+        server.Write("second");
+        Assert.True(got.TryTake(out string m, 10000));
+        Assert.Equal("second", m);
+        client.Stop();
+        server.Stop();
+    }
 }

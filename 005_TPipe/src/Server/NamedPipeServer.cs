@@ -434,8 +434,9 @@ namespace TPipe.Server
                     }
                     catch (Exception ex)
                     {
+                        // A client that left with a reply unread makes the read throw (connection
+                        // reset). EndOfMessage stays 0, so this is handled like the 0-byte read.
                         log.Error("Read failed... Closing pipe input stream.", ex);
-                        return;
                     }
 
                     if (EndOfMessage == 0)
