@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO.Pipes;
+using System.Linq;
+using System.Text;
 using System.Threading;
 using TPipe.Communication;
 using TPipe.Communication.Protocol;
 using TPipe.Server;
+using TPipe.Utils;
 using Xunit;
 
 public class PipeTests
@@ -75,5 +78,30 @@ public class PipeTests
         Assert.Equal("second", m);
         client.Stop();
         server.Stop();
+    }
+
+    [Fact]
+    public void ClientDropsFrameItCannotDecrypt()
+    {
+        SynchronizationContext.SetSynchronizationContext(null);
+        string name = "tpipe-x-" + Guid.NewGuid().ToString("N");
+        // Encrypted with "secret" (see CodecTests), then a frame under the pipe's own password.
+        byte[] bad = Convert.FromBase64String("U2FsdGVkX1/CVlc61HhqhmWA6ror/g9x3TAdN2VB678=");
+        byte[] good = new OpensslCompatibleAES(Encoding.Unicode).CryptToByteArray("CHANGE_ME_PIPE_PASSWORD", "good");
+        using (var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
+        {
+            // A buffer of exactly the bad frame's size, so the good frame begins a new read.
+            var client = new NamedPipeClient(name, 6 + bad.Length);
+            var got = new BlockingCollection<string>();
+            client.MessageReceived += (s, e) => got.Add(e.Content);
+            client.Start();
+            server.WaitForConnection();
+            foreach (byte[] p in new[] { bad, good })
+                server.Write(new byte[] { 253, 252 }.Concat(BitConverter.GetBytes(p.Length)).Concat(p).ToArray(), 0, 6 + p.Length);
+            Assert.True(got.TryTake(out string m, 10000));
+            Assert.Equal("good", m);
+            Assert.False(got.TryTake(out _, 500)); // events may arrive out of order
+            client.Stop();
+        }
     }
 }

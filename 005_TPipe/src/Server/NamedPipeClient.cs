@@ -435,6 +435,9 @@ namespace TPipe.Server
                         catch (System.Exception dEcEx)
                         {
                             log.Error("Could not decrypt message", dEcEx);
+                            //Drop the message, as the server does
+                            State = PipeState.MESSAGE_READ;
+                            continue;
                         }
 
                         par.CanReportMessage = true;
