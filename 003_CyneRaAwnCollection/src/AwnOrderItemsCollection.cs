@@ -166,8 +166,8 @@ namespace CyneRa.AwnCollection
 		public override int Find(IAwnSend m)
 		{
 			InterruptAuthentication(m);
-			// Binary search is only valid because every insertion goes through Add, which keeps
-			// the list ordered by the same comparer.
+			// Binary search is only valid because every insertion goes through InsertItem, which
+			// keeps the list ordered by the same comparer.
 			return BinarySearch(m, m_Container);
 		}
 
@@ -357,6 +357,16 @@ namespace CyneRa.AwnCollection
 			// clearing completes.
 			RemoveVehicle();
 			base.ClearComplete();
+		}
+
+	/// <summary>
+		/// Overrides <see cref="AwnBaseCollection.InsertItem(int, IAwnSend)"/>: the item goes where Find places it.
+		/// </summary>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+		protected override void InsertItem(int m, IAwnSend n)
+		{
+			var i			= Find(n);
+			base.InsertItem(i < 0 ? ~i : i, n);
 		}
 
 		//***************************************************

@@ -152,6 +152,19 @@ public class CollectionTests
     }
 
     [Fact]
+    public void OrdersCollectionProcessSendKeepsLinesSorted()
+    {
+        var c = new AwnOrdersCollection();
+        c.ProcessSend(Send(AwnReferenceId.Order, "A-100", "A-100", 1, data: new AwnOrder()));
+        c.ProcessSend(Send(AwnReferenceId.Order, "A-100", "A-100", 3, data: new AwnOrder()));
+        c.ProcessSend(Send(AwnReferenceId.Order, "A-100", "A-100", 2, data: new AwnOrder()));
+        Assert.Equal(new[] { 1, 2, 3 }, c[0].Select(s => s.Pos));
+        int item;
+        c.FindSend(Send(AwnReferenceId.Order, "A-100", "A-100", 2, data: new AwnOrder()), out item);
+        Assert.Equal(1, item);
+    }
+
+    [Fact]
     public void OrdersCollectionRoundTripsFileAndIsolatedStorage()
     {
         var c = new AwnOrdersCollection();
