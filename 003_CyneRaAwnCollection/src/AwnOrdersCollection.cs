@@ -183,7 +183,7 @@ namespace CyneRa.AwnCollection
 				{
 					AwnOrderItemsCollection awnOrderItemsCollection = new AwnOrderItemsCollection();
 					awnOrderItemsCollection.Process(m);
-					if (awnOrderItemsCollection.Count > 0)
+					if (awnOrderItemsCollection.Count > 0 || awnOrderItemsCollection.HasVehicle)
 					{
 						Add(awnOrderItemsCollection);
 					}

@@ -165,6 +165,15 @@ public class CollectionTests
     }
 
     [Fact]
+    public void OrdersCollectionProcessSendKeepsVehicleOfNewOrder()
+    {
+        var c = new AwnOrdersCollection();
+        c.ProcessSend(Send(AwnReferenceId.Vehicle, "V", "O1", op: AwnOperation.VEHICLE, data: new AwnVehicle { LicensePlate = "P" }));
+        Assert.Equal("O1", Assert.Single(c).Order);
+        Assert.Equal("P", ((AwnVehicle)c[0].Vehicle.Data).LicensePlate);
+    }
+
+    [Fact]
     public void OrdersCollectionRoundTripsFileAndIsolatedStorage()
     {
         var c = new AwnOrdersCollection();
