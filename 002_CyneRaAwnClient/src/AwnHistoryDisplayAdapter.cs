@@ -74,7 +74,8 @@ namespace CyneRa.AwnClient
 			// sorting will be changed from the Method VisitFilter
 			_Attr.ReadOnly = true;
 
-			tableStyle.MappingName = "codegoeshere";
+			// The DataGrid looks the style up under the bound list's type name, ArrayList here.
+			tableStyle.MappingName = nameof(ArrayList);
         	// The grid's own sorting is turned off because header clicks are handled in
         	// VisitFilter, which sorts m_Prototype instead.
         	tableStyle.AllowSorting = false;

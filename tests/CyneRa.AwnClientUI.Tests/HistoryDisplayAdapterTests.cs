@@ -20,6 +20,24 @@ public class HistoryDisplayAdapterTests
     }
 
     [Fact]
+    public void ShowsItsFourColumns()
+    {
+        using (Net net = new Net())
+        {
+            AwnHistoryDisplayAdapter adapter = new AwnHistoryDisplayAdapter();
+            net.Show(adapter);
+            AwnSameRefCollection list = new AwnSameRefCollection { UseDateAsKey = true };
+            list.Add(Result("X1", "LP1", "a"));
+            adapter.SetList(list);
+            adapter.Refresh();
+
+            // Vehicle, service and date/time at their own widths, then the result column.
+            System.Windows.Forms.DataGrid grid = Net.Grid(adapter);
+            Assert.Equal(new[] { 75, 100, 100 }, Enumerable.Range(0, 3).Select(c => grid.GetCellBounds(0, c).Width));
+        }
+    }
+
+    [Fact]
     public void ShowsResults_AndSortsByHeaderClick()
     {
         using (Net net = new Net())
