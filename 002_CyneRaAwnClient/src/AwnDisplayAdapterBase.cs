@@ -69,7 +69,7 @@ namespace CyneRa.AwnClient
 		{
 			get
 			{
-				GridColumnStylesCollection columns = _Attr.TableStyles[0].GridColumnStyles;
+				GridColumnStylesCollection columns = Columns();
 				int[] widths = new int[columns.Count];
 				for (int i = 0; i < widths.Length; i++)
 					widths[i] = columns[i].Width;
@@ -79,10 +79,32 @@ namespace CyneRa.AwnClient
 			{
 				// A saved list may hold more widths than this grid has columns; the rest are
 				// ignored.
-				GridColumnStylesCollection columns = _Attr.TableStyles[0].GridColumnStyles;
+				GridColumnStylesCollection columns = Columns();
 				for (int i = 0; i < value.Length && i < columns.Count; i++)
 					columns[i].Width = value[i];
 			}
+		}
+
+		//-------------------------------------------------------------------------
+		/// <summary>
+		/// The table style's columns. InitDataGrid runs on first use only (a second run would add
+		/// its handlers again), so header texts the host sets after construction are shown.
+		/// </summary>
+		private GridColumnStylesCollection Columns()
+		{
+			if (_Attr.TableStyles.Count == 0)
+				InitDataGrid();
+			return _Attr.TableStyles[0].GridColumnStyles;
+		}
+
+		//-------------------------------------------------------------------------
+		/// <summary>
+		/// Sets the grid up when the control is created, unless restoring widths already did.
+		/// </summary>
+		protected override void OnCreateControl()
+		{
+			base.OnCreateControl();
+			Columns();
 		}
 
 		//-------------------------------------------------------------------------

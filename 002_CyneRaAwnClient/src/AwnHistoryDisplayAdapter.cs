@@ -24,7 +24,6 @@ namespace CyneRa.AwnClient
 		{
 			callback = new ArrayList();
 			SetupFilter();
-			InitDataGrid();
 		}
 
 		//-------------------------------------------------------------------------

@@ -38,7 +38,6 @@ using CyneRa.Services;
         public AwnOrderDisplayAdapter()
         {
             m_Param = GridImageCellDrawOption.FitProportionally;
-            InitDataGrid();
         }
 
         [Category("Appearance"), Description("localised string for description header")]

@@ -20,11 +20,15 @@ public class HistoryDisplayAdapterTests
     }
 
     [Fact]
-    public void ShowsItsFourColumns()
+    public void ShowsItsFourColumns_WithHeaderTextsSetAfterConstruction()
     {
         using (Net net = new Net())
         {
             AwnHistoryDisplayAdapter adapter = new AwnHistoryDisplayAdapter();
+            adapter.ColumnHeaderVehicle = "V";
+            adapter.ColumnHeaderService = "S";
+            adapter.ColumnHeaderDateTime = "D";
+            adapter.ColumnHeaderResult = "R";
             net.Show(adapter);
             AwnSameRefCollection list = new AwnSameRefCollection { UseDateAsKey = true };
             list.Add(Result("X1", "LP1", "a"));
@@ -34,6 +38,7 @@ public class HistoryDisplayAdapterTests
             // Vehicle, service and date/time at their own widths, then the result column.
             System.Windows.Forms.DataGrid grid = Net.Grid(adapter);
             Assert.Equal(new[] { 75, 100, 100 }, Enumerable.Range(0, 3).Select(c => grid.GetCellBounds(0, c).Width));
+            Assert.Equal(new[] { "V", "S", "D", "R" }, grid.TableStyles[0].GridColumnStyles.Cast<System.Windows.Forms.DataGridColumnStyle>().Select(c => c.HeaderText));
         }
     }
 
