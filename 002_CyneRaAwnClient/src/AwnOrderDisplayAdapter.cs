@@ -30,6 +30,7 @@ using CyneRa.Services;
         private string val;
         private string m_Attribute;
         private AwnSameRefCollection importer;
+        private AwnSameRefCollection m_Vehicle;
         private bool stub;
      
         private bool _Worker;
@@ -184,6 +185,34 @@ using CyneRa.Services;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetVehicleList(AwnSameRefCollection m)
         {
+            m_Vehicle = m;
+        }
+
+        /// <summary>
+        /// True when a vehicle carries the order's license plate or, failing that, its order
+        /// number, as OrderListViewModel.HasVehicle decides.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool HasVehicle(IAwnSend send)
+        {
+            lock (m_Vehicle.SyncRoot)
+            {
+                foreach (IAwnSend vehicle in m_Vehicle)
+                {
+                    if (vehicle.Reference.LicensePlate == send.Reference.LicensePlate)
+                    {
+                        return true;
+                    }
+                }
+                foreach (IAwnSend vehicle in m_Vehicle)
+                {
+                    if (vehicle.Reference.Order == send.Reference.Order)
+                    {
+                        return true;
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>
@@ -211,11 +240,11 @@ using CyneRa.Services;
                         // holds, which marks them as belonging to the current list.
                         if (m_Prototype.Find(send) >= 0)
                         {
-                            model.Add(new AwnSendContainer(send, _Customer, true, false));
+                            model.Add(new AwnSendContainer(send, _Customer, true, HasVehicle(send)));
                         }
                         else
                         {
-                            model.Add(new AwnSendContainer(send, _Customer, false, false));
+                            model.Add(new AwnSendContainer(send, _Customer, false, HasVehicle(send)));
                         }
                     }
                 }
@@ -223,7 +252,7 @@ using CyneRa.Services;
                 {
                     foreach (IAwnSend send2 in m_Prototype)
                     {
-                        model.Add(new AwnSendContainer(send2, _Customer, false, false));
+                        model.Add(new AwnSendContainer(send2, _Customer, false, HasVehicle(send2)));
                     }
                 }
             }

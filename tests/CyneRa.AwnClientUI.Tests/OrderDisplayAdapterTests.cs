@@ -32,6 +32,30 @@ public class OrderDisplayAdapterTests
         }
     }
 
+    /// <summary>An adapter given lists as the client gives them: orders A, B and C, and a vehicle for A.</summary>
+    private static AwnOrderDisplayAdapter Joined()
+    {
+        AwnSameRefCollection orders = new AwnSameRefCollection();
+        foreach (string no in new[] { "A", "B", "C" })
+            orders.Add(Net.Order(no, 1, AwnOrderState.New, "O"));
+        AwnSameRefCollection vehicles = new AwnSameRefCollection();
+        vehicles.Add(new AwnSend { Reference = new AwnReference { Id = AwnReferenceId.Vehicle, Reference = "LPA", LicensePlate = "LPA" }, Data = new AwnVehicle { LicensePlate = "LPA" } });
+        AwnOrderDisplayAdapter adapter = new AwnOrderDisplayAdapter { AllList = orders };
+        adapter.SetList(orders);
+        adapter.SetVehicleList(vehicles);
+        return adapter;
+    }
+
+    [Fact]
+    public void MarksTheOrderThatHasAVehicle()
+    {
+        using (AwnOrderDisplayAdapter adapter = Joined())
+        {
+            adapter.Refresh();
+            Assert.Equal(new[] { true, false, false }, ((ArrayList)Net.Grid(adapter).DataSource).Cast<AwnSendContainer>().Select(r => r.HasVehicle));
+        }
+    }
+
     [Fact]
     public void ShowsOrders_DrawsStates_SelectsAndSortsByClick_ReportsColumnWidths()
     {
