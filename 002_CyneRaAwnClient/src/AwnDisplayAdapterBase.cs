@@ -125,6 +125,10 @@ namespace CyneRa.AwnClient
 		/// </summary>
 		public override void Refresh()
 		{
+			// Mono's DataGrid keeps row selection across DataSource changes, so the old model's
+			// rows are unselected before the new one is bound.
+			for (int i = 0; i < model.Count; i++)
+				_Attr.UnSelect(i);
 			model = new ArrayList();
 			if (m_Prototype != null)
 				BuildArray();

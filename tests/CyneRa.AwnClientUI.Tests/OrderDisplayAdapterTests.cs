@@ -57,6 +57,22 @@ public class OrderDisplayAdapterTests
     }
 
     [Fact]
+    public void HighlightsOnlyTheRowAtIndex()
+    {
+        using (Net net = new Net())
+        {
+            AwnOrderDisplayAdapter adapter = Joined();
+            net.Show(adapter);
+            adapter.Index = 0;
+            adapter.Refresh();
+            adapter.Index = 2;
+            adapter.Refresh();
+            System.Windows.Forms.DataGrid grid = Net.Grid(adapter);
+            Assert.Equal(new[] { false, false, true }, Enumerable.Range(0, 3).Select(grid.IsSelected));
+        }
+    }
+
+    [Fact]
     public void ShowsOrders_DrawsStates_SelectsAndSortsByClick_ReportsColumnWidths()
     {
         using (Net net = new Net())
