@@ -19,6 +19,22 @@ public class HistoryDisplayAdapterTests
         };
     }
 
+    /// <summary>Shows the adapter, joins it to a started history client and queries all results.</summary>
+    private static AwnHistoryClient Queried(Net net, AwnHistoryDisplayAdapter adapter)
+    {
+        AwnHistoryClient client = new AwnHistoryClient { SynchronizationContext = net, ConfigFile = net.Config, ListSaveDir = net.Dir, Timeout = 300, UsedReference = AwnReferenceId.AsaResultTime };
+        net.Show(adapter);
+        client.DisplayAdapter = adapter;
+        client.BeginInit();
+        client.Active = true;
+        client.EndInit();
+        bool ended = false;
+        client.QueryEndedEvent += (s, e) => ended = true;
+        client.QueryResult(string.Empty, string.Empty, new AwnDateTime());
+        net.RunUntil(() => ended);
+        return client;
+    }
+
     [Fact]
     public void ShowsItsFourColumns_WithHeaderTextsSetAfterConstruction()
     {
@@ -53,17 +69,8 @@ public class HistoryDisplayAdapterTests
             r.Send(Result("X1", "LP2", "b"));
             s.Send(Result("X2", "LP3", "a", AwnOperation.AsaResult));
             r.Send(Result("X3", "LP1", "c", AwnOperation.AsaResult));
-            AwnHistoryClient client = new AwnHistoryClient { SynchronizationContext = net, ConfigFile = net.Config, ListSaveDir = net.Dir, Timeout = 300, UsedReference = AwnReferenceId.AsaResultTime };
             AwnHistoryDisplayAdapter adapter = new AwnHistoryDisplayAdapter();
-            net.Show(adapter);
-            client.DisplayAdapter = adapter;
-            client.BeginInit();
-            client.Active = true;
-            client.EndInit();
-            bool ended = false;
-            client.QueryEndedEvent += (sender, e) => ended = true;
-            client.QueryResult(string.Empty, string.Empty, new AwnDateTime());
-            net.RunUntil(() => ended);
+            AwnHistoryClient client = Queried(net, adapter);
 
             System.Windows.Forms.DataGrid grid = Net.Grid(adapter);
             string[] Rows() => ((ArrayList)grid.DataSource).Cast<AwnSendContainer>().Select(r => r.Item.Reference.Reference).ToArray();
@@ -80,6 +87,22 @@ public class HistoryDisplayAdapterTests
             Net.ClickHeader(grid, 3);
             Assert.Equal(AwnCollectionSortKey.ByResultText, client.ResultList.SortKey);
             Assert.Equal(new[] { "X2", "X1", "X3" }, Rows());
+            client.Dispose();
+        }
+    }
+
+    [Fact]
+    public void DropsADeletedResultAtOnce()
+    {
+        using (Net net = new Net())
+        using (AwnService r = new AwnService { DId = "R" + net.Id, SynchronizationContext = net, Active = true })
+        {
+            r.Send(Result("X1", "LP1", "a"));
+            r.Send(Result("X2", "LP2", "b", AwnOperation.AsaResult));
+            AwnHistoryDisplayAdapter adapter = new AwnHistoryDisplayAdapter();
+            AwnHistoryClient client = Queried(net, adapter);
+            client.DeleteResult(0, false);
+            Assert.Single((ArrayList)Net.Grid(adapter).DataSource);
             client.Dispose();
         }
     }

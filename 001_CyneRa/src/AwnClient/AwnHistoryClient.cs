@@ -456,6 +456,8 @@ namespace CyneRa.AwnClient
             }
 			finally { if (synchronizing) Monitor.Exit(syncRoot); }
 
+			NotifyDataChanged();
+
 			if (!onserver)
 				return;
 
