@@ -91,9 +91,14 @@ namespace CyneRa.AwnCollection
                 {
                     this.m_UseDateAsKey = false;
                 }
-                // Changing the flag may change the comparer but does not resort existing items, so
-                // later binary searches assume the items already fit the new key.
+                // When the flag changes the comparer, the items are resorted with it, as SortKey
+                // does, so that Find's binary search stays valid.
+                AwnComparer comparer = this.m_Comparer;
                 this.UpdateComparer();
+                if (this.m_Comparer != comparer)
+                {
+                    this.InternalSort(this.m_Comparer);
+                }
                 this.OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(CyneRa.Shared.Facade.EnableAuthentication(818)));
             }
         }

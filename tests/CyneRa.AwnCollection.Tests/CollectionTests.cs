@@ -76,6 +76,20 @@ public class CollectionTests
     }
 
     [Fact]
+    public void SameRefCollectionResortsWhenUseDateAsKeyChangesTheKey_SoAResentItemReplaces()
+    {
+        var c = new AwnSameRefCollection { UseDateAsKey = true };
+        c.Add(Send(AwnReferenceId.AsaResultTime, "A", pos: 3, minute: 1));
+        c.Add(Send(AwnReferenceId.AsaResultTime, "B", pos: 2, minute: 2));
+        c.Add(Send(AwnReferenceId.AsaResultTime, "C", pos: 1, minute: 3));
+        c.SortKey = AwnCollectionSortKey.ByPosition;
+        c.UseDateAsKey = true;
+        Assert.Equal(new[] { "A", "B", "C" }, c.Select(s => s.Reference.Reference));
+        c.Add(Send(AwnReferenceId.AsaResultTime, "A", pos: 3, minute: 1));
+        Assert.Equal(3, c.Count);
+    }
+
+    [Fact]
     public void SameRefCollectionRoundTripsStreamAndDeletesFilesOnClear()
     {
         string file = Path.GetTempFileName();
