@@ -119,11 +119,12 @@ namespace CyneRa.ValdaBex.Tests
             Send(store, second, 3, AwnOperation.Finish);
             AwnResultManagement m = Create("AGAIN12");
             BlockingCollection<AwnQueryEventArgs> finished = new BlockingCollection<AwnQueryEventArgs>();
+            int count = 0;
             m.QueryFinishedEvent += (s, e) =>
             {
-                finished.Add(e);
-                if (finished.Count == 1)
+                if (++count == 1)
                     m.StartQuery("AGAIN12", "LICENCE", Ticket, second, new AwnDateTime(), -5);
+                finished.Add(e);
             };
 
             m.StartQuery("AGAIN12", "LICENCE", Ticket, first, new AwnDateTime(), -5);
