@@ -138,7 +138,7 @@ namespace CyneRa.AwnClient.DataGrid
                         {
                             case GridImageCellDrawOption.NoResize:
                                 i = new Rectangle(n.X, n.Y, (int)d.Width, (int)d.Height);
-                                m.Clip = new Region(n);
+                                m.SetClip(n);
                                 break;
 
                             // Scales the icon to fit inside the cell and keeps its aspect ratio.
@@ -164,6 +164,7 @@ namespace CyneRa.AwnClient.DataGrid
                             m.DrawImage(y, i, d, z);
                         }
                         m.Clip = j;
+                        j.Dispose();
                     }
                 }
             }
