@@ -400,11 +400,11 @@ namespace CyneRa.AwnCollection
 				return;
 			}
 
-			// The order number is adopted from the first valid item, and an empty one is rejected
-			// right after assignment.
+			// The order number is adopted from the first valid item, and a missing or empty one is
+			// rejected right after assignment.
 			Order			= m.Reference.Order;
 
-			if (Order.Length == 0)
+			if (string.IsNullOrEmpty(Order))
 				throw new ArgumentException(Shared.Facade.EnableAuthentication(488), Shared.Facade.EnableAuthentication(270));
 
 			OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(562)));
