@@ -135,6 +135,26 @@ namespace CyneRa.ValdaBex.Tests
         }
 
         [Fact]
+        public void Query_WhoseRunningHandlerThrows_IsLoggedAndEndsOnTimeout()
+        {
+            string ticket = Unique();
+            AwnService store = Store("THROW13");
+            Send(store, ticket, 1, AwnOperation.Finish);
+            AwnResultManagement m = Create("THROW13");
+            m.QueryTimeout = 300;
+            BlockingCollection<AwnQueryEventArgs> finished = new BlockingCollection<AwnQueryEventArgs>();
+            ConcurrentQueue<string> log = new ConcurrentQueue<string>();
+            m.LogMessageEvent += (s, e) => log.Enqueue(e.LogMessage);
+            m.QueryRunningEvent += (s, e) => throw new InvalidOperationException("handler failed");
+            m.QueryFinishedEvent += (s, e) => finished.Add(e);
+
+            m.StartQuery("THROW13", "LICENCE", Ticket, ticket, new AwnDateTime(), -5);
+            Assert.True(Take(finished).TimeOut);
+            Assert.False(m.QueryIsRunning);
+            Assert.Contains(log, line => line.Contains("handler failed"));
+        }
+
+        [Fact]
         public void Query_EndsOnTimeoutOrStop_AndRefusesWhatTheCodeRefuses()
         {
             AwnResultManagement m = Create("QUERY21");

@@ -1057,7 +1057,12 @@ namespace CyneRa.ValdaBex
             }
             catch (Exception ex)
             {
-                Log($"{ProcessInitializerCandidate.ResolveFactory(13474)}{ex}", ValdaBexDebugLevel.All);
+                Log($"{ProcessInitializerCandidate.ResolveFactory(13474)}{ex}", ValdaBexDebugLevel.OnlyErrors);
+                // HandleQueryResponse stopped the timer; rearm it so a running query still ends.
+                if (_queryRunning)
+                {
+                    _queryTimer.Start();
+                }
             }
         }
 
