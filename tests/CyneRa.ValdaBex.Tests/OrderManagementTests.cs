@@ -159,6 +159,18 @@ namespace CyneRa.ValdaBex.Tests
         }
 
         [Fact]
+        public void AutoStationAlone_SettlesAsSlave_ListingItselfOnce()
+        {
+            AwnOrderManagement m = Create("AUTOS01", "STATIONA", ValdaBexMode.Auto);
+            ManualResetEventSlim isSlave = new ManualResetEventSlim();
+            m.SlaveEvent += (s, e) => isSlave.Set();
+            Start(m);
+            Assert.True(isSlave.Wait(Wait));
+            Assert.Equal(new[] { "STATIONA" }, m.Stations);
+            Assert.Equal(1, m.StationCount);
+        }
+
+        [Fact]
         public void Process_TakesOrdersAndVehiclesThroughTheStateRules()
         {
             AwnOrderManagement m = Create("ORDRS01", "STATIONP", ValdaBexMode.Master);

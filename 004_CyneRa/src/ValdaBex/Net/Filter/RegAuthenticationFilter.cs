@@ -690,8 +690,9 @@ namespace ValdaBex.Net.Dictionaries {
             }
             // Announces this station to the master outside the lock.
             InterruptObserver();
-            token.Add(_Setter);
-            token.Add(_Setter);
+            if (OrderObserver(_Setter) < 0) {
+                token.Add(_Setter);
+            }
             ExcludeObserver(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1756),
