@@ -555,8 +555,8 @@ namespace ValdaBex.Net.Dictionaries {
 
         /// <summary>
         /// Disconnect handler. _Identifier is set first so that timer callbacks that are already
-        /// queued return early. Close releases the three timers, so they cannot be restarted on
-        /// this instance.
+        /// queued return early. Close stops the three timers and frees what they hold; unlike
+        /// Dispose it leaves them startable, so a later connect starts them again.
         /// </summary>
         private void CreateObserver(
             object controller,
