@@ -29,8 +29,7 @@ internal sealed class InterpreterOrderDeSerializer
     private string m_Params = string.Empty;
 
     /// <summary>
-    /// Holds the outgoing collection that SearchManager sends back. It is guarded by _Identifier in
-    /// most places, but NewProcess locks the object itself.
+    /// Holds the outgoing collection that SearchManager sends back. It is guarded by _Identifier.
     /// </summary>
     private readonly DecoratorInitializerListener _Status;
 
@@ -616,10 +615,7 @@ internal sealed class InterpreterOrderDeSerializer
     {
         string orderCid = iSend.Reference.LicensePlate;
         string orderUniqueId = iSend.Reference.Order;
-        DecoratorInitializerListener status = _Status;
-        // This locks the collection object and not _Identifier, which CancelProcess and
-        // SearchManager use, so the two paths do not exclude each other.
-        lock (status)
+        lock (_Identifier)
         {
             _Status.SortManager(orderCid, orderUniqueId);
             PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6858) + _Status.RemoveManager().Count);
@@ -1194,8 +1190,7 @@ internal sealed class InterpreterOrderDeSerializer
     {
         AwnOrderItemsCollection? awnOrderItemsCollection = null;
         AwnOrdersCollection config = _Config;
-        // This locks the collection itself and not _Config.SyncRoot, which the other paths use.
-        lock (config)
+        lock (config.SyncRoot)
         {
             int num = _Config.Find(iSend.Reference.Order);
             if (num >= 0)
