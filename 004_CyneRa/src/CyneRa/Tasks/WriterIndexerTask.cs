@@ -735,12 +735,12 @@ namespace CyneRa.Tasks
         {
             string refID;
             string luccc;
-            Merchant aDevice;
+            object aDevice;
             Boolean syncState;
 
             refID = aNode.Reference.Order;
             luccc = aNode.Reference.LicensePlate;
-            aDevice = merchant;
+            aDevice = merchantLock;
             syncState = false;
 
             try
@@ -1537,7 +1537,7 @@ namespace CyneRa.Tasks
             AwnOrderItemsCollection items;
             int pos;
 
-            lock (orders)
+            lock (orders.SyncRoot)
             {
                 items = null;
                 pos = orders.Find(vehicle.Reference.Order);
