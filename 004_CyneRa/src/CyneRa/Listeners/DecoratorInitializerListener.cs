@@ -178,9 +178,7 @@ namespace CyneRa.Listeners
                     {
                         foreach (IAwnSend send in items)
                         {
-                            // This branch casts to AwnOrder rather than IAwnOrder. Data that only
-                            // implements the interface is therefore skipped here.
-                            AwnOrder awnOrder = send.Data as AwnOrder;
+                            IAwnOrder awnOrder = send.Data as IAwnOrder;
                             if (awnOrder == null)
                                 continue;
                             // From ValidateManager this method is never reached with -5, so in

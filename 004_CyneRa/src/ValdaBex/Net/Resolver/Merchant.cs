@@ -194,7 +194,7 @@ namespace ValdaBex.Net.Resolver
                     else
                         foreach (IAwnSend item2 in item)
                         {
-                            AwnOrder anOrder = item2.Data as AwnOrder;
+                            IAwnOrder anOrder = item2.Data as IAwnOrder;
                             if (anOrder == null) continue;
                             // A -5 position lets every position through. Any other value must
                             // equal Pos exactly, so a position that no item has adds nothing.
