@@ -675,10 +675,12 @@ internal sealed class InterpreterOrderDeSerializer
                     {
                         num = 1;
                         PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6932) + sFullName);
-                        IsolatedStorageFile userStoreForDomain = IsolatedStorageFile.GetUserStoreForDomain();
-                        if (userStoreForDomain.GetFileNames(sFullName).Length != 0)
+                        using (IsolatedStorageFile userStoreForDomain = IsolatedStorageFile.GetUserStoreForDomain())
                         {
-                            oOrders.LoadFromIsoStore(userStoreForDomain, sFullName);
+                            if (userStoreForDomain.GetFileNames(sFullName).Length != 0)
+                            {
+                                oOrders.LoadFromIsoStore(userStoreForDomain, sFullName);
+                            }
                         }
                     }
                     PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7066) + oOrders.Count + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7084));
@@ -1119,8 +1121,10 @@ internal sealed class InterpreterOrderDeSerializer
                     else
                     {
                         PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10110) + sFullName, ValdaBexDebugLevel.All);
-                        IsolatedStorageFile userStoreForDomain = IsolatedStorageFile.GetUserStoreForDomain();
-                        oOrders.SaveToIsoStore(userStoreForDomain, sFullName);
+                        using (IsolatedStorageFile userStoreForDomain = IsolatedStorageFile.GetUserStoreForDomain())
+                        {
+                            oOrders.SaveToIsoStore(userStoreForDomain, sFullName);
+                        }
                     }
                     PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10226) + oOrders.Count + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7084), ValdaBexDebugLevel.All);
                     return;
