@@ -945,7 +945,8 @@ namespace CyneRa.ValdaBex
 
 		/// <summary>
 		/// The timer is disposed and cleared before restarting, so a failed start can later create
-		/// a new timer without leaking the old one.
+		/// a new timer without leaking the old one. The restart takes the Active setter's lock and
+		/// is skipped when Active was set to false after the timer fired.
 		/// </summary>
 		private void Reconnect(object source)
 		{
@@ -953,7 +954,13 @@ namespace CyneRa.ValdaBex
 			reconnectTimer.Stop();
 			reconnectTimer.Close();
 			reconnectTimer = null;
-			StartService();
+			lock (syncRoot)
+			{
+				if (active)
+				{
+					StartService();
+				}
+			}
 		}
 	}
 }
