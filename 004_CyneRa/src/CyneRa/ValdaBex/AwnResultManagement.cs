@@ -660,8 +660,8 @@ namespace CyneRa.ValdaBex
         }
 
         /// <summary>
-        /// Dispose deactivates first so the service and timers stop before the result collection is
-        /// released. _disposed makes repeated calls do nothing.
+        /// Dispose deactivates first and disposes the timers and the service, so they stop before
+        /// the result collection is released. _disposed makes repeated calls do nothing.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -675,6 +675,9 @@ namespace CyneRa.ValdaBex
                         {
                             Active = false;
                         }
+                        _queryTimer.Dispose();
+                        _demoTimer?.Dispose();
+                        _service.Dispose();
                         QueryResults.Dispose();
                     }
                     _disposed = true;
