@@ -342,10 +342,12 @@ namespace CyneRa.AwnClient.Tests
         {
             using (Net net = new Net())
             {
-                // With ListSaveDir the three lists are written there (entries 3382, 3496, 3438).
+                // With ListSaveDir the three lists are written there (entries 3382, 3496, 3438); a
+                // directory that does not exist yet, as on a first run, is created.
                 AwnOrderClient inDir = net.Client();
+                inDir.ListSaveDir = Path.Combine(net.Dir, "new") + Path.DirectorySeparatorChar;
                 Net.Start(inDir);
-                Assert.All(new[] { "3382", "3496", "3438" }, n => Assert.True(File.Exists(Path.Combine(net.Dir, n))));
+                Assert.All(new[] { "3382", "3496", "3438" }, n => Assert.True(File.Exists(Path.Combine(net.Dir, "new", n))));
                 inDir.Dispose();
 
                 // Without it they go to isolated storage and come back on the next start.

@@ -126,7 +126,8 @@ namespace CyneRa.AwnClient
             if (!string.IsNullOrEmpty(this.ListSaveDir))
             {
                 // Each file is created or overwritten whole, and each stream is closed before the
-                // next list is written.
+                // next list is written. A save directory that does not exist yet is created first.
+                Directory.CreateDirectory(this.ListSaveDir);
                 using (FileStream stream = new FileStream(this.ListSaveDir + Initializer.PublishListener(3382), FileMode.Create, FileAccess.Write, FileShare.None, 8192))
                 {
                     AwakeAttribute(stream);

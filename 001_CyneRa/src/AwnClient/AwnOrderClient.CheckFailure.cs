@@ -306,6 +306,7 @@ namespace CyneRa.AwnClient
 						{ValidateAttribute(s);}
 					}
 				catch (FileNotFoundException) {}	// file missing is perfectly acceptable
+				catch (DirectoryNotFoundException) {}
 				path = Path.Combine(ListSaveDir, Initializer.PublishListener(3604));
 				try
 					{
@@ -313,6 +314,7 @@ namespace CyneRa.AwnClient
 						{InvokeAttribute(s);}
 					}
 				catch (FileNotFoundException) {}
+				catch (DirectoryNotFoundException) {}
 				path = Path.Combine(ListSaveDir, Initializer.PublishListener(3660));
 				try
 					{
@@ -320,6 +322,7 @@ namespace CyneRa.AwnClient
 						{RunAttribute(s);}
 					}
 				catch (FileNotFoundException) {}
+				catch (DirectoryNotFoundException) {}
 				}
 			else
 				{
