@@ -214,6 +214,9 @@ namespace CyneRa.AwnClient.Tests
 
                 Assert.Equal(new[] { how }, events);
                 Assert.Equal(expected, ((AwnOrder)LastSent(net, peer, "A").Data).OrderState);
+                // Each call records the result it is given.
+                Assert.Equal(how == "abort" ? AwnResult.Nok : how == "interrupt" ? AwnResult.NoError : AwnResult.Cond,
+                    ((AwnOrder)LastSent(net, peer, "A").Data).ResultCode);
                 Assert.Equal(-1, c.SelectedOrderIndex);
 
                 // An interrupted or unfinished order is selected and started again; an aborted one is not.

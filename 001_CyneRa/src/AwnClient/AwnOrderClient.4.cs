@@ -22,7 +22,7 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void InterruptOrder(AwnResult result)
         {
-            SortAttribute(AwnOrderState.Interrupted, AwnResult.Interrupted, string.Empty, string.Empty, null);
+            SortAttribute(AwnOrderState.Interrupted, result, string.Empty, string.Empty, null);
         }
         /// <summary>
         /// Inquire order.
