@@ -628,10 +628,6 @@ namespace CyneRa.AwnClient
             // -1 disables the timer, and NextService starts it again only if a service is found.
             _timer.Change(-1, -1);
             _queryRunning = false;
-            // OnServiceConnect stores the connected service's address here. Clearing it keeps that
-            // address from being forced onto the next service, so only the first service of a
-            // query can get the user-set Address.
-            Address = string.Empty;
 
             if (NextService())
                 _timer.Change(Timeout, -1);
@@ -836,9 +832,6 @@ namespace CyneRa.AwnClient
         {
             try
             {
-                // Remember the address of the service that answered before querying it.
-                // QueryNextService clears it again.
-                Address = _service.Address;
                 _service.DoSimpleQuery(_usedReference, _queryValue, _queryDate, -5);
                 RaiseConnect();
             }
