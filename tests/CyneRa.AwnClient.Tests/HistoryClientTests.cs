@@ -244,8 +244,8 @@ namespace CyneRa.AwnClient.Tests
                 var ended = new List<int>();
                 HistoryListViewModel vm = new HistoryListViewModel();
                 var actions = new HashSet<NotifyCollectionChangedAction>();
-                vm.CollectionChanged += (s, e) => actions.Add(e.Action);
                 AwnHistoryClient c = Started(net, ended, adapter: vm);
+                vm.CollectionChanged += (s, e) => actions.Add(e.Action);
 
                 // The first answer adds the results, the second replaces them.
                 Query(net, c, ended, "R" + net.Id);

@@ -19,6 +19,20 @@ namespace CyneRa.AwnClient.Tests
         }
 
         [Fact]
+        public void HistoryListViewModel_SetList_MirrorsAListThatAlreadyHoldsItems()
+        {
+            IAwnSend Result(string no) => new AwnSend { Reference = new AwnReference { Id = AwnReferenceId.AsaResultTime, Reference = no, Order = no } };
+            AwnSameRefCollection first = new AwnSameRefCollection { Result("1"), Result("2") }, second = new AwnSameRefCollection { Result("3") };
+            HistoryListViewModel vm = new HistoryListViewModel();
+            vm.SetList(first);
+            Mirrors(first, vm);
+            vm.SetList(second);
+            Mirrors(second, vm);
+            second.Add(Result("4"));
+            Mirrors(second, vm);
+        }
+
+        [Fact]
         public void OrderListViewModel_MirrorsTheClientsLists()
         {
             using (Net net = new Net())

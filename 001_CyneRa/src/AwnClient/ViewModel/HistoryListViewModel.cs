@@ -69,7 +69,8 @@ namespace CyneRa.AwnClient.ViewModel
 
         /// <summary>
         /// Unsubscribes from the previous list before switching, so events from a detached list no
-        /// longer change this one; passing null just detaches.
+        /// longer change this one, and mirrors the items the new list already holds; passing null
+        /// detaches and empties the view.
         /// </summary>
         public void SetList(AwnSameRefCollection value)
         {
@@ -78,8 +79,13 @@ namespace CyneRa.AwnClient.ViewModel
                 ((ObservableCollection<IAwnSend>)List).CollectionChanged -= new NotifyCollectionChangedEventHandler(UpdateHandler);
             }
             List = value;
+            Clear();
             if (value != null)
             {
+                foreach (IAwnSend item in value)
+                {
+                    GetHistoryItem(item, Count);
+                }
                 ((ObservableCollection<IAwnSend>)List).CollectionChanged += new NotifyCollectionChangedEventHandler(UpdateHandler);
             }
         }
