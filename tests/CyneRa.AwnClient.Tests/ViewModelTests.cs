@@ -69,6 +69,10 @@ namespace CyneRa.AwnClient.Tests
                 c.SortKey = AwnCollectionSortKey.ByOrder;
                 Mirrors(c.OrderList, vm);
                 Assert.Equal("B", vm[0].Order);
+                // The sort moved B from 1 to 0: selecting A, now at 1, moves the mark from B to A.
+                c.SelectedOrderIndex = 1;
+                Assert.Equal(new[] { false, true }, vm.Select(x => x.Selected));
+                c.SelectedOrderIndex = 0;
 
                 // A handed to another station leaves the station's list.
                 peer.Service.Send(net.Order("A", AwnOrderState.Created, "FOREIGN"));

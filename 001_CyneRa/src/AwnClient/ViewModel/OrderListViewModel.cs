@@ -47,6 +47,12 @@ namespace CyneRa.AwnClient.ViewModel
             }
             set
             {
+                // Entries added, removed or moved since the last set carry their mark with them,
+                // so the stored position is taken from the marked entry (-1 when none is marked).
+                this.m_State = -1;
+                for (int i = 0; i < this.Count; i++)
+                    if (this.Items[i].Selected)
+                        this.m_State = i;
                 if (value == this.m_State)
                     return;
                 // Clears the old mark before moving it; an index outside 0..Count-1 marks nothing
