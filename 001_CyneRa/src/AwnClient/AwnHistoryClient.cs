@@ -843,6 +843,9 @@ namespace CyneRa.AwnClient
 
 		private void OnServiceDataWaiting(object sender, EventArgs e)
         {
+            // The service that delivered the item is the one acknowledged below, even when
+            // ProcessResult has moved on to the next service.
+            AwnService service = _service;
             try
             {
                 IAwnSend result = _service.Receive(false);
@@ -872,12 +875,12 @@ namespace CyneRa.AwnClient
             // failed above.
             if (_abortRequested && _queryRunning)
             {
-                _service.SayReady(AwnRepeat.NeverAccepted, new AwnDateTime(), false);
+                service.SayReady(AwnRepeat.NeverAccepted, new AwnDateTime(), false);
                 QueryNextService();
             }
             else
             {
-                _service.SayReady(AwnRepeat.OnlyError, new AwnDateTime(), false);
+                service.SayReady(AwnRepeat.OnlyError, new AwnDateTime(), false);
             }
         }
 
