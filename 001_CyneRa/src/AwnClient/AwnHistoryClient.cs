@@ -707,7 +707,7 @@ namespace CyneRa.AwnClient
             }
             else
             {
-                IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForDomain();
+                using IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForDomain();
                 string fileName = _processor.DLoc + Initializer.PublishListener(2540);
                 try
                 {
@@ -954,7 +954,7 @@ namespace CyneRa.AwnClient
             }
             else
             {
-                IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForDomain();
+                using IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForDomain();
                 // The isolated storage file sits in a directory named after DLoc, which must exist
                 // before the stream is created. LoadColumnWidths instead swallows a missing file
                 // or directory.

@@ -149,7 +149,7 @@ namespace CyneRa.AwnClient
 
             // Storage is kept per user and per domain, so another user or application domain reads
             // a different copy of the lists.
-            IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForDomain();
+            using IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForDomain();
 
             // The directory is created before any file inside it is opened, because the isolated
             // streams below expect it to exist.

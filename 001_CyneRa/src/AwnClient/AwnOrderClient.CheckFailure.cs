@@ -294,7 +294,6 @@ namespace CyneRa.AwnClient
 		private void DisableAttribute()
 			{
 			String path;
-			IsolatedStorageFile storage;
 			if (!String.IsNullOrEmpty(ListSaveDir))
 				{
 				path = Path.Combine(ListSaveDir, Initializer.PublishListener(3550));
@@ -326,7 +325,7 @@ namespace CyneRa.AwnClient
 				}
 			else
 				{
-				storage = IsolatedStorageFile.GetUserStoreForDomain();
+				using IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForDomain();
 				path = m_Params.DLoc + Initializer.PublishListener(3382);
 				try
 					{
