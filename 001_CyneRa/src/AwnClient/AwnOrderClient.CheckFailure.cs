@@ -264,7 +264,7 @@ namespace CyneRa.AwnClient
 				// order to avoid deadlock.
 				Monitor.Enter(t, ref u);
 				m_Param.Clear();
-				_Producer.Clear();
+				lock (_Producer.SyncRoot) _Producer.Clear();
 				list.LoadFromStream(s);
 				lock (_Producer.SyncRoot)
 					{
