@@ -239,13 +239,14 @@ namespace CyneRa.AwnClient
                 }
 
                 // Vehicle data is looked up by licence plate first, and the order reference is
-                // tried only when no entry carries the same plate. An entry that matches by plate
-                // but holds no AwnVehicle still ends the search and yields null.
+                // tried only when no entry carries the same plate; an order without a plate is
+                // matched by its order reference only. An entry that matches by plate but holds
+                // no AwnVehicle still ends the search and yields null.
                 lock (((AwnBaseCollection)m_Service).SyncRoot)
                 {
                     foreach (IAwnSend send in m_Service)
                     {
-                        if (send.Reference.LicensePlate != lp)
+                        if (send.Reference.LicensePlate != lp || string.IsNullOrEmpty(lp))
                         {
                             continue;
                         }
@@ -330,7 +331,7 @@ namespace CyneRa.AwnClient
             {
                 foreach (IAwnSend send in m_Service)
                 {
-                    if (send.Reference.LicensePlate != lplate)
+                    if (send.Reference.LicensePlate != lplate || string.IsNullOrEmpty(lplate))
                     {
                         continue;
                     }

@@ -89,9 +89,8 @@ namespace CyneRa.AwnClient.ViewModel
         public void SetVehicleList(AwnSameRefCollection e) { this._vehicleList = e; }
         public void SetList(AwnSameRefCollection e)
         {
-            // Only a null argument unhooks the old list; setting a second non-null list leaves the
-            // first one still raising events here.
-            if (e == null && this.List != null)
+            // The old list is unhooked first, so it no longer raises events here.
+            if (this.List != null)
                 ((ObservableCollection<IAwnSend>)this.List).CollectionChanged -= new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
             this.List = e;
             if (e != null)
@@ -150,10 +149,10 @@ namespace CyneRa.AwnClient.ViewModel
             lock (((AwnBaseCollection)this._vehicleList).SyncRoot)
             {
                 // A plate match is checked across all vehicles before any order match; either one
-                // is enough. Two null values also count as equal.
+                // is enough. An order without a plate is matched by its order reference only.
                 foreach (IAwnSend vehicle in (Collection<IAwnSend>)this._vehicleList)
                 {
-                    if (vehicle.Reference.LicensePlate == licensePlate)
+                    if (!string.IsNullOrEmpty(licensePlate) && vehicle.Reference.LicensePlate == licensePlate)
                         return true;
                 }
                 foreach (IAwnSend vehicle in (Collection<IAwnSend>)this._vehicleList)
