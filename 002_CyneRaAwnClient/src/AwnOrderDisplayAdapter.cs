@@ -199,7 +199,7 @@ using CyneRa.Services;
             {
                 foreach (IAwnSend vehicle in m_Vehicle)
                 {
-                    if (vehicle.Reference.LicensePlate == send.Reference.LicensePlate)
+                    if (!string.IsNullOrEmpty(send.Reference.LicensePlate) && vehicle.Reference.LicensePlate == send.Reference.LicensePlate)
                     {
                         return true;
                     }
