@@ -110,7 +110,7 @@ namespace CyneRa.AwnClient.Tests
                 c.QueryRunningEvent += (s, e) => running.Add(e.Count);
                 c.MessageEvent += (s, e) => messages.Add(e.Message);
                 c.ConnectEvent += (s, e) => connects++;
-                c.Address = "10.0.0.1";
+                c.Address = "127.0.0.1";
                 Net.Start(c);
 
                 // S, then R (the order rule is not a result service): each its own results, then "Z".
@@ -129,7 +129,7 @@ namespace CyneRa.AwnClient.Tests
                 Query(net, c, ended, "UNKNOWN");
                 Assert.Equal(0, ended[2]);
                 // The configured network-manager address stays for every service and query.
-                Assert.Equal("10.0.0.1", c.Address);
+                Assert.Equal("127.0.0.1", c.Address);
 
                 // Nothing answers: the query ends by timeout with -1; DeleteOnQuery emptied the list.
                 c.Timeout = 300;
