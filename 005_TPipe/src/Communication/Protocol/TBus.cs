@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Threading.Tasks;
 using log4net;
 using Newtonsoft.Json;
 
@@ -134,7 +135,8 @@ namespace TPipe.Communication.Protocol
             {
                 // Listeners run on the thread pool, so the parser never waits for them. Messages
                 // may reach listeners out of order.
-                instance.MessageReceived.BeginInvoke(instance, args, null, null);
+                MessageReceivedEventHandler handler = instance.MessageReceived;
+                Task.Run(() => handler(instance, args));
             }
         }
 
