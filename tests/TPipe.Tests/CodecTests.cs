@@ -75,4 +75,18 @@ public class CodecTests
         Assert.Equal(MessageType.Response, all[1].Type);
         Assert.False(got.TryTake(out _, 300)); // "{\"open\"" waits for its closing brace
     }
+
+    [Fact]
+    public void TBusIgnoresBracesInStrings_AndServesEveryListener()
+    {
+        var bus = new TBus();
+        var got = new BlockingCollection<string>();
+        bus.MessageReceived += (s, e) => got.Add("a" + e.Content);
+        bus.MessageReceived += (s, e) => got.Add("b" + e.Content);
+        string msg = "{\"req\":{\"id\":\"}{\\\"}\"}}";
+        bus.Enqueue(msg);
+        var all = new[] { 0, 1 }.Select(_ => got.TryTake(out var m, 5000) ? m : null).OrderBy(m => m).ToArray();
+        Assert.Equal(new[] { "a" + msg, "b" + msg }, all);
+        Assert.False(got.TryTake(out _, 300));
+    }
 }

@@ -53,14 +53,17 @@ namespace TPipe.Communication.Protocol
         }
 
         /// <summary>
-        /// Collects one message across chunks until its braces balance. A new instance is made per
-        /// message, so the count and the buffer always start empty.
+        /// Collects one message across chunks until its braces outside strings balance. A new
+        /// instance is made per message, so the count, the string state and the buffer always
+        /// start empty.
         /// </summary>
         private class FindEndStatus : IStatus
         {
 
             private readonly TBus mTBus;
             private Int32 mOpenedBraces;
+            private Boolean mInString;
+            private Boolean mEscaped;
             private String mData;
 
             public FindEndStatus(TBus tBus)
@@ -75,7 +78,22 @@ namespace TPipe.Communication.Protocol
                 {
                     char c = data[i];
 
-                    if ('{' == c)
+                    // A brace inside a JSON string is text. A backslash there escapes the next
+                    // character, so \" does not end the string.
+                    if (mInString)
+                    {
+                        if (mEscaped)
+                            mEscaped = false;
+                        else if ('\\' == c)
+                            mEscaped = true;
+                        else if ('"' == c)
+                            mInString = false;
+                    }
+                    else if ('"' == c)
+                    {
+                        mInString = true;
+                    }
+                    else if ('{' == c)
                     {
                         mOpenedBraces++;
                     }
