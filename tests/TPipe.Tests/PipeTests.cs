@@ -53,6 +53,19 @@ public class PipeTests
     }
 
     [Fact]
+    public void StopRightAfterStart_StopsTheServer()
+    {
+        SynchronizationContext.SetSynchronizationContext(null);
+        var server = new NamedPipeServer("tpipe-x-" + Guid.NewGuid().ToString("N"), 64, PipeDirection.InOut, PipeTransmissionMode.Byte);
+        var stopped = new BlockingCollection<bool>();
+        server.PipeServerStopped += () => stopped.Add(true);
+        server.Start();
+        server.Stop(); // before the worker has made the pipe
+        Assert.True(stopped.TryTake(out _, 10000));
+        Assert.True(SpinWait.SpinUntil(() => server.State == NamedPipeServer.PipeState.PIPE_SERVER_STOPPED, 10000));
+    }
+
+    [Fact]
     public void ClientLeavingWithReplyUnread_ServerServesNextClient()
     {
         SynchronizationContext.SetSynchronizationContext(null);

@@ -318,9 +318,10 @@ namespace TPipe.Server
             }
 
             // Runs even when the cancel or disconnect above threw, since that exception is
-            // swallowed.
-            _server.Dispose();
-            _server.Close();
+            // swallowed. Before the worker has made its pipe, _server is null (or the last,
+            // closed pipe); the worker then sees the cancel once it has made its pipe.
+            _server?.Dispose();
+            _server?.Close();
         }
         #endregion
 
@@ -367,6 +368,13 @@ namespace TPipe.Server
                 obj.ServerUp = false;
                 if (_bgWPipeServer.WorkerReportsProgress)
                     _bgWPipeServer.ReportProgress(0, obj);
+                return;
+            }
+
+            // A Stop that came before the pipe was made could not dispose it.
+            if (_bgWPipeServer.CancellationPending)
+            {
+                _server.Dispose();
                 return;
             }
 
