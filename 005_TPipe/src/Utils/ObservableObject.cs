@@ -15,7 +15,7 @@ namespace TPipe.Utils
             {
                 if (uiContext != null)
                     uiContext.Post(x =>
-                        PropertyChanged(this, new PropertyChangedEventArgs(propName)), null);
+                        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propName)), null);
                 else
                     PropertyChanged(this, new PropertyChangedEventArgs(propName));
             }
