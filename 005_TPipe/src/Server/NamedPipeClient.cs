@@ -63,6 +63,8 @@ namespace TPipe.Server
             PipeName = pipeName;
             mCommunicationState = CommunicationState.NotConnected;
             BufferSize = bufferSize;
+            _pipeDirection = pipeDirection;
+            _pipeOptions = options;
             UseBase64 = false;
             _sslCripter = new OpensslCompatibleAES(System.Text.Encoding.Unicode);
             Encoding = System.Text.Encoding.ASCII;
@@ -83,6 +85,8 @@ namespace TPipe.Server
         private const int CLIENT_CONNECT_MSEC_WAIT_TIMEOUT = 1000; //try to connect to the named pipe every 1000 msec
 
         private CommunicationState mCommunicationState;
+        private PipeDirection _pipeDirection;
+        private PipeOptions _pipeOptions;
 
         private System.ComponentModel.BackgroundWorker _bgWPipeClient;
         private NamedPipeClientStream _pipeClient;
@@ -179,8 +183,8 @@ namespace TPipe.Server
             }
 
             _pipeClient = new NamedPipeClientStream(".",
-                PipeName, PipeDirection.InOut,
-                PipeOptions.Asynchronous);
+                PipeName, _pipeDirection,
+                _pipeOptions);
 
             _bgWPipeClient = new System.ComponentModel.BackgroundWorker();
 
