@@ -391,6 +391,7 @@ namespace TPipe.Server
             _swIn = new BinaryReader(_server);
             log.Debug("Waiting for client connection...");
             State = PipeState.WAITING_CLIENT_CONNECTION;
+            _timerWaitForConnectionTimeout.Start();
             try
             {
                 _server.WaitForConnection();
@@ -399,6 +400,10 @@ namespace TPipe.Server
             {
                 log.Error("Could not wait for connections.", ex);
                 return;
+            }
+            finally
+            {
+                _timerWaitForConnectionTimeout.Stop();
             }
 
             string m = "";
