@@ -94,6 +94,31 @@ public class PipeTests
     }
 
     [Fact]
+    public void FramesWrittenInARow_AllArriveOnBothSides()
+    {
+        SynchronizationContext.SetSynchronizationContext(null);
+        var server = new NamedPipeServer("tpipe-x-" + Guid.NewGuid().ToString("N"), 64, PipeDirection.InOut, PipeTransmissionMode.Byte);
+        var client = new NamedPipeClient(server.PipeName, 64);
+        var atServer = new BlockingCollection<string>();
+        var atClient = new BlockingCollection<string>();
+        server.MessageReceived += (s, e) => atServer.Add(e.Content);
+        client.MessageReceived += (s, e) => atClient.Add(e.Content);
+        server.Start();
+        client.Start();
+        Assert.True(SpinWait.SpinUntil(() => server.Status == NamedPipeServer.PipeServerStatus.Connected && client.Status == NamedPipeClient.CommunicationState.Connected, 10000));
+        string[] sent = Enumerable.Range(0, 3).Select(i => i + new string('x', 100)).ToArray();
+        foreach (string m in sent)
+        {
+            client.Write(m);
+            server.Write(m);
+        }
+        foreach (var got in new[] { atServer, atClient })
+            Assert.Equal(sent, sent.Select(_ => got.TryTake(out string m, 10000) ? m : null).OrderBy(m => m));
+        client.Stop();
+        server.Stop();
+    }
+
+    [Fact]
     public void ClientDropsFrameItCannotDecrypt()
     {
         SynchronizationContext.SetSynchronizationContext(null);

@@ -339,7 +339,8 @@ namespace TPipe.Server
                     int n = 0;
                     try
                     {
-                        n = _swIn.Read(btBuf, 0, btBuf.Length);
+                        //A frame's header is read alone and its payload no further than its end, so no read runs into the next frame
+                        n = _swIn.Read(btBuf, 0, State == PipeState.READING_MESSAGE ? Math.Min(btBuf.Length, remLen) : _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH);
                     }
                     catch (Exception readEx)
                     {

@@ -442,8 +442,9 @@ namespace TPipe.Server
                     try
                     {
                         // Returns 0 when the client has gone. That is the signal to stop or
-                        // restart below.
-                        EndOfMessage = _swIn.Read(buffer, 0, buffer.Length);
+                        // restart below. A frame's header is read on its own and its payload no
+                        // further than its end, so no read runs into the next frame.
+                        EndOfMessage = _swIn.Read(buffer, 0, State == PipeState.READING_MESSAGE ? Math.Min(buffer.Length, CurrentByteToRead) : _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH);
                     }
                     catch (Exception ex)
                     {
@@ -485,8 +486,8 @@ namespace TPipe.Server
                         try
                         {
                             CurrentByteToRead = BitConverter.ToInt32(buffer.Skip(_BYTE_COUNT_START_MSG_).Take(_BYTE_COUNT_MSG_LENGTH).ToArray(), 0);
-                            // For example, if a read of 106 bytes carries a header declaring 100,
-                            // then 100 payload bytes remain to be counted.
+                            // For example, the 6-byte read of a header declaring 100 leaves
+                            // EndOfMessage at 0, and 100 payload bytes remain to be counted.
                             EndOfMessage -= _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH;
                             ShiftArray(buffer, ShiftDirection.Left, 0, _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH);
                         }
@@ -497,9 +498,9 @@ namespace TPipe.Server
                     }
 
                     // Chunks without a marker are treated as continuations of the current frame.
-                    // With a 32767-byte buffer and a 40000-byte payload, the first read leaves
-                    // 40000 - 32761 = 7239 bytes still to read, and the next chunk brings that to
-                    // 0.
+                    // With a 32767-byte buffer and a 40000-byte payload, the first payload read
+                    // leaves 40000 - 32767 = 7233 bytes still to read, and the next read, of 7233
+                    // bytes, brings that to 0.
                     if (State == PipeState.READING_MESSAGE)
                     {
                         if (UseBase64)
