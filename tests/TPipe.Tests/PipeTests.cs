@@ -66,6 +66,22 @@ public class PipeTests
     }
 
     [Fact]
+    public void ClientStopAfterItStopped_NextStartCanStillBeStopped()
+    {
+        SynchronizationContext.SetSynchronizationContext(null);
+        var client = new NamedPipeClient("tpipe-x-" + Guid.NewGuid().ToString("N"), 64);
+        var stopped = new BlockingCollection<bool>();
+        client.PipeServerStopped += () => stopped.Add(true);
+        client.Start();
+        client.Stop();
+        Assert.True(stopped.TryTake(out _, 10000));
+        client.Stop(); // nothing left to stop
+        client.Start();
+        client.Stop();
+        Assert.True(stopped.TryTake(out _, 10000));
+    }
+
+    [Fact]
     public void ClientLeavingWithReplyUnread_ServerServesNextClient()
     {
         SynchronizationContext.SetSynchronizationContext(null);

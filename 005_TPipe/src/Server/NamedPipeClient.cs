@@ -182,6 +182,7 @@ namespace TPipe.Server
                 _pipeClient = null;
             }
 
+            State = PipeState.PIPE_SERVER_STARTING;
             _pipeClient = new NamedPipeClientStream(".",
                 PipeName, _pipeDirection,
                 _pipeOptions);
