@@ -382,9 +382,9 @@ namespace TPipe.Server
 
                         try
                         {
-                            remLen = BitConverter.ToInt32(btBuf.Skip(2).Take(4).ToArray(), 0);
-                            n -= 2 + 4; //Strip down first bytes counter
-                            ShiftArray(btBuf, ShiftDirection.Left, 0, 2 + 4);
+                            remLen = BitConverter.ToInt32(btBuf.Skip(_BYTE_COUNT_START_MSG_).Take(_BYTE_COUNT_MSG_LENGTH).ToArray(), 0);
+                            n -= _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH; //Strip down first bytes counter
+                            ShiftArray(btBuf, ShiftDirection.Left, 0, _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH);
 
                             if (remLen < 0)
                             {
