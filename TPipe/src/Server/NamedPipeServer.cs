@@ -271,12 +271,12 @@ namespace TPipe.Server
             // on a little-endian machine is sent as 253, 252, 10, 0, 0, 0 followed by the 10
             // bytes, 16 bytes in total.
             List<byte> temp = new List<byte>(data);
-            byte[] ss = new byte[_BYTE_COUNT_START_MSG_] { _FIRST_BYTE_START_MSG, _SECOND_BYTE_START_MSG };
+            byte[] startMarker = new byte[_BYTE_COUNT_START_MSG_] { _FIRST_BYTE_START_MSG, _SECOND_BYTE_START_MSG };
             byte[] count = BitConverter.GetBytes(data.Length);
             // The length is inserted first and the marker second, both at index 0, so the marker
             // ends up in front of the length.
             temp.InsertRange(0, count);
-            temp.InsertRange(0, ss);
+            temp.InsertRange(0, startMarker);
 
             _swOut.Write(temp.ToArray());
             _swOut.Flush();
@@ -336,16 +336,16 @@ namespace TPipe.Server
             // before a report and cleared after it, so later reports do not repeat a message or a
             // start notification. This first report carries no flags, so it changes no status and
             // raises no event.
-            ProgressChangedParams obj = new ProgressChangedParams();
+            ProgressChangedParams progressParams = new ProgressChangedParams();
 
             if (_bgWPipeServer.WorkerReportsProgress)
-                _bgWPipeServer.ReportProgress(0, obj);
+                _bgWPipeServer.ReportProgress(0, progressParams);
 
-            int maxTryCount = 0;
+            int tryCount = 0;
             log.Debug("Starting pipe server...");
-            // Up to 10 creation attempts, 400 ms apart. After a success maxTryCount is at most 10.
+            // Up to 10 creation attempts, 400 ms apart. After a success tryCount is at most 10.
             // It only reaches 11 when all 10 attempts failed, which is what the check below tests.
-            while (maxTryCount++ < 10)
+            while (tryCount++ < 10)
             {
                 try
                 {
@@ -361,13 +361,13 @@ namespace TPipe.Server
                 break;
             }
 
-            if (maxTryCount > 10)
+            if (tryCount > 10)
             {
                 log.Fatal("Fatal error while trying to start the pipe server. Max try count archieved!");
-                obj.CanReportServerUp = true;
-                obj.ServerUp = false;
+                progressParams.CanReportServerUp = true;
+                progressParams.ServerUp = false;
                 if (_bgWPipeServer.WorkerReportsProgress)
-                    _bgWPipeServer.ReportProgress(0, obj);
+                    _bgWPipeServer.ReportProgress(0, progressParams);
                 return;
             }
 
@@ -380,11 +380,11 @@ namespace TPipe.Server
 
             log.Debug("Pipe server started...");
             State = PipeState.PIPE_SERVER_STARTED;
-            obj.CanReportServerUp = obj.ServerUp = true;
+            progressParams.CanReportServerUp = progressParams.ServerUp = true;
             if (_bgWPipeServer.WorkerReportsProgress)
-                _bgWPipeServer.ReportProgress(0, obj);
+                _bgWPipeServer.ReportProgress(0, progressParams);
 
-            obj.CanReportServerUp = false;
+            progressParams.CanReportServerUp = false;
 
             // The reader is attached before the wait and the writer after it. Until a client
             // connects, Write finds no writer and returns without sending.
@@ -415,12 +415,12 @@ namespace TPipe.Server
             log.Debug("Client connected...");
             State = PipeState.CLIENT_CONNECTED;
 
-            obj.Connected = true;
+            progressParams.Connected = true;
             if (_bgWPipeServer.WorkerReportsProgress)
-                _bgWPipeServer.ReportProgress(0, obj);
+                _bgWPipeServer.ReportProgress(0, progressParams);
 
             log.Debug("Start waiting for messages...");
-            int EndOfMessage;
+            int bytesRead;
             byte[] buffTemp;
             try
             {
@@ -437,23 +437,23 @@ namespace TPipe.Server
                         CurrentByteToRead = 0;
                     }
 
-                    EndOfMessage = 0;
+                    bytesRead = 0;
 
                     try
                     {
                         // Returns 0 when the client has gone. That is the signal to stop or
                         // restart below. A frame's header is read on its own and its payload no
                         // further than its end, so no read runs into the next frame.
-                        EndOfMessage = _swIn.Read(buffer, 0, State == PipeState.READING_MESSAGE ? Math.Min(buffer.Length, CurrentByteToRead) : _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH);
+                        bytesRead = _swIn.Read(buffer, 0, State == PipeState.READING_MESSAGE ? Math.Min(buffer.Length, CurrentByteToRead) : _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH);
                     }
                     catch (Exception ex)
                     {
                         // A client that left with a reply unread makes the read throw (connection
-                        // reset). EndOfMessage stays 0, so this is handled like the 0-byte read.
+                        // reset). bytesRead stays 0, so this is handled like the 0-byte read.
                         log.Error("Read failed... Closing pipe input stream.", ex);
                     }
 
-                    if (EndOfMessage == 0)
+                    if (bytesRead == 0)
                     {
 
                         // A restart is requested only when idle between messages. A disconnect in
@@ -487,8 +487,8 @@ namespace TPipe.Server
                         {
                             CurrentByteToRead = BitConverter.ToInt32(buffer.Skip(_BYTE_COUNT_START_MSG_).Take(_BYTE_COUNT_MSG_LENGTH).ToArray(), 0);
                             // For example, the 6-byte read of a header declaring 100 leaves
-                            // EndOfMessage at 0, and 100 payload bytes remain to be counted.
-                            EndOfMessage -= _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH;
+                            // bytesRead at 0, and 100 payload bytes remain to be counted.
+                            bytesRead -= _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH;
                             ShiftArray(buffer, ShiftDirection.Left, 0, _BYTE_COUNT_START_MSG_ + _BYTE_COUNT_MSG_LENGTH);
                         }
                         catch
@@ -505,19 +505,19 @@ namespace TPipe.Server
                     {
                         if (UseBase64)
                         {
-                            m += Encoding.GetString(buffer, 0, EndOfMessage);
+                            m += Encoding.GetString(buffer, 0, bytesRead);
                         }
                         else
                         {
-                            buffTemp = new byte[EndOfMessage];
-                            Array.Copy(buffer, 0, buffTemp, 0, EndOfMessage);
+                            buffTemp = new byte[bytesRead];
+                            Array.Copy(buffer, 0, buffTemp, 0, bytesRead);
                             if (_sslCripter != null)
                                 all = _sslCripter.SumArray(all, buffTemp);
                             else
                                 all = buffTemp;
                         }
 
-                        CurrentByteToRead -= EndOfMessage;
+                        CurrentByteToRead -= bytesRead;
                     }
 
                     // Decoding happens once the declared length has been fully counted down.
@@ -547,15 +547,15 @@ namespace TPipe.Server
                             continue;
                         }
 
-                        obj.CanReportMessage = true;
-                        obj.Message = m;
+                        progressParams.CanReportMessage = true;
+                        progressParams.Message = m;
 
                         log.DebugFormat("Received message: {0}", m);
 
                         if (_bgWPipeServer.WorkerReportsProgress)
-                            _bgWPipeServer.ReportProgress(0, obj);
+                            _bgWPipeServer.ReportProgress(0, progressParams);
 
-                        obj.CanReportMessage = false;
+                        progressParams.CanReportMessage = false;
                         State = PipeState.MESSAGE_READ;
                     }
                 }
