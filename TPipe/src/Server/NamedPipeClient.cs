@@ -279,22 +279,22 @@ namespace TPipe.Server
                 {
                     _pipeClient.Connect(CLIENT_CONNECT_MSEC_WAIT);
                 }
-                catch (TimeoutException ture)
+                catch (TimeoutException timeoutEx)
                 {
                     if (PipeServerErrorDetails != null)
-                        PipeServerErrorDetails(ture.Message);
+                        PipeServerErrorDetails(timeoutEx.Message);
                 }
-                catch (ObjectDisposedException ode)
+                catch (ObjectDisposedException disposedEx)
                 {
                     if (PipeServerErrorDetails != null)
-                        PipeServerErrorDetails(ode.Message);
+                        PipeServerErrorDetails(disposedEx.Message);
 
                     //The pipe should be disposed
                 }
-                catch (Exception tEx)
+                catch (Exception connectEx)
                 {
                     if (PipeServerErrorDetails != null)
-                        PipeServerErrorDetails(tEx.Message);
+                        PipeServerErrorDetails(connectEx.Message);
                 }
 
                 //Check for worker cancel (stop pipe server!)
@@ -438,9 +438,9 @@ namespace TPipe.Server
                                     message = Encoding.GetString(messageBuf.ToArray());
                             }
                         }
-                        catch (System.Exception dEcEx)
+                        catch (System.Exception decryptEx)
                         {
-                            log.Error("Could not decrypt message", dEcEx);
+                            log.Error("Could not decrypt message", decryptEx);
                             //Drop the message, as the server does
                             State = PipeState.MESSAGE_READ;
                             continue;
