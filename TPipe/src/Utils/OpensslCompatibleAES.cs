@@ -327,26 +327,22 @@ namespace TPipe.Utils
 
         public byte[] CryptToBytesFixedSalt(string password, byte[] message)
         {
-            object res = _crypt(password, message, false, saltBytes, false);
-            return (byte[])res;
+            return (byte[])_crypt(password, message, false, saltBytes, false);
         }
 
         public byte[] CryptToBytesFixedSalt(string password, string message)
         {
-            object res = _crypt(password, message, false, saltBytes, false);
-            return (byte[])res;
+            return (byte[])_crypt(password, message, false, saltBytes, false);
         }
 
         public byte[] CryptToByteArray(string password, string message)
         {
-            object res = _cryptWithSaltHeader(password, message, false);
-            return (byte[])res;
+            return (byte[])_cryptWithSaltHeader(password, message, false);
         }
 
         public string CryptToBase64(string password, string message)
         {
-            object res = _cryptWithSaltHeader(password, message, true);
-            return (string)res;
+            return (string)_cryptWithSaltHeader(password, message, true);
         }
     }
 }
