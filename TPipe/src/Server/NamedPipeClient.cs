@@ -428,14 +428,14 @@ namespace TPipe.Server
                                 if (UseBase64)
                                     message = _sslCripter.DecryptFromBase64(_CRIPT_PASSWORD_, message);
                                 else
-                                    message = _sslCripter.DecryptFromByteArray(_CRIPT_PASSWORD_, messageBuf.ToArray());
+                                    message = _sslCripter.DecryptFromByteArray(_CRIPT_PASSWORD_, messageBuf);
                             }
                             else
                             {
                                 if (UseBase64)
                                     message = Encoding.GetString(System.Convert.FromBase64String(message));
                                 else
-                                    message = Encoding.GetString(messageBuf.ToArray());
+                                    message = Encoding.GetString(messageBuf);
                             }
                         }
                         catch (System.Exception decryptEx)

@@ -531,12 +531,12 @@ namespace TPipe.Server
                                 if (UseBase64)
                                     m = _sslCripter.DecryptFromBase64(_CRIPT_PASSWORD_, m);
                                 else
-                                    m = _sslCripter.DecryptFromByteArray(_CRIPT_PASSWORD_, all.ToArray());
+                                    m = _sslCripter.DecryptFromByteArray(_CRIPT_PASSWORD_, all);
                             }
                             else if (UseBase64)
                                 m = Encoding.GetString(Convert.FromBase64String(m));
                             else
-                                m = Encoding.GetString(all.ToArray());
+                                m = Encoding.GetString(all);
                         }
                         catch (Exception exc)
                         {
