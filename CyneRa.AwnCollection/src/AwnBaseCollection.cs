@@ -14,14 +14,14 @@ namespace CyneRa.AwnCollection
     {
         #region Fields
 
-        private bool _Authentication = false;
-        private bool _Reader;
-        private bool _Request = false;
+        private bool _DeleteFileOnRemove = false;
+        private bool _Disposed;
+        private bool _IsChanged = false;
         /// <summary>
         /// Tick zero is the starting point, so any real header time counts as newer.
         /// </summary>
-        private DateTime m_Consumer = new DateTime(0);
-        private IAwnSend strategy = null;
+        private DateTime m_MostCurrent = new DateTime(0);
+        private IAwnSend mostCurrentSend = null;
 
         #endregion Fields
 
@@ -29,10 +29,10 @@ namespace CyneRa.AwnCollection
 
         public bool DeleteFileOnRemove
         {
-            get { return _Authentication; }
+            get { return _DeleteFileOnRemove; }
             set
             {
-                _Authentication = value;
+                _DeleteFileOnRemove = value;
                 OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(0)));
             }
         }
@@ -42,20 +42,20 @@ namespace CyneRa.AwnCollection
         /// </summary>
         public bool IsChanged
         {
-            get { return _Request; }
-            private set { _Request = value; }
+            get { return _IsChanged; }
+            private set { _IsChanged = value; }
         }
 
         public DateTime MostCurrent
         {
-            get { return m_Consumer; }
-            private set { m_Consumer = value; }
+            get { return m_MostCurrent; }
+            private set { m_MostCurrent = value; }
         }
 
         public IAwnSend MostCurrentSend
         {
-            get { return strategy; }
-            private set { strategy = value; }
+            get { return mostCurrentSend; }
+            private set { mostCurrentSend = value; }
         }
 
         public object SyncRoot
@@ -193,7 +193,7 @@ namespace CyneRa.AwnCollection
         {
             // Files are deleted while the items are still in the list, because base.ClearItems
             // empties it.
-            if (_Authentication)
+            if (_DeleteFileOnRemove)
             {
                 foreach (IAwnSend iAwnSend in this)
                 {
@@ -293,7 +293,7 @@ namespace CyneRa.AwnCollection
         internal void DefineAuthentication(IAwnSend m)
         {
             // File deletion is done only when DeleteFileOnRemove is enabled.
-            if (!_Authentication)
+            if (!_DeleteFileOnRemove)
             {
                 return;
             }
@@ -317,12 +317,12 @@ namespace CyneRa.AwnCollection
 
         private void LogoutAuthentication(bool m)
         {
-            // _Reader makes sure the clear runs at most once, so disposing again does nothing.
-            if (!_Reader && m)
+            // _Disposed makes sure the clear runs at most once, so disposing again does nothing.
+            if (!_Disposed && m)
             {
                 Clear();
             }
-            _Reader = true;
+            _Disposed = true;
         }
 
         static AwnBaseCollection()
