@@ -71,7 +71,7 @@ namespace CyneRa.AwnCollection
 
         public void Dispose()
         {
-            LogoutAuthentication(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
@@ -197,7 +197,7 @@ namespace CyneRa.AwnCollection
             {
                 foreach (IAwnSend iAwnSend in this)
                 {
-                    DefineAuthentication(iAwnSend);
+                    DeleteItemFile(iAwnSend);
                 }
             }
             base.ClearItems();
@@ -246,7 +246,7 @@ namespace CyneRa.AwnCollection
         {
             // The item is read before removal because the index is no longer valid afterwards.
             IAwnSend iAwnSend2 = this[m];
-            DefineAuthentication(iAwnSend2);
+            DeleteItemFile(iAwnSend2);
             base.RemoveItem(m);
             // Only removing the newest item triggers a full rescan. If the list is now empty,
             // MostCurrent stays at tick zero and MostCurrentSend stays null.
@@ -284,13 +284,13 @@ namespace CyneRa.AwnCollection
             IsChanged = true;
         }
 
-        internal void PushAuthentication()
+        internal void MarkChanged()
         {
             IsChanged = true;
             OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(40)));
         }
 
-        internal void DefineAuthentication(IAwnSend m)
+        internal void DeleteItemFile(IAwnSend m)
         {
             // File deletion is done only when DeleteFileOnRemove is enabled.
             if (!_DeleteFileOnRemove)
@@ -315,10 +315,10 @@ namespace CyneRa.AwnCollection
             }
         }
 
-        private void LogoutAuthentication(bool m)
+        private void Dispose(bool disposing)
         {
             // _Disposed makes sure the clear runs at most once, so disposing again does nothing.
-            if (!_Disposed && m)
+            if (!_Disposed && disposing)
             {
                 Clear();
             }

@@ -180,9 +180,9 @@ namespace CyneRa.AwnCollection
             int position = this.Find(item);
             if (position >= 0)
             {
-                // The replaced item is handed to DefineAuthentication before the slot is
+                // The replaced item is handed to DeleteItemFile before the slot is
                 // overwritten, so it is dealt with while still reachable.
-                DefineAuthentication(base[position]);
+                DeleteItemFile(base[position]);
                 base[position] = item;
             }
             else
@@ -230,9 +230,9 @@ namespace CyneRa.AwnCollection
             int index = this.Find(item);
             if (index >= 0)
             {
-                // A matching item is handed to DefineAuthentication and then replaced, so equal
+                // A matching item is handed to DeleteItemFile and then replaced, so equal
                 // items never appear twice.
-                DefineAuthentication(base[index]);
+                DeleteItemFile(base[index]);
                 base[index] = item;
             }
             else

@@ -290,7 +290,7 @@ namespace CyneRa.AwnCollection
 				case AwnOperation.LIST:
 					m_Product	= m;
 					OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
-					PushAuthentication();
+					MarkChanged();
 					return;
 
 				// This operation sets the vehicle only when none is held, so it never overwrites
@@ -300,7 +300,7 @@ namespace CyneRa.AwnCollection
 					{
 						m_Product = m;
 						OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
-						PushAuthentication();
+						MarkChanged();
 					}
 
 					return;
@@ -323,7 +323,7 @@ namespace CyneRa.AwnCollection
 		{
 			m_Product		= null;
 			OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
-			PushAuthentication();
+			MarkChanged();
 		}
 
 	/// <summary>
