@@ -17,8 +17,8 @@ namespace CyneRa.AwnCollection
 	/// </summary>
 	public partial class AwnOrderItemsCollection : AwnBaseCollection, IComparable
 	{
-		private readonly AwnComparer	m_Container;					// Stores the comparer instance used to sort items.
-		private IAwnSend				m_Product;						// Stores the vehicle item of this collection.
+		private readonly AwnComparer	m_Comparer;					// Stores the comparer instance used to sort items.
+		private IAwnSend				m_Vehicle;						// Stores the vehicle item of this collection.
 
 	/// <summary>
 		/// Gets a value indicating whether any vehicle is defined.
@@ -27,7 +27,7 @@ namespace CyneRa.AwnCollection
 		public bool HasVehicle
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get { return m_Product != null; }
+			get { return m_Vehicle != null; }
 		}
 
 	/// <summary>
@@ -49,7 +49,7 @@ namespace CyneRa.AwnCollection
 		public IAwnSend Vehicle
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get { return HasVehicle ? m_Product : null; }
+			get { return HasVehicle ? m_Vehicle : null; }
 		}
 
 	/// <summary>
@@ -58,7 +58,7 @@ namespace CyneRa.AwnCollection
 	[MethodImpl(MethodImplOptions.NoInlining)]
 		public AwnOrderItemsCollection()
 		{
-			m_Container		= new AwnComparer(AwnCollectionSortKey.ByOrder);
+			m_Comparer		= new AwnComparer(AwnCollectionSortKey.ByOrder);
 		}
 
 	/// <summary>
@@ -105,13 +105,13 @@ namespace CyneRa.AwnCollection
 			// Validation runs first for every item, vehicles included, so the first accepted item
 			// fixes the order number and any later item from another order is rejected before it
 			// is stored.
-			InterruptAuthentication(m);
+			ValidateItem(m);
 
 			// A vehicle item is never inserted into the sorted list; it replaces any vehicle held
 			// before, and 0 is returned as a placeholder, not as a list position.
 			if (m.Data is AwnVehicle)
 			{
-				m_Product	= m;
+				m_Vehicle	= m;
 				OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
 				return 0;
 			}
@@ -165,10 +165,10 @@ namespace CyneRa.AwnCollection
 	[MethodImpl(MethodImplOptions.NoInlining)]
 		public override int Find(IAwnSend m)
 		{
-			InterruptAuthentication(m);
+			ValidateItem(m);
 			// Binary search is only valid because every insertion goes through InsertItem, which
 			// keeps the list ordered by the same comparer.
-			return BinarySearch(m, m_Container);
+			return BinarySearch(m, m_Comparer);
 		}
 
 	/// <summary>
@@ -273,7 +273,7 @@ namespace CyneRa.AwnCollection
 	[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Process(IAwnSend m)
 		{
-			InterruptAuthentication(m);
+			ValidateItem(m);
 
 			// Anything other than a vehicle is handled by the base collection's processing.
 			if (!(m.Data is AwnVehicle))
@@ -288,7 +288,7 @@ namespace CyneRa.AwnCollection
 			{
 				case AwnOperation.VEHICLE	:
 				case AwnOperation.LIST:
-					m_Product	= m;
+					m_Vehicle	= m;
 					OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
 					MarkChanged();
 					return;
@@ -298,7 +298,7 @@ namespace CyneRa.AwnCollection
 				case AwnOperation.GETREFLIST:
 					if (!HasVehicle)
 					{
-						m_Product = m;
+						m_Vehicle = m;
 						OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
 						MarkChanged();
 					}
@@ -321,7 +321,7 @@ namespace CyneRa.AwnCollection
 	[MethodImpl(MethodImplOptions.NoInlining)]
 		public void RemoveVehicle()
 		{
-			m_Product		= null;
+			m_Vehicle		= null;
 			OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
 			MarkChanged();
 		}
@@ -337,7 +337,7 @@ namespace CyneRa.AwnCollection
 			// first.
 			if (HasVehicle)
 			{
-				((IAwnObject) m_Product).SaveToStream(m, true);
+				((IAwnObject) m_Vehicle).SaveToStream(m, true);
 			}
 
 			base.SaveToStream(m);
@@ -348,7 +348,7 @@ namespace CyneRa.AwnCollection
 		//***************************************************
 
 	/// <summary>
-		/// Overrides <see cref="AwnPrimaryBaseCollection.ClearComplete()"/>.
+		/// Overrides <see cref="AwnBaseCollection.ClearComplete()"/>.
 		/// </summary>
 	[MethodImpl(MethodImplOptions.NoInlining)]
 		protected override void ClearComplete()
@@ -378,7 +378,7 @@ namespace CyneRa.AwnCollection
 		/// </summary>
 		/// <param name="m">The M.</param>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		private void InterruptAuthentication(IAwnSend m)
+		private void ValidateItem(IAwnSend m)
 		{
 			if (m == null)
 				throw new ArgumentNullException(Shared.Facade.EnableAuthentication(270), Shared.Facade.EnableAuthentication(282));
