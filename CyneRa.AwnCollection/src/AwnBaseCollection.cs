@@ -206,13 +206,12 @@ namespace CyneRa.AwnCollection
 
         protected override void InsertItem(int m, IAwnSend n)
         {
-            // The cast assumes every non-null item also implements IAwnObject. Null items are
-            // still inserted, but they are never tracked as the newest. Because the test is
+            // Null items are still inserted, but they are never tracked as the newest. Because the test is
             // strictly greater, an item with an equal time keeps the earlier item as
             // MostCurrentSend.
-            if ((object)n != null && (n as IAwnObject).Header.Time > MostCurrent)
+            if (n != null && n.Header.Time > MostCurrent)
             {
-                MostCurrent = (n as IAwnObject).Header.Time;
+                MostCurrent = n.Header.Time;
                 MostCurrentSend = n;
                 OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(62)));
                 OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(88)));
@@ -256,9 +255,9 @@ namespace CyneRa.AwnCollection
                 MostCurrentSend = null;
                 foreach (IAwnSend iAwnSend in this)
                 {
-                    if ((iAwnSend as IAwnObject).Header.Time > MostCurrent)
+                    if (iAwnSend.Header.Time > MostCurrent)
                     {
-                        MostCurrent = (iAwnSend as IAwnObject).Header.Time;
+                        MostCurrent = iAwnSend.Header.Time;
                         MostCurrentSend = iAwnSend;
                         OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(62)));
                         OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(88)));
@@ -274,9 +273,9 @@ namespace CyneRa.AwnCollection
             // MostCurrent only moves forward here. If the replaced item was the newest, the
             // collection is not rescanned, so MostCurrentSend can keep pointing at an item that is
             // no longer in the list.
-            if ((object)n != null && (n as IAwnObject).Header.Time > MostCurrent)
+            if (n != null && n.Header.Time > MostCurrent)
             {
-                MostCurrent = (n as IAwnObject).Header.Time;
+                MostCurrent = n.Header.Time;
                 MostCurrentSend = n;
                 OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(62)));
                 OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(88)));

@@ -148,7 +148,7 @@ namespace CyneRa.AwnCollection
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected override void InsertItem(System.Int32 index, CyneRa.AwnCore.Interfaces.IAwnSend item)
         {
-            if ((System.Object)item == null)
+            if (item == null)
             {
                 throw new System.ArgumentNullException(CyneRa.Shared.Facade.EnableAuthentication(270), CyneRa.Shared.Facade.EnableAuthentication(282));
             }
@@ -301,7 +301,7 @@ namespace CyneRa.AwnCollection
             this.m_OwnOrder = !string.IsNullOrEmpty(ownLocation) && (send.Data as AwnOrder)?.OrderRealDLoc == ownLocation;
             this.m_Send.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.OnItemPropertyChanged);
             this.m_Send.Reference.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.OnItemPropertyChanged);
-            if ((System.Object)this.m_Order != null)
+            if (this.m_Order != null)
             {
                 this.m_Order.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.OnItemPropertyChanged);
             }
@@ -516,7 +516,7 @@ namespace CyneRa.AwnCollection
             this.m_Send.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(this.OnItemPropertyChanged);
             this.m_Send.Reference.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(this.OnItemPropertyChanged);
             // The order is optional, so it is unsubscribed only when present.
-            if ((System.Object)this.m_Order != null)
+            if (this.m_Order != null)
             {
                 this.m_Order.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(this.OnItemPropertyChanged);
             }

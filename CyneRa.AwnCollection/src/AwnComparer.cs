@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using CyneRa.AwnCore;
 using CyneRa.Shared;
-using IAwnObject = CyneRa.AwnCore.Interfaces.IAwnObject;
 using IAwnSend = CyneRa.AwnCore.Interfaces.IAwnSend;
 namespace CyneRa.AwnCollection
 {
@@ -82,8 +81,8 @@ namespace CyneRa.AwnCollection
         [MethodImpl(MethodImplOptions.NoInlining)]
         private int CompareByDate(IAwnSend m, IAwnSend n)
         {
-            DateTime dt = ((IAwnObject) m).Header.Time.Time;
-            int r = dt.CompareTo(((IAwnObject) n).Header.Time.Time);
+            DateTime dt = m.Header.Time.Time;
+            int r = dt.CompareTo(n.Header.Time.Time);
             if (SortUp)
             {
                 return -r;
@@ -113,7 +112,7 @@ namespace CyneRa.AwnCollection
         [MethodImpl(MethodImplOptions.NoInlining)]
         private int CompareByDId(IAwnSend m, IAwnSend n)
         {
-            int num = string.Compare(((IAwnObject)m).Header.DId, ((IAwnObject)n).Header.DId, StringComparison.Ordinal);
+            int num = string.Compare(m.Header.DId, n.Header.DId, StringComparison.Ordinal);
             if (!SortUp)
             {
                 return num;

@@ -199,7 +199,7 @@ namespace CyneRa.AwnCollection
 			while (m.Position < m.Length)
 			{
 				var n 		= AwnFactory.CreateAwnSend(default(IAwnSend));
-				((IAwnObject) n).LoadFromStream(m, true);
+				n.LoadFromStream(m, true);
 				// Add routes a vehicle read from the stream back into the vehicle slot, which
 				// matches SaveToStream writing it ahead of the other items.
 				Add(n);
@@ -337,7 +337,7 @@ namespace CyneRa.AwnCollection
 			// first.
 			if (HasVehicle)
 			{
-				((IAwnObject) m_Vehicle).SaveToStream(m, true);
+				m_Vehicle.SaveToStream(m, true);
 			}
 
 			base.SaveToStream(m);

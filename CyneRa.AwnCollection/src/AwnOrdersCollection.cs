@@ -159,10 +159,10 @@ namespace CyneRa.AwnCollection
 				this.Clear();
 				while (m.Position < m.Length)
 				{
-					IAwnSend awnSend = AwnFactory.CreateAwnSend((IAwnSend)null);
+					IAwnSend awnSend = AwnFactory.CreateAwnSend(null);
 					try
 					{
-						((IAwnObject)awnSend).LoadFromStream(m, true);
+						awnSend.LoadFromStream(m, true);
 					}
 					catch (Exception)
 					{
