@@ -45,9 +45,7 @@ namespace CyneRa.AwnCollection
             // entry passes the cast but fails on the first member access.
             IAwnSend x1 = (IAwnSend) m;
             IAwnSend y1 = (IAwnSend) n;
-            AwnCollectionSortKey key = _sortKey;
-
-            switch (key)
+            switch (_sortKey)
             {
                 case AwnCollectionSortKey.ByDId:
                     return CompareByDId(x1, y1);
@@ -81,8 +79,7 @@ namespace CyneRa.AwnCollection
         [MethodImpl(MethodImplOptions.NoInlining)]
         private int CompareByDate(IAwnSend m, IAwnSend n)
         {
-            DateTime dt = m.Header.Time.Time;
-            int r = dt.CompareTo(n.Header.Time.Time);
+            int r = m.Header.Time.Time.CompareTo(n.Header.Time.Time);
             if (SortUp)
             {
                 return -r;
@@ -127,8 +124,7 @@ namespace CyneRa.AwnCollection
             int nn = string.Compare(m.Reference.Order, n.Reference.Order, StringComparison.Ordinal);
             if (nn == 0)
             {
-                int pos = m.Pos;
-                nn = pos.CompareTo(n.Pos);
+                nn = m.Pos.CompareTo(n.Pos);
             }
             if (SortUp)
             {
@@ -157,8 +153,7 @@ namespace CyneRa.AwnCollection
         [MethodImpl(MethodImplOptions.NoInlining)]
         private int CompareByPosition(IAwnSend m, IAwnSend n)
         {
-            int oo = m.Pos;
-            int nn = oo.CompareTo(n.Pos);
+            int nn = m.Pos.CompareTo(n.Pos);
             if (nn == 0)
             {
                 // This is the inverse tie-break to CompareByOrder: position first, then order
@@ -212,10 +207,9 @@ namespace CyneRa.AwnCollection
             int num = 0;
             if (mOrder != null && nOrder != null)
             {
-                AwnResult mResult = mOrder.ResultCode;
                 // Uses AwnResult's own CompareTo, so the order follows that type's values, not the
                 // result text.
-                num = mResult.CompareTo(nOrder.ResultCode);
+                num = mOrder.ResultCode.CompareTo(nOrder.ResultCode);
             }
             if (SortUp)
             {
@@ -243,8 +237,7 @@ namespace CyneRa.AwnCollection
             int num = 0;
             if (mOrder != null && nOrder != null)
             {
-                DateTime nx = mOrder.OrderPlannedStart.Time;
-                num = nx.CompareTo(nOrder.OrderPlannedStart.Time);
+                num = mOrder.OrderPlannedStart.Time.CompareTo(nOrder.OrderPlannedStart.Time);
             }
             if (SortUp)
             {
@@ -260,8 +253,7 @@ namespace CyneRa.AwnCollection
             int num = 0;
             if (mOrder != null && nOrder != null)
             {
-                AwnOrderState mState = mOrder.OrderState;
-                num = mState.CompareTo(nOrder.OrderState);
+                num = mOrder.OrderState.CompareTo(nOrder.OrderState);
             }
             // A state tie, including any pair where either record's Data is not an AwnOrder, falls
             // through to CompareByOrder. That method applies SortUp itself, so the direction is

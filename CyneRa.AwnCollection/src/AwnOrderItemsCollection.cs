@@ -282,9 +282,7 @@ namespace CyneRa.AwnCollection
 				return;
 			}
 
-			var n			= m.Operation;
-
-			switch (n)
+			switch (m.Operation)
 			{
 				case AwnOperation.VEHICLE	:
 				case AwnOperation.LIST:

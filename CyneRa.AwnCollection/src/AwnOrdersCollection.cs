@@ -24,8 +24,7 @@ namespace CyneRa.AwnCollection
 						{
 							while (enumerator.MoveNext())
 							{
-								AwnOrderItemsCollection awnOrderItemsCollection = enumerator.Current;
-								if (awnOrderItemsCollection.IsChanged)
+								if (enumerator.Current.IsChanged)
 								{
 									_isChanged = true;
 									break;
