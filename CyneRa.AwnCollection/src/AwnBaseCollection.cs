@@ -67,7 +67,7 @@ namespace CyneRa.AwnCollection
 
         #region Methods
 
-        public abstract int Find(IAwnSend m);
+        public abstract int Find(IAwnSend item);
 
         public void Dispose()
         {
@@ -76,28 +76,28 @@ namespace CyneRa.AwnCollection
         }
 
         /// <summary>
-        /// Get the AwnFile.FileName if the Array[m] object DATA is of type IAwnFile
+        /// Get the AwnFile.FileName if the Array[index] object DATA is of type IAwnFile
         /// </summary>
-        /// <param name="m">Array Index of the data to retrieve</param>
-        public string GetFileName(int m)
+        /// <param name="index">Array Index of the data to retrieve</param>
+        public string GetFileName(int index)
         {
-            IAwnFile data = this[m].Data as IAwnFile;
+            IAwnFile data = this[index].Data as IAwnFile;
             if (data != null)
                 return data.FileName;
             else
                 return String.Empty;
         }
 
-        public virtual void LoadFromStream(Stream m)
+        public virtual void LoadFromStream(Stream stream)
         {
             // Clear runs first, so attached files are deleted here when DeleteFileOnRemove is set.
             // The stream must support Position and Length. Each Add sets IsChanged, so a freshly
             // loaded collection reports unsaved changes.
             Clear();
-            while (m.Position < m.Length)
+            while (stream.Position < stream.Length)
             {
                 IAwnSend send = AwnFactory.CreateAwnSend(null);
-                send.LoadFromStream(m, true);
+                send.LoadFromStream(stream, true);
                 Add(send);
             }
         }
@@ -105,18 +105,18 @@ namespace CyneRa.AwnCollection
         /// <summary>
         /// Process the Input Args into this collection
         /// </summary>
-        /// <param name="m">The CyneRa.AwnCore.Interfaces.IAwnSend to process</param>
-        public virtual void Process(IAwnSend m)
+        /// <param name="item">The CyneRa.AwnCore.Interfaces.IAwnSend to process</param>
+        public virtual void Process(IAwnSend item)
         {
             // Data only adds items that are missing, Deleted only removes items that are present,
             // and every other operation replaces an existing item or adds a new one.
-            int i = Find(m);
-            switch (m.Operation)
+            int i = Find(item);
+            switch (item.Operation)
             {
                 case AwnOperation.Data:
                     if (i < 0)
                     {
-                        Add(m);
+                        Add(item);
                     }
                     break;
                 case AwnOperation.Deleted:
@@ -128,21 +128,21 @@ namespace CyneRa.AwnCollection
                 default:
                     if (i >= 0)
                     {
-                        this[i] = m;
+                        this[i] = item;
                     }
                     else
                     {
-                        Add(m);
+                        Add(item);
                     }
                     break;
             }
         }
 
-        public virtual void SaveToStream(Stream m)
+        public virtual void SaveToStream(Stream stream)
         {
             foreach (IAwnSend item in this)
             {
-                item.SaveToStream(m, true);
+                item.SaveToStream(stream, true);
             }
             // This is reset only after every item has been written. If a write throws, IsChanged
             // stays true.
@@ -153,10 +153,10 @@ namespace CyneRa.AwnCollection
         /// <summary>
         /// Binary search of the sorted collection
         /// </summary>
-        /// <param name="m">The item to search for</param>
-        /// <param name="n">The comparer the collection is sorted by</param>
+        /// <param name="item">The item to search for</param>
+        /// <param name="comparer">The comparer the collection is sorted by</param>
         /// <returns>The index of the item, or the negated insertion point minus one</returns>
-        protected int BinarySearch(IAwnSend m, AwnComparer n)
+        protected int BinarySearch(IAwnSend item, AwnComparer comparer)
         {
             int i = 0;
             int j = Count - 1;
@@ -164,7 +164,7 @@ namespace CyneRa.AwnCollection
             {
                 // Computing the midpoint as i + (j - i) / 2 keeps the sum from overflowing.
                 int iMid = i + ((j - i) / 2);
-                int Rc = n.Compare(this[iMid], m);
+                int Rc = comparer.Compare(this[iMid], item);
                 if (Rc < 0)
                 {
                     i = iMid + 1;
@@ -204,23 +204,23 @@ namespace CyneRa.AwnCollection
             ClearComplete();
         }
 
-        protected override void InsertItem(int m, IAwnSend n)
+        protected override void InsertItem(int index, IAwnSend item)
         {
             // Null items are still inserted, but they are never tracked as the newest. Because the test is
             // strictly greater, an item with an equal time keeps the earlier item as
             // MostCurrentSend.
-            if (n != null && n.Header.Time > MostCurrent)
+            if (item != null && item.Header.Time > MostCurrent)
             {
-                MostCurrent = n.Header.Time;
-                MostCurrentSend = n;
+                MostCurrent = item.Header.Time;
+                MostCurrentSend = item;
                 OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(62)));
                 OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(88)));
             }
             IsChanged = true;
-            base.InsertItem(m, n);
+            base.InsertItem(index, item);
         }
 
-        protected void InternalSort(AwnComparer m)
+        protected void InternalSort(AwnComparer comparer)
         {
             // This is a selection sort: it makes O(n^2) comparisons and at most Count - 1 moves,
             // and each Move raises its own collection-changed notification.
@@ -229,7 +229,7 @@ namespace CyneRa.AwnCollection
                 int j = Index;
                 for (int iNext = Index + 1; iNext < Count; iNext++)
                 {
-                    if (m.Compare(this[iNext], this[j]) < 0)
+                    if (comparer.Compare(this[iNext], this[j]) < 0)
                     {
                         j = iNext;
                     }
@@ -241,15 +241,15 @@ namespace CyneRa.AwnCollection
             }
         }
 
-        protected override void RemoveItem(int m)
+        protected override void RemoveItem(int index)
         {
             // The item is read before removal because the index is no longer valid afterwards.
-            IAwnSend iAwnSend2 = this[m];
-            DeleteItemFile(iAwnSend2);
-            base.RemoveItem(m);
+            IAwnSend removedItem = this[index];
+            DeleteItemFile(removedItem);
+            base.RemoveItem(index);
             // Only removing the newest item triggers a full rescan. If the list is now empty,
             // MostCurrent stays at tick zero and MostCurrentSend stays null.
-            if (iAwnSend2.Equals(MostCurrentSend))
+            if (removedItem.Equals(MostCurrentSend))
             {
                 MostCurrent = new DateTime(0);
                 MostCurrentSend = null;
@@ -267,16 +267,16 @@ namespace CyneRa.AwnCollection
             IsChanged = true;
         }
 
-        protected override void SetItem(int m, IAwnSend n)
+        protected override void SetItem(int index, IAwnSend item)
         {
-            base.SetItem(m, n);
+            base.SetItem(index, item);
             // MostCurrent only moves forward here. If the replaced item was the newest, the
             // collection is not rescanned, so MostCurrentSend can keep pointing at an item that is
             // no longer in the list.
-            if (n != null && n.Header.Time > MostCurrent)
+            if (item != null && item.Header.Time > MostCurrent)
             {
-                MostCurrent = n.Header.Time;
-                MostCurrentSend = n;
+                MostCurrent = item.Header.Time;
+                MostCurrentSend = item;
                 OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(62)));
                 OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(88)));
             }
@@ -289,14 +289,14 @@ namespace CyneRa.AwnCollection
             OnPropertyChanged(new PropertyChangedEventArgs(Facade.EnableAuthentication(40)));
         }
 
-        internal void DeleteItemFile(IAwnSend m)
+        internal void DeleteItemFile(IAwnSend item)
         {
             // File deletion is done only when DeleteFileOnRemove is enabled.
             if (!_DeleteFileOnRemove)
             {
                 return;
             }
-            IAwnFile data = m.Data as IAwnFile;
+            IAwnFile data = item.Data as IAwnFile;
             if (data != null)
             {
                 try
