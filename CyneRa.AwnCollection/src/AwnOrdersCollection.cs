@@ -54,25 +54,25 @@ namespace CyneRa.AwnCollection
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public int Add(AwnOrderItemsCollection m)
+			public int Add(AwnOrderItemsCollection orderItems)
 			{
 				int result;
-				if (Count == 0 || string.Compare(base[Count - 1].Order, m.Order, StringComparison.Ordinal) < 0)
+				if (Count == 0 || string.Compare(base[Count - 1].Order, orderItems.Order, StringComparison.Ordinal) < 0)
 				{
-					base.Add(m);
+					base.Add(orderItems);
 					result = Count - 1;
 				}
 				else
 				{
-					result = BinarySearch(m);
+					result = BinarySearch(orderItems);
 					if (result >= 0)
 					{
-						base[result] = m;
+						base[result] = orderItems;
 					}
 					else
 					{
 						result = ~result;
-						this.Insert(result, m);
+						this.Insert(result, orderItems);
 					}
 				}
 				_isChanged = true;
@@ -80,88 +80,88 @@ namespace CyneRa.AwnCollection
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void AddSend(IAwnSend m)
+			public void AddSend(IAwnSend send)
 			{
-				ValidateSend(m);
+				ValidateSend(send);
 				int itemIndex;
-				int index = FindSend(m, out itemIndex);
+				int index = FindSend(send, out itemIndex);
 				_isChanged = true;
 				if (index < 0)
 				{
 					AwnOrderItemsCollection awnOrderItemsCollection = new AwnOrderItemsCollection
 					{
-						m
+						send
 					};
 					Add(awnOrderItemsCollection);
 				}
 				else
 				{
-					base[index].Add(m);
+					base[index].Add(send);
 				}
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public int Find(string m)
+			public int Find(string order)
 			{
-				return BinarySearch(new AwnOrderItemsCollection(m));
+				return BinarySearch(new AwnOrderItemsCollection(order));
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public int FindSend(IAwnSend m, out int n)
+			public int FindSend(IAwnSend send, out int itemIndex)
 			{
-				n = -1;
-				ValidateSend(m);
-				int index = Find(m.Reference.Order);
+				itemIndex = -1;
+				ValidateSend(send);
+				int index = Find(send.Reference.Order);
 				if (index >= 0)
 				{
-					n = base[index].Find(m);
+					itemIndex = base[index].Find(send);
 				}
 				return index;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public AwnOrderItemsCollection FindSendItem(IAwnSend m, out int n)
+			public AwnOrderItemsCollection FindSendItem(IAwnSend send, out int itemIndex)
 			{
 				AwnOrderItemsCollection awnOrderItemsCollection = null;
-				n = -1;
-				ValidateSend(m);
-				int index = Find(m.Reference.Order);
+				itemIndex = -1;
+				ValidateSend(send);
+				int index = Find(send.Reference.Order);
 				if (index >= 0)
 				{
 					awnOrderItemsCollection = base[index];
-					n = awnOrderItemsCollection.Find(m);
+					itemIndex = awnOrderItemsCollection.Find(send);
 				}
 				return awnOrderItemsCollection;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void LoadFromFile(string m)
+			public void LoadFromFile(string fileName)
 			{
-				using (FileStream fileStream = new FileStream(m, FileMode.Open, FileAccess.Read))
+				using (FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
 				{
 					LoadFromStream(fileStream);
 				}
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void LoadFromIsoStore(IsolatedStorageFile m, string n)
+			public void LoadFromIsoStore(IsolatedStorageFile store, string fileName)
 			{
-				using (Stream stream = new IsolatedStorageFileStream(n, FileMode.Open, m))
+				using (Stream stream = new IsolatedStorageFileStream(fileName, FileMode.Open, store))
 				{
 					LoadFromStream(stream);
 				}
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void LoadFromStream(Stream m)
+			public void LoadFromStream(Stream stream)
 			{
 				this.Clear();
-				while (m.Position < m.Length)
+				while (stream.Position < stream.Length)
 				{
 					IAwnSend awnSend = AwnFactory.CreateAwnSend(null);
 					try
 					{
-						awnSend.LoadFromStream(m, true);
+						awnSend.LoadFromStream(stream, true);
 					}
 					catch (Exception)
 					{
@@ -172,16 +172,16 @@ namespace CyneRa.AwnCollection
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void ProcessSend(IAwnSend m)
+			public void ProcessSend(IAwnSend send)
 			{
-				ValidateSend(m);
+				ValidateSend(send);
 				int itemIndex;
-				int index = FindSend(m, out itemIndex);
+				int index = FindSend(send, out itemIndex);
 				_isChanged = true;
 				if (index < 0)
 				{
 					AwnOrderItemsCollection awnOrderItemsCollection = new AwnOrderItemsCollection();
-					awnOrderItemsCollection.Process(m);
+					awnOrderItemsCollection.Process(send);
 					if (awnOrderItemsCollection.Count > 0 || awnOrderItemsCollection.HasVehicle)
 					{
 						Add(awnOrderItemsCollection);
@@ -189,7 +189,7 @@ namespace CyneRa.AwnCollection
 				}
 				else
 				{
-					base[index].Process(m);
+					base[index].Process(send);
 					if (base[index].Count == 0 && !base[index].HasVehicle)
 					{
 						this.RemoveAt(index);
@@ -198,11 +198,11 @@ namespace CyneRa.AwnCollection
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void RemoveSend(IAwnSend m)
+			public void RemoveSend(IAwnSend send)
 			{
-				ValidateSend(m);
+				ValidateSend(send);
 				int itemIndex;
-				int index = FindSend(m, out itemIndex);
+				int index = FindSend(send, out itemIndex);
 				if (index <= -1 || itemIndex <= -1)
 				{
 					return;
@@ -215,66 +215,66 @@ namespace CyneRa.AwnCollection
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void SaveToFile(string m)
+			public void SaveToFile(string fileName)
 			{
-				using (FileStream fileStream = new FileStream(m, FileMode.Create, FileAccess.Write, FileShare.None, 524288))
+				using (FileStream fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None, 524288))
 				{
 					SaveToStream(fileStream);
 				}
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void SaveToIsoStore(IsolatedStorageFile m, string n)
+			public void SaveToIsoStore(IsolatedStorageFile store, string fileName)
 			{
-				using (Stream stream = new IsolatedStorageFileStream(n, FileMode.Create, m))
+				using (Stream stream = new IsolatedStorageFileStream(fileName, FileMode.Create, store))
 				{
 					SaveToStream(stream);
 				}
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public void SaveToStream(Stream m)
+			public void SaveToStream(Stream stream)
 			{
 				using (System.Collections.Generic.IEnumerator<AwnOrderItemsCollection> enumerator = GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
-						enumerator.Current.SaveToStream(m);
+						enumerator.Current.SaveToStream(stream);
 					}
 				}
 				_isChanged = false;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			protected override void InsertItem(int m, AwnOrderItemsCollection n)
+			protected override void InsertItem(int index, AwnOrderItemsCollection item)
 			{
-				base.InsertItem(m, n);
+				base.InsertItem(index, item);
 				_isChanged = true;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			protected override void RemoveItem(int m)
+			protected override void RemoveItem(int index)
 			{
-				base.RemoveItem(m);
+				base.RemoveItem(index);
 				_isChanged = true;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			protected override void SetItem(int m, AwnOrderItemsCollection n)
+			protected override void SetItem(int index, AwnOrderItemsCollection item)
 			{
-				base.SetItem(m, n);
+				base.SetItem(index, item);
 				_isChanged = true;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			private int BinarySearch(AwnOrderItemsCollection m)
+			private int BinarySearch(AwnOrderItemsCollection item)
 			{
 				int low = 0;
 				int high = Count - 1;
 				while (low <= high)
 				{
 					int middle = low + (high - low) / 2;
-					int comparison = base[middle].CompareTo(m);
+					int comparison = base[middle].CompareTo(item);
 					if (comparison < 0)
 					{
 						low = middle + 1;
