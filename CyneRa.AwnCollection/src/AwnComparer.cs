@@ -17,9 +17,9 @@ namespace CyneRa.AwnCollection
         private readonly AwnCollectionSortKey _sortKey;
         private bool _sortUp;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public AwnComparer(AwnCollectionSortKey m)
+        public AwnComparer(AwnCollectionSortKey key)
         {
-            _sortKey = m;
+            _sortKey = key;
         }
         /// <summary>
         /// True means descending: every comparison is negated. For example, Pos 3 against 5 gives
@@ -39,12 +39,12 @@ namespace CyneRa.AwnCollection
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public int Compare(object m, object n)
+        public int Compare(object x, object y)
         {
             // Throws InvalidCastException if the list holds anything other than IAwnSend. A null
             // entry passes the cast but fails on the first member access.
-            IAwnSend x1 = (IAwnSend) m;
-            IAwnSend y1 = (IAwnSend) n;
+            IAwnSend x1 = (IAwnSend) x;
+            IAwnSend y1 = (IAwnSend) y;
             switch (_sortKey)
             {
                 case AwnCollectionSortKey.ByDId:

@@ -64,11 +64,11 @@ namespace CyneRa.AwnCollection
 	/// <summary>
 		/// Initializes a new instance for the given order number.
 		/// </summary>
-		/// <param name="m">The order number.</param>
+		/// <param name="order">The order number.</param>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public AwnOrderItemsCollection(string m) : this()
+		public AwnOrderItemsCollection(string order) : this()
 		{
-			Order			= m;
+			Order			= order;
 		}
 
 	//***************************************************
@@ -81,59 +81,59 @@ namespace CyneRa.AwnCollection
 		/// <para>Equals zero -> This instance is equals to the specified.</para>
 		/// <para>Greater than zero -> This instance is greater than the specified.</para>
 		/// </summary>
-		/// <param name="m">The instance to which to compare with. Must be the same type as this instance.</param>
+		/// <param name="obj">The instance to which to compare with. Must be the same type as this instance.</param>
 		/// <returns>System.Int32.</returns>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public int CompareTo(object m)
+		public int CompareTo(object obj)
 		{
 			// Passing null or an object of another type throws rather than returning an ordering.
-			var n		= m as AwnOrderItemsCollection; if (ReferenceEquals(n, null)) throw new ArgumentException(Shared.Facade.EnableAuthentication(126));
+			var other		= obj as AwnOrderItemsCollection; if (ReferenceEquals(other, null)) throw new ArgumentException(Shared.Facade.EnableAuthentication(126));
 			// Ordinal comparison keeps ordering and equality independent of culture.
-			return		string.Compare(Order, n.Order, StringComparison.Ordinal);
+			return		string.Compare(Order, other.Order, StringComparison.Ordinal);
 		}
 
 	/// <summary>
 		/// Hides <see cref="AwnBaseCollection.Add(IAwnSend)"/>.
 		/// <para>If the item data is a <b>VEHICLE</b> it becomes the vehicle of this collection instead of being inserted.</para>
 		/// </summary>
-		/// <param name="m">The instance to which to which registers as a 'child'.</param>
+		/// <param name="item">The instance to which to which registers as a 'child'.</param>
 		/// <returns>System.Int32.</returns>
 	/// <exception cref="ArgumentException">If the item does not belong to this order.</exception>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public new int Add(IAwnSend m)
+		public new int Add(IAwnSend item)
 		{
 			// Validation runs first for every item, vehicles included, so the first accepted item
 			// fixes the order number and any later item from another order is rejected before it
 			// is stored.
-			ValidateItem(m);
+			ValidateItem(item);
 
 			// A vehicle item is never inserted into the sorted list; it replaces any vehicle held
 			// before, and 0 is returned as a placeholder, not as a list position.
-			if (m.Data is AwnVehicle)
+			if (item.Data is AwnVehicle)
 			{
-				m_Vehicle	= m;
+				m_Vehicle	= item;
 				OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
 				return 0;
 			}
 
 			// A negative result is the bitwise complement of the insertion point, so the list
 			// stays sorted without a separate sort step.
-			var n			= Find(m);
+			var index			= Find(item);
 
-			if (n < 0)
+			if (index < 0)
 			{
 				// For example, a result of -3 gives ~(-3) = 2, so the item is inserted at index 2.
-				n = ~n;
-				base.Insert(n, m);
+				index = ~index;
+				base.Insert(index, item);
 			}
 			else
 			{
 				// An item comparing equal to one already held replaces it, so the list never holds
 				// two items the comparer treats as the same.
-				base[n] = m;
+				base[index] = item;
 			}
 
-			return n;
+			return index;
 		}
 
 	/// <summary>
@@ -186,9 +186,9 @@ namespace CyneRa.AwnCollection
 	/// <summary>
 		/// Overrides <see cref="AwnBaseCollection.LoadFromStream(Stream)"/>.
 		/// </summary>
-		/// <param name="m">Input stream.</param>
+		/// <param name="stream">Input stream.</param>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public override void LoadFromStream(Stream m)
+		public override void LoadFromStream(Stream stream)
 		{
 			// Clearing first also drops the vehicle, so a reload never mixes stale items with the
 			// stream contents.
@@ -196,13 +196,13 @@ namespace CyneRa.AwnCollection
 
 			// Items are read until the stream is exhausted; an empty stream leaves the collection
 			// empty.
-			while (m.Position < m.Length)
+			while (stream.Position < stream.Length)
 			{
-				var n 		= AwnFactory.CreateAwnSend(default(IAwnSend));
-				n.LoadFromStream(m, true);
+				var send 		= AwnFactory.CreateAwnSend(null);
+				send.LoadFromStream(stream, true);
 				// Add routes a vehicle read from the stream back into the vehicle slot, which
 				// matches SaveToStream writing it ahead of the other items.
-				Add(n);
+				Add(send);
 			}
 		}
 
@@ -361,10 +361,10 @@ namespace CyneRa.AwnCollection
 		/// Overrides <see cref="AwnBaseCollection.InsertItem(int, IAwnSend)"/>: the item goes where Find places it.
 		/// </summary>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		protected override void InsertItem(int m, IAwnSend n)
+		protected override void InsertItem(int index, IAwnSend item)
 		{
-			var i			= Find(n);
-			base.InsertItem(i < 0 ? ~i : i, n);
+			var i			= Find(item);
+			base.InsertItem(i < 0 ? ~i : i, item);
 		}
 
 		//***************************************************
