@@ -10,7 +10,7 @@ namespace CyneRa.AwnClient.DataGrid
     public class DataGridResultColumn : DataGridTextColumn
     {
         // Fields
-        private ArrayList _Consumer;
+        private ArrayList _Images;
 
         // Properties
         public ArrayList Images
@@ -18,12 +18,12 @@ namespace CyneRa.AwnClient.DataGrid
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return _Consumer;
+                return _Images;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                _Consumer = value;
+                _Images = value;
             }
         }
     }
