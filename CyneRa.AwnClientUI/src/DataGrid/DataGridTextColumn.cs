@@ -10,7 +10,7 @@ namespace CyneRa.AwnClient.DataGrid
 {
     public class DataGridTextColumn : DataGridTextBoxColumn
     {
-        private int m_Proccesor;
+        private int m_SelectedRow;
 
         /// <summary>
         /// base.Edit is never called, so entering edit only moves the row selection and no edit box
@@ -20,14 +20,14 @@ namespace CyneRa.AwnClient.DataGrid
         {
             // The previously selected row is unselected only if its index still lies within the
             // list bounds this check allows.
-            if (m_Proccesor > -1
-                && m_Proccesor < source.List.Count + 1)
+            if (m_SelectedRow > -1
+                && m_SelectedRow < source.List.Count + 1)
             {
-                DataGridTableStyle.DataGrid.UnSelect(m_Proccesor);
+                DataGridTableStyle.DataGrid.UnSelect(m_SelectedRow);
             }
 
-            m_Proccesor = rowNum;
-            DataGridTableStyle.DataGrid.Select(m_Proccesor);
+            m_SelectedRow = rowNum;
+            DataGridTableStyle.DataGrid.Select(m_SelectedRow);
         }
 
         /// <summary>
@@ -36,19 +36,19 @@ namespace CyneRa.AwnClient.DataGrid
         /// </summary>
         protected override void Paint(Graphics g, Rectangle bounds, CurrencyManager source, int rowNum, Brush backBrush, Brush foreBrush, bool alignToRight)
         {
-            ArrayList l_Container = source.List as ArrayList;
-            AwnSendContainer l_Proccesor;
+            ArrayList l_Rows = source.List as ArrayList;
+            AwnSendContainer l_SendContainer;
             Font l_BoldFont;
             object l_ObjCol = null;
             
-            if (l_Container != null
-                && rowNum < l_Container.Count)
+            if (l_Rows != null
+                && rowNum < l_Rows.Count)
             {
-                l_Proccesor = l_Container[rowNum] as AwnSendContainer;
+                l_SendContainer = l_Rows[rowNum] as AwnSendContainer;
                 
-                if (l_Proccesor != null)
+                if (l_SendContainer != null)
                 {
-                    if (l_Proccesor.MatchingOrder == true)
+                    if (l_SendContainer.MatchingOrder)
                     {
                         // A bold font is created and disposed on every paint of a matching row.
                         l_BoldFont = new Font(DataGridTableStyle.DataGrid.Font, FontStyle.Bold);
