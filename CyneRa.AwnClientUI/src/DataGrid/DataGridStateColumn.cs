@@ -14,25 +14,25 @@ namespace CyneRa.AwnClient.DataGrid
 
     public partial class DataGridStateColumn : DataGridTextColumn
     {
-        private readonly AwnDisplayAdapterBase composer;
+        private readonly AwnDisplayAdapterBase displayAdapter;
 
         private Bitmap[] _Parameter;
-        private GridImageCellDrawOption helper;
+        private GridImageCellDrawOption drawOption;
 
-        public DataGridStateColumn(AwnDisplayAdapterBase composer)
+        public DataGridStateColumn(AwnDisplayAdapterBase displayAdapter)
         {
-            this.composer = composer;
+            this.displayAdapter = displayAdapter;
         }
 
         public GridImageCellDrawOption DrawOption
         {
             get
             {
-                return helper;
+                return drawOption;
             }
             set
             {
-                helper = value;
+                drawOption = value;
             }
         }
 
@@ -40,131 +40,127 @@ namespace CyneRa.AwnClient.DataGrid
         /// Draws one state icon per row. Rows that are not an ArrayList entry holding an
         /// AwnSendContainer with an AwnOrder are left unpainted.
         /// </summary>
-        protected override void Paint(Graphics m, Rectangle n, CurrencyManager o, int p, Brush q, Brush r, bool s)
+        protected override void Paint(Graphics g, Rectangle bounds, CurrencyManager source, int rowNum, Brush backBrush, Brush foreBrush, bool alignToRight)
         {
-            ArrayList t = o.List as ArrayList;
+            ArrayList sendRows = source.List as ArrayList;
 
-            if (t != null && p < t.Count)
+            if (sendRows != null && rowNum < sendRows.Count)
             {
-                AwnSendContainer u = t[p] as AwnSendContainer;
+                AwnSendContainer sendContainer = sendRows[rowNum] as AwnSendContainer;
 
-                if (u != null)
+                if (sendContainer != null)
                 {
-                    AwnOrder v = u.Item.Data as AwnOrder;
+                    AwnOrder order = sendContainer.Item.Data as AwnOrder;
 
-                    if (v != null)
+                    if (order != null)
                     {
-                        m.FillRectangle(q, n);
+                        g.FillRectangle(backBrush, bounds);
 
                         // The bitmaps are fetched once, for the height of the first cell painted.
                         // Later cells of a different height reuse them and get scaled.
                         if (_Parameter == null)
                         {
-                            _Parameter = composer.GetBitmapsFromHeight(n.Height);
+                            _Parameter = displayAdapter.GetBitmapsFromHeight(bounds.Height);
                         }
-
-                        Bitmap y = null;
 
                         // States other than New, NotCompleted, Active, Finished and Paused show
                         // the abort icon.
-                        int x = ImageConstants.ImageAbort;
+                        int bitmapIndex = ImageConstants.ImageAbort;
 
-                        AwnOrderState w = v.OrderState;
+                        AwnOrderState state = order.OrderState;
 
                         // This relies on the enum order: New, NotCompleted and Active compare less
                         // than or equal to Active.
-                        if (w <= AwnOrderState.Active)
+                        if (state <= AwnOrderState.Active)
                         {
-                            if (w == AwnOrderState.New)
+                            if (state == AwnOrderState.New)
                             {
-                                x = ImageConstants.ImageNew;
+                                bitmapIndex = ImageConstants.ImageNew;
                             }
-                            else if (w == AwnOrderState.NotCompleted)
+                            else if (state == AwnOrderState.NotCompleted)
                             {
-                                x = ImageConstants.ImageNotCompleted;
+                                bitmapIndex = ImageConstants.ImageNotCompleted;
                             }
-                            else if (w == AwnOrderState.Active)
+                            else if (state == AwnOrderState.Active)
                             {
                                 // An active order shows as locked when its real location differs
                                 // from this client's own location.
-                                bool g = v.OrderRealDLoc == u.OwnLocation;
-                                if (g)
+                                if (order.OrderRealDLoc == sendContainer.OwnLocation)
                                 {
-                                    x = ImageConstants.ImageActive;
+                                    bitmapIndex = ImageConstants.ImageActive;
                                 }
                                 else
                                 {
-                                    x = ImageConstants.ImageActiveLocked;
+                                    bitmapIndex = ImageConstants.ImageActiveLocked;
                                 }
                             }
                         }
-                        else if (w == AwnOrderState.Finished)
+                        else if (state == AwnOrderState.Finished)
                         {
-                            switch (v.ResultCode)
+                            switch (order.ResultCode)
                             {
                                 case AwnResult.Apt:
-                                    x = ImageConstants.ImageFinishedOk;
+                                    bitmapIndex = ImageConstants.ImageFinishedOk;
                                     break;
 
                                 case AwnResult.Nok:
-                                    x = ImageConstants.ImageFinishedError;
+                                    bitmapIndex = ImageConstants.ImageFinishedError;
                                     break;
 
                                 case AwnResult.Free:
-                                    x = ImageConstants.ImageFinishedWarning;
+                                    bitmapIndex = ImageConstants.ImageFinishedWarning;
                                     break;
 
                                 case AwnResult.Cond:
-                                    x = ImageConstants.ImageFinishedDanger;
+                                    bitmapIndex = ImageConstants.ImageFinishedDanger;
                                     break;
                                 default:
-                                    x = ImageConstants.ImageFinished;
+                                    bitmapIndex = ImageConstants.ImageFinished;
                                     break;
                             }
                         }
-                        else if (w == AwnOrderState.Paused)
+                        else if (state == AwnOrderState.Paused)
                         {
-                            x = ImageConstants.ImagePause;
+                            bitmapIndex = ImageConstants.ImagePause;
                         }
-                        y = _Parameter[x];
-                        GraphicsUnit z = GraphicsUnit.Point;
-                        RectangleF d = y.GetBounds(ref z);
-                       Rectangle i = Rectangle.Empty;
+                        Bitmap image = _Parameter[bitmapIndex];
+                        GraphicsUnit unit = GraphicsUnit.Point;
+                        RectangleF imageRect = image.GetBounds(ref unit);
+                        Rectangle drawRect = Rectangle.Empty;
                         // The clip is saved because NoResize narrows it to the cell. It is
                         // restored after drawing.
-                        Region j = m.Clip;
-                        GridImageCellDrawOption k = DrawOption;
-                        switch (k)
+                        Region savedClip = g.Clip;
+                        switch (DrawOption)
                         {
                             case GridImageCellDrawOption.NoResize:
-                                i = new Rectangle(n.X, n.Y, (int)d.Width, (int)d.Height);
-                                m.SetClip(n);
+                                drawRect = new Rectangle(bounds.X, bounds.Y, (int)imageRect.Width, (int)imageRect.Height);
+                                g.SetClip(bounds);
                                 break;
 
                             // Scales the icon to fit inside the cell and keeps its aspect ratio.
                             // For example, a 32x16 icon has ratio 2. In a 50x20 cell, 50/20 = 2.5
                             // is not below 2, so the icon is drawn 40 wide and 20 high.
                             case GridImageCellDrawOption.FitProportionally:
-                                float l = d.Width / d.Height;
-                                i = n;
-                                if ((float)n.Width / (float)n.Height < l)
+                                float aspectRatio = imageRect.Width / imageRect.Height;
+                                drawRect = bounds;
+                                if ((float)bounds.Width / bounds.Height < aspectRatio)
                                 {
-                                    i.Height = (int)((float)i.Width / l);
+                                    drawRect.Height = (int)(drawRect.Width / aspectRatio);
                                 }
                                 else
                                 {
-                                    i.Width = (int)((float)i.Height * l);
+                                    drawRect.Width = (int)(drawRect.Height * aspectRatio);
                                 }
                                 break;
                         }
                         // Any other draw option leaves the rectangle empty, so nothing is drawn
                         // over the background.
-                        if (!i.IsEmpty)
+                        if (!drawRect.IsEmpty)
                         {
-                            m.DrawImage(y, i, d, z);
+                            g.DrawImage(image, drawRect, imageRect, unit);
                         }
-                        m.Clip = j;
-                        j.Dispose();
+                        g.Clip = savedClip;
+                        savedClip.Dispose();
                     }
                 }
             }
