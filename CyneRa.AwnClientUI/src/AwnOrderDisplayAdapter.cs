@@ -22,23 +22,23 @@ using CyneRa.Services;
     [ToolboxBitmap(typeof(AwnOrderDisplayAdapter))]
     public class AwnOrderDisplayAdapter : AwnDisplayAdapterBase, IOrderDisplayAdapter
     {
-        private GridImageCellDrawOption m_Param;
-        private DataGridStateColumn m_List;
-        private string m_Facade;
-        private string m_Queue;
-        private string _Property;
-        private string val;
-        private string m_Attribute;
-        private AwnSameRefCollection importer;
-        private AwnSameRefCollection m_Vehicle;
-        private bool stub;
+        private GridImageCellDrawOption m_ImageDrawOption;
+        private DataGridStateColumn m_StateColumn;
+        private string m_HeaderDescription;
+        private string m_HeaderOrder;
+        private string _HeaderPlate;
+        private string headerPos;
+        private string m_HeaderState;
+        private AwnSameRefCollection allList;
+        private AwnSameRefCollection m_VehicleList;
+        private bool showAllOrders;
      
-        private bool _Worker;
+        private bool _ShowVehicle;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public AwnOrderDisplayAdapter()
         {
-            m_Param = GridImageCellDrawOption.FitProportionally;
+            m_ImageDrawOption = GridImageCellDrawOption.FitProportionally;
         }
 
         [Category("Appearance"), Description("localised string for description header")]
@@ -47,12 +47,12 @@ using CyneRa.Services;
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return m_Facade;
+                return m_HeaderDescription;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                m_Facade = value;
+                m_HeaderDescription = value;
             }
         }
 
@@ -62,12 +62,12 @@ using CyneRa.Services;
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return m_Queue;
+                return m_HeaderOrder;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                m_Queue = value;
+                m_HeaderOrder = value;
             }
         }
 
@@ -77,12 +77,12 @@ using CyneRa.Services;
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return _Property;
+                return _HeaderPlate;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                _Property = value;
+                _HeaderPlate = value;
             }
         }
         
@@ -92,12 +92,12 @@ using CyneRa.Services;
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return val;
+                return headerPos;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                val = value;
+                headerPos = value;
             }
         }
 
@@ -107,12 +107,12 @@ using CyneRa.Services;
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return m_Attribute;
+                return m_HeaderState;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                m_Attribute = value;
+                m_HeaderState = value;
             }
         }
         
@@ -124,15 +124,15 @@ using CyneRa.Services;
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return m_Param;
+                return m_ImageDrawOption;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                m_Param = value;
-                if (m_List != null)
+                m_ImageDrawOption = value;
+                if (m_StateColumn != null)
                 {
-                    m_List.DrawOption = value;
+                    m_StateColumn.DrawOption = value;
                 }
             }
         }
@@ -143,12 +143,12 @@ using CyneRa.Services;
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return importer;
+                return allList;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                importer = value;
+                allList = value;
             }
         }
         
@@ -158,12 +158,12 @@ using CyneRa.Services;
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return stub;
+                return showAllOrders;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                stub = value;
+                showAllOrders = value;
             }
         }
 
@@ -173,19 +173,19 @@ using CyneRa.Services;
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return _Worker;
+                return _ShowVehicle;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                _Worker = value;
+                _ShowVehicle = value;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetVehicleList(AwnSameRefCollection m)
+        public void SetVehicleList(AwnSameRefCollection vehicleList)
         {
-            m_Vehicle = m;
+            m_VehicleList = vehicleList;
         }
 
         /// <summary>
@@ -195,16 +195,16 @@ using CyneRa.Services;
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool HasVehicle(IAwnSend send)
         {
-            lock (m_Vehicle.SyncRoot)
+            lock (m_VehicleList.SyncRoot)
             {
-                foreach (IAwnSend vehicle in m_Vehicle)
+                foreach (IAwnSend vehicle in m_VehicleList)
                 {
                     if (!string.IsNullOrEmpty(send.Reference.LicensePlate) && vehicle.Reference.LicensePlate == send.Reference.LicensePlate)
                     {
                         return true;
                     }
                 }
-                foreach (IAwnSend vehicle in m_Vehicle)
+                foreach (IAwnSend vehicle in m_VehicleList)
                 {
                     if (vehicle.Reference.Order == send.Reference.Order)
                     {
@@ -226,7 +226,6 @@ using CyneRa.Services;
             // it is being walked. AllList must be set before this runs.
             bool lockTaken = false;
             object obj = AllList.SyncRoot;
-            lockTaken = false;
             try
             {
                 Monitor.Enter(obj, ref lockTaken);
@@ -250,9 +249,9 @@ using CyneRa.Services;
                 }
                 else
                 {
-                    foreach (IAwnSend send2 in m_Prototype)
+                    foreach (IAwnSend send in m_Prototype)
                     {
-                        model.Add(new AwnSendContainer(send2, _Customer, false, HasVehicle(send2)));
+                        model.Add(new AwnSendContainer(send, _Customer, false, HasVehicle(send)));
                     }
                 }
             }
@@ -275,7 +274,7 @@ using CyneRa.Services;
         {
             // MouseUp does both row selection and sorting, so the style's own sorting is turned
             // off below.
-            _Attr.MouseUp += new MouseEventHandler(InterruptFilter);
+            _Attr.MouseUp += OnGridMouseUp;
             _Attr.ReadOnly = true;
             _Attr.GridLineStyle = interceptor;
             DataGridTableStyle style = new DataGridTableStyle
@@ -286,38 +285,38 @@ using CyneRa.Services;
                 RowHeadersVisible = false,
                 GridLineStyle = interceptor
             };
-            DataGridTextColumn column = new DataGridTextColumn
+            DataGridTextColumn posColumn = new DataGridTextColumn
             {
                 MappingName = ProccesorListManager.DefineFilter(1700),
                 HeaderText = ColumnHeaderPos,
-                Width = 0x19,
+                Width = 25,
                 ReadOnly = true
             };
-            DataGridTextColumn column2 = new DataGridTextColumn
+            DataGridTextColumn orderColumn = new DataGridTextColumn
             {
                 MappingName = ProccesorListManager.DefineFilter(1686),
                 HeaderText = ColumnHeaderOrder,
-                Width = 0x4b,
+                Width = 75,
                 ReadOnly = true
             };
-            DataGridTextColumn column3 = new DataGridTextColumn
+            DataGridTextColumn descriptionColumn = new DataGridTextColumn
             {
                 MappingName = ProccesorListManager.DefineFilter(1724),
                 HeaderText = ColumnHeaderDescription,
-                Width = 0xe1,
+                Width = 225,
                 ReadOnly = true
             };
             // The state column is kept in a field so that ImageDrawOption can update its
             // DrawOption later.
-            m_List = new DataGridStateColumn(this)
+            m_StateColumn = new DataGridStateColumn(this)
             {
                 MappingName = ProccesorListManager.DefineFilter(1710),
                 HeaderText = ColumnHeaderState,
                 Width = 50,
-                DrawOption = m_Param,
+                DrawOption = m_ImageDrawOption,
                 ReadOnly = true
             };
-            DataGridTextColumn column4 = new DataGridTextColumn
+            DataGridTextColumn plateColumn = new DataGridTextColumn
             {
                 MappingName = ProccesorListManager.DefineFilter(1190),
                 HeaderText = ColumnHeaderPlate,
@@ -326,27 +325,27 @@ using CyneRa.Services;
             };
             // Resizing any of these columns makes the grid lay itself out again. The description
             // column is not hooked in.
-            column.WidthChanged += new EventHandler(VerifyFilter);
-            column2.WidthChanged += new EventHandler(VerifyFilter);
-            column4.WidthChanged += new EventHandler(VerifyFilter);
-            m_List.WidthChanged += new EventHandler(VerifyFilter);
+            posColumn.WidthChanged += OnColumnWidthChanged;
+            orderColumn.WidthChanged += OnColumnWidthChanged;
+            plateColumn.WidthChanged += OnColumnWidthChanged;
+            m_StateColumn.WidthChanged += OnColumnWidthChanged;
             // This add order sets the on-screen column indices (0 order, 1 pos, 2 state, 3 plate,
-            // 4 description). InterruptFilter maps header clicks by these indices, so both places
+            // 4 description). OnGridMouseUp maps header clicks by these indices, so both places
             // must change together.
-            style.GridColumnStyles.Add(column2);
-            style.GridColumnStyles.Add(column);
-            style.GridColumnStyles.Add(m_List);
-            style.GridColumnStyles.Add(column4);
-            style.GridColumnStyles.Add(column3);
+            style.GridColumnStyles.Add(orderColumn);
+            style.GridColumnStyles.Add(posColumn);
+            style.GridColumnStyles.Add(m_StateColumn);
+            style.GridColumnStyles.Add(plateColumn);
+            style.GridColumnStyles.Add(descriptionColumn);
             _Attr.TableStyles.Clear();
             _Attr.TableStyles.Add(style);
             Refresh();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void InterruptFilter(object m, MouseEventArgs n)
+        private void OnGridMouseUp(object sender, MouseEventArgs e)
         {
-            Point location = new Point(n.X, n.Y);
+            Point location = new Point(e.X, e.Y);
             System.Windows.Forms.DataGrid.HitTestInfo info = _Attr.HitTest(location);
             // A click on a cell selects the whole row, because the grid is read-only and has no
             // row headers.
@@ -386,7 +385,7 @@ using CyneRa.Services;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void VerifyFilter(object m, EventArgs n)
+        private void OnColumnWidthChanged(object sender, EventArgs e)
         {
             ResizeDataGrid();
         }
