@@ -14,16 +14,16 @@ namespace CyneRa.AwnClient
 	public class AwnHistoryDisplayAdapter : AwnDisplayAdapterBase, IHistoryDisplayAdapter, IAdapterBase
 	{
 		/// <summary>
-		/// Bitmaps for the result indicator, in the order SetupFilter adds them. This is the same
+		/// Bitmaps for the result indicator, in the order LoadResultImages adds them. This is the same
 		/// list instance that is handed to the result column.
 		/// </summary>
-		private readonly ArrayList callback;
+		private readonly ArrayList resultImages;
 
 		//-------------------------------------------------------------------------
 		public AwnHistoryDisplayAdapter()
 		{
-			callback = new ArrayList();
-			SetupFilter();
+			resultImages = new ArrayList();
+			LoadResultImages();
 		}
 
 		//-------------------------------------------------------------------------
@@ -70,13 +70,13 @@ namespace CyneRa.AwnClient
 			DataGridTextBoxColumn dateTimeColumn = new DataGridTextColumn();
 
 			// must not allow reordering the columns because
-			// sorting will be changed from the Method VisitFilter
+			// sorting will be changed from the Method OnGridMouseUp
 			_Attr.ReadOnly = true;
 
 			// The DataGrid looks the style up under the bound list's type name, ArrayList here.
 			tableStyle.MappingName = nameof(ArrayList);
         	// The grid's own sorting is turned off because header clicks are handled in
-        	// VisitFilter, which sorts m_Prototype instead.
+        	// OnGridMouseUp, which sorts m_Prototype instead.
         	tableStyle.AllowSorting = false;
         	tableStyle.ReadOnly = true;
         	// Hiding row headers makes the vehicle column the first visible column, index 0.
@@ -107,9 +107,9 @@ namespace CyneRa.AwnClient
 			resultColumn.Width = 200;
 			resultColumn.ReadOnly = true;
 			
-			resultColumn.Images = callback;
+			resultColumn.Images = resultImages;
 
-			// Column indices in VisitFilter follow this add order (vehicle 0, service 1, date 2,
+			// Column indices in OnGridMouseUp follow this add order (vehicle 0, service 1, date 2,
 			// result 3), not the order the columns were created in. Reordering these lines changes
 			// which sort key each header selects.
 			tableStyle.GridColumnStyles.Add(vehicleColumn);
@@ -126,18 +126,18 @@ namespace CyneRa.AwnClient
 			// Attach event handlers to the DataGrid.
 			// Note: if one of the columns is resized, the event gets raised for each column again
 			// because the scrollbar must be set and a "resize" is called for each column.
-			_Attr.MouseUp += VisitFilter;
+			_Attr.MouseUp += OnGridMouseUp;
 			// Only the three text columns trigger a resize. A width change on the result column
-			// does not call SetFilter.
-			serviceColumn.WidthChanged += SetFilter;
-			vehicleColumn.WidthChanged += SetFilter;
-			dateTimeColumn.WidthChanged += SetFilter;
+			// does not call OnColumnWidthChanged.
+			serviceColumn.WidthChanged += OnColumnWidthChanged;
+			vehicleColumn.WidthChanged += OnColumnWidthChanged;
+			dateTimeColumn.WidthChanged += OnColumnWidthChanged;
 
 			Refresh();
 		}
 
 		//-------------------------------------------------------------------------
-		private void VisitFilter(object sender, MouseEventArgs mousePosition)
+		private void OnGridMouseUp(object sender, MouseEventArgs mousePosition)
 		{
 			Point point = new Point(mousePosition.X, mousePosition.Y);
 			System.Windows.Forms.DataGrid.HitTestInfo hitTestInformation = _Attr.HitTest(point);
@@ -182,7 +182,7 @@ namespace CyneRa.AwnClient
 		}
 
 		//-------------------------------------------------------------------------
-		private void SetupFilter()
+		private void LoadResultImages()
 		{
 			// data used by the DataGridResultColumn used to draw result indicator
 			Stream streamReader;
@@ -192,31 +192,31 @@ namespace CyneRa.AwnClient
 			streamReader = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-ea.gif");
 			if (streamReader != null)
-				callback.Add(new Bitmap(streamReader));
+				resultImages.Add(new Bitmap(streamReader));
 
 			streamReader = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-fb.gif");
 			if (streamReader != null)
-				callback.Add(new Bitmap(streamReader));
+				resultImages.Add(new Bitmap(streamReader));
 
 			streamReader = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-pedit.gif");
 			if (streamReader != null)
-				callback.Add(new Bitmap(streamReader));
+				resultImages.Add(new Bitmap(streamReader));
 
 			streamReader = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-ghost.gif");
 			if (streamReader != null)
-				callback.Add(new Bitmap(streamReader));
+				resultImages.Add(new Bitmap(streamReader));
 
 			streamReader = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-unknown.gif");
 			if (streamReader != null)
-				callback.Add(new Bitmap(streamReader));
+				resultImages.Add(new Bitmap(streamReader));
 		}
 
 		//-------------------------------------------------------------------------
-		private void SetFilter(object sender, EventArgs eventArgs)
+		private void OnColumnWidthChanged(object sender, EventArgs eventArgs)
 		{
 			ResizeDataGrid();
 		}
