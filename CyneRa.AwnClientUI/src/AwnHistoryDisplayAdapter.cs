@@ -185,34 +185,34 @@ namespace CyneRa.AwnClient
 		private void LoadResultImages()
 		{
 			// data used by the DataGridResultColumn used to draw result indicator
-			Stream streamReader;
+			Stream imageStream;
 
 			// The result column takes its images from this list by position. A missing resource is
 			// skipped without leaving a gap, so every later image moves down one index.
-			streamReader = this.GetType().Assembly.GetManifestResourceStream(
+			imageStream = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-ea.gif");
-			if (streamReader != null)
-				resultImages.Add(new Bitmap(streamReader));
+			if (imageStream != null)
+				resultImages.Add(new Bitmap(imageStream));
 
-			streamReader = this.GetType().Assembly.GetManifestResourceStream(
+			imageStream = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-fb.gif");
-			if (streamReader != null)
-				resultImages.Add(new Bitmap(streamReader));
+			if (imageStream != null)
+				resultImages.Add(new Bitmap(imageStream));
 
-			streamReader = this.GetType().Assembly.GetManifestResourceStream(
+			imageStream = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-pedit.gif");
-			if (streamReader != null)
-				resultImages.Add(new Bitmap(streamReader));
+			if (imageStream != null)
+				resultImages.Add(new Bitmap(imageStream));
 
-			streamReader = this.GetType().Assembly.GetManifestResourceStream(
+			imageStream = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-ghost.gif");
-			if (streamReader != null)
-				resultImages.Add(new Bitmap(streamReader));
+			if (imageStream != null)
+				resultImages.Add(new Bitmap(imageStream));
 
-			streamReader = this.GetType().Assembly.GetManifestResourceStream(
+			imageStream = this.GetType().Assembly.GetManifestResourceStream(
 				"CyneRa.AwnClientUI.Net.Resources.statok-unknown.gif");
-			if (streamReader != null)
-				resultImages.Add(new Bitmap(streamReader));
+			if (imageStream != null)
+				resultImages.Add(new Bitmap(imageStream));
 		}
 
 		//-------------------------------------------------------------------------
