@@ -20,7 +20,7 @@ public class OrderDisplayAdapterTests
         System.Windows.Forms.DataGrid grid = Net.Grid(adapter);
         DataGridStateColumn column = (DataGridStateColumn)grid.TableStyles[0].GridColumnStyles[2];
         Bitmap[] images = Enumerable.Range(0, 12).Select(i => { Bitmap b = new Bitmap(16, 16); using (Graphics g = Graphics.FromImage(b)) g.Clear(Color.FromArgb(255, 20 * i, 0, 0)); return b; }).ToArray();
-        typeof(DataGridStateColumn).GetField("_Parameter", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(column, images);
+        typeof(DataGridStateColumn).GetField("_StateImages", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(column, images);
         using (Bitmap canvas = new Bitmap(50, 20))
         {
             using (Graphics g = Graphics.FromImage(canvas))

@@ -16,7 +16,7 @@ namespace CyneRa.AwnClient.DataGrid
     {
         private readonly AwnDisplayAdapterBase displayAdapter;
 
-        private Bitmap[] _Parameter;
+        private Bitmap[] _StateImages;
         private GridImageCellDrawOption drawOption;
 
         public DataGridStateColumn(AwnDisplayAdapterBase displayAdapter)
@@ -58,9 +58,9 @@ namespace CyneRa.AwnClient.DataGrid
 
                         // The bitmaps are fetched once, for the height of the first cell painted.
                         // Later cells of a different height reuse them and get scaled.
-                        if (_Parameter == null)
+                        if (_StateImages == null)
                         {
-                            _Parameter = displayAdapter.GetBitmapsFromHeight(bounds.Height);
+                            _StateImages = displayAdapter.GetBitmapsFromHeight(bounds.Height);
                         }
 
                         // States other than New, NotCompleted, Active, Finished and Paused show
@@ -123,7 +123,7 @@ namespace CyneRa.AwnClient.DataGrid
                         {
                             bitmapIndex = ImageConstants.ImagePause;
                         }
-                        Bitmap image = _Parameter[bitmapIndex];
+                        Bitmap image = _StateImages[bitmapIndex];
                         GraphicsUnit unit = GraphicsUnit.Point;
                         RectangleF imageRect = image.GetBounds(ref unit);
                         Rectangle drawRect = Rectangle.Empty;
