@@ -154,7 +154,7 @@ namespace CyneRa.AwnClient
 			_Comparator.Address = rules; _Comparator.UseBroadcasts = string.IsNullOrEmpty(_Comparator.Address);
 			_Comparator.ConnectEvent += new EventHandler(PushAttribute);
 			_Comparator.DataWaitingEvent += new EventHandler(ViewAttribute); _Comparator.DisconnectEvent += new EventHandler(ConcatAttribute);
-			if (exception != null)
+			if (messageHandler != null)
 				_Comparator.MessageWaitingEvent += new EventHandler(RemoveAttribute);
 			_Comparator.Active = true;
 			// Saved lists are restored after the connection is activated, then InsertAttribute
@@ -376,38 +376,38 @@ namespace CyneRa.AwnClient
 
 		private void InterruptAttribute(IAwnSend id, AwnOrder setup, String arg)
 			{
-			if (worker != null)
-				worker(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			if (crashedHandler != null)
+				crashedHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
 			}
 
 		private void TestAttribute(IAwnSend id, AwnOrder setup, String arg)
 			{
-			if (_Reader != null)
-				_Reader(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			if (_ResumedHandler != null)
+				_ResumedHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
 			}
 
 		private void ReflectAttribute(IAwnSend id, Boolean ok)
 			{
-			if (_Advisor != null)
-				_Advisor(this, new AwnClientDeleteEventArgs(id, ok));
+			if (_DeletingHandler != null)
+				_DeletingHandler(this, new AwnClientDeleteEventArgs(id, ok));
 			}
 
 		private void CustomizeAttribute(IAwnSend id, AwnOrder setup, String arg)
 			{
-			if (customizeHandler != null)
-				customizeHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			if (finishingHandler != null)
+				finishingHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
 			}
 
 		private void SelectAttribute(IAwnSend id, AwnOrder setup, String arg)
 			{
-			if (_Utils != null)
-				_Utils(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			if (_InterruptingHandler != null)
+				_InterruptingHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
 			}
 
 		private void CloneAttribute(IAwnSend id, AwnOrder setup, String arg)
 			{
-			if (annotation != null)
-				annotation(this, new AwnClientUpdateEventArgs(id, setup, arg));
+			if (startingHandler != null)
+				startingHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
 			}
 		}
 	}

@@ -30,14 +30,14 @@ namespace CyneRa.AwnClient
                 AwnClientQueryEventHandler t;
                 do
                 {
-                    s = @base;
+                    s = queryRunningHandler;
                     // Delegates are immutable, so Combine returns a new list and the snapshot
                     // stays untouched for the comparison below. Combining with a null field yields
                     // just the new handler.
                     t = (AwnClientQueryEventHandler)Delegate.Combine(s, value);
                     // CompareExchange returns the value that was in the field. The write took
                     // effect only when that value equals the snapshot s.
-                    e = System.Threading.Interlocked.CompareExchange(ref @base, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref queryRunningHandler, t, s);
                 } while (e != s);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -48,11 +48,11 @@ namespace CyneRa.AwnClient
                 AwnClientQueryEventHandler t;
                 do
                 {
-                    s = @base;
+                    s = queryRunningHandler;
                     // Removing a handler that was never added leaves the list unchanged. Removing
                     // the last handler leaves the field null, so raisers must check for null.
                     t = (AwnClientQueryEventHandler)Delegate.Remove(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref @base, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref queryRunningHandler, t, s);
                 } while (e != s);
             }
         }
@@ -62,7 +62,7 @@ namespace CyneRa.AwnClient
         /// </summary>
         public event AwnClientUpdateEventHandler ResumedEvent
         {
-            // Same compare-and-swap pattern as QueryRunningEvent, applied to the _Reader field.
+            // Same compare-and-swap pattern as QueryRunningEvent, applied to the _ResumedHandler field.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             add
             {
@@ -71,9 +71,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = _Reader;
+                    s = _ResumedHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Combine(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref _Reader, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref _ResumedHandler, t, s);
                 } while (e != s);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -84,9 +84,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = _Reader;
+                    s = _ResumedHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Remove(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref _Reader, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref _ResumedHandler, t, s);
                 } while (e != s);
             }
         }
@@ -96,7 +96,7 @@ namespace CyneRa.AwnClient
         /// </summary>
         public event AwnClientUpdateEventHandler StartingEvent
         {
-            // Same compare-and-swap pattern, applied to the annotation field.
+            // Same compare-and-swap pattern, applied to the startingHandler field.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             add
             {
@@ -105,9 +105,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = annotation;
+                    s = startingHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Combine(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref annotation, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref startingHandler, t, s);
                 } while (e != s);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -118,9 +118,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = annotation;
+                    s = startingHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Remove(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref annotation, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref startingHandler, t, s);
                 } while (e != s);
             }
         }
@@ -130,7 +130,7 @@ namespace CyneRa.AwnClient
         /// </summary>
         public event AwnClientUpdateEventHandler TerminatingEvent
         {
-            // Same compare-and-swap pattern, applied to the _Model field.
+            // Same compare-and-swap pattern, applied to the _TerminatingHandler field.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             add
             {
@@ -139,9 +139,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = _Model;
+                    s = _TerminatingHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Combine(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref _Model, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref _TerminatingHandler, t, s);
                 } while (e != s);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -152,9 +152,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = _Model;
+                    s = _TerminatingHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Remove(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref _Model, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref _TerminatingHandler, t, s);
                 } while (e != s);
             }
         }
@@ -164,7 +164,7 @@ namespace CyneRa.AwnClient
         /// </summary>
         public event AwnClientUpdateEventHandler UnfinishingEvent
         {
-            // Same compare-and-swap pattern, applied to the _Identifier field.
+            // Same compare-and-swap pattern, applied to the _UnfinishingHandler field.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             add
             {
@@ -173,9 +173,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = _Identifier;
+                    s = _UnfinishingHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Combine(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref _Identifier, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref _UnfinishingHandler, t, s);
                 } while (e != s);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -186,9 +186,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = _Identifier;
+                    s = _UnfinishingHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Remove(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref _Identifier, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref _UnfinishingHandler, t, s);
                 } while (e != s);
             }
         }
@@ -198,7 +198,7 @@ namespace CyneRa.AwnClient
         /// </summary>
         public event AwnClientUpdateEventHandler UpdatingEvent
         {
-            // Same compare-and-swap pattern, applied to the helper field.
+            // Same compare-and-swap pattern, applied to the updatingHandler field.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             add
             {
@@ -207,9 +207,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = helper;
+                    s = updatingHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Combine(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref helper, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref updatingHandler, t, s);
                 } while (e != s);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -220,9 +220,9 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler t;
                 do
                 {
-                    s = helper;
+                    s = updatingHandler;
                     t = (AwnClientUpdateEventHandler)Delegate.Remove(s, value);
-                    e = System.Threading.Interlocked.CompareExchange(ref helper, t, s);
+                    e = System.Threading.Interlocked.CompareExchange(ref updatingHandler, t, s);
                 } while (e != s);
             }
         }

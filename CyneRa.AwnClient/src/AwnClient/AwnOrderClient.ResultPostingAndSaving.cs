@@ -83,9 +83,9 @@ namespace CyneRa.AwnClient
             // be posted again for another reference.
             rule.Service.MessageWaitingEvent -= new System.EventHandler(RemoveAttribute);
 
-            // The handler is attached again only while an exception is held, so a rule posted with
-            // no exception stays without it.
-            if (this.exception != null)
+            // The handler is attached again only while a MessageEvent handler is held, so a rule
+            // posted with no such handler stays without it.
+            if (this.messageHandler != null)
             {
                 rule.Service.MessageWaitingEvent += new System.EventHandler(RemoveAttribute);
             }

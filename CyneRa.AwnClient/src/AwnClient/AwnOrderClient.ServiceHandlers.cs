@@ -26,36 +26,36 @@ namespace CyneRa.AwnClient
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void SetupAttribute(IAwnSend msg, AwnOrder order, string result)
 		{
-			if (this._Model != null)
+			if (this._TerminatingHandler != null)
 			{
-				_Model(this, new AwnClientUpdateEventArgs(msg, order, result));
+				_TerminatingHandler(this, new AwnClientUpdateEventArgs(msg, order, result));
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void WriteAttribute(IAwnSend msg, AwnOrder order, string result)
 		{
-			if (this._Identifier != null)
+			if (this._UnfinishingHandler != null)
 			{
-				_Identifier(this, new AwnClientUpdateEventArgs(msg, order, result));
+				_UnfinishingHandler(this, new AwnClientUpdateEventArgs(msg, order, result));
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void InstantiateAttribute(IAwnSend msg, AwnOrder order, string result)
 		{
-			if (this.helper != null)
+			if (this.updatingHandler != null)
 			{
-				helper(this, new AwnClientUpdateEventArgs(msg, order, result));
+				updatingHandler(this, new AwnClientUpdateEventArgs(msg, order, result));
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void VisitAttribute()
 		{
-			if (issuer != null)
+			if (connectHandler != null)
 			{
-				issuer(this, EventArgs.Empty);
+				connectHandler(this, EventArgs.Empty);
 			}
 		}
 
@@ -64,7 +64,7 @@ namespace CyneRa.AwnClient
 		{
 			// Copying the delegate to a local keeps a handler removed on another thread from
 			// causing a null call between the check and the call.
-			EventHandler handler = context;
+			EventHandler handler = dataChangedHandler;
 			if (handler != null)
 			{
 				handler(this, EventArgs.Empty);
@@ -86,9 +86,9 @@ namespace CyneRa.AwnClient
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void ResolveAttribute()
 		{
-			if (parameter != null)
+			if (disconnectHandler != null)
 			{
-				parameter(this, EventArgs.Empty);
+				disconnectHandler(this, EventArgs.Empty);
 			}
 		}
 
@@ -99,9 +99,9 @@ namespace CyneRa.AwnClient
 			string title = string.Empty;
 			
 			// An attached handler replaces the message box completely.
-			if (this.exception != null)
+			if (this.messageHandler != null)
 			{
-				exception(this, new AwnClientMessageEventArgs(msg));
+				messageHandler(this, new AwnClientMessageEventArgs(msg));
 				return;
 			}
 
@@ -162,18 +162,18 @@ namespace CyneRa.AwnClient
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void IncludeAttribute(object timeout)
 		{
-			if (m_Resolver != null)
+			if (m_QueryEndedHandler != null)
 			{
-				m_Resolver(this, new AwnClientQueryEventArgs((int)timeout));
+				m_QueryEndedHandler(this, new AwnClientQueryEventArgs((int)timeout));
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void ReadAttribute(int pos)
 		{
-			if (@base != null)
+			if (queryRunningHandler != null)
 			{
-				@base(this, new AwnClientQueryEventArgs(pos));
+				queryRunningHandler(this, new AwnClientQueryEventArgs(pos));
 			}
 		}
 

@@ -56,21 +56,21 @@ namespace CyneRa.AwnClient
         private Timer property;
         private bool _Filter;
         private AwnSameRefCollection m_Service;
-        private EventHandler issuer;
-        private AwnClientUpdateEventHandler worker;
-        private EventHandler context;
-        private AwnClientDeleteEventHandler _Advisor;
-        private EventHandler parameter;
-        private AwnClientUpdateEventHandler customizeHandler;
-        private AwnClientUpdateEventHandler _Utils;
-        private AwnClientMessageEventHandler exception;
-        private AwnClientQueryEventHandler m_Resolver;
-        private AwnClientQueryEventHandler @base;
-        private AwnClientUpdateEventHandler _Reader;
-        private AwnClientUpdateEventHandler annotation;
-        private AwnClientUpdateEventHandler _Model;
-        private AwnClientUpdateEventHandler _Identifier;
-        private AwnClientUpdateEventHandler helper;
+        private EventHandler connectHandler;
+        private AwnClientUpdateEventHandler crashedHandler;
+        private EventHandler dataChangedHandler;
+        private AwnClientDeleteEventHandler _DeletingHandler;
+        private EventHandler disconnectHandler;
+        private AwnClientUpdateEventHandler finishingHandler;
+        private AwnClientUpdateEventHandler _InterruptingHandler;
+        private AwnClientMessageEventHandler messageHandler;
+        private AwnClientQueryEventHandler m_QueryEndedHandler;
+        private AwnClientQueryEventHandler queryRunningHandler;
+        private AwnClientUpdateEventHandler _ResumedHandler;
+        private AwnClientUpdateEventHandler startingHandler;
+        private AwnClientUpdateEventHandler _TerminatingHandler;
+        private AwnClientUpdateEventHandler _UnfinishingHandler;
+        private AwnClientUpdateEventHandler updatingHandler;
         private bool page;
         private string m_Factory;
         private string m_Manager;
@@ -96,7 +96,7 @@ namespace CyneRa.AwnClient
                 // This is only a first guess at the current list. The loop below compares it
                 // against the field again before writing, so reading it without a lock cannot lose
                 // a change.
-                previousHandler = parameter;
+                previousHandler = disconnectHandler;
                 do
                 {
                     currentHandler = previousHandler;
@@ -110,7 +110,7 @@ namespace CyneRa.AwnClient
                     // between, CompareExchange returns that newer list and the loop tries again on
                     // top of it. Without the loop, one of two racing subscriptions could be
                     // silently lost.
-                    previousHandler = Interlocked.CompareExchange( ref parameter, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref disconnectHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
             
@@ -118,10 +118,10 @@ namespace CyneRa.AwnClient
             remove
             {
                 // The remove accessor follows the same lock-free pattern as add. If the last
-                // handler is removed, parameter becomes null, so code that raises this event has
+                // handler is removed, disconnectHandler becomes null, so code that raises this event has
                 // to allow for a null field.
                 EventHandler previousHandler, currentHandler, newHandler;
-                previousHandler = parameter;
+                previousHandler = disconnectHandler;
                 do
                 {
                     currentHandler = previousHandler;
@@ -132,7 +132,7 @@ namespace CyneRa.AwnClient
                     // This uses the same retry rule as the add accessor. The removal is applied to
                     // whatever list is current when the exchange succeeds, never to a list another
                     // thread has already replaced.
-                    previousHandler = Interlocked.CompareExchange( ref parameter, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref disconnectHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
         }
@@ -145,12 +145,12 @@ namespace CyneRa.AwnClient
                 EventHandler previousHandler, currentHandler, newHandler;
                 // This is the backing list for ConnectEvent. It is updated with the same
                 // compare-and-retry loop as DisconnectEvent.
-                previousHandler = issuer;
+                previousHandler = connectHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (EventHandler) Delegate.Combine( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref issuer, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref connectHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
 
@@ -158,12 +158,12 @@ namespace CyneRa.AwnClient
             remove
             {
                 EventHandler previousHandler, currentHandler, newHandler;
-                previousHandler = issuer;
+                previousHandler = connectHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (EventHandler) Delegate.Remove( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref issuer, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref connectHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
         }
@@ -176,12 +176,12 @@ namespace CyneRa.AwnClient
                 AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
                 // CrashedEvent uses the update handler type. Its subscribers share that signature
                 // with FinishingEvent and InterruptingEvent but sit in their own list.
-                previousHandler = worker;
+                previousHandler = crashedHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientUpdateEventHandler) Delegate.Combine( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref worker, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref crashedHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
             
@@ -189,12 +189,12 @@ namespace CyneRa.AwnClient
             remove
             {
                 AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
-                previousHandler = worker;
+                previousHandler = crashedHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientUpdateEventHandler) Delegate.Remove( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref worker, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref crashedHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
         }
@@ -205,14 +205,14 @@ namespace CyneRa.AwnClient
             add
             {
                 AwnClientQueryEventHandler previousHandler, currentHandler, newHandler;
-                // QueryEndedEvent keeps its handlers in m_Resolver. @base has the same delegate
+                // QueryEndedEvent keeps its handlers in m_QueryEndedHandler. queryRunningHandler has the same delegate
                 // type but is never touched by these accessors.
-                previousHandler = m_Resolver;
+                previousHandler = m_QueryEndedHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientQueryEventHandler) Delegate.Combine( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref m_Resolver, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref m_QueryEndedHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
             
@@ -220,12 +220,12 @@ namespace CyneRa.AwnClient
             remove
             {
                 AwnClientQueryEventHandler previousHandler, currentHandler, newHandler;
-                previousHandler = m_Resolver;
+                previousHandler = m_QueryEndedHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientQueryEventHandler) Delegate.Remove( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref m_Resolver, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref m_QueryEndedHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
         }
@@ -236,14 +236,14 @@ namespace CyneRa.AwnClient
             add
             {
                 EventHandler previousHandler, currentHandler, newHandler;
-                // DataChangedEvent handlers are stored in context. Each add or remove swaps in a
+                // DataChangedEvent handlers are stored in dataChangedHandler. Each add or remove swaps in a
                 // whole new list rather than changing it in place.
-                previousHandler = context;
+                previousHandler = dataChangedHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (EventHandler) Delegate.Combine( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref context, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref dataChangedHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
 
@@ -251,12 +251,12 @@ namespace CyneRa.AwnClient
             remove
             {
                 EventHandler previousHandler, currentHandler, newHandler;
-                previousHandler = context;
+                previousHandler = dataChangedHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (EventHandler) Delegate.Remove( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref context, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref dataChangedHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
         }
@@ -267,9 +267,9 @@ namespace CyneRa.AwnClient
             add
             {
                 AwnClientDeleteEventHandler previousHandler, currentHandler, newHandler;
-                // DeletingEvent stores its handlers in _Advisor, and only these accessors write to
+                // DeletingEvent stores its handlers in _DeletingHandler, and only these accessors write to
                 // that field.
-                previousHandler = _Advisor;
+                previousHandler = _DeletingHandler;
                 do
                 {
                     currentHandler = previousHandler;
@@ -277,7 +277,7 @@ namespace CyneRa.AwnClient
                         currentHandler,
                         value );
                     previousHandler = Interlocked.CompareExchange(
-                        ref _Advisor,
+                        ref _DeletingHandler,
                         newHandler,
                         currentHandler );
                 } while( previousHandler != currentHandler );
@@ -287,12 +287,12 @@ namespace CyneRa.AwnClient
             remove
             {
                 AwnClientDeleteEventHandler previousHandler, currentHandler, newHandler;
-                previousHandler = _Advisor;
+                previousHandler = _DeletingHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientDeleteEventHandler)Delegate.Remove( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref _Advisor, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref _DeletingHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
         }
@@ -303,9 +303,9 @@ namespace CyneRa.AwnClient
             add
             {
                 AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
-                // FinishingEvent keeps its handlers in customizeHandler, even though the name
-                // suggests a different role. The swap loop is the same as for the other events.
-                previousHandler = customizeHandler;
+                // FinishingEvent keeps its handlers in finishingHandler. The swap loop is the same
+                // as for the other events.
+                previousHandler = finishingHandler;
                 do
                 {
                     currentHandler = previousHandler;
@@ -313,7 +313,7 @@ namespace CyneRa.AwnClient
                         currentHandler,
                         value );
                     previousHandler = Interlocked.CompareExchange(
-                        ref customizeHandler,
+                        ref finishingHandler,
                         newHandler,
                         currentHandler );
                 } while( previousHandler != currentHandler );
@@ -323,13 +323,13 @@ namespace CyneRa.AwnClient
             remove
             {
                 AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
-                previousHandler = customizeHandler;
+                previousHandler = finishingHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientUpdateEventHandler) Delegate.Remove( currentHandler, value );
                     previousHandler = Interlocked.CompareExchange(
-                        ref customizeHandler,
+                        ref finishingHandler,
                         newHandler,
                         currentHandler );
                 } while( previousHandler != currentHandler );
@@ -342,13 +342,13 @@ namespace CyneRa.AwnClient
             add
             {
                 AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
-                // InterruptingEvent stores its handlers in _Utils.
-                previousHandler = _Utils;
+                // InterruptingEvent stores its handlers in _InterruptingHandler.
+                previousHandler = _InterruptingHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientUpdateEventHandler)Delegate.Combine( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref _Utils, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref _InterruptingHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
             
@@ -356,13 +356,13 @@ namespace CyneRa.AwnClient
             remove
             {
                 AwnClientUpdateEventHandler previousHandler, currentHandler, newHandler;
-                previousHandler = _Utils;
+                previousHandler = _InterruptingHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientUpdateEventHandler) Delegate.Remove( currentHandler, value );
                     previousHandler = Interlocked.CompareExchange(
-                        ref _Utils,
+                        ref _InterruptingHandler,
                         newHandler,
                         currentHandler );
                 } while( previousHandler != currentHandler );
@@ -375,16 +375,15 @@ namespace CyneRa.AwnClient
             add
             {
                 AwnClientMessageEventHandler previousHandler, currentHandler, newHandler;
-                // MessageEvent stores its handlers in the field named exception. That field holds
-                // a delegate list, not an error object.
-                previousHandler = exception;
+                // MessageEvent stores its handlers in messageHandler, a delegate list.
+                previousHandler = messageHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientMessageEventHandler) Delegate.Combine( currentHandler, value );
                     // The exchange compares by reference. Two lists holding the same handlers are
                     // still different objects, so any concurrent change forces one more pass.
-                    previousHandler = Interlocked.CompareExchange( ref exception, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref messageHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
 
@@ -392,12 +391,12 @@ namespace CyneRa.AwnClient
             remove
             {
                 AwnClientMessageEventHandler previousHandler, currentHandler, newHandler;
-                previousHandler = exception;
+                previousHandler = messageHandler;
                 do
                 {
                     currentHandler = previousHandler;
                     newHandler = (AwnClientMessageEventHandler)Delegate.Remove( currentHandler, value );
-                    previousHandler = Interlocked.CompareExchange( ref exception, newHandler, currentHandler );
+                    previousHandler = Interlocked.CompareExchange( ref messageHandler, newHandler, currentHandler );
                 } while( previousHandler != currentHandler );
             }
         }
