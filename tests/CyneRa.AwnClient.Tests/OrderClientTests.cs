@@ -407,7 +407,7 @@ namespace CyneRa.AwnClient.Tests
                 c.MonitorConnection = false;
                 c.MonitorConnection = true;
                 // The echo timer runs every five minutes; the test lets it fire now.
-                Timer echo = (Timer)typeof(AwnOrderClient).GetField("m_Singleton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
+                Timer echo = (Timer)typeof(AwnOrderClient).GetField("m_EchoTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
                 echo.Change(0, Timeout.Infinite);
                 net.Context.RunUntil(() => peer.Received.Any(m => m.Reference.Id == AwnReferenceId.DataId && m.Operation == AwnOperation.Select));
             }

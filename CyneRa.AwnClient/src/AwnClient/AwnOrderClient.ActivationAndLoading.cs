@@ -20,11 +20,11 @@ namespace CyneRa.AwnClient
 		{
 		private void StartAttribute()
 			{
-			if (m_Singleton != null)
+			if (m_EchoTimer != null)
 				{
-				m_Singleton.Change(-1, -1);
-				m_Singleton.Dispose();
-				m_Singleton = null;
+				m_EchoTimer.Change(-1, -1);
+				m_EchoTimer.Dispose();
+				m_EchoTimer = null;
 				}
 			}
 
@@ -165,18 +165,18 @@ namespace CyneRa.AwnClient
 
 		private void FindAttribute()
 			{
-			if (m_Singleton == null)
+			if (m_EchoTimer == null)
 				{
 				// The timer is created stopped and then armed, so the callback cannot fire before
-				// m_Singleton is assigned.
-				m_Singleton = new Timer(new TimerCallback(CancelAttribute), null, -1, -1);
-				m_Singleton.Change(m_Serializer, m_Serializer);
+				// m_EchoTimer is assigned.
+				m_EchoTimer = new Timer(new TimerCallback(CancelAttribute), null, -1, -1);
+				m_EchoTimer.Change(m_EchoInterval, m_EchoInterval);
 				}
 			}
 
 		private void PopAttribute()
 			{
-				property.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+				queryTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 				m_Predicate=false;
 				m_Template = false;
 
@@ -193,7 +193,7 @@ namespace CyneRa.AwnClient
 			m_Service = new AwnSameRefCollection();
 			_Merchant = _Producer;
 			// Created stopped (due time -1); it runs only when changed elsewhere.
-			property = new Timer(new TimerCallback(StopAttribute), null, -1, -1);
+			queryTimer = new Timer(new TimerCallback(StopAttribute), null, -1, -1);
 			_Customer = -1;
 			}
 

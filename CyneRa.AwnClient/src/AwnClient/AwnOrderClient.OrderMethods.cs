@@ -284,7 +284,7 @@ namespace CyneRa.AwnClient
                         _Producer.Clear();
                         m_Param.Clear();
                         m_Service.Clear();
-                        property.Dispose();
+                        queryTimer.Dispose();
                         m_Params.SortSetter();
                     }
 

@@ -140,7 +140,7 @@ namespace CyneRa.AwnClient
 					text,
 					Initializer.PublishListener(2534),
 					msg.Text);
-				RegisterAttribute(0, sender, title, options);
+				MessageBox(0, sender, title, options);
 			}
 		}
 
@@ -206,10 +206,10 @@ namespace CyneRa.AwnClient
 
 				// Stops the timer first; it is restarted with Timeout only while m_Predicate is
 				// set, so a pending exchange gets a fresh full period.
-				this.property.Change(-1, -1);
+				this.queryTimer.Change(-1, -1);
 				if (m_Predicate)
 				{
-					property.Change(Timeout, -1);
+					queryTimer.Change(Timeout, -1);
 				}
 				CompareAttribute(param);
 			}

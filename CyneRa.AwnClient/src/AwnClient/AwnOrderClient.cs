@@ -20,13 +20,13 @@ namespace CyneRa.AwnClient
             EntryPoint= @"MessageBoxW",
             CharSet = CharSet.Auto,
             SetLastError = true)]
-        static extern int RegisterAttribute(
-            int p0,
-            String p1,
-            String p2,
-            uint p3);
+        static extern int MessageBox(
+            int hWnd,
+            String text,
+            String caption,
+            uint type);
 
-        private const int m_Serializer = 300000;
+        private const int m_EchoInterval = 300000;
 
         private bool m_Template;
         /// <summary>
@@ -44,7 +44,7 @@ namespace CyneRa.AwnClient
         private int _Customer;
         private bool _Task;
         private bool _Composer;
-        private Timer m_Singleton;
+        private Timer m_EchoTimer;
         private bool m_Client;
         private bool dictionaryLoaded;
         private Decorator m_Instance;
@@ -53,7 +53,7 @@ namespace CyneRa.AwnClient
         private AwnSameRefCollection _Producer;
         private int _Callback;
         private bool m_Predicate;
-        private Timer property;
+        private Timer queryTimer;
         private bool _Filter;
         private AwnSameRefCollection m_Service;
         private EventHandler connectHandler;
