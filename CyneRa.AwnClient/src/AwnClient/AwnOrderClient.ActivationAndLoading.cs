@@ -45,13 +45,13 @@ namespace CyneRa.AwnClient
 				{
 				if (UseMultipleOrders)
 					throw new AwnInvalidIndexException(index.ToString(CultureInfo.InvariantCulture));
-				if (_Customer > -1 && error.Length > 0)
+				if (_SelectedPos > -1 && selectedOrderReference.Length > 0)
 					{
-					if (interpreter.Length > 0 && argument.Length > 0)
+					if (selectedLicensePlate.Length > 0 && argument.Length > 0)
 						{
 						reference = AwnFactory.CreateAwnReference((IAwnReference) null);
-						reference.SetIdAndReference(AwnReferenceId.SessionID, interpreter);
-						reference.Order = error;
+						reference.SetIdAndReference(AwnReferenceId.SessionID, selectedLicensePlate);
+						reference.Order = selectedOrderReference;
 						InitAttribute(reference, 0, String.Empty, resultText, argument, extra);
 						}
 					SelectedOrderIndex = -1;
@@ -62,14 +62,14 @@ namespace CyneRa.AwnClient
 				}
 			// Only the lookup is made under the collection lock; the state change and send below
 			// run unlocked, so the entry may change after it is read.
-			syncRoot = _Merchant.SyncRoot;
+			syncRoot = _OrderList.SyncRoot;
 			lockTaken = false;
 			try
 				{
 				// Monitor.Enter with lockTaken ensures the finally block releases the lock only if
 				// it was actually acquired.
 				Monitor.Enter(syncRoot, ref lockTaken);
-				send = _Merchant[index];
+				send = _OrderList[index];
 				order = send.Data as AwnOrder;
 				}
 			finally
@@ -87,7 +87,7 @@ namespace CyneRa.AwnClient
 			if (order.OrderState != AwnOrderState.Choice)
 				throw new AwnWrongStateException(order.OrderState.ToString());
 			order.OrderRealEnd = new AwnDateTime();
-			order.OrderRealDLoc = m_Params.DLoc;
+			order.OrderRealDLoc = m_Processor.DLoc;
 			order.OrderState = state;
 			order.ResultCode = result;
 			// A null or empty result text keeps the existing send result.
@@ -114,10 +114,10 @@ namespace CyneRa.AwnClient
 				}
 			// The update is sent before the selection is cleared, so the handlers above see the
 			// order still selected.
-			_Comparator.Send(send);
-			_Task = false;
+			_Service.Send(send);
+			_OrderStarted = false;
 			SelectedOrderIndex = -1;
-			if (!m_Client)
+			if (!m_RestoringOrder)
 				InsertAttribute();
 			// The reference is built only when an argument is given; an empty argument sends the
 			// update without it.
@@ -142,21 +142,21 @@ namespace CyneRa.AwnClient
 			send.Reference.Id = AwnReferenceId.DataId;
 			send.Operation = AwnOperation.Select;
 			send.Pos = 0;
-			_Comparator.Send(send);
+			_Service.Send(send);
 			}
 
 		private void PublishAttribute()
 			{
-			m_Params.CancelSetter(true, SynchronizationContext);
-			if (m_Dispatcher != null) { m_Dispatcher.OwnDisplayLocation = m_Params.DLoc; }
-			_Comparator = m_Params.LoginSetter(m_Params.PublishSetter(m_Params.NewSetter()), AwnRepeat.Once);
+			m_Processor.CancelSetter(true, SynchronizationContext);
+			if (m_DisplayAdapter != null) { m_DisplayAdapter.OwnDisplayLocation = m_Processor.DLoc; }
+			_Service = m_Processor.LoginSetter(m_Processor.PublishSetter(m_Processor.NewSetter()), AwnRepeat.Once);
 			// Broadcasts are used only when no address is configured.
-			_Comparator.Address = rules; _Comparator.UseBroadcasts = string.IsNullOrEmpty(_Comparator.Address);
-			_Comparator.ConnectEvent += new EventHandler(PushAttribute);
-			_Comparator.DataWaitingEvent += new EventHandler(ViewAttribute); _Comparator.DisconnectEvent += new EventHandler(ConcatAttribute);
+			_Service.Address = address; _Service.UseBroadcasts = string.IsNullOrEmpty(_Service.Address);
+			_Service.ConnectEvent += new EventHandler(PushAttribute);
+			_Service.DataWaitingEvent += new EventHandler(ViewAttribute); _Service.DisconnectEvent += new EventHandler(ConcatAttribute);
 			if (messageHandler != null)
-				_Comparator.MessageWaitingEvent += new EventHandler(RemoveAttribute);
-			_Comparator.Active = true;
+				_Service.MessageWaitingEvent += new EventHandler(RemoveAttribute);
+			_Service.Active = true;
 			// Saved lists are restored after the connection is activated, then InsertAttribute
 			// runs.
 			DisableAttribute();
@@ -177,24 +177,24 @@ namespace CyneRa.AwnClient
 		private void PopAttribute()
 			{
 				queryTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-				m_Predicate=false;
-				m_Template = false;
+				m_QueryRunning=false;
+				m_AbortRequested = false;
 
-				GetAttribute(_Callback);
+				GetAttribute(_QueryCount);
 			}
 
 		public AwnOrderClient()
 			{
-			m_Status = true;
+			m_MonitorConnection = true;
 			SynchronizationContext = SynchronizationContext.Current;
-			m_Params = new RoleProccesorSpec();
-			_Producer = new AwnSameRefCollection();
-			m_Param = new AwnSameRefCollection();
-			m_Service = new AwnSameRefCollection();
-			_Merchant = _Producer;
+			m_Processor = new RoleProccesorSpec();
+			_OwnOrders = new AwnSameRefCollection();
+			m_AllOrders = new AwnSameRefCollection();
+			m_VehicleList = new AwnSameRefCollection();
+			_OrderList = _OwnOrders;
 			// Created stopped (due time -1); it runs only when changed elsewhere.
 			queryTimer = new Timer(new TimerCallback(StopAttribute), null, -1, -1);
-			_Customer = -1;
+			_SelectedPos = -1;
 			}
 
 		/// <summary>
@@ -215,7 +215,7 @@ namespace CyneRa.AwnClient
 						line = reader.ReadLine();
 						if (line != null)
 						{
-							_Task = line.StartsWith(Initializer.PublishListener(596));
+							_OrderStarted = line.StartsWith(Initializer.PublishListener(596));
 						}
 						t = reader.ReadLine();
 						if (string.IsNullOrEmpty(t))
@@ -234,9 +234,9 @@ namespace CyneRa.AwnClient
 								widths[i] = int.Parse(t, CultureInfo.InvariantCulture);
 							i++;
 						}
-						if (m_Dispatcher == null)
+						if (m_DisplayAdapter == null)
 							return;
-						gridSetter = m_Dispatcher as IGridAdapter;
+						gridSetter = m_DisplayAdapter as IGridAdapter;
 						if (gridSetter == null)
 							return;
 						gridSetter.ColumnWidths = widths;
@@ -247,7 +247,7 @@ namespace CyneRa.AwnClient
 			}
 
 		/// <summary>
-		/// Rebuilds both lists from the stream; m_Param gets every entry, _Producer only those
+		/// Rebuilds both lists from the stream; m_AllOrders gets every entry, _OwnOrders only those
 		/// FillAttribute accepts.
 		/// </summary>
 		private void RunAttribute(Stream s)
@@ -256,23 +256,23 @@ namespace CyneRa.AwnClient
 			Object t;
 			Boolean u;
 			list=new AwnSameRefCollection();
-			t=m_Param.SyncRoot;
+			t=m_AllOrders.SyncRoot;
 			u=false;
 			try
 				{
-				// Lock order is m_Param then _Producer; other code taking both must use the same
+				// Lock order is m_AllOrders then _OwnOrders; other code taking both must use the same
 				// order to avoid deadlock.
 				Monitor.Enter(t, ref u);
-				m_Param.Clear();
-				lock (_Producer.SyncRoot) _Producer.Clear();
+				m_AllOrders.Clear();
+				lock (_OwnOrders.SyncRoot) _OwnOrders.Clear();
 				list.LoadFromStream(s);
-				lock (_Producer.SyncRoot)
+				lock (_OwnOrders.SyncRoot)
 					{
 					foreach (IAwnSend send in list)
 						{
 						if (FillAttribute(send))
-							_Producer.Add(send);
-						m_Param.Add(send);
+							_OwnOrders.Add(send);
+						m_AllOrders.Add(send);
 						}
 					}
 				// Turning off file deletion before Clear keeps the files now referenced by the
@@ -326,7 +326,7 @@ namespace CyneRa.AwnClient
 			else
 				{
 				using IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForDomain();
-				path = m_Params.DLoc + Initializer.PublishListener(3382);
+				path = m_Processor.DLoc + Initializer.PublishListener(3382);
 				try
 					{
 					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
@@ -335,7 +335,7 @@ namespace CyneRa.AwnClient
 				catch (FileNotFoundException) {}
 				catch (DirectoryNotFoundException) {}
 				catch (IsolatedStorageException) {}
-				path = m_Params.DLoc + Initializer.PublishListener(3438);
+				path = m_Processor.DLoc + Initializer.PublishListener(3438);
 				try
 					{
 					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
@@ -344,7 +344,7 @@ namespace CyneRa.AwnClient
 				catch (FileNotFoundException) {}
 				catch (DirectoryNotFoundException) {}
 				catch (IsolatedStorageException) {}
-				path = m_Params.DLoc + Initializer.PublishListener(3496);
+				path = m_Processor.DLoc + Initializer.PublishListener(3496);
 				try
 					{
 					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
@@ -361,12 +361,12 @@ namespace CyneRa.AwnClient
 			{
 			Object t;
 			Boolean u;
-			t=m_Service.SyncRoot;
+			t=m_VehicleList.SyncRoot;
 			u=false;
 			try
 				{
 				Monitor.Enter(t, ref u);
-				m_Service.LoadFromStream(s);
+				m_VehicleList.LoadFromStream(s);
 				}
 			finally
 				{

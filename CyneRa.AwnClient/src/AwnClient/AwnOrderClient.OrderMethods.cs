@@ -50,12 +50,12 @@ namespace CyneRa.AwnClient
                 }
             }
 
-            if (!_Comparator.Active)
+            if (!_Service.Active)
             {
                 return;
             }
 
-            _Comparator.DoSimpleQuery(AwnReferenceId.Order, order, new AwnDateTime(AwnDateTimeType.Server), position);
+            _Service.DoSimpleQuery(AwnReferenceId.Order, order, new AwnDateTime(AwnDateTimeType.Server), position);
             ConnectAttribute();
         }
         /// <summary>
@@ -70,7 +70,7 @@ namespace CyneRa.AwnClient
                 throw new AwnNotActiveException(CyneRa.Identifiers.Initializer.PublishListener(3178));
             }
 
-            if (!_Comparator.Active)
+            if (!_Service.Active)
             {
                 return;
             }
@@ -82,7 +82,7 @@ namespace CyneRa.AwnClient
                 LoginAttribute();
             }
 
-            _Comparator.DoSimpleQuery(AwnReferenceId.Vehicle, vehicle, new AwnDateTime(AwnDateTimeType.Server), 0);
+            _Service.DoSimpleQuery(AwnReferenceId.Vehicle, vehicle, new AwnDateTime(AwnDateTimeType.Server), 0);
             ConnectAttribute();
         }
         /// <summary>
@@ -101,12 +101,12 @@ namespace CyneRa.AwnClient
             bool anyPosition = (position == -5);
             int found = -1;
 
-            lock (_Merchant.SyncRoot)
+            lock (_OrderList.SyncRoot)
             {
-                for (int i = index; i < _Merchant.Count; i++)
+                for (int i = index; i < _OrderList.Count; i++)
                 {
-                    IAwnReference reference = _Merchant[i].Reference;
-                    int pos = _Merchant[i].Pos;
+                    IAwnReference reference = _OrderList[i].Reference;
+                    int pos = _OrderList[i].Pos;
                     if (reference.Order == order && (anyPosition || pos == position))
                     {
                         found = i;
@@ -149,9 +149,9 @@ namespace CyneRa.AwnClient
 
             IAwnSend send;
             AwnOrder order;
-            lock (_Merchant.SyncRoot)
+            lock (_OrderList.SyncRoot)
             {
-                send = _Merchant[index];
+                send = _OrderList[index];
                 order = (send.Data as AwnOrder);
             }
 
@@ -174,14 +174,14 @@ namespace CyneRa.AwnClient
             // order.
             order.OrderRealStart = new AwnDateTime();
             order.OrderRealEnd = new AwnDateTime(AwnDateTimeType.Void);
-            order.OrderRealDLoc = m_Params.DLoc;
+            order.OrderRealDLoc = m_Processor.DLoc;
             order.OrderState = AwnOrderState.Processed;
             CloneAttribute(send, order, string.Empty);
             send.Operation = AwnOperation.Query;
-            _Comparator.Send(send);
+            _Service.Send(send);
             // Set only after the send, so RevertSetter refuses to reset the pending lists while
             // this order runs.
-            _Task = true;
+            _OrderStarted = true;
             InsertAttribute();
         }
         /// <summary>
@@ -200,7 +200,7 @@ namespace CyneRa.AwnClient
             // expression types. If none matches, it stays empty and is rejected below.
             if (service.Length == 0)
             {
-                foreach (Rule rule in m_Params.GetSetter())
+                foreach (Rule rule in m_Processor.GetSetter())
                 {
                     if (rule.CreateAttribute() == InternalExpressionType.GoodNull
                         || rule.CreateAttribute() == InternalExpressionType.AddressLocale)
@@ -249,9 +249,9 @@ namespace CyneRa.AwnClient
 
             IAwnSend send;
             AwnOrder order;
-            lock (_Merchant.SyncRoot)
+            lock (_OrderList.SyncRoot)
             {
-                send = _Merchant[index];
+                send = _OrderList[index];
                 order = (send.Data as AwnOrder);
             }
 
@@ -259,7 +259,7 @@ namespace CyneRa.AwnClient
             // state is not checked or changed here.
             InstantiateAttribute(send, order, string.Empty);
             send.Operation = AwnOperation.Query;
-            _Comparator.Send(send);
+            _Service.Send(send);
         }
         /// <summary>
         /// Release resources.
@@ -267,9 +267,9 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void Dispose(bool disposing)
         {
-            // _Composer makes a repeated Dispose a no-op. base.Dispose runs in the finally block,
+            // _Disposed makes a repeated Dispose a no-op. base.Dispose runs in the finally block,
             // so it is reached even when clearing throws.
-            if (!_Composer)
+            if (!_Disposed)
             {
                 try
                 {
@@ -281,14 +281,14 @@ namespace CyneRa.AwnClient
                             Active = false;
                         }
 
-                        _Producer.Clear();
-                        m_Param.Clear();
-                        m_Service.Clear();
+                        _OwnOrders.Clear();
+                        m_AllOrders.Clear();
+                        m_VehicleList.Clear();
                         queryTimer.Dispose();
-                        m_Params.SortSetter();
+                        m_Processor.SortSetter();
                     }
 
-                    _Composer = true;
+                    _Disposed = true;
                 }
                 finally
                 {
@@ -299,15 +299,15 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void EnableSetter()
         {
-            // Captured before the loop because restoring an order sets _Task, which would
+            // Captured before the loop because restoring an order sets _OrderStarted, which would
             // otherwise make the next Processed order look already started.
-            bool wasStarted = _Task;
+            bool wasStarted = _OrderStarted;
 
-            lock (_Producer.SyncRoot)
+            lock (_OwnOrders.SyncRoot)
             {
                 try
                 {
-                    foreach (IAwnSend send in _Producer)
+                    foreach (IAwnSend send in _OwnOrders)
                     {
                         AwnOrder order = (send.Data as AwnOrder);
                         if (order == null)
@@ -322,17 +322,17 @@ namespace CyneRa.AwnClient
                             continue;
                         }
 
-                        if (order.OrderRealDLoc != m_Params.DLoc)
+                        if (order.OrderRealDLoc != m_Processor.DLoc)
                         {
                             continue;
                         }
 
-                        error = send.Reference.Order;
-                        interpreter = send.Reference.LicensePlate;
-                        _Customer = send.Pos;
+                        selectedOrderReference = send.Reference.Order;
+                        selectedLicensePlate = send.Reference.LicensePlate;
+                        _SelectedPos = send.Pos;
                         NewAttribute();
-                        // m_Client stays true only while one restored order is being handled.
-                        m_Client = true;
+                        // m_RestoringOrder stays true only while one restored order is being handled.
+                        m_RestoringOrder = true;
                         if (wasStarted)
                         {
                             // When an order was already started, the restored one is not resumed
@@ -343,11 +343,11 @@ namespace CyneRa.AwnClient
                         else
                         {
                             // With no order started, the first match resumes as the current order
-                            // and sets _Task, so any later match is aborted by the branch above.
-                            _Task = true;
+                            // and sets _OrderStarted, so any later match is aborted by the branch above.
+                            _OrderStarted = true;
                             TestAttribute(send, order, string.Empty);
                         }
-                        m_Client = false;
+                        m_RestoringOrder = false;
                     }
                 }
                 catch (InvalidOperationException)
@@ -358,17 +358,17 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool QuerySetter()
         {
-            return _Comparator == null || _Comparator.Active == false;
+            return _Service == null || _Service.Active == false;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool DestroySetter(int index)
         {
             bool invalid;
-            lock (_Merchant.SyncRoot)
+            lock (_OrderList.SyncRoot)
             {
                 // The range is checked under the lock, but the count may change before the caller
                 // takes the lock again to read the entry.
-                invalid = index < 0 || index >= _Merchant.Count;
+                invalid = index < 0 || index >= _OrderList.Count;
             }
             return invalid;
         }
@@ -377,15 +377,15 @@ namespace CyneRa.AwnClient
         {
             // Resetting while an order is started would drop its pending entries, so it throws
             // instead. QueryOrder catches this exception.
-            if (_Task)
+            if (_OrderStarted)
             {
                 throw new AwnDeleteException();
             }
 
-            lock (_Producer.SyncRoot)
+            lock (_OwnOrders.SyncRoot)
             {
-                _Producer.Clear();
-                m_Param.Clear();
+                _OwnOrders.Clear();
+                m_AllOrders.Clear();
             }
 
             NewAttribute();
@@ -393,9 +393,9 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void LoginAttribute()
         {
-            lock (m_Service.SyncRoot)
+            lock (m_VehicleList.SyncRoot)
             {
-                m_Service.Clear();
+                m_VehicleList.Clear();
             }
 
             NewAttribute();
@@ -403,19 +403,19 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void VerifyAttribute()
         {
-            _Task = false;
-            if (m_Dispatcher != null)
+            _OrderStarted = false;
+            if (m_DisplayAdapter != null)
             {
-                m_Dispatcher.OwnDisplayLocation = null;
+                m_DisplayAdapter.OwnDisplayLocation = null;
             }
 
             // Handlers are removed before deactivating, so no connect, data or disconnect event
             // reaches this client during shutdown.
-            _Comparator.ConnectEvent -= new EventHandler(PushAttribute);
-            _Comparator.DataWaitingEvent -= new EventHandler(ViewAttribute);
-            _Comparator.DisconnectEvent -= new EventHandler(ConcatAttribute);
-            _Comparator.MessageWaitingEvent -= new EventHandler(RemoveAttribute);
-            _Comparator.Active = false;
+            _Service.ConnectEvent -= new EventHandler(PushAttribute);
+            _Service.DataWaitingEvent -= new EventHandler(ViewAttribute);
+            _Service.DisconnectEvent -= new EventHandler(ConcatAttribute);
+            _Service.MessageWaitingEvent -= new EventHandler(RemoveAttribute);
+            _Service.Active = false;
             InsertAttribute();
             // Blocks the calling thread for 250 ms after deactivating and refreshing.
             Thread.Sleep(250);

@@ -279,7 +279,7 @@ namespace CyneRa.AwnClient
         public bool Active
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => message;
+            get => active;
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             set
             {
@@ -287,21 +287,21 @@ namespace CyneRa.AwnClient
                 // surface never starts or stops the connection.
                 if (DesignMode)
                 {
-                    message = value;
+                    active = value;
                     return;
                 }
 
-                // While dictionaryLoaded is set, only the flag is recorded and no start or stop
+                // While isInitializing is set, only the flag is recorded and no start or stop
                 // runs.
-                if (dictionaryLoaded)
+                if (isInitializing)
                 {
-                    message = value;
+                    active = value;
                     return;
                 }
 
                 // Only a real change of state does work. Setting true when already true, or false
                 // when already false, only rewrites the same flag.
-                if (message)
+                if (active)
                 {
                     if (!value)
                     {
@@ -317,8 +317,8 @@ namespace CyneRa.AwnClient
                     // runs. About reads this instance afterwards.
                     m_Instance = Invocation.InsertSetter(typeof(AwnOrderClient), this);
                     PublishAttribute();
-                    // FindAttribute runs only when m_Status is set after PublishAttribute.
-                    if (m_Status)
+                    // FindAttribute runs only when m_MonitorConnection is set after PublishAttribute.
+                    if (m_MonitorConnection)
                     {
                         FindAttribute();
                     }
@@ -326,7 +326,7 @@ namespace CyneRa.AwnClient
 
                 // The flag is written last, so the start and stop calls above still see the
                 // previous state through Active.
-                message = value;
+                active = value;
             }
         }
 
@@ -337,25 +337,25 @@ namespace CyneRa.AwnClient
         [System.ComponentModel.Category("Behavior")]
         public string Address
         {
-            // Once _Comparator exists, the getter reports its address rather than the stored
+            // Once _Service exists, the getter reports its address rather than the stored
             // value. A value set afterwards is stored but is not what the getter returns while
-            // _Comparator is present.
+            // _Service is present.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => _Comparator == null ? rules : _Comparator.Address;
+            get => _Service == null ? address : _Service.Address;
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set => rules = value;
+            set => address = value;
         }
 
         [System.ComponentModel.Category("Behavior")]
         [System.ComponentModel.Description("path and filename of configuration file")]
         public string ConfigFile
         {
-            // The value is held by m_Params rather than in a field of this class, so reads and
+            // The value is held by m_Processor rather than in a field of this class, so reads and
             // writes go through that object.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => m_Params.SelectSetter();
+            get => m_Processor.SelectSetter();
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set => m_Params.CloneSetter(value);
+            set => m_Processor.CloneSetter(value);
         }
 
         /// <summary>
@@ -369,9 +369,9 @@ namespace CyneRa.AwnClient
             // Only the flag is stored here. Clearing the lists happens wherever a query is
             // started.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => page;
+            get => deleteOnQuery;
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set => page = value;
+            set => deleteOnQuery = value;
         }
 
         /// <summary>
@@ -382,7 +382,7 @@ namespace CyneRa.AwnClient
         public IOrderDisplayAdapter DisplayAdapter
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => m_Dispatcher;
+            get => m_DisplayAdapter;
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             set
             {
@@ -391,26 +391,26 @@ namespace CyneRa.AwnClient
                 // starts with the same state.
                 if (value != null)
                 {
-                    m_Dispatcher = value;
-                    m_Dispatcher.SetList(_Producer);
-                    m_Dispatcher.SetVehicleList(m_Service);
-                    m_Dispatcher.AllList = m_Param;
-                    m_Dispatcher.OwnDisplayLocation = m_Params.DLoc;
-                    m_Dispatcher.ShowAllOrders = ShowAllOrders;
+                    m_DisplayAdapter = value;
+                    m_DisplayAdapter.SetList(_OwnOrders);
+                    m_DisplayAdapter.SetVehicleList(m_VehicleList);
+                    m_DisplayAdapter.AllList = m_AllOrders;
+                    m_DisplayAdapter.OwnDisplayLocation = m_Processor.DLoc;
+                    m_DisplayAdapter.ShowAllOrders = ShowAllOrders;
                     return;
                 }
 
                 // Assigning null detaches the current adapter. Its lists are cleared and Index is
                 // set to -1, so it no longer points into data owned by this component.
-                if (m_Dispatcher != null)
+                if (m_DisplayAdapter != null)
                 {
-                    m_Dispatcher.SetList(null);
-                    m_Dispatcher.SetVehicleList(null);
-                    m_Dispatcher.AllList = null;
-                    m_Dispatcher.Index = -1;
+                    m_DisplayAdapter.SetList(null);
+                    m_DisplayAdapter.SetVehicleList(null);
+                    m_DisplayAdapter.AllList = null;
+                    m_DisplayAdapter.Index = -1;
                 }
 
-                m_Dispatcher = null;
+                m_DisplayAdapter = null;
             }
         }
 
@@ -423,7 +423,7 @@ namespace CyneRa.AwnClient
             {
                 // This is the same location that is handed to the display adapter as
                 // OwnDisplayLocation when the adapter is assigned.
-                return m_Params.DLoc;
+                return m_Processor.DLoc;
             }
         }
 
@@ -436,9 +436,9 @@ namespace CyneRa.AwnClient
         public string Filter
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => m_Factory;
+            get => m_Filter;
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set => m_Factory = value;
+            set => m_Filter = value;
         }
 
         [System.ComponentModel.Description("asanetwork license string for customer order service")]
@@ -446,7 +446,7 @@ namespace CyneRa.AwnClient
         public string License
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => m_Params.WriteSetter();
+            get => m_Processor.WriteSetter();
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             set
             {
@@ -455,11 +455,11 @@ namespace CyneRa.AwnClient
                 // stored unchanged.
                 if (value.Length <= 20)
                 {
-                    m_Params.InstantiateSetter(value);
+                    m_Processor.InstantiateSetter(value);
                     return;
                 }
 
-                m_Params.InstantiateSetter(value.Substring(0, 20));
+                m_Processor.InstantiateSetter(value.Substring(0, 20));
             }
         }
 
@@ -472,9 +472,9 @@ namespace CyneRa.AwnClient
         public string ListSaveDir
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => m_Manager;
+            get => m_ListSaveDir;
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set => m_Manager = value;
+            set => m_ListSaveDir = value;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace CyneRa.AwnClient
         /// <param name="secondValue">The value for the follow-up rule.</param>
         private void InitAttribute(IAwnReference reference, int index, string key, string text, string firstValue, string secondValue)
         {
-            Rule rule = this.m_Params.PublishSetter(key);
+            Rule rule = this.m_Processor.PublishSetter(key);
 
             // With no rule published for the key, neither the first nor the follow-up rule is
             // posted.
@@ -56,10 +56,10 @@ namespace CyneRa.AwnClient
 
             PostAttribute(reference, index, rule, text, firstValue);
 
-            string setter = this.m_Params.RegisterSetter(key);
+            string setter = this.m_Processor.RegisterSetter(key);
             // The setter registered for the key is looked up first, and the rule is only asked to
             // start one when that lookup gives null.
-            Rule nextRule = this.m_Params.PublishSetter(setter) ?? this.m_Params.StartSetter(rule);
+            Rule nextRule = this.m_Processor.PublishSetter(setter) ?? this.m_Processor.StartSetter(rule);
 
             if (nextRule == null)
             {
@@ -153,22 +153,22 @@ namespace CyneRa.AwnClient
 
             // The directory is created before any file inside it is opened, because the isolated
             // streams below expect it to exist.
-            if (store.GetDirectoryNames(this.m_Params.DLoc).Length == 0)
+            if (store.GetDirectoryNames(this.m_Processor.DLoc).Length == 0)
             {
-                store.CreateDirectory(this.m_Params.DLoc);
+                store.CreateDirectory(this.m_Processor.DLoc);
             }
 
-            using (Stream stream = new IsolatedStorageFileStream(this.m_Params.DLoc + Initializer.PublishListener(3382), FileMode.Create, store))
+            using (Stream stream = new IsolatedStorageFileStream(this.m_Processor.DLoc + Initializer.PublishListener(3382), FileMode.Create, store))
             {
                 AwakeAttribute(stream);
             }
 
-            using (Stream stream = new IsolatedStorageFileStream(this.m_Params.DLoc + Initializer.PublishListener(3496), FileMode.Create, store))
+            using (Stream stream = new IsolatedStorageFileStream(this.m_Processor.DLoc + Initializer.PublishListener(3496), FileMode.Create, store))
             {
                 CalculateAttribute(stream);
             }
 
-            using (Stream stream = new IsolatedStorageFileStream(this.m_Params.DLoc + Initializer.PublishListener(3438), FileMode.Create, store))
+            using (Stream stream = new IsolatedStorageFileStream(this.m_Processor.DLoc + Initializer.PublishListener(3438), FileMode.Create, store))
             {
                 OrderAttribute(stream);
             }
@@ -181,9 +181,9 @@ namespace CyneRa.AwnClient
         private void OrderAttribute(Stream fs)
         {
             // The lock keeps the collection from changing while it is written out.
-            lock (((AwnBaseCollection)this.m_Service).SyncRoot)
+            lock (((AwnBaseCollection)this.m_VehicleList).SyncRoot)
             {
-                ((AwnBaseCollection)this.m_Service).SaveToStream(fs);
+                ((AwnBaseCollection)this.m_VehicleList).SaveToStream(fs);
             }
         }
 
@@ -196,17 +196,17 @@ namespace CyneRa.AwnClient
         /// </returns>
         private bool ResetAttribute(int index)
         {
-            object syncRoot = ((AwnBaseCollection)this._Merchant).SyncRoot;
+            object syncRoot = ((AwnBaseCollection)this._OrderList).SyncRoot;
             IAwnSend send;
 
             lock (syncRoot)
             {
                 // Only the read of the item is done under the lock, and the checks that follow
                 // work on that item.
-                send = ((Collection<IAwnSend>)this._Merchant)[index];
+                send = ((Collection<IAwnSend>)this._OrderList)[index];
             }
 
-            if (this._Filter && !FillAttribute(send))
+            if (this._ShowAllOrders && !FillAttribute(send))
             {
                 return false;
             }
@@ -235,7 +235,7 @@ namespace CyneRa.AwnClient
 
                 lock (syncRoot)
                 {
-                    selected = ((Collection<IAwnSend>)this._Merchant)[selectedIndex];
+                    selected = ((Collection<IAwnSend>)this._OrderList)[selectedIndex];
                 }
 
                 AwnOrder selectedOrder = selected.Data as AwnOrder;
@@ -263,12 +263,12 @@ namespace CyneRa.AwnClient
         /// </summary>
         private void ConnectAttribute()
         {
-            this.m_Template = false;
-            this.m_Predicate = true;
+            this.m_AbortRequested = false;
+            this.m_QueryRunning = true;
             // The timer is restarted with a period of -1, so it fires once after Timeout and does
             // not repeat.
             this.queryTimer.Change(this.Timeout, -1);
-            this._Callback = 0;
+            this._QueryCount = 0;
         }
 
         #endregion Methods - Instance - Private

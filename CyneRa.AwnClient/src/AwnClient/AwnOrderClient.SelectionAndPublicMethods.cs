@@ -23,15 +23,15 @@ namespace CyneRa.AwnClient
         [Category("Behavior"), Description("Send an echo packet every 5 minutes to check connection to network manager "), DefaultValue(true)]
         public bool MonitorConnection
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get { return m_Status; }
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return m_MonitorConnection; }
             [MethodImpl(MethodImplOptions.NoInlining)] set
             {
-                if (value == m_Status)
+                if (value == m_MonitorConnection)
                 {
                     return;
                 }
-                m_Status = value;
-                if (m_Status)
+                m_MonitorConnection = value;
+                if (m_MonitorConnection)
                 {
                     if (Active)
                     {
@@ -50,9 +50,9 @@ namespace CyneRa.AwnClient
         {
             [MethodImpl(MethodImplOptions.NoInlining)] get 
             {
-                lock (((AwnBaseCollection)_Merchant).SyncRoot)
+                lock (((AwnBaseCollection)_OrderList).SyncRoot)
                 {
-                    return _Merchant;
+                    return _OrderList;
                 }
             }
         }
@@ -60,8 +60,8 @@ namespace CyneRa.AwnClient
         [Category("Behavior"), Description("create an initial query after activation"), DefaultValue(false)]
         public bool QueryOnStart
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get { return collection; }
-            [MethodImpl(MethodImplOptions.NoInlining)] set { collection = value; }
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return queryOnStart; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set { queryOnStart = value; }
         }
 
         [Browsable(false), ReadOnly(true)]
@@ -70,17 +70,17 @@ namespace CyneRa.AwnClient
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                lock (((AwnBaseCollection)_Merchant).SyncRoot)
+                lock (((AwnBaseCollection)_OrderList).SyncRoot)
                 {
                     // The selection is stored as a position plus order reference rather than a
                     // list index, so it survives re-sorting and switching between the two lists.
                     // The index is searched again on every read, and -1 comes back when the pair
                     // is no longer in the current list.
-                    if (_Customer > -1 && error.Length > 0)
+                    if (_SelectedPos > -1 && selectedOrderReference.Length > 0)
                     {
-                        for (int i = 0; i < _Merchant.Count; i++)
+                        for (int i = 0; i < _OrderList.Count; i++)
                         {
-                            if (_Merchant[i].Pos == _Customer && _Merchant[i].Reference.Order == error)
+                            if (_OrderList[i].Pos == _SelectedPos && _OrderList[i].Reference.Order == selectedOrderReference)
                             {
                                 return i;
                             }
@@ -91,26 +91,26 @@ namespace CyneRa.AwnClient
             }
             [MethodImpl(MethodImplOptions.NoInlining)] set
             {
-                lock (((AwnBaseCollection)_Merchant).SyncRoot)
+                lock (((AwnBaseCollection)_OrderList).SyncRoot)
                 {
                     // An out-of-range value, including -1, clears the selection. An in-range value
                     // is taken only when ResetAttribute accepts it; otherwise the previous
                     // selection stays.
-                    if (value > -1 && value < _Merchant.Count)
+                    if (value > -1 && value < _OrderList.Count)
                     {
                         if (ResetAttribute(value))
                         {
-                            IAwnSend awnReference = _Merchant[value];
-                            error = awnReference.Reference.Order;
-                            interpreter = awnReference.Reference.LicensePlate;
-                            _Customer = awnReference.Pos;
+                            IAwnSend awnReference = _OrderList[value];
+                            selectedOrderReference = awnReference.Reference.Order;
+                            selectedLicensePlate = awnReference.Reference.LicensePlate;
+                            _SelectedPos = awnReference.Pos;
                         }
                     }
                     else
                     {
-                        _Customer = -1;
-                        error = string.Empty;
-                        interpreter = string.Empty;
+                        _SelectedPos = -1;
+                        selectedOrderReference = string.Empty;
+                        selectedLicensePlate = string.Empty;
                     }
                 }
                 // This runs outside the lock and runs even when the selection was rejected or
@@ -122,28 +122,28 @@ namespace CyneRa.AwnClient
         [Category("Behavior"), Description("Show all orders if true"), DefaultValue(false)]
         public bool ShowAllOrders
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get { return this._Filter; }
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return this._ShowAllOrders; }
             [MethodImpl(MethodImplOptions.NoInlining)] set
             {
-                if (this._Filter == value)
+                if (this._ShowAllOrders == value)
                 {
                     return;
                 }
-                this._Filter = value;
+                this._ShowAllOrders = value;
                 // The swap happens under the old list's lock, so readers that already hold it
                 // finish against the list they started with.
-                lock (((AwnBaseCollection)this._Merchant).SyncRoot)
+                lock (((AwnBaseCollection)this._OrderList).SyncRoot)
                 {
-                    this._Merchant = (this._Filter ? this.m_Param : this._Producer);
+                    this._OrderList = (this._ShowAllOrders ? this.m_AllOrders : this._OwnOrders);
                 }
-                if (this.m_Dispatcher != null)
+                if (this.m_DisplayAdapter != null)
                 {
-                    this.m_Dispatcher.ShowAllOrders = value;
+                    this.m_DisplayAdapter.ShowAllOrders = value;
                     // The dispatcher's index has to be recomputed after the swap, because the
                     // selected order may sit at a different index, or be missing, in the other
                     // list.
-                    this.m_Dispatcher.Index = this.SelectedOrderIndex;
-                    IGridAdapter gridAdapter = this.m_Dispatcher as IGridAdapter;
+                    this.m_DisplayAdapter.Index = this.SelectedOrderIndex;
+                    IGridAdapter gridAdapter = this.m_DisplayAdapter as IGridAdapter;
                     if (gridAdapter != null)
                     {
                         gridAdapter.Refresh();
@@ -157,19 +157,19 @@ namespace CyneRa.AwnClient
         {
             // The getter reads the visible list, but the setter writes both lists, so the sort
             // order stays the same when ShowAllOrders toggles.
-            [MethodImpl(MethodImplOptions.NoInlining)] get { lock (((AwnBaseCollection)_Merchant).SyncRoot) { return _Merchant.SortKey; } }
+            [MethodImpl(MethodImplOptions.NoInlining)] get { lock (((AwnBaseCollection)_OrderList).SyncRoot) { return _OrderList.SortKey; } }
             [MethodImpl(MethodImplOptions.NoInlining)] set
             {
-                lock (((AwnBaseCollection)_Producer).SyncRoot) { _Producer.SortKey = value; }
-                lock (((AwnBaseCollection)m_Param).SyncRoot) { m_Param.SortKey = value; }
+                lock (((AwnBaseCollection)_OwnOrders).SyncRoot) { _OwnOrders.SortKey = value; }
+                lock (((AwnBaseCollection)m_AllOrders).SyncRoot) { m_AllOrders.SortKey = value; }
             }
         }
 
         [Description("Context used to synchronize events"), ReadOnly(true), Browsable(false)]
         public SynchronizationContext SynchronizationContext
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get { return m_Connection; }
-            [MethodImpl(MethodImplOptions.NoInlining)] set { m_Connection = value; }
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return m_SynchronizationContext; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set { m_SynchronizationContext = value; }
         }
 
         #region ISupportInitialize Members
@@ -179,18 +179,18 @@ namespace CyneRa.AwnClient
         {
             // While initialization is under way, property setters run without side effects that
             // depend on other properties, and deferred work happens in EndInit.
-            dictionaryLoaded = true;
+            isInitializing = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void EndInit()
         {
-            dictionaryLoaded = false;
+            isInitializing = false;
             // Deferred activation is skipped at design time, so the designer never opens a network
             // connection.
             if (!DesignMode)
             {
-                if (message)
+                if (active)
                 {
                     PublishAttribute();
                 }
@@ -203,16 +203,16 @@ namespace CyneRa.AwnClient
         [Description("query timeout in ms"), DefaultValue(5000)]
         public int Timeout
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get { return m_Mock; }
-            [MethodImpl(MethodImplOptions.NoInlining)] set { m_Mock = value; }
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return m_Timeout; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set { m_Timeout = value; }
         }
 
         [Category("Behavior")]
         [Description("Enable use of multiple orders"), DefaultValue(false)]
         public bool UseMultipleOrders
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get { return creator; }
-            [MethodImpl(MethodImplOptions.NoInlining)] set { creator = value; }
+            [MethodImpl(MethodImplOptions.NoInlining)] get { return useMultipleOrders; }
+            [MethodImpl(MethodImplOptions.NoInlining)] set { useMultipleOrders = value; }
         }
 
         [Browsable(false), ReadOnly(true)]
@@ -226,14 +226,14 @@ namespace CyneRa.AwnClient
                 pos = SelectedOrderIndex;
                 // A negative index means nothing is selected, and an inactive connection yields
                 // null as well, so no vehicle is reported for a stale selection.
-                if (pos <= -1 || !_Comparator.Active)
+                if (pos <= -1 || !_Service.Active)
                 {
                     return null;
                 }
 
-                lock (((AwnBaseCollection)_Merchant).SyncRoot)
+                lock (((AwnBaseCollection)_OrderList).SyncRoot)
                 {
-                    IAwnSend src = _Merchant[pos];
+                    IAwnSend src = _OrderList[pos];
                     lp = src.Reference.LicensePlate;
                     order = src.Reference.Order;
                 }
@@ -242,9 +242,9 @@ namespace CyneRa.AwnClient
                 // tried only when no entry carries the same plate; an order without a plate is
                 // matched by its order reference only. An entry that matches by plate but holds
                 // no AwnVehicle still ends the search and yields null.
-                lock (((AwnBaseCollection)m_Service).SyncRoot)
+                lock (((AwnBaseCollection)m_VehicleList).SyncRoot)
                 {
-                    foreach (IAwnSend send in m_Service)
+                    foreach (IAwnSend send in m_VehicleList)
                     {
                         if (send.Reference.LicensePlate != lp || string.IsNullOrEmpty(lp))
                         {
@@ -253,9 +253,9 @@ namespace CyneRa.AwnClient
                         return send.Data as AwnVehicle;
                     }
                 }
-                lock (((AwnBaseCollection)m_Service).SyncRoot)
+                lock (((AwnBaseCollection)m_VehicleList).SyncRoot)
                 {
-                    foreach (IAwnSend send in m_Service)
+                    foreach (IAwnSend send in m_VehicleList)
                     {
                         if (send.Reference.Order != order)
                         {
@@ -284,9 +284,9 @@ namespace CyneRa.AwnClient
         {
             // Aborting only sets a request flag, and only while a query is running; the running
             // query has to notice the flag itself.
-            if (m_Predicate == true)
+            if (m_QueryRunning == true)
             {
-                m_Template = true;
+                m_AbortRequested = true;
             }
         }
 
@@ -318,18 +318,18 @@ namespace CyneRa.AwnClient
                     (index.ToString(CultureInfo.InvariantCulture));
             }
 
-            lock (((AwnBaseCollection)_Merchant).SyncRoot)
+            lock (((AwnBaseCollection)_OrderList).SyncRoot)
             {
-                src = _Merchant[index];
+                src = _OrderList[index];
             }
             // The order fields are read after the lock is released; the entry reference itself was
             // taken under the lock.
             order = src.Reference.Order;
             lplate = src.Reference.LicensePlate;
 
-            lock (((AwnBaseCollection)m_Service).SyncRoot)
+            lock (((AwnBaseCollection)m_VehicleList).SyncRoot)
             {
-                foreach (IAwnSend send in m_Service)
+                foreach (IAwnSend send in m_VehicleList)
                 {
                     if (send.Reference.LicensePlate != lplate || string.IsNullOrEmpty(lplate))
                     {
@@ -339,7 +339,7 @@ namespace CyneRa.AwnClient
                 }
                 // Same priority as Vehicle: a plate match wins, and the order reference is the
                 // fallback.
-                foreach (IAwnSend send in m_Service)
+                foreach (IAwnSend send in m_VehicleList)
                 {
                     if (send.Reference.Order != order)
                     {
@@ -363,7 +363,7 @@ namespace CyneRa.AwnClient
             // The operation is overwritten on the caller's object before it is sent, so the
             // caller's instance is changed.
             awnData.Operation = AwnOperation.Entity;
-            _Comparator.Send(awnData);
+            _Service.Send(awnData);
             // The local bookkeeping runs only after Send returns; if Send throws, it is skipped.
             CompareAttribute(awnData);
         }

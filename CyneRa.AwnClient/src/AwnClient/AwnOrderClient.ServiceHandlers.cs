@@ -70,12 +70,12 @@ namespace CyneRa.AwnClient
 				handler(this, EventArgs.Empty);
 			}
 
-			if (this.m_Dispatcher != null)
+			if (this.m_DisplayAdapter != null)
 			{
 				// The dispatcher index is synchronized before the grid is redrawn, so the refresh
 				// shows the current selection.
-				m_Dispatcher.Index = SelectedOrderIndex;
-				IGridAdapter display = this.m_Dispatcher as IGridAdapter;
+				m_DisplayAdapter.Index = SelectedOrderIndex;
+				IGridAdapter display = this.m_DisplayAdapter as IGridAdapter;
 				if (display != null)
 				{
 					display.Refresh();
@@ -202,12 +202,12 @@ namespace CyneRa.AwnClient
 		{
 			try
 			{
-				IAwnSend param = this._Comparator.Receive(false);
+				IAwnSend param = this._Service.Receive(false);
 
-				// Stops the timer first; it is restarted with Timeout only while m_Predicate is
+				// Stops the timer first; it is restarted with Timeout only while m_QueryRunning is
 				// set, so a pending exchange gets a fresh full period.
 				this.queryTimer.Change(-1, -1);
-				if (m_Predicate)
+				if (m_QueryRunning)
 				{
 					queryTimer.Change(Timeout, -1);
 				}
@@ -220,13 +220,13 @@ namespace CyneRa.AwnClient
 
 			// This is outside the try, so the service is told the client is ready even when
 			// handling the message threw.
-			if (m_Template && m_Predicate)
+			if (m_AbortRequested && m_QueryRunning)
 			{
-				_Comparator.SayReady(AwnRepeat.Task, new AwnDateTime(), false);
+				_Service.SayReady(AwnRepeat.Task, new AwnDateTime(), false);
 				PopAttribute();
 				return;
 			}
-			_Comparator.SayReady(AwnRepeat.Text, new AwnDateTime(), false);
+			_Service.SayReady(AwnRepeat.Text, new AwnDateTime(), false);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
@@ -280,7 +280,7 @@ namespace CyneRa.AwnClient
 
 			// Linear scan that stops at the first rule whose header id equals the order id; with
 			// no rules the result is false.
-			IEnumerator iterator = this.m_Params.GetSetter().GetEnumerator();
+			IEnumerator iterator = this.m_Processor.GetSetter().GetEnumerator();
 			try
 			{
 				while (iterator.MoveNext())
@@ -329,23 +329,23 @@ namespace CyneRa.AwnClient
 			bool flag1 = false;
 			int index;
 
-			// Computed before the lock, because the scan walks m_Params and not _Producer.
+			// Computed before the lock, because the scan walks m_Processor and not _OwnOrders.
 			isSelected = FillAttribute(p);
 
-			syncRoot = _Producer.SyncRoot;
+			syncRoot = _OwnOrders.SyncRoot;
 			flag1 = false;
 			try
 			{
 				// The order-list lock is released before this one is taken, so the two locks are
 				// never held together and the order of taking them cannot deadlock.
 				Monitor.Enter(syncRoot, ref flag1);
-				index = _Producer.Find(p);
+				index = _OwnOrders.Find(p);
 				// A send already listed that no longer matches a known order is dropped; flag
 				// records the removal so the display is still refreshed below.
 				if (index > -1 && !isSelected)
 				{
 					flag = true;
-					_Producer.RemoveAt(index);
+					_OwnOrders.RemoveAt(index);
 				}
 				if (isSelected)
 				{
@@ -353,10 +353,10 @@ namespace CyneRa.AwnClient
 					{
 						// A delete counts as the client's own only when both the position and the
 						// order reference match this client.
-						bool ownOrder = p.Pos == _Customer && p.Reference.Order == this.error;
+						bool ownOrder = p.Pos == _SelectedPos && p.Reference.Order == this.selectedOrderReference;
 						ReflectAttribute(p, ownOrder);
 					}
-					_Producer.Process(p);
+					_OwnOrders.Process(p);
 				}
 			}
 			finally
@@ -367,12 +367,12 @@ namespace CyneRa.AwnClient
 				}
 			}
 
-			syncRoot = m_Param.SyncRoot;
+			syncRoot = m_AllOrders.SyncRoot;
 			flag1 = false;
 			try
 			{
 				Monitor.Enter(syncRoot, ref flag1);
-				this.m_Param.Process(p);
+				this.m_AllOrders.Process(p);
 			}
 			finally
 			{
@@ -382,7 +382,7 @@ namespace CyneRa.AwnClient
 				}
 			}
 
-			if (m_Predicate)
+			if (m_QueryRunning)
 			{
 				// Delete and Result end the current exchange, while Write and Update report
 				// progress through the query event with the running count.
@@ -394,7 +394,7 @@ namespace CyneRa.AwnClient
 					case AwnOperation.Result:
 						if (isSelected)
 						{
-							_Callback++;
+							_QueryCount++;
 						}
 						PopAttribute();
 						break;
@@ -402,9 +402,9 @@ namespace CyneRa.AwnClient
 					case AwnOperation.Update:
 						if (isSelected)
 						{
-							_Callback++;
+							_QueryCount++;
 						}
-						ReadAttribute(_Callback);
+						ReadAttribute(_QueryCount);
 						break;
 				}
 			}
@@ -441,13 +441,13 @@ namespace CyneRa.AwnClient
 			object postCallback = null;
 			bool disposing = false;
 
-			postCallback = m_Service.SyncRoot;
+			postCallback = m_VehicleList.SyncRoot;
 
 			disposing = false;
 			try
 			{
 				Monitor.Enter(postCallback, ref disposing);
-				this.m_Service.Process(param);
+				this.m_VehicleList.Process(param);
 			}
 			finally
 			{
@@ -463,11 +463,11 @@ namespace CyneRa.AwnClient
 		{
 			// Nothing happens unless an exchange is pending. In non-template mode the count is
 			// reset to -1 before the exchange ends.
-			if (m_Predicate)
+			if (m_QueryRunning)
 			{
-				if (!m_Template)
+				if (!m_AbortRequested)
 				{
-					_Callback = -1;
+					_QueryCount = -1;
 				}
 				PopAttribute();
 			}
@@ -486,9 +486,9 @@ namespace CyneRa.AwnClient
 			// then the count, then one width per line.
 			using (StreamWriter writer = new StreamWriter(stream))
 			{
-				writer.WriteLine( _Task ? Initializer.PublishListener(596) : Initializer.PublishListener(4148));
+				writer.WriteLine( _OrderStarted ? Initializer.PublishListener(596) : Initializer.PublishListener(4148));
 				_Stack = null;
-				IGridAdapter grid = m_Dispatcher as IGridAdapter;
+				IGridAdapter grid = m_DisplayAdapter as IGridAdapter;
 				if (grid == null)
 				{
 					_Stack = _Result;
@@ -518,12 +518,12 @@ namespace CyneRa.AwnClient
 
 			// The list is saved while its lock is held, so a concurrent Process call cannot change
 			// it halfway through the save.
-			_Time = m_Param.SyncRoot;
+			_Time = m_AllOrders.SyncRoot;
 			_Collection = false;
 			try
 			{
 				Monitor.Enter(_Time, ref _Collection);
-				this.m_Param.SaveToStream(stream);
+				this.m_AllOrders.SaveToStream(stream);
 			}
 			finally
 			{

@@ -28,34 +28,34 @@ namespace CyneRa.AwnClient
 
         private const int m_EchoInterval = 300000;
 
-        private bool m_Template;
+        private bool m_AbortRequested;
         /// <summary>
         /// This flag is volatile so that a write from one thread is seen by reads on other threads
         /// without a lock. No other field here gets that guarantee.
         /// </summary>
-        private volatile bool message;
-        private IOrderDisplayAdapter m_Dispatcher;
-        private string rules;
-        private AwnSameRefCollection m_Param;
-        private RoleProccesorSpec m_Params;
-        private string interpreter;
-        private AwnSameRefCollection _Merchant;
-        private string error;
-        private int _Customer;
-        private bool _Task;
-        private bool _Composer;
+        private volatile bool active;
+        private IOrderDisplayAdapter m_DisplayAdapter;
+        private string address;
+        private AwnSameRefCollection m_AllOrders;
+        private RoleProccesorSpec m_Processor;
+        private string selectedLicensePlate;
+        private AwnSameRefCollection _OrderList;
+        private string selectedOrderReference;
+        private int _SelectedPos;
+        private bool _OrderStarted;
+        private bool _Disposed;
         private Timer m_EchoTimer;
-        private bool m_Client;
-        private bool dictionaryLoaded;
+        private bool m_RestoringOrder;
+        private bool isInitializing;
         private Decorator m_Instance;
-        private bool m_Status;
-        private AwnService _Comparator;
-        private AwnSameRefCollection _Producer;
-        private int _Callback;
-        private bool m_Predicate;
+        private bool m_MonitorConnection;
+        private AwnService _Service;
+        private AwnSameRefCollection _OwnOrders;
+        private int _QueryCount;
+        private bool m_QueryRunning;
         private Timer queryTimer;
-        private bool _Filter;
-        private AwnSameRefCollection m_Service;
+        private bool _ShowAllOrders;
+        private AwnSameRefCollection m_VehicleList;
         private EventHandler connectHandler;
         private AwnClientUpdateEventHandler crashedHandler;
         private EventHandler dataChangedHandler;
@@ -71,16 +71,16 @@ namespace CyneRa.AwnClient
         private AwnClientUpdateEventHandler _TerminatingHandler;
         private AwnClientUpdateEventHandler _UnfinishingHandler;
         private AwnClientUpdateEventHandler updatingHandler;
-        private bool page;
-        private string m_Factory;
-        private string m_Manager;
-        private bool collection;
+        private bool deleteOnQuery;
+        private string m_Filter;
+        private string m_ListSaveDir;
+        private bool queryOnStart;
         /// <summary>
         /// The synchronization context is kept so that later work can be posted back to it.
         /// </summary>
-        private SynchronizationContext m_Connection;
-        private int m_Mock;
-        private bool creator;
+        private SynchronizationContext m_SynchronizationContext;
+        private int m_Timeout;
+        private bool useMultipleOrders;
 
         public event EventHandler DisconnectEvent 
         {
