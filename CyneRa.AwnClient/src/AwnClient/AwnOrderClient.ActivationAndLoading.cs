@@ -18,7 +18,7 @@ namespace CyneRa.AwnClient
 	{
 	public sealed partial class AwnOrderClient
 		{
-		private void StartAttribute()
+		private void StopEchoTimer()
 			{
 			if (m_EchoTimer != null)
 				{
@@ -36,7 +36,7 @@ namespace CyneRa.AwnClient
 			Int32 index;
 			Object syncRoot;
 			Boolean lockTaken;
-			if (QuerySetter())
+			if (IsInactive())
 				throw new AwnNotActiveException(Initializer.PublishListener(3178));
 			// A negative index means no order is selected; with multiple orders that is an error,
 			// otherwise any pending single order is closed out without touching the list.
@@ -52,12 +52,12 @@ namespace CyneRa.AwnClient
 						reference = AwnFactory.CreateAwnReference((IAwnReference) null);
 						reference.SetIdAndReference(AwnReferenceId.SessionID, selectedLicensePlate);
 						reference.Order = selectedOrderReference;
-						InitAttribute(reference, 0, String.Empty, resultText, argument, extra);
+						PostResult(reference, 0, String.Empty, resultText, argument, extra);
 						}
 					SelectedOrderIndex = -1;
-					InsertAttribute();
+					SaveLists();
 					}
-				NewAttribute();
+				NotifyListChanged();
 				return;
 				}
 			// Only the lookup is made under the collection lock; the state change and send below
@@ -76,10 +76,10 @@ namespace CyneRa.AwnClient
 				{
 				if (lockTaken) Monitor.Exit(syncRoot);
 				}
-			// An entry whose data is not an AwnOrder is skipped and only NewAttribute runs.
+			// An entry whose data is not an AwnOrder is skipped and only NotifyListChanged runs.
 			if (order == null)
 				{
-				NewAttribute();
+				NotifyListChanged();
 				return;
 				}
 			// Only an order in the Choice state may be finished; any other state throws before
@@ -99,17 +99,17 @@ namespace CyneRa.AwnClient
 			switch (state)
 				{
 				case AwnOrderState.Error:
-					WriteAttribute(send, order, argument);
+					RaiseUnfinishingEvent(send, order, argument);
 					break;
 				case AwnOrderState.Finished:
-					CustomizeAttribute(send, order, argument);
+					RaiseFinishingEvent(send, order, argument);
 					break;
 				case AwnOrderState.Interrupted:
-					SelectAttribute(send, order, argument);
+					RaiseInterruptingEvent(send, order, argument);
 					break;
 				case AwnOrderState.Print:
 					send.Operation = AwnOperation.Renew;
-					SetupAttribute(send, order, argument);
+					RaiseTerminatingEvent(send, order, argument);
 					break;
 				}
 			// The update is sent before the selection is cleared, so the handlers above see the
@@ -118,25 +118,25 @@ namespace CyneRa.AwnClient
 			_OrderStarted = false;
 			SelectedOrderIndex = -1;
 			if (!m_RestoringOrder)
-				InsertAttribute();
+				SaveLists();
 			// The reference is built only when an argument is given; an empty argument sends the
 			// update without it.
 			if (!String.IsNullOrEmpty(argument))
 				{
 				reference = AwnFactory.CreateAwnReference(send.Reference);
-				InitAttribute(reference, send.Pos, order.OrderDId, resultText, argument, extra);
+				PostResult(reference, send.Pos, order.OrderDId, resultText, argument, extra);
 				}
-			NewAttribute();
+			NotifyListChanged();
 			}
 
 		/// <summary>
 		/// Timer callback for the keep-alive; it sends an empty Select at position 0 and does
-		/// nothing once QuerySetter reports inactive.
+		/// nothing once IsInactive reports inactive.
 		/// </summary>
-		private void CancelAttribute(Object state)
+		private void SendEcho(Object state)
 			{
 			IAwnSend send;
-			if (QuerySetter())
+			if (IsInactive())
 				return;
 			send = AwnFactory.CreateAwnSend((IAwnSend) null);
 			send.Reference.Id = AwnReferenceId.DataId;
@@ -145,42 +145,42 @@ namespace CyneRa.AwnClient
 			_Service.Send(send);
 			}
 
-		private void PublishAttribute()
+		private void ActivateService()
 			{
 			m_Processor.CancelSetter(true, SynchronizationContext);
 			if (m_DisplayAdapter != null) { m_DisplayAdapter.OwnDisplayLocation = m_Processor.DLoc; }
 			_Service = m_Processor.LoginSetter(m_Processor.PublishSetter(m_Processor.NewSetter()), AwnRepeat.Once);
 			// Broadcasts are used only when no address is configured.
 			_Service.Address = address; _Service.UseBroadcasts = string.IsNullOrEmpty(_Service.Address);
-			_Service.ConnectEvent += new EventHandler(PushAttribute);
-			_Service.DataWaitingEvent += new EventHandler(ViewAttribute); _Service.DisconnectEvent += new EventHandler(ConcatAttribute);
+			_Service.ConnectEvent += new EventHandler(HandleServiceConnect);
+			_Service.DataWaitingEvent += new EventHandler(HandleServiceDataWaiting); _Service.DisconnectEvent += new EventHandler(HandleServiceDisconnect);
 			if (messageHandler != null)
-				_Service.MessageWaitingEvent += new EventHandler(RemoveAttribute);
+				_Service.MessageWaitingEvent += new EventHandler(HandleServiceMessageWaiting);
 			_Service.Active = true;
-			// Saved lists are restored after the connection is activated, then InsertAttribute
+			// Saved lists are restored after the connection is activated, then SaveLists
 			// runs.
-			DisableAttribute();
-			InsertAttribute();
+			LoadLists();
+			SaveLists();
 			}
 
-		private void FindAttribute()
+		private void StartEchoTimer()
 			{
 			if (m_EchoTimer == null)
 				{
 				// The timer is created stopped and then armed, so the callback cannot fire before
 				// m_EchoTimer is assigned.
-				m_EchoTimer = new Timer(new TimerCallback(CancelAttribute), null, -1, -1);
+				m_EchoTimer = new Timer(new TimerCallback(SendEcho), null, -1, -1);
 				m_EchoTimer.Change(m_EchoInterval, m_EchoInterval);
 				}
 			}
 
-		private void PopAttribute()
+		private void EndQuery()
 			{
 				queryTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 				m_QueryRunning=false;
 				m_AbortRequested = false;
 
-				GetAttribute(_QueryCount);
+				RaiseQueryEndedEvent(_QueryCount);
 			}
 
 		public AwnOrderClient()
@@ -193,7 +193,7 @@ namespace CyneRa.AwnClient
 			m_VehicleList = new AwnSameRefCollection();
 			_OrderList = _OwnOrders;
 			// Created stopped (due time -1); it runs only when changed elsewhere.
-			queryTimer = new Timer(new TimerCallback(StopAttribute), null, -1, -1);
+			queryTimer = new Timer(new TimerCallback(QueryTimerElapsed), null, -1, -1);
 			_SelectedPos = -1;
 			}
 
@@ -201,7 +201,7 @@ namespace CyneRa.AwnClient
 		/// Reads a flag line, then a count, then that many column widths; a count outside 1..9 or
 		/// an empty count line leaves the widths unchanged.
 		/// </summary>
-		private void ValidateAttribute(Stream s)
+		private void ReadStateAndWidths(Stream s)
 			{
 			String line;
 			Int32 length;
@@ -248,9 +248,9 @@ namespace CyneRa.AwnClient
 
 		/// <summary>
 		/// Rebuilds both lists from the stream; m_AllOrders gets every entry, _OwnOrders only those
-		/// FillAttribute accepts.
+		/// MatchesRule accepts.
 		/// </summary>
-		private void RunAttribute(Stream s)
+		private void ReadOrders(Stream s)
 			{
 			AwnSameRefCollection list;
 			Object t;
@@ -270,7 +270,7 @@ namespace CyneRa.AwnClient
 					{
 					foreach (IAwnSend send in list)
 						{
-						if (FillAttribute(send))
+						if (MatchesRule(send))
 							_OwnOrders.Add(send);
 						m_AllOrders.Add(send);
 						}
@@ -279,7 +279,7 @@ namespace CyneRa.AwnClient
 				// other lists.
 				list.DeleteFileOnRemove=false;
 				list.Clear();
-				EnableSetter();
+				RestoreProcessedOrders();
 				}
 			finally
 				{
@@ -291,7 +291,7 @@ namespace CyneRa.AwnClient
 		/// Loads column widths, the service list and the order lists in that order, from
 		/// ListSaveDir if set, otherwise from per-user isolated storage keyed by DLoc.
 		/// </summary>
-		private void DisableAttribute()
+		private void LoadLists()
 			{
 			String path;
 			if (!String.IsNullOrEmpty(ListSaveDir))
@@ -302,7 +302,7 @@ namespace CyneRa.AwnClient
 					// FileShare.None makes the read fail with IOException, not caught here, if
 					// another process holds the file open.
 					using (FileStream s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 8192))
-						{ValidateAttribute(s);}
+						{ReadStateAndWidths(s);}
 					}
 				catch (FileNotFoundException) {}	// file missing is perfectly acceptable
 				catch (DirectoryNotFoundException) {}
@@ -310,7 +310,7 @@ namespace CyneRa.AwnClient
 				try
 					{
 					using (FileStream s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 8192))
-						{InvokeAttribute(s);}
+						{ReadVehicles(s);}
 					}
 				catch (FileNotFoundException) {}
 				catch (DirectoryNotFoundException) {}
@@ -318,7 +318,7 @@ namespace CyneRa.AwnClient
 				try
 					{
 					using (FileStream s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 8192))
-						{RunAttribute(s);}
+						{ReadOrders(s);}
 					}
 				catch (FileNotFoundException) {}
 				catch (DirectoryNotFoundException) {}
@@ -330,7 +330,7 @@ namespace CyneRa.AwnClient
 				try
 					{
 					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
-						{ValidateAttribute(s);}
+						{ReadStateAndWidths(s);}
 					}
 				catch (FileNotFoundException) {}
 				catch (DirectoryNotFoundException) {}
@@ -339,7 +339,7 @@ namespace CyneRa.AwnClient
 				try
 					{
 					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
-						{InvokeAttribute(s);}
+						{ReadVehicles(s);}
 					}
 				catch (FileNotFoundException) {}
 				catch (DirectoryNotFoundException) {}
@@ -348,16 +348,16 @@ namespace CyneRa.AwnClient
 				try
 					{
 					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
-						{RunAttribute(s);}
+						{ReadOrders(s);}
 					}
 				catch (FileNotFoundException) {}
 				catch (DirectoryNotFoundException) {}
 				catch (IsolatedStorageException) {}
 				}
-			NewAttribute();
+			NotifyListChanged();
 			}
 
-		private void InvokeAttribute(Stream s)
+		private void ReadVehicles(Stream s)
 			{
 			Object t;
 			Boolean u;
@@ -374,37 +374,37 @@ namespace CyneRa.AwnClient
 				}
 			}
 
-		private void InterruptAttribute(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseCrashedEvent(IAwnSend id, AwnOrder setup, String arg)
 			{
 			if (crashedHandler != null)
 				crashedHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
 			}
 
-		private void TestAttribute(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseResumedEvent(IAwnSend id, AwnOrder setup, String arg)
 			{
 			if (_ResumedHandler != null)
 				_ResumedHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
 			}
 
-		private void ReflectAttribute(IAwnSend id, Boolean ok)
+		private void RaiseDeletingEvent(IAwnSend id, Boolean ok)
 			{
 			if (_DeletingHandler != null)
 				_DeletingHandler(this, new AwnClientDeleteEventArgs(id, ok));
 			}
 
-		private void CustomizeAttribute(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseFinishingEvent(IAwnSend id, AwnOrder setup, String arg)
 			{
 			if (finishingHandler != null)
 				finishingHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
 			}
 
-		private void SelectAttribute(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseInterruptingEvent(IAwnSend id, AwnOrder setup, String arg)
 			{
 			if (_InterruptingHandler != null)
 				_InterruptingHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
 			}
 
-		private void CloneAttribute(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseStartingEvent(IAwnSend id, AwnOrder setup, String arg)
 			{
 			if (startingHandler != null)
 				startingHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));

@@ -32,7 +32,7 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void QueryOrder(string order, int position)
         {
-            if (QuerySetter())
+            if (IsInactive())
             {
                 throw new AwnNotActiveException(CyneRa.Identifiers.Initializer.PublishListener(3178));
             }
@@ -43,7 +43,7 @@ namespace CyneRa.AwnClient
                 // is swallowed, so the query still goes out with the lists left as they are.
                 try
                 {
-                    RevertSetter();
+                    ClearOrderLists();
                 }
                 catch (AwnDeleteException)
                 {
@@ -56,7 +56,7 @@ namespace CyneRa.AwnClient
             }
 
             _Service.DoSimpleQuery(AwnReferenceId.Order, order, new AwnDateTime(AwnDateTimeType.Server), position);
-            ConnectAttribute();
+            StartQueryTimer();
         }
         /// <summary>
         /// Inquire vehicle.
@@ -65,7 +65,7 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void QueryVehicle(string vehicle)
         {
-            if (QuerySetter())
+            if (IsInactive())
             {
                 throw new AwnNotActiveException(CyneRa.Identifiers.Initializer.PublishListener(3178));
             }
@@ -79,11 +79,11 @@ namespace CyneRa.AwnClient
             // active.
             if (DeleteOnQuery)
             {
-                LoginAttribute();
+                ClearVehicleList();
             }
 
             _Service.DoSimpleQuery(AwnReferenceId.Vehicle, vehicle, new AwnDateTime(AwnDateTimeType.Server), 0);
-            ConnectAttribute();
+            StartQueryTimer();
         }
         /// <summary>
         /// Search an order in the order list.
@@ -136,13 +136,13 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartOrder()
         {
-            if (QuerySetter())
+            if (IsInactive())
             {
                 throw new AwnNotActiveException(CyneRa.Identifiers.Initializer.PublishListener(3178));
             }
 
             int index = SelectedOrderIndex;
-            if (DestroySetter(index))
+            if (IsInvalidIndex(index))
             {
                 throw new AwnInvalidIndexException(index.ToString(CultureInfo.InvariantCulture));
             }
@@ -170,19 +170,19 @@ namespace CyneRa.AwnClient
             }
 
             // The real end is voided because a restarted order may carry the end of an earlier
-            // run. The DLoc recorded here is what EnableSetter compares against to restore this
+            // run. The DLoc recorded here is what RestoreProcessedOrders compares against to restore this
             // order.
             order.OrderRealStart = new AwnDateTime();
             order.OrderRealEnd = new AwnDateTime(AwnDateTimeType.Void);
             order.OrderRealDLoc = m_Processor.DLoc;
             order.OrderState = AwnOrderState.Processed;
-            CloneAttribute(send, order, string.Empty);
+            RaiseStartingEvent(send, order, string.Empty);
             send.Operation = AwnOperation.Query;
             _Service.Send(send);
-            // Set only after the send, so RevertSetter refuses to reset the pending lists while
+            // Set only after the send, so ClearOrderLists refuses to reset the pending lists while
             // this order runs.
             _OrderStarted = true;
-            InsertAttribute();
+            SaveLists();
         }
         /// <summary>
         /// Communicate order.
@@ -216,7 +216,7 @@ namespace CyneRa.AwnClient
                 throw new AwnIllegalServiceException(CyneRa.Identifiers.Initializer.PublishListener(3238));
             }
 
-            InitAttribute(reference, result, service, output, text, image);
+            PostResult(reference, result, service, output, text, image);
         }
         /// <summary>
         /// Abort order by termination.
@@ -236,13 +236,13 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateOrder()
         {
-            if (QuerySetter())
+            if (IsInactive())
             {
                 throw new AwnNotActiveException(CyneRa.Identifiers.Initializer.PublishListener(3178));
             }
 
             int index = SelectedOrderIndex;
-            if (DestroySetter(index))
+            if (IsInvalidIndex(index))
             {
                 throw new AwnInvalidIndexException(index.ToString(CultureInfo.InvariantCulture));
             }
@@ -257,7 +257,7 @@ namespace CyneRa.AwnClient
 
             // The entry is sent back with Query as its operation, as in StartOrder, but the order
             // state is not checked or changed here.
-            InstantiateAttribute(send, order, string.Empty);
+            RaiseUpdatingEvent(send, order, string.Empty);
             send.Operation = AwnOperation.Query;
             _Service.Send(send);
         }
@@ -297,7 +297,7 @@ namespace CyneRa.AwnClient
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void EnableSetter()
+        private void RestoreProcessedOrders()
         {
             // Captured before the loop because restoring an order sets _OrderStarted, which would
             // otherwise make the next Processed order look already started.
@@ -330,14 +330,14 @@ namespace CyneRa.AwnClient
                         selectedOrderReference = send.Reference.Order;
                         selectedLicensePlate = send.Reference.LicensePlate;
                         _SelectedPos = send.Pos;
-                        NewAttribute();
+                        NotifyListChanged();
                         // m_RestoringOrder stays true only while one restored order is being handled.
                         m_RestoringOrder = true;
                         if (wasStarted)
                         {
                             // When an order was already started, the restored one is not resumed
                             // but aborted with OrderRestore.
-                            InterruptAttribute(send, order, string.Empty);
+                            RaiseCrashedEvent(send, order, string.Empty);
                             AbortOrder(AwnResult.OrderRestore, CyneRa.Identifiers.Initializer.PublishListener(3322), string.Empty);
                         }
                         else
@@ -345,7 +345,7 @@ namespace CyneRa.AwnClient
                             // With no order started, the first match resumes as the current order
                             // and sets _OrderStarted, so any later match is aborted by the branch above.
                             _OrderStarted = true;
-                            TestAttribute(send, order, string.Empty);
+                            RaiseResumedEvent(send, order, string.Empty);
                         }
                         m_RestoringOrder = false;
                     }
@@ -356,12 +356,12 @@ namespace CyneRa.AwnClient
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool QuerySetter()
+        private bool IsInactive()
         {
             return _Service == null || _Service.Active == false;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool DestroySetter(int index)
+        private bool IsInvalidIndex(int index)
         {
             bool invalid;
             lock (_OrderList.SyncRoot)
@@ -373,7 +373,7 @@ namespace CyneRa.AwnClient
             return invalid;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void RevertSetter()
+        private void ClearOrderLists()
         {
             // Resetting while an order is started would drop its pending entries, so it throws
             // instead. QueryOrder catches this exception.
@@ -388,20 +388,20 @@ namespace CyneRa.AwnClient
                 m_AllOrders.Clear();
             }
 
-            NewAttribute();
+            NotifyListChanged();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void LoginAttribute()
+        private void ClearVehicleList()
         {
             lock (m_VehicleList.SyncRoot)
             {
                 m_VehicleList.Clear();
             }
 
-            NewAttribute();
+            NotifyListChanged();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void VerifyAttribute()
+        private void DetachService()
         {
             _OrderStarted = false;
             if (m_DisplayAdapter != null)
@@ -411,12 +411,12 @@ namespace CyneRa.AwnClient
 
             // Handlers are removed before deactivating, so no connect, data or disconnect event
             // reaches this client during shutdown.
-            _Service.ConnectEvent -= new EventHandler(PushAttribute);
-            _Service.DataWaitingEvent -= new EventHandler(ViewAttribute);
-            _Service.DisconnectEvent -= new EventHandler(ConcatAttribute);
-            _Service.MessageWaitingEvent -= new EventHandler(RemoveAttribute);
+            _Service.ConnectEvent -= new EventHandler(HandleServiceConnect);
+            _Service.DataWaitingEvent -= new EventHandler(HandleServiceDataWaiting);
+            _Service.DisconnectEvent -= new EventHandler(HandleServiceDisconnect);
+            _Service.MessageWaitingEvent -= new EventHandler(HandleServiceMessageWaiting);
             _Service.Active = false;
-            InsertAttribute();
+            SaveLists();
             // Blocks the calling thread for 250 ms after deactivating and refreshing.
             Thread.Sleep(250);
         }

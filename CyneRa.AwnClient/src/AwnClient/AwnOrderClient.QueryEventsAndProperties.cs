@@ -305,22 +305,22 @@ namespace CyneRa.AwnClient
                 {
                     if (!value)
                     {
-                        // Stopping runs VerifyAttribute before StartAttribute. Keep this order
+                        // Stopping runs DetachService before StopEchoTimer. Keep this order
                         // when changing the shutdown.
-                        VerifyAttribute();
-                        StartAttribute();
+                        DetachService();
+                        StopEchoTimer();
                     }
                 }
                 else if (value)
                 {
-                    // m_Instance is created on every false-to-true change, before PublishAttribute
+                    // m_Instance is created on every false-to-true change, before ActivateService
                     // runs. About reads this instance afterwards.
                     m_Instance = Invocation.InsertSetter(typeof(AwnOrderClient), this);
-                    PublishAttribute();
-                    // FindAttribute runs only when m_MonitorConnection is set after PublishAttribute.
+                    ActivateService();
+                    // StartEchoTimer runs only when m_MonitorConnection is set after ActivateService.
                     if (m_MonitorConnection)
                     {
-                        FindAttribute();
+                        StartEchoTimer();
                     }
                 }
 

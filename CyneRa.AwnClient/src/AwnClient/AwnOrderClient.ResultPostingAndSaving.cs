@@ -43,7 +43,7 @@ namespace CyneRa.AwnClient
         /// <param name="text">The text.</param>
         /// <param name="firstValue">The value for the first rule.</param>
         /// <param name="secondValue">The value for the follow-up rule.</param>
-        private void InitAttribute(IAwnReference reference, int index, string key, string text, string firstValue, string secondValue)
+        private void PostResult(IAwnReference reference, int index, string key, string text, string firstValue, string secondValue)
         {
             Rule rule = this.m_Processor.PublishSetter(key);
 
@@ -54,7 +54,7 @@ namespace CyneRa.AwnClient
                 return;
             }
 
-            PostAttribute(reference, index, rule, text, firstValue);
+            PostToRule(reference, index, rule, text, firstValue);
 
             string setter = this.m_Processor.RegisterSetter(key);
             // The setter registered for the key is looked up first, and the rule is only asked to
@@ -66,7 +66,7 @@ namespace CyneRa.AwnClient
                 return;
             }
 
-            PostAttribute(reference, index, nextRule, text, secondValue);
+            PostToRule(reference, index, nextRule, text, secondValue);
         }
 
         /// <summary>
@@ -77,23 +77,23 @@ namespace CyneRa.AwnClient
         /// <param name="rule">The rule.</param>
         /// <param name="text">The text.</param>
         /// <param name="value">The value.</param>
-        private void PostAttribute(IAwnReference reference, int index, Rule rule, string text, string value)
+        private void PostToRule(IAwnReference reference, int index, Rule rule, string text, string value)
         {
             // Removing the handler first keeps it attached at most once, since the same rule can
             // be posted again for another reference.
-            rule.Service.MessageWaitingEvent -= new System.EventHandler(RemoveAttribute);
+            rule.Service.MessageWaitingEvent -= new System.EventHandler(HandleServiceMessageWaiting);
 
             // The handler is attached again only while a MessageEvent handler is held, so a rule
             // posted with no such handler stays without it.
             if (this.messageHandler != null)
             {
-                rule.Service.MessageWaitingEvent += new System.EventHandler(RemoveAttribute);
+                rule.Service.MessageWaitingEvent += new System.EventHandler(HandleServiceMessageWaiting);
             }
 
             rule.Service.LoginOnActive = true;
             rule.Service.DisableOnLogout = true;
 
-            IAwnSend send = CallAttribute(reference, index, text, value);
+            IAwnSend send = CreateWriteSend(reference, index, text, value);
 
             // An empty order and an empty licence plate queue nothing, but the service is still
             // made active below.
@@ -121,7 +121,7 @@ namespace CyneRa.AwnClient
         /// Saves the order lists to the save directory or, when none is set,
         /// to isolated storage.
         /// </summary>
-        private void InsertAttribute()
+        private void SaveLists()
         {
             if (!string.IsNullOrEmpty(this.ListSaveDir))
             {
@@ -130,17 +130,17 @@ namespace CyneRa.AwnClient
                 Directory.CreateDirectory(this.ListSaveDir);
                 using (FileStream stream = new FileStream(this.ListSaveDir + Initializer.PublishListener(3382), FileMode.Create, FileAccess.Write, FileShare.None, 8192))
                 {
-                    AwakeAttribute(stream);
+                    WriteStateAndWidths(stream);
                 }
 
                 using (FileStream stream = new FileStream(this.ListSaveDir + Initializer.PublishListener(3496), FileMode.Create, FileAccess.Write, FileShare.None, 8192))
                 {
-                    CalculateAttribute(stream);
+                    WriteAllOrders(stream);
                 }
 
                 using (FileStream stream = new FileStream(this.ListSaveDir + Initializer.PublishListener(3438), FileMode.Create, FileAccess.Write, FileShare.None, 8192))
                 {
-                    OrderAttribute(stream);
+                    WriteVehicles(stream);
                 }
 
                 // Once a save directory is set, nothing is written to isolated storage.
@@ -160,17 +160,17 @@ namespace CyneRa.AwnClient
 
             using (Stream stream = new IsolatedStorageFileStream(this.m_Processor.DLoc + Initializer.PublishListener(3382), FileMode.Create, store))
             {
-                AwakeAttribute(stream);
+                WriteStateAndWidths(stream);
             }
 
             using (Stream stream = new IsolatedStorageFileStream(this.m_Processor.DLoc + Initializer.PublishListener(3496), FileMode.Create, store))
             {
-                CalculateAttribute(stream);
+                WriteAllOrders(stream);
             }
 
             using (Stream stream = new IsolatedStorageFileStream(this.m_Processor.DLoc + Initializer.PublishListener(3438), FileMode.Create, store))
             {
-                OrderAttribute(stream);
+                WriteVehicles(stream);
             }
         }
 
@@ -178,7 +178,7 @@ namespace CyneRa.AwnClient
         /// Writes the order collection to the stream.
         /// </summary>
         /// <param name="fs">The stream.</param>
-        private void OrderAttribute(Stream fs)
+        private void WriteVehicles(Stream fs)
         {
             // The lock keeps the collection from changing while it is written out.
             lock (((AwnBaseCollection)this.m_VehicleList).SyncRoot)
@@ -194,7 +194,7 @@ namespace CyneRa.AwnClient
         /// <returns>
         /// true if the order may be selected, false if not.
         /// </returns>
-        private bool ResetAttribute(int index)
+        private bool CanSelect(int index)
         {
             object syncRoot = ((AwnBaseCollection)this._OrderList).SyncRoot;
             IAwnSend send;
@@ -206,7 +206,7 @@ namespace CyneRa.AwnClient
                 send = ((Collection<IAwnSend>)this._OrderList)[index];
             }
 
-            if (this._ShowAllOrders && !FillAttribute(send))
+            if (this._ShowAllOrders && !MatchesRule(send))
             {
                 return false;
             }
@@ -261,7 +261,7 @@ namespace CyneRa.AwnClient
         /// <summary>
         /// Resets the state and restarts the timer.
         /// </summary>
-        private void ConnectAttribute()
+        private void StartQueryTimer()
         {
             this.m_AbortRequested = false;
             this.m_QueryRunning = true;

@@ -35,12 +35,12 @@ namespace CyneRa.AwnClient
                 {
                     if (Active)
                     {
-                        FindAttribute();
+                        StartEchoTimer();
                     }
                 }
                 else
                 {
-                    StartAttribute();
+                    StopEchoTimer();
                 }
             }
         }
@@ -94,11 +94,11 @@ namespace CyneRa.AwnClient
                 lock (((AwnBaseCollection)_OrderList).SyncRoot)
                 {
                     // An out-of-range value, including -1, clears the selection. An in-range value
-                    // is taken only when ResetAttribute accepts it; otherwise the previous
+                    // is taken only when CanSelect accepts it; otherwise the previous
                     // selection stays.
                     if (value > -1 && value < _OrderList.Count)
                     {
-                        if (ResetAttribute(value))
+                        if (CanSelect(value))
                         {
                             IAwnSend awnReference = _OrderList[value];
                             selectedOrderReference = awnReference.Reference.Order;
@@ -115,7 +115,7 @@ namespace CyneRa.AwnClient
                 }
                 // This runs outside the lock and runs even when the selection was rejected or
                 // cleared.
-                NewAttribute();
+                NotifyListChanged();
             }
         }
 
@@ -192,7 +192,7 @@ namespace CyneRa.AwnClient
             {
                 if (active)
                 {
-                    PublishAttribute();
+                    ActivateService();
                 }
             }
         }
@@ -293,8 +293,8 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ClearList()
         {
-            // Order matters: RevertSetter runs before LoginAttribute.
-            RevertSetter(); LoginAttribute();
+            // Order matters: ClearOrderLists runs before ClearVehicleList.
+            ClearOrderLists(); ClearVehicleList();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -312,7 +312,7 @@ namespace CyneRa.AwnClient
 
             // Invalid indexes throw here instead of returning false, so false always means that a
             // valid order has no vehicle data.
-            if (DestroySetter(index))
+            if (IsInvalidIndex(index))
             {
                 throw new AwnInvalidIndexException
                     (index.ToString(CultureInfo.InvariantCulture));
@@ -355,7 +355,7 @@ namespace CyneRa.AwnClient
         public void InsertSend(IAwnSend awnData)
         {
             // Sending throws unless the client is active.
-            if (QuerySetter())
+            if (IsInactive())
             {
                 throw new AwnNotActiveException(Initializer.PublishListener(3178));
             }
@@ -365,7 +365,7 @@ namespace CyneRa.AwnClient
             awnData.Operation = AwnOperation.Entity;
             _Service.Send(awnData);
             // The local bookkeeping runs only after Send returns; if Send throws, it is skipped.
-            CompareAttribute(awnData);
+            DispatchReceivedSend(awnData);
         }
         #endregion // Public Methods
         #endregion // Methods

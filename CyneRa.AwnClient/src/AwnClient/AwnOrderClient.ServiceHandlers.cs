@@ -24,7 +24,7 @@ namespace CyneRa.AwnClient
 	public sealed partial class AwnOrderClient : Component, System.ComponentModel.ISupportInitialize
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void SetupAttribute(IAwnSend msg, AwnOrder order, string result)
+		private void RaiseTerminatingEvent(IAwnSend msg, AwnOrder order, string result)
 		{
 			if (this._TerminatingHandler != null)
 			{
@@ -33,7 +33,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void WriteAttribute(IAwnSend msg, AwnOrder order, string result)
+		private void RaiseUnfinishingEvent(IAwnSend msg, AwnOrder order, string result)
 		{
 			if (this._UnfinishingHandler != null)
 			{
@@ -42,7 +42,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void InstantiateAttribute(IAwnSend msg, AwnOrder order, string result)
+		private void RaiseUpdatingEvent(IAwnSend msg, AwnOrder order, string result)
 		{
 			if (this.updatingHandler != null)
 			{
@@ -51,7 +51,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void VisitAttribute()
+		private void RaiseConnectEvent()
 		{
 			if (connectHandler != null)
 			{
@@ -60,7 +60,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void NewAttribute()
+		private void NotifyListChanged()
 		{
 			// Copying the delegate to a local keeps a handler removed on another thread from
 			// causing a null call between the check and the call.
@@ -84,7 +84,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void ResolveAttribute()
+		private void RaiseDisconnectEvent()
 		{
 			if (disconnectHandler != null)
 			{
@@ -93,7 +93,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void ExcludeAttribute(IAwnMessage msg)
+		private void ShowServiceMessage(IAwnMessage msg)
 		{
 			uint options = 0;
 			string title = string.Empty;
@@ -145,22 +145,22 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void GetAttribute(int timeout)
+		private void RaiseQueryEndedEvent(int timeout)
 		{
 			// With a synchronization context the query event is posted and runs later on that
 			// context; without one it runs on the calling thread before this returns.
 			SendOrPostCallback delegateMethod = null;
 			if (this.SynchronizationContext != null)
 			{
-				delegateMethod = new SendOrPostCallback(IncludeAttribute);
+				delegateMethod = new SendOrPostCallback(InvokeQueryEnded);
 				this.SynchronizationContext.Post(delegateMethod, timeout);
 				return;
 			}
-			this.IncludeAttribute(timeout);
+			this.InvokeQueryEnded(timeout);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void IncludeAttribute(object timeout)
+		private void InvokeQueryEnded(object timeout)
 		{
 			if (m_QueryEndedHandler != null)
 			{
@@ -169,7 +169,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void ReadAttribute(int pos)
+		private void RaiseQueryRunningEvent(int pos)
 		{
 			if (queryRunningHandler != null)
 			{
@@ -178,7 +178,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void PushAttribute(object sender, EventArgs e)
+		private void HandleServiceConnect(object sender, EventArgs e)
 		{
 			try
 			{
@@ -189,7 +189,7 @@ namespace CyneRa.AwnClient
 					this.QueryOrder(Initializer.PublishListener(3044), -5);
 					this.QueryVehicle(Initializer.PublishListener(3044));
 				}
-				VisitAttribute();
+				RaiseConnectEvent();
 			}
 			catch (Exception exception)
 			{
@@ -198,7 +198,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void ViewAttribute(object sender, EventArgs e)
+		private void HandleServiceDataWaiting(object sender, EventArgs e)
 		{
 			try
 			{
@@ -211,7 +211,7 @@ namespace CyneRa.AwnClient
 				{
 					queryTimer.Change(Timeout, -1);
 				}
-				CompareAttribute(param);
+				DispatchReceivedSend(param);
 			}
 			catch (Exception exception)
 			{
@@ -223,18 +223,18 @@ namespace CyneRa.AwnClient
 			if (m_AbortRequested && m_QueryRunning)
 			{
 				_Service.SayReady(AwnRepeat.Task, new AwnDateTime(), false);
-				PopAttribute();
+				EndQuery();
 				return;
 			}
 			_Service.SayReady(AwnRepeat.Text, new AwnDateTime(), false);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void ConcatAttribute(object sender, EventArgs e)
+		private void HandleServiceDisconnect(object sender, EventArgs e)
 		{
 			try
 			{
-				ResolveAttribute();
+				RaiseDisconnectEvent();
 			}
 			catch (Exception exception)
 			{
@@ -243,7 +243,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void RemoveAttribute(object sender, EventArgs e)
+		private void HandleServiceMessageWaiting(object sender, EventArgs e)
 		{
 			try
 			{
@@ -253,7 +253,7 @@ namespace CyneRa.AwnClient
 					IAwnMessage _Warehouse = service.Message;
 					if (_Warehouse != null)
 					{
-						ExcludeAttribute(_Warehouse);
+						ShowServiceMessage(_Warehouse);
 					}
 				}
 			}
@@ -264,7 +264,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private bool FillAttribute(IAwnSend p)
+		private bool MatchesRule(IAwnSend p)
 		{
 			bool flag = false;
 			AwnOrder data = null;
@@ -306,7 +306,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private IAwnSend CallAttribute(IAwnReference reference, int callback, string result, string orderId)
+		private IAwnSend CreateWriteSend(IAwnReference reference, int callback, string result, string orderId)
 		{
 			// Builds a Write send that carries a file created for the order id, together with the
 			// caller's position, result and reference.
@@ -321,7 +321,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void RateAttribute(IAwnSend p)
+		private void ProcessOrderSend(IAwnSend p)
 		{
 			bool isSelected = false;
 			bool flag = false;
@@ -330,7 +330,7 @@ namespace CyneRa.AwnClient
 			int index;
 
 			// Computed before the lock, because the scan walks m_Processor and not _OwnOrders.
-			isSelected = FillAttribute(p);
+			isSelected = MatchesRule(p);
 
 			syncRoot = _OwnOrders.SyncRoot;
 			flag1 = false;
@@ -354,7 +354,7 @@ namespace CyneRa.AwnClient
 						// A delete counts as the client's own only when both the position and the
 						// order reference match this client.
 						bool ownOrder = p.Pos == _SelectedPos && p.Reference.Order == this.selectedOrderReference;
-						ReflectAttribute(p, ownOrder);
+						RaiseDeletingEvent(p, ownOrder);
 					}
 					_OwnOrders.Process(p);
 				}
@@ -389,14 +389,14 @@ namespace CyneRa.AwnClient
 				switch (p.Operation)
 				{
 					case AwnOperation.Delete:
-						PopAttribute();
+						EndQuery();
 						break;
 					case AwnOperation.Result:
 						if (isSelected)
 						{
 							_QueryCount++;
 						}
-						PopAttribute();
+						EndQuery();
 						break;
 					case AwnOperation.Write:
 					case AwnOperation.Update:
@@ -404,7 +404,7 @@ namespace CyneRa.AwnClient
 						{
 							_QueryCount++;
 						}
-						ReadAttribute(_QueryCount);
+						RaiseQueryRunningEvent(_QueryCount);
 						break;
 				}
 			}
@@ -413,30 +413,30 @@ namespace CyneRa.AwnClient
 			// send or by dropping a stale one.
 			if (isSelected || flag)
 			{
-				NewAttribute();
+				NotifyListChanged();
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void CompareAttribute(IAwnSend p)
+		private void DispatchReceivedSend(IAwnSend p)
 		{
 			AwnReferenceId rule;
 
 				rule = p.Reference.Id;
 				if (rule == AwnReferenceId.TimeInvoke)
 				{
-					CollectAttribute(p);
+					ProcessVehicleSend(p);
 					return;
 				}
 
 				if (rule == AwnReferenceId.LoadInvoke)
 				{
-					RateAttribute(p);
+					ProcessOrderSend(p);
 				}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void CollectAttribute(IAwnSend param)
+		private void ProcessVehicleSend(IAwnSend param)
 		{
 			object postCallback = null;
 			bool disposing = false;
@@ -459,7 +459,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void StopAttribute(object state)
+		private void QueryTimerElapsed(object state)
 		{
 			// Nothing happens unless an exchange is pending. In non-template mode the count is
 			// reset to -1 before the exchange ends.
@@ -469,12 +469,12 @@ namespace CyneRa.AwnClient
 				{
 					_QueryCount = -1;
 				}
-				PopAttribute();
+				EndQuery();
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void AwakeAttribute(Stream stream)
+		private void WriteStateAndWidths(Stream stream)
 		{
 			// Six fallback widths, used when the dispatcher is not a grid.
 			int[] _Result = (new int[] { 5, 0x4b, 0x19, 0x32, 150, 200 });
@@ -511,7 +511,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void CalculateAttribute(Stream stream)
+		private void WriteAllOrders(Stream stream)
 		{
 			object _Time = null;
 			bool _Collection = false;
