@@ -164,8 +164,8 @@ namespace CyneRa.AwnClient
         [Description("path and filename of configuration file")]
         public string ConfigFile
         {
-			get => _processor.SelectSetter();
-			set => _processor.CloneSetter(value);
+			get => _processor.GetConfigFile();
+			set => _processor.SetConfigFile(value);
 		}
 
 		/// <summary>
@@ -333,8 +333,8 @@ namespace CyneRa.AwnClient
         [Description("The directory used to save the result data")]
         public string TempDir
         {
-			get => _processor.ReadSetter();
-			set => _processor.PushSetter(value);
+			get => _processor.GetTempDir();
+			set => _processor.SetTempDir(value);
 		}
 
 		/// <summary>
@@ -359,8 +359,8 @@ namespace CyneRa.AwnClient
         [Description("Use AwnMemory objects instead of AwnFile object if true")]
         public bool UseAwnMemoryObjects
         {
-			get => _processor.ConcatSetter();
-			set => _processor.RemoveSetter(value);
+			get => _processor.GetUseAwnMemoryObjects();
+			set => _processor.SetUseAwnMemoryObjects(value);
 		}
 
 		/// <summary>
@@ -462,7 +462,7 @@ namespace CyneRa.AwnClient
 				return;
 
 			// Without a rule for the item's device, only the local entry is removed.
-			Rule rule = _processor.PublishSetter(result.Header.DId);
+			Rule rule = _processor.FindRule(result.Header.DId);
 			if (rule == null)
 				return;
 
@@ -614,7 +614,7 @@ namespace CyneRa.AwnClient
 
 		private void StartProcessing()
 		{
-			_processor.CancelSetter(false, SynchronizationContext);
+			_processor.LoadConfig(false, SynchronizationContext);
 
 			LoadColumnWidths();
 
@@ -992,9 +992,9 @@ namespace CyneRa.AwnClient
             // Detach this client's handlers from the previous service and deactivate it before
             // attaching the next one. Otherwise late events from the old service would still drive
             // the query.
-            if (_serviceIndex >= 0 && _serviceIndex < _processor.GetSetter().Count)
+            if (_serviceIndex >= 0 && _serviceIndex < _processor.GetRules().Count)
             {
-                Rule previous = _processor.GetSetter()[_serviceIndex] as Rule;
+                Rule previous = _processor.GetRules()[_serviceIndex] as Rule;
                 if (previous != null)
                 {
                     previous.Service.ConnectEvent -= OnServiceConnect;
@@ -1016,18 +1016,18 @@ namespace CyneRa.AwnClient
 
             _serviceIndex++;
 
-            for (int index = _serviceIndex; index < _processor.GetSetter().Count; index++)
+            for (int index = _serviceIndex; index < _processor.GetRules().Count; index++)
             {
-                Rule rule = _processor.GetSetter()[index] as Rule;
-                // Rules whose CreateAttribute() is 0 are skipped. When filtering, only services
+                Rule rule = _processor.GetRules()[index] as Rule;
+                // Rules whose GetExpressionType() is 0 are skipped. When filtering, only services
                 // whose DId matches the requested device are queried.
-                if (rule == null || rule.CreateAttribute() == 0)
+                if (rule == null || rule.GetExpressionType() == 0)
                     continue;
 
                 if (filterByDevice && rule.Service.DId != _deviceId)
                     continue;
 
-                _processor.LoginSetter(rule, AwnRepeat.NeverAccepted);
+                _processor.PrepareService(rule, AwnRepeat.NeverAccepted);
                 rule.Service.ConnectEvent += OnServiceConnect;
                 rule.Service.DisconnectEvent += OnServiceDisconnect;
                 rule.Service.DataWaitingEvent += OnServiceDataWaiting;

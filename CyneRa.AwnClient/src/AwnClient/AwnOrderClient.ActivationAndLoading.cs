@@ -147,9 +147,9 @@ namespace CyneRa.AwnClient
 
 		private void ActivateService()
 			{
-			m_Processor.CancelSetter(true, SynchronizationContext);
+			m_Processor.LoadConfig(true, SynchronizationContext);
 			if (m_DisplayAdapter != null) { m_DisplayAdapter.OwnDisplayLocation = m_Processor.DLoc; }
-			_Service = m_Processor.LoginSetter(m_Processor.PublishSetter(m_Processor.NewSetter()), AwnRepeat.Once);
+			_Service = m_Processor.PrepareService(m_Processor.FindRule(m_Processor.GetFirstRuleDId()), AwnRepeat.Once);
 			// Broadcasts are used only when no address is configured.
 			_Service.Address = address; _Service.UseBroadcasts = string.IsNullOrEmpty(_Service.Address);
 			_Service.ConnectEvent += new EventHandler(HandleServiceConnect);

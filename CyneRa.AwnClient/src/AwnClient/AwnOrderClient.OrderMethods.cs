@@ -200,10 +200,10 @@ namespace CyneRa.AwnClient
             // expression types. If none matches, it stays empty and is rejected below.
             if (service.Length == 0)
             {
-                foreach (Rule rule in m_Processor.GetSetter())
+                foreach (Rule rule in m_Processor.GetRules())
                 {
-                    if (rule.CreateAttribute() == InternalExpressionType.GoodNull
-                        || rule.CreateAttribute() == InternalExpressionType.AddressLocale)
+                    if (rule.GetExpressionType() == InternalExpressionType.GoodNull
+                        || rule.GetExpressionType() == InternalExpressionType.AddressLocale)
                     {
                         service = rule.Service.DId;
                         break;
@@ -285,7 +285,7 @@ namespace CyneRa.AwnClient
                         m_AllOrders.Clear();
                         m_VehicleList.Clear();
                         queryTimer.Dispose();
-                        m_Processor.SortSetter();
+                        m_Processor.ClearRules();
                     }
 
                     _Disposed = true;

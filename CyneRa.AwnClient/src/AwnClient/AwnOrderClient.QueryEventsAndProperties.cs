@@ -353,9 +353,9 @@ namespace CyneRa.AwnClient
             // The value is held by m_Processor rather than in a field of this class, so reads and
             // writes go through that object.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => m_Processor.SelectSetter();
+            get => m_Processor.GetConfigFile();
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set => m_Processor.CloneSetter(value);
+            set => m_Processor.SetConfigFile(value);
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace CyneRa.AwnClient
         /// <param name="secondValue">The value for the follow-up rule.</param>
         private void PostResult(IAwnReference reference, int index, string key, string text, string firstValue, string secondValue)
         {
-            Rule rule = this.m_Processor.PublishSetter(key);
+            Rule rule = this.m_Processor.FindRule(key);
 
             // With no rule published for the key, neither the first nor the follow-up rule is
             // posted.
@@ -56,10 +56,10 @@ namespace CyneRa.AwnClient
 
             PostToRule(reference, index, rule, text, firstValue);
 
-            string setter = this.m_Processor.RegisterSetter(key);
-            // The setter registered for the key is looked up first, and the rule is only asked to
-            // start one when that lookup gives null.
-            Rule nextRule = this.m_Processor.PublishSetter(setter) ?? this.m_Processor.StartSetter(rule);
+            string followUpDId = this.m_Processor.FindFollowUpDId(key);
+            // The follow-up DId registered for the key is looked up first, and the rule's own
+            // follow-up is taken only when that lookup gives null.
+            Rule nextRule = this.m_Processor.FindRule(followUpDId) ?? this.m_Processor.FindFollowUpRule(rule);
 
             if (nextRule == null)
             {

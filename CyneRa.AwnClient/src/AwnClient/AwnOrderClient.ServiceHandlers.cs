@@ -280,7 +280,7 @@ namespace CyneRa.AwnClient
 
 			// Linear scan that stops at the first rule whose header id equals the order id; with
 			// no rules the result is false.
-			IEnumerator iterator = this.m_Processor.GetSetter().GetEnumerator();
+			IEnumerator iterator = this.m_Processor.GetRules().GetEnumerator();
 			try
 			{
 				while (iterator.MoveNext())

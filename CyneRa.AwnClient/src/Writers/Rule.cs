@@ -62,7 +62,7 @@ namespace CyneRa.Writers
         /// <returns>
         /// A InternalExpressionType .
         /// </returns>
-        public Identifiers.InternalExpressionType CreateAttribute()
+        public Identifiers.InternalExpressionType GetExpressionType()
         {
             return this.expressionType;
         }
@@ -74,7 +74,7 @@ namespace CyneRa.Writers
         /// <summary>
         /// Releases the resources used by this instance.
         /// </summary>
-        public void CheckAttribute()
+        public void Dispose()
         {
             // After a direct dispose the finaliser is suppressed, so the cleanup runs once.
             this.Dispose(true);

@@ -23,27 +23,27 @@ namespace AwnClient.Net.Specifications
 
         internal string DLoc { get; private set; } = Environment.MachineName;
 
-        internal string SelectSetter() { return configFile; }
+        internal string GetConfigFile() { return configFile; }
 
-        internal void CloneSetter(string value) { configFile = value; }
+        internal void SetConfigFile(string value) { configFile = value; }
 
         internal string WriteSetter() { return license; }
 
         internal void InstantiateSetter(string value) { license = value; }
 
-        internal string ReadSetter() { return tempDir; }
+        internal string GetTempDir() { return tempDir; }
 
-        internal void PushSetter(string value) { tempDir = value; }
+        internal void SetTempDir(string value) { tempDir = value; }
 
-        internal bool ConcatSetter() { return useAwnMemoryObjects; }
+        internal bool GetUseAwnMemoryObjects() { return useAwnMemoryObjects; }
 
-        internal void RemoveSetter(bool value) { useAwnMemoryObjects = value; }
+        internal void SetUseAwnMemoryObjects(bool value) { useAwnMemoryObjects = value; }
 
         /// <summary>The rules in the order of the configuration file.</summary>
-        internal ArrayList GetSetter() { return rules; }
+        internal ArrayList GetRules() { return rules; }
 
         /// <summary>The rule of the service with this DId, or null.</summary>
-        internal Rule PublishSetter(string key)
+        internal Rule FindRule(string key)
         {
             foreach (Rule rule in rules)
             {
@@ -54,7 +54,7 @@ namespace AwnClient.Net.Specifications
         }
 
         /// <summary>The DId of the first other rule registered for the key (its header DId is the key).</summary>
-        internal string RegisterSetter(string key)
+        internal string FindFollowUpDId(string key)
         {
             foreach (Rule rule in rules)
             {
@@ -65,20 +65,20 @@ namespace AwnClient.Net.Specifications
         }
 
         /// <summary>The other rule that the rule's header DId names, or null.</summary>
-        internal Rule StartSetter(Rule rule)
+        internal Rule FindFollowUpRule(Rule rule)
         {
-            Rule next = PublishSetter(rule.Service.Header.DId);
+            Rule next = FindRule(rule.Service.Header.DId);
             return next == rule ? null : next;
         }
 
         /// <summary>The DId of the rule whose service the order client connects with: the first one.</summary>
-        internal string NewSetter()
+        internal string GetFirstRuleDId()
         {
             return rules.Count > 0 ? ((Rule)rules[0]).Service.DId : string.Empty;
         }
 
         /// <summary>Prepares the rule's service for use and yields it.</summary>
-        internal AwnService LoginSetter(Rule rule, AwnRepeat repeat)
+        internal AwnService PrepareService(Rule rule, AwnRepeat repeat)
         {
             VerifySetter(rule, repeat);
             return rule.Service;
@@ -95,9 +95,9 @@ namespace AwnClient.Net.Specifications
         /// Reads the configuration file and creates each rule with its service. A missing file is an
         /// error only when required; otherwise there are no rules.
         /// </summary>
-        internal void CancelSetter(bool required, SynchronizationContext context)
+        internal void LoadConfig(bool required, SynchronizationContext context)
         {
-            SortSetter();
+            ClearRules();
             if (!required && !File.Exists(configFile))
                 return;
             foreach (string line in File.ReadAllLines(configFile))
@@ -128,10 +128,10 @@ namespace AwnClient.Net.Specifications
         }
 
         /// <summary>Releases the rules and their services.</summary>
-        internal void SortSetter()
+        internal void ClearRules()
         {
             foreach (Rule rule in rules)
-                rule.CheckAttribute();
+                rule.Dispose();
             rules.Clear();
         }
     }
