@@ -17,7 +17,7 @@ namespace CyneRa.AwnClient.ViewModel
     public class HistoryListViewModel : ObservableCollection<AwnSendContainer>, IHistoryDisplayAdapter, IAdapterBase
     {
         private int m_Index;
-        private string m_Method;
+        private string m_OwnDisplayLocation;
         private AwnSameRefCollection m_List;
 
         public AwnSameRefCollection List
@@ -56,12 +56,12 @@ namespace CyneRa.AwnClient.ViewModel
         {
             get
             {
-                return m_Method;
+                return m_OwnDisplayLocation;
             }
             set
             {
                 // Unlike Index, this notifies on every set, even when the value is the same.
-                m_Method = value;
+                m_OwnDisplayLocation = value;
                 OnPropertyChanged(new PropertyChangedEventArgs("OwnDisplayLocation"));
             }
         }
@@ -84,7 +84,7 @@ namespace CyneRa.AwnClient.ViewModel
             {
                 foreach (IAwnSend item in value)
                 {
-                    GetHistoryItem(item, Count);
+                    InsertHistoryItem(item, Count);
                 }
                 ((ObservableCollection<IAwnSend>)List).CollectionChanged += new NotifyCollectionChangedEventHandler(UpdateHandler);
             }
@@ -95,7 +95,7 @@ namespace CyneRa.AwnClient.ViewModel
         /// </summary>
         /// <param name="added">the new IAwnSend-Item</param>
         /// <param name="index">the position of the new AwnSendContainer in the list</param>
-        private void GetHistoryItem(IAwnSend added, int index)
+        private void InsertHistoryItem(IAwnSend added, int index)
         {
             // Each container takes the display location current at creation, so a later change to
             // OwnDisplayLocation does not reach containers that already exist.
@@ -128,7 +128,7 @@ namespace CyneRa.AwnClient.ViewModel
                         // positions equal to the source list.
                         foreach (IAwnSend item2 in args.NewItems)
                         {
-                            GetHistoryItem(item2, args.NewStartingIndex);
+                            InsertHistoryItem(item2, args.NewStartingIndex);
                         }
                         break;
                     }
@@ -149,7 +149,7 @@ namespace CyneRa.AwnClient.ViewModel
                     {
                         // Only the first new item is used and it is placed at OldStartingIndex, so
                         // the replace keeps the slot of the item it overwrites.
-                        PrepareHistoryItem((IAwnSend)args.NewItems[0], args.OldStartingIndex);
+                        ReplaceHistoryItem((IAwnSend)args.NewItems[0], args.OldStartingIndex);
                         break;
                     }
                 case NotifyCollectionChangedAction.Reset:
@@ -184,7 +184,7 @@ namespace CyneRa.AwnClient.ViewModel
         /// </summary>
         /// <param name="newItem">The item that shall be placed in the history</param>
         /// <param name="index">The index of the item to be replaced</param>
-        private void PrepareHistoryItem(IAwnSend newItem, int index)
+        private void ReplaceHistoryItem(IAwnSend newItem, int index)
         {
             AwnSendContainer newItem2 = new AwnSendContainer(newItem, OwnDisplayLocation);
             this.SetItem(index, newItem2);

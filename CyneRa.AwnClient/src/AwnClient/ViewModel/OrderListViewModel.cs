@@ -24,7 +24,7 @@ namespace CyneRa.AwnClient.ViewModel
         /// <summary>
         /// Selected position; -1 means no entry is selected.
         /// </summary>
-        private int m_State = -1;
+        private int m_SelectedIndex = -1;
         private string _ownDisplayLocation;
         private bool _showAllOrders = false;
         private AwnSameRefCollection _vehicleList;
@@ -43,23 +43,23 @@ namespace CyneRa.AwnClient.ViewModel
         {
             get
             {
-                return this.m_State;
+                return this.m_SelectedIndex;
             }
             set
             {
                 // Entries added, removed or moved since the last set carry their mark with them,
                 // so the stored position is taken from the marked entry (-1 when none is marked).
-                this.m_State = -1;
+                this.m_SelectedIndex = -1;
                 for (int i = 0; i < this.Count; i++)
                     if (this.Items[i].Selected)
-                        this.m_State = i;
-                if (value == this.m_State)
+                        this.m_SelectedIndex = i;
+                if (value == this.m_SelectedIndex)
                     return;
                 // Clears the old mark before moving it; an index outside 0..Count-1 marks nothing
                 // but is still stored.
-                if (this.m_State > -1 && this.m_State < this.Count)
-                    this.Items[this.m_State].Selected = false;
-                this.m_State = value;
+                if (this.m_SelectedIndex > -1 && this.m_SelectedIndex < this.Count)
+                    this.Items[this.m_SelectedIndex].Selected = false;
+                this.m_SelectedIndex = value;
                 if (value > -1 && value < this.Count)
                     this.Items[value].Selected = true;
                 this.OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(CyneRa.Identifiers.Initializer.PublishListener(4306)));
