@@ -206,7 +206,7 @@ namespace CyneRa.AwnClient
 			String line;
 			Int32 length;
 			Int32[] widths;
-			IGridAdapter gridSetter;
+			IGridAdapter grid;
 			Int32 i;
 			String t;
 			try {
@@ -236,10 +236,10 @@ namespace CyneRa.AwnClient
 						}
 						if (m_DisplayAdapter == null)
 							return;
-						gridSetter = m_DisplayAdapter as IGridAdapter;
-						if (gridSetter == null)
+						grid = m_DisplayAdapter as IGridAdapter;
+						if (grid == null)
 							return;
-						gridSetter.ColumnWidths = widths;
+						grid.ColumnWidths = widths;
 					}
 				}
 				catch (IOException) {}
@@ -253,16 +253,16 @@ namespace CyneRa.AwnClient
 		private void ReadOrders(Stream s)
 			{
 			AwnSameRefCollection list;
-			Object t;
-			Boolean u;
+			Object syncRoot;
+			Boolean lockTaken;
 			list=new AwnSameRefCollection();
-			t=m_AllOrders.SyncRoot;
-			u=false;
+			syncRoot=m_AllOrders.SyncRoot;
+			lockTaken=false;
 			try
 				{
 				// Lock order is m_AllOrders then _OwnOrders; other code taking both must use the same
 				// order to avoid deadlock.
-				Monitor.Enter(t, ref u);
+				Monitor.Enter(syncRoot, ref lockTaken);
 				m_AllOrders.Clear();
 				lock (_OwnOrders.SyncRoot) _OwnOrders.Clear();
 				list.LoadFromStream(s);
@@ -283,7 +283,7 @@ namespace CyneRa.AwnClient
 				}
 			finally
 				{
-				if (u) Monitor.Exit(t);
+				if (lockTaken) Monitor.Exit(syncRoot);
 				}
 			}
 
@@ -359,18 +359,18 @@ namespace CyneRa.AwnClient
 
 		private void ReadVehicles(Stream s)
 			{
-			Object t;
-			Boolean u;
-			t=m_VehicleList.SyncRoot;
-			u=false;
+			Object syncRoot;
+			Boolean lockTaken;
+			syncRoot=m_VehicleList.SyncRoot;
+			lockTaken=false;
 			try
 				{
-				Monitor.Enter(t, ref u);
+				Monitor.Enter(syncRoot, ref lockTaken);
 				m_VehicleList.LoadFromStream(s);
 				}
 			finally
 				{
-				if (u) Monitor.Exit(t);
+				if (lockTaken) Monitor.Exit(syncRoot);
 				}
 			}
 

@@ -134,18 +134,18 @@ namespace CyneRa.AwnClient
 				// The number is formatted with the invariant culture so the text does not depend
 				// on the user's locale.
 				string text = msg.Number.ToString(CultureInfo.InvariantCulture);
-				string sender = string.Concat(
+				string boxText = string.Concat(
 					title,
 					Initializer.PublishListener(2512),
 					text,
 					Initializer.PublishListener(2534),
 					msg.Text);
-				MessageBox(0, sender, title, options);
+				MessageBox(0, boxText, title, options);
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void RaiseQueryEndedEvent(int timeout)
+		private void RaiseQueryEndedEvent(int count)
 		{
 			// With a synchronization context the query event is posted and runs later on that
 			// context; without one it runs on the calling thread before this returns.
@@ -153,18 +153,18 @@ namespace CyneRa.AwnClient
 			if (this.SynchronizationContext != null)
 			{
 				delegateMethod = new SendOrPostCallback(InvokeQueryEnded);
-				this.SynchronizationContext.Post(delegateMethod, timeout);
+				this.SynchronizationContext.Post(delegateMethod, count);
 				return;
 			}
-			this.InvokeQueryEnded(timeout);
+			this.InvokeQueryEnded(count);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void InvokeQueryEnded(object timeout)
+		private void InvokeQueryEnded(object count)
 		{
 			if (m_QueryEndedHandler != null)
 			{
-				m_QueryEndedHandler(this, new AwnClientQueryEventArgs((int)timeout));
+				m_QueryEndedHandler(this, new AwnClientQueryEventArgs((int)count));
 			}
 		}
 
@@ -250,10 +250,10 @@ namespace CyneRa.AwnClient
 				AwnService service = sender as AwnService;
 				if (service != null)
 				{
-					IAwnMessage _Warehouse = service.Message;
-					if (_Warehouse != null)
+					IAwnMessage message = service.Message;
+					if (message != null)
 					{
-						ShowServiceMessage(_Warehouse);
+						ShowServiceMessage(message);
 					}
 				}
 			}
@@ -306,45 +306,45 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private IAwnSend CreateWriteSend(IAwnReference reference, int callback, string result, string orderId)
+		private IAwnSend CreateWriteSend(IAwnReference reference, int pos, string result, string fileName)
 		{
-			// Builds a Write send that carries a file created for the order id, together with the
+			// Builds a Write send that carries a file created from the file name, together with the
 			// caller's position, result and reference.
-			IAwnFile _file = AwnFactory.CreateAwnFile(orderId);
-			IAwnSend dispatcher = AwnFactory.CreateAwnSend(null);
-			dispatcher.Pos = callback;
-			dispatcher.Result = result;
-			dispatcher.Operation = AwnOperation.Write;
-			dispatcher.Data = _file;
-			dispatcher.Reference = reference;
-			return dispatcher;
+			IAwnFile file = AwnFactory.CreateAwnFile(fileName);
+			IAwnSend send = AwnFactory.CreateAwnSend(null);
+			send.Pos = pos;
+			send.Result = result;
+			send.Operation = AwnOperation.Write;
+			send.Data = file;
+			send.Reference = reference;
+			return send;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void ProcessOrderSend(IAwnSend p)
 		{
 			bool isSelected = false;
-			bool flag = false;
+			bool removed = false;
 			object syncRoot = null;
-			bool flag1 = false;
+			bool lockTaken = false;
 			int index;
 
 			// Computed before the lock, because the scan walks m_Processor and not _OwnOrders.
 			isSelected = MatchesRule(p);
 
 			syncRoot = _OwnOrders.SyncRoot;
-			flag1 = false;
+			lockTaken = false;
 			try
 			{
 				// The order-list lock is released before this one is taken, so the two locks are
 				// never held together and the order of taking them cannot deadlock.
-				Monitor.Enter(syncRoot, ref flag1);
+				Monitor.Enter(syncRoot, ref lockTaken);
 				index = _OwnOrders.Find(p);
-				// A send already listed that no longer matches a known order is dropped; flag
+				// A send already listed that no longer matches a known order is dropped; removed
 				// records the removal so the display is still refreshed below.
 				if (index > -1 && !isSelected)
 				{
-					flag = true;
+					removed = true;
 					_OwnOrders.RemoveAt(index);
 				}
 				if (isSelected)
@@ -361,22 +361,22 @@ namespace CyneRa.AwnClient
 			}
 			finally
 			{
-				if (flag1)
+				if (lockTaken)
 				{
 					Monitor.Exit(syncRoot);
 				}
 			}
 
 			syncRoot = m_AllOrders.SyncRoot;
-			flag1 = false;
+			lockTaken = false;
 			try
 			{
-				Monitor.Enter(syncRoot, ref flag1);
+				Monitor.Enter(syncRoot, ref lockTaken);
 				this.m_AllOrders.Process(p);
 			}
 			finally
 			{
-				if (flag1)
+				if (lockTaken)
 				{
 					Monitor.Exit(syncRoot);
 				}
@@ -411,7 +411,7 @@ namespace CyneRa.AwnClient
 
 			// Refresh only when the order list actually changed, either by processing a matching
 			// send or by dropping a stale one.
-			if (isSelected || flag)
+			if (isSelected || removed)
 			{
 				NotifyListChanged();
 			}
@@ -420,16 +420,16 @@ namespace CyneRa.AwnClient
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void DispatchReceivedSend(IAwnSend p)
 		{
-			AwnReferenceId rule;
+			AwnReferenceId referenceId;
 
-				rule = p.Reference.Id;
-				if (rule == AwnReferenceId.TimeInvoke)
+				referenceId = p.Reference.Id;
+				if (referenceId == AwnReferenceId.TimeInvoke)
 				{
 					ProcessVehicleSend(p);
 					return;
 				}
 
-				if (rule == AwnReferenceId.LoadInvoke)
+				if (referenceId == AwnReferenceId.LoadInvoke)
 				{
 					ProcessOrderSend(p);
 				}
@@ -438,22 +438,22 @@ namespace CyneRa.AwnClient
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void ProcessVehicleSend(IAwnSend param)
 		{
-			object postCallback = null;
-			bool disposing = false;
+			object syncRoot = null;
+			bool lockTaken = false;
 
-			postCallback = m_VehicleList.SyncRoot;
+			syncRoot = m_VehicleList.SyncRoot;
 
-			disposing = false;
+			lockTaken = false;
 			try
 			{
-				Monitor.Enter(postCallback, ref disposing);
+				Monitor.Enter(syncRoot, ref lockTaken);
 				this.m_VehicleList.Process(param);
 			}
 			finally
 			{
-				if (disposing)
+				if (lockTaken)
 				{
-						Monitor.Exit(postCallback);
+						Monitor.Exit(syncRoot);
 				}
 			}
 		}
@@ -477,34 +477,34 @@ namespace CyneRa.AwnClient
 		private void WriteStateAndWidths(Stream stream)
 		{
 			// Six fallback widths, used when the dispatcher is not a grid.
-			int[] _Result = (new int[] { 5, 0x4b, 0x19, 0x32, 150, 200 });
-			int[] _Stack;
-			int _Vehicle;
-			int table;
+			int[] defaultWidths = (new int[] { 5, 0x4b, 0x19, 0x32, 150, 200 });
+			int[] widths;
+			int i;
+			int width;
 
 			// Disposing the writer also closes the caller's stream. The layout is a header line,
 			// then the count, then one width per line.
 			using (StreamWriter writer = new StreamWriter(stream))
 			{
 				writer.WriteLine( _OrderStarted ? Initializer.PublishListener(596) : Initializer.PublishListener(4148));
-				_Stack = null;
+				widths = null;
 				IGridAdapter grid = m_DisplayAdapter as IGridAdapter;
 				if (grid == null)
 				{
-					_Stack = _Result;
+					widths = defaultWidths;
 				}
 				else
 				{
-					_Stack = grid.ColumnWidths;
+					widths = grid.ColumnWidths;
 				}
 				// When the grid reports null widths, only the header line is written.
-				if (_Stack != null)
+				if (widths != null)
 				{
-					writer.WriteLine(_Stack.Length.ToString(CultureInfo.InvariantCulture));
-					for (_Vehicle = 0; _Vehicle < _Stack.Length; _Vehicle++)
+					writer.WriteLine(widths.Length.ToString(CultureInfo.InvariantCulture));
+					for (i = 0; i < widths.Length; i++)
 					{
-						table = _Stack[_Vehicle];
-						writer.WriteLine(table.ToString(CultureInfo.InvariantCulture));
+						width = widths[i];
+						writer.WriteLine(width.ToString(CultureInfo.InvariantCulture));
 					}
 				}
 			}
@@ -513,23 +513,23 @@ namespace CyneRa.AwnClient
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void WriteAllOrders(Stream stream)
 		{
-			object _Time = null;
-			bool _Collection = false;
+			object syncRoot = null;
+			bool lockTaken = false;
 
 			// The list is saved while its lock is held, so a concurrent Process call cannot change
 			// it halfway through the save.
-			_Time = m_AllOrders.SyncRoot;
-			_Collection = false;
+			syncRoot = m_AllOrders.SyncRoot;
+			lockTaken = false;
 			try
 			{
-				Monitor.Enter(_Time, ref _Collection);
+				Monitor.Enter(syncRoot, ref lockTaken);
 				this.m_AllOrders.SaveToStream(stream);
 			}
 			finally
 			{
-				if (_Collection)
+				if (lockTaken)
 				{
-					Monitor.Exit(_Time);
+					Monitor.Exit(syncRoot);
 				}
 			}
 		}
