@@ -207,14 +207,14 @@ namespace CyneRa.AwnClient
                     // activation.
                     _displayAdapter.OwnDLoc = _processor.DLoc;
 
-                    bool coll = false;
+                    bool lockTaken = false;
                     object syncRoot = _resultList.SyncRoot;
                     try
                     {
-                        Monitor.Enter(syncRoot, ref coll);
+                        Monitor.Enter(syncRoot, ref lockTaken);
                         _displayAdapter.SetList(_resultList);
                     }
-                    finally { if (coll) Monitor.Exit(syncRoot); }
+                    finally { if (lockTaken) Monitor.Exit(syncRoot); }
                 }
             }
         }
@@ -267,16 +267,16 @@ namespace CyneRa.AwnClient
         {
 			get
             {
-                bool coll = false;
+                bool lockTaken = false;
                 object syncRoot = _resultList.SyncRoot;
                 try
                 {
-                    Monitor.Enter(syncRoot, ref coll);
+                    Monitor.Enter(syncRoot, ref lockTaken);
                     // The lock covers only the reference read. Callers that iterate the returned
                     // list must lock its SyncRoot themselves.
                     return _resultList;
                 }
-                finally { if (coll) Monitor.Exit(syncRoot); }
+                finally { if (lockTaken) Monitor.Exit(syncRoot); }
             }
         }
 
@@ -291,25 +291,25 @@ namespace CyneRa.AwnClient
         {
 			get
             {
-                bool coll = false;
+                bool lockTaken = false;
                 object syncRoot = _resultList.SyncRoot;
                 try
                 {
-                    Monitor.Enter(syncRoot, ref coll);
+                    Monitor.Enter(syncRoot, ref lockTaken);
                     return _resultList.SortKey;
                 }
-                finally { if (coll) Monitor.Exit(syncRoot); }
+                finally { if (lockTaken) Monitor.Exit(syncRoot); }
             }
 			set
 			{
-				bool coll = false;
+				bool lockTaken = false;
                 object syncRoot = _resultList.SyncRoot;
                 try
                 {
-                    Monitor.Enter(syncRoot, ref coll);
+                    Monitor.Enter(syncRoot, ref lockTaken);
                     _resultList.SortKey = value;
                 }
-                finally { if (coll) Monitor.Exit(syncRoot); }
+                finally { if (lockTaken) Monitor.Exit(syncRoot); }
             }
         }
 
@@ -485,16 +485,16 @@ namespace CyneRa.AwnClient
             // Unlike ClearList, this clear raises no DataChangedEvent.
             if (DeleteOnQuery)
             {
-                bool coll = false;
+                bool lockTaken = false;
                 object syncRoot = _resultList.SyncRoot;
                 try
                 {
-                    Monitor.Enter(syncRoot, ref coll);
+                    Monitor.Enter(syncRoot, ref lockTaken);
                     _resultList.Clear();
                 }
                 finally
                 {
-                    if (coll) Monitor.Exit(syncRoot);
+                    if (lockTaken) Monitor.Exit(syncRoot);
                 }
             }
 
@@ -594,15 +594,15 @@ namespace CyneRa.AwnClient
 
 		private void ClearResults()
         {
-            bool wire = false;
-            object info = _resultList.SyncRoot;
+            bool lockTaken = false;
+            object syncRoot = _resultList.SyncRoot;
 
             try
             {
-                Monitor.Enter(info, ref wire);
+                Monitor.Enter(syncRoot, ref lockTaken);
                 _resultList.Clear();
             }
-            finally { if (wire) Monitor.Exit(info); }
+            finally { if (lockTaken) Monitor.Exit(syncRoot); }
 
             NotifyDataChanged();
         }
