@@ -374,40 +374,40 @@ namespace CyneRa.AwnClient
 				}
 			}
 
-		private void RaiseCrashedEvent(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseCrashedEvent(IAwnSend send, AwnOrder order, String fileName)
 			{
 			if (crashedHandler != null)
-				crashedHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
+				crashedHandler(this, new AwnClientUpdateEventArgs(send, order, fileName));
 			}
 
-		private void RaiseResumedEvent(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseResumedEvent(IAwnSend send, AwnOrder order, String fileName)
 			{
 			if (_ResumedHandler != null)
-				_ResumedHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
+				_ResumedHandler(this, new AwnClientUpdateEventArgs(send, order, fileName));
 			}
 
-		private void RaiseDeletingEvent(IAwnSend id, Boolean ok)
+		private void RaiseDeletingEvent(IAwnSend send, Boolean ok)
 			{
 			if (_DeletingHandler != null)
-				_DeletingHandler(this, new AwnClientDeleteEventArgs(id, ok));
+				_DeletingHandler(this, new AwnClientDeleteEventArgs(send, ok));
 			}
 
-		private void RaiseFinishingEvent(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseFinishingEvent(IAwnSend send, AwnOrder order, String fileName)
 			{
 			if (finishingHandler != null)
-				finishingHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
+				finishingHandler(this, new AwnClientUpdateEventArgs(send, order, fileName));
 			}
 
-		private void RaiseInterruptingEvent(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseInterruptingEvent(IAwnSend send, AwnOrder order, String fileName)
 			{
 			if (_InterruptingHandler != null)
-				_InterruptingHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
+				_InterruptingHandler(this, new AwnClientUpdateEventArgs(send, order, fileName));
 			}
 
-		private void RaiseStartingEvent(IAwnSend id, AwnOrder setup, String arg)
+		private void RaiseStartingEvent(IAwnSend send, AwnOrder order, String fileName)
 			{
 			if (startingHandler != null)
-				startingHandler(this, new AwnClientUpdateEventArgs(id, setup, arg));
+				startingHandler(this, new AwnClientUpdateEventArgs(send, order, fileName));
 			}
 		}
 	}
