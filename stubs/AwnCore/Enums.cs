@@ -88,7 +88,7 @@ namespace CyneRa.AwnCore
         // Undefined, Confirmed, Announced, Break, Complete, and ChangeProcess raises the state it
         // took; AwnOrderManagement.HandleOrderState turns New, Unfinished, Activated, Finished,
         // Interrupted, Aborted, Updated into the OrderItem*Event of that state. Both switches list
-        // their cases in ascending value order (as does AwnOrderClient's own SortAttribute switch:
+        // their cases in ascending value order (as does AwnOrderClient's own EndSelectedOrder switch:
         // Error, Finished, Interrupted, Print), and position by position they are one state:
         // Undefined = New (a new order raises OrderItemUpdatedEvent), Confirmed = Unfinished,
         // Announced = Activated, Break = Finished, Complete = Interrupted. The restart path

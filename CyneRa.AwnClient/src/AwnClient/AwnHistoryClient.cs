@@ -28,7 +28,7 @@ namespace CyneRa.AwnClient
 		private bool _abortRequested;
 		private volatile bool _active;
 		private IHistoryDisplayAdapter _displayAdapter;
-		private RoleProccesorSpec _processor;
+		private ClientConfiguration _configuration;
 		private bool _disposed;
 		private bool _initializing;
 		private Decorator _license;
@@ -164,8 +164,8 @@ namespace CyneRa.AwnClient
         [Description("path and filename of configuration file")]
         public string ConfigFile
         {
-			get => _processor.GetConfigFile();
-			set => _processor.SetConfigFile(value);
+			get => _configuration.GetConfigFile();
+			set => _configuration.SetConfigFile(value);
 		}
 
 		/// <summary>
@@ -205,7 +205,7 @@ namespace CyneRa.AwnClient
                     // The new adapter gets the processor's data location before the list is
                     // attached. StartProcessing repeats this because DLoc can change on
                     // activation.
-                    _displayAdapter.OwnDLoc = _processor.DLoc;
+                    _displayAdapter.OwnDLoc = _configuration.DLoc;
 
                     bool lockTaken = false;
                     object syncRoot = _resultList.SyncRoot;
@@ -223,7 +223,7 @@ namespace CyneRa.AwnClient
 		/// Data location used by the result processor
 		/// </summary>
 		[Browsable(false)]
-        public string DataLocation => _processor.DLoc;
+        public string DataLocation => _configuration.DLoc;
 
 		/// <summary>
 		/// asanetwork license string for private result services
@@ -234,15 +234,15 @@ namespace CyneRa.AwnClient
         [Description("asanetwork license string for private result services")]
         public string License
 		{
-			get => _processor.WriteSetter();
+			get => _configuration.WriteSetter();
 			set
             {
                 // Only the first 20 characters are kept. For example, a 25-character string is
                 // passed on as its characters 0 to 19.
                 if (value.Length > 20)
-                    _processor.InstantiateSetter(value.Substring(0, 20));
+                    _configuration.InstantiateSetter(value.Substring(0, 20));
                 else
-                    _processor.InstantiateSetter(value);
+                    _configuration.InstantiateSetter(value);
             }
         }
 
@@ -333,8 +333,8 @@ namespace CyneRa.AwnClient
         [Description("The directory used to save the result data")]
         public string TempDir
         {
-			get => _processor.GetTempDir();
-			set => _processor.SetTempDir(value);
+			get => _configuration.GetTempDir();
+			set => _configuration.SetTempDir(value);
 		}
 
 		/// <summary>
@@ -359,8 +359,8 @@ namespace CyneRa.AwnClient
         [Description("Use AwnMemory objects instead of AwnFile object if true")]
         public bool UseAwnMemoryObjects
         {
-			get => _processor.GetUseAwnMemoryObjects();
-			set => _processor.SetUseAwnMemoryObjects(value);
+			get => _configuration.GetUseAwnMemoryObjects();
+			set => _configuration.SetUseAwnMemoryObjects(value);
 		}
 
 		/// <summary>
@@ -462,11 +462,11 @@ namespace CyneRa.AwnClient
 				return;
 
 			// Without a rule for the item's device, only the local entry is removed.
-			Rule rule = _processor.FindRule(result.Header.DId);
+			Rule rule = _configuration.FindRule(result.Header.DId);
 			if (rule == null)
 				return;
 
-			_processor.VerifySetter(rule, AwnRepeat.NeverAccepted);
+			_configuration.VerifySetter(rule, AwnRepeat.NeverAccepted);
 			// The removed item is sent back as an AsaResult with empty data. Its service is
 			// activated just for this send and then deactivated.
 			result.Operation = AwnOperation.AsaResult;
@@ -614,12 +614,12 @@ namespace CyneRa.AwnClient
 
 		private void StartProcessing()
 		{
-			_processor.LoadConfig(false, SynchronizationContext);
+			_configuration.LoadConfig(false, SynchronizationContext);
 
 			LoadColumnWidths();
 
 			if (_displayAdapter != null)
-				_displayAdapter.OwnDLoc = _processor.DLoc;
+				_displayAdapter.OwnDLoc = _configuration.DLoc;
 		}
 
 		private void QueryNextService()
@@ -641,8 +641,8 @@ namespace CyneRa.AwnClient
             Address = string.Empty;
             _timeout = 5000;
             _usedReference = AwnReferenceId.AsaResultTime;
-            _processor = new RoleProccesorSpec();
-            _processor.InstantiateSetter(string.Empty);
+            _configuration = new ClientConfiguration();
+            _configuration.InstantiateSetter(string.Empty);
             _resultList = new AwnSameRefCollection { UseDateAsKey = true };
             _timer = new Timer(OnTimerElapsed, null, -1, -1);
         }
@@ -708,7 +708,7 @@ namespace CyneRa.AwnClient
             else
             {
                 using IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForDomain();
-                string fileName = _processor.DLoc + Initializer.PublishListener(2540);
+                string fileName = _configuration.DLoc + Initializer.PublishListener(2540);
                 try
                 {
                     using (Stream stream = new IsolatedStorageFileStream(fileName, FileMode.Open, store))
@@ -958,10 +958,10 @@ namespace CyneRa.AwnClient
                 // The isolated storage file sits in a directory named after DLoc, which must exist
                 // before the stream is created. LoadColumnWidths instead swallows a missing file
                 // or directory.
-                if (store.GetDirectoryNames(_processor.DLoc).Length == 0)
-                    store.CreateDirectory(_processor.DLoc);
+                if (store.GetDirectoryNames(_configuration.DLoc).Length == 0)
+                    store.CreateDirectory(_configuration.DLoc);
 
-                Stream stream = new IsolatedStorageFileStream(_processor.DLoc + Initializer.PublishListener(2540), FileMode.Create, store);
+                Stream stream = new IsolatedStorageFileStream(_configuration.DLoc + Initializer.PublishListener(2540), FileMode.Create, store);
                 try
                 {
                     WriteColumnWidths(stream);
@@ -992,9 +992,9 @@ namespace CyneRa.AwnClient
             // Detach this client's handlers from the previous service and deactivate it before
             // attaching the next one. Otherwise late events from the old service would still drive
             // the query.
-            if (_serviceIndex >= 0 && _serviceIndex < _processor.GetRules().Count)
+            if (_serviceIndex >= 0 && _serviceIndex < _configuration.GetRules().Count)
             {
-                Rule previous = _processor.GetRules()[_serviceIndex] as Rule;
+                Rule previous = _configuration.GetRules()[_serviceIndex] as Rule;
                 if (previous != null)
                 {
                     previous.Service.ConnectEvent -= OnServiceConnect;
@@ -1016,9 +1016,9 @@ namespace CyneRa.AwnClient
 
             _serviceIndex++;
 
-            for (int index = _serviceIndex; index < _processor.GetRules().Count; index++)
+            for (int index = _serviceIndex; index < _configuration.GetRules().Count; index++)
             {
-                Rule rule = _processor.GetRules()[index] as Rule;
+                Rule rule = _configuration.GetRules()[index] as Rule;
                 // Rules whose GetExpressionType() is 0 are skipped. When filtering, only services
                 // whose DId matches the requested device are queried.
                 if (rule == null || rule.GetExpressionType() == 0)
@@ -1027,7 +1027,7 @@ namespace CyneRa.AwnClient
                 if (filterByDevice && rule.Service.DId != _deviceId)
                     continue;
 
-                _processor.PrepareService(rule, AwnRepeat.NeverAccepted);
+                _configuration.PrepareService(rule, AwnRepeat.NeverAccepted);
                 rule.Service.ConnectEvent += OnServiceConnect;
                 rule.Service.DisconnectEvent += OnServiceDisconnect;
                 rule.Service.DataWaitingEvent += OnServiceDataWaiting;

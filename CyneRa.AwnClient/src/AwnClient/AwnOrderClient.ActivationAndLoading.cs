@@ -28,7 +28,7 @@ namespace CyneRa.AwnClient
 				}
 			}
 
-		private void SortAttribute(AwnOrderState state, AwnResult result, String resultText, String argument, String extra)
+		private void EndSelectedOrder(AwnOrderState state, AwnResult result, String resultText, String argument, String extra)
 			{
 			IAwnSend send;
 			AwnOrder order;
@@ -87,7 +87,7 @@ namespace CyneRa.AwnClient
 			if (order.OrderState != AwnOrderState.Choice)
 				throw new AwnWrongStateException(order.OrderState.ToString());
 			order.OrderRealEnd = new AwnDateTime();
-			order.OrderRealDLoc = m_Processor.DLoc;
+			order.OrderRealDLoc = m_Configuration.DLoc;
 			order.OrderState = state;
 			order.ResultCode = result;
 			// A null or empty result text keeps the existing send result.
@@ -147,9 +147,9 @@ namespace CyneRa.AwnClient
 
 		private void ActivateService()
 			{
-			m_Processor.LoadConfig(true, SynchronizationContext);
-			if (m_DisplayAdapter != null) { m_DisplayAdapter.OwnDisplayLocation = m_Processor.DLoc; }
-			_Service = m_Processor.PrepareService(m_Processor.FindRule(m_Processor.GetFirstRuleDId()), AwnRepeat.Once);
+			m_Configuration.LoadConfig(true, SynchronizationContext);
+			if (m_DisplayAdapter != null) { m_DisplayAdapter.OwnDisplayLocation = m_Configuration.DLoc; }
+			_Service = m_Configuration.PrepareService(m_Configuration.FindRule(m_Configuration.GetFirstRuleDId()), AwnRepeat.Once);
 			// Broadcasts are used only when no address is configured.
 			_Service.Address = address; _Service.UseBroadcasts = string.IsNullOrEmpty(_Service.Address);
 			_Service.ConnectEvent += new EventHandler(HandleServiceConnect);
@@ -187,7 +187,7 @@ namespace CyneRa.AwnClient
 			{
 			m_MonitorConnection = true;
 			SynchronizationContext = SynchronizationContext.Current;
-			m_Processor = new RoleProccesorSpec();
+			m_Configuration = new ClientConfiguration();
 			_OwnOrders = new AwnSameRefCollection();
 			m_AllOrders = new AwnSameRefCollection();
 			m_VehicleList = new AwnSameRefCollection();
@@ -326,7 +326,7 @@ namespace CyneRa.AwnClient
 			else
 				{
 				using IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForDomain();
-				path = m_Processor.DLoc + Initializer.PublishListener(3382);
+				path = m_Configuration.DLoc + Initializer.PublishListener(3382);
 				try
 					{
 					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
@@ -335,7 +335,7 @@ namespace CyneRa.AwnClient
 				catch (FileNotFoundException) {}
 				catch (DirectoryNotFoundException) {}
 				catch (IsolatedStorageException) {}
-				path = m_Processor.DLoc + Initializer.PublishListener(3438);
+				path = m_Configuration.DLoc + Initializer.PublishListener(3438);
 				try
 					{
 					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))
@@ -344,7 +344,7 @@ namespace CyneRa.AwnClient
 				catch (FileNotFoundException) {}
 				catch (DirectoryNotFoundException) {}
 				catch (IsolatedStorageException) {}
-				path = m_Processor.DLoc + Initializer.PublishListener(3496);
+				path = m_Configuration.DLoc + Initializer.PublishListener(3496);
 				try
 					{
 					using (IsolatedStorageFileStream s = new IsolatedStorageFileStream(path, FileMode.Open, storage))

@@ -22,7 +22,7 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void InterruptOrder(AwnResult result)
         {
-            SortAttribute(AwnOrderState.Interrupted, result, string.Empty, string.Empty, null);
+            EndSelectedOrder(AwnOrderState.Interrupted, result, string.Empty, string.Empty, null);
         }
         /// <summary>
         /// Inquire order.
@@ -174,7 +174,7 @@ namespace CyneRa.AwnClient
             // order.
             order.OrderRealStart = new AwnDateTime();
             order.OrderRealEnd = new AwnDateTime(AwnDateTimeType.Void);
-            order.OrderRealDLoc = m_Processor.DLoc;
+            order.OrderRealDLoc = m_Configuration.DLoc;
             order.OrderState = AwnOrderState.Processed;
             RaiseStartingEvent(send, order, string.Empty);
             send.Operation = AwnOperation.Query;
@@ -200,7 +200,7 @@ namespace CyneRa.AwnClient
             // expression types. If none matches, it stays empty and is rejected below.
             if (service.Length == 0)
             {
-                foreach (Rule rule in m_Processor.GetRules())
+                foreach (Rule rule in m_Configuration.GetRules())
                 {
                     if (rule.GetExpressionType() == InternalExpressionType.GoodNull
                         || rule.GetExpressionType() == InternalExpressionType.AddressLocale)
@@ -228,7 +228,7 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UnfinishOrder(AwnResult result, string output, string text, string image = null)
         {
-            SortAttribute(AwnOrderState.Unfinished, result, output, text, image);
+            EndSelectedOrder(AwnOrderState.Unfinished, result, output, text, image);
         }
         /// <summary>
         /// Update order.
@@ -285,7 +285,7 @@ namespace CyneRa.AwnClient
                         m_AllOrders.Clear();
                         m_VehicleList.Clear();
                         queryTimer.Dispose();
-                        m_Processor.ClearRules();
+                        m_Configuration.ClearRules();
                     }
 
                     _Disposed = true;
@@ -322,7 +322,7 @@ namespace CyneRa.AwnClient
                             continue;
                         }
 
-                        if (order.OrderRealDLoc != m_Processor.DLoc)
+                        if (order.OrderRealDLoc != m_Configuration.DLoc)
                         {
                             continue;
                         }

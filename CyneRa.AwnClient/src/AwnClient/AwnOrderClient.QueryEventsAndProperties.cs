@@ -350,12 +350,12 @@ namespace CyneRa.AwnClient
         [System.ComponentModel.Description("path and filename of configuration file")]
         public string ConfigFile
         {
-            // The value is held by m_Processor rather than in a field of this class, so reads and
+            // The value is held by m_Configuration rather than in a field of this class, so reads and
             // writes go through that object.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => m_Processor.GetConfigFile();
+            get => m_Configuration.GetConfigFile();
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set => m_Processor.SetConfigFile(value);
+            set => m_Configuration.SetConfigFile(value);
         }
 
         /// <summary>
@@ -395,7 +395,7 @@ namespace CyneRa.AwnClient
                     m_DisplayAdapter.SetList(_OwnOrders);
                     m_DisplayAdapter.SetVehicleList(m_VehicleList);
                     m_DisplayAdapter.AllList = m_AllOrders;
-                    m_DisplayAdapter.OwnDisplayLocation = m_Processor.DLoc;
+                    m_DisplayAdapter.OwnDisplayLocation = m_Configuration.DLoc;
                     m_DisplayAdapter.ShowAllOrders = ShowAllOrders;
                     return;
                 }
@@ -423,7 +423,7 @@ namespace CyneRa.AwnClient
             {
                 // This is the same location that is handed to the display adapter as
                 // OwnDisplayLocation when the adapter is assigned.
-                return m_Processor.DLoc;
+                return m_Configuration.DLoc;
             }
         }
 
@@ -446,7 +446,7 @@ namespace CyneRa.AwnClient
         public string License
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => m_Processor.WriteSetter();
+            get => m_Configuration.WriteSetter();
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             set
             {
@@ -455,11 +455,11 @@ namespace CyneRa.AwnClient
                 // stored unchanged.
                 if (value.Length <= 20)
                 {
-                    m_Processor.InstantiateSetter(value);
+                    m_Configuration.InstantiateSetter(value);
                     return;
                 }
 
-                m_Processor.InstantiateSetter(value.Substring(0, 20));
+                m_Configuration.InstantiateSetter(value.Substring(0, 20));
             }
         }
 

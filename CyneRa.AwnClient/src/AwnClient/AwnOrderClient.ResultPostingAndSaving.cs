@@ -45,7 +45,7 @@ namespace CyneRa.AwnClient
         /// <param name="secondValue">The value for the follow-up rule.</param>
         private void PostResult(IAwnReference reference, int index, string key, string text, string firstValue, string secondValue)
         {
-            Rule rule = this.m_Processor.FindRule(key);
+            Rule rule = this.m_Configuration.FindRule(key);
 
             // With no rule published for the key, neither the first nor the follow-up rule is
             // posted.
@@ -56,10 +56,10 @@ namespace CyneRa.AwnClient
 
             PostToRule(reference, index, rule, text, firstValue);
 
-            string followUpDId = this.m_Processor.FindFollowUpDId(key);
+            string followUpDId = this.m_Configuration.FindFollowUpDId(key);
             // The follow-up DId registered for the key is looked up first, and the rule's own
             // follow-up is taken only when that lookup gives null.
-            Rule nextRule = this.m_Processor.FindRule(followUpDId) ?? this.m_Processor.FindFollowUpRule(rule);
+            Rule nextRule = this.m_Configuration.FindRule(followUpDId) ?? this.m_Configuration.FindFollowUpRule(rule);
 
             if (nextRule == null)
             {
@@ -153,22 +153,22 @@ namespace CyneRa.AwnClient
 
             // The directory is created before any file inside it is opened, because the isolated
             // streams below expect it to exist.
-            if (store.GetDirectoryNames(this.m_Processor.DLoc).Length == 0)
+            if (store.GetDirectoryNames(this.m_Configuration.DLoc).Length == 0)
             {
-                store.CreateDirectory(this.m_Processor.DLoc);
+                store.CreateDirectory(this.m_Configuration.DLoc);
             }
 
-            using (Stream stream = new IsolatedStorageFileStream(this.m_Processor.DLoc + Initializer.PublishListener(3382), FileMode.Create, store))
+            using (Stream stream = new IsolatedStorageFileStream(this.m_Configuration.DLoc + Initializer.PublishListener(3382), FileMode.Create, store))
             {
                 WriteStateAndWidths(stream);
             }
 
-            using (Stream stream = new IsolatedStorageFileStream(this.m_Processor.DLoc + Initializer.PublishListener(3496), FileMode.Create, store))
+            using (Stream stream = new IsolatedStorageFileStream(this.m_Configuration.DLoc + Initializer.PublishListener(3496), FileMode.Create, store))
             {
                 WriteAllOrders(stream);
             }
 
-            using (Stream stream = new IsolatedStorageFileStream(this.m_Processor.DLoc + Initializer.PublishListener(3438), FileMode.Create, store))
+            using (Stream stream = new IsolatedStorageFileStream(this.m_Configuration.DLoc + Initializer.PublishListener(3438), FileMode.Create, store))
             {
                 WriteVehicles(stream);
             }

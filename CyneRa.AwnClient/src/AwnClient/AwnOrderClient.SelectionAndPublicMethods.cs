@@ -276,7 +276,7 @@ namespace CyneRa.AwnClient
         {
             // Abort and finish share one path that differs only in the target state; an abort
             // never carries an amount.
-            this.SortAttribute(AwnOrderState.Abort, awnResult, AdditionalData, orderReference, null);
+            this.EndSelectedOrder(AwnOrderState.Abort, awnResult, AdditionalData, orderReference, null);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -300,7 +300,7 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void FinishOrder(AwnResult awnResult, string AdditionalData, string orderReference, string amount = null)
         {
-            this.SortAttribute(AwnOrderState.Finish, awnResult, AdditionalData, orderReference, amount);
+            this.EndSelectedOrder(AwnOrderState.Finish, awnResult, AdditionalData, orderReference, amount);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -280,7 +280,7 @@ namespace CyneRa.AwnClient
 
 			// Linear scan that stops at the first rule whose header id equals the order id; with
 			// no rules the result is false.
-			IEnumerator iterator = this.m_Processor.GetRules().GetEnumerator();
+			IEnumerator iterator = this.m_Configuration.GetRules().GetEnumerator();
 			try
 			{
 				while (iterator.MoveNext())
@@ -329,7 +329,7 @@ namespace CyneRa.AwnClient
 			bool lockTaken = false;
 			int index;
 
-			// Computed before the lock, because the scan walks m_Processor and not _OwnOrders.
+			// Computed before the lock, because the scan walks m_Configuration and not _OwnOrders.
 			isSelected = MatchesRule(p);
 
 			syncRoot = _OwnOrders.SyncRoot;

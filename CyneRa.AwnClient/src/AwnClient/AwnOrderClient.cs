@@ -37,7 +37,7 @@ namespace CyneRa.AwnClient
         private IOrderDisplayAdapter m_DisplayAdapter;
         private string address;
         private AwnSameRefCollection m_AllOrders;
-        private RoleProccesorSpec m_Processor;
+        private ClientConfiguration m_Configuration;
         private string selectedLicensePlate;
         private AwnSameRefCollection _OrderList;
         private string selectedOrderReference;

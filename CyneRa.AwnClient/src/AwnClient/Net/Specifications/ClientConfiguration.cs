@@ -13,7 +13,7 @@ namespace AwnClient.Net.Specifications
     /// holds "key=value" lines ('#' starts a comment): DLoc=station, TempDir=directory and
     /// Rule=DId;expression type;header DId for each service.
     /// </summary>
-    internal class RoleProccesorSpec
+    internal class ClientConfiguration
     {
         private readonly ArrayList rules = new ArrayList();
         private string configFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AwnClient.cfg");
