@@ -1,7 +1,7 @@
 using CyneRa.AwnCollection;
 using CyneRa.AwnCore;
 using CyneRa.AwnCore.Interfaces;
-using ValdaBex.Net.Filter;
+using ValdaBex.Net.Dictionaries;
 using CyneRa.ValdaBex;
 using CyneRa.Shared;
 using ValdaBex.Net.Resolver;
@@ -23,7 +23,7 @@ namespace CyneRa.Tasks
         private const string DataExtension = ".data";
         private const string FilteredDataExtension = ".fdata";
 
-        private readonly RegAuthenticationFilter store;
+        private readonly Map store;
         private readonly AwnOrdersCollection foreignOrders;
         private readonly AwnOrdersCollection orders;
         private readonly AwnOrderManagement master;
