@@ -187,11 +187,11 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return networkMap.CalcMap();
+				return networkMap.GetAddress();
 			}
 			set
 			{
-				networkMap.CollectMap(value);
+				networkMap.SetAddress(value);
 			}
 		}
 
@@ -227,7 +227,7 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return networkMap.DestroyMap();
+				return networkMap.GetDId();
 			}
 			set
 			{
@@ -235,10 +235,10 @@ namespace CyneRa.ValdaBex
 				// 40; null is passed through unchanged.
 				if (value != null && value.Length > 20)
 				{
-					networkMap.PopMap(value.Substring(0, 20));
+					networkMap.SetDId(value.Substring(0, 20));
 					return;
 				}
-				networkMap.PopMap(value);
+				networkMap.SetDId(value);
 			}
 		}
 
@@ -248,21 +248,21 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return networkMap.ForgotMap();
+				return networkMap.GetDLoc();
 			}
 			set
 			{
 				if (value != null && value.Length > 20)
 				{
-					networkMap.AddMap(value.Substring(0, 20));
+					networkMap.SetDLoc(value.Substring(0, 20));
 				}
 				else
 				{
-					networkMap.AddMap(value);
+					networkMap.SetDLoc(value);
 				}
 				// Info is rebuilt from the fixed prefix and the stored DLoc, so it shows the
 				// truncated value.
-				info = ProcessInitializerCandidate.ResolveFactory(11208) + networkMap.ForgotMap();
+				info = ProcessInitializerCandidate.ResolveFactory(11208) + networkMap.GetDLoc();
 			}
 		}
 
@@ -296,16 +296,16 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return networkMap.PostProcess();
+				return networkMap.GetLicenseText();
 			}
 			set
 			{
 				if (value != null && value.Length > 40)
 				{
-					networkMap.StartProcess(value.Substring(0, 40));
+					networkMap.SetLicenseText(value.Substring(0, 40));
 					return;
 				}
-				networkMap.StartProcess(value);
+				networkMap.SetLicenseText(value);
 			}
 		}
 
@@ -336,11 +336,11 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return networkMap.ResetProcess();
+				return networkMap.GetMode();
 			}
 			set
 			{
-				networkMap.InstantiateProcess(value);
+				networkMap.SetMode(value);
 			}
 		}
 
@@ -417,7 +417,7 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return networkMap.DeleteProcess();
+				return networkMap.GetStationCount();
 			}
 		}
 
@@ -427,7 +427,7 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return networkMap.MapProcess();
+				return networkMap.GetStations();
 			}
 		}
 
@@ -688,7 +688,7 @@ namespace CyneRa.ValdaBex
 			{
 				return true;
 			}
-			if (networkMap.DestroyMap().StartsWith(ProcessInitializerCandidate.ResolveFactory(11620)))
+			if (networkMap.GetDId().StartsWith(ProcessInitializerCandidate.ResolveFactory(11620)))
 			{
 				if (demoTimer == null)
 				{
@@ -742,17 +742,17 @@ namespace CyneRa.ValdaBex
 		private void StopService()
 		{
 			deserializer.CallProcess();
-			// With shared state files only the station for which AssetMap is true writes the state
+			// With shared state files only the station for which IsMaster is true writes the state
 			// file, so several stations sharing one directory do not overwrite each other.
-			if (!sharedStateFiles || networkMap.AssetMap())
+			if (!sharedStateFiles || networkMap.IsMaster())
 			{
 				deserializer.VisitProcess(true);
 			}
-			if (!networkMap.FindMap())
+			if (!networkMap.IsMonitor())
 			{
-				networkMap.DisableMap();
+				networkMap.AnnounceLeaving();
 			}
-			networkMap.InitMap();
+			networkMap.StopNetworkService();
 			demoTimer?.Stop();
 			reconnectTimer?.Stop();
 			Log(ProcessInitializerCandidate.ResolveFactory(11924), ValdaBexDebugLevel.OnlyErrors);
@@ -770,19 +770,19 @@ namespace CyneRa.ValdaBex
 			// set after construction is used.
 			if (string.IsNullOrEmpty(sharedMasterDLoc))
 			{
-				sharedMasterDLoc = networkMap.ForgotMap();
+				sharedMasterDLoc = networkMap.GetDLoc();
 			}
 			if (!CheckLicense())
 			{
 				return;
 			}
 			deserializer.CloneProcess();
-			networkMap.PostMap();
-			networkMap.SearchMap();
+			networkMap.StartNetworkService();
+			networkMap.ApplyRole();
 			deserializer.ResolveProcess();
-			// WriteProcess runs here only when ViewMap is false; HandleMaster and HandleSlave run
+			// WriteProcess runs here only when IsUndecided is false; HandleMaster and HandleSlave run
 			// the same pair once the role is known.
-			if (!networkMap.ViewMap())
+			if (!networkMap.IsUndecided())
 			{
 				deserializer.WriteProcess();
 			}
@@ -801,15 +801,15 @@ namespace CyneRa.ValdaBex
 			sharedMasterDLoc = string.Empty;
 			sharedStateFiles = false;
 			Map map = new Map(this);
-			map.AddMap(ProcessInitializerCandidate.ResolveFactory(12110));
-			map.SelectMap(AwnDIQuality.Normal);
-			map.RegisterMap(AwnDOQuality.Normal);
-			map.SetProcess(0);
+			map.SetDLoc(ProcessInitializerCandidate.ResolveFactory(12110));
+			map.SetDIQuality(AwnDIQuality.Normal);
+			map.SetDOQuality(AwnDOQuality.Normal);
+			map.SetPriority(0);
 			networkMap = map;
-			networkMap.ExcludeProcess += HandleMaster;
-			networkMap.AwakeProcess += HandleSlave;
-			networkMap.MoveProcess += HandleMasterChanged;
-			networkMap.ValidateProcess += HandleStationCountChanged;
+			networkMap.BecameMaster += HandleMaster;
+			networkMap.BecameSlave += HandleSlave;
+			networkMap.MasterStationChanged += HandleMasterChanged;
+			networkMap.StationCountChanged += HandleStationCountChanged;
 			orders = new AwnOrdersCollection();
 			foreignOrders = new AwnOrdersCollection();
 			deserializer = new InterpreterOrderDeSerializer(this, orders, foreignOrders, networkMap);

@@ -61,9 +61,9 @@ namespace ValdaBex.Net.Dictionaries {
             m_Authentication = customer.DebugLevel;
             token = new ArrayList();
             adapter = ValdaBexMode.Auto;
-            EnableObserver();
-            ChangeObserver();
-            ConcatObserver();
+            CreateAwnService();
+            CreateTimers();
+            ResetNegotiation();
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// another thread changes the field between the read and the exchange, the loop retries
         /// with the newer value, so no subscription is lost.
         /// </summary>
-        internal event AwnMasterEventHandler MoveProcess {
+        internal event AwnMasterEventHandler MasterStationChanged {
             add {
                 AwnMasterEventHandler verify, newArray, discard;
                 verify = m_Collection;
@@ -103,7 +103,7 @@ namespace ValdaBex.Net.Dictionaries {
             }
         }
 
-        internal event EventHandler ExcludeProcess {
+        internal event EventHandler BecameMaster {
             add {
                 EventHandler _this, passed, replace;
                 _this = m_Proccesor;
@@ -134,7 +134,7 @@ namespace ValdaBex.Net.Dictionaries {
             }
         }
 
-        internal event EventHandler AwakeProcess {
+        internal event EventHandler BecameSlave {
             add {
                 EventHandler prev, next, initial;
                 prev = serializer;
@@ -166,7 +166,7 @@ namespace ValdaBex.Net.Dictionaries {
             }
         }
 
-        internal event AwnStationCountChangedEventHandler ValidateProcess {
+        internal event AwnStationCountChangedEventHandler StationCountChanged {
             add {
                 AwnStationCountChangedEventHandler _observer, first, third;
                 _observer = _Consumer;
@@ -196,7 +196,7 @@ namespace ValdaBex.Net.Dictionaries {
             }
         }
 
-        internal string CalcMap() {
+        internal string GetAddress() {
             return m_Dispatcher.Address;
         }
 
@@ -205,9 +205,9 @@ namespace ValdaBex.Net.Dictionaries {
         /// is applied without a restart. An empty or null address switches the service to
         /// broadcasts.
         /// </summary>
-        internal void CollectMap(string interceptor) {
+        internal void SetAddress(string interceptor) {
             if (m_Dispatcher.Active) {
-                ExcludeObserver(
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         394),
                     ValdaBexDebugLevel.ErrorsAndMessages);
@@ -215,22 +215,22 @@ namespace ValdaBex.Net.Dictionaries {
             m_Dispatcher.Address = interceptor;
             m_Dispatcher.UseBroadcasts = string.IsNullOrEmpty(
                 m_Dispatcher.Address);
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     518) + m_Dispatcher.Address,
                 ValdaBexDebugLevel.ErrorsAndMessages);
         }
 
-        internal string DestroyMap() {
+        internal string GetDId() {
             return _Visitor;
         }
 
         /// <summary>
         /// Values longer than 20 characters are cut to 20, and null is stored unchanged.
-        /// LogoutObserver and LoginObserver call Substring(0, 5) on this value, so it must hold at
+        /// RegisterIdentity and IsSameGroup call Substring(0, 5) on this value, so it must hold at
         /// least 5 characters before they run.
         /// </summary>
-        internal void PopMap(string assetion) {
+        internal void SetDId(string assetion) {
             if (assetion == null || assetion.Length <= 20) {
                 _Visitor = assetion;
             } else {
@@ -238,15 +238,15 @@ namespace ValdaBex.Net.Dictionaries {
             }
         }
 
-        internal AwnDIQuality NewMap() {
+        internal AwnDIQuality GetDIQuality() {
             return policy;
         }
 
-        internal void SelectMap(AwnDIQuality primaryStorage) {
+        internal void SetDIQuality(AwnDIQuality primaryStorage) {
             policy = primaryStorage;
         }
 
-        internal string ForgotMap() {
+        internal string GetDLoc() {
             return _Setter;
         }
 
@@ -254,7 +254,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// This is the station name. It is cut to 20 characters, and ordinal comparisons of it
         /// decide which station becomes master.
         /// </summary>
-        internal void AddMap(string inactive) {
+        internal void SetDLoc(string inactive) {
             if (inactive == null || inactive.Length <= 20) {
                 _Setter = inactive;
             } else {
@@ -262,22 +262,22 @@ namespace ValdaBex.Net.Dictionaries {
             }
         }
 
-        internal AwnDOQuality CountMap() {
+        internal AwnDOQuality GetDOQuality() {
             return m_Listener;
         }
 
-        internal void RegisterMap(AwnDOQuality unknownCnt) {
+        internal void SetDOQuality(AwnDOQuality unknownCnt) {
             m_Listener = unknownCnt;
         }
 
-        internal string PostProcess() {
+        internal string GetLicenseText() {
             return m_Object;
         }
 
         /// <summary>
         /// Values longer than 40 characters are cut to 40.
         /// </summary>
-        internal void StartProcess(string determine) {
+        internal void SetLicenseText(string determine) {
             if (determine == null || determine.Length <= 40) {
                 m_Object = determine;
             } else {
@@ -288,7 +288,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// <summary>
         /// In Auto mode this returns the role reached by negotiation (info), not Auto itself.
         /// </summary>
-        internal ValdaBexMode ResetProcess() {
+        internal ValdaBexMode GetMode() {
             if (adapter == ValdaBexMode.Auto) {
                 return info;
             }
@@ -299,38 +299,38 @@ namespace ValdaBex.Net.Dictionaries {
         /// Priority and quality values are recomputed only when the configured mode actually
         /// changes.
         /// </summary>
-        internal void InstantiateProcess(ValdaBexMode autoSync) {
+        internal void SetMode(ValdaBexMode autoSync) {
             if (adapter != autoSync) {
                 adapter = autoSync;
-                SearchMap();
+                ApplyRole();
             }
         }
 
-        internal int FindProcess() {
+        internal int GetPriority() {
             return m_Parser;
         }
 
-        internal void SetProcess(int manager) {
+        internal void SetPriority(int manager) {
             m_Parser = manager;
         }
 
-        internal AwnRepeat SearchProcess() {
+        internal AwnRepeat GetRepeat() {
             return m_Template;
         }
 
-        private void RateAccount(AwnRepeat entry) {
+        private void SetRepeat(AwnRepeat entry) {
             m_Template = entry;
         }
 
-        internal int DeleteProcess() {
+        internal int GetStationCount() {
             return token.Count;
         }
 
-        internal string[] MapProcess() {
+        internal string[] GetStations() {
             return (string[])token.ToArray(typeof(string));
         }
 
-        internal bool ConnectProcess() {
+        internal bool UsesBroadcasts() {
             return m_Dispatcher.UseBroadcasts;
         }
 
@@ -338,62 +338,62 @@ namespace ValdaBex.Net.Dictionaries {
         /// The priority is 0 for a master, or for an undecided value of 0. It is 1 for a slave or
         /// for an Auto station still negotiating. It is 9 otherwise, which covers Monitor.
         /// </summary>
-        internal void SearchMap() {
-            if (AssetMap()) {
-                SelectMap((AwnDIQuality)51);
-                RegisterMap((AwnDOQuality)50);
-                SetProcess(0);
-                RateAccount((AwnRepeat)49);
-            } else if (InsertObserver() || ViewMap()) {
-                SelectMap((AwnDIQuality)49);
-                RegisterMap((AwnDOQuality)49);
-                SetProcess(1);
-                RateAccount((AwnRepeat)48);
+        internal void ApplyRole() {
+            if (IsMaster()) {
+                SetDIQuality((AwnDIQuality)51);
+                SetDOQuality((AwnDOQuality)50);
+                SetPriority(0);
+                SetRepeat((AwnRepeat)49);
+            } else if (IsSlave() || IsUndecided()) {
+                SetDIQuality((AwnDIQuality)49);
+                SetDOQuality((AwnDOQuality)49);
+                SetPriority(1);
+                SetRepeat((AwnRepeat)48);
             } else {
-                SelectMap((AwnDIQuality)49);
-                RegisterMap((AwnDOQuality)49);
-                SetProcess(9);
-                RateAccount((AwnRepeat)49);
+                SetDIQuality((AwnDIQuality)49);
+                SetDOQuality((AwnDOQuality)49);
+                SetPriority(9);
+                SetRepeat((AwnRepeat)49);
             }
         }
 
-        internal bool StartMap() {
+        internal bool IsAutoMaster() {
             return adapter == ValdaBexMode.Auto
                 && info == ValdaBexMode.Master;
         }
 
-        internal bool DefineMap() {
+        internal bool IsAutoSlave() {
             return adapter == ValdaBexMode.Auto
                 && info == ValdaBexMode.Slave;
         }
 
-        internal bool FlushObserver() {
+        internal bool IsFixedMaster() {
             return adapter == ValdaBexMode.Master;
         }
 
-        internal bool PopObserver() {
+        internal bool IsFixedSlave() {
             return adapter == ValdaBexMode.Slave;
         }
 
         /// <summary>
         /// A configured mode equal to the enum's zero value is treated like a master here.
         /// </summary>
-        internal bool AssetMap() {
+        internal bool IsMaster() {
             return adapter == 0
                 || (adapter == ValdaBexMode.Auto && info
                     == ValdaBexMode.Master);
         }
 
-        internal bool FindMap() {
+        internal bool IsMonitor() {
             return adapter == ValdaBexMode.Monitor;
         }
 
-        internal bool InsertObserver() {
+        internal bool IsSlave() {
             return adapter == ValdaBexMode.Slave
                 || (adapter == ValdaBexMode.Auto && info == ValdaBexMode.Slave);
         }
 
-        internal bool ViewMap() {
+        internal bool IsUndecided() {
             return adapter == ValdaBexMode.Auto
                 && info == ValdaBexMode.Auto;
         }
@@ -403,17 +403,17 @@ namespace ValdaBex.Net.Dictionaries {
         /// activated only after the callbacks' synchronization context is set, so the first events
         /// already see it.
         /// </summary>
-        internal void PostMap() {
-            ExcludeObserver(
+        internal void StartNetworkService() {
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     582) + m_Dispatcher.Address,
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            LogoutObserver();
-            ConcatObserver();
+            RegisterIdentity();
+            ResetNegotiation();
             m_Dispatcher.SynchronizationContext
                 = m_Customer.SynchronizationContext;
             m_Dispatcher.Active = true;
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     680) + m_Dispatcher.About,
                 ValdaBexDebugLevel.OnlyErrors);
@@ -421,12 +421,12 @@ namespace ValdaBex.Net.Dictionaries {
 
         /// <summary>
         /// Timers are stopped before the service is deactivated, so no tick fires against an
-        /// inactive service. ConcatObserver then returns to the undecided Auto state, ready for a
+        /// inactive service. ResetNegotiation then returns to the undecided Auto state, ready for a
         /// later start.
         /// </summary>
-        internal void InitMap() {
+        internal void StopNetworkService() {
             AwnService _instance;
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     704) + m_Dispatcher.Address,
                 ValdaBexDebugLevel.ErrorsAndMessages);
@@ -439,17 +439,17 @@ namespace ValdaBex.Net.Dictionaries {
             lock (_instance) {
                 m_Dispatcher.Active = false;
             }
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     806) + m_Dispatcher.Address,
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            ConcatObserver();
+            ResetNegotiation();
         }
 
         /// <summary>
         /// This does nothing while the service is inactive or after a disconnect (_Identifier set).
         /// </summary>
-        internal void DisableMap() {
+        internal void AnnounceLeaving() {
             string incomingName;
             IAwnSend m_receiver;
             IAwnData m_data;
@@ -464,23 +464,23 @@ namespace ValdaBex.Net.Dictionaries {
             m_receiver.Pos = 0;
             m_receiver.Reference.Id = (AwnReferenceId)82;
             m_receiver.Operation = (AwnOperation)85;
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     912) + incomingName,
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            MapObserver(m_receiver, false);
+            SendQuietly(m_receiver, false);
         }
 
         /// <summary>
         /// Only a master, or a station treated as one, answers this request.
         /// </summary>
-        private void SetupObserver(AwnSend reason) {
-            if (!AssetMap()) {
+        private void AnswerMasterRequest(AwnSend reason) {
+            if (!IsMaster()) {
                 return;
             }
             reason.Operation = (AwnOperation)68;
-            MapObserver(reason, true);
-            ExcludeObserver(
+            SendQuietly(reason, true);
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     938),
                 ValdaBexDebugLevel.ErrorsAndMessages);
@@ -491,60 +491,60 @@ namespace ValdaBex.Net.Dictionaries {
         /// the current role. While still negotiating, it logs in, except in Monitor mode, and
         /// starts the 1 s ticks. Otherwise a non-master sends a request.
         /// </summary>
-        private void ForgotObserver(object controller, EventArgs args) {
+        private void HandleConnect(object controller, EventArgs args) {
             try {
-                ExcludeObserver(
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         970) + m_Dispatcher.Address,
                     ValdaBexDebugLevel.ErrorsAndMessages);
                 if (_Identifier) {
-                    if (DefineMap()) {
+                    if (IsAutoSlave()) {
                         m_Attribute.Start();
                     }
-                    if (StartMap()) {
-                        VerifyObserver();
+                    if (IsAutoMaster()) {
+                        SendMasterNotice();
                         m_Attr.Start();
                     }
                     _Identifier = false;
                 } else if (m_Record) {
-                    if (!FindMap()) {
+                    if (!IsMonitor()) {
                         m_Dispatcher.Login();
                     }
                     m_Request.Start();
-                } else if (!AssetMap()) {
-                    AddObserver();
+                } else if (!IsMaster()) {
+                    SendMasterRequest();
                 }
                 m_Customer.PatchManager(args);
                 // The probe timer runs only while the master heartbeat does not, so a station runs
                 // one of the two and never both.
                 _Dic.Enabled = !m_Attr.Enabled;
             } catch (Exception failure) {
-                CalcObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1050) + failure);
+                LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1050) + failure);
             }
         }
 
         /// <summary>
         /// Reference ids 48 and 57 are not dispatched. Id 57 is the reply to the probe from
-        /// SearchObserver, and it clears _Test. SayReady is called even when receiving or
+        /// SendProbe, and it clears _Test. SayReady is called even when receiving or
         /// dispatching throws.
         /// </summary>
-        private void CalculateObserver(object controller, EventArgs args) {
+        private void HandleDataWaiting(object controller, EventArgs args) {
             try {
                 AwnSend received = m_Dispatcher.Receive(false);
                 if (received.Reference.Id != (AwnReferenceId)48
                     && received.Reference.Id != (AwnReferenceId)57) {
                     lock (this) {
-                        DefineObserver(received);
+                        HandleSend(received);
                     }
                 } else if (received.Reference.Id == (AwnReferenceId)57) {
-                    ExcludeObserver(
+                    WriteLog(
                         CyneRa.Shared.CandidateAccount.ConnectInitializer(
                             1152),
                         ValdaBexDebugLevel.ErrorsAndMessages);
                     _Test = false;
                 }
             } catch (Exception failure) {
-                CalcObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1182) + failure);
+                LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1182) + failure);
             }
             m_Dispatcher.SayReady(
                 (AwnRepeat)49,
@@ -558,13 +558,13 @@ namespace ValdaBex.Net.Dictionaries {
         /// queued return early. Close stops the three timers and frees what they hold; unlike
         /// Dispose it leaves them startable, so a later connect starts them again.
         /// </summary>
-        private void CreateObserver(
+        private void HandleDisconnect(
             object controller,
             EventArgs connection) {
             try {
                 _Identifier = true;
                 m_Dispatcher.Active = false;
-                ExcludeObserver(
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1292),
                     ValdaBexDebugLevel.ErrorsAndMessages);
@@ -574,11 +574,11 @@ namespace ValdaBex.Net.Dictionaries {
                 m_Attr.Close();
                 _Test = false;
             } catch (Exception failure) {
-                CalcObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1350) + failure);
+                LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1350) + failure);
             }
         }
 
-        private void ResolveObserver(
+        private void HandleMessageWaiting(
             object controller,
             EventArgs connection) {
             try {
@@ -592,7 +592,7 @@ namespace ValdaBex.Net.Dictionaries {
                 }
                 m_Customer.WriteManager(_new);
             } catch (Exception connected) {
-                CalcObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1458) + connected);
+                LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1458) + connected);
             }
         }
 
@@ -600,7 +600,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// Sending is skipped while inactive. Send failures are only logged, so callers always
         /// continue.
         /// </summary>
-        private void MapObserver(
+        private void SendQuietly(
             IAwnSend member,
             bool connectionType) {
             try {
@@ -608,7 +608,7 @@ namespace ValdaBex.Net.Dictionaries {
                     m_Dispatcher.Send(member, connectionType);
                 }
             } catch (Exception uniq) {
-                ExcludeObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(1574) + uniq, ValdaBexDebugLevel.ErrorsAndMessages);
+                WriteLog(CyneRa.Shared.CandidateAccount.ConnectInitializer(1574) + uniq, ValdaBexDebugLevel.ErrorsAndMessages);
             }
         }
 
@@ -617,48 +617,48 @@ namespace ValdaBex.Net.Dictionaries {
         /// name answers, this station gives up its claim. After 3 ticks without a claim, it also
         /// settles as slave.
         /// </summary>
-        private void PrepareObserver(AwnSend reason) {
+        private void NegotiateWith(AwnSend reason) {
             if (!m_Record) {
-                PrintObserver();
+                BecomeSlave();
                 return;
             }
-            if (!CloneObserver(reason)) {
+            if (!HasPrecedenceOver(reason)) {
                 m_Proxy = false;
-                ExcludeObserver(
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1610),
                     ValdaBexDebugLevel.ErrorsAndMessages);
             }
             if (!m_Proxy && m_Config >= 3) {
-                PrintObserver();
+                BecomeSlave();
             }
         }
 
         /// <summary>
-        /// Becomes master. Negotiation is ended first, so UpdateObserver cannot demote this station
+        /// Becomes master. Negotiation is ended first, so CountTick cannot demote this station
         /// afterwards. The heartbeat starts only in Auto mode, and the identity is re-registered
         /// with priority 0.
         /// </summary>
-        private void RunObserver() {
+        private void BecomeMaster() {
             lock (this) {
-                DestroyObserver();
+                EndNegotiation();
                 info = ValdaBexMode.Master;
-                SearchMap();
+                ApplyRole();
                 m_Attribute.Stop();
                 m_Attr.Stop();
-                if (StartMap()) {
+                if (IsAutoMaster()) {
                     m_Attr.Start();
                 }
-                LogoutObserver();
-                ExcludeObserver(
+                RegisterIdentity();
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1684),
                     ValdaBexDebugLevel.ErrorsAndMessages);
-                if (StartMap()) {
-                    StartObserver();
-                    VerifyObserver();
+                if (IsAutoMaster()) {
+                    PublishStationList();
+                    SendMasterNotice();
                 }
-                ListObserver();
+                RaiseBecameMaster();
                 _Dic.Enabled = !m_Attr.Enabled;
             }
         }
@@ -667,60 +667,60 @@ namespace ValdaBex.Net.Dictionaries {
         /// Becomes slave. The master test is taken before the role changes, so only a former master
         /// re-registers its identity.
         /// </summary>
-        private void PrintObserver() {
+        private void BecomeSlave() {
             bool accessor;
-            accessor = AssetMap();
+            accessor = IsMaster();
             lock (this) {
                 info = ValdaBexMode.Slave;
-                SearchMap();
-                DestroyObserver();
+                ApplyRole();
+                EndNegotiation();
                 m_Attribute.Stop();
                 m_Attr.Stop();
-                if (DefineMap()) {
+                if (IsAutoSlave()) {
                     m_Attribute.Start();
-                    ExcludeObserver(
+                    WriteLog(
                         CyneRa.Shared.CandidateAccount.ConnectInitializer(
                             1704),
                         ValdaBexDebugLevel.ErrorsAndMessages);
                 }
                 if (accessor) {
-                    LogoutObserver();
+                    RegisterIdentity();
                 }
                 _Dic.Enabled = !m_Attr.Enabled;
             }
             // Announces this station to the master outside the lock.
-            InterruptObserver();
-            if (OrderObserver(_Setter) < 0) {
+            AnnounceStation();
+            if (IndexOfStation(_Setter) < 0) {
                 token.Add(_Setter);
             }
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1756),
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            MoveObserver();
+            RaiseBecameSlave();
         }
 
         /// <summary>
         /// Each timer callback is posted to the owner's synchronization context when one exists.
         /// Otherwise it runs on the timer's thread pool thread, serialized by lock(this).
         /// </summary>
-        private void CallObserver(
+        private void HandleHeartbeatElapsed(
             object controller,
             ElapsedEventArgs connection) {
             SendOrPostCallback _enum;
             if (m_Customer.SynchronizationContext == null) {
-                SelectObserver(controller);
+                SendHeartbeat(controller);
                 return;
             }
             _enum =
-                new SendOrPostCallback(SelectObserver);
+                new SendOrPostCallback(SendHeartbeat);
             m_Customer.SynchronizationContext.Post(_enum, controller);
         }
 
-        private void SelectObserver(object sense) {
+        private void SendHeartbeat(object sense) {
             lock (this) {
                 if (!_Identifier) {
-                    VerifyObserver();
+                    SendMasterNotice();
                 }
             }
         }
@@ -729,8 +729,8 @@ namespace ValdaBex.Net.Dictionaries {
         /// Returns true only for an Auto slave whose own name heads the station list, meaning it is
         /// next in line for master.
         /// </summary>
-        private bool PatchObserver() {
-            if (!DefineMap()) {
+        private bool IsNextMaster() {
+            if (!IsAutoSlave()) {
                 return false;
             }
             if (token.Count <= 0) {
@@ -743,7 +743,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// Returns true when this station's name sorts ordinally before the sender's, so this
         /// station has precedence.
         /// </summary>
-        private bool CloneObserver(AwnSend reason) {
+        private bool HasPrecedenceOver(AwnSend reason) {
             return string.CompareOrdinal(_Setter, reason.Header.DLoc) < 0;
         }
 
@@ -753,11 +753,11 @@ namespace ValdaBex.Net.Dictionaries {
         /// the values only take effect on the next login. Throws if _Visitor is shorter than 5
         /// characters.
         /// </summary>
-        private void LogoutObserver() {
+        private void RegisterIdentity() {
             AwnService observer;
             string identifier;
             AwnServiceState state;
-            if (m_Dispatcher == null || FindMap()) {
+            if (m_Dispatcher == null || IsMonitor()) {
                 return;
             }
             observer = m_Dispatcher;
@@ -771,9 +771,9 @@ namespace ValdaBex.Net.Dictionaries {
                 m_Dispatcher.DId = identifier;
                 m_Dispatcher.DLoc = _Setter;
                 m_Dispatcher.Info = CyneRa.Shared.CandidateAccount.ConnectInitializer(1788) + _Setter;
-                m_Dispatcher.Priority = FindProcess();
-                m_Dispatcher.DIQuality = NewMap();
-                m_Dispatcher.DOQuality = CountMap();
+                m_Dispatcher.Priority = GetPriority();
+                m_Dispatcher.DIQuality = GetDIQuality();
+                m_Dispatcher.DOQuality = GetDOQuality();
                 m_Dispatcher.License = m_Object;
                 m_Dispatcher.Repeat = (AwnRepeat)48;
                 m_Dispatcher.Debug = m_Authentication
@@ -784,22 +784,22 @@ namespace ValdaBex.Net.Dictionaries {
             }
         }
 
-        private void CalcObserver(string message) {
-            ExcludeObserver(message, ValdaBexDebugLevel.ErrorsAndMessages);
+        private void LogFailure(string message) {
+            WriteLog(message, ValdaBexDebugLevel.ErrorsAndMessages);
         }
 
-        private void ExcludeObserver(string message, ValdaBexDebugLevel level) {
+        private void WriteLog(string message, ValdaBexDebugLevel level) {
             m_Customer.CallManager(CyneRa.Shared.CandidateAccount.ConnectInitializer(1852) + message, level);
         }
 
-        private void IncludeObserver(object controller, ElapsedEventArgs period) {
+        private void HandleProbeElapsed(object controller, ElapsedEventArgs period) {
             SendOrPostCallback _enum;
             if (m_Customer.SynchronizationContext == null) {
-                SearchObserver(controller);
+                SendProbe(controller);
                 return;
             }
             _enum =
-                new SendOrPostCallback(SearchObserver);
+                new SendOrPostCallback(SendProbe);
             m_Customer.SynchronizationContext.Post(_enum, controller);
         }
 
@@ -807,10 +807,10 @@ namespace ValdaBex.Net.Dictionaries {
         /// _Test still being set means the previous probe got no reply before this one; that is
         /// only logged.
         /// </summary>
-        private void SearchObserver(object state) {
+        private void SendProbe(object state) {
             IAwnSend m_receiver;
             if (_Test) {
-                ExcludeObserver(
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1890),
                     ValdaBexDebugLevel.ErrorsAndMessages);
@@ -818,7 +818,7 @@ namespace ValdaBex.Net.Dictionaries {
             if (_Identifier) {
                 return;
             }
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1928),
                 ValdaBexDebugLevel.ErrorsAndMessages);
@@ -835,13 +835,13 @@ namespace ValdaBex.Net.Dictionaries {
         /// <summary>
         /// Ends negotiation only once; later calls return at once.
         /// </summary>
-        private void DestroyObserver() {
+        private void EndNegotiation() {
             if (!m_Record) {
                 return;
             }
             m_Record = false;
             m_Request.Stop();
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1966),
                 ValdaBexDebugLevel.ErrorsAndMessages);
@@ -849,9 +849,9 @@ namespace ValdaBex.Net.Dictionaries {
 
         /// <summary>
         /// Produces 'L' followed by the separator and a name for each station, in list order.
-        /// ManageObserver relies on this layout when parsing.
+        /// HandleStationMessage relies on this layout when parsing.
         /// </summary>
-        private string AwakeObserver() {
+        private string BuildStationList() {
             StringBuilder builder = new StringBuilder();
             builder.Append(m_Method);
             foreach (string station in token) {
@@ -861,7 +861,7 @@ namespace ValdaBex.Net.Dictionaries {
             return builder.ToString();
         }
 
-        private void CompareObserver(ValdaBexError error, string text) {
+        private void RaiseError(ValdaBexError error, string text) {
             m_Customer.CompareManager(new ValdaBexErrorEventArgs(error, text, null));
         }
 
@@ -869,8 +869,8 @@ namespace ValdaBex.Net.Dictionaries {
         /// Called for a master request that is not from this station's group, or that this station
         /// sent itself.
         /// </summary>
-        private void GetObserver() {
-            ExcludeObserver(
+        private void HandleOwnOrForeignMaster() {
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1996),
                 ValdaBexDebugLevel.ErrorsAndMessages);
@@ -878,56 +878,56 @@ namespace ValdaBex.Net.Dictionaries {
                 return;
             }
             if (m_Proxy) {
-                VerifyObserver();
+                SendMasterNotice();
             }
             // Fewer than 2 negotiation ticks have passed, so it is too early to decide.
             if (m_Config < 2) {
                 return;
             }
-            if (!m_Proxy && !FlushObserver()) {
+            if (!m_Proxy && !IsFixedMaster()) {
                 return;
             }
-            ResetObserver();
+            HandleMasterMissed();
         }
 
-        private void InitObserver() {
-            ExcludeObserver(
+        private void BecomeSoleMaster() {
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2088),
                 ValdaBexDebugLevel.ErrorsAndMessages);
             token.Clear();
             token.Add(_Setter);
-            RunObserver();
+            BecomeMaster();
         }
 
         /// <summary>
         /// The service does not log in on activation and stays enabled on logout; login is driven
-        /// by ForgotObserver.
+        /// by HandleConnect.
         /// </summary>
-        private void EnableObserver() {
+        private void CreateAwnService() {
             m_Dispatcher = new AwnService { LoginOnActive = false, DisableOnLogout = false };
-            m_Dispatcher.ConnectEvent += new EventHandler(ForgotObserver);
-            m_Dispatcher.DataWaitingEvent += new EventHandler(CalculateObserver);
-            m_Dispatcher.DisconnectEvent += new EventHandler(CreateObserver);
-            m_Dispatcher.MessageWaitingEvent += new EventHandler(ResolveObserver);
+            m_Dispatcher.ConnectEvent += new EventHandler(HandleConnect);
+            m_Dispatcher.DataWaitingEvent += new EventHandler(HandleDataWaiting);
+            m_Dispatcher.DisconnectEvent += new EventHandler(HandleDisconnect);
+            m_Dispatcher.MessageWaitingEvent += new EventHandler(HandleMessageWaiting);
         }
 
-        private void ChangeObserver() {
+        private void CreateTimers() {
             m_Attr = new System.Timers.Timer { Interval = 15000 };
-            m_Attr.Elapsed += new ElapsedEventHandler(CallObserver);
+            m_Attr.Elapsed += new ElapsedEventHandler(HandleHeartbeatElapsed);
             m_Request = new System.Timers.Timer { Interval = 1000 };
-            m_Request.Elapsed += new ElapsedEventHandler(CollectObserver);
+            m_Request.Elapsed += new ElapsedEventHandler(HandleTickElapsed);
             m_Attribute = new System.Timers.Timer { Interval = 50000 };
-            m_Attribute.Elapsed += new ElapsedEventHandler(ComputeObserver);
+            m_Attribute.Elapsed += new ElapsedEventHandler(HandleWatchdogElapsed);
             _Dic = new System.Timers.Timer { Interval = 150000 };
-            _Dic.Elapsed += new ElapsedEventHandler(IncludeObserver);
+            _Dic.Elapsed += new ElapsedEventHandler(HandleProbeElapsed);
         }
 
         /// <summary>
         /// Undecided state: no disconnect, negotiation running with a claim to master, tick count
         /// 0, and no master known yet.
         /// </summary>
-        private void ConcatObserver() {
+        private void ResetNegotiation() {
             info = ValdaBexMode.Auto;
             _Identifier = false;
             m_Proxy = true;
@@ -939,7 +939,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// <summary>
         /// Returns the index of the first matching name, or -1 when the name is absent.
         /// </summary>
-        private int OrderObserver(string name) {
+        private int IndexOfStation(string name) {
             foreach (string station in token) {
                 if (station.Equals(name)) {
                     return token.IndexOf(station);
@@ -948,7 +948,7 @@ namespace ValdaBex.Net.Dictionaries {
             return -1;
         }
 
-        private void VerifyObserver() {
+        private void SendMasterNotice() {
             IAwnSend m_receiver;
             m_receiver = AwnFactory.CreateAwnSend(null);
             m_receiver.Reference.SetIdAndReference(
@@ -957,8 +957,8 @@ namespace ValdaBex.Net.Dictionaries {
                     1774));
             m_receiver.Pos = 0;
             m_receiver.Operation = (AwnOperation)68;
-            MapObserver(m_receiver, false);
-            ExcludeObserver(
+            SendQuietly(m_receiver, false);
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2112),
                 ValdaBexDebugLevel.All);
@@ -970,69 +970,69 @@ namespace ValdaBex.Net.Dictionaries {
         /// list; with an empty list it takes over at once. All other stations confirm or take
         /// master.
         /// </summary>
-        private void ResetObserver() {
-            DestroyObserver();
-            if (PopObserver()) {
-                CompareObserver(
+        private void HandleMasterMissed() {
+            EndNegotiation();
+            if (IsFixedSlave()) {
+                RaiseError(
                     ValdaBexError.NoMasterIsRunning,
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(2158));
-                PrintObserver();
-            } else if (DefineMap()) {
+                BecomeSlave();
+            } else if (IsAutoSlave()) {
                 if (token.Count > 0) {
                     token.RemoveAt(0);
-                    ExcludeObserver(
+                    WriteLog(
                         CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                            2260) + AwakeObserver(),
+                            2260) + BuildStationList(),
                         ValdaBexDebugLevel.ErrorsAndMessages);
-                    if (PatchObserver()) {
-                        RunObserver();
+                    if (IsNextMaster()) {
+                        BecomeMaster();
                     }
                 } else {
-                    ExcludeObserver(
+                    WriteLog(
                         CyneRa.Shared.CandidateAccount.ConnectInitializer(
                             2344),
                         ValdaBexDebugLevel.ErrorsAndMessages);
-                    RunObserver();
+                    BecomeMaster();
                 }
             } else {
-                ExcludeObserver(
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         2412),
                     ValdaBexDebugLevel.ErrorsAndMessages);
                 // A station that is only an Auto master just raises the event again. The others
                 // rebuild the list with themselves alone and take master.
-                if (AssetMap() && !FlushObserver()) {
-                    ListObserver();
+                if (IsMaster() && !IsFixedMaster()) {
+                    RaiseBecameMaster();
                 } else {
-                    InitObserver();
+                    BecomeSoleMaster();
                 }
             }
         }
 
-        private void ListObserver() {
+        private void RaiseBecameMaster() {
             m_Proccesor?.Invoke(this, EventArgs.Empty);
         }
 
-        private void CustomizeObserver(AwnMasterEventArgs args) {
+        private void RaiseMasterStationChanged(AwnMasterEventArgs args) {
             m_Collection?.Invoke(this, args);
         }
 
-        private void MoveObserver() {
+        private void RaiseBecameSlave() {
             serializer?.Invoke(this, EventArgs.Empty);
         }
 
-        private void CountObserver(AwnStationCountEventArgs args) {
+        private void RaiseStationCountChanged(AwnStationCountEventArgs args) {
             _Consumer?.Invoke(this, args);
         }
 
-        private void DefineObserver(AwnSend reason) {
+        private void HandleSend(AwnSend reason) {
             AwnOperation operation = reason.Operation;
             if (operation == (AwnOperation)68) {
-                ReadObserver(reason);
+                HandleMasterNotice(reason);
             } else if (operation == (AwnOperation)81) {
-                SetupObserver(reason);
+                AnswerMasterRequest(reason);
             } else if (operation == (AwnOperation)85) {
-                ManageObserver(reason);
+                HandleStationMessage(reason);
             }
         }
 
@@ -1040,19 +1040,19 @@ namespace ValdaBex.Net.Dictionaries {
         /// Messages from other groups or from this station go to the negotiation path. A fixed
         /// master that hears another master reports a conflict and keeps its role.
         /// </summary>
-        private void ReadObserver(AwnSend reason) {
-            if (!LoginObserver(reason, false) || DeleteObserver(reason)) {
-                GetObserver();
+        private void HandleMasterNotice(AwnSend reason) {
+            if (!IsSameGroup(reason, false) || IsFromThisStation(reason)) {
+                HandleOwnOrForeignMaster();
                 return;
             }
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2456) + reason.Header.DLoc
                 + CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2548),
                 ValdaBexDebugLevel.All);
-            if (FlushObserver()) {
-                CompareObserver(
+            if (IsFixedMaster()) {
+                RaiseError(
                     ValdaBexError.MasterAlreadyRunning,
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         2556) + reason.Header.DLoc
@@ -1060,16 +1060,16 @@ namespace ValdaBex.Net.Dictionaries {
                         2548));
                 return;
             }
-            if (StartMap()) {
-                InvokeObserver(reason);
-            } else if (ViewMap()) {
-                PrepareObserver(reason);
-            } else if (PopObserver() && info == ValdaBexMode.Auto) {
-                PrintObserver();
+            if (IsAutoMaster()) {
+                AnswerOtherMaster(reason);
+            } else if (IsUndecided()) {
+                NegotiateWith(reason);
+            } else if (IsFixedSlave() && info == ValdaBexMode.Auto) {
+                BecomeSlave();
             }
             // Any valid master message restarts the slave watchdog.
             m_Attribute.Stop();
-            if (DefineMap()) {
+            if (IsAutoSlave()) {
                 m_Attribute.Start();
             }
         }
@@ -1079,7 +1079,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// ignored. The tags are 'A' to add a station, 'L' for a full list, and 'O' for a station
         /// leaving.
         /// </summary>
-        private void ManageObserver(AwnSend idler) {
+        private void HandleStationMessage(AwnSend idler) {
             string writer_Write;
             string inform;
             char characters;
@@ -1088,7 +1088,7 @@ namespace ValdaBex.Net.Dictionaries {
                 if (writer_Write.Length <= 2) {
                     return;
                 }
-                ExcludeObserver(
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         2686) + writer_Write,
                     ValdaBexDebugLevel.ErrorsAndMessages);
@@ -1096,23 +1096,23 @@ namespace ValdaBex.Net.Dictionaries {
                 inform = writer_Write.Substring(1, writer_Write.Length - 1);
                 switch (characters) {
                 case _Account:
-                    if (AssetMap()) {
-                        if (OrderObserver(inform) < 0) {
+                    if (IsMaster()) {
+                        if (IndexOfStation(inform) < 0) {
                             token.Add(inform);
                         }
-                        StartObserver();
+                        PublishStationList();
                     }
                     break;
                 case m_Method:
-                    // Drops the separator that AwakeObserver puts after 'L'.
-                    ConnectObserver(inform.Remove(0, 1));
+                    // Drops the separator that BuildStationList puts after 'L'.
+                    TakeStationList(inform.Remove(0, 1));
                     // A slave missing from the master's list announces itself again.
-                    if (OrderObserver(_Setter) < 0 && InsertObserver()) {
-                        InterruptObserver();
+                    if (IndexOfStation(_Setter) < 0 && IsSlave()) {
+                        AnnounceStation();
                     }
                     break;
                 case container:
-                    VisitObserver(inform);
+                    RemoveStation(inform);
                     break;
                 }
             }
@@ -1123,24 +1123,24 @@ namespace ValdaBex.Net.Dictionaries {
         /// when the list's first station sorts before its own name. A non-master takes over the
         /// list, so the list order sets the succession.
         /// </summary>
-        private void ConnectObserver(string list) {
+        private void TakeStationList(string list) {
             string[] stations;
             stations = list.Split(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(1990).ToCharArray());
-            if (StartMap()) {
+            if (IsAutoMaster()) {
                 if (stations.Length == 0) {
                     return;
                 }
                 if (string.CompareOrdinal(stations[0], _Setter) < 0) {
-                    PrintObserver();
-                    ExcludeObserver(
+                    BecomeSlave();
+                    WriteLog(
                         string.Concat(
                             CyneRa.Shared.CandidateAccount.ConnectInitializer(2728),
                             stations[0],
                             CyneRa.Shared.CandidateAccount.ConnectInitializer(2788)),
                         ValdaBexDebugLevel.ErrorsAndMessages);
                 } else {
-                    ExcludeObserver(
+                    WriteLog(
                         string.Concat(
                             CyneRa.Shared.CandidateAccount.ConnectInitializer(2728),
                             stations[0],
@@ -1149,7 +1149,7 @@ namespace ValdaBex.Net.Dictionaries {
                 }
                 return;
             }
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2816),
                 ValdaBexDebugLevel.ErrorsAndMessages);
@@ -1159,31 +1159,31 @@ namespace ValdaBex.Net.Dictionaries {
             // fires only when the head of the list changes.
             if (!token[0].Equals(candidate)) {
                 candidate = token[0].ToString();
-                CustomizeObserver(new AwnMasterEventArgs(candidate));
+                RaiseMasterStationChanged(new AwnMasterEventArgs(candidate));
             }
-            CountObserver(new AwnStationCountEventArgs(token.Count));
+            RaiseStationCountChanged(new AwnStationCountEventArgs(token.Count));
         }
 
         /// <summary>
         /// Removing a station may move this slave to the head of the list, and it then takes
         /// master. A master republishes the list instead.
         /// </summary>
-        private void VisitObserver(string name) {
-            int index = OrderObserver(name);
+        private void RemoveStation(string name) {
+            int index = IndexOfStation(name);
             if (index > -1) {
                 token.RemoveAt(index);
             }
-            if (PatchObserver()) {
-                RunObserver();
-            } else if (AssetMap()) {
-                StartObserver();
+            if (IsNextMaster()) {
+                BecomeMaster();
+            } else if (IsMaster()) {
+                PublishStationList();
             }
         }
 
         /// <summary>
         /// When mom is false, only the first 5 characters of the group id must match.
         /// </summary>
-        private bool LoginObserver(AwnSend reason, bool mom) {
+        private bool IsSameGroup(AwnSend reason, bool mom) {
             if (mom) {
                 return reason.Header.DId.Equals(_Visitor);
             }
@@ -1191,11 +1191,11 @@ namespace ValdaBex.Net.Dictionaries {
                 _Visitor.Substring(0, 5));
         }
 
-        private bool DeleteObserver(AwnSend reason) {
+        private bool IsFromThisStation(AwnSend reason) {
             return reason.Header.DLoc.Equals(_Setter);
         }
 
-        private void AddObserver() {
+        private void SendMasterRequest() {
             IAwnSend m_receiver;
             m_receiver = AwnFactory.CreateAwnSend(null);
             m_receiver.Reference.SetIdAndReference(
@@ -1204,14 +1204,14 @@ namespace ValdaBex.Net.Dictionaries {
                     1774));
             m_receiver.Pos = 0;
             m_receiver.Operation = (AwnOperation)81;
-            MapObserver(m_receiver, false);
-            ExcludeObserver(
+            SendQuietly(m_receiver, false);
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2892),
                 ValdaBexDebugLevel.ErrorsAndMessages);
         }
 
-        private void InterruptObserver() {
+        private void AnnounceStation() {
             IAwnSend observer;
             observer = AwnFactory.CreateAwnSend(null);
             observer.Reference.Id = (AwnReferenceId)82;
@@ -1219,43 +1219,43 @@ namespace ValdaBex.Net.Dictionaries {
                     2932) + _Setter;
             observer.Pos = 0;
             observer.Operation = (AwnOperation)85;
-            MapObserver(observer, false);
-            ExcludeObserver(
+            SendQuietly(observer, false);
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2938) + observer.Data.Data,
                 ValdaBexDebugLevel.ErrorsAndMessages);
         }
 
-        private void StartObserver() {
+        private void PublishStationList() {
             string serializer;
             IAwnSend m_receiver;
             IAwnData m_data;
-            ExcludeObserver(
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2986),
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            serializer = AwakeObserver();
-            ExcludeObserver(serializer, ValdaBexDebugLevel.ErrorsAndMessages);
+            serializer = BuildStationList();
+            WriteLog(serializer, ValdaBexDebugLevel.ErrorsAndMessages);
             m_receiver = AwnFactory.CreateAwnSend(null);
             m_data = AwnFactory.CreateAwnData(serializer);
             m_receiver.Data = m_data;
             m_receiver.Pos = 0;
             m_receiver.Reference.Id = (AwnReferenceId)82;
             m_receiver.Operation = (AwnOperation)85;
-            MapObserver(m_receiver, false);
-            CountObserver(new AwnStationCountEventArgs(token.Count));
+            SendQuietly(m_receiver, false);
+            RaiseStationCountChanged(new AwnStationCountEventArgs(token.Count));
         }
 
-        private void CollectObserver(
+        private void HandleTickElapsed(
             object controller,
             ElapsedEventArgs period) {
             SendOrPostCallback _enum;
             if (m_Customer.SynchronizationContext == null) {
-                UpdateObserver(controller);
+                CountTick(controller);
                 return;
             }
             _enum =
-                new SendOrPostCallback(UpdateObserver);
+                new SendOrPostCallback(CountTick);
             m_Customer.SynchronizationContext.Post(_enum, controller);
         }
 
@@ -1263,17 +1263,17 @@ namespace ValdaBex.Net.Dictionaries {
         /// Counts negotiation ticks. While this station still claims master, it asks every tick. At
         /// 4 ticks negotiation ends, and a station that is still undecided becomes slave.
         /// </summary>
-        private void UpdateObserver(object information) {
-            ExcludeObserver(CyneRa.Shared.CandidateAccount.ConnectInitializer(3040), ValdaBexDebugLevel.ErrorsAndMessages);
+        private void CountTick(object information) {
+            WriteLog(CyneRa.Shared.CandidateAccount.ConnectInitializer(3040), ValdaBexDebugLevel.ErrorsAndMessages);
             lock (this) {
                 m_Config++;
                 if (m_Record && m_Proxy) {
-                    AddObserver();
+                    SendMasterRequest();
                 }
                 if (m_Config >= 4) {
-                    DestroyObserver();
-                    if (ViewMap()) {
-                        PrintObserver();
+                    EndNegotiation();
+                    if (IsUndecided()) {
+                        BecomeSlave();
                     }
                 }
             }
@@ -1282,48 +1282,48 @@ namespace ValdaBex.Net.Dictionaries {
         /// <summary>
         /// An Auto master with precedence republishes the list. Otherwise it yields to the sender.
         /// </summary>
-        private void InvokeObserver(AwnSend connection) {
-            if (CloneObserver(connection)) {
-                ExcludeObserver(
+        private void AnswerOtherMaster(AwnSend connection) {
+            if (HasPrecedenceOver(connection)) {
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         3232),
                     ValdaBexDebugLevel.ErrorsAndMessages);
-                StartObserver();
+                PublishStationList();
             } else {
-                ExcludeObserver(
+                WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         3084) + connection.Header.DLoc
                     + CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         3192),
                     ValdaBexDebugLevel.ErrorsAndMessages);
-                PrintObserver();
+                BecomeSlave();
             }
         }
 
-        private void ComputeObserver(
+        private void HandleWatchdogElapsed(
             object controller,
             ElapsedEventArgs period) {
             SendOrPostCallback _enum;
             if (m_Customer.SynchronizationContext == null) {
-                NewObserver(controller);
+                HandleMasterTimeout(controller);
                 return;
             }
             _enum =
-                new SendOrPostCallback(NewObserver);
+                new SendOrPostCallback(HandleMasterTimeout);
             m_Customer.SynchronizationContext.Post(_enum, controller);
         }
 
         /// <summary>
         /// Watchdog expiry means the master was missed. This is skipped after a disconnect.
         /// </summary>
-        private void NewObserver(object suffix) {
-            ExcludeObserver(
+        private void HandleMasterTimeout(object suffix) {
+            WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     3360),
                 ValdaBexDebugLevel.ErrorsAndMessages);
             lock (this) {
                 if (!_Identifier) {
-                    ResetObserver();
+                    HandleMasterMissed();
                 }
             }
         }

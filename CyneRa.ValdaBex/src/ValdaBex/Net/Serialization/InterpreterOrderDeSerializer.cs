@@ -99,7 +99,7 @@ internal sealed class InterpreterOrderDeSerializer
 
     /// <summary>
     /// Same lock-free pattern as InvokeManager. It is raised by ChangeProcess only when
-    /// dispatcher.AssetMap() is true.
+    /// dispatcher.IsMaster() is true.
     /// </summary>
     internal event AwnOrderStateEventHandler IncludeManager
     {
@@ -132,7 +132,7 @@ internal sealed class InterpreterOrderDeSerializer
     }
 
     /// <summary>
-    /// Same lock-free pattern. It is raised by ChangeProcess only when dispatcher.AssetMap() is
+    /// Same lock-free pattern. It is raised by ChangeProcess only when dispatcher.IsMaster() is
     /// false.
     /// </summary>
     internal event AwnOrderStateEventHandler LogoutManager
@@ -320,20 +320,20 @@ internal sealed class InterpreterOrderDeSerializer
             {
                 m_Tag.Logout();
             }
-            m_Tag.DId = dispatcher.DestroyMap();
-            // With AssetMap set, the location shared by the order management is used instead of
+            m_Tag.DId = dispatcher.GetDId();
+            // With IsMaster set, the location shared by the order management is used instead of
             // the dispatcher's own value.
-            m_Tag.DLoc = dispatcher.AssetMap() ? m_Code.SharedMasterDLoc : dispatcher.ForgotMap();
+            m_Tag.DLoc = dispatcher.IsMaster() ? m_Code.SharedMasterDLoc : dispatcher.GetDLoc();
             PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4956) + m_Tag.DLoc);
-            m_Tag.Repeat = dispatcher.SearchProcess();
+            m_Tag.Repeat = dispatcher.GetRepeat();
             m_Tag.Info = m_Code.Info;
-            m_Tag.Priority = dispatcher.FindProcess();
-            m_Tag.DIQuality = dispatcher.NewMap();
-            m_Tag.DOQuality = dispatcher.CountMap();
-            m_Tag.License = dispatcher.PostProcess();
-            m_Tag.Address = dispatcher.CalcMap();
-            m_Tag.UseBroadcasts = dispatcher.ConnectProcess();
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5022) + dispatcher.CalcMap());
+            m_Tag.Priority = dispatcher.GetPriority();
+            m_Tag.DIQuality = dispatcher.GetDIQuality();
+            m_Tag.DOQuality = dispatcher.GetDOQuality();
+            m_Tag.License = dispatcher.GetLicenseText();
+            m_Tag.Address = dispatcher.GetAddress();
+            m_Tag.UseBroadcasts = dispatcher.UsesBroadcasts();
+            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5022) + dispatcher.GetAddress());
             // Overrides the UseBroadcasts value assigned just above, so broadcasts always end up
             // off. The earlier value only reaches the log line.
             m_Tag.UseBroadcasts = false;
@@ -428,7 +428,7 @@ internal sealed class InterpreterOrderDeSerializer
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckProcess(bool key)
     {
-        if (dispatcher.AssetMap())
+        if (dispatcher.IsMaster())
         {
             VisitProcess(key);
         }
@@ -510,7 +510,7 @@ internal sealed class InterpreterOrderDeSerializer
             if (m_Tag.Active)
             {
                 m_Tag.Login();
-                if (_Config.Count == 0 && dispatcher.DefineMap() && !m_Code.SharedStateFiles)
+                if (_Config.Count == 0 && dispatcher.IsAutoSlave() && !m_Code.SharedStateFiles)
                 {
                     PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6062));
                     // The offsets differ between the two directions, -5 here and 0 below, so the
@@ -594,7 +594,7 @@ internal sealed class InterpreterOrderDeSerializer
     [MethodImpl(MethodImplOptions.NoInlining)]
     private string PopProcess()
     {
-        return dispatcher.DestroyMap() + (m_Code.SharedStateFiles ? string.Empty : (CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6802) + dispatcher.ForgotMap()));
+        return dispatcher.GetDId() + (m_Code.SharedStateFiles ? string.Empty : (CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6802) + dispatcher.GetDLoc()));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -730,7 +730,7 @@ internal sealed class InterpreterOrderDeSerializer
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ChangeProcess(IAwnSend iSend, AwnOrderState eNewState)
     {
-        if (dispatcher.AssetMap())
+        if (dispatcher.IsMaster())
         {
             comparator?.Invoke(this, new AwnOrderStateEventArgs(iSend, eNewState));
         }
@@ -1006,15 +1006,15 @@ internal sealed class InterpreterOrderDeSerializer
             return;
         }
         bool flag;
-        // A Delete state is handled as a delete only when FindMap is false. Otherwise it goes on
+        // A Delete state is handled as a delete only when IsMonitor is false. Otherwise it goes on
         // to the operation checks below.
-        if (awnOrderState == AwnOrderState.Delete && !dispatcher.FindMap())
+        if (awnOrderState == AwnOrderState.Delete && !dispatcher.IsMonitor())
         {
             flag = CountProcess(iSend, iAwnOrder, doRead, doDelete);
         }
         else if (operation == AwnOperation.Cancel)
         {
-            if (doRead && dispatcher.AssetMap() && !FindManager(iSend, true) && awnOrder != null)
+            if (doRead && dispatcher.IsMaster() && !FindManager(iSend, true) && awnOrder != null)
             {
                 flag = CountProcess(iSend, iAwnOrder, doRead, doDelete);
             }
@@ -1032,9 +1032,9 @@ internal sealed class InterpreterOrderDeSerializer
             CheckProcess(key: true);
             m_Code.VisitManager(EventArgs.Empty);
         }
-        // The reply is sent when AssetMap is set or when the message did not come from the
+        // The reply is sent when IsMaster is set or when the message did not come from the
         // management path.
-        if (flag && (dispatcher.AssetMap() || !doRead))
+        if (flag && (dispatcher.IsMaster() || !doRead))
         {
             m_Tag.Send(iSend);
         }
@@ -1069,8 +1069,8 @@ internal sealed class InterpreterOrderDeSerializer
         AwnOperation operation = iSend.Operation;
         if (operation == AwnOperation.Cancel)
         {
-            // A Cancel from a foreign sender on the read path is ignored when AssetMap is set.
-            if (doRead && dispatcher.AssetMap() && !FindManager(iSend, true))
+            // A Cancel from a foreign sender on the read path is ignored when IsMaster is set.
+            if (doRead && dispatcher.IsMaster() && !FindManager(iSend, true))
             {
                 return;
             }
@@ -1093,9 +1093,9 @@ internal sealed class InterpreterOrderDeSerializer
     {
         if (Exact)
         {
-            return oSend.Header.DId.Equals(dispatcher.DestroyMap());
+            return oSend.Header.DId.Equals(dispatcher.GetDId());
         }
-        return oSend.Header.DId.StartsWith(dispatcher.DestroyMap().Substring(0, 5));
+        return oSend.Header.DId.StartsWith(dispatcher.GetDId().Substring(0, 5));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1216,11 +1216,11 @@ internal sealed class InterpreterOrderDeSerializer
             {
                 m_Code.VisitManager(EventArgs.Empty);
             }
-            if (dispatcher.AssetMap() && !doDelete)
+            if (dispatcher.IsMaster() && !doDelete)
             {
                 m_Code.CreateManager(new AwnVehicleEventArgs(iSend));
             }
-            if (dispatcher.StartMap() || !doRead)
+            if (dispatcher.IsAutoMaster() || !doRead)
             {
                 InitManager(iSend, AwnOperation.View, false);
             }
