@@ -10,9 +10,9 @@ namespace ValdaBex.Net.Dictionaries {
 
     /// <summary>
     /// Keeps one station as master among stations that share the same 5-character group prefix.
-    /// Station names are compared ordinally, and the lower name wins. m_Attr sends the master
-    /// heartbeat every 15 s. m_Attribute is the slave watchdog at 50 s. m_Request drives the 1 s
-    /// negotiation ticks. _Dic sends a link probe every 150 s.
+    /// Station names are compared ordinally, and the lower name wins. m_HeartbeatTimer sends the master
+    /// heartbeat every 15 s. m_WatchdogTimer is the slave watchdog at 50 s. m_TickTimer drives the 1 s
+    /// negotiation ticks. m_ProbeTimer sends a link probe every 150 s.
     /// </summary>
     internal sealed class Map {
         internal const string m_Observer = "DNCFG";
@@ -28,39 +28,39 @@ namespace ValdaBex.Net.Dictionaries {
         private const int connection = 2;
         private const int @global = 1000;
         private const int _Interceptor = 50000;
-        private readonly ValdaBexDebugLevel m_Authentication;
-        private readonly AwnOrderManagement m_Customer;
-        private readonly ArrayList token;
+        private readonly ValdaBexDebugLevel m_DebugLevel;
+        private readonly AwnOrderManagement m_Owner;
+        private readonly ArrayList m_Stations;
         private AwnService m_Dispatcher;
-        private ValdaBexMode info;
-        private System.Timers.Timer m_Attr;
-        private bool _Identifier;
-        private string _Visitor;
-        private string _Setter;
-        private System.Timers.Timer _Dic;
-        private string m_Object;
-        private string candidate;
-        private bool m_Proxy;
-        private ValdaBexMode adapter;
-        private bool m_Record;
-        private int m_Config;
-        private System.Timers.Timer m_Request;
-        private bool _Test;
-        private System.Timers.Timer m_Attribute;
-        private AwnMasterEventHandler m_Collection;
-        private EventHandler m_Proccesor;
-        private EventHandler serializer;
-        private AwnStationCountChangedEventHandler _Consumer;
-        private AwnDIQuality policy;
-        private AwnDOQuality m_Listener;
-        private int m_Parser;
-        private AwnRepeat m_Template;
+        private ValdaBexMode m_Role;
+        private System.Timers.Timer m_HeartbeatTimer;
+        private bool m_Disconnected;
+        private string m_DId;
+        private string m_DLoc;
+        private System.Timers.Timer m_ProbeTimer;
+        private string m_License;
+        private string m_MasterDLoc;
+        private bool m_ClaimsMaster;
+        private ValdaBexMode m_Mode;
+        private bool m_Negotiating;
+        private int m_TickCount;
+        private System.Timers.Timer m_TickTimer;
+        private bool m_ProbePending;
+        private System.Timers.Timer m_WatchdogTimer;
+        private AwnMasterEventHandler m_MasterStationChanged;
+        private EventHandler m_BecameMaster;
+        private EventHandler m_BecameSlave;
+        private AwnStationCountChangedEventHandler m_StationCountChanged;
+        private AwnDIQuality m_DIQuality;
+        private AwnDOQuality m_DOQuality;
+        private int m_Priority;
+        private AwnRepeat m_Repeat;
 
         internal Map(AwnOrderManagement customer) {
-            m_Customer = customer;
-            m_Authentication = customer.DebugLevel;
-            token = new ArrayList();
-            adapter = ValdaBexMode.Auto;
+            m_Owner = customer;
+            m_DebugLevel = customer.DebugLevel;
+            m_Stations = new ArrayList();
+            m_Mode = ValdaBexMode.Auto;
             CreateAwnService();
             CreateTimers();
             ResetNegotiation();
@@ -74,14 +74,14 @@ namespace ValdaBex.Net.Dictionaries {
         internal event AwnMasterEventHandler MasterStationChanged {
             add {
                 AwnMasterEventHandler verify, newArray, discard;
-                verify = m_Collection;
+                verify = m_MasterStationChanged;
                 do {
                     discard = verify;
                     newArray = (AwnMasterEventHandler)Delegate.Combine(
                         discard,
                         value);
                     verify = Interlocked.CompareExchange(
-                        ref m_Collection,
+                        ref m_MasterStationChanged,
                         newArray,
                         discard);
                 } while (verify != discard);
@@ -89,14 +89,14 @@ namespace ValdaBex.Net.Dictionaries {
 
             remove {
                 AwnMasterEventHandler observer, current, toDispose;
-                observer = m_Collection;
+                observer = m_MasterStationChanged;
                 do {
                     toDispose = observer;
                     current = (AwnMasterEventHandler)Delegate.Remove(
                         toDispose,
                         value);
                     observer = Interlocked.CompareExchange(
-                        ref m_Collection,
+                        ref m_MasterStationChanged,
                         current,
                         toDispose);
                 } while (observer != toDispose);
@@ -106,28 +106,28 @@ namespace ValdaBex.Net.Dictionaries {
         internal event EventHandler BecameMaster {
             add {
                 EventHandler _this, passed, replace;
-                _this = m_Proccesor;
+                _this = m_BecameMaster;
                 do {
                     passed = _this;
                     replace = (EventHandler)Delegate.Combine(
                         passed,
                         value);
                     _this = Interlocked.CompareExchange<EventHandler>(
-                        ref m_Proccesor,
+                        ref m_BecameMaster,
                         replace,
                         passed);
                 } while (_this != passed);
             }
             remove {
                 EventHandler attribute, given, theCopy;
-                attribute = m_Proccesor;
+                attribute = m_BecameMaster;
                 do {
                     given = attribute;
                     theCopy = (EventHandler)Delegate.Remove(
                         given,
                         value);
                     attribute = Interlocked.CompareExchange<EventHandler>(
-                        ref m_Proccesor,
+                        ref m_BecameMaster,
                         theCopy,
                         given);
                 } while (attribute != given);
@@ -137,14 +137,14 @@ namespace ValdaBex.Net.Dictionaries {
         internal event EventHandler BecameSlave {
             add {
                 EventHandler prev, next, initial;
-                prev = serializer;
+                prev = m_BecameSlave;
                 do {
                     initial = prev;
                     next = (EventHandler)Delegate.Combine(
                         initial,
                         value);
                     prev = Interlocked.CompareExchange<EventHandler>(
-                        ref serializer,
+                        ref m_BecameSlave,
                         next,
                         initial);
                 } while (prev != initial);
@@ -152,14 +152,14 @@ namespace ValdaBex.Net.Dictionaries {
 
             remove {
                 EventHandler m_type, second, temp;
-                m_type = serializer;
+                m_type = m_BecameSlave;
                 do {
                     temp = m_type;
                     second = (EventHandler)Delegate.Remove(
                         temp,
                         value);
                     m_type = Interlocked.CompareExchange<EventHandler>(
-                        ref serializer,
+                        ref m_BecameSlave,
                         second,
                         temp);
                 } while (m_type != temp);
@@ -169,13 +169,13 @@ namespace ValdaBex.Net.Dictionaries {
         internal event AwnStationCountChangedEventHandler StationCountChanged {
             add {
                 AwnStationCountChangedEventHandler _observer, first, third;
-                _observer = _Consumer;
+                _observer = m_StationCountChanged;
                 do {
                     first = _observer;
                     third = (AwnStationCountChangedEventHandler)
                         Delegate.Combine(first, value);
                     _observer = Interlocked.CompareExchange(
-                        ref _Consumer,
+                        ref m_StationCountChanged,
                         third,
                         first);
                 } while (_observer != first);
@@ -183,13 +183,13 @@ namespace ValdaBex.Net.Dictionaries {
 
             remove {
                 AwnStationCountChangedEventHandler confirm, fourth, subsequent;
-                confirm = _Consumer;
+                confirm = m_StationCountChanged;
                 do {
                     subsequent = confirm;
                     fourth = (AwnStationCountChangedEventHandler)
                         Delegate.Remove(subsequent, value);
                     confirm = Interlocked.CompareExchange(
-                        ref _Consumer,
+                        ref m_StationCountChanged,
                         fourth,
                         subsequent);
                 } while (confirm != subsequent);
@@ -222,7 +222,7 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         internal string GetDId() {
-            return _Visitor;
+            return m_DId;
         }
 
         /// <summary>
@@ -232,22 +232,22 @@ namespace ValdaBex.Net.Dictionaries {
         /// </summary>
         internal void SetDId(string assetion) {
             if (assetion == null || assetion.Length <= 20) {
-                _Visitor = assetion;
+                m_DId = assetion;
             } else {
-                _Visitor = assetion.Substring(0, 20);
+                m_DId = assetion.Substring(0, 20);
             }
         }
 
         internal AwnDIQuality GetDIQuality() {
-            return policy;
+            return m_DIQuality;
         }
 
         internal void SetDIQuality(AwnDIQuality primaryStorage) {
-            policy = primaryStorage;
+            m_DIQuality = primaryStorage;
         }
 
         internal string GetDLoc() {
-            return _Setter;
+            return m_DLoc;
         }
 
         /// <summary>
@@ -256,22 +256,22 @@ namespace ValdaBex.Net.Dictionaries {
         /// </summary>
         internal void SetDLoc(string inactive) {
             if (inactive == null || inactive.Length <= 20) {
-                _Setter = inactive;
+                m_DLoc = inactive;
             } else {
-                _Setter = inactive.Substring(0, 20);
+                m_DLoc = inactive.Substring(0, 20);
             }
         }
 
         internal AwnDOQuality GetDOQuality() {
-            return m_Listener;
+            return m_DOQuality;
         }
 
         internal void SetDOQuality(AwnDOQuality unknownCnt) {
-            m_Listener = unknownCnt;
+            m_DOQuality = unknownCnt;
         }
 
         internal string GetLicenseText() {
-            return m_Object;
+            return m_License;
         }
 
         /// <summary>
@@ -279,20 +279,20 @@ namespace ValdaBex.Net.Dictionaries {
         /// </summary>
         internal void SetLicenseText(string determine) {
             if (determine == null || determine.Length <= 40) {
-                m_Object = determine;
+                m_License = determine;
             } else {
-                m_Object = determine.Substring(0, 40);
+                m_License = determine.Substring(0, 40);
             }
         }
 
         /// <summary>
-        /// In Auto mode this returns the role reached by negotiation (info), not Auto itself.
+        /// In Auto mode this returns the role reached by negotiation (m_Role), not Auto itself.
         /// </summary>
         internal ValdaBexMode GetMode() {
-            if (adapter == ValdaBexMode.Auto) {
-                return info;
+            if (m_Mode == ValdaBexMode.Auto) {
+                return m_Role;
             }
-            return adapter;
+            return m_Mode;
         }
 
         /// <summary>
@@ -300,34 +300,34 @@ namespace ValdaBex.Net.Dictionaries {
         /// changes.
         /// </summary>
         internal void SetMode(ValdaBexMode autoSync) {
-            if (adapter != autoSync) {
-                adapter = autoSync;
+            if (m_Mode != autoSync) {
+                m_Mode = autoSync;
                 ApplyRole();
             }
         }
 
         internal int GetPriority() {
-            return m_Parser;
+            return m_Priority;
         }
 
         internal void SetPriority(int manager) {
-            m_Parser = manager;
+            m_Priority = manager;
         }
 
         internal AwnRepeat GetRepeat() {
-            return m_Template;
+            return m_Repeat;
         }
 
         private void SetRepeat(AwnRepeat entry) {
-            m_Template = entry;
+            m_Repeat = entry;
         }
 
         internal int GetStationCount() {
-            return token.Count;
+            return m_Stations.Count;
         }
 
         internal string[] GetStations() {
-            return (string[])token.ToArray(typeof(string));
+            return (string[])m_Stations.ToArray(typeof(string));
         }
 
         internal bool UsesBroadcasts() {
@@ -358,44 +358,44 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         internal bool IsAutoMaster() {
-            return adapter == ValdaBexMode.Auto
-                && info == ValdaBexMode.Master;
+            return m_Mode == ValdaBexMode.Auto
+                && m_Role == ValdaBexMode.Master;
         }
 
         internal bool IsAutoSlave() {
-            return adapter == ValdaBexMode.Auto
-                && info == ValdaBexMode.Slave;
+            return m_Mode == ValdaBexMode.Auto
+                && m_Role == ValdaBexMode.Slave;
         }
 
         internal bool IsFixedMaster() {
-            return adapter == ValdaBexMode.Master;
+            return m_Mode == ValdaBexMode.Master;
         }
 
         internal bool IsFixedSlave() {
-            return adapter == ValdaBexMode.Slave;
+            return m_Mode == ValdaBexMode.Slave;
         }
 
         /// <summary>
         /// A configured mode equal to the enum's zero value is treated like a master here.
         /// </summary>
         internal bool IsMaster() {
-            return adapter == 0
-                || (adapter == ValdaBexMode.Auto && info
+            return m_Mode == 0
+                || (m_Mode == ValdaBexMode.Auto && m_Role
                     == ValdaBexMode.Master);
         }
 
         internal bool IsMonitor() {
-            return adapter == ValdaBexMode.Monitor;
+            return m_Mode == ValdaBexMode.Monitor;
         }
 
         internal bool IsSlave() {
-            return adapter == ValdaBexMode.Slave
-                || (adapter == ValdaBexMode.Auto && info == ValdaBexMode.Slave);
+            return m_Mode == ValdaBexMode.Slave
+                || (m_Mode == ValdaBexMode.Auto && m_Role == ValdaBexMode.Slave);
         }
 
         internal bool IsUndecided() {
-            return adapter == ValdaBexMode.Auto
-                && info == ValdaBexMode.Auto;
+            return m_Mode == ValdaBexMode.Auto
+                && m_Role == ValdaBexMode.Auto;
         }
 
         /// <summary>
@@ -411,7 +411,7 @@ namespace ValdaBex.Net.Dictionaries {
             RegisterIdentity();
             ResetNegotiation();
             m_Dispatcher.SynchronizationContext
-                = m_Customer.SynchronizationContext;
+                = m_Owner.SynchronizationContext;
             m_Dispatcher.Active = true;
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
@@ -430,11 +430,11 @@ namespace ValdaBex.Net.Dictionaries {
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     704) + m_Dispatcher.Address,
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            m_Attribute.Stop();
-            m_Attr.Stop();
-            m_Request.Stop();
-            _Dic.Stop();
-            token.Clear();
+            m_WatchdogTimer.Stop();
+            m_HeartbeatTimer.Stop();
+            m_TickTimer.Stop();
+            m_ProbeTimer.Stop();
+            m_Stations.Clear();
             _instance = m_Dispatcher;
             lock (_instance) {
                 m_Dispatcher.Active = false;
@@ -447,17 +447,17 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         /// <summary>
-        /// This does nothing while the service is inactive or after a disconnect (_Identifier set).
+        /// This does nothing while the service is inactive or after a disconnect (m_Disconnected set).
         /// </summary>
         internal void AnnounceLeaving() {
             string incomingName;
             IAwnSend m_receiver;
             IAwnData m_data;
-            if (!m_Dispatcher.Active || _Identifier) {
+            if (!m_Dispatcher.Active || m_Disconnected) {
                 return;
             }
             incomingName = CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                906) + _Setter;
+                906) + m_DLoc;
             m_receiver = AwnFactory.CreateAwnSend(null);
             m_data = new AwnData(incomingName);
             m_receiver.Data = m_data;
@@ -487,7 +487,7 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         /// <summary>
-        /// Connect handler. After a reconnect (_Identifier set) it restarts the timer that matches
+        /// Connect handler. After a reconnect (m_Disconnected set) it restarts the timer that matches
         /// the current role. While still negotiating, it logs in, except in Monitor mode, and
         /// starts the 1 s ticks. Otherwise a non-master sends a request.
         /// </summary>
@@ -497,27 +497,27 @@ namespace ValdaBex.Net.Dictionaries {
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         970) + m_Dispatcher.Address,
                     ValdaBexDebugLevel.ErrorsAndMessages);
-                if (_Identifier) {
+                if (m_Disconnected) {
                     if (IsAutoSlave()) {
-                        m_Attribute.Start();
+                        m_WatchdogTimer.Start();
                     }
                     if (IsAutoMaster()) {
                         SendMasterNotice();
-                        m_Attr.Start();
+                        m_HeartbeatTimer.Start();
                     }
-                    _Identifier = false;
-                } else if (m_Record) {
+                    m_Disconnected = false;
+                } else if (m_Negotiating) {
                     if (!IsMonitor()) {
                         m_Dispatcher.Login();
                     }
-                    m_Request.Start();
+                    m_TickTimer.Start();
                 } else if (!IsMaster()) {
                     SendMasterRequest();
                 }
-                m_Customer.PatchManager(args);
+                m_Owner.PatchManager(args);
                 // The probe timer runs only while the master heartbeat does not, so a station runs
                 // one of the two and never both.
-                _Dic.Enabled = !m_Attr.Enabled;
+                m_ProbeTimer.Enabled = !m_HeartbeatTimer.Enabled;
             } catch (Exception failure) {
                 LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1050) + failure);
             }
@@ -525,7 +525,7 @@ namespace ValdaBex.Net.Dictionaries {
 
         /// <summary>
         /// Reference ids 48 and 57 are not dispatched. Id 57 is the reply to the probe from
-        /// SendProbe, and it clears _Test. SayReady is called even when receiving or
+        /// SendProbe, and it clears m_ProbePending. SayReady is called even when receiving or
         /// dispatching throws.
         /// </summary>
         private void HandleDataWaiting(object controller, EventArgs args) {
@@ -541,7 +541,7 @@ namespace ValdaBex.Net.Dictionaries {
                         CyneRa.Shared.CandidateAccount.ConnectInitializer(
                             1152),
                         ValdaBexDebugLevel.ErrorsAndMessages);
-                    _Test = false;
+                    m_ProbePending = false;
                 }
             } catch (Exception failure) {
                 LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1182) + failure);
@@ -554,7 +554,7 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         /// <summary>
-        /// Disconnect handler. _Identifier is set first so that timer callbacks that are already
+        /// Disconnect handler. m_Disconnected is set first so that timer callbacks that are already
         /// queued return early. Close stops the three timers and frees what they hold; unlike
         /// Dispose it leaves them startable, so a later connect starts them again.
         /// </summary>
@@ -562,17 +562,17 @@ namespace ValdaBex.Net.Dictionaries {
             object controller,
             EventArgs connection) {
             try {
-                _Identifier = true;
+                m_Disconnected = true;
                 m_Dispatcher.Active = false;
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1292),
                     ValdaBexDebugLevel.ErrorsAndMessages);
-                m_Customer.CloneManager(this);
-                _Dic.Close();
-                m_Attribute.Close();
-                m_Attr.Close();
-                _Test = false;
+                m_Owner.CloneManager(this);
+                m_ProbeTimer.Close();
+                m_WatchdogTimer.Close();
+                m_HeartbeatTimer.Close();
+                m_ProbePending = false;
             } catch (Exception failure) {
                 LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1350) + failure);
             }
@@ -588,9 +588,9 @@ namespace ValdaBex.Net.Dictionaries {
                 // afterwards.
                 if (_new.Severity == (AwnMessageSeverity)69
                     || _new.Severity == (AwnMessageSeverity)70) {
-                    m_Customer.CompareManager(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, _new.Text, _new));
+                    m_Owner.CompareManager(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, _new.Text, _new));
                 }
-                m_Customer.WriteManager(_new);
+                m_Owner.WriteManager(_new);
             } catch (Exception connected) {
                 LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1458) + connected);
             }
@@ -618,18 +618,18 @@ namespace ValdaBex.Net.Dictionaries {
         /// settles as slave.
         /// </summary>
         private void NegotiateWith(AwnSend reason) {
-            if (!m_Record) {
+            if (!m_Negotiating) {
                 BecomeSlave();
                 return;
             }
             if (!HasPrecedenceOver(reason)) {
-                m_Proxy = false;
+                m_ClaimsMaster = false;
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1610),
                     ValdaBexDebugLevel.ErrorsAndMessages);
             }
-            if (!m_Proxy && m_Config >= 3) {
+            if (!m_ClaimsMaster && m_TickCount >= 3) {
                 BecomeSlave();
             }
         }
@@ -642,12 +642,12 @@ namespace ValdaBex.Net.Dictionaries {
         private void BecomeMaster() {
             lock (this) {
                 EndNegotiation();
-                info = ValdaBexMode.Master;
+                m_Role = ValdaBexMode.Master;
                 ApplyRole();
-                m_Attribute.Stop();
-                m_Attr.Stop();
+                m_WatchdogTimer.Stop();
+                m_HeartbeatTimer.Stop();
                 if (IsAutoMaster()) {
-                    m_Attr.Start();
+                    m_HeartbeatTimer.Start();
                 }
                 RegisterIdentity();
                 WriteLog(
@@ -659,7 +659,7 @@ namespace ValdaBex.Net.Dictionaries {
                     SendMasterNotice();
                 }
                 RaiseBecameMaster();
-                _Dic.Enabled = !m_Attr.Enabled;
+                m_ProbeTimer.Enabled = !m_HeartbeatTimer.Enabled;
             }
         }
 
@@ -671,13 +671,13 @@ namespace ValdaBex.Net.Dictionaries {
             bool accessor;
             accessor = IsMaster();
             lock (this) {
-                info = ValdaBexMode.Slave;
+                m_Role = ValdaBexMode.Slave;
                 ApplyRole();
                 EndNegotiation();
-                m_Attribute.Stop();
-                m_Attr.Stop();
+                m_WatchdogTimer.Stop();
+                m_HeartbeatTimer.Stop();
                 if (IsAutoSlave()) {
-                    m_Attribute.Start();
+                    m_WatchdogTimer.Start();
                     WriteLog(
                         CyneRa.Shared.CandidateAccount.ConnectInitializer(
                             1704),
@@ -686,12 +686,12 @@ namespace ValdaBex.Net.Dictionaries {
                 if (accessor) {
                     RegisterIdentity();
                 }
-                _Dic.Enabled = !m_Attr.Enabled;
+                m_ProbeTimer.Enabled = !m_HeartbeatTimer.Enabled;
             }
             // Announces this station to the master outside the lock.
             AnnounceStation();
-            if (IndexOfStation(_Setter) < 0) {
-                token.Add(_Setter);
+            if (IndexOfStation(m_DLoc) < 0) {
+                m_Stations.Add(m_DLoc);
             }
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
@@ -708,18 +708,18 @@ namespace ValdaBex.Net.Dictionaries {
             object controller,
             ElapsedEventArgs connection) {
             SendOrPostCallback _enum;
-            if (m_Customer.SynchronizationContext == null) {
+            if (m_Owner.SynchronizationContext == null) {
                 SendHeartbeat(controller);
                 return;
             }
             _enum =
                 new SendOrPostCallback(SendHeartbeat);
-            m_Customer.SynchronizationContext.Post(_enum, controller);
+            m_Owner.SynchronizationContext.Post(_enum, controller);
         }
 
         private void SendHeartbeat(object sense) {
             lock (this) {
-                if (!_Identifier) {
+                if (!m_Disconnected) {
                     SendMasterNotice();
                 }
             }
@@ -733,10 +733,10 @@ namespace ValdaBex.Net.Dictionaries {
             if (!IsAutoSlave()) {
                 return false;
             }
-            if (token.Count <= 0) {
+            if (m_Stations.Count <= 0) {
                 return false;
             }
-            return token[0].Equals(_Setter);
+            return m_Stations[0].Equals(m_DLoc);
         }
 
         /// <summary>
@@ -744,13 +744,13 @@ namespace ValdaBex.Net.Dictionaries {
         /// station has precedence.
         /// </summary>
         private bool HasPrecedenceOver(AwnSend reason) {
-            return string.CompareOrdinal(_Setter, reason.Header.DLoc) < 0;
+            return string.CompareOrdinal(m_DLoc, reason.Header.DLoc) < 0;
         }
 
         /// <summary>
         /// Monitor stations never register. The service is logged out only when it is connected
         /// (state 4 or above) and active, and then logged back in with the new identity. Otherwise
-        /// the values only take effect on the next login. Throws if _Visitor is shorter than 5
+        /// the values only take effect on the next login. Throws if m_DId is shorter than 5
         /// characters.
         /// </summary>
         private void RegisterIdentity() {
@@ -762,21 +762,21 @@ namespace ValdaBex.Net.Dictionaries {
             }
             observer = m_Dispatcher;
             lock (observer) {
-                identifier = _Visitor.Substring(0, 5)
+                identifier = m_DId.Substring(0, 5)
                     + CyneRa.Shared.CandidateAccount.ConnectInitializer(1774);
                 state = m_Dispatcher.ServiceState;
                 if ((int)state >= 4 && m_Dispatcher.Active) {
                     m_Dispatcher.Logout();
                 }
                 m_Dispatcher.DId = identifier;
-                m_Dispatcher.DLoc = _Setter;
-                m_Dispatcher.Info = CyneRa.Shared.CandidateAccount.ConnectInitializer(1788) + _Setter;
+                m_Dispatcher.DLoc = m_DLoc;
+                m_Dispatcher.Info = CyneRa.Shared.CandidateAccount.ConnectInitializer(1788) + m_DLoc;
                 m_Dispatcher.Priority = GetPriority();
                 m_Dispatcher.DIQuality = GetDIQuality();
                 m_Dispatcher.DOQuality = GetDOQuality();
-                m_Dispatcher.License = m_Object;
+                m_Dispatcher.License = m_License;
                 m_Dispatcher.Repeat = (AwnRepeat)48;
-                m_Dispatcher.Debug = m_Authentication
+                m_Dispatcher.Debug = m_DebugLevel
                     == ValdaBexDebugLevel.All;
                 if ((int)state >= 4 && m_Dispatcher.Active) {
                     m_Dispatcher.Login();
@@ -789,33 +789,33 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void WriteLog(string message, ValdaBexDebugLevel level) {
-            m_Customer.CallManager(CyneRa.Shared.CandidateAccount.ConnectInitializer(1852) + message, level);
+            m_Owner.CallManager(CyneRa.Shared.CandidateAccount.ConnectInitializer(1852) + message, level);
         }
 
         private void HandleProbeElapsed(object controller, ElapsedEventArgs period) {
             SendOrPostCallback _enum;
-            if (m_Customer.SynchronizationContext == null) {
+            if (m_Owner.SynchronizationContext == null) {
                 SendProbe(controller);
                 return;
             }
             _enum =
                 new SendOrPostCallback(SendProbe);
-            m_Customer.SynchronizationContext.Post(_enum, controller);
+            m_Owner.SynchronizationContext.Post(_enum, controller);
         }
 
         /// <summary>
-        /// _Test still being set means the previous probe got no reply before this one; that is
+        /// m_ProbePending still being set means the previous probe got no reply before this one; that is
         /// only logged.
         /// </summary>
         private void SendProbe(object state) {
             IAwnSend m_receiver;
-            if (_Test) {
+            if (m_ProbePending) {
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1890),
                     ValdaBexDebugLevel.ErrorsAndMessages);
             }
-            if (_Identifier) {
+            if (m_Disconnected) {
                 return;
             }
             WriteLog(
@@ -829,18 +829,18 @@ namespace ValdaBex.Net.Dictionaries {
             m_receiver.Pos = 0;
             m_receiver.Operation = (AwnOperation)73;
             m_Dispatcher.Send(m_receiver);
-            _Test = true;
+            m_ProbePending = true;
         }
 
         /// <summary>
         /// Ends negotiation only once; later calls return at once.
         /// </summary>
         private void EndNegotiation() {
-            if (!m_Record) {
+            if (!m_Negotiating) {
                 return;
             }
-            m_Record = false;
-            m_Request.Stop();
+            m_Negotiating = false;
+            m_TickTimer.Stop();
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1966),
@@ -854,7 +854,7 @@ namespace ValdaBex.Net.Dictionaries {
         private string BuildStationList() {
             StringBuilder builder = new StringBuilder();
             builder.Append(m_Method);
-            foreach (string station in token) {
+            foreach (string station in m_Stations) {
                 builder.Append(CyneRa.Shared.CandidateAccount.ConnectInitializer(1990));
                 builder.Append(station);
             }
@@ -862,7 +862,7 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void RaiseError(ValdaBexError error, string text) {
-            m_Customer.CompareManager(new ValdaBexErrorEventArgs(error, text, null));
+            m_Owner.CompareManager(new ValdaBexErrorEventArgs(error, text, null));
         }
 
         /// <summary>
@@ -874,17 +874,17 @@ namespace ValdaBex.Net.Dictionaries {
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1996),
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            if (!m_Record) {
+            if (!m_Negotiating) {
                 return;
             }
-            if (m_Proxy) {
+            if (m_ClaimsMaster) {
                 SendMasterNotice();
             }
             // Fewer than 2 negotiation ticks have passed, so it is too early to decide.
-            if (m_Config < 2) {
+            if (m_TickCount < 2) {
                 return;
             }
-            if (!m_Proxy && !IsFixedMaster()) {
+            if (!m_ClaimsMaster && !IsFixedMaster()) {
                 return;
             }
             HandleMasterMissed();
@@ -895,8 +895,8 @@ namespace ValdaBex.Net.Dictionaries {
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2088),
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            token.Clear();
-            token.Add(_Setter);
+            m_Stations.Clear();
+            m_Stations.Add(m_DLoc);
             BecomeMaster();
         }
 
@@ -913,14 +913,14 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void CreateTimers() {
-            m_Attr = new System.Timers.Timer { Interval = 15000 };
-            m_Attr.Elapsed += new ElapsedEventHandler(HandleHeartbeatElapsed);
-            m_Request = new System.Timers.Timer { Interval = 1000 };
-            m_Request.Elapsed += new ElapsedEventHandler(HandleTickElapsed);
-            m_Attribute = new System.Timers.Timer { Interval = 50000 };
-            m_Attribute.Elapsed += new ElapsedEventHandler(HandleWatchdogElapsed);
-            _Dic = new System.Timers.Timer { Interval = 150000 };
-            _Dic.Elapsed += new ElapsedEventHandler(HandleProbeElapsed);
+            m_HeartbeatTimer = new System.Timers.Timer { Interval = 15000 };
+            m_HeartbeatTimer.Elapsed += new ElapsedEventHandler(HandleHeartbeatElapsed);
+            m_TickTimer = new System.Timers.Timer { Interval = 1000 };
+            m_TickTimer.Elapsed += new ElapsedEventHandler(HandleTickElapsed);
+            m_WatchdogTimer = new System.Timers.Timer { Interval = 50000 };
+            m_WatchdogTimer.Elapsed += new ElapsedEventHandler(HandleWatchdogElapsed);
+            m_ProbeTimer = new System.Timers.Timer { Interval = 150000 };
+            m_ProbeTimer.Elapsed += new ElapsedEventHandler(HandleProbeElapsed);
         }
 
         /// <summary>
@@ -928,21 +928,21 @@ namespace ValdaBex.Net.Dictionaries {
         /// 0, and no master known yet.
         /// </summary>
         private void ResetNegotiation() {
-            info = ValdaBexMode.Auto;
-            _Identifier = false;
-            m_Proxy = true;
-            m_Record = true;
-            m_Config = 0;
-            candidate = string.Empty;
+            m_Role = ValdaBexMode.Auto;
+            m_Disconnected = false;
+            m_ClaimsMaster = true;
+            m_Negotiating = true;
+            m_TickCount = 0;
+            m_MasterDLoc = string.Empty;
         }
 
         /// <summary>
         /// Returns the index of the first matching name, or -1 when the name is absent.
         /// </summary>
         private int IndexOfStation(string name) {
-            foreach (string station in token) {
+            foreach (string station in m_Stations) {
                 if (station.Equals(name)) {
-                    return token.IndexOf(station);
+                    return m_Stations.IndexOf(station);
                 }
             }
             return -1;
@@ -978,8 +978,8 @@ namespace ValdaBex.Net.Dictionaries {
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(2158));
                 BecomeSlave();
             } else if (IsAutoSlave()) {
-                if (token.Count > 0) {
-                    token.RemoveAt(0);
+                if (m_Stations.Count > 0) {
+                    m_Stations.RemoveAt(0);
                     WriteLog(
                         CyneRa.Shared.CandidateAccount.ConnectInitializer(
                             2260) + BuildStationList(),
@@ -1010,19 +1010,19 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void RaiseBecameMaster() {
-            m_Proccesor?.Invoke(this, EventArgs.Empty);
+            m_BecameMaster?.Invoke(this, EventArgs.Empty);
         }
 
         private void RaiseMasterStationChanged(AwnMasterEventArgs args) {
-            m_Collection?.Invoke(this, args);
+            m_MasterStationChanged?.Invoke(this, args);
         }
 
         private void RaiseBecameSlave() {
-            serializer?.Invoke(this, EventArgs.Empty);
+            m_BecameSlave?.Invoke(this, EventArgs.Empty);
         }
 
         private void RaiseStationCountChanged(AwnStationCountEventArgs args) {
-            _Consumer?.Invoke(this, args);
+            m_StationCountChanged?.Invoke(this, args);
         }
 
         private void HandleSend(AwnSend reason) {
@@ -1064,13 +1064,13 @@ namespace ValdaBex.Net.Dictionaries {
                 AnswerOtherMaster(reason);
             } else if (IsUndecided()) {
                 NegotiateWith(reason);
-            } else if (IsFixedSlave() && info == ValdaBexMode.Auto) {
+            } else if (IsFixedSlave() && m_Role == ValdaBexMode.Auto) {
                 BecomeSlave();
             }
             // Any valid master message restarts the slave watchdog.
-            m_Attribute.Stop();
+            m_WatchdogTimer.Stop();
             if (IsAutoSlave()) {
-                m_Attribute.Start();
+                m_WatchdogTimer.Start();
             }
         }
 
@@ -1083,7 +1083,7 @@ namespace ValdaBex.Net.Dictionaries {
             string writer_Write;
             string inform;
             char characters;
-            lock (token.SyncRoot) {
+            lock (m_Stations.SyncRoot) {
                 writer_Write = idler.Data.Data;
                 if (writer_Write.Length <= 2) {
                     return;
@@ -1098,7 +1098,7 @@ namespace ValdaBex.Net.Dictionaries {
                 case _Account:
                     if (IsMaster()) {
                         if (IndexOfStation(inform) < 0) {
-                            token.Add(inform);
+                            m_Stations.Add(inform);
                         }
                         PublishStationList();
                     }
@@ -1107,7 +1107,7 @@ namespace ValdaBex.Net.Dictionaries {
                     // Drops the separator that BuildStationList puts after 'L'.
                     TakeStationList(inform.Remove(0, 1));
                     // A slave missing from the master's list announces itself again.
-                    if (IndexOfStation(_Setter) < 0 && IsSlave()) {
+                    if (IndexOfStation(m_DLoc) < 0 && IsSlave()) {
                         AnnounceStation();
                     }
                     break;
@@ -1131,7 +1131,7 @@ namespace ValdaBex.Net.Dictionaries {
                 if (stations.Length == 0) {
                     return;
                 }
-                if (string.CompareOrdinal(stations[0], _Setter) < 0) {
+                if (string.CompareOrdinal(stations[0], m_DLoc) < 0) {
                     BecomeSlave();
                     WriteLog(
                         string.Concat(
@@ -1153,15 +1153,15 @@ namespace ValdaBex.Net.Dictionaries {
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2816),
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            token.Clear();
-            token.AddRange(stations);
-            // Split always returns at least one element, so token[0] exists. The master event
+            m_Stations.Clear();
+            m_Stations.AddRange(stations);
+            // Split always returns at least one element, so m_Stations[0] exists. The master event
             // fires only when the head of the list changes.
-            if (!token[0].Equals(candidate)) {
-                candidate = token[0].ToString();
-                RaiseMasterStationChanged(new AwnMasterEventArgs(candidate));
+            if (!m_Stations[0].Equals(m_MasterDLoc)) {
+                m_MasterDLoc = m_Stations[0].ToString();
+                RaiseMasterStationChanged(new AwnMasterEventArgs(m_MasterDLoc));
             }
-            RaiseStationCountChanged(new AwnStationCountEventArgs(token.Count));
+            RaiseStationCountChanged(new AwnStationCountEventArgs(m_Stations.Count));
         }
 
         /// <summary>
@@ -1171,7 +1171,7 @@ namespace ValdaBex.Net.Dictionaries {
         private void RemoveStation(string name) {
             int index = IndexOfStation(name);
             if (index > -1) {
-                token.RemoveAt(index);
+                m_Stations.RemoveAt(index);
             }
             if (IsNextMaster()) {
                 BecomeMaster();
@@ -1185,14 +1185,14 @@ namespace ValdaBex.Net.Dictionaries {
         /// </summary>
         private bool IsSameGroup(AwnSend reason, bool mom) {
             if (mom) {
-                return reason.Header.DId.Equals(_Visitor);
+                return reason.Header.DId.Equals(m_DId);
             }
             return reason.Header.DId.StartsWith(
-                _Visitor.Substring(0, 5));
+                m_DId.Substring(0, 5));
         }
 
         private bool IsFromThisStation(AwnSend reason) {
-            return reason.Header.DLoc.Equals(_Setter);
+            return reason.Header.DLoc.Equals(m_DLoc);
         }
 
         private void SendMasterRequest() {
@@ -1216,7 +1216,7 @@ namespace ValdaBex.Net.Dictionaries {
             observer = AwnFactory.CreateAwnSend(null);
             observer.Reference.Id = (AwnReferenceId)82;
             observer.Data.Data = CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                    2932) + _Setter;
+                    2932) + m_DLoc;
             observer.Pos = 0;
             observer.Operation = (AwnOperation)85;
             SendQuietly(observer, false);
@@ -1227,36 +1227,36 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void PublishStationList() {
-            string serializer;
+            string stationList;
             IAwnSend m_receiver;
             IAwnData m_data;
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2986),
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            serializer = BuildStationList();
-            WriteLog(serializer, ValdaBexDebugLevel.ErrorsAndMessages);
+            stationList = BuildStationList();
+            WriteLog(stationList, ValdaBexDebugLevel.ErrorsAndMessages);
             m_receiver = AwnFactory.CreateAwnSend(null);
-            m_data = AwnFactory.CreateAwnData(serializer);
+            m_data = AwnFactory.CreateAwnData(stationList);
             m_receiver.Data = m_data;
             m_receiver.Pos = 0;
             m_receiver.Reference.Id = (AwnReferenceId)82;
             m_receiver.Operation = (AwnOperation)85;
             SendQuietly(m_receiver, false);
-            RaiseStationCountChanged(new AwnStationCountEventArgs(token.Count));
+            RaiseStationCountChanged(new AwnStationCountEventArgs(m_Stations.Count));
         }
 
         private void HandleTickElapsed(
             object controller,
             ElapsedEventArgs period) {
             SendOrPostCallback _enum;
-            if (m_Customer.SynchronizationContext == null) {
+            if (m_Owner.SynchronizationContext == null) {
                 CountTick(controller);
                 return;
             }
             _enum =
                 new SendOrPostCallback(CountTick);
-            m_Customer.SynchronizationContext.Post(_enum, controller);
+            m_Owner.SynchronizationContext.Post(_enum, controller);
         }
 
         /// <summary>
@@ -1266,11 +1266,11 @@ namespace ValdaBex.Net.Dictionaries {
         private void CountTick(object information) {
             WriteLog(CyneRa.Shared.CandidateAccount.ConnectInitializer(3040), ValdaBexDebugLevel.ErrorsAndMessages);
             lock (this) {
-                m_Config++;
-                if (m_Record && m_Proxy) {
+                m_TickCount++;
+                if (m_Negotiating && m_ClaimsMaster) {
                     SendMasterRequest();
                 }
-                if (m_Config >= 4) {
+                if (m_TickCount >= 4) {
                     EndNegotiation();
                     if (IsUndecided()) {
                         BecomeSlave();
@@ -1304,13 +1304,13 @@ namespace ValdaBex.Net.Dictionaries {
             object controller,
             ElapsedEventArgs period) {
             SendOrPostCallback _enum;
-            if (m_Customer.SynchronizationContext == null) {
+            if (m_Owner.SynchronizationContext == null) {
                 HandleMasterTimeout(controller);
                 return;
             }
             _enum =
                 new SendOrPostCallback(HandleMasterTimeout);
-            m_Customer.SynchronizationContext.Post(_enum, controller);
+            m_Owner.SynchronizationContext.Post(_enum, controller);
         }
 
         /// <summary>
@@ -1322,7 +1322,7 @@ namespace ValdaBex.Net.Dictionaries {
                     3360),
                 ValdaBexDebugLevel.ErrorsAndMessages);
             lock (this) {
-                if (!_Identifier) {
+                if (!m_Disconnected) {
                     HandleMasterMissed();
                 }
             }
