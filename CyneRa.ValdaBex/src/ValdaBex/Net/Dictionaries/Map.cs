@@ -16,18 +16,18 @@ namespace ValdaBex.Net.Dictionaries {
     /// </summary>
     internal sealed class Map {
         internal const string m_Observer = "DNCFG";
-        private const char _Account = 'A';
-        private const int m_Indexer = 15000;
-        private const int initializer = 2;
-        private const int _Decorator = 3;
-        private const int @params = 0;
-        private const int _Configuration = 1;
-        private const int _Mapping = 9;
-        private const char m_Method = 'L';
-        private const char container = 'O';
-        private const int connection = 2;
-        private const int @global = 1000;
-        private const int _Interceptor = 50000;
+        private const char StationAddedTag = 'A';
+        private const int HeartbeatInterval = 15000;
+        private const int MinTicksToDecide = 2;
+        private const int TicksWithoutClaim = 3;
+        private const int MasterPriority = 0;
+        private const int SlavePriority = 1;
+        private const int OtherPriority = 9;
+        private const char StationListTag = 'L';
+        private const char StationLeftTag = 'O';
+        private const int ShortDataLength = 2;
+        private const int TickInterval = 1000;
+        private const int WatchdogInterval = 50000;
         private readonly ValdaBexDebugLevel m_DebugLevel;
         private readonly AwnOrderManagement m_Owner;
         private readonly ArrayList m_Stations;
@@ -342,17 +342,17 @@ namespace ValdaBex.Net.Dictionaries {
             if (IsMaster()) {
                 SetDIQuality((AwnDIQuality)51);
                 SetDOQuality((AwnDOQuality)50);
-                SetPriority(0);
+                SetPriority(MasterPriority);
                 SetRepeat((AwnRepeat)49);
             } else if (IsSlave() || IsUndecided()) {
                 SetDIQuality((AwnDIQuality)49);
                 SetDOQuality((AwnDOQuality)49);
-                SetPriority(1);
+                SetPriority(SlavePriority);
                 SetRepeat((AwnRepeat)48);
             } else {
                 SetDIQuality((AwnDIQuality)49);
                 SetDOQuality((AwnDOQuality)49);
-                SetPriority(9);
+                SetPriority(OtherPriority);
                 SetRepeat((AwnRepeat)49);
             }
         }
@@ -629,7 +629,7 @@ namespace ValdaBex.Net.Dictionaries {
                         1610),
                     ValdaBexDebugLevel.ErrorsAndMessages);
             }
-            if (!m_ClaimsMaster && m_TickCount >= 3) {
+            if (!m_ClaimsMaster && m_TickCount >= TicksWithoutClaim) {
                 BecomeSlave();
             }
         }
@@ -853,7 +853,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// </summary>
         private string BuildStationList() {
             StringBuilder builder = new StringBuilder();
-            builder.Append(m_Method);
+            builder.Append(StationListTag);
             foreach (string station in m_Stations) {
                 builder.Append(CyneRa.Shared.CandidateAccount.ConnectInitializer(1990));
                 builder.Append(station);
@@ -881,7 +881,7 @@ namespace ValdaBex.Net.Dictionaries {
                 SendMasterNotice();
             }
             // Fewer than 2 negotiation ticks have passed, so it is too early to decide.
-            if (m_TickCount < 2) {
+            if (m_TickCount < MinTicksToDecide) {
                 return;
             }
             if (!m_ClaimsMaster && !IsFixedMaster()) {
@@ -913,11 +913,11 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void CreateTimers() {
-            m_HeartbeatTimer = new System.Timers.Timer { Interval = 15000 };
+            m_HeartbeatTimer = new System.Timers.Timer { Interval = HeartbeatInterval };
             m_HeartbeatTimer.Elapsed += new ElapsedEventHandler(HandleHeartbeatElapsed);
-            m_TickTimer = new System.Timers.Timer { Interval = 1000 };
+            m_TickTimer = new System.Timers.Timer { Interval = TickInterval };
             m_TickTimer.Elapsed += new ElapsedEventHandler(HandleTickElapsed);
-            m_WatchdogTimer = new System.Timers.Timer { Interval = 50000 };
+            m_WatchdogTimer = new System.Timers.Timer { Interval = WatchdogInterval };
             m_WatchdogTimer.Elapsed += new ElapsedEventHandler(HandleWatchdogElapsed);
             m_ProbeTimer = new System.Timers.Timer { Interval = 150000 };
             m_ProbeTimer.Elapsed += new ElapsedEventHandler(HandleProbeElapsed);
@@ -1085,7 +1085,7 @@ namespace ValdaBex.Net.Dictionaries {
             char characters;
             lock (m_Stations.SyncRoot) {
                 writer_Write = idler.Data.Data;
-                if (writer_Write.Length <= 2) {
+                if (writer_Write.Length <= ShortDataLength) {
                     return;
                 }
                 WriteLog(
@@ -1095,7 +1095,7 @@ namespace ValdaBex.Net.Dictionaries {
                 characters = writer_Write[0];
                 inform = writer_Write.Substring(1, writer_Write.Length - 1);
                 switch (characters) {
-                case _Account:
+                case StationAddedTag:
                     if (IsMaster()) {
                         if (IndexOfStation(inform) < 0) {
                             m_Stations.Add(inform);
@@ -1103,7 +1103,7 @@ namespace ValdaBex.Net.Dictionaries {
                         PublishStationList();
                     }
                     break;
-                case m_Method:
+                case StationListTag:
                     // Drops the separator that BuildStationList puts after 'L'.
                     TakeStationList(inform.Remove(0, 1));
                     // A slave missing from the master's list announces itself again.
@@ -1111,7 +1111,7 @@ namespace ValdaBex.Net.Dictionaries {
                         AnnounceStation();
                     }
                     break;
-                case container:
+                case StationLeftTag:
                     RemoveStation(inform);
                     break;
                 }
