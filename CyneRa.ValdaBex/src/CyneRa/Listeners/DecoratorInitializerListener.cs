@@ -90,7 +90,7 @@ namespace CyneRa.Listeners
         /// </summary>
         private void Log(string message, ValdaBexDebugLevel level)
         {
-            m_OrderManagement.CallManager(ProcessInitializerCandidate.ResolveFactory(10598) + message, level);
+            m_OrderManagement.WriteLogLine(ProcessInitializerCandidate.ResolveFactory(10598) + message, level);
         }
 
         private void AddVehicles()

@@ -543,22 +543,22 @@ namespace CyneRa.ValdaBex
 			Dispose(false);
 		}
 
-		internal void UpdateManager(AwnBeforeDeleteOrderEventArgs e)
+		internal void RaiseBeforeDeleteOrder(AwnBeforeDeleteOrderEventArgs e)
 		{
 			BeforeDeleteOrderEvent?.Invoke(this, e);
 		}
 
-		internal void CalculateManager(AwnFileEventArgs e)
+		internal void RaiseConfigReceived(AwnFileEventArgs e)
 		{
 			ConfigReceivedEvent?.Invoke(this, e);
 		}
 
-		internal void PatchManager(EventArgs e)
+		internal void RaiseConnected(EventArgs e)
 		{
 			ConnectEvent?.Invoke(this, e);
 		}
 
-		internal void CloneManager(object key)
+		internal void OnDisconnected(object key)
 		{
 			// Reference comparison: the service is stopped only when the disconnect came from this
 			// component's own network map.
@@ -584,7 +584,7 @@ namespace CyneRa.ValdaBex
 		/// Without an ErrorEvent subscriber the error is shown in a modal message box on Windows
 		/// and dropped on other platforms.
 		/// </summary>
-		internal void CompareManager(ValdaBexErrorEventArgs e)
+		internal void ReportError(ValdaBexErrorEventArgs e)
 		{
 			ValdaBexErrorEventHandler handler = ErrorEvent;
 			if (handler != null)
@@ -605,22 +605,22 @@ namespace CyneRa.ValdaBex
 			}
 		}
 
-		internal void ResolveManager()
+		internal void RaiseForeignOrderListChanged()
 		{
 			ForeignOrderListChangedEvent?.Invoke(this, EventArgs.Empty);
 		}
 
-		internal void VisitManager(EventArgs e)
+		internal void RaiseOrderListChanged(EventArgs e)
 		{
 			OrderListChangedEvent?.Invoke(this, e);
 		}
 
-		internal void CreateManager(AwnVehicleEventArgs e)
+		internal void RaiseVehicleUpdated(AwnVehicleEventArgs e)
 		{
 			VehicleUpdatedEvent?.Invoke(this, e);
 		}
 
-		internal void WriteManager(IAwnMessage msg)
+		internal void ReceiveMessage(IAwnMessage msg)
 		{
 			pendingMessage = msg;
 			ShowMessage();
@@ -630,7 +630,7 @@ namespace CyneRa.ValdaBex
 		/// Messages with a level above DebugLevel are dropped. Each line gets a timestamp and the
 		/// managed thread id; without a LogMessageEvent subscriber it goes to Trace.
 		/// </summary>
-		internal void CallManager(string msg, ValdaBexDebugLevel dbgVal)
+		internal void WriteLogLine(string msg, ValdaBexDebugLevel dbgVal)
 		{
 			if (dbgVal > debugLevel)
 			{
@@ -703,7 +703,7 @@ namespace CyneRa.ValdaBex
 				LogInfo(ProcessInitializerCandidate.ResolveFactory(11748));
 				return true;
 			}
-			CompareManager(new ValdaBexErrorEventArgs(ValdaBexError.DemoLimitation, ProcessInitializerCandidate.ResolveFactory(11634), null));
+			ReportError(new ValdaBexErrorEventArgs(ValdaBexError.DemoLimitation, ProcessInitializerCandidate.ResolveFactory(11634), null));
 			return false;
 		}
 
@@ -714,7 +714,7 @@ namespace CyneRa.ValdaBex
 
 		private void Log(string data, ValdaBexDebugLevel level)
 		{
-			CallManager(ProcessInitializerCandidate.ResolveFactory(11836) + data, level);
+			WriteLogLine(ProcessInitializerCandidate.ResolveFactory(11836) + data, level);
 		}
 
 		private void HandleDemoTimerElapsed(object sender, ElapsedEventArgs e)
@@ -729,7 +729,7 @@ namespace CyneRa.ValdaBex
 
 		private void StopDemo(object state)
 		{
-			CompareManager(new ValdaBexErrorEventArgs(ValdaBexError.DemoLimitation, ProcessInitializerCandidate.ResolveFactory(11876), null));
+			ReportError(new ValdaBexErrorEventArgs(ValdaBexError.DemoLimitation, ProcessInitializerCandidate.ResolveFactory(11876), null));
 			StopService();
 		}
 

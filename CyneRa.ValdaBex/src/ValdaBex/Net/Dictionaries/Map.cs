@@ -514,7 +514,7 @@ namespace ValdaBex.Net.Dictionaries {
                 } else if (!IsMaster()) {
                     SendMasterRequest();
                 }
-                m_Owner.PatchManager(args);
+                m_Owner.RaiseConnected(args);
                 // The probe timer runs only while the master heartbeat does not, so a station runs
                 // one of the two and never both.
                 m_ProbeTimer.Enabled = !m_HeartbeatTimer.Enabled;
@@ -568,7 +568,7 @@ namespace ValdaBex.Net.Dictionaries {
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1292),
                     ValdaBexDebugLevel.ErrorsAndMessages);
-                m_Owner.CloneManager(this);
+                m_Owner.OnDisconnected(this);
                 m_ProbeTimer.Close();
                 m_WatchdogTimer.Close();
                 m_HeartbeatTimer.Close();
@@ -588,9 +588,9 @@ namespace ValdaBex.Net.Dictionaries {
                 // afterwards.
                 if (_new.Severity == (AwnMessageSeverity)69
                     || _new.Severity == (AwnMessageSeverity)70) {
-                    m_Owner.CompareManager(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, _new.Text, _new));
+                    m_Owner.ReportError(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, _new.Text, _new));
                 }
-                m_Owner.WriteManager(_new);
+                m_Owner.ReceiveMessage(_new);
             } catch (Exception connected) {
                 LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1458) + connected);
             }
@@ -789,7 +789,7 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void WriteLog(string message, ValdaBexDebugLevel level) {
-            m_Owner.CallManager(CyneRa.Shared.CandidateAccount.ConnectInitializer(1852) + message, level);
+            m_Owner.WriteLogLine(CyneRa.Shared.CandidateAccount.ConnectInitializer(1852) + message, level);
         }
 
         private void HandleProbeElapsed(object controller, ElapsedEventArgs period) {
@@ -862,7 +862,7 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void RaiseError(ValdaBexError error, string text) {
-            m_Owner.CompareManager(new ValdaBexErrorEventArgs(error, text, null));
+            m_Owner.ReportError(new ValdaBexErrorEventArgs(error, text, null));
         }
 
         /// <summary>

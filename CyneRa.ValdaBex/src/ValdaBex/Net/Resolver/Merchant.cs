@@ -98,7 +98,7 @@ namespace ValdaBex.Net.Resolver
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void EnableIndexer(string message, ValdaBexDebugLevel level)
         {
-            m_Definition.CallManager(
+            m_Definition.WriteLogLine(
                 CandidateAccount.ConnectInitializer(10762) + message, level);
         }
 

@@ -237,7 +237,7 @@ internal sealed class InterpreterOrderDeSerializer
             // preset to true, and its handler may keep or override that.
             bool DoCancel = FlushProcess(awnOrderItemsCollection);
             AwnBeforeDeleteOrderEventArgs arg = new(OrderNr, DoCancel);
-            m_Code.UpdateManager(arg);
+            m_Code.RaiseBeforeDeleteOrder(arg);
             // A handler that leaves CancelDelete set stops the deletion here, and nothing has been
             // sent or removed yet.
             if (arg.CancelDelete)
@@ -251,7 +251,7 @@ internal sealed class InterpreterOrderDeSerializer
             awnOrderItemsCollection.Clear();
             awnOrderItemsCollection.RemoveVehicle();
             _Config.Remove(awnOrderItemsCollection);
-            m_Code.VisitManager(EventArgs.Empty);
+            m_Code.RaiseOrderListChanged(EventArgs.Empty);
             PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4150) + OrderNr + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4234));
         }
     }
@@ -437,7 +437,7 @@ internal sealed class InterpreterOrderDeSerializer
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PushProcess(string message, ValdaBexDebugLevel level = ValdaBexDebugLevel.ErrorsAndMessages)
     {
-        m_Code.CallManager(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5678) + message, level);
+        m_Code.WriteLogLine(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5678) + message, level);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -472,7 +472,7 @@ internal sealed class InterpreterOrderDeSerializer
                 // doDelete suppresses the list-changed notification.
                 if (!doDelete)
                 {
-                    m_Code.VisitManager(EventArgs.Empty);
+                    m_Code.RaiseOrderListChanged(EventArgs.Empty);
                 }
             }
         }
@@ -543,7 +543,7 @@ internal sealed class InterpreterOrderDeSerializer
                     break;
                 case AwnReferenceId.MaterialStreamToLagerData:
                 case AwnReferenceId.LagerToMaterialStreamData:
-                    m_Code.CalculateManager(new AwnFileEventArgs(awnSend));
+                    m_Code.RaiseConfigReceived(new AwnFileEventArgs(awnSend));
                     break;
                 default:
                     PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6300) + awnSend.Reference.Id + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6370));
@@ -563,7 +563,7 @@ internal sealed class InterpreterOrderDeSerializer
         {
             PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6486));
             m_Tag.Active = false;
-            m_Code.CloneManager(this);
+            m_Code.OnDisconnected(this);
         }
         catch (Exception ex)
         {
@@ -581,9 +581,9 @@ internal sealed class InterpreterOrderDeSerializer
             PushProcess(message.ToString());
             if (message.Severity == AwnMessageSeverity.Error || message.Severity == AwnMessageSeverity.Fatal)
             {
-                m_Code.CompareManager(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, message.Text, message));
+                m_Code.ReportError(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, message.Text, message));
             }
-            m_Code.WriteManager(message);
+            m_Code.ReceiveMessage(message);
         }
         catch (Exception ex)
         {
@@ -849,7 +849,7 @@ internal sealed class InterpreterOrderDeSerializer
                     _Observer.RemoveSend(iSend);
                     if (!doDelete)
                     {
-                        m_Code.ResolveManager();
+                        m_Code.RaiseForeignOrderListChanged();
                     }
                 }
             }
@@ -937,7 +937,7 @@ internal sealed class InterpreterOrderDeSerializer
         {
             PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9058)));
             _Observer.AddSend(iSend);
-            m_Code.ResolveManager();
+            m_Code.RaiseForeignOrderListChanged();
         }
         else
         {
@@ -1030,7 +1030,7 @@ internal sealed class InterpreterOrderDeSerializer
         if (flag)
         {
             CheckProcess(key: true);
-            m_Code.VisitManager(EventArgs.Empty);
+            m_Code.RaiseOrderListChanged(EventArgs.Empty);
         }
         // The reply is sent when IsMaster is set or when the message did not come from the
         // management path.
@@ -1214,11 +1214,11 @@ internal sealed class InterpreterOrderDeSerializer
             _Config.AddSend(iSend);
             if (!doDelete)
             {
-                m_Code.VisitManager(EventArgs.Empty);
+                m_Code.RaiseOrderListChanged(EventArgs.Empty);
             }
             if (dispatcher.IsMaster() && !doDelete)
             {
-                m_Code.CreateManager(new AwnVehicleEventArgs(iSend));
+                m_Code.RaiseVehicleUpdated(new AwnVehicleEventArgs(iSend));
             }
             if (dispatcher.IsAutoMaster() || !doRead)
             {
