@@ -217,7 +217,7 @@ namespace CyneRa.ValdaBex
 			set
 			{
 				debugLevel = value;
-				deserializer.MapManager(value == ValdaBexDebugLevel.All);
+				deserializer.SetDebug(value == ValdaBexDebugLevel.All);
 			}
 		}
 
@@ -360,7 +360,7 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return deserializer.ConnectManager();
+				return deserializer.GetQueryResults();
 			}
 		}
 
@@ -370,11 +370,11 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return deserializer.TestManager();
+				return deserializer.GetSaveDirectory();
 			}
 			set
 			{
-				deserializer.FillManager(value);
+				deserializer.SetSaveDirectory(value);
 			}
 		}
 
@@ -472,7 +472,7 @@ namespace CyneRa.ValdaBex
 			{
 				throw new InvalidOperationException(ProcessInitializerCandidate.ResolveFactory(4382));
 			}
-			deserializer.CalculateProcess(destroyId);
+			deserializer.RemoveOrder(destroyId);
 		}
 
 		public void GetConfig(bool useCache)
@@ -481,7 +481,7 @@ namespace CyneRa.ValdaBex
 			{
 				throw new InvalidOperationException(ProcessInitializerCandidate.ResolveFactory(11372));
 			}
-			deserializer.PatchProcess(useCache);
+			deserializer.RequestConfig(useCache);
 		}
 
 		public void Process(IAwnSend order)
@@ -492,7 +492,7 @@ namespace CyneRa.ValdaBex
 			}
 			order.Header.DId = DId;
 			order.Header.DLoc = DLoc;
-			deserializer.CompareProcess(order, false, false);
+			deserializer.DispatchSend(order, false, false);
 		}
 
 		public void InternalProcess(IAwnSend order)
@@ -503,7 +503,7 @@ namespace CyneRa.ValdaBex
 			}
 			order.Header.DId = DId;
 			order.Header.DLoc = DLoc;
-			deserializer.CompareProcess(order, true, true);
+			deserializer.DispatchSend(order, true, true);
 		}
 
 		public void SendOrderItems(AwnOrderItemsCollection orderItemList, AwnOperation operation)
@@ -512,7 +512,7 @@ namespace CyneRa.ValdaBex
 			{
 				throw new InvalidOperationException(ProcessInitializerCandidate.ResolveFactory(4468));
 			}
-			deserializer.CreateProcess(orderItemList, operation);
+			deserializer.SendItems(orderItemList, operation);
 		}
 
 		/// <summary>
@@ -650,13 +650,13 @@ namespace CyneRa.ValdaBex
 		}
 
 		/// <summary>
-		/// On a role change the deserializer runs ResolveProcess and WriteProcess again before
+		/// On a role change the deserializer runs ConfigureService and ActivateService again before
 		/// subscribers are told the new role.
 		/// </summary>
 		private void HandleMaster(object sender, EventArgs e)
 		{
-			deserializer.ResolveProcess();
-			deserializer.WriteProcess();
+			deserializer.ConfigureService();
+			deserializer.ActivateService();
 			MasterEvent?.Invoke(this, e);
 		}
 
@@ -667,8 +667,8 @@ namespace CyneRa.ValdaBex
 
 		private void HandleSlave(object sender, EventArgs e)
 		{
-			deserializer.ResolveProcess();
-			deserializer.WriteProcess();
+			deserializer.ConfigureService();
+			deserializer.ActivateService();
 			SlaveEvent?.Invoke(this, e);
 		}
 
@@ -741,12 +741,12 @@ namespace CyneRa.ValdaBex
 		/// </summary>
 		private void StopService()
 		{
-			deserializer.CallProcess();
+			deserializer.DeactivateService();
 			// With shared state files only the station for which IsMaster is true writes the state
 			// file, so several stations sharing one directory do not overwrite each other.
 			if (!sharedStateFiles || networkMap.IsMaster())
 			{
-				deserializer.VisitProcess(true);
+				deserializer.SaveStateFiles(true);
 			}
 			if (!networkMap.IsMonitor())
 			{
@@ -776,15 +776,15 @@ namespace CyneRa.ValdaBex
 			{
 				return;
 			}
-			deserializer.CloneProcess();
+			deserializer.LoadStateFiles();
 			networkMap.StartNetworkService();
 			networkMap.ApplyRole();
-			deserializer.ResolveProcess();
-			// WriteProcess runs here only when IsUndecided is false; HandleMaster and HandleSlave run
+			deserializer.ConfigureService();
+			// ActivateService runs here only when IsUndecided is false; HandleMaster and HandleSlave run
 			// the same pair once the role is known.
 			if (!networkMap.IsUndecided())
 			{
-				deserializer.WriteProcess();
+				deserializer.ActivateService();
 			}
 		}
 
@@ -813,9 +813,9 @@ namespace CyneRa.ValdaBex
 			orders = new AwnOrdersCollection();
 			foreignOrders = new AwnOrdersCollection();
 			deserializer = new InterpreterOrderDeSerializer(this, orders, foreignOrders, networkMap);
-			deserializer.IncludeManager += HandleOrderState;
-			deserializer.LogoutManager += HandleOrderUpdatedOnSlave;
-			deserializer.InvokeManager += HandleBeforeAbortOrder;
+			deserializer.OrderStateChanged += HandleOrderState;
+			deserializer.OrderUpdatedOnSlave += HandleOrderUpdatedOnSlave;
+			deserializer.BeforeAbortOrder += HandleBeforeAbortOrder;
 		}
 
 		private void ShowMessage()

@@ -21,38 +21,38 @@ namespace ValdaBex.Net.Serialization;
 internal sealed class InterpreterOrderDeSerializer
 {
     /// <summary>
-    /// Created by ManageProcess. Most members dereference it without a check, so it must be set
+    /// Created by CreateAwnService. Most members dereference it without a check, so it must be set
     /// before they are called.
     /// </summary>
-    private AwnService? m_Tag;
+    private AwnService? m_AwnService;
 
-    private string m_Params = string.Empty;
+    private string m_SaveDirectory = string.Empty;
 
     /// <summary>
-    /// Holds the outgoing collection that SearchManager sends back. It is guarded by _Identifier.
+    /// Holds the outgoing collection that AnswerQuery sends back. It is guarded by m_QueryResultsLock.
     /// </summary>
-    private readonly DecoratorInitializerListener _Status;
+    private readonly DecoratorInitializerListener m_QueryResults;
 
     /// <summary>
-    /// Second order list. It receives orders that were not taken into _Config and is saved under
+    /// Second order list. It receives orders that were not taken into m_MainOrders and is saved under
     /// its own file name.
     /// </summary>
-    private readonly AwnOrdersCollection _Observer;
+    private readonly AwnOrdersCollection m_ForeignOrders;
 
-    private readonly AwnOrderManagement m_Code;
+    private readonly AwnOrderManagement m_Owner;
 
-    private readonly Map dispatcher;
+    private readonly Map m_Map;
 
     /// <summary>
     /// Main order list. All lookups and changes go through its SyncRoot lock.
     /// </summary>
-    private readonly AwnOrdersCollection _Config;
+    private readonly AwnOrdersCollection m_MainOrders;
 
-    private event AwnOrderStateEventHandler? _Resolver;
+    private event AwnOrderStateEventHandler? m_BeforeAbortOrder;
 
-    private event AwnOrderStateEventHandler? comparator;
+    private event AwnOrderStateEventHandler? m_OrderStateChanged;
 
-    private event AwnOrderStateEventHandler? _Publisher;
+    private event AwnOrderStateEventHandler? m_OrderUpdatedOnSlave;
 
     private const int _Singleton = 4;
 
@@ -60,106 +60,106 @@ internal sealed class InterpreterOrderDeSerializer
 
     private const string _Reg = ".fdata";
 
-    private readonly object _Identifier = new();
+    private readonly object m_QueryResultsLock = new();
 
     /// <summary>
     /// Lock-free subscription: the compare-exchange loop retries until no other thread has replaced
     /// the handler list between the read and the write, so concurrent adds and removes are not
     /// lost.
     /// </summary>
-    internal event AwnOrderStateEventHandler InvokeManager
+    internal event AwnOrderStateEventHandler BeforeAbortOrder
     {
         add
         {
             AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = _Resolver;
+            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_BeforeAbortOrder;
             AwnOrderStateEventHandler? awnOrderStateEventHandler3;
             do
             {
                 awnOrderStateEventHandler = awnOrderStateEventHandler2;
                 awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Combine(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref _Resolver, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_BeforeAbortOrder, awnOrderStateEventHandler3, awnOrderStateEventHandler);
             }
             while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
         }
         remove
         {
             AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = _Resolver;
+            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_BeforeAbortOrder;
             AwnOrderStateEventHandler? awnOrderStateEventHandler3;
             do
             {
                 awnOrderStateEventHandler = awnOrderStateEventHandler2;
                 awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Remove(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref _Resolver, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_BeforeAbortOrder, awnOrderStateEventHandler3, awnOrderStateEventHandler);
             }
             while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
         }
     }
 
     /// <summary>
-    /// Same lock-free pattern as InvokeManager. It is raised by ChangeProcess only when
-    /// dispatcher.IsMaster() is true.
+    /// Same lock-free pattern as BeforeAbortOrder. It is raised by RaiseOrderState only when
+    /// m_Map.IsMaster() is true.
     /// </summary>
-    internal event AwnOrderStateEventHandler IncludeManager
+    internal event AwnOrderStateEventHandler OrderStateChanged
     {
         add
         {
             AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = comparator;
+            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_OrderStateChanged;
             AwnOrderStateEventHandler? awnOrderStateEventHandler3;
             do
             {
                 awnOrderStateEventHandler = awnOrderStateEventHandler2;
                 awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Combine(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref comparator, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_OrderStateChanged, awnOrderStateEventHandler3, awnOrderStateEventHandler);
             }
             while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
         }
         remove
         {
             AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = comparator;
+            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_OrderStateChanged;
             AwnOrderStateEventHandler? awnOrderStateEventHandler3;
             do
             {
                 awnOrderStateEventHandler = awnOrderStateEventHandler2;
                 awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Remove(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref comparator, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_OrderStateChanged, awnOrderStateEventHandler3, awnOrderStateEventHandler);
             }
             while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
         }
     }
 
     /// <summary>
-    /// Same lock-free pattern. It is raised by ChangeProcess only when dispatcher.IsMaster() is
+    /// Same lock-free pattern. It is raised by RaiseOrderState only when m_Map.IsMaster() is
     /// false.
     /// </summary>
-    internal event AwnOrderStateEventHandler LogoutManager
+    internal event AwnOrderStateEventHandler OrderUpdatedOnSlave
     {
         add
         {
             AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = _Publisher;
+            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_OrderUpdatedOnSlave;
             AwnOrderStateEventHandler? awnOrderStateEventHandler3;
             do
             {
                 awnOrderStateEventHandler = awnOrderStateEventHandler2;
                 awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Combine(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref _Publisher, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_OrderUpdatedOnSlave, awnOrderStateEventHandler3, awnOrderStateEventHandler);
             }
             while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
         }
         remove
         {
             AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = _Publisher;
+            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_OrderUpdatedOnSlave;
             AwnOrderStateEventHandler? awnOrderStateEventHandler3;
             do
             {
                 awnOrderStateEventHandler = awnOrderStateEventHandler2;
                 awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Remove(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref _Publisher, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_OrderUpdatedOnSlave, awnOrderStateEventHandler3, awnOrderStateEventHandler);
             }
             while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
         }
@@ -167,132 +167,132 @@ internal sealed class InterpreterOrderDeSerializer
 
     internal InterpreterOrderDeSerializer(AwnOrderManagement code, AwnOrdersCollection config, AwnOrdersCollection observer, Map map)
     {
-        m_Code = code;
-        _Config = config;
-        _Observer = observer;
-        dispatcher = map;
-        _Status = new DecoratorInitializerListener(code, config);
-        ManageProcess();
+        m_Owner = code;
+        m_MainOrders = config;
+        m_ForeignOrders = observer;
+        m_Map = map;
+        m_QueryResults = new DecoratorInitializerListener(code, config);
+        CreateAwnService();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
-    public bool PublishManager()
+    public bool GetDebug()
     {
-        return m_Tag.Debug;
+        return m_AwnService.Debug;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
-    public void MapManager(bool value)
+    public void SetDebug(bool value)
     {
-        m_Tag.Debug = value;
+        m_AwnService.Debug = value;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
-    internal AwnSendCollection ConnectManager()
+    internal AwnSendCollection GetQueryResults()
     {
-        // Locked on _Identifier so callers do not read the collection while CancelProcess or
-        // SearchManager is changing it.
-        lock (_Identifier)
+        // Locked on m_QueryResultsLock so callers do not read the collection while AnswerOrderQuery or
+        // AnswerQuery is changing it.
+        lock (m_QueryResultsLock)
         {
-            return _Status.RemoveManager();
+            return m_QueryResults.RemoveManager();
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
-    public string TestManager()
+    public string GetSaveDirectory()
     {
-        return m_Params;
+        return m_SaveDirectory;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     [SpecialName]
-    public void FillManager(string value)
+    public void SetSaveDirectory(string value)
     {
-        m_Params = value;
+        m_SaveDirectory = value;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void CalculateProcess(string OrderNr)
+    internal void RemoveOrder(string OrderNr)
     {
-        PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4150) + OrderNr);
-        if (m_Tag == null)
+        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4150) + OrderNr);
+        if (m_AwnService == null)
         {
             throw new InvalidOperationException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4382));
         }
-        lock (_Config.SyncRoot)
+        lock (m_MainOrders.SyncRoot)
         {
-            int i = _Config.Find(OrderNr);
+            int i = m_MainOrders.Find(OrderNr);
             if (i < 0)
             {
-                PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4150) + OrderNr + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4316));
+                WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4150) + OrderNr + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4316));
                 throw new AwnNonExistingOrderException(OrderNr, -1);
             }
-            AwnOrderItemsCollection awnOrderItemsCollection = _Config[i];
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4180) + awnOrderItemsCollection.Order);
+            AwnOrderItemsCollection awnOrderItemsCollection = m_MainOrders[i];
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4180) + awnOrderItemsCollection.Order);
             // If any position is still Announced, the before-delete event is raised with cancel
             // preset to true, and its handler may keep or override that.
-            bool DoCancel = FlushProcess(awnOrderItemsCollection);
+            bool DoCancel = HasAnnouncedItem(awnOrderItemsCollection);
             AwnBeforeDeleteOrderEventArgs arg = new(OrderNr, DoCancel);
-            m_Code.RaiseBeforeDeleteOrder(arg);
+            m_Owner.RaiseBeforeDeleteOrder(arg);
             // A handler that leaves CancelDelete set stops the deletion here, and nothing has been
             // sent or removed yet.
             if (arg.CancelDelete)
             {
-                PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4254));
+                WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4254));
                 return;
             }
-            // Cancels are sent before the collection is cleared, because CreateProcess reads the
+            // Cancels are sent before the collection is cleared, because SendItems reads the
             // vehicle and the positions from it.
-            CreateProcess(awnOrderItemsCollection, AwnOperation.Cancel);
+            SendItems(awnOrderItemsCollection, AwnOperation.Cancel);
             awnOrderItemsCollection.Clear();
             awnOrderItemsCollection.RemoveVehicle();
-            _Config.Remove(awnOrderItemsCollection);
-            m_Code.RaiseOrderListChanged(EventArgs.Empty);
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4150) + OrderNr + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4234));
+            m_MainOrders.Remove(awnOrderItemsCollection);
+            m_Owner.RaiseOrderListChanged(EventArgs.Empty);
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4150) + OrderNr + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4234));
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void PatchProcess(bool VisitorData)
+    internal void RequestConfig(bool VisitorData)
     {
         AwnReferenceId awnReferenceId = (VisitorData ? AwnReferenceId.MaterialStreamToLagerData : AwnReferenceId.LagerToMaterialStreamData);
-        if (m_Tag == null || !m_Tag.Active)
+        if (m_AwnService == null || !m_AwnService.Active)
         {
             throw new InvalidOperationException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4468));
         }
         // Login is done explicitly because the service is created with LoginOnActive turned off.
-        m_Tag.Login();
-        m_Tag.DoSimpleQuery(awnReferenceId, string.Empty, new AwnDateTime(), 0);
+        m_AwnService.Login();
+        m_AwnService.DoSimpleQuery(awnReferenceId, string.Empty, new AwnDateTime(), 0);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void CloneProcess()
+    internal void LoadStateFiles()
     {
-        if (!string.IsNullOrEmpty(TestManager()) && !Directory.Exists(TestManager()))
+        if (!string.IsNullOrEmpty(GetSaveDirectory()) && !Directory.Exists(GetSaveDirectory()))
         {
-            Directory.CreateDirectory(TestManager());
+            Directory.CreateDirectory(GetSaveDirectory());
         }
-        string constant = PopProcess() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4554);
-        string constant2 = PopProcess() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4568);
-        ForgotProcess(_Config, constant);
-        ForgotProcess(_Observer, constant2);
+        string constant = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4554);
+        string constant2 = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4568);
+        LoadOrderList(m_MainOrders, constant);
+        LoadOrderList(m_ForeignOrders, constant2);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void CompareProcess(IAwnSend mSend, bool ManagementData, bool AutoPatch = false)
+    internal void DispatchSend(IAwnSend mSend, bool ManagementData, bool AutoPatch = false)
     {
         if (mSend.Reference.Id != AwnReferenceId.MaterialStreamToLagerRequest && mSend.Reference.Id != AwnReferenceId.LagerToMaterialStreamRequest)
         {
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4584));
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4584));
             throw new ArgumentException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4642), paramName: CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4764));
         }
         if (mSend.Data is AwnVehicle)
         {
-            AssetManager(mSend, ManagementData, AutoPatch);
+            HandleVehicle(mSend, ManagementData, AutoPatch);
             return;
         }
         AwnOrder? awnOrder = mSend.Data as AwnOrder;
@@ -300,98 +300,98 @@ internal sealed class InterpreterOrderDeSerializer
         {
             throw new ArgumentException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4776), paramName: CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4764));
         }
-        InstantiateManager(mSend, awnOrder, ManagementData, AutoPatch);
+        HandleOrder(mSend, awnOrder, ManagementData, AutoPatch);
     }
 
     /// <summary>
     /// Sets up the service with the programs environment setting.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void ResolveProcess()
+    internal void ConfigureService()
     {
         // Does nothing when the service has not been created yet.
-        if (m_Tag != null)
+        if (m_AwnService != null)
         {
-            PushProcess($"{CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4894)}{m_Tag.Active}");
-            AwnServiceState serviceState = m_Tag.ServiceState;
+            WriteLog($"{CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4894)}{m_AwnService.Active}");
+            AwnServiceState serviceState = m_AwnService.ServiceState;
             // The connection state is captured once, so the logout here and the login at the end
             // use the same decision even after Logout changes the live state.
-            if (serviceState >= AwnServiceState.Connecting && m_Tag.Active)
+            if (serviceState >= AwnServiceState.Connecting && m_AwnService.Active)
             {
-                m_Tag.Logout();
+                m_AwnService.Logout();
             }
-            m_Tag.DId = dispatcher.GetDId();
+            m_AwnService.DId = m_Map.GetDId();
             // With IsMaster set, the location shared by the order management is used instead of
-            // the dispatcher's own value.
-            m_Tag.DLoc = dispatcher.IsMaster() ? m_Code.SharedMasterDLoc : dispatcher.GetDLoc();
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4956) + m_Tag.DLoc);
-            m_Tag.Repeat = dispatcher.GetRepeat();
-            m_Tag.Info = m_Code.Info;
-            m_Tag.Priority = dispatcher.GetPriority();
-            m_Tag.DIQuality = dispatcher.GetDIQuality();
-            m_Tag.DOQuality = dispatcher.GetDOQuality();
-            m_Tag.License = dispatcher.GetLicenseText();
-            m_Tag.Address = dispatcher.GetAddress();
-            m_Tag.UseBroadcasts = dispatcher.UsesBroadcasts();
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5022) + dispatcher.GetAddress());
+            // the map's own value.
+            m_AwnService.DLoc = m_Map.IsMaster() ? m_Owner.SharedMasterDLoc : m_Map.GetDLoc();
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4956) + m_AwnService.DLoc);
+            m_AwnService.Repeat = m_Map.GetRepeat();
+            m_AwnService.Info = m_Owner.Info;
+            m_AwnService.Priority = m_Map.GetPriority();
+            m_AwnService.DIQuality = m_Map.GetDIQuality();
+            m_AwnService.DOQuality = m_Map.GetDOQuality();
+            m_AwnService.License = m_Map.GetLicenseText();
+            m_AwnService.Address = m_Map.GetAddress();
+            m_AwnService.UseBroadcasts = m_Map.UsesBroadcasts();
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5022) + m_Map.GetAddress());
             // Overrides the UseBroadcasts value assigned just above, so broadcasts always end up
             // off. The earlier value only reaches the log line.
-            m_Tag.UseBroadcasts = false;
-            m_Tag.Debug = m_Code.DebugLevel == ValdaBexDebugLevel.All;
-            if (serviceState >= AwnServiceState.Connecting && m_Tag.Active)
+            m_AwnService.UseBroadcasts = false;
+            m_AwnService.Debug = m_Owner.DebugLevel == ValdaBexDebugLevel.All;
+            if (serviceState >= AwnServiceState.Connecting && m_AwnService.Active)
             {
-                m_Tag.Login();
+                m_AwnService.Login();
             }
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void VisitProcess(bool Force)
+    internal void SaveStateFiles(bool Force)
     {
-        if (!string.IsNullOrEmpty(TestManager()) && !Directory.Exists(TestManager()))
+        if (!string.IsNullOrEmpty(GetSaveDirectory()) && !Directory.Exists(GetSaveDirectory()))
         {
-            Directory.CreateDirectory(TestManager());
+            Directory.CreateDirectory(GetSaveDirectory());
         }
-        string constant = PopProcess() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4554);
-        string constant2 = PopProcess() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4568);
-        SetManager(_Config, constant, Force);
-        SetManager(_Observer, constant2, Force);
+        string constant = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4554);
+        string constant2 = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4568);
+        SaveOrderList(m_MainOrders, constant, Force);
+        SaveOrderList(m_ForeignOrders, constant2, Force);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void CreateProcess(AwnOrderItemsCollection Column, AwnOperation Operation)
+    internal void SendItems(AwnOrderItemsCollection Column, AwnOperation Operation)
     {
-        if (m_Tag == null)
+        if (m_AwnService == null)
         {
             throw new InvalidOperationException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4468));
         }
         if (Column.HasVehicle)
         {
-            InitManager(Column.Vehicle, Operation, false);
+            SendWithOperation(Column.Vehicle, Operation, false);
         }
         foreach (IAwnSend item in Column)
         {
-            InitManager(item, Operation, false);
+            SendWithOperation(item, Operation, false);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void WriteProcess()
+    internal void ActivateService()
     {
-        m_Tag.SynchronizationContext = m_Code.SynchronizationContext;
-        m_Tag.Active = true;
-        PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5094) + m_Tag.About);
+        m_AwnService.SynchronizationContext = m_Owner.SynchronizationContext;
+        m_AwnService.Active = true;
+        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5094) + m_AwnService.About);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void CallProcess()
+    internal void DeactivateService()
     {
-        m_Tag.Active = false;
-        PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5186));
+        m_AwnService.Active = false;
+        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5186));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool FlushProcess(AwnOrderItemsCollection cSend)
+    private bool HasAnnouncedItem(AwnOrderItemsCollection cSend)
     {
         bool result = false;
         foreach (IAwnSend item in cSend)
@@ -399,7 +399,7 @@ internal sealed class InterpreterOrderDeSerializer
             AwnOrder? awnOrder = item.Data as AwnOrder;
             if (awnOrder != null && awnOrder.OrderState == AwnOrderState.Announced)
             {
-                PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5276) + item.Pos.ToString(CultureInfo.InvariantCulture) + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5314));
+                WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5276) + item.Pos.ToString(CultureInfo.InvariantCulture) + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5314));
                 result = true;
                 break;
             }
@@ -408,56 +408,56 @@ internal sealed class InterpreterOrderDeSerializer
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetupProcess(IAwnOrder iAwnOrder, IAwnSend iSend)
+    private void CheckInsert(IAwnOrder iAwnOrder, IAwnSend iSend)
     {
-        PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5340)));
+        WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5340)));
         if (iAwnOrder.OrderState != AwnOrderState.Undefined && iSend.Data is AwnOrder awnOrder)
         {
             AwnOrderState awnOrderState = awnOrder.OrderState;
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5462)), ValdaBexDebugLevel.OnlyErrors);
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5572) + iAwnOrder.OrderState + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5596) + awnOrderState, ValdaBexDebugLevel.OnlyErrors);
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5462)), ValdaBexDebugLevel.OnlyErrors);
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5572) + iAwnOrder.OrderState + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5596) + awnOrderState, ValdaBexDebugLevel.OnlyErrors);
             throw new AwnStateChangeException(iAwnOrder.OrderState, awnOrderState);
         }
         if (iSend.Operation == AwnOperation.Rule)
         {
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5624)), ValdaBexDebugLevel.OnlyErrors);
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5624)), ValdaBexDebugLevel.OnlyErrors);
             throw new AwnAlreadyInsertedException(iSend);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CheckProcess(bool key)
+    private void SaveIfMaster(bool key)
     {
-        if (dispatcher.IsMaster())
+        if (m_Map.IsMaster())
         {
-            VisitProcess(key);
+            SaveStateFiles(key);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void PushProcess(string message, ValdaBexDebugLevel level = ValdaBexDebugLevel.ErrorsAndMessages)
+    private void WriteLog(string message, ValdaBexDebugLevel level = ValdaBexDebugLevel.ErrorsAndMessages)
     {
-        m_Code.WriteLogLine(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5678) + message, level);
+        m_Owner.WriteLogLine(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5678) + message, level);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void PrintProcess(string order, bool doRead, bool doDelete)
+    private void CancelVehicle(string order, bool doRead, bool doDelete)
     {
-        lock (_Config.SyncRoot)
+        lock (m_MainOrders.SyncRoot)
         {
-            int num = _Config.Find(order);
+            int num = m_MainOrders.Find(order);
             if (num >= 0)
             {
-                AwnOrderItemsCollection awnOrderItemsCollection = _Config[num];
+                AwnOrderItemsCollection awnOrderItemsCollection = m_MainOrders[num];
                 if (awnOrderItemsCollection.HasVehicle)
                 {
-                    InitManager(awnOrderItemsCollection.Vehicle, AwnOperation.Cancel, false);
-                    PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5718) + awnOrderItemsCollection.Vehicle.Reference.LicensePlate + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5752) + order + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4234));
+                    SendWithOperation(awnOrderItemsCollection.Vehicle, AwnOperation.Cancel, false);
+                    WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5718) + awnOrderItemsCollection.Vehicle.Reference.LicensePlate + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5752) + order + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4234));
                     awnOrderItemsCollection.RemoveVehicle();
                 }
                 else
                 {
-                    PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5770) + order);
+                    WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5770) + order);
                     // A missing vehicle is tolerated when doRead is set and throws otherwise.
                     if (!doRead)
                     {
@@ -466,165 +466,165 @@ internal sealed class InterpreterOrderDeSerializer
                 }
                 if (awnOrderItemsCollection.Count == 0)
                 {
-                    _Config.Remove(awnOrderItemsCollection);
-                    PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5858));
+                    m_MainOrders.Remove(awnOrderItemsCollection);
+                    WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5858));
                 }
                 // doDelete suppresses the list-changed notification.
                 if (!doDelete)
                 {
-                    m_Code.RaiseOrderListChanged(EventArgs.Empty);
+                    m_Owner.RaiseOrderListChanged(EventArgs.Empty);
                 }
             }
         }
         // Runs even when the order was not found, so the save check always happens.
-        CheckProcess(key: true);
+        SaveIfMaster(key: true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool RateProcess(AwnOrderState eState, IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
+    private bool ApplyOrderState(AwnOrderState eState, IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
         switch (eState)
         {
             case AwnOrderState.Undefined:
-                return DefineManager(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
+                return HandleUndefined(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
             case AwnOrderState.Confirmed:
-                return ResetManager(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
+                return HandleConfirmed(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
             case AwnOrderState.Announced:
-                return RegisterProcess(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
+                return HandleAnnounced(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
             case AwnOrderState.Break:
-                return PostManager(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
+                return HandleBreak(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
             case AwnOrderState.Complete:
-                return StartManager(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
+                return HandleComplete(iAwnOrder, iSend, doRead, doDelete, AllowEndStart);
             default:
-                PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5930)));
+                WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5930)));
                 return false;
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CalcProcess(object? sender, EventArgs e)
+    private void HandleConnect(object? sender, EventArgs e)
     {
         try
         {
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5988) + m_Tag.Address);
-            if (m_Tag.Active)
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5988) + m_AwnService.Address);
+            if (m_AwnService.Active)
             {
-                m_Tag.Login();
-                if (_Config.Count == 0 && dispatcher.IsAutoSlave() && !m_Code.SharedStateFiles)
+                m_AwnService.Login();
+                if (m_MainOrders.Count == 0 && m_Map.IsAutoSlave() && !m_Owner.SharedStateFiles)
                 {
-                    PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6062));
+                    WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6062));
                     // The offsets differ between the two directions, -5 here and 0 below, so the
                     // two queries do not cover the same time span.
-                    m_Tag.DoSimpleQuery(AwnReferenceId.MaterialStreamToLagerRequest, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6128), new AwnDateTime(AwnDateTimeType.Now), -5);
-                    m_Tag.DoSimpleQuery(AwnReferenceId.LagerToMaterialStreamRequest, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6128), new AwnDateTime(AwnDateTimeType.Now), 0);
+                    m_AwnService.DoSimpleQuery(AwnReferenceId.MaterialStreamToLagerRequest, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6128), new AwnDateTime(AwnDateTimeType.Now), -5);
+                    m_AwnService.DoSimpleQuery(AwnReferenceId.LagerToMaterialStreamRequest, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6128), new AwnDateTime(AwnDateTimeType.Now), 0);
                 }
             }
         }
         catch (Exception ex)
         {
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6134) + ex.ToString());
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6134) + ex.ToString());
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CollectProcess(object? sender, EventArgs e)
+    private void HandleDataWaiting(object? sender, EventArgs e)
     {
         try
         {
-            IAwnSend awnSend = m_Tag.Receive(true);
-            PushProcess(SelectProcess(awnSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6222) + awnSend.Reference + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6274) + awnSend.Operation));
+            IAwnSend awnSend = m_AwnService.Receive(true);
+            WriteLog(DescribeSend(awnSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6222) + awnSend.Reference + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6274) + awnSend.Operation));
             switch (awnSend.Reference.Id)
             {
                 case AwnReferenceId.MaterialStreamToLagerRequest:
                 case AwnReferenceId.LagerToMaterialStreamRequest:
                     // Incoming messages always run with ManagementData true, which is the doRead
                     // path in the handlers.
-                    CompareProcess(awnSend, ManagementData: true);
+                    DispatchSend(awnSend, ManagementData: true);
                     break;
                 case AwnReferenceId.MaterialStreamToLagerData:
                 case AwnReferenceId.LagerToMaterialStreamData:
-                    m_Code.RaiseConfigReceived(new AwnFileEventArgs(awnSend));
+                    m_Owner.RaiseConfigReceived(new AwnFileEventArgs(awnSend));
                     break;
                 default:
-                    PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6300) + awnSend.Reference.Id + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6370));
+                    WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6300) + awnSend.Reference.Id + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6370));
                     break;
             }
         }
         catch (Exception ex)
         {
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6390) + ex.ToString(), ValdaBexDebugLevel.OnlyErrors);
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6390) + ex.ToString(), ValdaBexDebugLevel.OnlyErrors);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void ListProcess(object? sender, EventArgs e)
+    private void HandleDisconnect(object? sender, EventArgs e)
     {
         try
         {
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6486));
-            m_Tag.Active = false;
-            m_Code.OnDisconnected(this);
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6486));
+            m_AwnService.Active = false;
+            m_Owner.OnDisconnected(this);
         }
         catch (Exception ex)
         {
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6538) + ex.ToString());
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6538) + ex.ToString());
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DestroyProcess(object? sender, EventArgs e)
+    private void HandleMessageWaiting(object? sender, EventArgs e)
     {
         try
         {
-            IAwnMessage message = m_Tag.Message;
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6632), ValdaBexDebugLevel.All);
-            PushProcess(message.ToString());
+            IAwnMessage message = m_AwnService.Message;
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6632), ValdaBexDebugLevel.All);
+            WriteLog(message.ToString());
             if (message.Severity == AwnMessageSeverity.Error || message.Severity == AwnMessageSeverity.Fatal)
             {
-                m_Code.ReportError(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, message.Text, message));
+                m_Owner.ReportError(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, message.Text, message));
             }
-            m_Code.ReceiveMessage(message);
+            m_Owner.ReceiveMessage(message);
         }
         catch (Exception ex)
         {
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6700) + ex.ToString(), ValdaBexDebugLevel.OnlyErrors);
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6700) + ex.ToString(), ValdaBexDebugLevel.OnlyErrors);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private string PopProcess()
+    private string GetStateFilePrefix()
     {
-        return dispatcher.GetDId() + (m_Code.SharedStateFiles ? string.Empty : (CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6802) + dispatcher.GetDLoc()));
+        return m_Map.GetDId() + (m_Owner.SharedStateFiles ? string.Empty : (CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6802) + m_Map.GetDLoc()));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CancelProcess(IAwnSend iSend)
+    private void AnswerOrderQuery(IAwnSend iSend)
     {
         int pos = iSend.Pos;
         string text = iSend.Reference.Order;
-        lock (_Identifier)
+        lock (m_QueryResultsLock)
         {
-            _Status.ValidateManager(pos, text);
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6808) + _Status.RemoveManager().Count);
-            SearchManager(iSend);
+            m_QueryResults.ValidateManager(pos, text);
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6808) + m_QueryResults.RemoveManager().Count);
+            AnswerQuery(iSend);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void NewProcess(IAwnSend iSend)
+    private void AnswerVehicleQuery(IAwnSend iSend)
     {
         string orderCid = iSend.Reference.LicensePlate;
         string orderUniqueId = iSend.Reference.Order;
-        lock (_Identifier)
+        lock (m_QueryResultsLock)
         {
-            _Status.SortManager(orderCid, orderUniqueId);
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6858) + _Status.RemoveManager().Count);
-            SearchManager(iSend);
+            m_QueryResults.SortManager(orderCid, orderUniqueId);
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6858) + m_QueryResults.RemoveManager().Count);
+            AnswerQuery(iSend);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static string SelectProcess(IAwnSend iSend, string iBase64_String)
+    private static string DescribeSend(IAwnSend iSend, string iBase64_String)
     {
         return iSend.Header.DId
             + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(298)
@@ -638,21 +638,21 @@ internal sealed class InterpreterOrderDeSerializer
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void ManageProcess()
+    private void CreateAwnService()
     {
-        m_Tag = new AwnService
+        m_AwnService = new AwnService
         {
             LoginOnActive = false,
             DisableOnLogout = false
         };
-        m_Tag.DataWaitingEvent += CollectProcess;
-        m_Tag.ConnectEvent += CalcProcess;
-        m_Tag.MessageWaitingEvent += DestroyProcess;
-        m_Tag.DisconnectEvent += ListProcess;
+        m_AwnService.DataWaitingEvent += HandleDataWaiting;
+        m_AwnService.ConnectEvent += HandleConnect;
+        m_AwnService.MessageWaitingEvent += HandleMessageWaiting;
+        m_AwnService.DisconnectEvent += HandleDisconnect;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void ForgotProcess(AwnOrdersCollection oOrders, string sFullName)
+    private void LoadOrderList(AwnOrdersCollection oOrders, string sFullName)
     {
         lock (oOrders.SyncRoot)
         {
@@ -661,10 +661,10 @@ internal sealed class InterpreterOrderDeSerializer
             {
                 try
                 {
-                    if (!string.IsNullOrEmpty(TestManager()))
+                    if (!string.IsNullOrEmpty(GetSaveDirectory()))
                     {
-                        string path = TestManager() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7008) + sFullName;
-                        PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7014) + path);
+                        string path = GetSaveDirectory() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7008) + sFullName;
+                        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7014) + path);
                         // A missing file is not an error. The list just stays as it was.
                         if (File.Exists(path))
                         {
@@ -674,7 +674,7 @@ internal sealed class InterpreterOrderDeSerializer
                     else
                     {
                         num = 1;
-                        PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6932) + sFullName);
+                        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6932) + sFullName);
                         using (IsolatedStorageFile userStoreForDomain = IsolatedStorageFile.GetUserStoreForDomain())
                         {
                             if (userStoreForDomain.GetFileNames(sFullName).Length != 0)
@@ -683,12 +683,12 @@ internal sealed class InterpreterOrderDeSerializer
                             }
                         }
                     }
-                    PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7066) + oOrders.Count + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7084));
+                    WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7066) + oOrders.Count + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7084));
                     return;
                 }
                 catch (IOException ex)
                 {
-                    PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7102) + ex.Message, ValdaBexDebugLevel.OnlyErrors);
+                    WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7102) + ex.Message, ValdaBexDebugLevel.OnlyErrors);
                     Thread.Sleep(250);
                     num--;
                 }
@@ -701,57 +701,57 @@ internal sealed class InterpreterOrderDeSerializer
     /// </summary>
     /// <returns>Management order or null if not found.</returns>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private AwnOrder? AddProcess(IAwnSend oSend, out bool doUpdate)
+    private AwnOrder? FindStoredOrder(IAwnSend oSend, out bool doUpdate)
     {
-        lock (_Config.SyncRoot)
+        lock (m_MainOrders.SyncRoot)
         {
-            AwnOrderItemsCollection awnOrderItemsCollection = _Config.FindSendItem(oSend, out var iIndex);
+            AwnOrderItemsCollection awnOrderItemsCollection = m_MainOrders.FindSendItem(oSend, out var iIndex);
             if (iIndex >= 0)
             {
                 AwnOrder? awnOrder = awnOrderItemsCollection[iIndex].Data as AwnOrder;
                 if (awnOrder != null && awnOrder.OrderState == AwnOrderState.Break)
                 {
-                    PushProcess(SelectProcess(oSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7138)));
+                    WriteLog(DescribeSend(oSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7138)));
                     doUpdate = true;
                 }
                 else
                 {
                     doUpdate = false;
-                    PushProcess(SelectProcess(oSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7242)));
+                    WriteLog(DescribeSend(oSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7242)));
                 }
                 return awnOrder;
             }
         }
-        PushProcess(SelectProcess(oSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7310)));
+        WriteLog(DescribeSend(oSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7310)));
         doUpdate = false;
         return null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void ChangeProcess(IAwnSend iSend, AwnOrderState eNewState)
+    private void RaiseOrderState(IAwnSend iSend, AwnOrderState eNewState)
     {
-        if (dispatcher.IsMaster())
+        if (m_Map.IsMaster())
         {
-            comparator?.Invoke(this, new AwnOrderStateEventArgs(iSend, eNewState));
+            m_OrderStateChanged?.Invoke(this, new AwnOrderStateEventArgs(iSend, eNewState));
         }
         else
         {
-            _Publisher?.Invoke(this, new AwnOrderStateEventArgs(iSend, eNewState));
+            m_OrderUpdatedOnSlave?.Invoke(this, new AwnOrderStateEventArgs(iSend, eNewState));
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool CountProcess(IAwnSend iSend, AwnOrder iAwnOrder, bool doDelete, bool AllowEndStart)
+    private bool HandleDeleteState(IAwnSend iSend, AwnOrder iAwnOrder, bool doDelete, bool AllowEndStart)
     {
         bool result = false;
-        AwnOrder? awnOrder = AddProcess(iSend, out var doUpdate);
-        if (!DeleteManager(doUpdate, doDelete, AllowEndStart, awnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7390)))
+        AwnOrder? awnOrder = FindStoredOrder(iSend, out var doUpdate);
+        if (!CheckStateChange(doUpdate, doDelete, AllowEndStart, awnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7390)))
         {
             return false;
         }
         if (!AllowEndStart)
         {
-            _Resolver?.Invoke(this, new AwnOrderStateEventArgs(iSend, AwnOrderState.Delete));
+            m_BeforeAbortOrder?.Invoke(this, new AwnOrderStateEventArgs(iSend, AwnOrderState.Delete));
         }
         // Start and end are both set to now, so the sent-back order shows a zero duration.
         iAwnOrder.OrderRealStart = new AwnDateTime(AwnDateTimeType.Now);
@@ -760,22 +760,22 @@ internal sealed class InterpreterOrderDeSerializer
         iAwnOrder.ResultCode = AwnResult.AlreadyInOrderList;
         iSend.Operation = AwnOperation.View;
         iSend.Result = string.Empty;
-        if (awnOrder != null || FindManager(iSend, true))
+        if (awnOrder != null || IsSameGroup(iSend, true))
         {
-            lock (_Config.SyncRoot)
+            lock (m_MainOrders.SyncRoot)
             {
-                _Config.AddSend(iSend);
+                m_MainOrders.AddSend(iSend);
             }
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7428)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7428)));
             result = true;
         }
         else
         {
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7532)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7532)));
         }
         if (result && doDelete && !AllowEndStart)
         {
-            ChangeProcess(iSend, AwnOrderState.Delete);
+            RaiseOrderState(iSend, AwnOrderState.Delete);
         }
         return result;
     }
@@ -784,35 +784,35 @@ internal sealed class InterpreterOrderDeSerializer
     /// Takes over an order that has been announced.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool RegisterProcess(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
+    private bool HandleAnnounced(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
         bool flag = false;
-        if (!DeleteManager(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7650)))
+        if (!CheckStateChange(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7650)))
         {
             return false;
         }
-        if (iAwnOrder != null || FindManager(iSend, true))
+        if (iAwnOrder != null || IsSameGroup(iSend, true))
         {
-            lock (_Config.SyncRoot)
+            lock (m_MainOrders.SyncRoot)
             {
-                _Config.AddSend(iSend);
+                m_MainOrders.AddSend(iSend);
             }
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7690)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7690)));
             flag = true;
         }
         else
         {
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7802)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7802)));
         }
         if (flag && doDelete && !AllowEndStart)
         {
-            ChangeProcess(iSend, AwnOrderState.Announced);
+            RaiseOrderState(iSend, AwnOrderState.Announced);
         }
         return flag;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool RevertProcess(IAwnSend iSend, bool doRead, bool doDelete)
+    private bool HandleCancel(IAwnSend iSend, bool doRead, bool doDelete)
     {
         bool result = false;
         // Orders with this reserved number are never removed.
@@ -820,36 +820,36 @@ internal sealed class InterpreterOrderDeSerializer
         {
             return false;
         }
-        lock (_Config.SyncRoot)
+        lock (m_MainOrders.SyncRoot)
         {
-            AwnOrderItemsCollection awnOrderItemsCollection = _Config.FindSendItem(iSend, out var iIndex);
+            AwnOrderItemsCollection awnOrderItemsCollection = m_MainOrders.FindSendItem(iSend, out var iIndex);
             if (awnOrderItemsCollection != null && iIndex > -1)
             {
                 awnOrderItemsCollection.RemoveAt(iIndex);
-                PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7946)));
+                WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7946)));
                 result = true;
                 if (awnOrderItemsCollection.Count == 0 && !awnOrderItemsCollection.HasVehicle)
                 {
-                    _Config.Remove(awnOrderItemsCollection);
-                    PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8026)));
+                    m_MainOrders.Remove(awnOrderItemsCollection);
+                    WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8026)));
                 }
             }
             else
             {
-                PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8108)));
+                WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8108)));
                 // An unknown position throws unless doRead is set. When the sender is foreign it
-                // is also removed from _Observer.
+                // is also removed from m_ForeignOrders.
                 if (!doRead)
                 {
                     throw new AwnNonExistingOrderException(iSend.Reference.Order, iSend.Pos);
                 }
-                if (!FindManager(iSend, true))
+                if (!IsSameGroup(iSend, true))
                 {
-                    PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8170)));
-                    _Observer.RemoveSend(iSend);
+                    WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8170)));
+                    m_ForeignOrders.RemoveSend(iSend);
                     if (!doDelete)
                     {
-                        m_Code.RaiseForeignOrderListChanged();
+                        m_Owner.RaiseForeignOrderListChanged();
                     }
                 }
             }
@@ -858,63 +858,63 @@ internal sealed class InterpreterOrderDeSerializer
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool PostManager(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
+    private bool HandleBreak(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
         bool flag = false;
-        if (!DeleteManager(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8252)))
+        if (!CheckStateChange(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8252)))
         {
             return false;
         }
-        if (iAwnOrder != null || FindManager(iSend, true))
+        if (iAwnOrder != null || IsSameGroup(iSend, true))
         {
-            lock (_Config.SyncRoot)
+            lock (m_MainOrders.SyncRoot)
             {
-                _Config.AddSend(iSend);
+                m_MainOrders.AddSend(iSend);
             }
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8296)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8296)));
             flag = true;
         }
         else
         {
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8420)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8420)));
         }
         if (flag && doDelete && !AllowEndStart)
         {
-            ChangeProcess(iSend, AwnOrderState.Break);
+            RaiseOrderState(iSend, AwnOrderState.Break);
         }
         return flag;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool StartManager(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
+    private bool HandleComplete(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
         bool flag = false;
-        if (!DeleteManager(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8544)))
+        if (!CheckStateChange(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8544)))
         {
             return false;
         }
-        if (iAwnOrder != null || FindManager(iSend, true))
+        if (iAwnOrder != null || IsSameGroup(iSend, true))
         {
-            lock (_Config.SyncRoot)
+            lock (m_MainOrders.SyncRoot)
             {
-                _Config.AddSend(iSend);
+                m_MainOrders.AddSend(iSend);
             }
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8594)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8594)));
             flag = true;
         }
         else
         {
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8744)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8744)));
         }
         if (flag && doDelete && !AllowEndStart)
         {
-            ChangeProcess(iSend, AwnOrderState.Complete);
+            RaiseOrderState(iSend, AwnOrderState.Complete);
         }
         return flag;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool DefineManager(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
+    private bool HandleUndefined(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
         bool flag = false;
         if (!(iSend.Data is AwnOrder awnOrder))
@@ -923,82 +923,82 @@ internal sealed class InterpreterOrderDeSerializer
         }
         if (doRead && doDelete && !AllowEndStart)
         {
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8874)));
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5572) + iAwnOrder.OrderState + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5596) + awnOrder.OrderState);
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8874)));
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5572) + iAwnOrder.OrderState + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(5596) + awnOrder.OrderState);
             return false;
         }
         if (!doDelete && iAwnOrder != null)
         {
-            SetupProcess(iAwnOrder, iSend);
+            CheckInsert(iAwnOrder, iSend);
         }
-        // A new order from a foreign sender, on the delete path, goes to _Observer and not into
-        // _Config.
-        if (iAwnOrder == null && !FindManager(iSend, true) && doDelete)
+        // A new order from a foreign sender, on the delete path, goes to m_ForeignOrders and not into
+        // m_MainOrders.
+        if (iAwnOrder == null && !IsSameGroup(iSend, true) && doDelete)
         {
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9058)));
-            _Observer.AddSend(iSend);
-            m_Code.RaiseForeignOrderListChanged();
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9058)));
+            m_ForeignOrders.AddSend(iSend);
+            m_Owner.RaiseForeignOrderListChanged();
         }
         else
         {
-            lock (_Config.SyncRoot)
+            lock (m_MainOrders.SyncRoot)
             {
-                _Config.AddSend(iSend);
+                m_MainOrders.AddSend(iSend);
             }
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8972)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8972)));
             flag = true;
         }
         if (flag && doDelete && !AllowEndStart)
         {
-            ChangeProcess(iSend, AwnOrderState.Undefined);
+            RaiseOrderState(iSend, AwnOrderState.Undefined);
         }
         return flag;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool ResetManager(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
+    private bool HandleConfirmed(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
         bool flag = false;
-        if (!DeleteManager(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9258)))
+        if (!CheckStateChange(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9258)))
         {
             return false;
         }
-        if (iAwnOrder != null || FindManager(iSend, true))
+        if (iAwnOrder != null || IsSameGroup(iSend, true))
         {
-            lock (_Config.SyncRoot)
+            lock (m_MainOrders.SyncRoot)
             {
-                _Config.AddSend(iSend);
+                m_MainOrders.AddSend(iSend);
             }
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9306)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9306)));
             flag = true;
         }
         else
         {
-            PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9434)));
+            WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9434)));
         }
         if (flag && doDelete && !AllowEndStart)
         {
-            ChangeProcess(iSend, AwnOrderState.Confirmed);
+            RaiseOrderState(iSend, AwnOrderState.Confirmed);
         }
         return flag;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void InstantiateManager(IAwnSend iSend, AwnOrder iAwnOrder, bool doRead, bool doDelete)
+    private void HandleOrder(IAwnSend iSend, AwnOrder iAwnOrder, bool doRead, bool doDelete)
     {
         AwnOrderState awnOrderState = iAwnOrder.OrderState;
         AwnOperation operation = iSend.Operation;
         // The stored order is looked up before the empty-order check, so the lookup log is written
         // even when the message then throws.
-        AwnOrder? awnOrder = AddProcess(iSend, out var doUpdate);
-        PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9562) + iSend.Reference + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(3892) + iSend.Operation);
+        AwnOrder? awnOrder = FindStoredOrder(iSend, out var doUpdate);
+        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9562) + iSend.Reference + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(3892) + iSend.Operation);
         if (iSend.Reference.Order.Length == 0)
         {
             throw new ArgumentException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9594), CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4764));
         }
         if (operation == AwnOperation.Create)
         {
-            CancelProcess(iSend);
+            AnswerOrderQuery(iSend);
             return;
         }
         if (iSend.Pos <= 0)
@@ -1008,49 +1008,49 @@ internal sealed class InterpreterOrderDeSerializer
         bool flag;
         // A Delete state is handled as a delete only when IsMonitor is false. Otherwise it goes on
         // to the operation checks below.
-        if (awnOrderState == AwnOrderState.Delete && !dispatcher.IsMonitor())
+        if (awnOrderState == AwnOrderState.Delete && !m_Map.IsMonitor())
         {
-            flag = CountProcess(iSend, iAwnOrder, doRead, doDelete);
+            flag = HandleDeleteState(iSend, iAwnOrder, doRead, doDelete);
         }
         else if (operation == AwnOperation.Cancel)
         {
-            if (doRead && dispatcher.IsMaster() && !FindManager(iSend, true) && awnOrder != null)
+            if (doRead && m_Map.IsMaster() && !IsSameGroup(iSend, true) && awnOrder != null)
             {
-                flag = CountProcess(iSend, iAwnOrder, doRead, doDelete);
+                flag = HandleDeleteState(iSend, iAwnOrder, doRead, doDelete);
             }
             else
             {
-                flag = RevertProcess(iSend, doRead, doDelete);
+                flag = HandleCancel(iSend, doRead, doDelete);
             }
         }
         else
         {
-            flag = RateProcess(awnOrderState, awnOrder, iSend, doUpdate, doRead, doDelete);
+            flag = ApplyOrderState(awnOrderState, awnOrder, iSend, doUpdate, doRead, doDelete);
         }
         if (flag)
         {
-            CheckProcess(key: true);
-            m_Code.RaiseOrderListChanged(EventArgs.Empty);
+            SaveIfMaster(key: true);
+            m_Owner.RaiseOrderListChanged(EventArgs.Empty);
         }
         // The reply is sent when IsMaster is set or when the message did not come from the
         // management path.
-        if (flag && (dispatcher.IsMaster() || !doRead))
+        if (flag && (m_Map.IsMaster() || !doRead))
         {
-            m_Tag.Send(iSend);
+            m_AwnService.Send(iSend);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void AssetManager(IAwnSend iSend, bool doRead, bool doDelete)
+    private void HandleVehicle(IAwnSend iSend, bool doRead, bool doDelete)
     {
         string order = iSend.Reference.Order;
         string licensePlate = iSend.Reference.LicensePlate;
-        PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9690) + iSend.Reference + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(3892) + iSend.Operation);
+        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9690) + iSend.Reference + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(3892) + iSend.Operation);
         if (order.Length == 0)
         {
             if (iSend.Operation != AwnOperation.Create)
             {
-                PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9726));
+                WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9726));
             }
             if (!doRead)
             {
@@ -1059,7 +1059,7 @@ internal sealed class InterpreterOrderDeSerializer
         }
         if (licensePlate.Length == 0)
         {
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9854));
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9854));
             if (!doRead)
             {
                 throw new ArgumentException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9998), CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4764));
@@ -1070,36 +1070,36 @@ internal sealed class InterpreterOrderDeSerializer
         if (operation == AwnOperation.Cancel)
         {
             // A Cancel from a foreign sender on the read path is ignored when IsMaster is set.
-            if (doRead && dispatcher.IsMaster() && !FindManager(iSend, true))
+            if (doRead && m_Map.IsMaster() && !IsSameGroup(iSend, true))
             {
                 return;
             }
-            PrintProcess(order, doRead, doDelete);
-            CheckProcess(key: true);
+            CancelVehicle(order, doRead, doDelete);
+            SaveIfMaster(key: true);
         }
         else if (operation == AwnOperation.Create)
         {
-            NewProcess(iSend);
+            AnswerVehicleQuery(iSend);
         }
         else
         {
-            DisableManager(iSend, doRead, doDelete);
-            CheckProcess(key: true);
+            StoreVehicle(iSend, doRead, doDelete);
+            SaveIfMaster(key: true);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool FindManager(IAwnSend oSend, bool Exact)
+    private bool IsSameGroup(IAwnSend oSend, bool Exact)
     {
         if (Exact)
         {
-            return oSend.Header.DId.Equals(dispatcher.GetDId());
+            return oSend.Header.DId.Equals(m_Map.GetDId());
         }
-        return oSend.Header.DId.StartsWith(dispatcher.GetDId().Substring(0, 5));
+        return oSend.Header.DId.StartsWith(m_Map.GetDId().Substring(0, 5));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetManager(AwnOrdersCollection oOrders, string sFullName, bool bForce)
+    private void SaveOrderList(AwnOrdersCollection oOrders, string sFullName, bool bForce)
     {
         if (!oOrders.IsChanged && !bForce)
         {
@@ -1112,36 +1112,36 @@ internal sealed class InterpreterOrderDeSerializer
             {
                 lock (oOrders.SyncRoot)
                 {
-                    if (!string.IsNullOrEmpty(TestManager()))
+                    if (!string.IsNullOrEmpty(GetSaveDirectory()))
                     {
-                        string text = TestManager() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7008) + sFullName;
-                        PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10180) + text, ValdaBexDebugLevel.All);
+                        string text = GetSaveDirectory() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7008) + sFullName;
+                        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10180) + text, ValdaBexDebugLevel.All);
                         oOrders.SaveToFile(text);
                     }
                     else
                     {
-                        PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10110) + sFullName, ValdaBexDebugLevel.All);
+                        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10110) + sFullName, ValdaBexDebugLevel.All);
                         using (IsolatedStorageFile userStoreForDomain = IsolatedStorageFile.GetUserStoreForDomain())
                         {
                             oOrders.SaveToIsoStore(userStoreForDomain, sFullName);
                         }
                     }
-                    PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10226) + oOrders.Count + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7084), ValdaBexDebugLevel.All);
+                    WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10226) + oOrders.Count + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7084), ValdaBexDebugLevel.All);
                     return;
                 }
             }
             catch (IOException ex)
             {
-                PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10242) + ex.Message, ValdaBexDebugLevel.OnlyErrors);
+                WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10242) + ex.Message, ValdaBexDebugLevel.OnlyErrors);
                 num--;
             }
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void ViewManager(string sLicense, AwnSendCollection cManagment)
+    private void SendQueryResults(string sLicense, AwnSendCollection cManagment)
     {
-        lock (_Config.SyncRoot)
+        lock (m_MainOrders.SyncRoot)
         {
             int count = cManagment.Count;
             for (int i = 0; i < count; i++)
@@ -1149,7 +1149,7 @@ internal sealed class InterpreterOrderDeSerializer
                 IAwnSend awnSend = cManagment[i];
                 awnSend.Header.Id = AwnHeaderId.SPS50Id;
                 awnSend.Header.DLoc = sLicense;
-                awnSend.Header.DId = m_Tag.DId;
+                awnSend.Header.DId = m_AwnService.DId;
                 awnSend.Header.Time = new AwnDateTime();
                 AwnOperation iOperation;
                 if (i == count - 1)
@@ -1160,71 +1160,71 @@ internal sealed class InterpreterOrderDeSerializer
                 {
                     iOperation = AwnOperation.View;
                 }
-                InitManager(awnSend, iOperation, iJd: true);
+                SendWithOperation(awnSend, iOperation, iJd: true);
             }
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SearchManager(IAwnSend iSend)
+    private void AnswerQuery(IAwnSend iSend)
     {
         string dloc = iSend.Header.DLoc;
-        lock (_Identifier)
+        lock (m_QueryResultsLock)
         {
-            if (_Status.RemoveManager().Count > 0)
+            if (m_QueryResults.RemoveManager().Count > 0)
             {
-                ViewManager(dloc, _Status.RemoveManager());
+                SendQueryResults(dloc, m_QueryResults.RemoveManager());
             }
             else
             {
-                InitManager(iSend, AwnOperation.Cancel, iJd: true);
+                SendWithOperation(iSend, AwnOperation.Cancel, iJd: true);
             }
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void InitManager(IAwnSend iSend, AwnOperation iOperation, bool iJd)
+    private void SendWithOperation(IAwnSend iSend, AwnOperation iOperation, bool iJd)
     {
         iSend.Operation = iOperation;
-        m_Tag.Send(iSend, iJd);
+        m_AwnService.Send(iSend, iJd);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DisableManager(IAwnSend iSend, bool doRead, bool doDelete)
+    private void StoreVehicle(IAwnSend iSend, bool doRead, bool doDelete)
     {
         AwnOrderItemsCollection? awnOrderItemsCollection = null;
-        AwnOrdersCollection config = _Config;
+        AwnOrdersCollection config = m_MainOrders;
         lock (config.SyncRoot)
         {
-            int num = _Config.Find(iSend.Reference.Order);
+            int num = m_MainOrders.Find(iSend.Reference.Order);
             if (num >= 0)
             {
-                awnOrderItemsCollection = _Config[num];
+                awnOrderItemsCollection = m_MainOrders[num];
             }
             if (!doRead && awnOrderItemsCollection != null && awnOrderItemsCollection.HasVehicle && iSend.Operation == AwnOperation.Rule)
             {
-                PushProcess(SelectProcess(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10276)), ValdaBexDebugLevel.OnlyErrors);
+                WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10276)), ValdaBexDebugLevel.OnlyErrors);
                 throw new AwnAlreadyInsertedException(iSend);
             }
             iSend.Operation = AwnOperation.View;
-            if (doRead && !FindManager(iSend, true))
+            if (doRead && !IsSameGroup(iSend, true))
             {
                 return;
             }
-            _Config.AddSend(iSend);
+            m_MainOrders.AddSend(iSend);
             if (!doDelete)
             {
-                m_Code.RaiseOrderListChanged(EventArgs.Empty);
+                m_Owner.RaiseOrderListChanged(EventArgs.Empty);
             }
-            if (dispatcher.IsMaster() && !doDelete)
+            if (m_Map.IsMaster() && !doDelete)
             {
-                m_Code.RaiseVehicleUpdated(new AwnVehicleEventArgs(iSend));
+                m_Owner.RaiseVehicleUpdated(new AwnVehicleEventArgs(iSend));
             }
-            if (dispatcher.IsAutoMaster() || !doRead)
+            if (m_Map.IsAutoMaster() || !doRead)
             {
-                InitManager(iSend, AwnOperation.View, false);
+                SendWithOperation(iSend, AwnOperation.View, false);
             }
-            PushProcess(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10354) + iSend.Reference.Order + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(298) + iSend.Reference.LicensePlate + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10388));
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10354) + iSend.Reference.Order + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(298) + iSend.Reference.LicensePlate + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10388));
         }
     }
 
@@ -1232,7 +1232,7 @@ internal sealed class InterpreterOrderDeSerializer
     /// Checks the state change of an order that is already known.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool DeleteManager(bool doRead, bool doDelete, bool AllowEndStart, IAwnOrder? iAwnOrder, IAwnSend iSend, string iCommand)
+    private bool CheckStateChange(bool doRead, bool doDelete, bool AllowEndStart, IAwnOrder? iAwnOrder, IAwnSend iSend, string iCommand)
     {
         if (!(iSend.Data is AwnOrder awnOrder))
         {
@@ -1254,22 +1254,22 @@ internal sealed class InterpreterOrderDeSerializer
         // and rejected.
         if (doRead && doDelete && !AllowEndStart)
         {
-            PushProcess(SelectProcess(iSend, iCommand + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10408)));
-            PushProcess(StateText());
+            WriteLog(DescribeSend(iSend, iCommand + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10408)));
+            WriteLog(StateText());
             return false;
         }
         if (AllowEndStart && orderState == AwnOrderState.Complete && awnOrderState == AwnOrderState.Break)
         {
-            PushProcess(StateText());
+            WriteLog(StateText());
             return true;
         }
         if (doDelete || AllowEndStart)
         {
-            PushProcess(StateText());
+            WriteLog(StateText());
             return true;
         }
-        PushProcess(SelectProcess(iSend, iCommand + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10504)));
-        PushProcess(StateText());
+        WriteLog(DescribeSend(iSend, iCommand + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10504)));
+        WriteLog(StateText());
         throw new AwnStateChangeException(orderState, awnOrderState);
     }
 
