@@ -54,11 +54,11 @@ internal sealed class InterpreterOrderDeSerializer
 
     private event AwnOrderStateEventHandler? m_OrderUpdatedOnSlave;
 
-    private const int _Singleton = 4;
+    private const int RetryCount = 4;
 
-    private const string utils = ".data";
+    private const string DataExtension = ".data";
 
-    private const string _Reg = ".fdata";
+    private const string FilteredDataExtension = ".fdata";
 
     private readonly object m_QueryResultsLock = new();
 
@@ -656,7 +656,7 @@ internal sealed class InterpreterOrderDeSerializer
     {
         lock (oOrders.SyncRoot)
         {
-            int num = 4;
+            int num = RetryCount;
             while (num > 0)
             {
                 try
@@ -1105,7 +1105,7 @@ internal sealed class InterpreterOrderDeSerializer
         {
             return;
         }
-        int num = 4;
+        int num = RetryCount;
         while (num > 0)
         {
             try
