@@ -33,7 +33,7 @@ namespace CyneRa.Listeners
         /// Every caller reaches the send list through this accessor, and its SyncRoot serves as the
         /// outer lock.
         /// </summary>
-        public AwnSendCollection RemoveManager()
+        public AwnSendCollection GetSends()
         {
             return m_Sends;
         }
@@ -42,15 +42,15 @@ namespace CyneRa.Listeners
         /// A pos of -5 means any position, and -4 (see AddOpenSendsAtPos) means only the most
         /// current send of each order. An order equal to ResolveFactory(7922) means every order.
         /// </summary>
-        public void ValidateManager(
+        public void SelectOpenSends(
           int pos,
           string order)
         {
             // The send lock is taken before the order lock inside the Add helpers. Any new path
             // that needs both locks must take them in the same order, or two threads can deadlock.
-            lock (RemoveManager().SyncRoot)
+            lock (GetSends().SyncRoot)
             {
-                RemoveManager().Clear();
+                GetSends().Clear();
                 if (pos == -5)
                 {
                     if (order == ProcessInitializerCandidate.ResolveFactory(7922))
@@ -72,11 +72,11 @@ namespace CyneRa.Listeners
         /// Selects all vehicles when either argument equals its ResolveFactory sentinel. Otherwise
         /// it selects the vehicles that match the order or the plate.
         /// </summary>
-        public void SortManager(string licensePlate, string order)
+        public void SelectVehicles(string licensePlate, string order)
         {
-            lock (RemoveManager().SyncRoot)
+            lock (GetSends().SyncRoot)
             {
-                RemoveManager().Clear();
+                GetSends().Clear();
                 if (order == ProcessInitializerCandidate.ResolveFactory(7922) || licensePlate == ProcessInitializerCandidate.ResolveFactory(10564))
                     AddVehicles();
                 else
@@ -110,7 +110,7 @@ namespace CyneRa.Listeners
                         continue;
                     }
                     Log(ProcessInitializerCandidate.ResolveFactory(10630) + vehicle.Reference.LicensePlate + ProcessInitializerCandidate.ResolveFactory(5752) + items.Order, ValdaBexDebugLevel.ErrorsAndMessages);
-                    RemoveManager().Add(vehicle);
+                    GetSends().Add(vehicle);
                 }
             }
         }
@@ -131,7 +131,7 @@ namespace CyneRa.Listeners
                         // The logged plate is the argument that was passed in, not the plate of
                         // the vehicle that matched.
                         Log(ProcessInitializerCandidate.ResolveFactory(10630) + licensePlate + ProcessInitializerCandidate.ResolveFactory(5752) + items.Order, ValdaBexDebugLevel.ErrorsAndMessages);
-                        RemoveManager().Add(vehicle);
+                        GetSends().Add(vehicle);
                     }
                 }
             }
@@ -151,7 +151,7 @@ namespace CyneRa.Listeners
                         if (awnOrder == null || awnOrder.OrderState == AwnOrderState.Completed)
                             continue;
                         Log(ProcessInitializerCandidate.ResolveFactory(10740) + items.Order + ProcessInitializerCandidate.ResolveFactory(298) + send.Pos.ToString(), ValdaBexDebugLevel.ErrorsAndMessages);
-                        RemoveManager().Add(send);
+                        GetSends().Add(send);
                     }
                 }
             }
@@ -171,7 +171,7 @@ namespace CyneRa.Listeners
                         if (currentOrder != null && currentOrder.OrderState != AwnOrderState.Completed)
                         {
                             Log(ProcessInitializerCandidate.ResolveFactory(10740) + items.Order + ProcessInitializerCandidate.ResolveFactory(298) + items.MostCurrentSend.Pos.ToString(), ValdaBexDebugLevel.ErrorsAndMessages);
-                            RemoveManager().Add(items.MostCurrentSend);
+                            GetSends().Add(items.MostCurrentSend);
                         }
                     }
                     else
@@ -181,14 +181,14 @@ namespace CyneRa.Listeners
                             IAwnOrder awnOrder = send.Data as IAwnOrder;
                             if (awnOrder == null)
                                 continue;
-                            // From ValidateManager this method is never reached with -5, so in
+                            // From SelectOpenSends this method is never reached with -5, so in
                             // practice a send must sit exactly at pos.
                             if (pos != -5 && pos != send.Pos)
                                 continue;
                             if (awnOrder.OrderState == AwnOrderState.Completed)
                                 continue;
                             Log(ProcessInitializerCandidate.ResolveFactory(10740) + items.Order + ProcessInitializerCandidate.ResolveFactory(298) + send.Pos.ToString(), ValdaBexDebugLevel.ErrorsAndMessages);
-                            RemoveManager().Add(send);
+                            GetSends().Add(send);
                         }
                     }
                 }
@@ -209,7 +209,7 @@ namespace CyneRa.Listeners
                         if (awnOrder == null || awnOrder.OrderState == AwnOrderState.Completed)
                             continue;
                         Log(ProcessInitializerCandidate.ResolveFactory(10740) + items.Order + ProcessInitializerCandidate.ResolveFactory(298) + send.Pos.ToString(), ValdaBexDebugLevel.ErrorsAndMessages);
-                        RemoveManager().Add(send);
+                        GetSends().Add(send);
                     }
                 }
             }
@@ -235,7 +235,7 @@ namespace CyneRa.Listeners
                         if (awnOrder.OrderState == AwnOrderState.Completed)
                             continue;
                         Log(ProcessInitializerCandidate.ResolveFactory(10740) + items.Order + ProcessInitializerCandidate.ResolveFactory(298) + send.Pos.ToString(), ValdaBexDebugLevel.ErrorsAndMessages);
-                        RemoveManager().Add(send);
+                        GetSends().Add(send);
                     }
                 }
             }

@@ -197,7 +197,7 @@ internal sealed class InterpreterOrderDeSerializer
         // AnswerQuery is changing it.
         lock (m_QueryResultsLock)
         {
-            return m_QueryResults.RemoveManager();
+            return m_QueryResults.GetSends();
         }
     }
 
@@ -604,8 +604,8 @@ internal sealed class InterpreterOrderDeSerializer
         string text = iSend.Reference.Order;
         lock (m_QueryResultsLock)
         {
-            m_QueryResults.ValidateManager(pos, text);
-            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6808) + m_QueryResults.RemoveManager().Count);
+            m_QueryResults.SelectOpenSends(pos, text);
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6808) + m_QueryResults.GetSends().Count);
             AnswerQuery(iSend);
         }
     }
@@ -617,8 +617,8 @@ internal sealed class InterpreterOrderDeSerializer
         string orderUniqueId = iSend.Reference.Order;
         lock (m_QueryResultsLock)
         {
-            m_QueryResults.SortManager(orderCid, orderUniqueId);
-            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6858) + m_QueryResults.RemoveManager().Count);
+            m_QueryResults.SelectVehicles(orderCid, orderUniqueId);
+            WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6858) + m_QueryResults.GetSends().Count);
             AnswerQuery(iSend);
         }
     }
@@ -1171,9 +1171,9 @@ internal sealed class InterpreterOrderDeSerializer
         string dloc = iSend.Header.DLoc;
         lock (m_QueryResultsLock)
         {
-            if (m_QueryResults.RemoveManager().Count > 0)
+            if (m_QueryResults.GetSends().Count > 0)
             {
-                SendQueryResults(dloc, m_QueryResults.RemoveManager());
+                SendQueryResults(dloc, m_QueryResults.GetSends());
             }
             else
             {
