@@ -62,7 +62,7 @@ namespace CyneRa.Tasks
             // the lock is released.
             lock (merchantLock)
             {
-                return merchant.CustomizeIndexer();
+                return merchant.GetSends();
             }
         }
 
@@ -716,8 +716,8 @@ namespace CyneRa.Tasks
 
                 // The merchant's pending set is filled for the requested position and order, then
                 // sent at once while the merchant lock is still held.
-                this.merchant.GetIndexer(pos, orderId);
-                Log(string.Format(CandidateAccount.ConnectInitializer(6860), merchant.CustomizeIndexer().Count), ValdaBexDebugLevel.ErrorsAndMessages);
+                this.merchant.SelectOpenSends(pos, orderId);
+                Log(string.Format(CandidateAccount.ConnectInitializer(6860), merchant.GetSends().Count), ValdaBexDebugLevel.ErrorsAndMessages);
                 SendPending(order);
             }
             finally
@@ -748,8 +748,8 @@ namespace CyneRa.Tasks
                 // Sicherstellen, dass der Zugriff serialisiert wird
                 Monitor.Enter(aDevice, ref syncState);
 
-                this.merchant.InitIndexer(luccc, refID);
-                Log(string.Format(CandidateAccount.ConnectInitializer(6916), merchant.CustomizeIndexer().Count), ValdaBexDebugLevel.ErrorsAndMessages);
+                this.merchant.SelectVehicles(luccc, refID);
+                Log(string.Format(CandidateAccount.ConnectInitializer(6916), merchant.GetSends().Count), ValdaBexDebugLevel.ErrorsAndMessages);
                 SendPending(aNode);
             }
             finally
@@ -1504,14 +1504,14 @@ namespace CyneRa.Tasks
                 Monitor.Enter(syncLock, ref syncState);
                 // When nothing is pending, the request is answered by sending it back as a Delete
                 // to the destination.
-                if (merchant.CustomizeIndexer().Count <= 0)
+                if (merchant.GetSends().Count <= 0)
                 {
                     Send(send, AwnOperation.Delete, true);
                     return;
                 }
                 // Pending sends are re-addressed to the requester's DLoc. The header is rewritten
                 // in place with this station's DId and the current time before sending.
-                PostSends(dLoc, merchant.CustomizeIndexer());
+                PostSends(dLoc, merchant.GetSends());
             }
             finally
             {

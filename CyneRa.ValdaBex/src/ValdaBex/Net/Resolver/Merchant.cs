@@ -15,9 +15,9 @@ namespace ValdaBex.Net.Resolver
         internal const string _Prototype = "**********";
         internal const string expression = "          ";
         private const string _Tag = "***************";
-        private readonly AwnOrdersCollection _Tests;
-        private readonly AwnOrderManagement m_Definition;
-        private readonly AwnSendCollection utils;
+        private readonly AwnOrdersCollection m_Orders;
+        private readonly AwnOrderManagement m_OrderManagement;
+        private readonly AwnSendCollection m_Sends;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         static Merchant()
@@ -30,9 +30,9 @@ namespace ValdaBex.Net.Resolver
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public AwnSendCollection CustomizeIndexer()
+        public AwnSendCollection GetSends()
         {
-            return utils;
+            return m_Sends;
         }
 
         /// <summary>
@@ -40,32 +40,32 @@ namespace ValdaBex.Net.Resolver
         /// -4 means only the latest send of each order. Without a match the collection stays empty.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void GetIndexer(int position, string order)
+        public void SelectOpenSends(int position, string order)
         {
             // The send collection's lock is taken before the orders lock inside each helper. Keep
             // this order everywhere, or two threads could each hold one lock and wait forever for
             // the other.
-            lock (((AwnBaseCollection)CustomizeIndexer()).SyncRoot)
+            lock (((AwnBaseCollection)GetSends()).SyncRoot)
             {
                 // Clearing first makes the collection hold only this call's pick, with nothing
                 // left over from an earlier filter.
-                CustomizeIndexer().Clear();
+                GetSends().Clear();
                 // With -5 the order string alone decides. It is either the token for all orders,
                 // or one order number whose unfinished items are all taken.
                 if (position == -5)
                 {
                     if (order == CandidateAccount.ConnectInitializer(7988))
-                        OrderIndexer();
+                        AddOpenSends();
                     else
-                        ResetIndexer(order);
+                        AddOpenSendsOfOrder(order);
                 }
                 else if (order == CandidateAccount.ConnectInitializer(7988))
                 {
-                    VerifyIndexer(position);
+                    AddOpenSendsAtPos(position);
                 }
                 else
                 {
-                    ListIndexer(order, position);
+                    AddOpenSendsOfOrderAtPos(order, position);
                 }
             }
         }
@@ -75,18 +75,18 @@ namespace ValdaBex.Net.Resolver
         /// every vehicle is taken and the other argument is ignored.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void InitIndexer(string licensePlate, string order)
+        public void SelectVehicles(string licensePlate, string order)
         {
-            lock (((AwnBaseCollection)CustomizeIndexer()).SyncRoot)
+            lock (((AwnBaseCollection)GetSends()).SyncRoot)
             {
-                CustomizeIndexer().Clear();
+                GetSends().Clear();
                 // Order and plate are compared against different tokens, so each argument has its
                 // own all-value.
                 if (order == CandidateAccount.ConnectInitializer(7988) ||
                     licensePlate == CandidateAccount.ConnectInitializer(10728))
-                    ChangeIndexer();
+                    AddVehicles();
                 else
-                    ConcatIndexer(order, licensePlate);
+                    AddMatchingVehicles(order, licensePlate);
             }
         }
 
@@ -96,9 +96,9 @@ namespace ValdaBex.Net.Resolver
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void EnableIndexer(string message, ValdaBexDebugLevel level)
+        private void Log(string message, ValdaBexDebugLevel level)
         {
-            m_Definition.WriteLogLine(
+            m_OrderManagement.WriteLogLine(
                 CandidateAccount.ConnectInitializer(10762) + message, level);
         }
 
@@ -106,74 +106,74 @@ namespace ValdaBex.Net.Resolver
         /// Adds the vehicle of every order that has one, whatever the order's state.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ChangeIndexer()
+        private void AddVehicles()
         {
-            lock (_Tests.SyncRoot)
+            lock (m_Orders.SyncRoot)
             {
-                foreach (AwnOrderItemsCollection item in _Tests)
+                foreach (AwnOrderItemsCollection item in m_Orders)
                 {
                     // Orders without a vehicle are skipped before Vehicle is read.
                     if (!item.HasVehicle) continue;
 
                     IAwnSend vehicle = item.Vehicle;
-                    EnableIndexer(CandidateAccount.ConnectInitializer(10794) +
+                    Log(CandidateAccount.ConnectInitializer(10794) +
                                   vehicle.Reference.LicensePlate +
                                   CandidateAccount.ConnectInitializer(5770) + item.Order,
                         ValdaBexDebugLevel.ErrorsAndMessages);
-                    CustomizeIndexer().Add(vehicle);
+                    GetSends().Add(vehicle);
                 }
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ConcatIndexer(string order, string licensePlate)
+        private void AddMatchingVehicles(string order, string licensePlate)
         {
-            lock (_Tests.SyncRoot)
+            lock (m_Orders.SyncRoot)
             {
-                foreach (AwnOrderItemsCollection item in _Tests)
+                foreach (AwnOrderItemsCollection item in m_Orders)
                 {
                     if (!item.HasVehicle) continue;
 
                     IAwnSend vehicle = item.Vehicle;
                     // The item is skipped only when both the order and the plate differ.
                     if (item.Order != order && !(vehicle.Reference.LicensePlate == licensePlate)) continue;
-                    EnableIndexer(
+                    Log(
                         CandidateAccount.ConnectInitializer(10794) + licensePlate +
                         CandidateAccount.ConnectInitializer(5770) + item.Order,
                         ValdaBexDebugLevel.ErrorsAndMessages);
-                    CustomizeIndexer().Add(vehicle);
+                    GetSends().Add(vehicle);
                 }
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OrderIndexer()
+        private void AddOpenSends()
         {
-            lock (_Tests.SyncRoot)
+            lock (m_Orders.SyncRoot)
             {
-                foreach (AwnOrderItemsCollection collection in _Tests)
+                foreach (AwnOrderItemsCollection collection in m_Orders)
                 {
                     foreach (IAwnSend awn in collection)
                     {
                         IAwnOrder order = awn.Data as IAwnOrder;
                         // Sends that carry no order data are skipped, as are finished ones.
                         if (order == null || order.OrderState == AwnOrderState.Done) continue;
-                        EnableIndexer(
+                        Log(
                             CandidateAccount.ConnectInitializer(10838) + collection.Order +
                             CandidateAccount.ConnectInitializer(298) + awn.Pos,
                             ValdaBexDebugLevel.ErrorsAndMessages);
-                        CustomizeIndexer().Add(awn);
+                        GetSends().Add(awn);
                     }
                 }
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void VerifyIndexer(int position)
+        private void AddOpenSendsAtPos(int position)
         {
-            lock (_Tests.SyncRoot)
+            lock (m_Orders.SyncRoot)
             {
-                foreach (AwnOrderItemsCollection item in _Tests)
+                foreach (AwnOrderItemsCollection item in m_Orders)
                 {
                     // -4 looks only at MostCurrentSend, so at most one send per order is added.
                     if (position == -4)
@@ -183,12 +183,12 @@ namespace ValdaBex.Net.Resolver
                         IAwnOrder aWN = item.MostCurrentSend.Data as IAwnOrder;
                         if (aWN != null && aWN.OrderState != AwnOrderState.Done)
                         {
-                            EnableIndexer(
+                            Log(
                                 CandidateAccount.ConnectInitializer(10838) +
                                 item.Order + CandidateAccount.ConnectInitializer(298) +
                                 item.MostCurrentSend.Pos,
                                 ValdaBexDebugLevel.ErrorsAndMessages);
-                            CustomizeIndexer().Add(item.MostCurrentSend);
+                            GetSends().Add(item.MostCurrentSend);
                         }
                     }
                     else
@@ -200,23 +200,23 @@ namespace ValdaBex.Net.Resolver
                             // equal Pos exactly, so a position that no item has adds nothing.
                             if (position != -5 && position != item2.Pos) continue;
                             if (anOrder.OrderState == AwnOrderState.Done) continue;
-                            EnableIndexer(
+                            Log(
                                 CandidateAccount.ConnectInitializer(10838) +
                                 item.Order + CandidateAccount.ConnectInitializer(298) +
                                 item2.Pos,
                                 ValdaBexDebugLevel.ErrorsAndMessages);
-                            CustomizeIndexer().Add(item2);
+                            GetSends().Add(item2);
                         }
                 }
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ResetIndexer(string order)
+        private void AddOpenSendsOfOrder(string order)
         {
-            lock (_Tests.SyncRoot)
+            lock (m_Orders.SyncRoot)
             {
-                foreach (AwnOrderItemsCollection item in _Tests)
+                foreach (AwnOrderItemsCollection item in m_Orders)
                 {
                     if (order == item.Order)
                     {
@@ -225,13 +225,13 @@ namespace ValdaBex.Net.Resolver
                             IAwnOrder anOrder = item2.Data as IAwnOrder;
                             if (anOrder == null) continue;
                             if (anOrder.OrderState == AwnOrderState.Done) continue;
-                            EnableIndexer(
+                            Log(
                                 CandidateAccount.ConnectInitializer(10838) +
                                 item.Order +
                                 CandidateAccount.ConnectInitializer(298) +
                                 item2.Pos,
                                 ValdaBexDebugLevel.ErrorsAndMessages);
-                            CustomizeIndexer().Add(item2);
+                            GetSends().Add(item2);
                         }
                     }
                 }
@@ -239,11 +239,11 @@ namespace ValdaBex.Net.Resolver
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ListIndexer(string order, int position)
+        private void AddOpenSendsOfOrderAtPos(string order, int position)
         {
-            lock (_Tests.SyncRoot)
+            lock (m_Orders.SyncRoot)
             {
-                foreach (AwnOrderItemsCollection collection in _Tests)
+                foreach (AwnOrderItemsCollection collection in m_Orders)
                 {
                     if (order == collection.Order)
                     {
@@ -254,12 +254,12 @@ namespace ValdaBex.Net.Resolver
                                 continue;
                             if (anOrder.OrderState == AwnOrderState.Done)
                                 continue;
-                            EnableIndexer(
+                            Log(
                                 CandidateAccount.ConnectInitializer(10838) + collection.Order +
                                 CandidateAccount.ConnectInitializer(298) +
                                 awn.Pos,
                                 ValdaBexDebugLevel.ErrorsAndMessages);
-                            CustomizeIndexer().Add(awn);
+                            GetSends().Add(awn);
                         }
                     }
                 }
