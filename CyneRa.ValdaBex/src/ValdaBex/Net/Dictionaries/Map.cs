@@ -56,9 +56,9 @@ namespace ValdaBex.Net.Dictionaries {
         private int m_Priority;
         private AwnRepeat m_Repeat;
 
-        internal Map(AwnOrderManagement customer) {
-            m_Owner = customer;
-            m_DebugLevel = customer.DebugLevel;
+        internal Map(AwnOrderManagement owner) {
+            m_Owner = owner;
+            m_DebugLevel = owner.DebugLevel;
             m_Stations = new ArrayList();
             m_Mode = ValdaBexMode.Auto;
             CreateAwnService();
@@ -205,14 +205,14 @@ namespace ValdaBex.Net.Dictionaries {
         /// is applied without a restart. An empty or null address switches the service to
         /// broadcasts.
         /// </summary>
-        internal void SetAddress(string interceptor) {
+        internal void SetAddress(string newAddress) {
             if (m_Dispatcher.Active) {
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         394),
                     ValdaBexDebugLevel.ErrorsAndMessages);
             }
-            m_Dispatcher.Address = interceptor;
+            m_Dispatcher.Address = newAddress;
             m_Dispatcher.UseBroadcasts = string.IsNullOrEmpty(
                 m_Dispatcher.Address);
             WriteLog(
@@ -230,11 +230,11 @@ namespace ValdaBex.Net.Dictionaries {
         /// RegisterIdentity and IsSameGroup call Substring(0, 5) on this value, so it must hold at
         /// least 5 characters before they run.
         /// </summary>
-        internal void SetDId(string assetion) {
-            if (assetion == null || assetion.Length <= 20) {
-                m_DId = assetion;
+        internal void SetDId(string newDId) {
+            if (newDId == null || newDId.Length <= 20) {
+                m_DId = newDId;
             } else {
-                m_DId = assetion.Substring(0, 20);
+                m_DId = newDId.Substring(0, 20);
             }
         }
 
@@ -242,8 +242,8 @@ namespace ValdaBex.Net.Dictionaries {
             return m_DIQuality;
         }
 
-        internal void SetDIQuality(AwnDIQuality primaryStorage) {
-            m_DIQuality = primaryStorage;
+        internal void SetDIQuality(AwnDIQuality newQuality) {
+            m_DIQuality = newQuality;
         }
 
         internal string GetDLoc() {
@@ -254,11 +254,11 @@ namespace ValdaBex.Net.Dictionaries {
         /// This is the station name. It is cut to 20 characters, and ordinal comparisons of it
         /// decide which station becomes master.
         /// </summary>
-        internal void SetDLoc(string inactive) {
-            if (inactive == null || inactive.Length <= 20) {
-                m_DLoc = inactive;
+        internal void SetDLoc(string newDLoc) {
+            if (newDLoc == null || newDLoc.Length <= 20) {
+                m_DLoc = newDLoc;
             } else {
-                m_DLoc = inactive.Substring(0, 20);
+                m_DLoc = newDLoc.Substring(0, 20);
             }
         }
 
@@ -266,8 +266,8 @@ namespace ValdaBex.Net.Dictionaries {
             return m_DOQuality;
         }
 
-        internal void SetDOQuality(AwnDOQuality unknownCnt) {
-            m_DOQuality = unknownCnt;
+        internal void SetDOQuality(AwnDOQuality newQuality) {
+            m_DOQuality = newQuality;
         }
 
         internal string GetLicenseText() {
@@ -277,11 +277,11 @@ namespace ValdaBex.Net.Dictionaries {
         /// <summary>
         /// Values longer than 40 characters are cut to 40.
         /// </summary>
-        internal void SetLicenseText(string determine) {
-            if (determine == null || determine.Length <= 40) {
-                m_License = determine;
+        internal void SetLicenseText(string newLicense) {
+            if (newLicense == null || newLicense.Length <= 40) {
+                m_License = newLicense;
             } else {
-                m_License = determine.Substring(0, 40);
+                m_License = newLicense.Substring(0, 40);
             }
         }
 
@@ -299,9 +299,9 @@ namespace ValdaBex.Net.Dictionaries {
         /// Priority and quality values are recomputed only when the configured mode actually
         /// changes.
         /// </summary>
-        internal void SetMode(ValdaBexMode autoSync) {
-            if (m_Mode != autoSync) {
-                m_Mode = autoSync;
+        internal void SetMode(ValdaBexMode newMode) {
+            if (m_Mode != newMode) {
+                m_Mode = newMode;
                 ApplyRole();
             }
         }
@@ -310,16 +310,16 @@ namespace ValdaBex.Net.Dictionaries {
             return m_Priority;
         }
 
-        internal void SetPriority(int manager) {
-            m_Priority = manager;
+        internal void SetPriority(int newPriority) {
+            m_Priority = newPriority;
         }
 
         internal AwnRepeat GetRepeat() {
             return m_Repeat;
         }
 
-        private void SetRepeat(AwnRepeat entry) {
-            m_Repeat = entry;
+        private void SetRepeat(AwnRepeat newRepeat) {
+            m_Repeat = newRepeat;
         }
 
         internal int GetStationCount() {
@@ -450,36 +450,36 @@ namespace ValdaBex.Net.Dictionaries {
         /// This does nothing while the service is inactive or after a disconnect (m_Disconnected set).
         /// </summary>
         internal void AnnounceLeaving() {
-            string incomingName;
-            IAwnSend m_receiver;
-            IAwnData m_data;
+            string dataText;
+            IAwnSend outgoingSend;
+            IAwnData outgoingData;
             if (!m_Dispatcher.Active || m_Disconnected) {
                 return;
             }
-            incomingName = CyneRa.Shared.CandidateAccount.ConnectInitializer(
+            dataText = CyneRa.Shared.CandidateAccount.ConnectInitializer(
                 906) + m_DLoc;
-            m_receiver = AwnFactory.CreateAwnSend(null);
-            m_data = new AwnData(incomingName);
-            m_receiver.Data = m_data;
-            m_receiver.Pos = 0;
-            m_receiver.Reference.Id = (AwnReferenceId)82;
-            m_receiver.Operation = (AwnOperation)85;
+            outgoingSend = AwnFactory.CreateAwnSend(null);
+            outgoingData = new AwnData(dataText);
+            outgoingSend.Data = outgoingData;
+            outgoingSend.Pos = 0;
+            outgoingSend.Reference.Id = (AwnReferenceId)82;
+            outgoingSend.Operation = (AwnOperation)85;
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                    912) + incomingName,
+                    912) + dataText,
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            SendQuietly(m_receiver, false);
+            SendQuietly(outgoingSend, false);
         }
 
         /// <summary>
         /// Only a master, or a station treated as one, answers this request.
         /// </summary>
-        private void AnswerMasterRequest(AwnSend reason) {
+        private void AnswerMasterRequest(AwnSend receivedSend) {
             if (!IsMaster()) {
                 return;
             }
-            reason.Operation = (AwnOperation)68;
-            SendQuietly(reason, true);
+            receivedSend.Operation = (AwnOperation)68;
+            SendQuietly(receivedSend, true);
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     938),
@@ -491,7 +491,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// the current role. While still negotiating, it logs in, except in Monitor mode, and
         /// starts the 1 s ticks. Otherwise a non-master sends a request.
         /// </summary>
-        private void HandleConnect(object controller, EventArgs args) {
+        private void HandleConnect(object eventSender, EventArgs args) {
             try {
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
@@ -528,7 +528,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// SendProbe, and it clears m_ProbePending. SayReady is called even when receiving or
         /// dispatching throws.
         /// </summary>
-        private void HandleDataWaiting(object controller, EventArgs args) {
+        private void HandleDataWaiting(object eventSender, EventArgs args) {
             try {
                 AwnSend received = m_Dispatcher.Receive(false);
                 if (received.Reference.Id != (AwnReferenceId)48
@@ -559,8 +559,8 @@ namespace ValdaBex.Net.Dictionaries {
         /// Dispose it leaves them startable, so a later connect starts them again.
         /// </summary>
         private void HandleDisconnect(
-            object controller,
-            EventArgs connection) {
+            object eventSender,
+            EventArgs args) {
             try {
                 m_Disconnected = true;
                 m_Dispatcher.Active = false;
@@ -579,20 +579,20 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void HandleMessageWaiting(
-            object controller,
-            EventArgs connection) {
+            object eventSender,
+            EventArgs args) {
             try {
-                IAwnMessage _new;
-                _new = m_Dispatcher.Message;
+                IAwnMessage netMessage;
+                netMessage = m_Dispatcher.Message;
                 // Only the two listed severities are raised as errors; every message is forwarded
                 // afterwards.
-                if (_new.Severity == (AwnMessageSeverity)69
-                    || _new.Severity == (AwnMessageSeverity)70) {
-                    m_Owner.ReportError(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, _new.Text, _new));
+                if (netMessage.Severity == (AwnMessageSeverity)69
+                    || netMessage.Severity == (AwnMessageSeverity)70) {
+                    m_Owner.ReportError(new ValdaBexErrorEventArgs(ValdaBexError.NetmanMessage, netMessage.Text, netMessage));
                 }
-                m_Owner.ReceiveMessage(_new);
-            } catch (Exception connected) {
-                LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1458) + connected);
+                m_Owner.ReceiveMessage(netMessage);
+            } catch (Exception failure) {
+                LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1458) + failure);
             }
         }
 
@@ -601,14 +601,14 @@ namespace ValdaBex.Net.Dictionaries {
         /// continue.
         /// </summary>
         private void SendQuietly(
-            IAwnSend member,
-            bool connectionType) {
+            IAwnSend outgoingSend,
+            bool toDestination) {
             try {
                 if (m_Dispatcher.Active) {
-                    m_Dispatcher.Send(member, connectionType);
+                    m_Dispatcher.Send(outgoingSend, toDestination);
                 }
-            } catch (Exception uniq) {
-                WriteLog(CyneRa.Shared.CandidateAccount.ConnectInitializer(1574) + uniq, ValdaBexDebugLevel.ErrorsAndMessages);
+            } catch (Exception failure) {
+                WriteLog(CyneRa.Shared.CandidateAccount.ConnectInitializer(1574) + failure, ValdaBexDebugLevel.ErrorsAndMessages);
             }
         }
 
@@ -617,12 +617,12 @@ namespace ValdaBex.Net.Dictionaries {
         /// name answers, this station gives up its claim. After 3 ticks without a claim, it also
         /// settles as slave.
         /// </summary>
-        private void NegotiateWith(AwnSend reason) {
+        private void NegotiateWith(AwnSend receivedSend) {
             if (!m_Negotiating) {
                 BecomeSlave();
                 return;
             }
-            if (!HasPrecedenceOver(reason)) {
+            if (!HasPrecedenceOver(receivedSend)) {
                 m_ClaimsMaster = false;
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
@@ -668,8 +668,8 @@ namespace ValdaBex.Net.Dictionaries {
         /// re-registers its identity.
         /// </summary>
         private void BecomeSlave() {
-            bool accessor;
-            accessor = IsMaster();
+            bool wasMaster;
+            wasMaster = IsMaster();
             lock (this) {
                 m_Role = ValdaBexMode.Slave;
                 ApplyRole();
@@ -683,7 +683,7 @@ namespace ValdaBex.Net.Dictionaries {
                             1704),
                         ValdaBexDebugLevel.ErrorsAndMessages);
                 }
-                if (accessor) {
+                if (wasMaster) {
                     RegisterIdentity();
                 }
                 m_ProbeTimer.Enabled = !m_HeartbeatTimer.Enabled;
@@ -705,19 +705,19 @@ namespace ValdaBex.Net.Dictionaries {
         /// Otherwise it runs on the timer's thread pool thread, serialized by lock(this).
         /// </summary>
         private void HandleHeartbeatElapsed(
-            object controller,
-            ElapsedEventArgs connection) {
-            SendOrPostCallback _enum;
+            object eventSender,
+            ElapsedEventArgs elapsedArgs) {
+            SendOrPostCallback stateCallback;
             if (m_Owner.SynchronizationContext == null) {
-                SendHeartbeat(controller);
+                SendHeartbeat(eventSender);
                 return;
             }
-            _enum =
+            stateCallback =
                 new SendOrPostCallback(SendHeartbeat);
-            m_Owner.SynchronizationContext.Post(_enum, controller);
+            m_Owner.SynchronizationContext.Post(stateCallback, eventSender);
         }
 
-        private void SendHeartbeat(object sense) {
+        private void SendHeartbeat(object callbackState) {
             lock (this) {
                 if (!m_Disconnected) {
                     SendMasterNotice();
@@ -743,8 +743,8 @@ namespace ValdaBex.Net.Dictionaries {
         /// Returns true when this station's name sorts ordinally before the sender's, so this
         /// station has precedence.
         /// </summary>
-        private bool HasPrecedenceOver(AwnSend reason) {
-            return string.CompareOrdinal(m_DLoc, reason.Header.DLoc) < 0;
+        private bool HasPrecedenceOver(AwnSend receivedSend) {
+            return string.CompareOrdinal(m_DLoc, receivedSend.Header.DLoc) < 0;
         }
 
         /// <summary>
@@ -755,20 +755,20 @@ namespace ValdaBex.Net.Dictionaries {
         /// </summary>
         private void RegisterIdentity() {
             AwnService observer;
-            string identifier;
+            string groupDId;
             AwnServiceState state;
             if (m_Dispatcher == null || IsMonitor()) {
                 return;
             }
             observer = m_Dispatcher;
             lock (observer) {
-                identifier = m_DId.Substring(0, 5)
+                groupDId = m_DId.Substring(0, 5)
                     + CyneRa.Shared.CandidateAccount.ConnectInitializer(1774);
                 state = m_Dispatcher.ServiceState;
                 if ((int)state >= 4 && m_Dispatcher.Active) {
                     m_Dispatcher.Logout();
                 }
-                m_Dispatcher.DId = identifier;
+                m_Dispatcher.DId = groupDId;
                 m_Dispatcher.DLoc = m_DLoc;
                 m_Dispatcher.Info = CyneRa.Shared.CandidateAccount.ConnectInitializer(1788) + m_DLoc;
                 m_Dispatcher.Priority = GetPriority();
@@ -792,15 +792,15 @@ namespace ValdaBex.Net.Dictionaries {
             m_Owner.WriteLogLine(CyneRa.Shared.CandidateAccount.ConnectInitializer(1852) + message, level);
         }
 
-        private void HandleProbeElapsed(object controller, ElapsedEventArgs period) {
-            SendOrPostCallback _enum;
+        private void HandleProbeElapsed(object eventSender, ElapsedEventArgs elapsedArgs) {
+            SendOrPostCallback stateCallback;
             if (m_Owner.SynchronizationContext == null) {
-                SendProbe(controller);
+                SendProbe(eventSender);
                 return;
             }
-            _enum =
+            stateCallback =
                 new SendOrPostCallback(SendProbe);
-            m_Owner.SynchronizationContext.Post(_enum, controller);
+            m_Owner.SynchronizationContext.Post(stateCallback, eventSender);
         }
 
         /// <summary>
@@ -808,7 +808,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// only logged.
         /// </summary>
         private void SendProbe(object state) {
-            IAwnSend m_receiver;
+            IAwnSend outgoingSend;
             if (m_ProbePending) {
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
@@ -822,13 +822,13 @@ namespace ValdaBex.Net.Dictionaries {
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1928),
                 ValdaBexDebugLevel.ErrorsAndMessages);
-            m_receiver = AwnFactory.CreateAwnSend(null);
-            m_receiver.Reference.SetIdAndReference(
+            outgoingSend = AwnFactory.CreateAwnSend(null);
+            outgoingSend.Reference.SetIdAndReference(
                 (AwnReferenceId)57,
                 string.Empty);
-            m_receiver.Pos = 0;
-            m_receiver.Operation = (AwnOperation)73;
-            m_Dispatcher.Send(m_receiver);
+            outgoingSend.Pos = 0;
+            outgoingSend.Operation = (AwnOperation)73;
+            m_Dispatcher.Send(outgoingSend);
             m_ProbePending = true;
         }
 
@@ -949,15 +949,15 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void SendMasterNotice() {
-            IAwnSend m_receiver;
-            m_receiver = AwnFactory.CreateAwnSend(null);
-            m_receiver.Reference.SetIdAndReference(
+            IAwnSend outgoingSend;
+            outgoingSend = AwnFactory.CreateAwnSend(null);
+            outgoingSend.Reference.SetIdAndReference(
                 (AwnReferenceId)53,
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1774));
-            m_receiver.Pos = 0;
-            m_receiver.Operation = (AwnOperation)68;
-            SendQuietly(m_receiver, false);
+            outgoingSend.Pos = 0;
+            outgoingSend.Operation = (AwnOperation)68;
+            SendQuietly(outgoingSend, false);
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2112),
@@ -1025,14 +1025,14 @@ namespace ValdaBex.Net.Dictionaries {
             m_StationCountChanged?.Invoke(this, args);
         }
 
-        private void HandleSend(AwnSend reason) {
-            AwnOperation operation = reason.Operation;
+        private void HandleSend(AwnSend receivedSend) {
+            AwnOperation operation = receivedSend.Operation;
             if (operation == (AwnOperation)68) {
-                HandleMasterNotice(reason);
+                HandleMasterNotice(receivedSend);
             } else if (operation == (AwnOperation)81) {
-                AnswerMasterRequest(reason);
+                AnswerMasterRequest(receivedSend);
             } else if (operation == (AwnOperation)85) {
-                HandleStationMessage(reason);
+                HandleStationMessage(receivedSend);
             }
         }
 
@@ -1040,14 +1040,14 @@ namespace ValdaBex.Net.Dictionaries {
         /// Messages from other groups or from this station go to the negotiation path. A fixed
         /// master that hears another master reports a conflict and keeps its role.
         /// </summary>
-        private void HandleMasterNotice(AwnSend reason) {
-            if (!IsSameGroup(reason, false) || IsFromThisStation(reason)) {
+        private void HandleMasterNotice(AwnSend receivedSend) {
+            if (!IsSameGroup(receivedSend, false) || IsFromThisStation(receivedSend)) {
                 HandleOwnOrForeignMaster();
                 return;
             }
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                    2456) + reason.Header.DLoc
+                    2456) + receivedSend.Header.DLoc
                 + CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2548),
                 ValdaBexDebugLevel.All);
@@ -1055,15 +1055,15 @@ namespace ValdaBex.Net.Dictionaries {
                 RaiseError(
                     ValdaBexError.MasterAlreadyRunning,
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                        2556) + reason.Header.DLoc
+                        2556) + receivedSend.Header.DLoc
                     + CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         2548));
                 return;
             }
             if (IsAutoMaster()) {
-                AnswerOtherMaster(reason);
+                AnswerOtherMaster(receivedSend);
             } else if (IsUndecided()) {
-                NegotiateWith(reason);
+                NegotiateWith(receivedSend);
             } else if (IsFixedSlave() && m_Role == ValdaBexMode.Auto) {
                 BecomeSlave();
             }
@@ -1079,40 +1079,40 @@ namespace ValdaBex.Net.Dictionaries {
         /// ignored. The tags are 'A' to add a station, 'L' for a full list, and 'O' for a station
         /// leaving.
         /// </summary>
-        private void HandleStationMessage(AwnSend idler) {
-            string writer_Write;
-            string inform;
-            char characters;
+        private void HandleStationMessage(AwnSend receivedSend) {
+            string dataText;
+            string stationPayload;
+            char tagChar;
             lock (m_Stations.SyncRoot) {
-                writer_Write = idler.Data.Data;
-                if (writer_Write.Length <= ShortDataLength) {
+                dataText = receivedSend.Data.Data;
+                if (dataText.Length <= ShortDataLength) {
                     return;
                 }
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                        2686) + writer_Write,
+                        2686) + dataText,
                     ValdaBexDebugLevel.ErrorsAndMessages);
-                characters = writer_Write[0];
-                inform = writer_Write.Substring(1, writer_Write.Length - 1);
-                switch (characters) {
+                tagChar = dataText[0];
+                stationPayload = dataText.Substring(1, dataText.Length - 1);
+                switch (tagChar) {
                 case StationAddedTag:
                     if (IsMaster()) {
-                        if (IndexOfStation(inform) < 0) {
-                            m_Stations.Add(inform);
+                        if (IndexOfStation(stationPayload) < 0) {
+                            m_Stations.Add(stationPayload);
                         }
                         PublishStationList();
                     }
                     break;
                 case StationListTag:
                     // Drops the separator that BuildStationList puts after 'L'.
-                    TakeStationList(inform.Remove(0, 1));
+                    TakeStationList(stationPayload.Remove(0, 1));
                     // A slave missing from the master's list announces itself again.
                     if (IndexOfStation(m_DLoc) < 0 && IsSlave()) {
                         AnnounceStation();
                     }
                     break;
                 case StationLeftTag:
-                    RemoveStation(inform);
+                    RemoveStation(stationPayload);
                     break;
                 }
             }
@@ -1181,30 +1181,30 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         /// <summary>
-        /// When mom is false, only the first 5 characters of the group id must match.
+        /// When wholeDId is false, only the first 5 characters of the group id must match.
         /// </summary>
-        private bool IsSameGroup(AwnSend reason, bool mom) {
-            if (mom) {
-                return reason.Header.DId.Equals(m_DId);
+        private bool IsSameGroup(AwnSend receivedSend, bool wholeDId) {
+            if (wholeDId) {
+                return receivedSend.Header.DId.Equals(m_DId);
             }
-            return reason.Header.DId.StartsWith(
+            return receivedSend.Header.DId.StartsWith(
                 m_DId.Substring(0, 5));
         }
 
-        private bool IsFromThisStation(AwnSend reason) {
-            return reason.Header.DLoc.Equals(m_DLoc);
+        private bool IsFromThisStation(AwnSend receivedSend) {
+            return receivedSend.Header.DLoc.Equals(m_DLoc);
         }
 
         private void SendMasterRequest() {
-            IAwnSend m_receiver;
-            m_receiver = AwnFactory.CreateAwnSend(null);
-            m_receiver.Reference.SetIdAndReference(
+            IAwnSend outgoingSend;
+            outgoingSend = AwnFactory.CreateAwnSend(null);
+            outgoingSend.Reference.SetIdAndReference(
                 (AwnReferenceId)53,
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     1774));
-            m_receiver.Pos = 0;
-            m_receiver.Operation = (AwnOperation)81;
-            SendQuietly(m_receiver, false);
+            outgoingSend.Pos = 0;
+            outgoingSend.Operation = (AwnOperation)81;
+            SendQuietly(outgoingSend, false);
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2892),
@@ -1212,58 +1212,58 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void AnnounceStation() {
-            IAwnSend observer;
-            observer = AwnFactory.CreateAwnSend(null);
-            observer.Reference.Id = (AwnReferenceId)82;
-            observer.Data.Data = CyneRa.Shared.CandidateAccount.ConnectInitializer(
+            IAwnSend outgoingSend;
+            outgoingSend = AwnFactory.CreateAwnSend(null);
+            outgoingSend.Reference.Id = (AwnReferenceId)82;
+            outgoingSend.Data.Data = CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2932) + m_DLoc;
-            observer.Pos = 0;
-            observer.Operation = (AwnOperation)85;
-            SendQuietly(observer, false);
+            outgoingSend.Pos = 0;
+            outgoingSend.Operation = (AwnOperation)85;
+            SendQuietly(outgoingSend, false);
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                    2938) + observer.Data.Data,
+                    2938) + outgoingSend.Data.Data,
                 ValdaBexDebugLevel.ErrorsAndMessages);
         }
 
         private void PublishStationList() {
             string stationList;
-            IAwnSend m_receiver;
-            IAwnData m_data;
+            IAwnSend outgoingSend;
+            IAwnData outgoingData;
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     2986),
                 ValdaBexDebugLevel.ErrorsAndMessages);
             stationList = BuildStationList();
             WriteLog(stationList, ValdaBexDebugLevel.ErrorsAndMessages);
-            m_receiver = AwnFactory.CreateAwnSend(null);
-            m_data = AwnFactory.CreateAwnData(stationList);
-            m_receiver.Data = m_data;
-            m_receiver.Pos = 0;
-            m_receiver.Reference.Id = (AwnReferenceId)82;
-            m_receiver.Operation = (AwnOperation)85;
-            SendQuietly(m_receiver, false);
+            outgoingSend = AwnFactory.CreateAwnSend(null);
+            outgoingData = AwnFactory.CreateAwnData(stationList);
+            outgoingSend.Data = outgoingData;
+            outgoingSend.Pos = 0;
+            outgoingSend.Reference.Id = (AwnReferenceId)82;
+            outgoingSend.Operation = (AwnOperation)85;
+            SendQuietly(outgoingSend, false);
             RaiseStationCountChanged(new AwnStationCountEventArgs(m_Stations.Count));
         }
 
         private void HandleTickElapsed(
-            object controller,
-            ElapsedEventArgs period) {
-            SendOrPostCallback _enum;
+            object eventSender,
+            ElapsedEventArgs elapsedArgs) {
+            SendOrPostCallback stateCallback;
             if (m_Owner.SynchronizationContext == null) {
-                CountTick(controller);
+                CountTick(eventSender);
                 return;
             }
-            _enum =
+            stateCallback =
                 new SendOrPostCallback(CountTick);
-            m_Owner.SynchronizationContext.Post(_enum, controller);
+            m_Owner.SynchronizationContext.Post(stateCallback, eventSender);
         }
 
         /// <summary>
         /// Counts negotiation ticks. While this station still claims master, it asks every tick. At
         /// 4 ticks negotiation ends, and a station that is still undecided becomes slave.
         /// </summary>
-        private void CountTick(object information) {
+        private void CountTick(object callbackState) {
             WriteLog(CyneRa.Shared.CandidateAccount.ConnectInitializer(3040), ValdaBexDebugLevel.ErrorsAndMessages);
             lock (this) {
                 m_TickCount++;
@@ -1282,8 +1282,8 @@ namespace ValdaBex.Net.Dictionaries {
         /// <summary>
         /// An Auto master with precedence republishes the list. Otherwise it yields to the sender.
         /// </summary>
-        private void AnswerOtherMaster(AwnSend connection) {
-            if (HasPrecedenceOver(connection)) {
+        private void AnswerOtherMaster(AwnSend receivedSend) {
+            if (HasPrecedenceOver(receivedSend)) {
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         3232),
@@ -1292,7 +1292,7 @@ namespace ValdaBex.Net.Dictionaries {
             } else {
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                        3084) + connection.Header.DLoc
+                        3084) + receivedSend.Header.DLoc
                     + CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         3192),
                     ValdaBexDebugLevel.ErrorsAndMessages);
@@ -1301,22 +1301,22 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void HandleWatchdogElapsed(
-            object controller,
-            ElapsedEventArgs period) {
-            SendOrPostCallback _enum;
+            object eventSender,
+            ElapsedEventArgs elapsedArgs) {
+            SendOrPostCallback stateCallback;
             if (m_Owner.SynchronizationContext == null) {
-                HandleMasterTimeout(controller);
+                HandleMasterTimeout(eventSender);
                 return;
             }
-            _enum =
+            stateCallback =
                 new SendOrPostCallback(HandleMasterTimeout);
-            m_Owner.SynchronizationContext.Post(_enum, controller);
+            m_Owner.SynchronizationContext.Post(stateCallback, eventSender);
         }
 
         /// <summary>
         /// Watchdog expiry means the master was missed. This is skipped after a disconnect.
         /// </summary>
-        private void HandleMasterTimeout(object suffix) {
+        private void HandleMasterTimeout(object callbackState) {
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     3360),
