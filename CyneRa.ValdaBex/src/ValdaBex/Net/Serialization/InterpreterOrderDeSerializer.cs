@@ -257,9 +257,9 @@ internal sealed class InterpreterOrderDeSerializer
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void RequestConfig(bool VisitorData)
+    internal void RequestConfig(bool useCache)
     {
-        AwnReferenceId awnReferenceId = (VisitorData ? AwnReferenceId.MaterialStreamToLagerData : AwnReferenceId.LagerToMaterialStreamData);
+        AwnReferenceId awnReferenceId = (useCache ? AwnReferenceId.MaterialStreamToLagerData : AwnReferenceId.LagerToMaterialStreamData);
         if (m_AwnService == null || !m_AwnService.Active)
         {
             throw new InvalidOperationException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4468));
@@ -276,14 +276,14 @@ internal sealed class InterpreterOrderDeSerializer
         {
             Directory.CreateDirectory(GetSaveDirectory());
         }
-        string constant = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4554);
-        string constant2 = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4568);
-        LoadOrderList(m_MainOrders, constant);
-        LoadOrderList(m_ForeignOrders, constant2);
+        string ordersFileName = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4554);
+        string foreignOrdersFileName = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4568);
+        LoadOrderList(m_MainOrders, ordersFileName);
+        LoadOrderList(m_ForeignOrders, foreignOrdersFileName);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void DispatchSend(IAwnSend mSend, bool ManagementData, bool AutoPatch = false)
+    internal void DispatchSend(IAwnSend mSend, bool doRead, bool doDelete = false)
     {
         if (mSend.Reference.Id != AwnReferenceId.MaterialStreamToLagerRequest && mSend.Reference.Id != AwnReferenceId.LagerToMaterialStreamRequest)
         {
@@ -292,7 +292,7 @@ internal sealed class InterpreterOrderDeSerializer
         }
         if (mSend.Data is AwnVehicle)
         {
-            HandleVehicle(mSend, ManagementData, AutoPatch);
+            HandleVehicle(mSend, doRead, doDelete);
             return;
         }
         AwnOrder? awnOrder = mSend.Data as AwnOrder;
@@ -300,7 +300,7 @@ internal sealed class InterpreterOrderDeSerializer
         {
             throw new ArgumentException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4776), paramName: CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4764));
         }
-        HandleOrder(mSend, awnOrder, ManagementData, AutoPatch);
+        HandleOrder(mSend, awnOrder, doRead, doDelete);
     }
 
     /// <summary>
@@ -352,26 +352,26 @@ internal sealed class InterpreterOrderDeSerializer
         {
             Directory.CreateDirectory(GetSaveDirectory());
         }
-        string constant = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4554);
-        string constant2 = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4568);
-        SaveOrderList(m_MainOrders, constant, Force);
-        SaveOrderList(m_ForeignOrders, constant2, Force);
+        string ordersFileName = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4554);
+        string foreignOrdersFileName = GetStateFilePrefix() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4568);
+        SaveOrderList(m_MainOrders, ordersFileName, Force);
+        SaveOrderList(m_ForeignOrders, foreignOrdersFileName, Force);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal void SendItems(AwnOrderItemsCollection Column, AwnOperation Operation)
+    internal void SendItems(AwnOrderItemsCollection items, AwnOperation operation)
     {
         if (m_AwnService == null)
         {
             throw new InvalidOperationException(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4468));
         }
-        if (Column.HasVehicle)
+        if (items.HasVehicle)
         {
-            SendWithOperation(Column.Vehicle, Operation, false);
+            SendWithOperation(items.Vehicle, operation, false);
         }
-        foreach (IAwnSend item in Column)
+        foreach (IAwnSend item in items)
         {
-            SendWithOperation(item, Operation, false);
+            SendWithOperation(item, operation, false);
         }
     }
 
@@ -426,11 +426,11 @@ internal sealed class InterpreterOrderDeSerializer
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SaveIfMaster(bool key)
+    private void SaveIfMaster(bool force)
     {
         if (m_Map.IsMaster())
         {
-            SaveStateFiles(key);
+            SaveStateFiles(force);
         }
     }
 
@@ -477,7 +477,7 @@ internal sealed class InterpreterOrderDeSerializer
             }
         }
         // Runs even when the order was not found, so the save check always happens.
-        SaveIfMaster(key: true);
+        SaveIfMaster(force: true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -537,9 +537,9 @@ internal sealed class InterpreterOrderDeSerializer
             {
                 case AwnReferenceId.MaterialStreamToLagerRequest:
                 case AwnReferenceId.LagerToMaterialStreamRequest:
-                    // Incoming messages always run with ManagementData true, which is the doRead
+                    // Incoming messages always run with doRead true, which is the read
                     // path in the handlers.
-                    DispatchSend(awnSend, ManagementData: true);
+                    DispatchSend(awnSend, doRead: true);
                     break;
                 case AwnReferenceId.MaterialStreamToLagerData:
                 case AwnReferenceId.LagerToMaterialStreamData:
@@ -613,18 +613,18 @@ internal sealed class InterpreterOrderDeSerializer
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AnswerVehicleQuery(IAwnSend iSend)
     {
-        string orderCid = iSend.Reference.LicensePlate;
-        string orderUniqueId = iSend.Reference.Order;
+        string licensePlate = iSend.Reference.LicensePlate;
+        string order = iSend.Reference.Order;
         lock (m_QueryResultsLock)
         {
-            m_QueryResults.SelectVehicles(orderCid, orderUniqueId);
+            m_QueryResults.SelectVehicles(licensePlate, order);
             WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6858) + m_QueryResults.GetSends().Count);
             AnswerQuery(iSend);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static string DescribeSend(IAwnSend iSend, string iBase64_String)
+    private static string DescribeSend(IAwnSend iSend, string text)
     {
         return iSend.Header.DId
             + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(298)
@@ -634,7 +634,7 @@ internal sealed class InterpreterOrderDeSerializer
             + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(298)
             + iSend.Pos.ToString(CultureInfo.InvariantCulture)
             + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(3892)
-            + iBase64_String;
+            + text;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1029,7 +1029,7 @@ internal sealed class InterpreterOrderDeSerializer
         }
         if (flag)
         {
-            SaveIfMaster(key: true);
+            SaveIfMaster(force: true);
             m_Owner.RaiseOrderListChanged(EventArgs.Empty);
         }
         // The reply is sent when IsMaster is set or when the message did not come from the
@@ -1075,7 +1075,7 @@ internal sealed class InterpreterOrderDeSerializer
                 return;
             }
             CancelVehicle(order, doRead, doDelete);
-            SaveIfMaster(key: true);
+            SaveIfMaster(force: true);
         }
         else if (operation == AwnOperation.Create)
         {
@@ -1084,7 +1084,7 @@ internal sealed class InterpreterOrderDeSerializer
         else
         {
             StoreVehicle(iSend, doRead, doDelete);
-            SaveIfMaster(key: true);
+            SaveIfMaster(force: true);
         }
     }
 
@@ -1139,16 +1139,16 @@ internal sealed class InterpreterOrderDeSerializer
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SendQueryResults(string sLicense, AwnSendCollection cManagment)
+    private void SendQueryResults(string sDLoc, AwnSendCollection cResults)
     {
         lock (m_MainOrders.SyncRoot)
         {
-            int count = cManagment.Count;
+            int count = cResults.Count;
             for (int i = 0; i < count; i++)
             {
-                IAwnSend awnSend = cManagment[i];
+                IAwnSend awnSend = cResults[i];
                 awnSend.Header.Id = AwnHeaderId.SPS50Id;
-                awnSend.Header.DLoc = sLicense;
+                awnSend.Header.DLoc = sDLoc;
                 awnSend.Header.DId = m_AwnService.DId;
                 awnSend.Header.Time = new AwnDateTime();
                 AwnOperation iOperation;
@@ -1160,7 +1160,7 @@ internal sealed class InterpreterOrderDeSerializer
                 {
                     iOperation = AwnOperation.View;
                 }
-                SendWithOperation(awnSend, iOperation, iJd: true);
+                SendWithOperation(awnSend, iOperation, toDestination: true);
             }
         }
     }
@@ -1177,16 +1177,16 @@ internal sealed class InterpreterOrderDeSerializer
             }
             else
             {
-                SendWithOperation(iSend, AwnOperation.Cancel, iJd: true);
+                SendWithOperation(iSend, AwnOperation.Cancel, toDestination: true);
             }
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SendWithOperation(IAwnSend iSend, AwnOperation iOperation, bool iJd)
+    private void SendWithOperation(IAwnSend iSend, AwnOperation iOperation, bool toDestination)
     {
         iSend.Operation = iOperation;
-        m_AwnService.Send(iSend, iJd);
+        m_AwnService.Send(iSend, toDestination);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
