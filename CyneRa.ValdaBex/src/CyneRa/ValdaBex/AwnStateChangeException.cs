@@ -15,15 +15,15 @@ namespace CyneRa.ValdaBex
     [Serializable()]
     public sealed class AwnStateChangeException : AwnException
     {
-        readonly AwnOrderState _MockProcess;
-        readonly AwnOrderState _InterpreterProcess;
+        readonly AwnOrderState _CurrentState;
+        readonly AwnOrderState _NewState;
 
         /// <summary>
         /// Each constructor calls StubProcess.SLV0fFIsptsZtjvFft17 after the base constructor, so
         /// that call also runs when an instance is rebuilt from serialized data.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public AwnStateChangeException(AwnOrderState currentState, AwnOrderState newState) : base(null, null) { global::ValdaBex.Net.Strategies.StubProcess.SLV0fFIsptsZtjvFft17(); _MockProcess = currentState; _InterpreterProcess = newState; }
+        public AwnStateChangeException(AwnOrderState currentState, AwnOrderState newState) : base(null, null) { global::ValdaBex.Net.Strategies.StubProcess.SLV0fFIsptsZtjvFft17(); _CurrentState = currentState; _NewState = newState; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public AwnStateChangeException(string e, Exception l) : base(e, l) { global::ValdaBex.Net.Strategies.StubProcess.SLV0fFIsptsZtjvFft17(); }
@@ -44,7 +44,7 @@ namespace CyneRa.ValdaBex
         public AwnOrderState CurrentState
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => _MockProcess;
+            get => _CurrentState;
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace CyneRa.ValdaBex
         public AwnOrderState NewState
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => _InterpreterProcess;
+            get => _NewState;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
