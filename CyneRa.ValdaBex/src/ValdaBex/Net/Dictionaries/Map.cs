@@ -31,7 +31,7 @@ namespace ValdaBex.Net.Dictionaries {
         private readonly ValdaBexDebugLevel m_DebugLevel;
         private readonly AwnOrderManagement m_Owner;
         private readonly ArrayList m_Stations;
-        private AwnService m_Dispatcher;
+        private AwnService m_AwnService;
         private ValdaBexMode m_Role;
         private System.Timers.Timer m_HeartbeatTimer;
         private bool m_Disconnected;
@@ -197,7 +197,7 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         internal string GetAddress() {
-            return m_Dispatcher.Address;
+            return m_AwnService.Address;
         }
 
         /// <summary>
@@ -206,18 +206,18 @@ namespace ValdaBex.Net.Dictionaries {
         /// broadcasts.
         /// </summary>
         internal void SetAddress(string newAddress) {
-            if (m_Dispatcher.Active) {
+            if (m_AwnService.Active) {
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         394),
                     ValdaBexDebugLevel.ErrorsAndMessages);
             }
-            m_Dispatcher.Address = newAddress;
-            m_Dispatcher.UseBroadcasts = string.IsNullOrEmpty(
-                m_Dispatcher.Address);
+            m_AwnService.Address = newAddress;
+            m_AwnService.UseBroadcasts = string.IsNullOrEmpty(
+                m_AwnService.Address);
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                    518) + m_Dispatcher.Address,
+                    518) + m_AwnService.Address,
                 ValdaBexDebugLevel.ErrorsAndMessages);
         }
 
@@ -331,7 +331,7 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         internal bool UsesBroadcasts() {
-            return m_Dispatcher.UseBroadcasts;
+            return m_AwnService.UseBroadcasts;
         }
 
         /// <summary>
@@ -406,16 +406,16 @@ namespace ValdaBex.Net.Dictionaries {
         internal void StartNetworkService() {
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                    582) + m_Dispatcher.Address,
+                    582) + m_AwnService.Address,
                 ValdaBexDebugLevel.ErrorsAndMessages);
             RegisterIdentity();
             ResetNegotiation();
-            m_Dispatcher.SynchronizationContext
+            m_AwnService.SynchronizationContext
                 = m_Owner.SynchronizationContext;
-            m_Dispatcher.Active = true;
+            m_AwnService.Active = true;
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                    680) + m_Dispatcher.About,
+                    680) + m_AwnService.About,
                 ValdaBexDebugLevel.OnlyErrors);
         }
 
@@ -428,20 +428,20 @@ namespace ValdaBex.Net.Dictionaries {
             AwnService _instance;
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                    704) + m_Dispatcher.Address,
+                    704) + m_AwnService.Address,
                 ValdaBexDebugLevel.ErrorsAndMessages);
             m_WatchdogTimer.Stop();
             m_HeartbeatTimer.Stop();
             m_TickTimer.Stop();
             m_ProbeTimer.Stop();
             m_Stations.Clear();
-            _instance = m_Dispatcher;
+            _instance = m_AwnService;
             lock (_instance) {
-                m_Dispatcher.Active = false;
+                m_AwnService.Active = false;
             }
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                    806) + m_Dispatcher.Address,
+                    806) + m_AwnService.Address,
                 ValdaBexDebugLevel.ErrorsAndMessages);
             ResetNegotiation();
         }
@@ -453,7 +453,7 @@ namespace ValdaBex.Net.Dictionaries {
             string dataText;
             IAwnSend outgoingSend;
             IAwnData outgoingData;
-            if (!m_Dispatcher.Active || m_Disconnected) {
+            if (!m_AwnService.Active || m_Disconnected) {
                 return;
             }
             dataText = CyneRa.Shared.CandidateAccount.ConnectInitializer(
@@ -495,7 +495,7 @@ namespace ValdaBex.Net.Dictionaries {
             try {
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
-                        970) + m_Dispatcher.Address,
+                        970) + m_AwnService.Address,
                     ValdaBexDebugLevel.ErrorsAndMessages);
                 if (m_Disconnected) {
                     if (IsAutoSlave()) {
@@ -508,7 +508,7 @@ namespace ValdaBex.Net.Dictionaries {
                     m_Disconnected = false;
                 } else if (m_Negotiating) {
                     if (!IsMonitor()) {
-                        m_Dispatcher.Login();
+                        m_AwnService.Login();
                     }
                     m_TickTimer.Start();
                 } else if (!IsMaster()) {
@@ -530,7 +530,7 @@ namespace ValdaBex.Net.Dictionaries {
         /// </summary>
         private void HandleDataWaiting(object eventSender, EventArgs args) {
             try {
-                AwnSend received = m_Dispatcher.Receive(false);
+                AwnSend received = m_AwnService.Receive(false);
                 if (received.Reference.Id != (AwnReferenceId)48
                     && received.Reference.Id != (AwnReferenceId)57) {
                     lock (this) {
@@ -546,7 +546,7 @@ namespace ValdaBex.Net.Dictionaries {
             } catch (Exception failure) {
                 LogFailure(CyneRa.Shared.CandidateAccount.ConnectInitializer(1182) + failure);
             }
-            m_Dispatcher.SayReady(
+            m_AwnService.SayReady(
                 (AwnRepeat)49,
                 new AwnDateTime(
                     AwnDateTimeType.DateNow),
@@ -563,7 +563,7 @@ namespace ValdaBex.Net.Dictionaries {
             EventArgs args) {
             try {
                 m_Disconnected = true;
-                m_Dispatcher.Active = false;
+                m_AwnService.Active = false;
                 WriteLog(
                     CyneRa.Shared.CandidateAccount.ConnectInitializer(
                         1292),
@@ -583,7 +583,7 @@ namespace ValdaBex.Net.Dictionaries {
             EventArgs args) {
             try {
                 IAwnMessage netMessage;
-                netMessage = m_Dispatcher.Message;
+                netMessage = m_AwnService.Message;
                 // Only the two listed severities are raised as errors; every message is forwarded
                 // afterwards.
                 if (netMessage.Severity == (AwnMessageSeverity)69
@@ -604,8 +604,8 @@ namespace ValdaBex.Net.Dictionaries {
             IAwnSend outgoingSend,
             bool toDestination) {
             try {
-                if (m_Dispatcher.Active) {
-                    m_Dispatcher.Send(outgoingSend, toDestination);
+                if (m_AwnService.Active) {
+                    m_AwnService.Send(outgoingSend, toDestination);
                 }
             } catch (Exception failure) {
                 WriteLog(CyneRa.Shared.CandidateAccount.ConnectInitializer(1574) + failure, ValdaBexDebugLevel.ErrorsAndMessages);
@@ -757,29 +757,29 @@ namespace ValdaBex.Net.Dictionaries {
             AwnService observer;
             string groupDId;
             AwnServiceState state;
-            if (m_Dispatcher == null || IsMonitor()) {
+            if (m_AwnService == null || IsMonitor()) {
                 return;
             }
-            observer = m_Dispatcher;
+            observer = m_AwnService;
             lock (observer) {
                 groupDId = m_DId.Substring(0, 5)
                     + CyneRa.Shared.CandidateAccount.ConnectInitializer(1774);
-                state = m_Dispatcher.ServiceState;
-                if ((int)state >= 4 && m_Dispatcher.Active) {
-                    m_Dispatcher.Logout();
+                state = m_AwnService.ServiceState;
+                if ((int)state >= 4 && m_AwnService.Active) {
+                    m_AwnService.Logout();
                 }
-                m_Dispatcher.DId = groupDId;
-                m_Dispatcher.DLoc = m_DLoc;
-                m_Dispatcher.Info = CyneRa.Shared.CandidateAccount.ConnectInitializer(1788) + m_DLoc;
-                m_Dispatcher.Priority = GetPriority();
-                m_Dispatcher.DIQuality = GetDIQuality();
-                m_Dispatcher.DOQuality = GetDOQuality();
-                m_Dispatcher.License = m_License;
-                m_Dispatcher.Repeat = (AwnRepeat)48;
-                m_Dispatcher.Debug = m_DebugLevel
+                m_AwnService.DId = groupDId;
+                m_AwnService.DLoc = m_DLoc;
+                m_AwnService.Info = CyneRa.Shared.CandidateAccount.ConnectInitializer(1788) + m_DLoc;
+                m_AwnService.Priority = GetPriority();
+                m_AwnService.DIQuality = GetDIQuality();
+                m_AwnService.DOQuality = GetDOQuality();
+                m_AwnService.License = m_License;
+                m_AwnService.Repeat = (AwnRepeat)48;
+                m_AwnService.Debug = m_DebugLevel
                     == ValdaBexDebugLevel.All;
-                if ((int)state >= 4 && m_Dispatcher.Active) {
-                    m_Dispatcher.Login();
+                if ((int)state >= 4 && m_AwnService.Active) {
+                    m_AwnService.Login();
                 }
             }
         }
@@ -828,7 +828,7 @@ namespace ValdaBex.Net.Dictionaries {
                 string.Empty);
             outgoingSend.Pos = 0;
             outgoingSend.Operation = (AwnOperation)73;
-            m_Dispatcher.Send(outgoingSend);
+            m_AwnService.Send(outgoingSend);
             m_ProbePending = true;
         }
 
@@ -905,11 +905,11 @@ namespace ValdaBex.Net.Dictionaries {
         /// by HandleConnect.
         /// </summary>
         private void CreateAwnService() {
-            m_Dispatcher = new AwnService { LoginOnActive = false, DisableOnLogout = false };
-            m_Dispatcher.ConnectEvent += new EventHandler(HandleConnect);
-            m_Dispatcher.DataWaitingEvent += new EventHandler(HandleDataWaiting);
-            m_Dispatcher.DisconnectEvent += new EventHandler(HandleDisconnect);
-            m_Dispatcher.MessageWaitingEvent += new EventHandler(HandleMessageWaiting);
+            m_AwnService = new AwnService { LoginOnActive = false, DisableOnLogout = false };
+            m_AwnService.ConnectEvent += new EventHandler(HandleConnect);
+            m_AwnService.DataWaitingEvent += new EventHandler(HandleDataWaiting);
+            m_AwnService.DisconnectEvent += new EventHandler(HandleDisconnect);
+            m_AwnService.MessageWaitingEvent += new EventHandler(HandleMessageWaiting);
         }
 
         private void CreateTimers() {
