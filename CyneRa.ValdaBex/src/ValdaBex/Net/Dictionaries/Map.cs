@@ -425,7 +425,6 @@ namespace ValdaBex.Net.Dictionaries {
         /// later start.
         /// </summary>
         internal void StopNetworkService() {
-            AwnService _instance;
             WriteLog(
                 CyneRa.Shared.CandidateAccount.ConnectInitializer(
                     704) + m_AwnService.Address,
@@ -435,8 +434,7 @@ namespace ValdaBex.Net.Dictionaries {
             m_TickTimer.Stop();
             m_ProbeTimer.Stop();
             m_Stations.Clear();
-            _instance = m_AwnService;
-            lock (_instance) {
+            lock (m_AwnService) {
                 m_AwnService.Active = false;
             }
             WriteLog(
@@ -754,14 +752,12 @@ namespace ValdaBex.Net.Dictionaries {
         /// characters.
         /// </summary>
         private void RegisterIdentity() {
-            AwnService observer;
             string groupDId;
             AwnServiceState state;
             if (m_AwnService == null || IsMonitor()) {
                 return;
             }
-            observer = m_AwnService;
-            lock (observer) {
+            lock (m_AwnService) {
                 groupDId = m_DId.Substring(0, 5)
                     + CyneRa.Shared.CandidateAccount.ConnectInitializer(1774);
                 state = m_AwnService.ServiceState;
