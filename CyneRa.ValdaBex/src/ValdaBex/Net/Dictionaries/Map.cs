@@ -705,14 +705,11 @@ namespace ValdaBex.Net.Dictionaries {
         private void HandleHeartbeatElapsed(
             object eventSender,
             ElapsedEventArgs elapsedArgs) {
-            SendOrPostCallback stateCallback;
             if (m_Owner.SynchronizationContext == null) {
                 SendHeartbeat(eventSender);
                 return;
             }
-            stateCallback =
-                new SendOrPostCallback(SendHeartbeat);
-            m_Owner.SynchronizationContext.Post(stateCallback, eventSender);
+            m_Owner.SynchronizationContext.Post(SendHeartbeat, eventSender);
         }
 
         private void SendHeartbeat(object callbackState) {
@@ -789,14 +786,11 @@ namespace ValdaBex.Net.Dictionaries {
         }
 
         private void HandleProbeElapsed(object eventSender, ElapsedEventArgs elapsedArgs) {
-            SendOrPostCallback stateCallback;
             if (m_Owner.SynchronizationContext == null) {
                 SendProbe(eventSender);
                 return;
             }
-            stateCallback =
-                new SendOrPostCallback(SendProbe);
-            m_Owner.SynchronizationContext.Post(stateCallback, eventSender);
+            m_Owner.SynchronizationContext.Post(SendProbe, eventSender);
         }
 
         /// <summary>
@@ -1245,14 +1239,11 @@ namespace ValdaBex.Net.Dictionaries {
         private void HandleTickElapsed(
             object eventSender,
             ElapsedEventArgs elapsedArgs) {
-            SendOrPostCallback stateCallback;
             if (m_Owner.SynchronizationContext == null) {
                 CountTick(eventSender);
                 return;
             }
-            stateCallback =
-                new SendOrPostCallback(CountTick);
-            m_Owner.SynchronizationContext.Post(stateCallback, eventSender);
+            m_Owner.SynchronizationContext.Post(CountTick, eventSender);
         }
 
         /// <summary>
@@ -1299,14 +1290,11 @@ namespace ValdaBex.Net.Dictionaries {
         private void HandleWatchdogElapsed(
             object eventSender,
             ElapsedEventArgs elapsedArgs) {
-            SendOrPostCallback stateCallback;
             if (m_Owner.SynchronizationContext == null) {
                 HandleMasterTimeout(eventSender);
                 return;
             }
-            stateCallback =
-                new SendOrPostCallback(HandleMasterTimeout);
-            m_Owner.SynchronizationContext.Post(stateCallback, eventSender);
+            m_Owner.SynchronizationContext.Post(HandleMasterTimeout, eventSender);
         }
 
         /// <summary>
