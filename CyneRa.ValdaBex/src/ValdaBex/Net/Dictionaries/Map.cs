@@ -73,126 +73,126 @@ namespace ValdaBex.Net.Dictionaries {
         /// </summary>
         internal event AwnMasterEventHandler MasterStationChanged {
             add {
-                AwnMasterEventHandler verify, newArray, discard;
-                verify = m_MasterStationChanged;
+                AwnMasterEventHandler seenHandlers, newHandlers, oldHandlers;
+                seenHandlers = m_MasterStationChanged;
                 do {
-                    discard = verify;
-                    newArray = (AwnMasterEventHandler)Delegate.Combine(
-                        discard,
+                    oldHandlers = seenHandlers;
+                    newHandlers = (AwnMasterEventHandler)Delegate.Combine(
+                        oldHandlers,
                         value);
-                    verify = Interlocked.CompareExchange(
+                    seenHandlers = Interlocked.CompareExchange(
                         ref m_MasterStationChanged,
-                        newArray,
-                        discard);
-                } while (verify != discard);
+                        newHandlers,
+                        oldHandlers);
+                } while (seenHandlers != oldHandlers);
             }
 
             remove {
-                AwnMasterEventHandler observer, current, toDispose;
-                observer = m_MasterStationChanged;
+                AwnMasterEventHandler seenHandlers, newHandlers, oldHandlers;
+                seenHandlers = m_MasterStationChanged;
                 do {
-                    toDispose = observer;
-                    current = (AwnMasterEventHandler)Delegate.Remove(
-                        toDispose,
+                    oldHandlers = seenHandlers;
+                    newHandlers = (AwnMasterEventHandler)Delegate.Remove(
+                        oldHandlers,
                         value);
-                    observer = Interlocked.CompareExchange(
+                    seenHandlers = Interlocked.CompareExchange(
                         ref m_MasterStationChanged,
-                        current,
-                        toDispose);
-                } while (observer != toDispose);
+                        newHandlers,
+                        oldHandlers);
+                } while (seenHandlers != oldHandlers);
             }
         }
 
         internal event EventHandler BecameMaster {
             add {
-                EventHandler _this, passed, replace;
-                _this = m_BecameMaster;
+                EventHandler seenHandlers, oldHandlers, newHandlers;
+                seenHandlers = m_BecameMaster;
                 do {
-                    passed = _this;
-                    replace = (EventHandler)Delegate.Combine(
-                        passed,
+                    oldHandlers = seenHandlers;
+                    newHandlers = (EventHandler)Delegate.Combine(
+                        oldHandlers,
                         value);
-                    _this = Interlocked.CompareExchange<EventHandler>(
+                    seenHandlers = Interlocked.CompareExchange<EventHandler>(
                         ref m_BecameMaster,
-                        replace,
-                        passed);
-                } while (_this != passed);
+                        newHandlers,
+                        oldHandlers);
+                } while (seenHandlers != oldHandlers);
             }
             remove {
-                EventHandler attribute, given, theCopy;
-                attribute = m_BecameMaster;
+                EventHandler seenHandlers, oldHandlers, newHandlers;
+                seenHandlers = m_BecameMaster;
                 do {
-                    given = attribute;
-                    theCopy = (EventHandler)Delegate.Remove(
-                        given,
+                    oldHandlers = seenHandlers;
+                    newHandlers = (EventHandler)Delegate.Remove(
+                        oldHandlers,
                         value);
-                    attribute = Interlocked.CompareExchange<EventHandler>(
+                    seenHandlers = Interlocked.CompareExchange<EventHandler>(
                         ref m_BecameMaster,
-                        theCopy,
-                        given);
-                } while (attribute != given);
+                        newHandlers,
+                        oldHandlers);
+                } while (seenHandlers != oldHandlers);
             }
         }
 
         internal event EventHandler BecameSlave {
             add {
-                EventHandler prev, next, initial;
-                prev = m_BecameSlave;
+                EventHandler seenHandlers, newHandlers, oldHandlers;
+                seenHandlers = m_BecameSlave;
                 do {
-                    initial = prev;
-                    next = (EventHandler)Delegate.Combine(
-                        initial,
+                    oldHandlers = seenHandlers;
+                    newHandlers = (EventHandler)Delegate.Combine(
+                        oldHandlers,
                         value);
-                    prev = Interlocked.CompareExchange<EventHandler>(
+                    seenHandlers = Interlocked.CompareExchange<EventHandler>(
                         ref m_BecameSlave,
-                        next,
-                        initial);
-                } while (prev != initial);
+                        newHandlers,
+                        oldHandlers);
+                } while (seenHandlers != oldHandlers);
             }
 
             remove {
-                EventHandler m_type, second, temp;
-                m_type = m_BecameSlave;
+                EventHandler seenHandlers, newHandlers, oldHandlers;
+                seenHandlers = m_BecameSlave;
                 do {
-                    temp = m_type;
-                    second = (EventHandler)Delegate.Remove(
-                        temp,
+                    oldHandlers = seenHandlers;
+                    newHandlers = (EventHandler)Delegate.Remove(
+                        oldHandlers,
                         value);
-                    m_type = Interlocked.CompareExchange<EventHandler>(
+                    seenHandlers = Interlocked.CompareExchange<EventHandler>(
                         ref m_BecameSlave,
-                        second,
-                        temp);
-                } while (m_type != temp);
+                        newHandlers,
+                        oldHandlers);
+                } while (seenHandlers != oldHandlers);
             }
         }
 
         internal event AwnStationCountChangedEventHandler StationCountChanged {
             add {
-                AwnStationCountChangedEventHandler _observer, first, third;
-                _observer = m_StationCountChanged;
+                AwnStationCountChangedEventHandler seenHandlers, oldHandlers, newHandlers;
+                seenHandlers = m_StationCountChanged;
                 do {
-                    first = _observer;
-                    third = (AwnStationCountChangedEventHandler)
-                        Delegate.Combine(first, value);
-                    _observer = Interlocked.CompareExchange(
+                    oldHandlers = seenHandlers;
+                    newHandlers = (AwnStationCountChangedEventHandler)
+                        Delegate.Combine(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(
                         ref m_StationCountChanged,
-                        third,
-                        first);
-                } while (_observer != first);
+                        newHandlers,
+                        oldHandlers);
+                } while (seenHandlers != oldHandlers);
             }
 
             remove {
-                AwnStationCountChangedEventHandler confirm, fourth, subsequent;
-                confirm = m_StationCountChanged;
+                AwnStationCountChangedEventHandler seenHandlers, newHandlers, oldHandlers;
+                seenHandlers = m_StationCountChanged;
                 do {
-                    subsequent = confirm;
-                    fourth = (AwnStationCountChangedEventHandler)
-                        Delegate.Remove(subsequent, value);
-                    confirm = Interlocked.CompareExchange(
+                    oldHandlers = seenHandlers;
+                    newHandlers = (AwnStationCountChangedEventHandler)
+                        Delegate.Remove(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(
                         ref m_StationCountChanged,
-                        fourth,
-                        subsequent);
-                } while (confirm != subsequent);
+                        newHandlers,
+                        oldHandlers);
+                } while (seenHandlers != oldHandlers);
             }
         }
 
