@@ -1193,8 +1193,7 @@ internal sealed class InterpreterOrderDeSerializer
     private void StoreVehicle(IAwnSend iSend, bool doRead, bool doDelete)
     {
         AwnOrderItemsCollection? awnOrderItemsCollection = null;
-        AwnOrdersCollection config = m_MainOrders;
-        lock (config.SyncRoot)
+        lock (m_MainOrders.SyncRoot)
         {
             int num = m_MainOrders.Find(iSend.Reference.Order);
             if (num >= 0)
