@@ -707,14 +707,14 @@ namespace CyneRa.ValdaBex
 			return false;
 		}
 
-		private void LogInfo(string criteria)
+		private void LogInfo(string message)
 		{
-			Log(criteria, ValdaBexDebugLevel.ErrorsAndMessages);
+			Log(message, ValdaBexDebugLevel.ErrorsAndMessages);
 		}
 
-		private void Log(string data, ValdaBexDebugLevel level)
+		private void Log(string message, ValdaBexDebugLevel level)
 		{
-			WriteLogLine(ProcessInitializerCandidate.ResolveFactory(11836) + data, level);
+			WriteLogLine(ProcessInitializerCandidate.ResolveFactory(11836) + message, level);
 		}
 
 		private void HandleDemoTimerElapsed(object sender, ElapsedEventArgs e)
