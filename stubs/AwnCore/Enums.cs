@@ -69,7 +69,7 @@ namespace CyneRa.AwnCore
         // answered sends), Rule where it has Add (a repeat insert throws
         // AwnAlreadyInsertedException), Exit where it has Flush (last send of a query answer).
         // Create, the service's query operation, has a value of its own: AwnOrderClient sends
-        // StartOrder and UpdateOrder with Query, which must reach the state rules (RateProcess).
+        // StartOrder and UpdateOrder with Query, which must reach the state rules (ApplyOrderState).
         Create,
         Cancel = Delete,
         View = Update,
@@ -84,8 +84,8 @@ namespace CyneRa.AwnCore
     {
         // DataGridStateColumn relies on New, NotCompleted and Active coming first.
         //
-        // Service and client meet on these values. InterpreterOrderDeSerializer.RateProcess takes
-        // Undefined, Confirmed, Announced, Break, Complete, and ChangeProcess raises the state it
+        // Service and client meet on these values. InterpreterOrderDeSerializer.ApplyOrderState takes
+        // Undefined, Confirmed, Announced, Break, Complete, and RaiseOrderState raises the state it
         // took; AwnOrderManagement.HandleOrderState turns New, Unfinished, Activated, Finished,
         // Interrupted, Aborted, Updated into the OrderItem*Event of that state. Both switches list
         // their cases in ascending value order (as does AwnOrderClient's own EndSelectedOrder switch:
@@ -94,8 +94,8 @@ namespace CyneRa.AwnCore
         // Announced = Activated, Break = Finished, Complete = Interrupted. The restart path
         // (order state Delete) raises Delete, which HandleOrderState must see as Aborted; the twin
         // WriterIndexerTask restarts on Aborted where the program restarts on Delete.
-        // The client: StartOrder sets Processed, which RateProcess must take as the started state
-        // Announced (FlushProcess keeps an order with an Announced position from deletion, the
+        // The client: StartOrder sets Processed, which ApplyOrderState must take as the started state
+        // Announced (HasAnnouncedItem keeps an order with an Announced position from deletion, the
         // twin's HasStartedOrder looks for Started); FinishOrder sends Finish = Break; AbortOrder
         // sends Abort = Delete (restart with BeforeAbortOrderEvent, OrderItemAbortedEvent);
         // InterruptOrder sends Interrupted = Complete; UnfinishOrder sends Unfinished = Confirmed.
@@ -154,7 +154,7 @@ namespace CyneRa.AwnCore
         Nok,
         Interrupted,
         OrderRestore,
-        // InterpreterOrderDeSerializer.CountProcess sets AlreadyInOrderList on a restarted order
+        // InterpreterOrderDeSerializer.HandleDeleteState sets AlreadyInOrderList on a restarted order
         // where its twin WriterIndexerTask.RestartOrder sets NoError.
         AlreadyInOrderList = NoError
     }
@@ -173,7 +173,7 @@ namespace CyneRa.AwnCore
     public enum AwnHeaderId
     {
         Posting,
-        // InterpreterOrderDeSerializer.ViewManager marks query answers SPS50Id where its twin
+        // InterpreterOrderDeSerializer.SendQueryResults marks query answers SPS50Id where its twin
         // WriterIndexerTask.PostSends marks them Posting.
         SPS50Id = Posting
     }
