@@ -30,7 +30,7 @@ namespace CyneRa.AwnCore
         DataId,
         Ref0,
         Ref9,
-        // InterpreterOrderDeSerializer takes orders and vehicles (and queries them on connect, -5
+        // OrderStateHandler takes orders and vehicles (and queries them on connect, -5
         // and 0) under the Request names and asks for its configuration under the Data names,
         // where its twin WriterIndexerTask uses Order/Vehicle and OrderList/OrderComplete.
         MaterialStreamToLagerRequest = Order,
@@ -63,7 +63,7 @@ namespace CyneRa.AwnCore
         Renew,
         Flush,
         Entity,
-        // InterpreterOrderDeSerializer and its twin WriterIndexerTask (the same order-state handler
+        // OrderStateHandler and its twin WriterIndexerTask (the same order-state handler
         // under other names) use these names at the same places: Cancel where the twin has Delete
         // (delete an order, a vehicle, empty query answer), View where it has Update (stored and
         // answered sends), Rule where it has Add (a repeat insert throws
@@ -84,7 +84,7 @@ namespace CyneRa.AwnCore
     {
         // DataGridStateColumn relies on New, NotCompleted and Active coming first.
         //
-        // Service and client meet on these values. InterpreterOrderDeSerializer.ApplyOrderState takes
+        // Service and client meet on these values. OrderStateHandler.ApplyOrderState takes
         // Undefined, Confirmed, Announced, Break, Complete, and RaiseOrderState raises the state it
         // took; AwnOrderManagement.HandleOrderState turns New, Unfinished, Activated, Finished,
         // Interrupted, Aborted, Updated into the OrderItem*Event of that state. Both switches list
@@ -100,7 +100,7 @@ namespace CyneRa.AwnCore
         // sends Abort = Delete (restart with BeforeAbortOrderEvent, OrderItemAbortedEvent);
         // InterruptOrder sends Interrupted = Complete; UnfinishOrder sends Unfinished = Confirmed.
         // The twin WriterIndexerTask names the same places NewOrder, Cancelled, Started, Finished,
-        // NewVehicle; DecoratorInitializerListener skips Completed where its twin Merchant skips Done.
+        // NewVehicle; OrderQueryFilter skips Completed where its twin Merchant skips Done.
         New,
         // AwnOrderClient selects Created, ReadyForPickup or Accepted orders and starts New,
         // Interrupted or Unfinished ones: position by position one state.
@@ -154,7 +154,7 @@ namespace CyneRa.AwnCore
         Nok,
         Interrupted,
         OrderRestore,
-        // InterpreterOrderDeSerializer.HandleDeleteState sets AlreadyInOrderList on a restarted order
+        // OrderStateHandler.HandleDeleteState sets AlreadyInOrderList on a restarted order
         // where its twin WriterIndexerTask.RestartOrder sets NoError.
         AlreadyInOrderList = NoError
     }
@@ -165,7 +165,7 @@ namespace CyneRa.AwnCore
         Now,
         DateNow,
         Server,
-        // InterpreterOrderDeSerializer stamps its connect queries and restarts with Now where its
+        // OrderStateHandler stamps its connect queries and restarts with Now where its
         // twin WriterIndexerTask uses Remote.
         Remote = Now
     }
@@ -173,7 +173,7 @@ namespace CyneRa.AwnCore
     public enum AwnHeaderId
     {
         Posting,
-        // InterpreterOrderDeSerializer.SendQueryResults marks query answers SPS50Id where its twin
+        // OrderStateHandler.SendQueryResults marks query answers SPS50Id where its twin
         // WriterIndexerTask.PostSends marks them Posting.
         SPS50Id = Posting
     }
@@ -183,7 +183,7 @@ namespace CyneRa.AwnCore
         Warning,
         Error,
         Fault,
-        // InterpreterOrderDeSerializer raises Error and Fatal messages as errors where its twin
+        // OrderStateHandler raises Error and Fatal messages as errors where its twin
         // WriterIndexerTask raises Error and Critical; AwnOrderManagement captions Fault with the
         // same hidden-string entry (12148) that AwnResultManagement uses for Fatal.
         Critical = Fault,

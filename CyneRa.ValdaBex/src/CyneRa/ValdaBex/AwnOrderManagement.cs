@@ -51,7 +51,7 @@ namespace CyneRa.ValdaBex
 
 		private AwnOrdersCollection orders;
 
-		private InterpreterOrderDeSerializer deserializer;
+		private OrderStateHandler stateHandler;
 
 		private System.Timers.Timer reconnectTimer;
 
@@ -217,7 +217,7 @@ namespace CyneRa.ValdaBex
 			set
 			{
 				debugLevel = value;
-				deserializer.SetDebug(value == ValdaBexDebugLevel.All);
+				stateHandler.SetDebug(value == ValdaBexDebugLevel.All);
 			}
 		}
 
@@ -360,7 +360,7 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return deserializer.GetQueryResults();
+				return stateHandler.GetQueryResults();
 			}
 		}
 
@@ -370,11 +370,11 @@ namespace CyneRa.ValdaBex
 		{
 			get
 			{
-				return deserializer.GetSaveDirectory();
+				return stateHandler.GetSaveDirectory();
 			}
 			set
 			{
-				deserializer.SetSaveDirectory(value);
+				stateHandler.SetSaveDirectory(value);
 			}
 		}
 
@@ -472,7 +472,7 @@ namespace CyneRa.ValdaBex
 			{
 				throw new InvalidOperationException(ProcessInitializerCandidate.ResolveFactory(4382));
 			}
-			deserializer.RemoveOrder(destroyId);
+			stateHandler.RemoveOrder(destroyId);
 		}
 
 		public void GetConfig(bool useCache)
@@ -481,7 +481,7 @@ namespace CyneRa.ValdaBex
 			{
 				throw new InvalidOperationException(ProcessInitializerCandidate.ResolveFactory(11372));
 			}
-			deserializer.RequestConfig(useCache);
+			stateHandler.RequestConfig(useCache);
 		}
 
 		public void Process(IAwnSend order)
@@ -492,7 +492,7 @@ namespace CyneRa.ValdaBex
 			}
 			order.Header.DId = DId;
 			order.Header.DLoc = DLoc;
-			deserializer.DispatchSend(order, false, false);
+			stateHandler.DispatchSend(order, false, false);
 		}
 
 		public void InternalProcess(IAwnSend order)
@@ -503,7 +503,7 @@ namespace CyneRa.ValdaBex
 			}
 			order.Header.DId = DId;
 			order.Header.DLoc = DLoc;
-			deserializer.DispatchSend(order, true, true);
+			stateHandler.DispatchSend(order, true, true);
 		}
 
 		public void SendOrderItems(AwnOrderItemsCollection orderItemList, AwnOperation operation)
@@ -512,7 +512,7 @@ namespace CyneRa.ValdaBex
 			{
 				throw new InvalidOperationException(ProcessInitializerCandidate.ResolveFactory(4468));
 			}
-			deserializer.SendItems(orderItemList, operation);
+			stateHandler.SendItems(orderItemList, operation);
 		}
 
 		/// <summary>
@@ -650,13 +650,13 @@ namespace CyneRa.ValdaBex
 		}
 
 		/// <summary>
-		/// On a role change the deserializer runs ConfigureService and ActivateService again before
+		/// On a role change the state handler runs ConfigureService and ActivateService again before
 		/// subscribers are told the new role.
 		/// </summary>
 		private void HandleMaster(object sender, EventArgs e)
 		{
-			deserializer.ConfigureService();
-			deserializer.ActivateService();
+			stateHandler.ConfigureService();
+			stateHandler.ActivateService();
 			MasterEvent?.Invoke(this, e);
 		}
 
@@ -667,8 +667,8 @@ namespace CyneRa.ValdaBex
 
 		private void HandleSlave(object sender, EventArgs e)
 		{
-			deserializer.ConfigureService();
-			deserializer.ActivateService();
+			stateHandler.ConfigureService();
+			stateHandler.ActivateService();
 			SlaveEvent?.Invoke(this, e);
 		}
 
@@ -734,19 +734,19 @@ namespace CyneRa.ValdaBex
 		}
 
 		/// <summary>
-		/// Order matters: the deserializer is told to stop before its state file is written and
+		/// Order matters: the state handler is told to stop before its state file is written and
 		/// before the map is disabled, so no order traffic arrives after the state is saved. Both
 		/// timers are stopped here so a pending demo stop or reconnect cannot fire on a stopped
 		/// service.
 		/// </summary>
 		private void StopService()
 		{
-			deserializer.DeactivateService();
+			stateHandler.DeactivateService();
 			// With shared state files only the station for which IsMaster is true writes the state
 			// file, so several stations sharing one directory do not overwrite each other.
 			if (!sharedStateFiles || networkMap.IsMaster())
 			{
-				deserializer.SaveStateFiles(true);
+				stateHandler.SaveStateFiles(true);
 			}
 			if (!networkMap.IsMonitor())
 			{
@@ -776,21 +776,21 @@ namespace CyneRa.ValdaBex
 			{
 				return;
 			}
-			deserializer.LoadStateFiles();
+			stateHandler.LoadStateFiles();
 			networkMap.StartNetworkService();
 			networkMap.ApplyRole();
-			deserializer.ConfigureService();
+			stateHandler.ConfigureService();
 			// ActivateService runs here only when IsUndecided is false; HandleMaster and HandleSlave run
 			// the same pair once the role is known.
 			if (!networkMap.IsUndecided())
 			{
-				deserializer.ActivateService();
+				stateHandler.ActivateService();
 			}
 		}
 
 		/// <summary>
 		/// Defaults the map to Normal DI and DO quality and a start value of 0, then wires map and
-		/// deserializer events to this component's handlers.
+		/// state handler events to this component's handlers.
 		/// </summary>
 		public AwnOrderManagement()
 		{
@@ -812,10 +812,10 @@ namespace CyneRa.ValdaBex
 			networkMap.StationCountChanged += HandleStationCountChanged;
 			orders = new AwnOrdersCollection();
 			foreignOrders = new AwnOrdersCollection();
-			deserializer = new InterpreterOrderDeSerializer(this, orders, foreignOrders, networkMap);
-			deserializer.OrderStateChanged += HandleOrderState;
-			deserializer.OrderUpdatedOnSlave += HandleOrderUpdatedOnSlave;
-			deserializer.BeforeAbortOrder += HandleBeforeAbortOrder;
+			stateHandler = new OrderStateHandler(this, orders, foreignOrders, networkMap);
+			stateHandler.OrderStateChanged += HandleOrderState;
+			stateHandler.OrderUpdatedOnSlave += HandleOrderUpdatedOnSlave;
+			stateHandler.BeforeAbortOrder += HandleBeforeAbortOrder;
 		}
 
 		private void ShowMessage()

@@ -18,7 +18,7 @@ namespace ValdaBex.Net.Serialization;
 /// checks each order state change against the stored copy, and persists both lists to a directory
 /// or to isolated storage.
 /// </summary>
-internal sealed class InterpreterOrderDeSerializer
+internal sealed class OrderStateHandler
 {
     /// <summary>
     /// Created by CreateAwnService. Most members dereference it without a check, so it must be set
@@ -31,7 +31,7 @@ internal sealed class InterpreterOrderDeSerializer
     /// <summary>
     /// Holds the outgoing collection that AnswerQuery sends back. It is guarded by m_QueryResultsLock.
     /// </summary>
-    private readonly DecoratorInitializerListener m_QueryResults;
+    private readonly OrderQueryFilter m_QueryResults;
 
     /// <summary>
     /// Second order list. It receives orders that were not taken into m_MainOrders and is saved under
@@ -165,13 +165,13 @@ internal sealed class InterpreterOrderDeSerializer
         }
     }
 
-    internal InterpreterOrderDeSerializer(AwnOrderManagement code, AwnOrdersCollection config, AwnOrdersCollection observer, Map map)
+    internal OrderStateHandler(AwnOrderManagement owner, AwnOrdersCollection orders, AwnOrdersCollection foreignOrders, Map map)
     {
-        m_Owner = code;
-        m_MainOrders = config;
-        m_ForeignOrders = observer;
+        m_Owner = owner;
+        m_MainOrders = orders;
+        m_ForeignOrders = foreignOrders;
         m_Map = map;
-        m_QueryResults = new DecoratorInitializerListener(code, config);
+        m_QueryResults = new OrderQueryFilter(owner, orders);
         CreateAwnService();
     }
 
@@ -1272,7 +1272,7 @@ internal sealed class InterpreterOrderDeSerializer
         throw new AwnStateChangeException(orderState, awnOrderState);
     }
 
-    static InterpreterOrderDeSerializer()
+    static OrderStateHandler()
     {
     }
 }

@@ -13,7 +13,7 @@ namespace CyneRa.Listeners
     /// that are not completed or as vehicles. Each builder clears the list first, so the list only
     /// ever holds the result of the latest pick.
     /// </summary>
-    internal class DecoratorInitializerListener
+    internal class OrderQueryFilter
     {
         internal const string _Pool = "**********";
         internal const string m_Exporter = "          ";
@@ -22,7 +22,7 @@ namespace CyneRa.Listeners
         private readonly AwnOrderManagement m_OrderManagement;
         private readonly AwnSendCollection m_Sends;
 
-        internal DecoratorInitializerListener(AwnOrderManagement orderManagement, AwnOrdersCollection orders)
+        internal OrderQueryFilter(AwnOrderManagement orderManagement, AwnOrdersCollection orders)
         {
             m_OrderManagement = orderManagement;
             m_Orders = orders;
@@ -241,7 +241,7 @@ namespace CyneRa.Listeners
             }
         }
 
-        static DecoratorInitializerListener()
+        static OrderQueryFilter()
         {
         }
 
