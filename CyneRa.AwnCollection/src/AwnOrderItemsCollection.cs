@@ -139,23 +139,23 @@ namespace CyneRa.AwnCollection
 	/// <summary>
 		/// Overrides <see cref="AwnBaseCollection.Equals(object)"/>.
 		/// </summary>
-		/// <param name="m">From.</param>
+		/// <param name="obj">The instance to compare with.</param>
 		/// <returns>To.</returns>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public override bool Equals(object m)
+		public override bool Equals(object obj)
 		{
-			if (!(m is AwnOrderItemsCollection))
+			if (!(obj is AwnOrderItemsCollection))
 			{
 				return false;
 			}
 
-			return CompareTo(m) == 0;
+			return CompareTo(obj) == 0;
 		}
 
 	/// <summary>
 		/// Overrides <see cref="AwnBaseCollection.Find(IAwnSend)"/>.
 		/// </summary>
-		/// <param name="m">The M.</param>
+		/// <param name="item">The item.</param>
 		/// <returns>System.Int32.</returns>
 	/// <exception cref="ArgumentNullException">If the item given is null.</exception>
 	/// <exception cref="ArgumentException">If the item data is neither an order nor a vehicle.</exception>
@@ -163,12 +163,12 @@ namespace CyneRa.AwnCollection
 	/// <exception cref="ArgumentException">If order number assigned to this instance has not been defined.</exception>
 	/// <exception cref="ArgumentException">If different order number has been specified.</exception>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public override int Find(IAwnSend m)
+		public override int Find(IAwnSend item)
 		{
-			ValidateItem(m);
+			ValidateItem(item);
 			// Binary search is only valid because every insertion goes through InsertItem, which
 			// keeps the list ordered by the same comparer.
-			return BinarySearch(m, m_Comparer);
+			return BinarySearch(item, m_Comparer);
 		}
 
 	/// <summary>
@@ -209,84 +209,84 @@ namespace CyneRa.AwnCollection
 	/// <summary>
 		/// Determines if one instance equals another.
 		/// </summary>
-		/// <param name="m">The First.</param>
-		/// <param name="n">The Second.</param>
+		/// <param name="left">The First.</param>
+		/// <param name="right">The Second.</param>
 		/// <returns><c>true</c> if equal; <c>false</c> otherwise.</returns>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public static bool operator ==(AwnOrderItemsCollection m, AwnOrderItemsCollection n)
+		public static bool operator ==(AwnOrderItemsCollection left, AwnOrderItemsCollection right)
 		{
 			// Two null references are equal; one null and one non-null are not.
-			if (!ReferenceEquals(m, null) && !ReferenceEquals(n, null))
+			if (!ReferenceEquals(left, null) && !ReferenceEquals(right, null))
 			{
-				return m.Equals(n);
+				return left.Equals(right);
 			}
 
-			return ReferenceEquals(m, n);
+			return ReferenceEquals(left, right);
 		}
 
 	/// <summary>
 		/// Determines if one instance is greater than another.
 		/// </summary>
-		/// <param name="m">The First.</param>
-		/// <param name="n">The Second.</param>
+		/// <param name="left">The First.</param>
+		/// <param name="right">The Second.</param>
 		/// <returns><c>true</c> if greater; <c>false</c> otherwise.</returns>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public static bool operator >(AwnOrderItemsCollection m, AwnOrderItemsCollection n)
+		public static bool operator >(AwnOrderItemsCollection left, AwnOrderItemsCollection right)
 		{
 			// The left operand must not be null, since CompareTo is called on it directly.
-			return m.CompareTo(n) > 0;
+			return left.CompareTo(right) > 0;
 		}
 
 	/// <summary>
 		/// Determines if one instance does not equal another.
 		/// </summary>
-		/// <param name="m">The First.</param>
-		/// <param name="n">The Second.</param>
+		/// <param name="left">The First.</param>
+		/// <param name="right">The Second.</param>
 		/// <returns><c>true</c> if does not equal; <c>false</c> otherwise.</returns>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public static bool operator !=(AwnOrderItemsCollection m, AwnOrderItemsCollection n)
+		public static bool operator !=(AwnOrderItemsCollection left, AwnOrderItemsCollection right)
 		{
-			if (!ReferenceEquals(m, null) && !ReferenceEquals(n, null))
+			if (!ReferenceEquals(left, null) && !ReferenceEquals(right, null))
 			{
-				return !m.Equals(n);
+				return !left.Equals(right);
 			}
 
-			return !ReferenceEquals(m, n);
+			return !ReferenceEquals(left, right);
 		}
 
 	/// <summary>
 		/// Determines if one instance is smaller than another.
 		/// </summary>
-		/// <param name="m">The First.</param>
-		/// <param name="n">The Second.</param>
+		/// <param name="left">The First.</param>
+		/// <param name="right">The Second.</param>
 		/// <returns><c>true</c> if smaller; <c>false</c> otherwise.</returns>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public static bool operator <(AwnOrderItemsCollection m, AwnOrderItemsCollection n)
+		public static bool operator <(AwnOrderItemsCollection left, AwnOrderItemsCollection right)
 		{
-			return m.CompareTo(n) < 0;
+			return left.CompareTo(right) < 0;
 		}
 
 	/// <summary>
 		/// Overrides <see cref="AwnBaseCollection.Process(IAwnSend)"/>.
 		/// </summary>
-		/// <param name="m">The M.</param>
+		/// <param name="item">The item.</param>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public override void Process(IAwnSend m)
+		public override void Process(IAwnSend item)
 		{
-			ValidateItem(m);
+			ValidateItem(item);
 
 			// Anything other than a vehicle is handled by the base collection's processing.
-			if (!(m.Data is AwnVehicle))
+			if (!(item.Data is AwnVehicle))
 			{
-				base.Process(m);
+				base.Process(item);
 				return;
 			}
 
-			switch (m.Operation)
+			switch (item.Operation)
 			{
 				case AwnOperation.VEHICLE	:
 				case AwnOperation.LIST:
-					m_Vehicle	= m;
+					m_Vehicle	= item;
 					OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
 					MarkChanged();
 					return;
@@ -296,7 +296,7 @@ namespace CyneRa.AwnCollection
 				case AwnOperation.GETREFLIST:
 					if (!HasVehicle)
 					{
-						m_Vehicle = m;
+						m_Vehicle = item;
 						OnPropertyChanged(new PropertyChangedEventArgs(Shared.Facade.EnableAuthentication(252)));
 						MarkChanged();
 					}
@@ -327,18 +327,18 @@ namespace CyneRa.AwnCollection
 	/// <summary>
 		/// Overrides <see cref="AwnBaseCollection.SaveToStream(Stream)"/>.
 		/// </summary>
-		/// <param name="m">Output stream.</param>
+		/// <param name="stream">Output stream.</param>
 	[MethodImpl(MethodImplOptions.NoInlining)]
-		public override void SaveToStream(Stream m)
+		public override void SaveToStream(Stream stream)
 		{
 			// The vehicle, when present, is written before the list items so it is read back
 			// first.
 			if (HasVehicle)
 			{
-				m_Vehicle.SaveToStream(m, true);
+				m_Vehicle.SaveToStream(stream, true);
 			}
 
-			base.SaveToStream(m);
+			base.SaveToStream(stream);
 		}
 
 		//***************************************************
