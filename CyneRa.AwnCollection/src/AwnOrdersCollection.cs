@@ -88,11 +88,10 @@ namespace CyneRa.AwnCollection
 				_isChanged = true;
 				if (index < 0)
 				{
-					AwnOrderItemsCollection awnOrderItemsCollection = new AwnOrderItemsCollection
+					Add(new AwnOrderItemsCollection
 					{
 						send
-					};
-					Add(awnOrderItemsCollection);
+					});
 				}
 				else
 				{
