@@ -77,196 +77,196 @@ namespace CyneRa.AwnCollection
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByDate(IAwnSend m, IAwnSend n)
+        private int CompareByDate(IAwnSend x, IAwnSend y)
         {
-            int r = m.Header.Time.Time.CompareTo(n.Header.Time.Time);
+            int compareResult = x.Header.Time.Time.CompareTo(y.Header.Time.Time);
             if (SortUp)
             {
-                return -r;
+                return -compareResult;
             }
-            return r;
+            return compareResult;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByOrderDescription(IAwnSend m, IAwnSend n)
+        private int CompareByOrderDescription(IAwnSend x, IAwnSend y)
         {
-            AwnOrder mOrder = m.Data as AwnOrder;
-            AwnOrder nOrder = n.Data as AwnOrder;
-            int t = 0;
+            AwnOrder xOrder = x.Data as AwnOrder;
+            AwnOrder yOrder = y.Data as AwnOrder;
+            int compareResult = 0;
             // If either record's Data is not an AwnOrder, the pair counts as equal (0) in both
             // directions. Such records stay together but in no defined order.
-            if (mOrder != null && nOrder != null)
+            if (xOrder != null && yOrder != null)
             {
                 // Ordinal comparison uses UTF-16 code values, with no culture or case folding, so
                 // "B" sorts before "a".
-                t = string.Compare(mOrder.OrderText, nOrder.OrderText, StringComparison.Ordinal);
+                compareResult = string.Compare(xOrder.OrderText, yOrder.OrderText, StringComparison.Ordinal);
             }
             if (SortUp)
             {
-                return -t;
+                return -compareResult;
             }
-            return t;
+            return compareResult;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByDId(IAwnSend m, IAwnSend n)
+        private int CompareByDId(IAwnSend x, IAwnSend y)
         {
-            int num = string.Compare(m.Header.DId, n.Header.DId, StringComparison.Ordinal);
+            int compareResult = string.Compare(x.Header.DId, y.Header.DId, StringComparison.Ordinal);
             if (!SortUp)
             {
-                return num;
+                return compareResult;
             }
-            return -num;
+            return -compareResult;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByOrder(IAwnSend m, IAwnSend n)
+        private int CompareByOrder(IAwnSend x, IAwnSend y)
         {
             // Ties on the order number are broken by position, so lines of one order keep their
             // sequence.
-            int nn = string.Compare(m.Reference.Order, n.Reference.Order, StringComparison.Ordinal);
-            if (nn == 0)
+            int compareResult = string.Compare(x.Reference.Order, y.Reference.Order, StringComparison.Ordinal);
+            if (compareResult == 0)
             {
-                nn = m.Pos.CompareTo(n.Pos);
+                compareResult = x.Pos.CompareTo(y.Pos);
             }
             if (SortUp)
             {
-                return -nn;
+                return -compareResult;
             }
-            return nn;
+            return compareResult;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByLicensePlate(IAwnSend m, IAwnSend n)
+        private int CompareByLicensePlate(IAwnSend x, IAwnSend y)
         {
-            int o = string.Compare(m.Reference.LicensePlate, n.Reference.LicensePlate, StringComparison.Ordinal);
-            if (o == 0)
+            int compareResult = string.Compare(x.Reference.LicensePlate, y.Reference.LicensePlate, StringComparison.Ordinal);
+            if (compareResult == 0)
             {
                 // Equal plates defer to CompareByOrder, which already applies SortUp. Do not
                 // negate its result here.
-                return CompareByOrder(m, n);
+                return CompareByOrder(x, y);
             }
             if (SortUp)
             {
-                return -o;
+                return -compareResult;
             }
-            return o;
+            return compareResult;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByPosition(IAwnSend m, IAwnSend n)
+        private int CompareByPosition(IAwnSend x, IAwnSend y)
         {
-            int nn = m.Pos.CompareTo(n.Pos);
-            if (nn == 0)
+            int compareResult = x.Pos.CompareTo(y.Pos);
+            if (compareResult == 0)
             {
                 // This is the inverse tie-break to CompareByOrder: position first, then order
                 // number.
-                nn = string.Compare(m.Reference.Order, n.Reference.Order, StringComparison.Ordinal);
+                compareResult = string.Compare(x.Reference.Order, y.Reference.Order, StringComparison.Ordinal);
             }
             if (SortUp)
             {
-                return -nn;
+                return -compareResult;
             }
-            return nn;
+            return compareResult;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByReference(IAwnSend m, IAwnSend n)
+        private int CompareByReference(IAwnSend x, IAwnSend y)
         {
-            int num = string.Compare(m.Reference.Reference, n.Reference.Reference, StringComparison.Ordinal);
+            int compareResult = string.Compare(x.Reference.Reference, y.Reference.Reference, StringComparison.Ordinal);
             if (!SortUp)
             {
-                return num;
+                return compareResult;
             }
-            return -num;
+            return -compareResult;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByReferenceAndDate(IAwnSend m, IAwnSend n)
+        private int CompareByReferenceAndDate(IAwnSend x, IAwnSend y)
         {
-            int nn = string.Compare(m.Reference.Reference, n.Reference.Reference, StringComparison.Ordinal);
-            if (nn != 0)
+            int compareResult = string.Compare(x.Reference.Reference, y.Reference.Reference, StringComparison.Ordinal);
+            if (compareResult != 0)
             {
                 if (SortUp)
                 {
-                    return -nn;
+                    return -compareResult;
                 }
-                return nn;
+                return compareResult;
             }
             // CompareByDate and CompareByDId each apply SortUp themselves. Only the reference step
             // above negates locally.
-            nn = CompareByDate(m, n);
-            if (nn != 0)
+            compareResult = CompareByDate(x, y);
+            if (compareResult != 0)
             {
-                return nn;
+                return compareResult;
             }
-            return CompareByDId(m, n);
+            return CompareByDId(x, y);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByResult(IAwnSend m, IAwnSend n)
+        private int CompareByResult(IAwnSend x, IAwnSend y)
         {
-            AwnOrder mOrder = m.Data as AwnOrder;
-            AwnOrder nOrder = n.Data as AwnOrder;
-            int num = 0;
-            if (mOrder != null && nOrder != null)
+            AwnOrder xOrder = x.Data as AwnOrder;
+            AwnOrder yOrder = y.Data as AwnOrder;
+            int compareResult = 0;
+            if (xOrder != null && yOrder != null)
             {
                 // Uses AwnResult's own CompareTo, so the order follows that type's values, not the
                 // result text.
-                num = mOrder.ResultCode.CompareTo(nOrder.ResultCode);
+                compareResult = xOrder.ResultCode.CompareTo(yOrder.ResultCode);
             }
             if (SortUp)
             {
-                return -num;
+                return -compareResult;
             }
-            return num;
+            return compareResult;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByResultText(IAwnSend m, IAwnSend n)
+        private int CompareByResultText(IAwnSend x, IAwnSend y)
         {
             // Sorts by the record's result string, not by the AwnOrder result code used in
             // CompareByResult.
-            int num = string.Compare(m.Result, n.Result, StringComparison.Ordinal);
+            int compareResult = string.Compare(x.Result, y.Result, StringComparison.Ordinal);
             if (!SortUp)
             {
-                return num;
+                return compareResult;
             }
-            return -num;
+            return -compareResult;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByPlannedStartDate(IAwnSend m, IAwnSend n)
+        private int CompareByPlannedStartDate(IAwnSend x, IAwnSend y)
         {
-            AwnOrder mOrder = m.Data as AwnOrder;
-            AwnOrder nOrder = n.Data as AwnOrder;
-            int num = 0;
-            if (mOrder != null && nOrder != null)
+            AwnOrder xOrder = x.Data as AwnOrder;
+            AwnOrder yOrder = y.Data as AwnOrder;
+            int compareResult = 0;
+            if (xOrder != null && yOrder != null)
             {
-                num = mOrder.OrderPlannedStart.Time.CompareTo(nOrder.OrderPlannedStart.Time);
+                compareResult = xOrder.OrderPlannedStart.Time.CompareTo(yOrder.OrderPlannedStart.Time);
             }
             if (SortUp)
             {
-                return -num;
+                return -compareResult;
             }
-            return num;
+            return compareResult;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private int CompareByState(IAwnSend m, IAwnSend n)
+        private int CompareByState(IAwnSend x, IAwnSend y)
         {
-            AwnOrder mOrder = m.Data as AwnOrder;
-            AwnOrder nOrder = n.Data as AwnOrder;
-            int num = 0;
-            if (mOrder != null && nOrder != null)
+            AwnOrder xOrder = x.Data as AwnOrder;
+            AwnOrder yOrder = y.Data as AwnOrder;
+            int compareResult = 0;
+            if (xOrder != null && yOrder != null)
             {
-                num = mOrder.OrderState.CompareTo(nOrder.OrderState);
+                compareResult = xOrder.OrderState.CompareTo(yOrder.OrderState);
             }
             // A state tie, including any pair where either record's Data is not an AwnOrder, falls
             // through to CompareByOrder. That method applies SortUp itself, so the direction is
             // flipped once, not twice.
-            if (num == 0)
+            if (compareResult == 0)
             {
-                return CompareByOrder(m, n);
+                return CompareByOrder(x, y);
             }
             if (SortUp)
             {
-                return -num;
+                return -compareResult;
             }
-            return num;
+            return compareResult;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         static AwnComparer()
