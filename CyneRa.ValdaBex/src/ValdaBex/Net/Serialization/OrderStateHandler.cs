@@ -71,29 +71,29 @@ internal sealed class OrderStateHandler
     {
         add
         {
-            AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_BeforeAbortOrder;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler3;
+            AwnOrderStateEventHandler? oldHandlers;
+            AwnOrderStateEventHandler? seenHandlers = m_BeforeAbortOrder;
+            AwnOrderStateEventHandler? newHandlers;
             do
             {
-                awnOrderStateEventHandler = awnOrderStateEventHandler2;
-                awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Combine(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_BeforeAbortOrder, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                oldHandlers = seenHandlers;
+                newHandlers = (AwnOrderStateEventHandler?)Delegate.Combine(oldHandlers, value);
+                seenHandlers = Interlocked.CompareExchange(ref m_BeforeAbortOrder, newHandlers, oldHandlers);
             }
-            while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
+            while (seenHandlers != oldHandlers);
         }
         remove
         {
-            AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_BeforeAbortOrder;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler3;
+            AwnOrderStateEventHandler? oldHandlers;
+            AwnOrderStateEventHandler? seenHandlers = m_BeforeAbortOrder;
+            AwnOrderStateEventHandler? newHandlers;
             do
             {
-                awnOrderStateEventHandler = awnOrderStateEventHandler2;
-                awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Remove(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_BeforeAbortOrder, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                oldHandlers = seenHandlers;
+                newHandlers = (AwnOrderStateEventHandler?)Delegate.Remove(oldHandlers, value);
+                seenHandlers = Interlocked.CompareExchange(ref m_BeforeAbortOrder, newHandlers, oldHandlers);
             }
-            while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
+            while (seenHandlers != oldHandlers);
         }
     }
 
@@ -105,29 +105,29 @@ internal sealed class OrderStateHandler
     {
         add
         {
-            AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_OrderStateChanged;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler3;
+            AwnOrderStateEventHandler? oldHandlers;
+            AwnOrderStateEventHandler? seenHandlers = m_OrderStateChanged;
+            AwnOrderStateEventHandler? newHandlers;
             do
             {
-                awnOrderStateEventHandler = awnOrderStateEventHandler2;
-                awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Combine(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_OrderStateChanged, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                oldHandlers = seenHandlers;
+                newHandlers = (AwnOrderStateEventHandler?)Delegate.Combine(oldHandlers, value);
+                seenHandlers = Interlocked.CompareExchange(ref m_OrderStateChanged, newHandlers, oldHandlers);
             }
-            while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
+            while (seenHandlers != oldHandlers);
         }
         remove
         {
-            AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_OrderStateChanged;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler3;
+            AwnOrderStateEventHandler? oldHandlers;
+            AwnOrderStateEventHandler? seenHandlers = m_OrderStateChanged;
+            AwnOrderStateEventHandler? newHandlers;
             do
             {
-                awnOrderStateEventHandler = awnOrderStateEventHandler2;
-                awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Remove(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_OrderStateChanged, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                oldHandlers = seenHandlers;
+                newHandlers = (AwnOrderStateEventHandler?)Delegate.Remove(oldHandlers, value);
+                seenHandlers = Interlocked.CompareExchange(ref m_OrderStateChanged, newHandlers, oldHandlers);
             }
-            while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
+            while (seenHandlers != oldHandlers);
         }
     }
 
@@ -139,29 +139,29 @@ internal sealed class OrderStateHandler
     {
         add
         {
-            AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_OrderUpdatedOnSlave;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler3;
+            AwnOrderStateEventHandler? oldHandlers;
+            AwnOrderStateEventHandler? seenHandlers = m_OrderUpdatedOnSlave;
+            AwnOrderStateEventHandler? newHandlers;
             do
             {
-                awnOrderStateEventHandler = awnOrderStateEventHandler2;
-                awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Combine(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_OrderUpdatedOnSlave, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                oldHandlers = seenHandlers;
+                newHandlers = (AwnOrderStateEventHandler?)Delegate.Combine(oldHandlers, value);
+                seenHandlers = Interlocked.CompareExchange(ref m_OrderUpdatedOnSlave, newHandlers, oldHandlers);
             }
-            while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
+            while (seenHandlers != oldHandlers);
         }
         remove
         {
-            AwnOrderStateEventHandler? awnOrderStateEventHandler;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler2 = m_OrderUpdatedOnSlave;
-            AwnOrderStateEventHandler? awnOrderStateEventHandler3;
+            AwnOrderStateEventHandler? oldHandlers;
+            AwnOrderStateEventHandler? seenHandlers = m_OrderUpdatedOnSlave;
+            AwnOrderStateEventHandler? newHandlers;
             do
             {
-                awnOrderStateEventHandler = awnOrderStateEventHandler2;
-                awnOrderStateEventHandler3 = (AwnOrderStateEventHandler?)Delegate.Remove(awnOrderStateEventHandler, value);
-                awnOrderStateEventHandler2 = Interlocked.CompareExchange(ref m_OrderUpdatedOnSlave, awnOrderStateEventHandler3, awnOrderStateEventHandler);
+                oldHandlers = seenHandlers;
+                newHandlers = (AwnOrderStateEventHandler?)Delegate.Remove(oldHandlers, value);
+                seenHandlers = Interlocked.CompareExchange(ref m_OrderUpdatedOnSlave, newHandlers, oldHandlers);
             }
-            while (awnOrderStateEventHandler2 != awnOrderStateEventHandler);
+            while (seenHandlers != oldHandlers);
         }
     }
 
