@@ -55,30 +55,30 @@ namespace CyneRa.ValdaBex
             add
             {
 #pragma warning disable CS0420
-                EventHandler eventHandler;
-                EventHandler eventHandler2 = _connectHandler;
+                EventHandler oldHandlers;
+                EventHandler seenHandlers = _connectHandler;
                 do
                 {
-                    eventHandler = eventHandler2;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler, value);
-                    eventHandler2 = Interlocked.CompareExchange(ref _connectHandler, value2, eventHandler);
+                    oldHandlers = seenHandlers;
+                    EventHandler newHandlers = (EventHandler)Delegate.Combine(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _connectHandler, newHandlers, oldHandlers);
                 }
-                while ((object)eventHandler2 != eventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
             // Lock-free remove using the same compare-exchange retry loop.
             remove
             {
 #pragma warning disable CS0420
-                EventHandler eventHandler;
-                EventHandler eventHandler2 = _connectHandler;
+                EventHandler oldHandlers;
+                EventHandler seenHandlers = _connectHandler;
                 do
                 {
-                    eventHandler = eventHandler2;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler, value);
-                    eventHandler2 = Interlocked.CompareExchange(ref _connectHandler, value2, eventHandler);
+                    oldHandlers = seenHandlers;
+                    EventHandler newHandlers = (EventHandler)Delegate.Remove(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _connectHandler, newHandlers, oldHandlers);
                 }
-                while ((object)eventHandler2 != eventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
         }
@@ -88,29 +88,29 @@ namespace CyneRa.ValdaBex
             add
             {
 #pragma warning disable CS0420
-                EventHandler eventHandler;
-                EventHandler eventHandler2 = _disconnectHandler;
+                EventHandler oldHandlers;
+                EventHandler seenHandlers = _disconnectHandler;
                 do
                 {
-                    eventHandler = eventHandler2;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler, value);
-                    eventHandler2 = Interlocked.CompareExchange(ref _disconnectHandler, value2, eventHandler);
+                    oldHandlers = seenHandlers;
+                    EventHandler newHandlers = (EventHandler)Delegate.Combine(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _disconnectHandler, newHandlers, oldHandlers);
                 }
-                while ((object)eventHandler2 != eventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
             remove
             {
 #pragma warning disable CS0420
-                EventHandler eventHandler;
-                EventHandler eventHandler2 = _disconnectHandler;
+                EventHandler oldHandlers;
+                EventHandler seenHandlers = _disconnectHandler;
                 do
                 {
-                    eventHandler = eventHandler2;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler, value);
-                    eventHandler2 = Interlocked.CompareExchange(ref _disconnectHandler, value2, eventHandler);
+                    oldHandlers = seenHandlers;
+                    EventHandler newHandlers = (EventHandler)Delegate.Remove(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _disconnectHandler, newHandlers, oldHandlers);
                 }
-                while ((object)eventHandler2 != eventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
         }
@@ -120,29 +120,29 @@ namespace CyneRa.ValdaBex
             add
             {
 #pragma warning disable CS0420
-                ValdaBexErrorEventHandler valdaBexErrorEventHandler;
-                ValdaBexErrorEventHandler valdaBexErrorEventHandler2 = _errorHandler;
+                ValdaBexErrorEventHandler oldHandlers;
+                ValdaBexErrorEventHandler seenHandlers = _errorHandler;
                 do
                 {
-                    valdaBexErrorEventHandler = valdaBexErrorEventHandler2;
-                    ValdaBexErrorEventHandler value2 = (ValdaBexErrorEventHandler)Delegate.Combine(valdaBexErrorEventHandler, value);
-                    valdaBexErrorEventHandler2 = Interlocked.CompareExchange(ref _errorHandler, value2, valdaBexErrorEventHandler);
+                    oldHandlers = seenHandlers;
+                    ValdaBexErrorEventHandler newHandlers = (ValdaBexErrorEventHandler)Delegate.Combine(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _errorHandler, newHandlers, oldHandlers);
                 }
-                while ((object)valdaBexErrorEventHandler2 != valdaBexErrorEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
             remove
             {
 #pragma warning disable CS0420
-                ValdaBexErrorEventHandler valdaBexErrorEventHandler;
-                ValdaBexErrorEventHandler valdaBexErrorEventHandler2 = _errorHandler;
+                ValdaBexErrorEventHandler oldHandlers;
+                ValdaBexErrorEventHandler seenHandlers = _errorHandler;
                 do
                 {
-                    valdaBexErrorEventHandler = valdaBexErrorEventHandler2;
-                    ValdaBexErrorEventHandler value2 = (ValdaBexErrorEventHandler)Delegate.Remove(valdaBexErrorEventHandler, value);
-                    valdaBexErrorEventHandler2 = Interlocked.CompareExchange(ref _errorHandler, value2, valdaBexErrorEventHandler);
+                    oldHandlers = seenHandlers;
+                    ValdaBexErrorEventHandler newHandlers = (ValdaBexErrorEventHandler)Delegate.Remove(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _errorHandler, newHandlers, oldHandlers);
                 }
-                while ((object)valdaBexErrorEventHandler2 != valdaBexErrorEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
         }
@@ -152,29 +152,29 @@ namespace CyneRa.ValdaBex
             add
             {
 #pragma warning disable CS0420
-                ValdaBexLogMessageEventHandler valdaBexLogMessageEventHandler;
-                ValdaBexLogMessageEventHandler valdaBexLogMessageEventHandler2 = _logMessageHandler;
+                ValdaBexLogMessageEventHandler oldHandlers;
+                ValdaBexLogMessageEventHandler seenHandlers = _logMessageHandler;
                 do
                 {
-                    valdaBexLogMessageEventHandler = valdaBexLogMessageEventHandler2;
-                    ValdaBexLogMessageEventHandler value2 = (ValdaBexLogMessageEventHandler)Delegate.Combine(valdaBexLogMessageEventHandler, value);
-                    valdaBexLogMessageEventHandler2 = Interlocked.CompareExchange(ref _logMessageHandler, value2, valdaBexLogMessageEventHandler);
+                    oldHandlers = seenHandlers;
+                    ValdaBexLogMessageEventHandler newHandlers = (ValdaBexLogMessageEventHandler)Delegate.Combine(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _logMessageHandler, newHandlers, oldHandlers);
                 }
-                while ((object)valdaBexLogMessageEventHandler2 != valdaBexLogMessageEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
             remove
             {
 #pragma warning disable CS0420
-                ValdaBexLogMessageEventHandler valdaBexLogMessageEventHandler;
-                ValdaBexLogMessageEventHandler valdaBexLogMessageEventHandler2 = _logMessageHandler;
+                ValdaBexLogMessageEventHandler oldHandlers;
+                ValdaBexLogMessageEventHandler seenHandlers = _logMessageHandler;
                 do
                 {
-                    valdaBexLogMessageEventHandler = valdaBexLogMessageEventHandler2;
-                    ValdaBexLogMessageEventHandler value2 = (ValdaBexLogMessageEventHandler)Delegate.Remove(valdaBexLogMessageEventHandler, value);
-                    valdaBexLogMessageEventHandler2 = Interlocked.CompareExchange(ref _logMessageHandler, value2, valdaBexLogMessageEventHandler);
+                    oldHandlers = seenHandlers;
+                    ValdaBexLogMessageEventHandler newHandlers = (ValdaBexLogMessageEventHandler)Delegate.Remove(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _logMessageHandler, newHandlers, oldHandlers);
                 }
-                while ((object)valdaBexLogMessageEventHandler2 != valdaBexLogMessageEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
         }
@@ -184,29 +184,29 @@ namespace CyneRa.ValdaBex
             add
             {
 #pragma warning disable CS0420
-                EventHandler eventHandler;
-                EventHandler eventHandler2 = _messageWaitingHandler;
+                EventHandler oldHandlers;
+                EventHandler seenHandlers = _messageWaitingHandler;
                 do
                 {
-                    eventHandler = eventHandler2;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler, value);
-                    eventHandler2 = Interlocked.CompareExchange(ref _messageWaitingHandler, value2, eventHandler);
+                    oldHandlers = seenHandlers;
+                    EventHandler newHandlers = (EventHandler)Delegate.Combine(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _messageWaitingHandler, newHandlers, oldHandlers);
                 }
-                while ((object)eventHandler2 != eventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
             remove
             {
 #pragma warning disable CS0420
-                EventHandler eventHandler;
-                EventHandler eventHandler2 = _messageWaitingHandler;
+                EventHandler oldHandlers;
+                EventHandler seenHandlers = _messageWaitingHandler;
                 do
                 {
-                    eventHandler = eventHandler2;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler, value);
-                    eventHandler2 = Interlocked.CompareExchange(ref _messageWaitingHandler, value2, eventHandler);
+                    oldHandlers = seenHandlers;
+                    EventHandler newHandlers = (EventHandler)Delegate.Remove(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _messageWaitingHandler, newHandlers, oldHandlers);
                 }
-                while ((object)eventHandler2 != eventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
         }
@@ -216,29 +216,29 @@ namespace CyneRa.ValdaBex
             add
             {
 #pragma warning disable CS0420
-                AwnQueryEventHandler awnQueryEventHandler;
-                AwnQueryEventHandler awnQueryEventHandler2 = _queryFinishedHandler;
+                AwnQueryEventHandler oldHandlers;
+                AwnQueryEventHandler seenHandlers = _queryFinishedHandler;
                 do
                 {
-                    awnQueryEventHandler = awnQueryEventHandler2;
-                    AwnQueryEventHandler value2 = (AwnQueryEventHandler)Delegate.Combine(awnQueryEventHandler, value);
-                    awnQueryEventHandler2 = Interlocked.CompareExchange(ref _queryFinishedHandler, value2, awnQueryEventHandler);
+                    oldHandlers = seenHandlers;
+                    AwnQueryEventHandler newHandlers = (AwnQueryEventHandler)Delegate.Combine(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _queryFinishedHandler, newHandlers, oldHandlers);
                 }
-                while ((object)awnQueryEventHandler2 != awnQueryEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
             remove
             {
 #pragma warning disable CS0420
-                AwnQueryEventHandler awnQueryEventHandler;
-                AwnQueryEventHandler awnQueryEventHandler2 = _queryFinishedHandler;
+                AwnQueryEventHandler oldHandlers;
+                AwnQueryEventHandler seenHandlers = _queryFinishedHandler;
                 do
                 {
-                    awnQueryEventHandler = awnQueryEventHandler2;
-                    AwnQueryEventHandler value2 = (AwnQueryEventHandler)Delegate.Remove(awnQueryEventHandler, value);
-                    awnQueryEventHandler2 = Interlocked.CompareExchange(ref _queryFinishedHandler, value2, awnQueryEventHandler);
+                    oldHandlers = seenHandlers;
+                    AwnQueryEventHandler newHandlers = (AwnQueryEventHandler)Delegate.Remove(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _queryFinishedHandler, newHandlers, oldHandlers);
                 }
-                while ((object)awnQueryEventHandler2 != awnQueryEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
         }
@@ -248,29 +248,29 @@ namespace CyneRa.ValdaBex
             add
             {
 #pragma warning disable CS0420
-                AwnQueryEventHandler awnQueryEventHandler;
-                AwnQueryEventHandler awnQueryEventHandler2 = _queryRunningHandler;
+                AwnQueryEventHandler oldHandlers;
+                AwnQueryEventHandler seenHandlers = _queryRunningHandler;
                 do
                 {
-                    awnQueryEventHandler = awnQueryEventHandler2;
-                    AwnQueryEventHandler value2 = (AwnQueryEventHandler)Delegate.Combine(awnQueryEventHandler, value);
-                    awnQueryEventHandler2 = Interlocked.CompareExchange(ref _queryRunningHandler, value2, awnQueryEventHandler);
+                    oldHandlers = seenHandlers;
+                    AwnQueryEventHandler newHandlers = (AwnQueryEventHandler)Delegate.Combine(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _queryRunningHandler, newHandlers, oldHandlers);
                 }
-                while ((object)awnQueryEventHandler2 != awnQueryEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
             remove
             {
 #pragma warning disable CS0420
-                AwnQueryEventHandler awnQueryEventHandler;
-                AwnQueryEventHandler awnQueryEventHandler2 = _queryRunningHandler;
+                AwnQueryEventHandler oldHandlers;
+                AwnQueryEventHandler seenHandlers = _queryRunningHandler;
                 do
                 {
-                    awnQueryEventHandler = awnQueryEventHandler2;
-                    AwnQueryEventHandler value2 = (AwnQueryEventHandler)Delegate.Remove(awnQueryEventHandler, value);
-                    awnQueryEventHandler2 = Interlocked.CompareExchange(ref _queryRunningHandler, value2, awnQueryEventHandler);
+                    oldHandlers = seenHandlers;
+                    AwnQueryEventHandler newHandlers = (AwnQueryEventHandler)Delegate.Remove(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _queryRunningHandler, newHandlers, oldHandlers);
                 }
-                while ((object)awnQueryEventHandler2 != awnQueryEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
         }
@@ -280,29 +280,29 @@ namespace CyneRa.ValdaBex
             add
             {
 #pragma warning disable CS0420
-                AwnFileEventHandler awnFileEventHandler;
-                AwnFileEventHandler awnFileEventHandler2 = _resultHandler;
+                AwnFileEventHandler oldHandlers;
+                AwnFileEventHandler seenHandlers = _resultHandler;
                 do
                 {
-                    awnFileEventHandler = awnFileEventHandler2;
-                    AwnFileEventHandler value2 = (AwnFileEventHandler)Delegate.Combine(awnFileEventHandler, value);
-                    awnFileEventHandler2 = Interlocked.CompareExchange(ref _resultHandler, value2, awnFileEventHandler);
+                    oldHandlers = seenHandlers;
+                    AwnFileEventHandler newHandlers = (AwnFileEventHandler)Delegate.Combine(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _resultHandler, newHandlers, oldHandlers);
                 }
-                while ((object)awnFileEventHandler2 != awnFileEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
             remove
             {
 #pragma warning disable CS0420
-                AwnFileEventHandler awnFileEventHandler;
-                AwnFileEventHandler awnFileEventHandler2 = _resultHandler;
+                AwnFileEventHandler oldHandlers;
+                AwnFileEventHandler seenHandlers = _resultHandler;
                 do
                 {
-                    awnFileEventHandler = awnFileEventHandler2;
-                    AwnFileEventHandler value2 = (AwnFileEventHandler)Delegate.Remove(awnFileEventHandler, value);
-                    awnFileEventHandler2 = Interlocked.CompareExchange(ref _resultHandler, value2, awnFileEventHandler);
+                    oldHandlers = seenHandlers;
+                    AwnFileEventHandler newHandlers = (AwnFileEventHandler)Delegate.Remove(oldHandlers, value);
+                    seenHandlers = Interlocked.CompareExchange(ref _resultHandler, newHandlers, oldHandlers);
                 }
-                while ((object)awnFileEventHandler2 != awnFileEventHandler);
+                while ((object)seenHandlers != oldHandlers);
 #pragma warning restore CS0420
             }
         }
