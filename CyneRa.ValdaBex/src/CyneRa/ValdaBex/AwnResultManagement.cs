@@ -708,15 +708,15 @@ namespace CyneRa.ValdaBex
             DateTime now = DateTime.Now;
             // Each line gets a timestamp, then the managed thread id, then the text, which shows
             // which thread raised each event.
-            string text2 = now.ToString(ProcessInitializerCandidate.ResolveFactory(11590), CultureInfo.InvariantCulture);
-            text2 = text2 + Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture) + ProcessInitializerCandidate.ResolveFactory(12690) + text;
+            string logLine = now.ToString(ProcessInitializerCandidate.ResolveFactory(11590), CultureInfo.InvariantCulture);
+            logLine = logLine + Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture) + ProcessInitializerCandidate.ResolveFactory(12690) + text;
             if (_logMessageHandler != null)
             {
-                _logMessageHandler(this, new ValdaBexLogMessageEventArgs(text2));
+                _logMessageHandler(this, new ValdaBexLogMessageEventArgs(logLine));
             }
             else
             {
-                System.Diagnostics.Trace.WriteLine(text2);
+                System.Diagnostics.Trace.WriteLine(logLine);
             }
         }
 
