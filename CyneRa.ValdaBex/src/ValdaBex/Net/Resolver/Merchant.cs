@@ -192,20 +192,20 @@ namespace ValdaBex.Net.Resolver
                         }
                     }
                     else
-                        foreach (IAwnSend item2 in item)
+                        foreach (IAwnSend orderSend in item)
                         {
-                            IAwnOrder anOrder = item2.Data as IAwnOrder;
+                            IAwnOrder anOrder = orderSend.Data as IAwnOrder;
                             if (anOrder == null) continue;
                             // A -5 position lets every position through. Any other value must
                             // equal Pos exactly, so a position that no item has adds nothing.
-                            if (position != -5 && position != item2.Pos) continue;
+                            if (position != -5 && position != orderSend.Pos) continue;
                             if (anOrder.OrderState == AwnOrderState.Done) continue;
                             Log(
                                 CandidateAccount.ConnectInitializer(10838) +
                                 item.Order + CandidateAccount.ConnectInitializer(298) +
-                                item2.Pos,
+                                orderSend.Pos,
                                 ValdaBexDebugLevel.ErrorsAndMessages);
-                            GetSends().Add(item2);
+                            GetSends().Add(orderSend);
                         }
                 }
             }
@@ -220,18 +220,18 @@ namespace ValdaBex.Net.Resolver
                 {
                     if (order == item.Order)
                     {
-                        foreach (IAwnSend item2 in item)
+                        foreach (IAwnSend orderSend in item)
                         {
-                            IAwnOrder anOrder = item2.Data as IAwnOrder;
+                            IAwnOrder anOrder = orderSend.Data as IAwnOrder;
                             if (anOrder == null) continue;
                             if (anOrder.OrderState == AwnOrderState.Done) continue;
                             Log(
                                 CandidateAccount.ConnectInitializer(10838) +
                                 item.Order +
                                 CandidateAccount.ConnectInitializer(298) +
-                                item2.Pos,
+                                orderSend.Pos,
                                 ValdaBexDebugLevel.ErrorsAndMessages);
-                            GetSends().Add(item2);
+                            GetSends().Add(orderSend);
                         }
                     }
                 }
