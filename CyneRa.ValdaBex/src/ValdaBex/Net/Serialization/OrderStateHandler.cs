@@ -445,10 +445,10 @@ internal sealed class OrderStateHandler
     {
         lock (m_MainOrders.SyncRoot)
         {
-            int num = m_MainOrders.Find(order);
-            if (num >= 0)
+            int orderIndex = m_MainOrders.Find(order);
+            if (orderIndex >= 0)
             {
-                AwnOrderItemsCollection awnOrderItemsCollection = m_MainOrders[num];
+                AwnOrderItemsCollection awnOrderItemsCollection = m_MainOrders[orderIndex];
                 if (awnOrderItemsCollection.HasVehicle)
                 {
                     SendWithOperation(awnOrderItemsCollection.Vehicle, AwnOperation.Cancel, false);
@@ -656,8 +656,8 @@ internal sealed class OrderStateHandler
     {
         lock (oOrders.SyncRoot)
         {
-            int num = RetryCount;
-            while (num > 0)
+            int triesLeft = RetryCount;
+            while (triesLeft > 0)
             {
                 try
                 {
@@ -673,7 +673,7 @@ internal sealed class OrderStateHandler
                     }
                     else
                     {
-                        num = 1;
+                        triesLeft = 1;
                         WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6932) + sFullName);
                         using (IsolatedStorageFile userStoreForDomain = IsolatedStorageFile.GetUserStoreForDomain())
                         {
@@ -690,7 +690,7 @@ internal sealed class OrderStateHandler
                 {
                     WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7102) + ex.Message, ValdaBexDebugLevel.OnlyErrors);
                     Thread.Sleep(250);
-                    num--;
+                    triesLeft--;
                 }
             }
         }
@@ -786,7 +786,7 @@ internal sealed class OrderStateHandler
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HandleAnnounced(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
-        bool flag = false;
+        bool result = false;
         if (!CheckStateChange(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7650)))
         {
             return false;
@@ -798,17 +798,17 @@ internal sealed class OrderStateHandler
                 m_MainOrders.AddSend(iSend);
             }
             WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7690)));
-            flag = true;
+            result = true;
         }
         else
         {
             WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7802)));
         }
-        if (flag && doDelete && !AllowEndStart)
+        if (result && doDelete && !AllowEndStart)
         {
             RaiseOrderState(iSend, AwnOrderState.Announced);
         }
-        return flag;
+        return result;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -860,7 +860,7 @@ internal sealed class OrderStateHandler
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HandleBreak(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
-        bool flag = false;
+        bool result = false;
         if (!CheckStateChange(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8252)))
         {
             return false;
@@ -872,23 +872,23 @@ internal sealed class OrderStateHandler
                 m_MainOrders.AddSend(iSend);
             }
             WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8296)));
-            flag = true;
+            result = true;
         }
         else
         {
             WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8420)));
         }
-        if (flag && doDelete && !AllowEndStart)
+        if (result && doDelete && !AllowEndStart)
         {
             RaiseOrderState(iSend, AwnOrderState.Break);
         }
-        return flag;
+        return result;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HandleComplete(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
-        bool flag = false;
+        bool result = false;
         if (!CheckStateChange(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8544)))
         {
             return false;
@@ -900,23 +900,23 @@ internal sealed class OrderStateHandler
                 m_MainOrders.AddSend(iSend);
             }
             WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8594)));
-            flag = true;
+            result = true;
         }
         else
         {
             WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8744)));
         }
-        if (flag && doDelete && !AllowEndStart)
+        if (result && doDelete && !AllowEndStart)
         {
             RaiseOrderState(iSend, AwnOrderState.Complete);
         }
-        return flag;
+        return result;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HandleUndefined(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
-        bool flag = false;
+        bool result = false;
         if (!(iSend.Data is AwnOrder awnOrder))
         {
             return false;
@@ -946,19 +946,19 @@ internal sealed class OrderStateHandler
                 m_MainOrders.AddSend(iSend);
             }
             WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(8972)));
-            flag = true;
+            result = true;
         }
-        if (flag && doDelete && !AllowEndStart)
+        if (result && doDelete && !AllowEndStart)
         {
             RaiseOrderState(iSend, AwnOrderState.Undefined);
         }
-        return flag;
+        return result;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HandleConfirmed(IAwnOrder? iAwnOrder, IAwnSend iSend, bool doRead, bool doDelete, bool AllowEndStart)
     {
-        bool flag = false;
+        bool result = false;
         if (!CheckStateChange(doRead, doDelete, AllowEndStart, iAwnOrder, iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9258)))
         {
             return false;
@@ -970,17 +970,17 @@ internal sealed class OrderStateHandler
                 m_MainOrders.AddSend(iSend);
             }
             WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9306)));
-            flag = true;
+            result = true;
         }
         else
         {
             WriteLog(DescribeSend(iSend, CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(9434)));
         }
-        if (flag && doDelete && !AllowEndStart)
+        if (result && doDelete && !AllowEndStart)
         {
             RaiseOrderState(iSend, AwnOrderState.Confirmed);
         }
-        return flag;
+        return result;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1005,36 +1005,36 @@ internal sealed class OrderStateHandler
         {
             return;
         }
-        bool flag;
+        bool listChanged;
         // A Delete state is handled as a delete only when IsMonitor is false. Otherwise it goes on
         // to the operation checks below.
         if (awnOrderState == AwnOrderState.Delete && !m_Map.IsMonitor())
         {
-            flag = HandleDeleteState(iSend, iAwnOrder, doRead, doDelete);
+            listChanged = HandleDeleteState(iSend, iAwnOrder, doRead, doDelete);
         }
         else if (operation == AwnOperation.Cancel)
         {
             if (doRead && m_Map.IsMaster() && !IsSameGroup(iSend, true) && awnOrder != null)
             {
-                flag = HandleDeleteState(iSend, iAwnOrder, doRead, doDelete);
+                listChanged = HandleDeleteState(iSend, iAwnOrder, doRead, doDelete);
             }
             else
             {
-                flag = HandleCancel(iSend, doRead, doDelete);
+                listChanged = HandleCancel(iSend, doRead, doDelete);
             }
         }
         else
         {
-            flag = ApplyOrderState(awnOrderState, awnOrder, iSend, doUpdate, doRead, doDelete);
+            listChanged = ApplyOrderState(awnOrderState, awnOrder, iSend, doUpdate, doRead, doDelete);
         }
-        if (flag)
+        if (listChanged)
         {
             SaveIfMaster(force: true);
             m_Owner.RaiseOrderListChanged(EventArgs.Empty);
         }
         // The reply is sent when IsMaster is set or when the message did not come from the
         // management path.
-        if (flag && (m_Map.IsMaster() || !doRead))
+        if (listChanged && (m_Map.IsMaster() || !doRead))
         {
             m_AwnService.Send(iSend);
         }
@@ -1105,8 +1105,8 @@ internal sealed class OrderStateHandler
         {
             return;
         }
-        int num = RetryCount;
-        while (num > 0)
+        int triesLeft = RetryCount;
+        while (triesLeft > 0)
         {
             try
             {
@@ -1133,7 +1133,7 @@ internal sealed class OrderStateHandler
             catch (IOException ex)
             {
                 WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10242) + ex.Message, ValdaBexDebugLevel.OnlyErrors);
-                num--;
+                triesLeft--;
             }
         }
     }
@@ -1195,10 +1195,10 @@ internal sealed class OrderStateHandler
         AwnOrderItemsCollection? awnOrderItemsCollection = null;
         lock (m_MainOrders.SyncRoot)
         {
-            int num = m_MainOrders.Find(iSend.Reference.Order);
-            if (num >= 0)
+            int orderIndex = m_MainOrders.Find(iSend.Reference.Order);
+            if (orderIndex >= 0)
             {
-                awnOrderItemsCollection = m_MainOrders[num];
+                awnOrderItemsCollection = m_MainOrders[orderIndex];
             }
             if (!doRead && awnOrderItemsCollection != null && awnOrderItemsCollection.HasVehicle && iSend.Operation == AwnOperation.Rule)
             {
