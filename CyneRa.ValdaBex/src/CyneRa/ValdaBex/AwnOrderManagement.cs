@@ -197,7 +197,7 @@ namespace CyneRa.ValdaBex
 
 		[Browsable(false)]
 		[ReadOnly(true)]
-		internal Assembly FindFactory
+		internal Assembly ComponentAssembly
 		{
 			get
 			{

@@ -398,7 +398,7 @@ namespace CyneRa.ValdaBex
 
         [Browsable(false)]
         [ReadOnly(true)]
-        internal Assembly ValidateFactory => _assembly;
+        internal Assembly ComponentAssembly => _assembly;
 
         [DefaultValue(ValdaBexDebugLevel.OnlyErrors)]
         [Description("Debug level for tracing messages")]
