@@ -1161,10 +1161,9 @@ namespace CyneRa.ValdaBex
         {
             if (_queryRunning)
             {
-                SendOrPostCallback function = QueryTimedOut;
                 if (SynchronizationContext != null)
                 {
-                    SynchronizationContext.Post(function, state);
+                    SynchronizationContext.Post(QueryTimedOut, state);
                 }
                 else
                 {
