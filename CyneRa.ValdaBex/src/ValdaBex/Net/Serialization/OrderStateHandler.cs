@@ -225,13 +225,13 @@ internal sealed class OrderStateHandler
         }
         lock (m_MainOrders.SyncRoot)
         {
-            int i = m_MainOrders.Find(OrderNr);
-            if (i < 0)
+            int orderIndex = m_MainOrders.Find(OrderNr);
+            if (orderIndex < 0)
             {
                 WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4150) + OrderNr + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4316));
                 throw new AwnNonExistingOrderException(OrderNr, -1);
             }
-            AwnOrderItemsCollection awnOrderItemsCollection = m_MainOrders[i];
+            AwnOrderItemsCollection awnOrderItemsCollection = m_MainOrders[orderIndex];
             WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(4180) + awnOrderItemsCollection.Order);
             // If any position is still Announced, the before-delete event is raised with cancel
             // preset to true, and its handler may keep or override that.
@@ -601,10 +601,10 @@ internal sealed class OrderStateHandler
     private void AnswerOrderQuery(IAwnSend iSend)
     {
         int pos = iSend.Pos;
-        string text = iSend.Reference.Order;
+        string order = iSend.Reference.Order;
         lock (m_QueryResultsLock)
         {
-            m_QueryResults.SelectOpenSends(pos, text);
+            m_QueryResults.SelectOpenSends(pos, order);
             WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(6808) + m_QueryResults.GetSends().Count);
             AnswerQuery(iSend);
         }
@@ -1114,9 +1114,9 @@ internal sealed class OrderStateHandler
                 {
                     if (!string.IsNullOrEmpty(GetSaveDirectory()))
                     {
-                        string text = GetSaveDirectory() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7008) + sFullName;
-                        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10180) + text, ValdaBexDebugLevel.All);
-                        oOrders.SaveToFile(text);
+                        string path = GetSaveDirectory() + CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(7008) + sFullName;
+                        WriteLog(CyneRa.Candidates.ProcessInitializerCandidate.ResolveFactory(10180) + path, ValdaBexDebugLevel.All);
+                        oOrders.SaveToFile(path);
                     }
                     else
                     {
