@@ -630,22 +630,22 @@ namespace CyneRa.ValdaBex
 		/// Messages with a level above DebugLevel are dropped. Each line gets a timestamp and the
 		/// managed thread id; without a LogMessageEvent subscriber it goes to Trace.
 		/// </summary>
-		internal void WriteLogLine(string msg, ValdaBexDebugLevel dbgVal)
+		internal void WriteLogLine(string msg, ValdaBexDebugLevel logLevel)
 		{
-			if (dbgVal > debugLevel)
+			if (logLevel > debugLevel)
 			{
 				return;
 			}
-			string text = DateTime.Now.ToString(ProcessInitializerCandidate.ResolveFactory(11590), CultureInfo.InvariantCulture);
-			text = text + Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture) + ProcessInitializerCandidate.ResolveFactory(3892) + msg;
+			string logLine = DateTime.Now.ToString(ProcessInitializerCandidate.ResolveFactory(11590), CultureInfo.InvariantCulture);
+			logLine = logLine + Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture) + ProcessInitializerCandidate.ResolveFactory(3892) + msg;
 			ValdaBexLogMessageEventHandler handler = LogMessageEvent;
 			if (handler == null)
 			{
-				System.Diagnostics.Trace.WriteLine(text);
+				System.Diagnostics.Trace.WriteLine(logLine);
 			}
 			else
 			{
-				handler(this, new ValdaBexLogMessageEventArgs(text));
+				handler(this, new ValdaBexLogMessageEventArgs(logLine));
 			}
 		}
 
