@@ -624,13 +624,13 @@ namespace CyneRa.AwnClient
 
 		private void QueryNextService()
         {
-            // Stop the timer first so it cannot fire while the next service is being set up. -1,
-            // -1 disables the timer, and NextService starts it again only if a service is found.
-            _timer.Change(-1, -1);
+            // Stop the timer first so it cannot fire while the next service is being set up. A due
+            // time of Infinite disables the timer, and NextService starts it again only if a service is found.
+            _timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
             _queryRunning = false;
 
             if (NextService())
-                _timer.Change(Timeout, -1);
+                _timer.Change(Timeout, System.Threading.Timeout.Infinite);
             else
                 RaiseQueryEnded(_resultCount);
         }
@@ -644,7 +644,7 @@ namespace CyneRa.AwnClient
             _configuration = new ClientConfiguration();
             _configuration.InstantiateSetter(string.Empty);
             _resultList = new AwnSameRefCollection { UseDateAsKey = true };
-            _timer = new Timer(OnTimerElapsed, null, -1, -1);
+            _timer = new Timer(OnTimerElapsed, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         }
 
 		private void ReadColumnWidths(Stream stream)
@@ -851,9 +851,9 @@ namespace CyneRa.AwnClient
                 IAwnSend result = _service.Receive(false);
                 // Every received item restarts the timeout, but only while a query is running. A
                 // long result stream therefore times out only after a gap of Timeout ms.
-                _timer.Change(-1, -1);
+                _timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 if (_queryRunning)
-                    _timer.Change(Timeout, -1);
+                    _timer.Change(Timeout, System.Threading.Timeout.Infinite);
 
                 // Only the three result references accepted by UsedReference are processed. Other
                 // references are still acknowledged below.
@@ -1037,7 +1037,7 @@ namespace CyneRa.AwnClient
                     rule.Service.Address = Address;
                 rule.Service.Active = true;
 
-                _timer.Change(Timeout, -1);
+                _timer.Change(Timeout, System.Threading.Timeout.Infinite);
                 _serviceIndex = index;
                 _queryRunning = true;
                 _service = rule.Service;

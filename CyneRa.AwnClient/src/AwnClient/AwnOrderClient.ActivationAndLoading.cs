@@ -22,7 +22,7 @@ namespace CyneRa.AwnClient
 			{
 			if (m_EchoTimer != null)
 				{
-				m_EchoTimer.Change(-1, -1);
+				m_EchoTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 				m_EchoTimer.Dispose();
 				m_EchoTimer = null;
 				}
@@ -169,7 +169,7 @@ namespace CyneRa.AwnClient
 				{
 				// The timer is created stopped and then armed, so the callback cannot fire before
 				// m_EchoTimer is assigned.
-				m_EchoTimer = new Timer(new TimerCallback(SendEcho), null, -1, -1);
+				m_EchoTimer = new Timer(new TimerCallback(SendEcho), null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 				m_EchoTimer.Change(m_EchoInterval, m_EchoInterval);
 				}
 			}
@@ -192,8 +192,8 @@ namespace CyneRa.AwnClient
 			m_AllOrders = new AwnSameRefCollection();
 			m_VehicleList = new AwnSameRefCollection();
 			_OrderList = _OwnOrders;
-			// Created stopped (due time -1); it runs only when changed elsewhere.
-			queryTimer = new Timer(new TimerCallback(QueryTimerElapsed), null, -1, -1);
+			// Created stopped (due time Infinite); it runs only when changed elsewhere.
+			queryTimer = new Timer(new TimerCallback(QueryTimerElapsed), null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 			_SelectedPos = -1;
 			}
 

@@ -267,7 +267,7 @@ namespace CyneRa.AwnClient
             this.m_QueryRunning = true;
             // The timer is restarted with a period of -1, so it fires once after Timeout and does
             // not repeat.
-            this.queryTimer.Change(this.Timeout, -1);
+            this.queryTimer.Change(this.Timeout, System.Threading.Timeout.Infinite);
             this._QueryCount = 0;
         }
 

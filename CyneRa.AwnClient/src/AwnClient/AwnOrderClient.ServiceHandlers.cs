@@ -206,10 +206,10 @@ namespace CyneRa.AwnClient
 
 				// Stops the timer first; it is restarted with Timeout only while m_QueryRunning is
 				// set, so a pending exchange gets a fresh full period.
-				this.queryTimer.Change(-1, -1);
+				this.queryTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 				if (m_QueryRunning)
 				{
-					queryTimer.Change(Timeout, -1);
+					queryTimer.Change(Timeout, System.Threading.Timeout.Infinite);
 				}
 				DispatchReceivedSend(param);
 			}
