@@ -49,7 +49,7 @@ namespace CyneRa.AwnClient
 					{
 					if (selectedLicensePlate.Length > 0 && argument.Length > 0)
 						{
-						reference = AwnFactory.CreateAwnReference((IAwnReference) null);
+						reference = AwnFactory.CreateAwnReference(null);
 						reference.SetIdAndReference(AwnReferenceId.SessionID, selectedLicensePlate);
 						reference.Order = selectedOrderReference;
 						PostResult(reference, 0, String.Empty, resultText, argument, extra);
@@ -138,7 +138,7 @@ namespace CyneRa.AwnClient
 			IAwnSend send;
 			if (IsInactive())
 				return;
-			send = AwnFactory.CreateAwnSend((IAwnSend) null);
+			send = AwnFactory.CreateAwnSend(null);
 			send.Reference.Id = AwnReferenceId.DataId;
 			send.Operation = AwnOperation.Select;
 			send.Pos = 0;

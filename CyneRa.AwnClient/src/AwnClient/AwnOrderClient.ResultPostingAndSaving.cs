@@ -5,7 +5,6 @@ using CyneRa.AwnCore;
 using CyneRa.AwnCore.Interfaces;
 using CyneRa.Identifiers;
 using CyneRa.Writers;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.IO.IsolatedStorage;
 
@@ -181,9 +180,9 @@ namespace CyneRa.AwnClient
         private void WriteVehicles(Stream fs)
         {
             // The lock keeps the collection from changing while it is written out.
-            lock (((AwnBaseCollection)this.m_VehicleList).SyncRoot)
+            lock (this.m_VehicleList.SyncRoot)
             {
-                ((AwnBaseCollection)this.m_VehicleList).SaveToStream(fs);
+                this.m_VehicleList.SaveToStream(fs);
             }
         }
 
@@ -196,14 +195,14 @@ namespace CyneRa.AwnClient
         /// </returns>
         private bool CanSelect(int index)
         {
-            object syncRoot = ((AwnBaseCollection)this._OrderList).SyncRoot;
+            object syncRoot = this._OrderList.SyncRoot;
             IAwnSend send;
 
             lock (syncRoot)
             {
                 // Only the read of the item is done under the lock, and the checks that follow
                 // work on that item.
-                send = ((Collection<IAwnSend>)this._OrderList)[index];
+                send = this._OrderList[index];
             }
 
             if (this._ShowAllOrders && !MatchesRule(send))
@@ -235,7 +234,7 @@ namespace CyneRa.AwnClient
 
                 lock (syncRoot)
                 {
-                    selected = ((Collection<IAwnSend>)this._OrderList)[selectedIndex];
+                    selected = this._OrderList[selectedIndex];
                 }
 
                 AwnOrder selectedOrder = selected.Data as AwnOrder;

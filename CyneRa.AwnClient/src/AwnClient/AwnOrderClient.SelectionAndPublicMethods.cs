@@ -50,7 +50,7 @@ namespace CyneRa.AwnClient
         {
             [MethodImpl(MethodImplOptions.NoInlining)] get 
             {
-                lock (((AwnBaseCollection)_OrderList).SyncRoot)
+                lock (_OrderList.SyncRoot)
                 {
                     return _OrderList;
                 }
@@ -70,7 +70,7 @@ namespace CyneRa.AwnClient
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                lock (((AwnBaseCollection)_OrderList).SyncRoot)
+                lock (_OrderList.SyncRoot)
                 {
                     // The selection is stored as a position plus order reference rather than a
                     // list index, so it survives re-sorting and switching between the two lists.
@@ -91,7 +91,7 @@ namespace CyneRa.AwnClient
             }
             [MethodImpl(MethodImplOptions.NoInlining)] set
             {
-                lock (((AwnBaseCollection)_OrderList).SyncRoot)
+                lock (_OrderList.SyncRoot)
                 {
                     // An out-of-range value, including -1, clears the selection. An in-range value
                     // is taken only when CanSelect accepts it; otherwise the previous
@@ -132,7 +132,7 @@ namespace CyneRa.AwnClient
                 this._ShowAllOrders = value;
                 // The swap happens under the old list's lock, so readers that already hold it
                 // finish against the list they started with.
-                lock (((AwnBaseCollection)this._OrderList).SyncRoot)
+                lock (this._OrderList.SyncRoot)
                 {
                     this._OrderList = (this._ShowAllOrders ? this.m_AllOrders : this._OwnOrders);
                 }
@@ -157,11 +157,11 @@ namespace CyneRa.AwnClient
         {
             // The getter reads the visible list, but the setter writes both lists, so the sort
             // order stays the same when ShowAllOrders toggles.
-            [MethodImpl(MethodImplOptions.NoInlining)] get { lock (((AwnBaseCollection)_OrderList).SyncRoot) { return _OrderList.SortKey; } }
+            [MethodImpl(MethodImplOptions.NoInlining)] get { lock (_OrderList.SyncRoot) { return _OrderList.SortKey; } }
             [MethodImpl(MethodImplOptions.NoInlining)] set
             {
-                lock (((AwnBaseCollection)_OwnOrders).SyncRoot) { _OwnOrders.SortKey = value; }
-                lock (((AwnBaseCollection)m_AllOrders).SyncRoot) { m_AllOrders.SortKey = value; }
+                lock (_OwnOrders.SyncRoot) { _OwnOrders.SortKey = value; }
+                lock (m_AllOrders.SyncRoot) { m_AllOrders.SortKey = value; }
             }
         }
 
@@ -231,7 +231,7 @@ namespace CyneRa.AwnClient
                     return null;
                 }
 
-                lock (((AwnBaseCollection)_OrderList).SyncRoot)
+                lock (_OrderList.SyncRoot)
                 {
                     IAwnSend src = _OrderList[pos];
                     lp = src.Reference.LicensePlate;
@@ -242,7 +242,7 @@ namespace CyneRa.AwnClient
                 // tried only when no entry carries the same plate; an order without a plate is
                 // matched by its order reference only. An entry that matches by plate but holds
                 // no AwnVehicle still ends the search and yields null.
-                lock (((AwnBaseCollection)m_VehicleList).SyncRoot)
+                lock (m_VehicleList.SyncRoot)
                 {
                     foreach (IAwnSend send in m_VehicleList)
                     {
@@ -253,7 +253,7 @@ namespace CyneRa.AwnClient
                         return send.Data as AwnVehicle;
                     }
                 }
-                lock (((AwnBaseCollection)m_VehicleList).SyncRoot)
+                lock (m_VehicleList.SyncRoot)
                 {
                     foreach (IAwnSend send in m_VehicleList)
                     {
@@ -318,7 +318,7 @@ namespace CyneRa.AwnClient
                     (index.ToString(CultureInfo.InvariantCulture));
             }
 
-            lock (((AwnBaseCollection)_OrderList).SyncRoot)
+            lock (_OrderList.SyncRoot)
             {
                 src = _OrderList[index];
             }
@@ -327,7 +327,7 @@ namespace CyneRa.AwnClient
             order = src.Reference.Order;
             lplate = src.Reference.LicensePlate;
 
-            lock (((AwnBaseCollection)m_VehicleList).SyncRoot)
+            lock (m_VehicleList.SyncRoot)
             {
                 foreach (IAwnSend send in m_VehicleList)
                 {
