@@ -76,7 +76,7 @@ namespace CyneRa.AwnClient.ViewModel
         {
             if (List != null)
             {
-                ((ObservableCollection<IAwnSend>)List).CollectionChanged -= new NotifyCollectionChangedEventHandler(UpdateHandler);
+                List.CollectionChanged -= new NotifyCollectionChangedEventHandler(UpdateHandler);
             }
             List = value;
             Clear();
@@ -86,7 +86,7 @@ namespace CyneRa.AwnClient.ViewModel
                 {
                     InsertHistoryItem(item, Count);
                 }
-                ((ObservableCollection<IAwnSend>)List).CollectionChanged += new NotifyCollectionChangedEventHandler(UpdateHandler);
+                List.CollectionChanged += new NotifyCollectionChangedEventHandler(UpdateHandler);
             }
         }
 

@@ -91,10 +91,10 @@ namespace CyneRa.AwnClient.ViewModel
         {
             // The old list is unhooked first, so it no longer raises events here.
             if (this.List != null)
-                ((ObservableCollection<IAwnSend>)this.List).CollectionChanged -= new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
+                this.List.CollectionChanged -= new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
             this.List = e;
             if (e != null)
-                ((ObservableCollection<IAwnSend>)this.List).CollectionChanged += new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
+                this.List.CollectionChanged += new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
         }
         private AwnSameRefCollection _allList;
         public AwnSameRefCollection AllList
@@ -118,15 +118,15 @@ namespace CyneRa.AwnClient.ViewModel
                 // Both sources are unhooked before Rebuild, so no change event can hit this view
                 // while it is cleared and refilled; List and AllList must both be non-null here.
                 this._showAllOrders = value;
-                ((ObservableCollection<IAwnSend>)this.List).CollectionChanged -= new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
-                ((ObservableCollection<IAwnSend>)this.AllList).CollectionChanged -= new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
+                this.List.CollectionChanged -= new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
+                this.AllList.CollectionChanged -= new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
                 this.Rebuild();
                 // Only the source now in use is hooked again, so events from the other list are
                 // ignored.
                 if (!this.ShowAllOrders)
-                    ((ObservableCollection<IAwnSend>)this.List).CollectionChanged += new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
+                    this.List.CollectionChanged += new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
                 else
-                    ((ObservableCollection<IAwnSend>)this.AllList).CollectionChanged += new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
+                    this.AllList.CollectionChanged += new NotifyCollectionChangedEventHandler(this.List_CollectionChanged);
                 this.OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(CyneRa.Identifiers.Initializer.PublishListener(4338)));
             }
         }
@@ -146,16 +146,16 @@ namespace CyneRa.AwnClient.ViewModel
             string order = item.Reference.Order;
             string licensePlate = item.Reference.LicensePlate;
             // Holds the vehicle list lock so it cannot change while both passes run.
-            lock (((AwnBaseCollection)this._vehicleList).SyncRoot)
+            lock (this._vehicleList.SyncRoot)
             {
                 // A plate match is checked across all vehicles before any order match; either one
                 // is enough. An order without a plate is matched by its order reference only.
-                foreach (IAwnSend vehicle in (Collection<IAwnSend>)this._vehicleList)
+                foreach (IAwnSend vehicle in this._vehicleList)
                 {
                     if (!string.IsNullOrEmpty(licensePlate) && vehicle.Reference.LicensePlate == licensePlate)
                         return true;
                 }
-                foreach (IAwnSend vehicle in (Collection<IAwnSend>)this._vehicleList)
+                foreach (IAwnSend vehicle in this._vehicleList)
                 {
                     if (vehicle.Reference.Order == order)
                         return true;
@@ -165,7 +165,7 @@ namespace CyneRa.AwnClient.ViewModel
         }
         private bool IsInList(IAwnSend item)
         {
-            return ((AwnBaseCollection)this.List).Find(item) >= 0;
+            return this.List.Find(item) >= 0;
         }
 
         private void MoveContainer(int newIndex, int oldIndex)
@@ -215,7 +215,7 @@ namespace CyneRa.AwnClient.ViewModel
             // Index keeps its number but no entry is marked.
             AwnSameRefCollection source = this.ShowAllOrders ? this.AllList : this.List;
             this.Clear();
-            foreach (IAwnSend item in (Collection<IAwnSend>)source)
+            foreach (IAwnSend item in source)
             {
                 this.AddContainer(item, -1, !this.ShowAllOrders || this.IsInList(item), this.HasVehicle(item));
             }
@@ -225,7 +225,7 @@ namespace CyneRa.AwnClient.ViewModel
             for (int t = 0; t < this.Count; t++)
             {
                 // Matches by CompareTo rather than position, and removes only the first match.
-                if (this.Items[t].Item.CompareTo((object)e) == 0)
+                if (this.Items[t].Item.CompareTo(e) == 0)
                 {
                     this.RemoveAt(t);
                     return;
