@@ -126,9 +126,9 @@ namespace CyneRa.AwnClient.ViewModel
                         // Every new item is inserted at the same NewStartingIndex, so a batch of
                         // several items ends up in reverse order; a single-item add keeps the
                         // positions equal to the source list.
-                        foreach (IAwnSend item2 in args.NewItems)
+                        foreach (IAwnSend addedSend in args.NewItems)
                         {
-                            InsertHistoryItem(item2, args.NewStartingIndex);
+                            InsertHistoryItem(addedSend, args.NewStartingIndex);
                         }
                         break;
                     }
@@ -186,8 +186,8 @@ namespace CyneRa.AwnClient.ViewModel
         /// <param name="index">The index of the item to be replaced</param>
         private void ReplaceHistoryItem(IAwnSend newItem, int index)
         {
-            AwnSendContainer newItem2 = new AwnSendContainer(newItem, OwnDisplayLocation);
-            this.SetItem(index, newItem2);
+            AwnSendContainer newContainer = new AwnSendContainer(newItem, OwnDisplayLocation);
+            this.SetItem(index, newContainer);
         }
     }
 }
