@@ -24,29 +24,29 @@ namespace CyneRa.AwnClient
 	public sealed partial class AwnOrderClient : Component, System.ComponentModel.ISupportInitialize
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void RaiseTerminatingEvent(IAwnSend msg, AwnOrder order, string result)
+		private void RaiseTerminatingEvent(IAwnSend send, AwnOrder order, string result)
 		{
 			if (this._TerminatingHandler != null)
 			{
-				_TerminatingHandler(this, new AwnClientUpdateEventArgs(msg, order, result));
+				_TerminatingHandler(this, new AwnClientUpdateEventArgs(send, order, result));
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void RaiseUnfinishingEvent(IAwnSend msg, AwnOrder order, string result)
+		private void RaiseUnfinishingEvent(IAwnSend send, AwnOrder order, string result)
 		{
 			if (this._UnfinishingHandler != null)
 			{
-				_UnfinishingHandler(this, new AwnClientUpdateEventArgs(msg, order, result));
+				_UnfinishingHandler(this, new AwnClientUpdateEventArgs(send, order, result));
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void RaiseUpdatingEvent(IAwnSend msg, AwnOrder order, string result)
+		private void RaiseUpdatingEvent(IAwnSend send, AwnOrder order, string result)
 		{
 			if (this.updatingHandler != null)
 			{
-				updatingHandler(this, new AwnClientUpdateEventArgs(msg, order, result));
+				updatingHandler(this, new AwnClientUpdateEventArgs(send, order, result));
 			}
 		}
 
@@ -202,7 +202,7 @@ namespace CyneRa.AwnClient
 		{
 			try
 			{
-				IAwnSend param = this._Service.Receive(false);
+				IAwnSend received = this._Service.Receive(false);
 
 				// Stops the timer first; it is restarted with Timeout only while m_QueryRunning is
 				// set, so a pending exchange gets a fresh full period.
@@ -211,7 +211,7 @@ namespace CyneRa.AwnClient
 				{
 					queryTimer.Change(Timeout, System.Threading.Timeout.Infinite);
 				}
-				DispatchReceivedSend(param);
+				DispatchReceivedSend(received);
 			}
 			catch (Exception exception)
 			{
@@ -264,17 +264,17 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private bool MatchesRule(IAwnSend p)
+		private bool MatchesRule(IAwnSend send)
 		{
-			bool flag = false;
+			bool matches = false;
 			AwnOrder data = null;
 			string orderId = null;
 
 			// Sends whose data is not an order never match, so the result is false.
-			data = p.Data as AwnOrder;
+			data = send.Data as AwnOrder;
 			if (data == null)
 			{
-				return flag;
+				return matches;
 			}
 			orderId = data.OrderDId;
 
@@ -287,7 +287,7 @@ namespace CyneRa.AwnClient
 				{
 					if (((Rule)iterator.Current).Service.Header.DId == orderId)
 					{
-						flag = true;
+						matches = true;
 						break;
 					}
 				}
@@ -302,7 +302,7 @@ namespace CyneRa.AwnClient
 				}
 			}
 
-			return flag;
+			return matches;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
@@ -321,7 +321,7 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void ProcessOrderSend(IAwnSend p)
+		private void ProcessOrderSend(IAwnSend send)
 		{
 			bool isSelected = false;
 			bool removed = false;
@@ -330,7 +330,7 @@ namespace CyneRa.AwnClient
 			int index;
 
 			// Computed before the lock, because the scan walks m_Configuration and not _OwnOrders.
-			isSelected = MatchesRule(p);
+			isSelected = MatchesRule(send);
 
 			syncRoot = _OwnOrders.SyncRoot;
 			lockTaken = false;
@@ -339,7 +339,7 @@ namespace CyneRa.AwnClient
 				// The order-list lock is released before this one is taken, so the two locks are
 				// never held together and the order of taking them cannot deadlock.
 				Monitor.Enter(syncRoot, ref lockTaken);
-				index = _OwnOrders.Find(p);
+				index = _OwnOrders.Find(send);
 				// A send already listed that no longer matches a known order is dropped; removed
 				// records the removal so the display is still refreshed below.
 				if (index > -1 && !isSelected)
@@ -349,14 +349,14 @@ namespace CyneRa.AwnClient
 				}
 				if (isSelected)
 				{
-					if (p.Operation == AwnOperation.Delete)
+					if (send.Operation == AwnOperation.Delete)
 					{
 						// A delete counts as the client's own only when both the position and the
 						// order reference match this client.
-						bool ownOrder = p.Pos == _SelectedPos && p.Reference.Order == this.selectedOrderReference;
-						RaiseDeletingEvent(p, ownOrder);
+						bool ownOrder = send.Pos == _SelectedPos && send.Reference.Order == this.selectedOrderReference;
+						RaiseDeletingEvent(send, ownOrder);
 					}
-					_OwnOrders.Process(p);
+					_OwnOrders.Process(send);
 				}
 			}
 			finally
@@ -372,7 +372,7 @@ namespace CyneRa.AwnClient
 			try
 			{
 				Monitor.Enter(syncRoot, ref lockTaken);
-				this.m_AllOrders.Process(p);
+				this.m_AllOrders.Process(send);
 			}
 			finally
 			{
@@ -386,7 +386,7 @@ namespace CyneRa.AwnClient
 			{
 				// Delete and Result end the current exchange, while Write and Update report
 				// progress through the query event with the running count.
-				switch (p.Operation)
+				switch (send.Operation)
 				{
 					case AwnOperation.Delete:
 						EndQuery();
@@ -418,25 +418,25 @@ namespace CyneRa.AwnClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void DispatchReceivedSend(IAwnSend p)
+		private void DispatchReceivedSend(IAwnSend send)
 		{
 			AwnReferenceId referenceId;
 
-				referenceId = p.Reference.Id;
+				referenceId = send.Reference.Id;
 				if (referenceId == AwnReferenceId.TimeInvoke)
 				{
-					ProcessVehicleSend(p);
+					ProcessVehicleSend(send);
 					return;
 				}
 
 				if (referenceId == AwnReferenceId.LoadInvoke)
 				{
-					ProcessOrderSend(p);
+					ProcessOrderSend(send);
 				}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)] 
-		private void ProcessVehicleSend(IAwnSend param)
+		private void ProcessVehicleSend(IAwnSend send)
 		{
 			object syncRoot = null;
 			bool lockTaken = false;
@@ -447,7 +447,7 @@ namespace CyneRa.AwnClient
 			try
 			{
 				Monitor.Enter(syncRoot, ref lockTaken);
-				this.m_VehicleList.Process(param);
+				this.m_VehicleList.Process(send);
 			}
 			finally
 			{
