@@ -100,10 +100,10 @@ namespace CyneRa.AwnClient
                     {
                         if (CanSelect(value))
                         {
-                            IAwnSend awnReference = _OrderList[value];
-                            selectedOrderReference = awnReference.Reference.Order;
-                            selectedLicensePlate = awnReference.Reference.LicensePlate;
-                            _SelectedPos = awnReference.Pos;
+                            IAwnSend selectedSend = _OrderList[value];
+                            selectedOrderReference = selectedSend.Reference.Order;
+                            selectedLicensePlate = selectedSend.Reference.LicensePlate;
+                            _SelectedPos = selectedSend.Pos;
                         }
                     }
                     else
@@ -221,7 +221,7 @@ namespace CyneRa.AwnClient
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                int pos; string order; string lp;
+                int pos; string order; string orderPlate;
 
                 pos = SelectedOrderIndex;
                 // A negative index means nothing is selected, and an inactive connection yields
@@ -233,9 +233,9 @@ namespace CyneRa.AwnClient
 
                 lock (_OrderList.SyncRoot)
                 {
-                    IAwnSend src = _OrderList[pos];
-                    lp = src.Reference.LicensePlate;
-                    order = src.Reference.Order;
+                    IAwnSend orderSend = _OrderList[pos];
+                    orderPlate = orderSend.Reference.LicensePlate;
+                    order = orderSend.Reference.Order;
                 }
 
                 // Vehicle data is looked up by licence plate first, and the order reference is
@@ -246,7 +246,7 @@ namespace CyneRa.AwnClient
                 {
                     foreach (IAwnSend send in m_VehicleList)
                     {
-                        if (send.Reference.LicensePlate != lp || string.IsNullOrEmpty(lp))
+                        if (send.Reference.LicensePlate != orderPlate || string.IsNullOrEmpty(orderPlate))
                         {
                             continue;
                         }
@@ -306,9 +306,9 @@ namespace CyneRa.AwnClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool HasVehicle(int index)
         {
-            IAwnSend src;
+            IAwnSend orderSend;
             string order;
-            string lplate;
+            string orderPlate;
 
             // Invalid indexes throw here instead of returning false, so false always means that a
             // valid order has no vehicle data.
@@ -320,18 +320,18 @@ namespace CyneRa.AwnClient
 
             lock (_OrderList.SyncRoot)
             {
-                src = _OrderList[index];
+                orderSend = _OrderList[index];
             }
             // The order fields are read after the lock is released; the entry reference itself was
             // taken under the lock.
-            order = src.Reference.Order;
-            lplate = src.Reference.LicensePlate;
+            order = orderSend.Reference.Order;
+            orderPlate = orderSend.Reference.LicensePlate;
 
             lock (m_VehicleList.SyncRoot)
             {
                 foreach (IAwnSend send in m_VehicleList)
                 {
-                    if (send.Reference.LicensePlate != lplate || string.IsNullOrEmpty(lplate))
+                    if (send.Reference.LicensePlate != orderPlate || string.IsNullOrEmpty(orderPlate))
                     {
                         continue;
                     }
