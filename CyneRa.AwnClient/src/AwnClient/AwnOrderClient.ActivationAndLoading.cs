@@ -208,7 +208,7 @@ namespace CyneRa.AwnClient
 			Int32[] widths;
 			IGridAdapter grid;
 			Int32 i;
-			String t;
+			String numberLine;
 			try {
 					using (StreamReader reader = new StreamReader(s))
 					{
@@ -217,21 +217,21 @@ namespace CyneRa.AwnClient
 						{
 							_OrderStarted = line.StartsWith(Initializer.PublishListener(596));
 						}
-						t = reader.ReadLine();
-						if (string.IsNullOrEmpty(t))
+						numberLine = reader.ReadLine();
+						if (string.IsNullOrEmpty(numberLine))
 							return;
 						// A non-numeric count throws FormatException, which is not caught here.
-						length = int.Parse(t, CultureInfo.InvariantCulture);
+						length = int.Parse(numberLine, CultureInfo.InvariantCulture);
 						if (length <= 0 || length >= 10)
 							return;
 						widths = new int[length];
 						i = 0;
 						while (i < length)
 						{
-							t = reader.ReadLine();
+							numberLine = reader.ReadLine();
 							// Missing trailing lines leave their widths at 0.
-							if (t != null)
-								widths[i] = int.Parse(t, CultureInfo.InvariantCulture);
+							if (numberLine != null)
+								widths[i] = int.Parse(numberLine, CultureInfo.InvariantCulture);
 							i++;
 						}
 						if (m_DisplayAdapter == null)
