@@ -442,19 +442,19 @@ namespace CyneRa.AwnClient
 		public void DeleteResult(int index, bool onserver)
         {
             IAwnSend result;
-            bool synchronizing = false;
+            bool lockTaken = false;
             object syncRoot = _resultList.SyncRoot;
             
             try
             {
-                Monitor.Enter(syncRoot, ref synchronizing);
+                Monitor.Enter(syncRoot, ref lockTaken);
 				// The entry is removed under the lock. The optional server delete below runs
 				// outside it, using the removed item.
 				result = _resultList[index];
 				_resultList.DeleteFileOnRemove = true;
 				_resultList.RemoveAt(index);
             }
-			finally { if (synchronizing) Monitor.Exit(syncRoot); }
+			finally { if (lockTaken) Monitor.Exit(syncRoot); }
 
 			NotifyDataChanged();
 
@@ -800,11 +800,11 @@ namespace CyneRa.AwnClient
                 }
             }
 
-            bool flag = false;
+            bool lockTaken = false;
             object syncRoot = _resultList.SyncRoot;
             try
             {
-                Monitor.Enter(syncRoot, ref flag);
+                Monitor.Enter(syncRoot, ref lockTaken);
                 _resultList.Process(result);
                 // Reset after every Process call so the list keeps keying by date whatever the
                 // processed item changed.
@@ -812,7 +812,7 @@ namespace CyneRa.AwnClient
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(syncRoot);
                 }
