@@ -167,13 +167,13 @@ namespace CyneRa.AwnClient.ViewModel
         /// <param name="awnSend">The item that shall be removed</param>
         private void RemoveByPointer(IAwnSend awnSend)
         {
-            for (int num = 0; num < base.Count; num++)
+            for (int i = 0; i < base.Count; i++)
             {
                 // Matching goes by CompareTo on the wrapped item, not by position, and stops at
                 // the first hit; if nothing matches, the list stays unchanged.
-                if (base.Items[num].Item.CompareTo(awnSend) == 0)
+                if (base.Items[i].Item.CompareTo(awnSend) == 0)
                 {
-                    this.RemoveAt(num);
+                    this.RemoveAt(i);
                     return;
                 }
             }

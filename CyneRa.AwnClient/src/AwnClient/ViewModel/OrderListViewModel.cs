@@ -220,14 +220,14 @@ namespace CyneRa.AwnClient.ViewModel
                 this.AddContainer(item, -1, !this.ShowAllOrders || this.IsInList(item), this.HasVehicle(item));
             }
         }
-        private void RemoveContainer(IAwnSend e)
+        private void RemoveContainer(IAwnSend send)
         {
-            for (int t = 0; t < this.Count; t++)
+            for (int i = 0; i < this.Count; i++)
             {
                 // Matches by CompareTo rather than position, and removes only the first match.
-                if (this.Items[t].Item.CompareTo(e) == 0)
+                if (this.Items[i].Item.CompareTo(send) == 0)
                 {
-                    this.RemoveAt(t);
+                    this.RemoveAt(i);
                     return;
                 }
             }
