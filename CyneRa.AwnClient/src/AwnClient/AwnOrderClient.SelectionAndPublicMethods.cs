@@ -139,7 +139,7 @@ namespace CyneRa.AwnClient
                 if (this.m_DisplayAdapter != null)
                 {
                     this.m_DisplayAdapter.ShowAllOrders = value;
-                    // The dispatcher's index has to be recomputed after the swap, because the
+                    // The display adapter's index has to be recomputed after the swap, because the
                     // selected order may sit at a different index, or be missing, in the other
                     // list.
                     this.m_DisplayAdapter.Index = this.SelectedOrderIndex;

@@ -72,7 +72,7 @@ namespace CyneRa.AwnClient
 
 			if (this.m_DisplayAdapter != null)
 			{
-				// The dispatcher index is synchronized before the grid is redrawn, so the refresh
+				// The display adapter index is synchronized before the grid is redrawn, so the refresh
 				// shows the current selection.
 				m_DisplayAdapter.Index = SelectedOrderIndex;
 				IGridAdapter display = this.m_DisplayAdapter as IGridAdapter;
@@ -476,7 +476,7 @@ namespace CyneRa.AwnClient
 		[MethodImpl(MethodImplOptions.NoInlining)] 
 		private void WriteStateAndWidths(Stream stream)
 		{
-			// Six fallback widths, used when the dispatcher is not a grid.
+			// Six fallback widths, used when the display adapter is not a grid.
 			int[] defaultWidths = (new int[] { 5, 0x4b, 0x19, 0x32, 150, 200 });
 			int[] widths;
 			int i;
